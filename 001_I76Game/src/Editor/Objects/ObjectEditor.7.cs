@@ -1,0 +1,7 @@
+using Godot;
+
+namespace I76.Game.Editor.Objects;
+
+public partial class ObjectEditor : Node
+{
+}

@@ -1,0 +1,10 @@
+namespace I76.Editor.Intersections;
+
+/// <summary>
+/// Whether a road continues through a junction or stops at it.
+/// </summary>
+public enum PassKind { Through, End }
+
+public enum PieceShape { T, X, ForkRight, ForkLeft, Strip, Cap, TurnAround }
+
+public enum RoadEnd { Open, Cap, TurnAround, ToDirt }
