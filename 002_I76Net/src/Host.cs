@@ -11,7 +11,7 @@ public sealed record HostCandidate(bool CanHost, ushort Port, IReadOnlyList<IPAd
 {
 	public void Write(NetWriter w)
 	{
-		w.U8((byte)NetMsg.HostCandidate);
+		w.U8((byte)MsgType.HostCandidate);
 		w.Bool(CanHost);
 		w.U16(Port);
 		// The count byte is capped at five to match Read, which rejects more than five as
@@ -49,7 +49,7 @@ public sealed record SuccessorInfo(byte Slot, string Name, IReadOnlyList<IPEndPo
 
 	public void Write(NetWriter w)
 	{
-		w.U8((byte)NetMsg.Successor);
+		w.U8((byte)MsgType.Successor);
 		w.U8(Slot);
 		w.Str(Name);
 		HostMigration.WriteEndpoints(w, Endpoints);

@@ -29,7 +29,7 @@ public sealed record InputMessage(
 
     public void Write(NetWriter w)
     {
-        w.U8((byte)MessageType.Input);
+        w.U8((byte)MsgType.Input);
         w.U32(Tick);
         // The count is a single byte, and the reader rejects more than 32, so longer input lists
         // do not survive a round trip.

@@ -21,7 +21,7 @@ public sealed record LobbyState(string Mission, byte Max, byte You, byte Host, b
 	{
 		// Field order here must match Read exactly, which starts after the type byte has been
 		// consumed.
-		w.U8((byte)PacketType.Lobby);
+		w.U8((byte)MsgType.Lobby);
 		w.Str(Mission); w.U8(Max); w.U8(You); w.U8(Host); w.U8(AutoMin);
 		// The count is written as a single byte; Read rejects anything over 8.
 		w.U8((byte)Members.Count);
@@ -51,7 +51,7 @@ public sealed record LobbySet(bool Ready, string Car, byte[] Config, byte[]? Pai
 {
 	public void Write(NetWriter w)
 	{
-		w.U8((byte)PacketType.LobbySet);
+		w.U8((byte)MsgType.LobbySet);
 		// Paint is always written, so Read always gets a blob; a null Paint comes back as an empty
 		// array rather than null.
 		w.Bool(Ready); w.Str(Car); w.BlobU16(Config); w.BlobU16(Paint ?? []);

@@ -7,14 +7,14 @@ namespace I76.Net;
 /// <summary>The lobby's "start now".</summary>
 public sealed record LobbyStart(bool Force)
 {
-    public void Write(NetWriter w) { w.U8((byte)NetId.LobbyStart); w.Bool(Force); }
+    public void Write(NetWriter w) { w.U8((byte)MsgType.LobbyStart); w.Bool(Force); }
     public static LobbyStart Read(ref NetReader r) => new(r.Bool());
 }
 
 /// <summary>A chat line in the lobby.</summary>
 public sealed record LobbyChat(string Name, string Text)
 {
-    public void Write(NetWriter w) { w.U8((byte)NetId.LobbyChat); w.Str(Name); w.Str(Text); }
+    public void Write(NetWriter w) { w.U8((byte)MsgType.LobbyChat); w.Str(Name); w.Str(Text); }
     public static LobbyChat Read(ref NetReader r) => new(r.Str(), r.Str());
 }
 
@@ -50,7 +50,7 @@ public sealed record MapOffer(string Mission, byte[] Hash, bool Shared, string R
 
     public void Write(NetWriter w)
     {
-        w.U8((byte)NetId.MapOffer);
+        w.U8((byte)MsgType.MapOffer);
         w.Str(Mission);
         w.Bytes(Hash);
         w.Bool(Shared);
@@ -111,7 +111,7 @@ public sealed record MapRequest(byte[] Hash, IReadOnlyList<(int File, uint From)
 {
     public void Write(NetWriter w)
     {
-        w.U8((byte)NetId.MapRequest);
+        w.U8((byte)MsgType.MapRequest);
         w.Bytes(Hash);
         w.U8((byte)From.Count);
         foreach (var (file, from) in From) { w.U8((byte)file); w.VarU(from); }
@@ -137,7 +137,7 @@ public readonly record struct MapChunk(int File, uint Offset, ReadOnlyMemory<byt
 {
     public static void Write(NetWriter w, int file, uint offset, ReadOnlySpan<byte> data)
     {
-        w.U8((byte)NetId.MapChunk);
+        w.U8((byte)MsgType.MapChunk);
         w.U8((byte)file);
         w.VarU(offset);
         // The chunk's length travels as a 16-bit prefix, so one chunk carries at most 65535 bytes.

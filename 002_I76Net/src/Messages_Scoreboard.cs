@@ -42,7 +42,7 @@ public sealed record Scoreboard(
         // carries every row and clears the view.
         var full = sent is null || sent.Count == 0;
 
-        w.U8((byte)MessageType.Scoreboard);
+        w.U8((byte)MsgType.Scoreboard);
         w.U32(Tick);
         w.F32(Clock);
         w.U8((byte)(full ? 1 : 0));

@@ -102,6 +102,18 @@ public readonly record struct GateState(int Structure, byte Node, float X)
 public sealed record CameraState(Vector3 Eye, Vector3? LookAt, Rows? Basis)
 {
     /// <summary>
+    /// Writes what <see cref="Read"/> takes: the flags byte, the eye, then the look-at point and
+    /// the basis when present.
+    /// </summary>
+    public void Write(NetWriter w)
+    {
+        w.U8((byte)((LookAt is not null ? CameraFlags.Car : 0) | (Basis is not null ? CameraFlags.Frozen : 0)));
+        w.Vec(Eye);
+        if (LookAt is { } look) w.Vec(look);
+        if (Basis is { } basis) w.Rot(basis);
+    }
+
+    /// <summary>
     /// Reads the flags byte, then the eye, then the optional look-at point, then the optional
     /// basis. The sender must write them in this same order, or every field after the flags is read
     /// shifted.

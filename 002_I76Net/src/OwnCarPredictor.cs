@@ -61,7 +61,7 @@ public sealed class OwnCarPredictor
     {
         World = world;
         _client = client;
-        _damage = new PredictDamage(world);
+        _damage = new PredictDamage(world.Setup.Damage);
         Shots = new OwnShots(world);
     }
 

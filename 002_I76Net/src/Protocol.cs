@@ -89,7 +89,7 @@ public sealed class MigrationBuffer
 
 	public static void WriteLog(NetWriter w, uint tick, bool barrier, bool full, IReadOnlyList<(byte Player, CarInput Input)> inputs)
 	{
-		w.U8((byte)NetMsg.Log);
+		w.U8((byte)MsgType.MigrationLog);
 		w.U32(tick);
 		w.U8((byte)((barrier ? 1 : 0) | (full ? 2 : 0)));
 		w.U8((byte)inputs.Count);
@@ -104,7 +104,7 @@ public sealed class MigrationBuffer
 
 	public static void WriteStatePiece(NetWriter w, uint id, uint tick, byte[] state, int offset, int length)
 	{
-		w.U8((byte)NetMsg.State);
+		w.U8((byte)MsgType.MigrationState);
 		w.U32(id);
 		w.U32(tick);
 		w.U32((uint)state.Length);

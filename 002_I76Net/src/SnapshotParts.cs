@@ -1,7 +1,7 @@
 namespace I76.Net;
 
 /// <summary>
-///     Snapshots too big for one packet go out as <see cref="MessageType.SnapshotPart" />s,
+///     Snapshots too big for one packet go out as <see cref="MsgType.SnapshotPart" />s,
 ///     in order, so the receiver can stitch and deserialize the whole.
 /// </summary>
 public static class SnapshotParts
@@ -27,7 +27,7 @@ public static class SnapshotParts
         {
             var slice = whole.Slice(i * chunk, Math.Min(chunk, whole.Length - i * chunk));
             var w = new NetWriter(Header + slice.Length);
-            w.U8((byte)MessageType.SnapshotPart);
+            w.U8((byte)MsgType.SnapshotPart);
             w.U32(tick);
             w.U8((byte)i);
             w.U8((byte)count);

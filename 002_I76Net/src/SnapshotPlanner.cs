@@ -1,4 +1,3 @@
-using I76.Sim.Actors;
 
 namespace I76.Net;
 

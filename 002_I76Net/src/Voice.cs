@@ -8,9 +8,9 @@ namespace I76.Net;
 public readonly record struct VoicePacket(byte Slot, ushort Seq, VoiceFlags Flags, byte[] Opus)
 {
     public void WriteUp(NetWriter w)
-    { w.U8((byte)V2C.VoiceAudio); w.U16(Seq); w.U8((byte)Flags); w.Bytes(Opus); }
+    { w.U8((byte)MsgType.VoiceAudio); w.U16(Seq); w.U8((byte)Flags); w.Bytes(Opus); }
     public void WriteDown(NetWriter w)
-    { w.U8((byte)C2V.VoiceFrame); w.U8(Slot); w.U16(Seq); w.U8((byte)Flags); w.Bytes(Opus); }
+    { w.U8((byte)MsgType.VoiceFrame); w.U8(Slot); w.U16(Seq); w.U8((byte)Flags); w.Bytes(Opus); }
 
     public static VoicePacket ReadUp(ref NetReader r, byte slot)
     {
@@ -118,7 +118,7 @@ public sealed record VoiceIgnore(bool All, IReadOnlyList<byte> Slots)
 
     public void Write(NetWriter w)
     {
-        w.U8((byte)V2C.VoiceIgnore);
+        w.U8((byte)MsgType.VoiceIgnore);
         w.Bool(All);
         // Slots past MaxSlots are cut off, so the count byte fits and the reader's limit is met.
         var list = Slots.Take(MaxSlots).ToList();

@@ -179,6 +179,12 @@ public sealed class TerrainDocument : IMapDocument
         return true;
     }
 
+    /// <summary>Whether a sample lies on one of the map's tiles.</summary>
+    public bool Has(int sx, int sz) => Locate(sx, sz, out _, out _);
+
+    /// <summary>Whether a world position (x, z) lies on the map.</summary>
+    public bool Contains(double x, double z) => Has(MapProject.SampleOf(x), MapProject.SampleOf(z));
+
     public ushort GetSample(int tile, int offset) => Tiles.TileSamples(tile)[offset];
 
     /// <summary>Sets the 12-bit height, keeping the game's upper four bits.</summary>

@@ -16,6 +16,8 @@ using System.Runtime.InteropServices;
 
 class Program
 {
+    static int Main(string[] args) => Run(args);
+
     static int Run(string[] args)
     {
         List<string> rv = [.. args];

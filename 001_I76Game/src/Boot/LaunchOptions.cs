@@ -116,6 +116,159 @@ public sealed class LaunchOptions
 
     public bool MissionGiven { get; set; }
 
+    private static bool _migrated;
+
+    /// <summary>
+    /// Reads the command line (the user arguments after <c>--</c>): the switches named beside each
+    /// property, and a bare word as the mission. Then finds the install: <c>--install</c> as given,
+    /// else the folder an installer or the chooser just gave (<see cref="Extracted"/>), else the
+    /// search; every folder looked in lands in <see cref="Checked"/>.
+    /// </summary>
+    public static LaunchOptions Parse(string[] args)
+    {
+        // The old user data is brought over once per process, before anything reads the settings
+        // again.
+        if (!_migrated)
+        {
+            _migrated = true;
+            MigrateUserData();
+        }
+        var o = new LaunchOptions();
+        for (int i = 0; i < args.Length; i++)
+        {
+            string a = args[i];
+            string Next() => i + 1 < args.Length ? args[++i] : null;
+            // An optional value: the next argument unless it is another switch.
+            string Maybe() => i + 1 < args.Length && !args[i + 1].StartsWith("--") ? args[++i] : null;
+            int Int() => int.TryParse(Next(), out var n) ? n : 0;
+            switch (a)
+            {
+                case "--install": o.Install = Next(); break;
+                case "--from-installer": o.FromInstaller = Next(); break;
+                case "--target": o.InstallerTarget = Next(); break;
+                case "--choose": o.Choose = true; break;
+                case "--1997": o.Mode1997 = true; break;
+                case "--cam": o.Cam = Floats(Next()); break;
+                case "--screenshot": o.Screenshot = Next(); break;
+                case "--quit-after": o.QuitAfter = Int(); break;
+                case "--drive": o.Drive = Maybe() ?? ""; break;
+                case "--cockpit": o.Cockpit = true; break;
+                case "--chase": o.Chase = true; break;
+                case "--melee": o.Melee = true; break;
+                case "--hold-throttle": o.HoldThrottle = true; break;
+                case "--hold-fire": o.HoldFire = true; break;
+                case "--no-music": o.NoMusic = true; break;
+                case "--skip-movies": o.SkipMovies = true; break;
+                case "--dev": o.Dev = true; break;
+                case "--movie": o.Movie = Next(); break;
+                case "--modern": o.ModernPhysics = true; break;
+                case "--connect": o.Connect = Next(); break;
+                case "--host":
+                    o.HostListen = true;
+                    if (int.TryParse(Maybe(), out var hp)) o.Port = hp;
+                    break;
+                case "--port": o.Port = Int(); break;
+                case "--coop": o.Coop = Next(); break;
+                case "--lobby": o.CoopLobby = true; break;
+                case "--damage": o.CoopDamage = float.TryParse(Next(), System.Globalization.CultureInfo.InvariantCulture, out var dm) ? dm : null; break;
+                case "--scale": o.CoopScale = Int(); break;
+                case "--rolling-start": o.CoopRollingStart = true; break;
+                case "--no-rolling-start": o.CoopRollingStart = false; break;
+                case "--join-anet": o.JoinAnet = Next(); break;
+                case "--anet": o.AnetServers.Add(Next()); break;
+                case "--game": o.SessionName = Next(); break;
+                case "--name": o.PlayerName = Next(); break;
+                case "--car": o.Car = Next(); break;
+                case "--team": o.Team = Int(); break;
+                case "--fill": o.Fill = Int(); break;
+                case "--bots": o.Bots = Int(); break;
+                case "--rate": o.Rate = Int(); break;
+                case "--teams": o.Teams = true; break;
+                case "--max-score": o.MaxScore = Int(); break;
+                case "--time-limit": o.TimeLimit = Int(); break;
+                case "--kind":
+                    if (Enum.TryParse(Next(), true, out MeleeKind kind)) { o.MeleeKind = kind; o.MeleeKindGiven = true; }
+                    break;
+                case "--goal":
+                    if (Enum.TryParse(Next(), true, out MeleeGoal goal)) o.MeleeGoal = goal;
+                    break;
+                case "--goal-value": o.GoalValue = Int(); break;
+                case "--upload": o.Upload = double.TryParse(Next(), System.Globalization.CultureInfo.InvariantCulture, out var up) ? up : 0; break;
+                case "--name-game": o.GameName = Next(); break;
+                case "--invite-only": o.InviteOnly = true; break;
+                case "--password": o.Password = Next(); break;
+                case "--restrict": o.Restrict = Next(); break;
+                case "--hidden": o.Hidden = true; break;
+                case "--no-hidden": o.Hidden = false; break;
+                case "--turrets": o.Turrets = true; break;
+                case "--no-turrets": o.Turrets = false; break;
+                case "--share-maps": o.ShareMaps = true; break;
+                case "--no-share-maps": o.ShareMaps = false; break;
+                case "--car-reset": o.CarReset = true; break;
+                case "--no-car-reset": o.CarReset = false; break;
+                case "--ignition-stays-on": o.IgnitionStaysOn = true; break;
+                case "--no-ignition-stays-on": o.IgnitionStaysOn = false; break;
+                case "--cb": o.Cb = true; break;
+                case "--no-cb": o.Cb = false; break;
+                case "--crosshair": o.Crosshair = true; break;
+                case "--no-crosshair": o.Crosshair = false; break;
+                case "--turrets-1997": o.Turrets1997 = true; break;
+                case "--no-turrets-1997": o.Turrets1997 = false; break;
+                case "--map-downloads": o.MapDownloads = Int(); break;
+                case "--seed": o.Seed = uint.TryParse(Next(), out var sd) ? sd : null; break;
+                case "--mission": o.Mission = Next(); o.MissionGiven = o.Mission != null; break;
+                case "--ai": o.Ai = Next(); break;
+                case "--arena": o.Arena = Next(); break;
+                case "--bot-skill":
+                    if (Enum.TryParse(Next(), true, out BotSkill skill)) o.BotSkill = skill;
+                    break;
+                case "--bot-car": o.BotCars.Add(Next()); break;
+                case "--bot-cars": o.BotCars.AddRange((Next() ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)); break;
+                case "--ctf-teams": o.CtfTeams = Int(); break;
+                case "--max-players": o.MaxPlayers = Int(); break;
+                // Handled before parsing (Main) or by the engine's own window settings; their
+                // values are skipped here.
+                case "--bake-ground-pack": case "--resolution": Next(); break;
+                case "--log": case "--windowed": case "--fullscreen": case "--fullscreen-exclusive": case "--maximized": break;
+                default:
+                    if (a.StartsWith("cam=")) o.Cam = Floats(a.Substring(4));
+                    else if (ApplySwitch(o, a)) { }
+                    else if (a.StartsWith("-")) GD.PrintErr($"I26: unknown switch {a}");
+                    else { o.Mission = a; o.MissionGiven = true; }
+                    break;
+            }
+        }
+
+        // After a game switch the chooser opens again, until a game is picked.
+        if (Switched && Extracted == null) o.Choose = true;
+        if (o.Choose)
+        {
+            string app = ExtractionPlaces.AppFolder(OS.GetExecutablePath());
+            o.Games = GameDiscovery.Discover(OtherGameDirs(),
+                [app, app == null ? null : Path.GetDirectoryName(app), LocalRoot(), .. ExtractedPlaces]);
+        }
+        // A given --install is kept as it is: Main ends the run when it is no install.
+        if (string.IsNullOrEmpty(o.Install))
+        {
+            o.Install = Extracted != null && InstallSearch.IsInstall(Extracted) ? Extracted
+                : InstallSearch.Find(null, System.Environment.GetEnvironmentVariable("I76_INSTALL"),
+                      OS.GetExecutablePath(), o.Checked)
+                  ?? InstallSearch.Find(null, null, null, o.Checked, InstallPlaces);
+        }
+        return o;
+    }
+
+    /// <summary>"x,y,z[,yaw,pitch]" as numbers; null when any is unreadable.</summary>
+    private static float[] Floats(string text)
+    {
+        var parts = (text ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries);
+        var r = new float[parts.Length];
+        for (int i = 0; i < parts.Length; i++)
+            if (!float.TryParse(parts[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r[i]))
+                return null;
+        return r.Length > 0 ? r : null;
+    }
+
     /// <summary>Copies settings and saves from the old user data folder into <c>user://</c>,
     /// then migrates the saves there.</summary>
     private static void MigrateUserData()

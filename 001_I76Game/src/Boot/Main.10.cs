@@ -1,16 +1,9 @@
 using System;
 using Godot;
-using I76.Formats.Bsp;
-using I76.Formats.Io;
-using I76.Formats.Mech;
 using I76.Formats.Vfs;
-using I76.Formats.Wrl;
-using I76.Game.Render;
-using I76.Game.Scene;
 using I76.Game.Shell;
 using I76.Game.Sim;
 using I76.Game.Ui;
-using I76.Game.Vfx;
 using I76.Game.World;
 using E = I76.Editor;
 using Sim = I76.Sim;

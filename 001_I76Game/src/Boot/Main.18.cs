@@ -194,8 +194,8 @@ public partial class Main : Node3D, IDevHost
 				await CoopBriefing(_launch.Mission);
 			}
 			// When the network start fails, startup stops here and the loading card is left to
-			// StartNetwork.
-			if (!await StartNetwork(card))
+			// ConnectNetwork.
+			if (!await ConnectNetwork(card))
 			{
 				return;
 			}
@@ -245,7 +245,7 @@ public partial class Main : Node3D, IDevHost
 				}
 			}
 		}
-		else if (!_opt.MissionGiven && _opt.Install != null)
+		else if ((!_opt.MissionGiven || _backToMenu) && _opt.Install != null)
 		{
 			var install = new GameInstall(_opt.Install);
 			var movies = IntroMovies.Startup(_opt.Movie, _menuShown, _opt.SkipMovies, !_menuShown && ShellSettings.Load().SkipIntro);

@@ -1,12 +1,10 @@
 using Godot;
 using I76.Formats.Assembly;
 using I76.Formats.Geo;
-using I76.Formats.Model;
 using I76.Formats.Mission;
 using I76.Formats.Vfs;
 using I76.Game.Assets;
 using I76.Game.Editor;
-using I76.Game.Ai;
 using I76.Game.Net;
 using I76.Game.Shell;
 using I76.Game.Sim;
@@ -381,9 +379,10 @@ public partial class Main : Node3D
         bool cmd = _cmdLine && _lastLaunch is null;
         void Finish()
         {
-            // A command-line run keeps its mute setting on quit; any other run mutes the master
-            // bus so nothing plays while the tree shuts down.
-            AudioServer.SetBusMute(0, !cmd || LaunchOptions.Muted);
+            // A command-line run quits, keeping its mute setting; any other run goes back to the
+            // menu, which the reload opens since _backToMenu is set.
+            if (!cmd) { GetTree().Paused = false; GetTree().ReloadCurrentScene(); return; }
+            AudioServer.SetBusMute(0, LaunchOptions.Muted);
             GetTree().Quit();
         }
 

@@ -30,7 +30,9 @@ namespace I76.Game.Boot;
 public partial class Main : Node3D, IDevHost
 {
     private LaunchOptions? _opt;
+#if MAIN_CS_DUPLICATES // declared in Main.10.cs
     private MissionBuilder? _builder;
+#endif
     private Node3D? _worldRoot;
     private FlyCamera? _cam;
     private MapEditor? _editor;
@@ -58,7 +60,9 @@ public partial class Main : Node3D, IDevHost
     private bool _lightOnly;
     private int _frames, _ptFrames;
 
+#if MAIN_CS_DUPLICATES // declared in Main.6.cs
     private Vector3 _origin;
+#endif
     private const float RebaseDistance = 2000f;
     private static readonly Vector3 GameLight = new(-0.45f, 0.82f, 0.34f);
     public static string? NextMission;
@@ -184,10 +188,10 @@ public partial class Main : Node3D, IDevHost
     private float[]? _cardRamp;
     private float _bandGround;
 
-    internal static readonly I76.Editor.ViewStash<Main> Stash;
+    internal static readonly I76.Editor.ViewStash<Main> Stash = new(m => { if (GodotObject.IsInstanceValid(m)) m.QueueFree(); });
     private ProcessModeEnum _stashedProcess;
     private bool _stashedEnv;
-    private static readonly bool StashOff;
+    private static readonly bool StashOff = System.Environment.GetEnvironmentVariable("I76_NO_STASH") == "1";
 
     private NetSession? _net;
     private static NetSession? _carriedNet;
@@ -204,11 +208,18 @@ public partial class Main : Node3D, IDevHost
     private CoopLobbyScreen? _lobbyScreen;
     private bool _lobbyLeft;
     private int _lobbyFrames;
-    private static readonly (int, int)? LobbyShot;
+    private static readonly (int, int)? LobbyShot = EnvPair("I76_LOBBY_SHOT");
     public static Func<string, CarPaint>? PaintOfCar;
-    private static readonly (int, int)? NetTest;
+    private static readonly (int, int)? NetTest = EnvPair("I76_NET_TEST");
     private int _netTestFrames;
-    private static readonly int NetHurtEvery;
+    /// <summary>"A,B" (or "A") from an environment variable; null when unset or unreadable.</summary>
+    private static (int, int)? EnvPair(string name)
+    {
+        var v = System.Environment.GetEnvironmentVariable(name)?.Split(',', ':');
+        if (v is not { Length: > 0 } || !int.TryParse(v[0], out var a)) return null;
+        return (a, v.Length > 1 && int.TryParse(v[1], out var b) ? b : 0);
+    }
+    private static readonly int NetHurtEvery = int.TryParse(System.Environment.GetEnvironmentVariable("I76_NET_HURT"), out var nh) ? nh : 0;
     private uint _netHurtAt;
     private Vehicle? _netHurtTarget;
     private int _movieSeq;
@@ -407,6 +418,7 @@ public partial class Main : Node3D, IDevHost
     }
     // ===================================================================
 
+#if MAIN_CS_DUPLICATES // the live _Ready is Main.18.cs's
     public override async void _Ready()
     {
         var win = GetTree().Root;
@@ -460,6 +472,7 @@ public partial class Main : Node3D, IDevHost
             _playtestNote = PlaytestStart.Begin(_sim!, _cam!);
         }
     }
+#endif
 
     private bool LoadFailed(Exception ex, LoadingScreen? loading, Hitch.Scope? load = null)
     {

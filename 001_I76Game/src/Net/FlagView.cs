@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using I76.Game.Sim;
 using I76.Net;
-using I76.Sim.Contracts;
 using I76.Sim.Missions;
 
 namespace I76.Game.Net;

@@ -196,7 +196,7 @@ public partial class NetHudClassic : Control
         // The 40-pixel floor keeps a sliver of entry line when the box is narrower than its
         // padding.
         float avail = System.Math.Max(40f, _entry.Size.X - 16f * HudLayout.ClassicScale(sz.Y));
-        while (box.Length > 1 && font.GetStringSize(box, size: px).X > avail) box = box[1..];
+        while (box.Length > 1 && font.GetStringSize(box, fontSize: px).X > avail) box = box[1..];
         _entry.Text = box;
     }
 
@@ -218,15 +218,15 @@ public partial class NetHudClassic : Control
             {
                 string w = word;
                 string test = cur.Length == 0 ? w : cur + " " + w;
-                if (font.GetStringSize(test, size: px).X <= width) { cur = test; continue; }
+                if (font.GetStringSize(test, fontSize: px).X <= width) { cur = test; continue; }
                 if (cur.Length > 0) { row.Add(cur); cur = ""; }
                 // A single word wider than the line is broken at character level; each piece takes
                 // the longest prefix that fits, but never fewer than one character, so the loop
                 // always advances.
-                while (w.Length > 1 && font.GetStringSize(w, size: px).X > width)
+                while (w.Length > 1 && font.GetStringSize(w, fontSize: px).X > width)
                 {
                     int cut = 1;
-                    while (cut < w.Length - 1 && font.GetStringSize(w[..(cut + 1)], size: px).X <= width) cut++;
+                    while (cut < w.Length - 1 && font.GetStringSize(w[..(cut + 1)], fontSize: px).X <= width) cut++;
                     row.Add(w[..cut]);
                     w = w[cut..];
                 }

@@ -36,7 +36,7 @@ public sealed class PartsCatalogScreen : ShellScreen
         // Bounds are exclusive on every side, the same as In in the popups.
         if (Shell.Clicked && 249 < m.X && m.X < 388 && 452 < m.Y && m.Y < 469)
         {
-            Shell.Sound((int)Sound.Menu);
+            Shell.Sound(Sfx.Select);
             Shell.Go(Back);
         }
     }

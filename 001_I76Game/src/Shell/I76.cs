@@ -1,13 +1,10 @@
 using Godot;
 using I76.Editor;
 using I76.Formats;
-using I76.Game.Rendering;
-using I76.Launcher;
 using I76.Net;
 using I76.Server;
 using I76.Sim;
 using I76.Sim.Missions;
-using I76.Sim.Physics;
 using I76.Sim.Trip;
 
 namespace I76.Game.Shell;
@@ -22,6 +19,6 @@ public sealed record MeleeResult(string Driver, string Model, int Deaths, int Ki
 /// <summary>
 /// Salvage is a mutable List, so holders of the same result share and can change it.
 /// </summary>
-public sealed record TripResult(CarState State, System.Collections.Generic.List<SalvageItem> Salvage);
+public sealed record TripResult(I76.Sim.Trip.CarState State, System.Collections.Generic.List<SalvageItem> Salvage);
 
 public sealed record MeleeOpponent(string Name, string Car);

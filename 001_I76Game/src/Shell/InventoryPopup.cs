@@ -125,7 +125,7 @@ public sealed class InventoryPopup : ShellScreen
             }
             // The boolean is true when this click dequeued, so undo re-queues it.
             _touched.Add((n, dequeue));
-            Shell.Sound((int)Sound.Menu);
+            Shell.Sound(Sfx.Select);
             Draw();
             return;
         }

@@ -56,7 +56,7 @@ public sealed class LoadBookmarkScreen : BookmarkScreen
     }
 
     /// <summary>The picked bookmark's level and name, or the trip's mission when nothing is picked.</summary>
-    protected override (int Level, string Name) Header() =>
+    protected override (int Scene, string Trail) Header() =>
         Picked >= 0 && Picked < Marks.Entries.Count
             ? (Marks.Entries[Picked].Scene, Marks.Entries[Picked].Name)
             : (Shell.Trip.Mission, "");
@@ -117,7 +117,7 @@ public sealed class ImportSavesScreen : BookmarkScreen
     private readonly List<(OriginalSaveEntry Entry, OriginalSave Save, string File)> _found = [];
 
     /// <summary>The picked save's level and name, or the trip's mission when nothing is picked.</summary>
-    protected override (int Level, string Name) Header() =>
+    protected override (int Scene, string Trail) Header() =>
         Picked >= 0 && Picked < Marks.Entries.Count
             ? (Marks.Entries[Picked].Scene, Marks.Entries[Picked].Name)
             : (Shell.Trip.Mission, "");

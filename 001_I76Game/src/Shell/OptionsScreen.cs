@@ -22,7 +22,7 @@ public sealed class OptionsScreen : OverlayScreen
         Shell.ReloadSettings();       // reset to what is saved
         Shell.StopVoice();            // no voice plays under the menu
         base.Enter();
-        Shell.Sound(ShellSfx.Select);
+        Shell.Sound(Sfx.Select);
     }
 
     protected override void Build()
@@ -93,7 +93,7 @@ public abstract class ScrollingOverlayScreen : OverlayScreen
     public override void Tick()
     {
         var keys = Shell.Keys;
-        int by = List.KeyStep(keys.Contains(Key.Up), keys.Contains(Key.Down), keys.Contains(Key.PageUp), keys.Contains(Key.PageDown));
+        int by = List.KeyStep(keys.Contains(Key.Up), keys.Contains(Key.Down), keys.Contains(Key.Pageup), keys.Contains(Key.Pagedown));
         // A key scroll is taken before the base tick so the same frame's activation sees the new
         // row positions.
         bool key = by != 0 && List.ScrollBy(by);

@@ -1,5 +1,4 @@
 using I76.Formats.Bwd2;
-using I76.Formats.Model;
 using I76.Formats.Save;
 using I76.Formats.Vfs;
 using I76.Sim.Trip;

@@ -1,8 +1,6 @@
 using Godot;
 using I76.Formats.Input;
 using I76.Formats.Shell;
-using I76.Formats.Text;
-using I76.Game.Theme;
 
 namespace I76.Game.Shell;
 

@@ -137,7 +137,7 @@ public sealed partial class PartPicker : ShellScreen
         // click 45 pixels below the sprite top, the row is 2, shown item _scroll + 2.
         int i = (at.Y - Y - List.T) / 17 + _scroll;
         if (i < 0 || i >= Items.Count) return;
-        Shell.Sound((int)Sound.Menu);
+        Shell.Sound(Sfx.Select);
         // Close comes before Picked so the popup is restored and unset as modal before the
         // callback runs.
         Close();

@@ -28,6 +28,21 @@ public sealed class PasswordPopup : ShellScreen
         Draw();
     }
 
+    public override void Tick()
+    {
+        // Typing edits the field; '~' is the font's centring mark and is never taken.
+        bool changed = false;
+        foreach (char c in Shell.Typed)
+            if (Text.Length < 32 && c != '~' && Font.Glyph(c) != null) { Text += c; changed = true; }
+        if (Shell.Keys.Contains(Key.Backspace) && Text.Length > 0) { Text = Text[..^1]; changed = true; }
+        if (changed) Draw();
+        // Escape cancels with no password; Enter or a click on OK hands the text over.
+        if (Shell.Keys.Contains(Key.Escape)) { Close(null); return; }
+        if (Shell.Keys.Contains(Key.Enter) || Shell.Keys.Contains(Key.KpEnter)
+            || (Shell.Clicked && new Rect2I(X + Ok.Position.X, Y + Ok.Position.Y, Ok.Size).HasPoint(Shell.Mouse)))
+            Close(Text);
+    }
+
     void Draw()
     {
         Sprite art = Shell.Db.Bank(36)[17];

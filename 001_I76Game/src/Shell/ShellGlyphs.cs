@@ -283,7 +283,7 @@ public static class ShellGlyphs
 			int flags = g["flags"].AsInt32();
 			// Any glyph that is neither valid nor a space means the face lacks a char, so the
 			// whole text is rejected instead of drawn with gaps.
-			if ((flags & (int)TextServer.GraphemeFlags.Valid) == 0 && (flags & (int)TextServer.GraphemeFlags.Space) == 0)
+			if ((flags & (int)TextServer.GraphemeFlag.Valid) == 0 && (flags & (int)TextServer.GraphemeFlag.Space) == 0)
 				return null;
 			var font = g["font_rid"].AsRid();
 			long idx = g["index"].AsInt64();
@@ -291,7 +291,7 @@ public static class ShellGlyphs
 			var at = g["offset"].AsVector2();
 			// Spaces add only advance; glyphs with no texture are skipped but still advance the
 			// pen.
-			if (font.IsValid && (flags & (int)TextServer.GraphemeFlags.Space) == 0)
+			if (font.IsValid && (flags & (int)TextServer.GraphemeFlag.Space) == 0)
 			{
 				long ti = srv.FontGetGlyphTextureIdx(font, size, idx);
 				if (ti >= 0)

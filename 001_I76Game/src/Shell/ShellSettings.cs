@@ -1,12 +1,10 @@
 using System;
 using Godot;
-using I76.Formats.Assets;
 using I76.Formats.Imaging;
 using I76.Formats.Input;
 using I76.Formats.Shell;
 using I76.Game.Boot;
 using I76.Game.Assets;
-using I76.Game.Shell.Menus;
 using I76.Game.Sim;
 using I76.Sim.Damage;
 using I76.Sim.Missions;

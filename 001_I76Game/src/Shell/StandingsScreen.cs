@@ -115,8 +115,8 @@ public sealed class StandingsScreen : ShellScreen
         if (Shell.Wheel != 0) Page(Shell.WheelRows);
         if (Shell.Keys.Contains(Godot.Key.Down)) Page(1);
         if (Shell.Keys.Contains(Godot.Key.Up)) Page(-1);
-        if (Shell.Keys.Contains(Godot.Key.PageDown)) Page(PerPage);
-        if (Shell.Keys.Contains(Godot.Key.PageUp)) Page(-PerPage);
+        if (Shell.Keys.Contains(Godot.Key.Pagedown)) Page(PerPage);
+        if (Shell.Keys.Contains(Godot.Key.Pageup)) Page(-PerPage);
         var m = Shell.Mouse;
         // The Close button.
         if (Shell.Clicked && 249 < m.X && m.X < 389 && 455 < m.Y && m.Y < 472)

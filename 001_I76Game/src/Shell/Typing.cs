@@ -33,3 +33,19 @@ internal static class Typing
             || sh.Clicked;
     }
 }
+
+/// <summary>The character one key press types.</summary>
+public static class TextEntry
+{
+    /// <summary>The printable character of a key press, or '\0' for none: a press held with
+    /// Ctrl, Alt or Meta is a command, not typing. Without the engine's Unicode the key's label
+    /// stands in, lower case unless Shift is down. Only Latin-1 reaches the shell's fonts.</summary>
+    public static char Typed(int unicode, int keyLabel, bool shift, bool modifier)
+    {
+        if (modifier) return '\0';
+        int c = unicode;
+        if (c == 0 && keyLabel is >= 32 and < 127)
+            c = keyLabel is >= 'A' and <= 'Z' && !shift ? char.ToLowerInvariant((char)keyLabel) : keyLabel;
+        return c is >= 32 and < 127 or >= 160 and <= 255 ? (char)c : '\0';
+    }
+}

@@ -10,7 +10,6 @@ using I76.Sim;
 using I76.Sim.Damage;
 using I76.Sim.Views;
 using I76.Sim.Weapons;
-using I76.Sim.World;
 using Double3 = I76.Sim.Math.Double3;
 using Matrix3 = I76.Sim.Math.Rows;
 using I76.Sim.Vehicles;
@@ -207,7 +206,7 @@ public partial class CarNode : Node3D
     // The first-person eye in Godot coordinates.
     public Vector3 Eye { get; private set; }
     // The two needle pivots and their rest poses, 0 = speedo, 1 = tacho.
-    public (Godot.Node3D Node, Godot.Transform3D Rest)?[] Needles { get; } = new (Godot.Node3D, Godot.Transform3D)?[2];
+    public (Godot.Node3D Node, Godot.Transform3D RestPose)?[] Needles { get; } = new (Godot.Node3D, Godot.Transform3D)?[2];
 
     // A needle pivot under the cockpit mesh holding its rest pose.
     public void AddNeedle(int which, Godot.Mesh? mesh, Godot.Transform3D rest)

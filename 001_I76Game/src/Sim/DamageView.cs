@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using I76.Formats.Assembly;
+using I76.Formats.Mission;
 using I76.Formats.Geo;
 using I76.Game.Assets;
 using I76.Game.Editor.RoadTools;

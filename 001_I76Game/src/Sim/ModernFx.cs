@@ -260,7 +260,7 @@ public partial class ModernFx : Node3D
             ScaleCurve = Curve1((0, 1), (1, 0.3f)),
         };
         // Stretches each shard along its direction of travel instead of keeping it upright.
-        _sparkProc.SetParticleFlag(ParticleProcessMaterial.ParticleFlags.AlignY, true);
+        _sparkProc.SetParticleFlag(ParticleProcessMaterial.ParticleFlags.AlignYToVelocity, true);
         yield return null;
         // one shared billboard puff for dust and exhaust: a soft radial falloff, no square
         // edges nor hard opacity cut.
@@ -406,7 +406,7 @@ public partial class ModernFx : Node3D
             ColorRamp = Ramp((0, new Color(1, 1, 0.9f)), (0.08f, new Color(c, 1)), (0.7f, new Color(c, 0.9f)), (1, new Color(c * 0.7f, 0))),
             ScaleCurve = Curve1((0, 1.4f), (1, 0.6f)),
         };
-        proc.SetParticleFlag(ParticleProcessMaterial.ParticleFlags.AlignY, true);
+        proc.SetParticleFlag(ParticleProcessMaterial.ParticleFlags.AlignYToVelocity, true);
         return proc;
     }
 

@@ -9,8 +9,6 @@ using I76.Sim.Damage;
 using I76.Sim.Math;
 using I76.Sim.Vehicles;
 using I76.Sim.Weapons;
-using Shell;
-using Ui;
 
 /// <summary>
 /// Writes a stream of frames and events about the driven vehicle for another program to

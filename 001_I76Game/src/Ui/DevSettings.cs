@@ -17,6 +17,15 @@ using Godot;
 public sealed record DevSetting(string Key, string[] Values, System.Func<ShellSettings, int> Get,
     System.Action<ShellSettings, int> Set, DevWhen When, System.Action<ShellSettings> Apply = null);
 
+/// <summary>When a developer setting's change takes effect.</summary>
+public enum DevWhen
+{
+    Live,
+    NextScreen,
+    NextMission,
+    NextStart,
+}
+
 public static class DevSettings
 {
     public const string PortMark = "*";

@@ -25,7 +25,7 @@ public partial class MainMenu : CanvasLayer
     private Label _info;
     private Label _car;
     private int _carChoice;
-    private Sim.Trip.TripCar _op;
+    private I76.Sim.Trip.TripCar _op;
     private static int _remembered;
     private readonly List<string> _ids = new();
     private string _opError = "";
@@ -82,8 +82,8 @@ public partial class MainMenu : CanvasLayer
         var vfs = new AssetVfs(Install);
         try
         {
-            var parts = Sim.Trip.PartsDatabase.Build(vfs);
-            _op = Sim.Trip.DebugCar.Build(Sim.Trip.TripCar.FromVcf(vfs.Read("vppirna1.vcf")), parts, vfs);
+            var parts = I76.Sim.Trip.PartsDatabase.Build(vfs);
+            _op = I76.Sim.Trip.DebugCar.Build(I76.Sim.Trip.TripCar.FromVcf(vfs.Read("vppirna1.vcf")), parts, vfs);
         }
         catch (Exception e)
         {

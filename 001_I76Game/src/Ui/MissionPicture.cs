@@ -1,7 +1,6 @@
 namespace I76.Game.Ui;
 using System.Collections.Generic;
 using Godot;
-using I76.Game.Services;
 
 /// <summary>
 /// A mission picture over black, any key backs out. In the notepad view the

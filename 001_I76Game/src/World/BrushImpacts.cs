@@ -566,7 +566,7 @@ void fragment() {
 			ScaleMin = 0.7f, ScaleMax = 1.4f,
 		};
 		// Twigs are aligned along their velocity, while leaves and straw spin freely about Y.
-		m.SetParticleFlag(align ? ParticleFlags.AlignY : ParticleFlags.RotateY, true);
+		m.SetParticleFlag(align ? ParticleFlags.AlignYToVelocity : ParticleFlags.RotateY, true);
 		return m;
 	}
 }

@@ -383,7 +383,7 @@ public sealed class MissionBuilder(AssetVfs vfs)
         var img = Image.CreateFromData(RoadLayerResolution, RoadLayerResolution, false, Image.Format.Rgba8, bytes);
         // Mipmaps are built before compression so the whole chain is compressed together.
         img.GenerateMipmaps();
-        if (CompressRoadLayers) img.Compress(Image.CompressMode.S3tc);
+        if (CompressRoadLayers) img.Compress(Image.CompressMode.S3Tc);
         else if (SoftCompressRoadLayers) img = SoftDxt5(img);
         return img;
     }
@@ -470,7 +470,7 @@ public sealed class MissionBuilder(AssetVfs vfs)
                 false, Image.Format.Rgba8, bytes);
             img.GenerateMipmaps();
             long t2 = Stopwatch.GetTimestamp();
-            if (CompressRoadLayers) img.Compress(Image.CompressMode.S3tc);
+            if (CompressRoadLayers) img.Compress(Image.CompressMode.S3Tc);
             else if (soft) img = SoftDxt5(img);
             long t3 = Stopwatch.GetTimestamp();
             // Image data is kept only when a disk write will follow.

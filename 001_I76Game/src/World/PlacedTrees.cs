@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Godot;
 using I76.Formats;
 using I76.Formats.Assembly;
+using I76.Formats.Mission;
 using I76.Formats.Vegetation;
 
 namespace I76.Game.World;

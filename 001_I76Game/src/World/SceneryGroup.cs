@@ -1,4 +1,5 @@
 using I76.Formats.Assembly;
+using I76.Formats.Mission;
 
 namespace I76.Game.World
 {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using I76.Formats.Assembly;
+using I76.Formats.Mission;
 using I76.Formats.Geo;
 using I76.Game.Assets;
 using I76.Game.Sim;
@@ -823,7 +824,7 @@ public partial class ScenerySpawner : Node3D
     }
 
     /// <summary>Offsets each gate by this much, in game coordinates, every frame.</summary>
-    public System.Func<I76.Formats.Assembly.Placement, string, System.Numerics.Vector3>? GateShift { get; set; }
+    public System.Func<Placement, string, System.Numerics.Vector3>? GateShift { get; set; }
 
     readonly List<GateInstance> _gates = [];
 

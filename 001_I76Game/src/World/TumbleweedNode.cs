@@ -90,7 +90,7 @@ public partial class TumbleweedNode : Node3D
         public bool Suitable(float x, float z) =>
             !region.LowGround || terrain.Height(x, z) - lowLevel > region.Biome.RiparianBand;
 
-        public (Vec2 Centre, float Radius)? Shrub(Vec2 p)
+        public (Vec2 Position, float Radius)? Shrub(Vec2 p)
         {
             var pl = placer();
             if (pl is null || pl.Biome.Shrubs.Length == 0) return null;

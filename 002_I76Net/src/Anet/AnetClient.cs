@@ -245,8 +245,8 @@ public sealed class AnetClient : IDisposable
             var r = AnetWire.ReadRequestOpen(p);
             if (r != null)
             {
-                Log?.Invoke($"{Name}: REQUEST_OPEN for {r.Value.Target} / {r.Value.Session}");
-                RequestOpen?.Invoke(r.Value.Target, r.Value.Session);
+                Log?.Invoke($"{Name}: REQUEST_OPEN for {r.Value.Seen} / {r.Value.Reported}");
+                RequestOpen?.Invoke(r.Value.Seen, r.Value.Reported);
             }
 
             return;

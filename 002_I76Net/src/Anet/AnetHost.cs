@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using I76.Sim;
-using I76.Sim.Net;
 
 namespace I76.Net.Anet;
 

@@ -5,6 +5,6 @@ namespace I76.Editor.Intersections;
 /// </summary>
 public enum PassKind { Through, End }
 
-public enum PieceShape { T, X, ForkRight, ForkLeft, Strip, Cap, TurnAround }
+public enum PieceShape { T, X, ForkRight, ForkLeft, Strip, Cap, TurnAround, Y }
 
-public enum RoadEnd { Open, Cap, TurnAround, ToDirt }
+public enum RoadEnd { Open, Cap, TurnAround, ToDirt, None = Open, Turn = TurnAround, Transition = ToDirt }

@@ -14,7 +14,7 @@ public static class JunctionRules
     /// The shape the stem suggests, and the through-road direction turned
     /// toward the stem. Null when no piece fits the angle.
     /// </summary>
-    public static (PieceShape Shape, Vector2 Through)? Classify(Vector2 through, Vector2 stemOut)
+    public static (PieceShape Shape, Vector2 Out)? Classify(Vector2 through, Vector2 stemOut)
     {
         through = Vector2.Normalize(through);
         stemOut = Vector2.Normalize(stemOut);
@@ -67,7 +67,7 @@ public static class JunctionRules
     }
 
     /// <summary>A piece's arms in world space, at the given pose.</summary>
-    public static (Vector2 Pos, Vector2 Dir)[] WorldArms(PieceDef def, PiecePose pose)
+    public static (Vector2 P, Vector2 Out)[] WorldArms(PieceDef def, PiecePose pose)
         => def.Arms.Select(pose.World).ToArray();
 
     /// <summary>
@@ -84,7 +84,7 @@ public static class JunctionRules
             // Every out direction needs an arm within about 14 degrees of it, since a dot of 0.97
             // is about cos 14 degrees.
             if (arms.Length == outs.Count
-                && outs.All(o => arms.Any(a => Vector2.Dot(a.Dir, o) > 0.97f)))
+                && outs.All(o => arms.Any(a => Vector2.Dot(a.Out, o) > 0.97f)))
                 return p;
         }
         return null;

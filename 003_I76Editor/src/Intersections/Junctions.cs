@@ -15,8 +15,8 @@ public sealed record Pass(
     /// <summary>
     /// Set only where this strip's end meets arm A; null otherwise.
     /// </summary>
-    public (Vector2 Pos, Vector2 Dir)? AtA { get; init; }
-    public (Vector2 Pos, Vector2 Dir)? AtB { get; init; }
+    public (Vector2 P, Vector2 Out)? AtA { get; init; }
+    public (Vector2 P, Vector2 Out)? AtB { get; init; }
 }
 
 /// <summary>A further piece placed together with the junction.</summary>

@@ -35,7 +35,7 @@ public readonly record struct PiecePose(Vector2 Origin, float Yaw)
     }
 
     /// <summary>Where an arm lands in the world, and which way its road points.</summary>
-    public (Vector2 Position, Vector2 Out) World(Arm a) => (ToWorld(a.Position), DirToWorld(a.Out));
+    public (Vector2 P, Vector2 Out) World(Arm a) => (ToWorld(a.Position), DirToWorld(a.Out));
 
     /// <summary>
     /// Wraps into (-pi, pi]. The loops handle angles several turns out, and pi itself stays pi.

@@ -46,7 +46,7 @@ public sealed class PlacedPiece
     /// stayed in place would have let two T heads connect while the arms drawn on screen said
     /// otherwise — so there is exactly one place arms meet the world, here.
     /// </remarks>
-    public IEnumerable<(Vector2 Local, Vector2 Heading)> Arms
+    public IEnumerable<(Vector2 P, Vector2 Out)> Arms
     {
         get
         {
@@ -81,7 +81,7 @@ public sealed class PlacedPiece
             // and X = 9 give MinX 1 and MaxX 11 after the 2 m padding.
             Vector2[] points = Def.Polygons.Count > 0
                 ? Footprint.SelectMany(p => p).ToArray()
-                : Arms.Select(a => a.Local).ToArray();
+                : Arms.Select(a => a.P).ToArray();
             // The Y component of each Vector2 is world Z, so the result is (MinX, MinZ, MaxX,
             // MaxZ).
             return new Vector4(

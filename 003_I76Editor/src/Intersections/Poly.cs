@@ -25,7 +25,7 @@ public sealed class Poly
     public static Poly Of(RoadEdit r) => new([.. r.Points.Select(p => p.Centre)]);
 
     /// <summary>Arc length of the projection, the point, the unit tangent, and the distance.</summary>
-    public (float S, Vector2 Point, Vector2 Dir, float Distance) Nearest(Vector2 q)
+    public (float S, Vector2 P, Vector2 Tangent, float Off) Nearest(Vector2 q)
     {
         float bestS = 0, bestD = float.MaxValue;
         // With fewer than two points, or only zero-length segments, the result is P[0], the +Y

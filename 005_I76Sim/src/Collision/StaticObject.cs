@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using I76.Data;
 using I76.Formats;
-using I76.Sim.Geometry;
-using I76.Sim.Structures;
 using I76.Sim.Vehicles;
 
 namespace I76.Sim.Collision;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using I76.Sim;
+using I76.Sim.Ai;
 
 namespace I76.Sim.Fsm;
 
@@ -58,7 +59,7 @@ public interface IFsmHost
 
     // --- AI3D order verbs (FSMcharacter.c FSM_AICommand, cases 0..40) ---
     void Order(object actor, object? target, AiOrder order,
-               IReadOnlyList<Vector3> path, float speed,
+               IReadOnlyList<Vector3>? path = null, float speed = 0,
                int followFlag = 0, float f1 = 0, float f2 = 0,
                object? reference = null);
 

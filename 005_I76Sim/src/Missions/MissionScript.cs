@@ -31,8 +31,8 @@ public sealed class MissionScript
         // Without a program there are no actors, so no taurus is found and the default actor's
         // body is passed on.
         var taurus = (Vm?.Actors ?? [])
-            .FirstOrDefault(a => a.template.Equals("taurus", StringComparison.OrdinalIgnoreCase));
-        Poetry = new(taurus.body, poetrySeed, nitroDriver, i76Sounds);
+            .FirstOrDefault(a => a.Id.Equals("taurus", StringComparison.OrdinalIgnoreCase));
+        Poetry = new(taurus.Obj!, poetrySeed, nitroDriver, i76Sounds);
     }
 
     /// <summary>
@@ -54,7 +54,7 @@ public sealed class MissionScript
             var end = Host.End;
             // The end takes effect only once the clock reaches its time; before then the result is
             // null.
-            return end != null && Host.Now >= end.Value.at ? end.Value.win : null;
+            return end != null && Host.Now >= end.Value.At ? end.Value.Success : null;
         }
     }
 

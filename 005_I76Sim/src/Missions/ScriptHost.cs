@@ -240,7 +240,7 @@ public sealed partial class ScriptHost : IFsmHost
         => Coop?.Raise(new CoopLeaveWarning(seat, sound, priority));
 
     /// <inheritdoc/>
-    public (Vector3 Pos, Vector3 Up)? OpenGate(object o)
+    public (Vector3 Pos, Vector3 Ang)? OpenGate(object o)
     {
         var e = E(o);
         if (e.Static is not { } st) return null;
@@ -793,7 +793,7 @@ public sealed partial class ScriptHost : IFsmHost
     public PtEntry[]? Tactics { get; init; }
 
     public void Order(object? actor, object? target, AiOrder order,
-        IReadOnlyList<Vector3>? path, float speed, int followFlag = 0,
+        IReadOnlyList<Vector3>? path = null, float speed = 0, int followFlag = 0,
         float f1 = 0f, float f2 = 0f, object? reference = null)
     {
         var e = E(actor);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using I76.Sim.Ai;
 using I76.Sim.Collision;
 using I76.Sim.Damage;
 using I76.Sim.Fsm;

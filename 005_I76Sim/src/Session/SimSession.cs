@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using System.Numerics;
-using I76.Maps;
-using I76.Parsers;
-using I76.Sim.AI;
+using I76.Sim.Ai;
 using I76.Sim.Collision;
 using I76.Sim.Damage;
 using I76.Sim.Vehicles;

@@ -1,4 +1,5 @@
 using System.Numerics;
+using I76.Formats.Mission;
 
 namespace I76.Formats.Assembly;
 

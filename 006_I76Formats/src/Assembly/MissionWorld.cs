@@ -96,7 +96,7 @@ public sealed class MissionWorld
                 line, PlacedHeight, measured.module, measured.extent))
                 LinePlacements.Add(new Placement(
                     new PlacedObject(line.Name, 0, lc, pos, line.Header),
-                    def, OnLine: true, Line: id, Port: port++));
+                    def, OnLine: true, Line: id, Link: port++));
             id++;
         }
     }

@@ -318,8 +318,8 @@ public static class MissionScriptCompiler
                 foreach ((ScriptRule r, int i) in guards)
                     st.Rules.Add(Rule(r, null, $"{where} guard {i}"));
 
-                // an if or a wait step carries exactly one rule
-                if (at.Step.Kind is StepKind.If or StepKind.Wait && at.Step.Rules.Count != 1)
+                // a do or a wait_until step carries exactly one rule
+                if (at.Step.Kind is StepKind.Do or StepKind.WaitUntil && at.Step.Rules.Count != 1)
                     throw new ScriptError($"{w}: a {at.Step.Kind} step has one rule");
                 for (int i = 0; i < at.Step.Rules.Count; i++)
                     st.Rules.Add(Rule(

@@ -419,10 +419,10 @@ public static class MissionScriptDecompiler
                     // is shown as absent rather than as one action.
                     ss.WhileWaiting = step.During.Count == 1 && !step.During[0].IsCall && _chunk.Prototypes[step.During[0].Proto] == "null"
                         ? null : [.. step.During.Select(Action)];
-                    // A single unconditional rule without a branch is StepKind.None. A single
-                    // conditional rule is Do. Anything else, or any branch, is When.
-                    ss.Kind = ss.Rules.Count == 1 && ss.Rules[0].When.IsTrue && ss.Rules[0].Steps == null ? StepKind.None
-                        : ss.Rules.Count == 1 && ss.Rules[0].Steps == null ? StepKind.Do : StepKind.When;
+                    // A single unconditional rule without a branch is StepKind.Do. A single
+                    // conditional rule is WaitUntil. Anything else, or any branch, is Wait.
+                    ss.Kind = ss.Rules.Count == 1 && ss.Rules[0].When.IsTrue && ss.Rules[0].Steps == null ? StepKind.Do
+                        : ss.Rules.Count == 1 && ss.Rules[0].Steps == null ? StepKind.WaitUntil : StepKind.Wait;
                     a.Add(ss);
                 }
                 return a;

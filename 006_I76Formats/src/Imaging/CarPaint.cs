@@ -70,3 +70,6 @@ public sealed record CarPaint(PaintColour? Primary, PaintColour? Secondary = nul
     return paint.IsNone ? null : paint;
   }
 }
+
+/// <summary>How the paint shines; stored as one byte, 0 to 2.</summary>
+public enum PaintFinish : byte { Gloss, Matte, Metallic }

@@ -1,7 +1,5 @@
 using System.IO;
 using System.Text;
-using I76.Iso.Gog;
-using I76.Iso.Sfx;
 
 namespace I76.Formats.Installers;
 

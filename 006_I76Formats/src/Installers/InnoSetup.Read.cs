@@ -1,6 +1,4 @@
 using System.Text;
-using I76.Iso.Cif;
-using I76.Iso.Gog;
 
 namespace I76.Formats.Installers;
 
@@ -356,9 +354,9 @@ public sealed partial class InnoSetup
             // The branch filter applied to executable data is chosen by version, since its
             // algorithm changed at 5.2.0 and at 5.3.9.
             InnoFilter filter = !flags[4] ? InnoFilter.None            // CallInstructionOptimized
-                : v < InnoVersion.V(5, 2, 0, 0) ? InnoFilter.X86Pre5200
-                : v < InnoVersion.V(5, 3, 9, 0) ? InnoFilter.X86Pre5309
-                : InnoFilter.ExeData;
+                : v < InnoVersion.V(5, 2, 0, 0) ? InnoFilter.Call4108
+                : v < InnoVersion.V(5, 3, 9, 0) ? InnoFilter.Call5200
+                : InnoFilter.Call5309;
             list.Add(new(i, firstSlice, lastSlice, chunkOff, chunkSize, chunkSizeHi, chunkOffHi,
                 checksum, firstSliceOff,
                 compressed ? Header.Compression : InnoCompression.Stored, enc, filter));

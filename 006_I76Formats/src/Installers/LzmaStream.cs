@@ -397,6 +397,22 @@ public sealed class LzmaStream : ReadOnlyStream
     private readonly LzmaInput _in;
     private readonly LzmaCore _core;
 
+    /// <summary>Reads the 5-byte header (properties byte, u32 dictionary size) and starts decoding.</summary>
+    public LzmaStream(Stream input, long maxOutput = long.MaxValue)
+    {
+        Span<byte> head = stackalloc byte[5];
+        input.ReadExactly(head);
+        var (lc, lp, pb) = LzmaCore.SplitProps(head[0]);
+        long dict = BinaryPrimitives.ReadUInt32LittleEndian(head[1..]);
+        // The window never needs to be larger than the output.
+        _core = new LzmaCore((int)Math.Min(Math.Min(dict, 0x7FFFFFBF), Math.Max(maxOutput, 1)));
+        _core.SetProps(lc, lp, pb);
+        _core.ResetDictionary();
+        _core.ResetState();
+        _in = new LzmaInput(input);
+        _core.Rc.Init(_in);
+    }
+
     public override int Read(Span<byte> buffer) => _core.Decode(buffer);
 }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using I76.Formats.World;
 
 namespace I76.Formats.Vegetation;
 
@@ -24,15 +23,15 @@ public static class Biomes
         Shrubs = new[]
         {
             new BiomeSpecies("mesquite", 0.7f, 0f, 0.5f, 45f, -0.3f, 0f, 0.12f),
-            new BiomeSpecies("soapweed", 0.9f, 0f, 0.7f, RedianRadiusPx: 30f, ClumpSize: 3.5f),
-            new BiomeSpecies("sandsage", 0.9f, 0f, 0.6f, RedianRadiusPx: 35f, Moisture: -0.4f),
+            new BiomeSpecies("soapweed", 0.9f, 0f, 0.7f, RedianRadiusPx: 30f, Clump: 3.5f),
+            new BiomeSpecies("sandsage", 0.9f, 0f, 0.6f, RedianRadiusPx: 35f, Riparian: -0.4f),
             new BiomeSpecies("pricklypear", 0.4f, 0f, 0.9f, RedianRadiusPx: 25f),
-            new BiomeSpecies("cholla", 0.18f, 0f, 0.8f, RedianRadiusPx: 40f, ClumpSize: 5f),
+            new BiomeSpecies("cholla", 0.18f, 0f, 0.8f, RedianRadiusPx: 40f, Clump: 5f),
         },
         Ground = new[]
         {
             new BiomeSpecies("grama", 1.0f, 0f, 0.8f, RedianRadiusPx: 20f),
-            new BiomeSpecies("buffalograss", 0.9f, 0f, 0.5f, RedianRadiusPx: 25f, Moisture: -0.5f),
+            new BiomeSpecies("buffalograss", 0.9f, 0f, 0.5f, RedianRadiusPx: 25f, Riparian: -0.5f),
             new BiomeSpecies("snakeweed", 0.22f, 0f, 0.7f, RedianRadiusPx: 18f, Overgraze: 0.7f),
             new BiomeSpecies("tumbleweed", 0.10f, 0f, 0.6f, RedianRadiusPx: 0f, Overgraze: 0.8f),
             new BiomeSpecies("indianblanket", 0.05f, 0f, 0.6f, RedianRadiusPx: 15f),
@@ -71,15 +70,15 @@ public static class Biomes
         Shrubs = new[]
         {
             new BiomeSpecies("shinnery", 1.2f, 0f, 0.45f, 30f, -0.7f, 0f, 0.55f),
-            new BiomeSpecies("sandsage", 0.7f, 0f, 0.6f, RedianRadiusPx: 35f, Moisture: -0.3f),
+            new BiomeSpecies("sandsage", 0.7f, 0f, 0.6f, RedianRadiusPx: 35f, Riparian: -0.3f),
             new BiomeSpecies("mesquite", 0.3f, 0f, 0.5f, 50f, 0f, 0f, 0.2f),
-            new BiomeSpecies("soapweed", 0.45f, 0f, 0.7f, RedianRadiusPx: 30f, ClumpSize: 3.5f),
+            new BiomeSpecies("soapweed", 0.45f, 0f, 0.7f, RedianRadiusPx: 30f, Clump: 3.5f),
             new BiomeSpecies("pricklypear", 0.12f, 0f, 0.9f, RedianRadiusPx: 25f),
         },
         Ground = new[]
         {
             new BiomeSpecies("grama", 0.7f, 0f, 0.8f, RedianRadiusPx: 20f),
-            new BiomeSpecies("dropseed", 0.8f, 0f, 0.6f, RedianRadiusPx: 22f, Moisture: -0.3f),
+            new BiomeSpecies("dropseed", 0.8f, 0f, 0.6f, RedianRadiusPx: 22f, Riparian: -0.3f),
             new BiomeSpecies("buffalograss", 0.25f, 0f, 0.5f, RedianRadiusPx: 25f),
             new BiomeSpecies("snakeweed", 0.15f, 0f, 0.7f, RedianRadiusPx: 18f, Overgraze: 0.6f),
             new BiomeSpecies("tumbleweed", 0.1f, 0f, 0.6f, RedianRadiusPx: 0f, Overgraze: 0.7f),
@@ -104,10 +103,10 @@ public static class Biomes
             new BiomeSpecies("creosote", 1.0f, -0.9f, 0.6f, RedianRadiusPx: 40f),
             new BiomeSpecies("saltbush", 0.35f, 0.2f, 0.5f, RedianRadiusPx: 30f),
             new BiomeSpecies("mesquite", 0.30f, 0.5f, 0.45f, RedianRadiusPx: 50f),
-            new BiomeSpecies("cholla", 0.20f, -0.8f, 0.8f, RedianRadiusPx: 35f, ClumpSize: 5f),
+            new BiomeSpecies("cholla", 0.20f, -0.8f, 0.8f, RedianRadiusPx: 35f, Clump: 5f),
             new BiomeSpecies("pricklypear", 0.24f, -0.6f, 0.9f, RedianRadiusPx: 25f),
-            new BiomeSpecies("soaptree", 0.10f, -0.9f, 0.5f, RedianRadiusPx: 60f, ClumpSize: 3f),
-            new BiomeSpecies("soapweed", 0.13f, -0.7f, 0.7f, RedianRadiusPx: 30f, ClumpSize: 3.5f),
+            new BiomeSpecies("soaptree", 0.10f, -0.9f, 0.5f, RedianRadiusPx: 60f, Clump: 3f),
+            new BiomeSpecies("soapweed", 0.13f, -0.7f, 0.7f, RedianRadiusPx: 30f, Clump: 3.5f),
             // Riparian species: tamarisk and willow along the water.
             new BiomeSpecies("tamarisk", 1.2f, 1.0f, 0.4f, RedianRadiusPx: 25f),
             new BiomeSpecies("willow", 0.55f, 1.0f, 0.35f, RedianRadiusPx: 20f),
@@ -133,21 +132,21 @@ public static class Biomes
         RiparianGroundCover = 0.42f, PatchScale = 55f, Patchiness = 0.85f,
         Shrubs = new[]
         {
-            new BiomeSpecies("creosote", 1.0f, 0f, 0.6f, RedianRadiusPx: 40f, Moisture: -0.3f),
-            new BiomeSpecies("ocotillo", 0.45f, 0f, 1.0f, RedianRadiusPx: 40f, Moisture: 0.5f),
-            new BiomeSpecies("sotol", 0.40f, 0f, 1.0f, RedianRadiusPx: 30f, Moisture: 0.5f,
-                ClumpSize: 2.5f),
-            new BiomeSpecies("torrey", 0.22f, 0f, 0.6f, RedianRadiusPx: 50f, Moisture: -0.1f,
-                ClumpSize: 3f),
+            new BiomeSpecies("creosote", 1.0f, 0f, 0.6f, RedianRadiusPx: 40f, Riparian: -0.3f),
+            new BiomeSpecies("ocotillo", 0.45f, 0f, 1.0f, RedianRadiusPx: 40f, Riparian: 0.5f),
+            new BiomeSpecies("sotol", 0.40f, 0f, 1.0f, RedianRadiusPx: 30f, Riparian: 0.5f,
+                Clump: 2.5f),
+            new BiomeSpecies("torrey", 0.22f, 0f, 0.6f, RedianRadiusPx: 50f, Riparian: -0.1f,
+                Clump: 3f),
             new BiomeSpecies("pricklypear", 0.20f, 0f, 0.9f, RedianRadiusPx: 25f),
-            new BiomeSpecies("mesquite", 0.05f, 0f, 0.4f, RedianRadiusPx: 50f, Moisture: -0.6f),
+            new BiomeSpecies("mesquite", 0.05f, 0f, 0.4f, RedianRadiusPx: 50f, Riparian: -0.6f),
         },
         Ground = new[]
         {
-            new BiomeSpecies("tobosa", 0.7f, 0f, 0.5f, RedianRadiusPx: 25f, Moisture: -0.5f),
+            new BiomeSpecies("tobosa", 0.7f, 0f, 0.5f, RedianRadiusPx: 25f, Riparian: -0.5f),
             new BiomeSpecies("chinograma", 0.8f, 0f, 0.8f, RedianRadiusPx: 20f),
             new BiomeSpecies("lechuguilla", 0.6f, 0f, 1.1f, 18f, 0.6f, 0f, 0.35f),
-            new BiomeSpecies("candelilla", 0.2f, 0f, 1.0f, RedianRadiusPx: 15f, Moisture: 0.5f),
+            new BiomeSpecies("candelilla", 0.2f, 0f, 1.0f, RedianRadiusPx: 15f, Riparian: 0.5f),
             new BiomeSpecies("snakeweed", 0.12f, 0f, 0.7f, RedianRadiusPx: 18f, Overgraze: 0.5f),
             new BiomeSpecies("tumbleweed", 0.06f, 0f, 0.6f, RedianRadiusPx: 0f, Overgraze: 0.7f),
         },
@@ -162,20 +161,20 @@ public static class Biomes
         Shrubs = new[]
         {
             new BiomeSpecies("grayoak", 0.90f, 0f, 1.0f, 45f, 0.4f, 0f, 0.3f),
-            new BiomeSpecies("sotol", 0.55f, 0f, 1.0f, RedianRadiusPx: 30f, Moisture: 0.25f,
-                ClumpSize: 2.5f),
-            new BiomeSpecies("beargrass", 0.70f, 0f, 0.9f, RedianRadiusPx: 25f, Moisture: 0.1f),
-            new BiomeSpecies("agave", 0.35f, 0f, 1.0f, RedianRadiusPx: 20f, Moisture: 0.4f,
-                ClumpSize: 3f),
+            new BiomeSpecies("sotol", 0.55f, 0f, 1.0f, RedianRadiusPx: 30f, Riparian: 0.25f,
+                Clump: 2.5f),
+            new BiomeSpecies("beargrass", 0.70f, 0f, 0.9f, RedianRadiusPx: 25f, Riparian: 0.1f),
+            new BiomeSpecies("agave", 0.35f, 0f, 1.0f, RedianRadiusPx: 20f, Riparian: 0.4f,
+                Clump: 3f),
             new BiomeSpecies("pricklypear", 0.25f, 0f, 0.9f, RedianRadiusPx: 25f),
             // Creosote on the dry low edges of the range, kept sparse.
-            new BiomeSpecies("creosote", 0.12f, 0f, 0.3f, RedianRadiusPx: 40f, Moisture: -0.9f),
+            new BiomeSpecies("creosote", 0.12f, 0f, 0.3f, RedianRadiusPx: 40f, Riparian: -0.9f),
         },
         Ground = new[]
         {
             new BiomeSpecies("sideoats", 1.0f, 0f, 0.9f, RedianRadiusPx: 25f),
             new BiomeSpecies("grama", 0.9f, 0f, 0.8f, RedianRadiusPx: 20f),
-            new BiomeSpecies("bluestem", 0.6f, 0f, 0.9f, RedianRadiusPx: 30f, Moisture: 0.2f),
+            new BiomeSpecies("bluestem", 0.6f, 0f, 0.9f, RedianRadiusPx: 30f, Riparian: 0.2f),
             new BiomeSpecies("indianblanket", 0.03f, 0f, 0.6f, RedianRadiusPx: 15f),
             new BiomeSpecies("horsemint", 0.03f, 0f, 0.6f, RedianRadiusPx: 15f),
             new BiomeSpecies("snakeweed", 0.06f, 0f, 0.7f, RedianRadiusPx: 18f, Overgraze: 0.5f),
@@ -190,12 +189,12 @@ public static class Biomes
         Shrubs = new[]
         {
             new BiomeSpecies("ocotillo", 0.6f, 0f, 1.0f, RedianRadiusPx: 30f),
-            new BiomeSpecies("soaptree", 0.5f, 0f, 0.6f, RedianRadiusPx: 40f, ClumpSize: 3f),
+            new BiomeSpecies("soaptree", 0.5f, 0f, 0.6f, RedianRadiusPx: 40f, Clump: 3f),
             new BiomeSpecies("beargrass", 0.4f, 0f, 0.9f, RedianRadiusPx: 25f),
             new BiomeSpecies("agave", 0.4f, 0f, 1.0f, RedianRadiusPx: 25f,
-                ClumpSize: 3f),
+                Clump: 3f),
             new BiomeSpecies("sotol", 0.3f, 0f, 1.0f, RedianRadiusPx: 30f,
-                ClumpSize: 2.5f),
+                Clump: 2.5f),
         },
         Ground = new[]
         {
@@ -236,10 +235,10 @@ public static class Biomes
         PatchScale = 40f, Patchiness = 0.9f,
         Shrubs = new[]
         {
-            new BiomeSpecies("soaptree", 0.3f, 0f, 0.5f, ClumpSize: 3f),
+            new BiomeSpecies("soaptree", 0.3f, 0f, 0.5f, Clump: 3f),
             new BiomeSpecies("pricklypear", 0.4f, 0f, 0.8f),
-            new BiomeSpecies("agave", 0.3f, 0f, 0.8f, ClumpSize: 3f),
-            new BiomeSpecies("sotol", 0.2f, 0f, 0.8f, ClumpSize: 2.5f),
+            new BiomeSpecies("agave", 0.3f, 0f, 0.8f, Clump: 3f),
+            new BiomeSpecies("sotol", 0.2f, 0f, 0.8f, Clump: 2.5f),
             new BiomeSpecies("beargrass", 0.2f, 0f, 0.8f),
             new BiomeSpecies("mesquite", 0.3f, 0f, 0.5f),
         },
@@ -283,11 +282,11 @@ public static class Biomes
         {
             new BiomeSpecies("creosote", 0.6f, 0f, 0.6f, RedianRadiusPx: 40f),
             new BiomeSpecies("mesquite", 0.5f, 0f, 0.5f, RedianRadiusPx: 50f),
-            new BiomeSpecies("soapweed", 0.4f, 0f, 0.7f, RedianRadiusPx: 30f, ClumpSize: 3.5f),
+            new BiomeSpecies("soapweed", 0.4f, 0f, 0.7f, RedianRadiusPx: 30f, Clump: 3.5f),
             new BiomeSpecies("sandsage", 0.3f, 0f, 0.6f, RedianRadiusPx: 35f),
             new BiomeSpecies("saltbush", 0.3f, 0f, 0.5f, RedianRadiusPx: 30f),
             new BiomeSpecies("pricklypear", 0.3f, 0f, 0.9f, RedianRadiusPx: 25f),
-            new BiomeSpecies("cholla", 0.15f, 0f, 0.8f, RedianRadiusPx: 35f, ClumpSize: 5f),
+            new BiomeSpecies("cholla", 0.15f, 0f, 0.8f, RedianRadiusPx: 35f, Clump: 5f),
         },
         Ground = new[]
         {
@@ -306,7 +305,7 @@ public static class Biomes
         PatchScale = 60f, Patchiness = 0.7f,
         Shrubs = new[]
         {
-            new BiomeSpecies("soapweed", 0.5f, 0f, 0.7f, RedianRadiusPx: 30f, ClumpSize: 3.5f),
+            new BiomeSpecies("soapweed", 0.5f, 0f, 0.7f, RedianRadiusPx: 30f, Clump: 3.5f),
             new BiomeSpecies("sandsage", 0.5f, 0f, 0.6f, RedianRadiusPx: 35f),
         },
         Ground = new[]
@@ -343,7 +342,7 @@ public static class Biomes
             // Sand country.
             ["t10"] = new(SandCountry), ["s06"] = new(SandCountry),
             // Pecos country.
-            ["t11"] = new(Pecos, Banked: true), ["t12"] = new(Pecos),
+            ["t11"] = new(Pecos, LowGround: true), ["t12"] = new(Pecos),
             ["s03"] = new(Pecos),
             // TransPecos.
             ["t13"] = new(TransPecos), ["t14"] = new(TransPecos),
@@ -351,11 +350,11 @@ public static class Biomes
             ["t15"] = new(DavisMountains), ["t16"] = new(DavisMountains), ["t17"] = new(DavisMountains),
             ["t04"] = new(Dream),
             // South plains at half strength.
-            ["a01"] = new(SouthPlains, Strength: 0.5f),
+            ["a01"] = new(SouthPlains, Density: 0.5f),
             // Special scenarios.
             ["m02"] = new(Pecos), ["m03"] = new(Weeds), ["m04"] = new(Suburb),
             ["m06"] = new(SouthPlainsWeedy), ["m07"] = new(Pecos), ["m08"] = new(Pecos),
-            ["m09"] = new(Pecos), ["m10"] = new(SaltFlat, Banked: true),
+            ["m09"] = new(Pecos), ["m10"] = new(SaltFlat, LowGround: true),
             ["m13"] = new(DavisMountains),
         };
 

@@ -1,6 +1,4 @@
 using System.Numerics;
-using I76.Formats.Hf;
-using I76.Formats.Lot;
 
 namespace I76.Formats.Vegetation;
 

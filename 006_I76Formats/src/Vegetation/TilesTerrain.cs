@@ -22,6 +22,9 @@ public sealed class TilesTerrain : IVegTerrain
         return (h00 + (h10 - h00) * u) + ((h01 + (h11 - h01) * u) - (h00 + (h10 - h00) * u)) * v;
     }
 
+    /// <summary>The nearest sample has a height, so there is ground under the point.</summary>
+    public bool Has(double x, double z) => tiles.Height((int)Math.Floor(x * 0.2 + 0.5), (int)Math.Floor(z * 0.2 + 0.5)) != null;
+
     public float Height(double x, double z) => (float)Bilinear(x * 0.2, z * 0.2);
 
     public float Ground(double x, double z) => Height(x, z);

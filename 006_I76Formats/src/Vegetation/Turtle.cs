@@ -59,7 +59,7 @@ public sealed class Turtle
                     // Each segment tapers; with Taper 0.92 a 0.02 radius ends at 0.0184, and it
                     // never drops below MinRadius.
                     float rb = MathF.Max(st.Rad * Taper, MinRadius);
-                    sk.Segments.Add(new Segment(st.P, to, st.Rad, rb, st.Depth, c == 'J' ? SegmentKind.Joint : SegmentKind.Wood, st.L));
+                    sk.Segments.Add(new Segment(st.P, to, st.Rad, rb, st.Depth, c == 'J' ? SegmentKind.Joint : SegmentKind.Branch, st.L));
                     st.P = to; st.Rad = rb;
                     // Bending comes after the segment is added, so it only turns the next step.
                     Bend(ref st, len);

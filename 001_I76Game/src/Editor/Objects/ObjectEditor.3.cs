@@ -303,7 +303,7 @@ public partial class ObjectEditor : Node
 
         Godot.Button ToolButton(string text, string tip, Action act)
         {
-            var b = new Godot.Button { Text = text, ToolTipText = tip, ToggleMode = true, ButtonGroup = group,
+            var b = new Godot.Button { Text = text, TooltipText = tip, ToggleMode = true, ButtonGroup = group,
                 CustomMinimumSize = new Godot.Vector2(176 * s, 38 * s), Alignment = HorizontalAlignment.Left,
                 FocusMode = Godot.Control.FocusModeEnum.None };
             EditorStyle.Toolbar(b, s);

@@ -3,6 +3,7 @@ using Godot;
 using I76.Editor.Intersections;
 using I76.Editor.Roads;
 using I76.Formats.Assembly;
+using I76.Formats.Mission;
 
 namespace I76.Game.Editor.RoadTools;
 

@@ -8,6 +8,7 @@ using I76.Editor.Intersections;
 using I76.Editor.Objects;
 using I76.Editor.Roads;
 using I76.Formats.Assembly;
+using I76.Formats.Mission;
 using I76.Formats.Mission.Edit;
 using I76.Game.Editor.Intersections;
 using Vector2 = System.Numerics.Vector2;

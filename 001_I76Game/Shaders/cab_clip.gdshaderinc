@@ -1,0 +1,1 @@
+// Blank placeholder: included by generated shaders (WreckFire); the clip code is not part of this tree.

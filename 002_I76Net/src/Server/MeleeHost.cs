@@ -1,0 +1,194 @@
+using System.Text.RegularExpressions;
+using I76.Formats.Assembly;
+using I76.Formats.Shell;
+using I76.Formats.Vfs;
+using I76.Net;
+using I76.Sim.Missions;
+using I76.Sim.Rng;
+using I76.Sim.Session;
+using I76.Sim.Vehicles;
+
+namespace I76.Server;
+
+/// <summary>
+/// The hosted game itself: the arena or co-op mission built through <see cref="MissionSetup"/>,
+/// the session that steps it, and who drives in it - the players' seats and the bots.
+/// Only the server's thread touches it; others go through <see cref="NetMeleeServer.Invoke"/>.
+/// </summary>
+public sealed class MeleeHost
+{
+    /// <summary>A player's place in the game: their car and the input queued for it.</summary>
+    public sealed class Seat
+    {
+        public required byte Slot { get; init; }
+        public required string Name { get; init; }
+        public required MeleePlayer Actor { get; set; }
+        public required byte Team { get; init; }
+        public required string CarFile { get; set; }
+        public byte[]? Paint { get; set; }
+        /// <summary>The round trip to the player, in milliseconds.</summary>
+        public int Rtt { get; set; }
+        public InputQueue Inputs { get; set; } = new();
+        /// <summary>The input the car was given on the last tick.</summary>
+        public CarInput LastInput { get; internal set; }
+        public Vehicle Car => Actor.Car;
+    }
+
+    /// <summary>A computer player: it holds a slot and scores like a player.</summary>
+    public sealed class Bot
+    {
+        public required byte Slot { get; init; }
+        public required string Name { get; init; }
+        public required MeleePlayer Player { get; init; }
+    }
+
+    public MissionSetup Setup { get; }
+    public SimSession Session { get; }
+    /// <summary>The melee; null in a co-op mission.</summary>
+    public MeleeGame? Game => Setup.Melee;
+    public string Arena { get; }
+    public List<Seat> Seats { get; } = [];
+    public List<Bot> Bots { get; } = [];
+    /// <summary>The serial each car goes by on the wire.</summary>
+    public Dictionary<Vehicle, int> Serials { get; } = [];
+    /// <summary>The co-op seat cars the mission was built with, host's seat first.</summary>
+    public IReadOnlyList<string> CoopCars { get; } = [];
+
+    readonly AssetVfs _vfs;
+    readonly ServerOptions _o;
+    int _nextSerial = 1, _nextSpawn;
+
+    /// <summary>Builds <paramref name="arena"/> (or, with <paramref name="coopCars"/>, the co-op
+    /// mission with one seat per car) from the install the options name.</summary>
+    public MeleeHost(ServerOptions o, string arena, IReadOnlyList<string>? coopCars = null)
+    {
+        _o = o;
+        Arena = arena;
+        GameInstall install = new(o.Install);
+        _vfs = new AssetVfs(install);
+        string path = install.FindMission(arena) ?? throw new FileNotFoundException("no arena " + arena + " in " + o.Install);
+        ModelAssembler asm = new(_vfs);
+        MissionWorld world = new(_vfs, asm, path);
+        CrtRand rand = new((uint)o.Seed);
+        if (coopCars != null)
+        {
+            CoopCars = coopCars;
+            Setup = CoopMission.Build(_vfs, world, asm, new CoopSetup(coopCars)
+            {
+                DamageFactor = o.CoopDamage, ExtraEnemies = o.CoopScale, RollingStart = o.CoopRollingStart,
+            }, rand, o.Seed);
+        }
+        else
+        {
+            (MeleeKind fileKind, _) = ServerOptions.KindOf(path);
+            // The AI cars are the arena's roster, taken in turn from the AI car list.
+            List<string> roster = [.. Enumerable.Range(0, o.Ai).Select(i => o.AiCars[i % o.AiCars.Count])];
+            Setup = MissionSetup.Build(_vfs, world, asm, null, default, false, rand, roster, new MeleeRules
+            {
+                Network = true, TeamPlay = o.TeamPlay, MaxScore = o.MaxScore, TimeLimit = o.TimeLimit,
+                Kind = Equals(o.Kind, default(MeleeKind)) ? fileKind : o.Kind,
+                Goal = o.Goal, GoalValue = o.GoalValue, CtfTeams = o.CtfTeams, IgnitionStaysOn = o.IgnitionStaysOn,
+            }, o.Seed);
+        }
+        Setup.Combat.TurretSlew1997 = o.Turrets1997;
+        Session = new SimSession(Setup, SessionOptions.Network, o.Rate) { IgnitionStaysOn = o.IgnitionStaysOn };
+        Game?.Start();
+        foreach (Vehicle v in Setup.World.Vehicles) SerialOf(v);
+        // Bots take the slots after the players' seats, from the top down.
+        for (int i = 0; i < o.Bots && Game != null; i++)
+        {
+            string choice = i < o.BotChoices.Count ? o.BotChoices[i] : "";
+            // "", "-" and "random" leave the car to the bot car list.
+            string car = choice.ToLowerInvariant() is "" or "-" or "random" ? o.BotCars[i % o.BotCars.Count] : ParseCarSpec(choice) ?? o.BotCars[i % o.BotCars.Count];
+            string name = MeleeDrivers.Bot(i);
+            byte slot = (byte)(Protocol.MaxSeats - 1 - i);
+            Bots.Add(new Bot { Slot = slot, Name = name, Player = Spawn(name, car, (byte)(i % 2 + 1), null, (int)o.BotSkill, slot) });
+        }
+    }
+
+    /// <summary>The wire serial of a car, given it on first sight.</summary>
+    public int SerialOf(Vehicle v)
+    {
+        if (Serials.TryGetValue(v, out int s)) return s;
+        Serials[v] = s = _nextSerial++;
+        v.NetId = 0x1000000 | s;
+        return s;
+    }
+
+    /// <summary>A player's car, built and put on the arena's next spawn point (a team's own, in
+    /// team play).</summary>
+    public MeleePlayer Spawn(string name, string car, byte team, byte[]? paint, int botSkill = 0, int botSlot = -1)
+    {
+        MeleeGame game = Game ?? throw new InvalidOperationException("a co-op mission has no melee seats");
+        Vehicle v = game.Build(car, botSkill == 0);
+        v.Paint = paint is { Length: > 0 } ? Formats.Imaging.CarPaint.FromBytes(paint) : _o.PaintOfCar?.Invoke(car);
+        var spots = _o.TeamPlay && team < game.TeamSpawns.Count && game.TeamSpawns[team].Count > 0 ? game.TeamSpawns[team] : game.Spawns;
+        if (spots.Count > 0)
+        {
+            var (rot, at) = spots[_nextSpawn++ % spots.Count];
+            v.Rot = rot;
+            v.Pos = Sim.Math.Double3.From(at);
+        }
+        Entity e = new(name, [], 1u, (botSkill == 0 ? 16u : 0u) | Entity.TeamFlags(_o.TeamPlay ? team : 0)) { Vehicle = v };
+        Setup.Script?.Host.Add(e);
+        Setup.World.Vehicles.Add(v);
+        if (botSkill == 0) Setup.World.Humans.Add(v);
+        MeleePlayer p = new() { Car = v, Entity = e, Name = name, CarFile = car, Paint = v.Paint, BotSkill = botSkill, BotSlot = botSlot };
+        game.Players.Add(p);
+        SerialOf(v);
+        return p;
+    }
+
+    /// <summary>Takes a player's car out of the game.</summary>
+    public void Remove(MeleePlayer p)
+    {
+        Game?.Players.Remove(p);
+        Setup.World.Vehicles.Remove(p.Car);
+        Setup.World.Humans.Remove(p.Car);
+        p.Entity.Removed = true;
+        Serials.Remove(p.Car);
+    }
+
+    /// <summary>A seat for a joining player: in a melee a fresh car; in co-op the mission's car of
+    /// the next free seat.</summary>
+    public Seat TakeSeat(byte slot, string name, string car, byte team, byte[]? paint)
+    {
+        MeleePlayer actor;
+        if (Game != null) actor = Spawn(name, car, team, paint);
+        else
+        {
+            // Co-op: seat i drives the i-th human car the mission placed.
+            int index = Seats.Count;
+            Vehicle v = Setup.World.Humans[Math.Min(index, Setup.World.Humans.Count - 1)];
+            car = index < CoopCars.Count ? CoopCars[index] : car;
+            actor = new MeleePlayer { Car = v, Entity = Setup.Script?.Host.Of(v) ?? new Entity(name, [], 1u, 16u), Name = name, CarFile = car };
+        }
+        Seat s = new() { Slot = slot, Name = name, Actor = actor, Team = team, CarFile = car, Paint = paint, Inputs = new InputQueue(_o.Rate) };
+        Seats.Add(s);
+        return s;
+    }
+
+    /// <summary>One step of the game: each player's car gets its next queued input.</summary>
+    public void Tick()
+    {
+        var humans = Setup.World.Humans;
+        CarInput[] inputs = new CarInput[humans.Count];
+        foreach (Seat s in Seats)
+        {
+            CarInput input = s.LastInput = s.Inputs.Next();
+            int i = humans.IndexOf(s.Car);
+            if (i >= 0) inputs[i] = input;
+        }
+        Session.Tick(inputs);
+    }
+
+    /// <summary>The car a spec names: "MODEL" or "MODEL:VARIANT" ("vppirna", "vppirna1.vcf",
+    /// "vppirna:2"); null when it names none.</summary>
+    public static string? ParseCarSpec(string spec)
+    {
+        Match m = Regex.Match(spec.Trim().ToLowerInvariant(), @"^([a-z][a-z0-9_]*?)(\d*)(\.vcf)?(?::(\d{1,2}))?$");
+        if (!m.Success) return null;
+        string variant = m.Groups[4].Success ? m.Groups[4].Value : m.Groups[2].Value.Length > 0 ? m.Groups[2].Value : "1";
+        return m.Groups[1].Value + variant + ".vcf";
+    }
+}

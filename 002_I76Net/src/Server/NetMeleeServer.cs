@@ -1,0 +1,798 @@
+using System.Diagnostics;
+using System.Net;
+using System.Numerics;
+using LiteNetLib;
+using LiteNetLib.Utils;
+using I76.Formats.Vfs;
+using I76.Net;
+using I76.Net.Anet;
+using I76.Sim.Missions;
+using I76.Sim.Session;
+using I76.Sim.Vehicles;
+
+namespace I76.Server;
+
+/// <summary>
+/// A hosted melee or co-op game: it listens for players with LiteNetLib, lets them in (or refuses
+/// them with the Protocol's reasons), steps the <see cref="MeleeHost"/> at the chosen rate from the
+/// players' queued inputs, and sends each one snapshots, events and the scoreboard. It runs the co-op
+/// lobby, invites, bans, CB mutes and voice, rounds and their rotation, LAN queries and the anet
+/// listing. Its own thread does the work; every public member may be called from any thread.
+/// </summary>
+public sealed class NetMeleeServer : IDisposable
+{
+    sealed class Client
+    {
+        public required NetPeer Peer;
+        public required JoinRequest Request;
+        public required byte Slot;
+        public required string Name;
+        public string Address = "";
+        public MeleeHost.Seat? Seat;
+        public SnapshotEncoder Snaps = null!;
+        public readonly Dictionary<byte, PlayerRow> Board = [];
+        public readonly VoiceLimiter Voice = new();
+        public readonly HashSet<byte> Ignored = [];
+        public bool IgnoreAll, Ready, CanHost;
+        public string LobbyCar = "";
+        /// <summary>When an invite-only join was asked about; null once answered.</summary>
+        public double? AskedAt;
+        /// <summary>Held joins are asked about again after the others, in the order they were held.</summary>
+        public long HeldAt;
+        public ulong SeatToken = (ulong)Random.Shared.NextInt64();
+        public IReadOnlyList<IPAddress> Local = [];
+        public ushort HostPort;
+    }
+
+    readonly ServerOptions _o;
+    readonly object _lock = new();
+    readonly EventBasedNetListener _listener = new();
+    readonly AnetLayer _layer = new(null);
+    readonly NetManager _net;
+    readonly Stopwatch _clock = Stopwatch.StartNew();
+    readonly NetWriter _w = new(2048);
+    readonly Dictionary<NetPeer, Client> _clients = [];
+    readonly List<NetEvent> _events = [];
+    readonly HashSet<string> _banned = new(StringComparer.OrdinalIgnoreCase);
+    readonly Dictionary<string, string> _bannedAddress = [];
+    readonly HashSet<string> _muted = new(StringComparer.OrdinalIgnoreCase);
+    readonly Dictionary<string, double> _passwordTries = [];
+    readonly Dictionary<byte, (int Score, int Kills, int Deaths)> _scores = [];
+    readonly ulong _gameToken = (ulong)Random.Shared.NextInt64();
+    Thread? _thread;
+    volatile bool _stop;
+    AnetHost? _anet;
+    double _nextTick, _nextBoard, _roundAt;
+    int _round;
+    long _held;
+    bool _lobby, _over;
+    byte? _successor;
+
+    /// <summary>Progress and trouble, one line each.</summary>
+    public event Action<string>? Log;
+    /// <summary>An invite-only join waits for the host's answer: the player's name.</summary>
+    public event Action<string>? InviteAsked;
+
+    /// <summary>The game being played. It is replaced when a round ends or the lobby starts.</summary>
+    public MeleeHost Host { get; private set; }
+    /// <summary>The UDP port the server listens on.</summary>
+    public int Port => _net.LocalPort;
+    /// <summary>A line about the arena's map and its sharing, or null when there is nothing to say.</summary>
+    public string? MapNote { get; }
+    /// <summary>The error that stopped the server's thread; null while it runs.</summary>
+    public Exception? Fault { get; private set; }
+    /// <summary>The anet listing's state, once <see cref="ListOn"/> was called.</summary>
+    public string? AnetStatus { get { lock (_lock) return _anet?.Status; } }
+    /// <summary>Whether another round follows the end of this one.</summary>
+    public bool CarriesOn => _o.Rounds && _o.Coop == null;
+    /// <summary>When the game ended (in <see cref="Stopwatch"/> seconds); null while it is on.</summary>
+    public double? OverAt { get; private set; }
+    /// <summary>The slot of the player whose machine hosts this server: it is never named successor.</summary>
+    public int MigrationOwner { get; set; } = -1;
+    /// <summary>While true the co-op lobby waits, and the mission has not started.</summary>
+    public bool InLobby { get { lock (_lock) return _lobby; } }
+
+    double Now => _clock.Elapsed.TotalSeconds;
+
+    public NetMeleeServer(ServerOptions o)
+    {
+        _o = o;
+        _lobby = o.Coop != null && o.Lobby;
+        Host = Build(o.Arena, o.Coop != null ? Enumerable.Repeat("", o.MaxPlayers).ToList() : null);
+        // An arena from outside the game's own mission folder is an add-on map the players must have too.
+        GameInstall install = new(o.Install);
+        if (install.FindMission(Host.Arena) is { } file && install.MissionDir is { } stock
+            && !Path.GetFullPath(Path.GetDirectoryName(file)!).Equals(Path.GetFullPath(stock), StringComparison.OrdinalIgnoreCase))
+            MapNote = $"{Host.Arena} is an add-on map ({Path.GetDirectoryName(file)}): players need it in their own game";
+        _net = new NetManager(_listener, _layer)
+        {
+            AutoRecycle = true, UnconnectedMessagesEnabled = true, ChannelsCount = 2, DisconnectTimeout = 15000, UpdateTime = 5,
+        };
+        _listener.ConnectionRequestEvent += Request;
+        _listener.PeerConnectedEvent += _ => { };
+        _listener.PeerDisconnectedEvent += (p, info) => Gone(p, "left");
+        _listener.NetworkReceiveEvent += (p, reader, channel, method) =>
+        {
+            if (!_clients.TryGetValue(p, out Client? c)) return;
+            try { Receive(c, reader.GetRemainingBytesSpan()); }
+            catch (WireException) { }
+            catch (IndexOutOfRangeException) { }
+            catch (ArgumentOutOfRangeException) { }
+        };
+        _listener.NetworkReceiveUnconnectedEvent += (ep, reader, type) => Unconnected(ep, reader.GetRemainingBytesSpan());
+        _listener.NetworkLatencyUpdateEvent += (p, rtt) => { if (_clients.TryGetValue(p, out Client? c) && c.Seat != null) c.Seat.Rtt = rtt; };
+        // A game that hosts while it plays takes the next free port of the few a LAN search covers.
+        bool started = _net.Start(o.Port);
+        for (int k = 1; !started && o.ListenHost && k < Discovery.PortsSearched; k++) started = _net.Start(o.Port + k);
+        if (!started) throw new IOException($"UDP port {o.Port} is taken");
+    }
+
+    MeleeHost Build(string arena, IReadOnlyList<string>? coopCars)
+    {
+        MeleeHost h = new(_o with { Seed = _o.Seed + _round }, arena, coopCars);
+        _scores.Clear();
+        return h;
+    }
+
+    /// <summary>Starts stepping the game and answering the players.</summary>
+    public void Start()
+    {
+        _nextTick = Now;
+        _thread = new Thread(Run) { Name = "server", IsBackground = true };
+        _thread.Start();
+        Log?.Invoke($"{_o.Name}: {(_lobby ? "the lobby is open" : "the game is on")}");
+    }
+
+    void Run()
+    {
+        try
+        {
+            while (!_stop)
+            {
+                lock (_lock)
+                {
+                    _net.PollEvents();
+                    _anet?.Update();
+                    double now = Now;
+                    ExpireInvites(now);
+                    if (!_lobby)
+                    {
+                        // A late loop runs the missed ticks back to back, at most a second's worth.
+                        int n = 0;
+                        while (now >= _nextTick && n++ < _o.Rate.Label)
+                        {
+                            _nextTick += _o.Rate.TickSeconds;
+                            Step();
+                        }
+                        if (now - _nextTick > 1) _nextTick = now;
+                        Rounds(now);
+                    }
+                }
+                Thread.Sleep(1);
+            }
+        }
+        catch (Exception x)
+        {
+            Fault = x;
+            Log?.Invoke("the server stopped: " + x);
+        }
+    }
+
+    // ---- one tick ----
+
+    void Step()
+    {
+        Host.Tick();
+        uint tick = (uint)Host.Session.Ticks;
+        Scores();
+        if (!_over && Host.Game is { Over: true }) End(false);
+        List<(int Serial, EntityRec Rec)> cars = [.. Host.Setup.World.Vehicles
+            .Select(v => (Serial: Host.SerialOf(v), Rec: CarState.Capture(v).Rec(tick))).OrderBy(x => x.Serial)];
+        EventBatch? batch = _events.Count > 0 ? new EventBatch(tick, [.. _events]) : null;
+        _events.Clear();
+        bool board = Now >= _nextBoard;
+        if (board) _nextBoard = Now + 1;
+        foreach (Client c in _clients.Values)
+        {
+            if (c.Seat is not { } seat) continue;
+            if (batch != null) { _w.Clear(); batch.Write(_w); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered); }
+            Snapshot(c, seat, tick, cars);
+            if (board) { _w.Clear(); Board(tick).Write(_w, c.Board); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered); }
+        }
+        if (_o.HostMigration) Migration(tick);
+    }
+
+    void Snapshot(Client c, MeleeHost.Seat seat, uint tick, List<(int Serial, EntityRec Rec)> cars)
+    {
+        SnapFrame? b = c.Snaps.Baseline(tick);
+        SnapFrame into = new();
+        NetWriter own = new(256);
+        OwnCar.Capture(seat.Car, Host.Setup.Combat).Write(own);
+        Vector3 at = seat.Car.Pos.ToVector3(), ahead = seat.Car.Rot.Forward;
+        Dictionary<int, Vehicle> bySerial = Host.Serials.ToDictionary(x => x.Value, x => x.Key);
+        _w.Clear();
+        SnapshotCodec.WriteHead(_w, tick, seat.Inputs.LastApplied, seat.Inputs.Slack, b, own.ToArray(), null, null, into);
+        SnapshotCodec.WriteCars(_w, tick, _o.Rate.TickSeconds, b, cars, s =>
+            bySerial.TryGetValue(s, out Vehicle? v)
+                ? Interest.Send(Interest.Of(at, ahead, v.Pos.ToVector3(), v == seat.Car), s, tick, _o.Rate)
+                : CarSend.Full, into);
+        SnapshotCodec.WriteRounds(_w, tick, _o.Rate.TickSeconds, b, [], null, into);
+        SnapshotCodec.WriteTail(_w, []);
+        c.Snaps.Sent(into);
+        int max = c.Peer.GetMaxSinglePacketSize(DeliveryMethod.Unreliable);
+        if (_w.Length <= max) c.Peer.Send(_w.Span, DeliveryMethod.Unreliable);
+        else foreach (byte[] part in SnapshotParts.Split(tick, _w.ToArray(), max)) c.Peer.Send(part, DeliveryMethod.Unreliable);
+    }
+
+    IEnumerable<(byte Slot, string Name, byte Team, MeleePlayer Player, int Ping)> Players() =>
+        Host.Seats.Select(s => (s.Slot, s.Name, s.Team, s.Actor, s.Rtt))
+            .Concat(Host.Bots.Select(b => (b.Slot, b.Name, (byte)b.Player.Team, b.Player, 0)));
+
+    Scoreboard Board(uint tick) => new(tick, Host.Session.Ticks * _o.Rate.TickSeconds,
+        [.. Players().Select(p => new PlayerRow(p.Slot, p.Name, p.Team, p.Player.Score, p.Player.Kills, p.Player.Deaths,
+            (ushort)Math.Min(p.Ping, ushort.MaxValue), Host.SerialOf(p.Player.Car), !p.Player.Destroyed))];
+
+    /// <summary>A score event for every player whose numbers changed this tick.</summary>
+    void Scores()
+    {
+        foreach (var p in Players())
+        {
+            var now = (p.Player.Score, p.Player.Kills, p.Player.Deaths);
+            if (_scores.TryGetValue(p.Slot, out var was) && was == now) continue;
+            _scores[p.Slot] = now;
+            _events.Add(new ScoreEvent(p.Slot, now.Score, now.Kills, now.Deaths));
+        }
+    }
+
+    // ---- rounds ----
+
+    void End(bool timeUp)
+    {
+        _over = true;
+        OverAt = Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
+        var best = Players().OrderByDescending(p => p.Player.Score).FirstOrDefault();
+        _events.Add(new EndEvent(timeUp, best.Name == null ? (sbyte)-1 : (sbyte)best.Slot, best.Team, best.Player?.Score ?? 0));
+        _roundAt = Now + _o.RoundPause;
+        Log?.Invoke(best.Name == null ? "the round is over" : $"the round is over: {best.Name} won with {best.Player!.Score} points"
+            + (CarriesOn ? $"; the next starts in {_o.RoundPause} s" : ""));
+    }
+
+    void Rounds(double now)
+    {
+        if (!_over || !CarriesOn || now < _roundAt) return;
+        _round++;
+        string arena = _o.Rotation.Count > 0 ? _o.Rotation[_round % _o.Rotation.Count] : Host.Arena;
+        MeleeHost next = Build(arena, null);
+        Host = next;
+        _over = false;
+        OverAt = null;
+        Log?.Invoke($"round {_round + 1}: {arena}");
+        foreach (Client c in _clients.Values.Where(c => c.Seat != null).OrderBy(c => c.Slot))
+        {
+            _w.Clear(); _w.U8((byte)MsgType.NewRound); _w.Str(arena); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+            Seat(c);
+        }
+    }
+
+    /// <summary>Cuts the pause after a round short: the next round starts now.</summary>
+    public void SkipPause() { lock (_lock) _roundAt = Now; }
+
+    // ---- joining ----
+
+    void Request(ConnectionRequest r)
+    {
+        JoinRequest j;
+        try
+        {
+            NetReader reader = new(r.Data.GetRemainingBytesSpan());
+            j = JoinRequest.Read(ref reader);
+        }
+        catch (Exception x) when (x is WireException or IndexOutOfRangeException or ArgumentOutOfRangeException)
+        { Refuse(r, "not an I76 join"); return; }
+        string address = r.RemoteEndPoint.Address.ToString();
+        if (j.Version != Protocol.Version) { Refuse(r, $"the host runs version {Protocol.Version}, this game {j.Version}"); return; }
+        if (_banned.Contains(j.Name.Trim()) || _bannedAddress.ContainsKey(address)) { Refuse(r, Protocol.Banned); return; }
+        if (_o.Password.Length > 0)
+        {
+            if (j.Password.Length == 0) { Refuse(r, Protocol.NeedsPassword); return; }
+            if (_passwordTries.TryGetValue(address, out double last) && Now - last < Protocol.PasswordRetrySeconds)
+            { Refuse(r, Protocol.PasswordTooSoon); return; }
+            _passwordTries[address] = Now;
+            if (j.Password != _o.Password) { Refuse(r, Protocol.WrongPassword); return; }
+        }
+        if (_clients.Count + Host.Bots.Count >= _o.MaxPlayers) { Refuse(r, "The game is full"); return; }
+        if (_o.Coop != null && !_lobby && _clients.Count >= Host.CoopCars.Count) { Refuse(r, "The mission has started"); return; }
+        byte slot = 0;
+        while (_clients.Values.Any(c => c.Slot == slot) || Host.Bots.Any(b => b.Slot == slot)) slot++;
+        string name = j.Name.Trim().Length == 0 ? "Player " + (slot + 1) : j.Name.Trim();
+        if (name.Length > Protocol.MaxName) name = name[..Protocol.MaxName];
+        // A name already playing gets a number.
+        for (int k = 2; _clients.Values.Any(c => c.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) || Host.Bots.Any(b => b.Name.Equals(name, StringComparison.OrdinalIgnoreCase)); k++)
+            name = j.Name.Trim() + " " + k;
+        NetPeer peer = r.Accept();
+        Client c = new() { Peer = peer, Request = j, Slot = slot, Name = name, Address = address, LobbyCar = j.Car };
+        _clients[peer] = c;
+        if (_o.InviteOnly)
+        {
+            c.AskedAt = Now;
+            _w.Clear(); _w.U8((byte)MsgType.Waiting); peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+            Log?.Invoke($"{name} asks to join");
+            InviteAsked?.Invoke(name);
+            return;
+        }
+        Admit(c);
+    }
+
+    static void Refuse(ConnectionRequest r, string why)
+    {
+        NetDataWriter d = new();
+        d.Put(why);
+        r.Reject(d);
+    }
+
+    void Admit(Client c)
+    {
+        c.AskedAt = null;
+        if (_lobby) { Log?.Invoke($"{c.Name} is in the lobby"); Lobby(); return; }
+        Seat(c);
+        Log?.Invoke($"{c.Name} joined in slot {c.Slot} ({c.Seat!.CarFile})");
+        _events.Add(new JoinedEvent(c.Slot, c.Name, c.Seat.Team));
+    }
+
+    /// <summary>Gives a client its car in the current game and sends it the accept.</summary>
+    void Seat(Client c)
+    {
+        string car = MeleeHost.ParseCarSpec(c.Request.Car) ?? _o.BotCars[0];
+        byte team = _o.TeamPlay ? (byte)Math.Clamp((int)c.Request.Team, 1, Math.Max(2, _o.CtfTeams)) : (byte)0;
+        c.Seat = Host.TakeSeat(c.Slot, c.Name, car, team, c.Request.Paint);
+        c.Snaps = new SnapshotEncoder(_o.Rate);
+        c.Board.Clear();
+        MeleeRules? rules = Host.Game?.Rules;
+        CoopInfo? coop = _o.Coop == null ? null
+            : new CoopInfo(Host.CoopCars, 5f, (byte)Host.Seats.IndexOf(c.Seat), [], []);
+        JoinAccept a = new(c.Slot, Host.SerialOf(c.Seat.Car), Host.Arena, (uint)Host.Session.Ticks, c.Seat.CarFile,
+            _o.TeamPlay, _o.MaxScore, _o.TimeLimit, rules?.RespawnDelay ?? 5f, [.. Host.Setup.World.Vehicles.Select(Info)], [],
+            rules?.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)_o.CtfTeams, (byte)_o.Rate.Label)
+        {
+            Cb = _o.AllowCb, Crosshair = _o.AllowCrosshair, IgnitionStaysOn = _o.IgnitionStaysOn, Turrets1997 = _o.Turrets1997, Coop = coop,
+        };
+        _w.Clear(); a.Write(_w); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+        if (_muted.Contains(c.Name)) CbTell(c, true);
+        _events.Add(new SpawnEvent(Info(c.Seat.Car)));
+    }
+
+    CarInfo Info(Vehicle v)
+    {
+        var seat = Host.Seats.FirstOrDefault(s => s.Car == v);
+        var bot = Host.Bots.FirstOrDefault(b => b.Player.Car == v);
+        string def = seat?.CarFile ?? bot?.Player.CarFile ?? Host.Game?.Players.FirstOrDefault(p => p.Car == v)?.CarFile ?? "";
+        string name = seat?.Name ?? bot?.Name ?? "";
+        sbyte owner = seat != null ? (sbyte)seat.Slot : bot != null ? (sbyte)bot.Slot : (sbyte)-1;
+        byte team = (byte)(seat?.Team ?? bot?.Player.Team ?? 0);
+        return new CarInfo(Host.SerialOf(v), def, owner, team, name, null, seat?.Paint);
+    }
+
+    void Gone(NetPeer p, string why)
+    {
+        lock (_lock)
+        {
+            if (!_clients.Remove(p, out Client? c)) return;
+            if (c.Seat is { } s)
+            {
+                Host.Seats.Remove(s);
+                if (Host.Game != null) { _events.Add(new RemoveEvent(Host.SerialOf(s.Car))); Host.Remove(s.Actor); }
+                _events.Add(new LeftEvent(c.Slot, c.Name));
+            }
+            Log?.Invoke($"{c.Name} {why}");
+            if (_successor == c.Slot) _successor = null;
+            if (_lobby) Lobby();
+        }
+    }
+
+    // ---- what the players send ----
+
+    void Receive(Client c, ReadOnlySpan<byte> data)
+    {
+        NetReader r = new(data);
+        MsgType type = (MsgType)r.U8();
+        switch (type)
+        {
+            case MsgType.Input when c.Seat is { } seat:
+                InputMessage m = InputMessage.Read(ref r);
+                seat.Inputs.Add(m);
+                c.Snaps.Ack(m.SnapshotAck);
+                break;
+            case MsgType.Chat:
+                string text = r.Str();
+                if (text.Length > Protocol.MaxChat) text = text[..Protocol.MaxChat];
+                if (_lobby) LobbyChat(c.Name, text);
+                else _events.Add(new ChatEvent((sbyte)c.Slot, text));
+                Log?.Invoke($"<{c.Name}> {text}");
+                break;
+            case MsgType.Disconnect:
+                _net.DisconnectPeer(c.Peer);
+                Gone(c.Peer, "left");
+                break;
+            case MsgType.CarQuery when c.Seat != null:
+                CarQuery q = CarQuery.Read(ref r);
+                Dictionary<int, Vehicle> bySerial = Host.Serials.ToDictionary(x => x.Value, x => x.Key);
+                CarList list = new([.. q.Serials.Where(bySerial.ContainsKey).Select(s => Info(bySerial[s]))]);
+                _w.Clear(); list.Write(_w); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+                break;
+            case MsgType.Reconfigure when c.Seat is { } seat2:
+                Reconfigure re = Reconfigure.Read(ref r);
+                bool taken = _o.AllowCarReset && MeleeHost.ParseCarSpec(re.Car) != null;
+                if (taken) { seat2.Actor.NextCar = MeleeHost.ParseCarSpec(re.Car); seat2.CarFile = seat2.Actor.NextCar!; seat2.Paint = re.Paint; }
+                _w.Clear(); new ReconfigureAnswer(taken, taken ? "" : "The host does not allow a new car").Write(_w);
+                c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+                break;
+            case MsgType.LobbySet when _lobby:
+                LobbySet set = LobbySet.Read(ref r);
+                c.Ready = set.Ready;
+                if (set.Car.Length > 0) c.LobbyCar = set.Car;
+                Lobby();
+                if (_clients.Values.All(x => x.Ready) && _clients.Count >= _o.LobbyMinPlayers) StartMission();
+                break;
+            case MsgType.LobbyStart when _lobby:
+                LobbyStart st = LobbyStart.Read(ref r);
+                if (st.Force || _clients.Values.All(x => x.Ready)) StartMission();
+                break;
+            case MsgType.VoiceAudio when c.Seat != null:
+                VoicePacket v = VoicePacket.ReadUp(ref r, c.Slot);
+                if (!_o.AllowCb || _muted.Contains(c.Name) || !c.Voice.Allow(Now, v.Opus.Length, out _)) break;
+                _w.Clear(); v.WriteDown(_w);
+                foreach (Client o in _clients.Values)
+                    if (o.Seat is { } os && !o.IgnoreAll && !o.Ignored.Contains(c.Slot)
+                        && VoiceRouting.Hears(_o.TeamPlay, c.Slot, c.Seat.Team, o.Slot, os.Team))
+                        o.Peer.Send(_w.Span, DeliveryMethod.Unreliable);
+                break;
+            case MsgType.VoiceIgnore:
+                VoiceIgnore ig = VoiceIgnore.Read(ref r);
+                c.IgnoreAll = ig.All;
+                c.Ignored.Clear();
+                c.Ignored.UnionWith(ig.Slots);
+                break;
+            case MsgType.HostCandidate:
+                HostCandidate hc = HostCandidate.Read(ref r);
+                c.CanHost = hc.CanHost;
+                c.HostPort = hc.Port;
+                c.Local = hc.Local;
+                break;
+        }
+    }
+
+    // ---- the co-op lobby ----
+
+    void Lobby()
+    {
+        List<Client> members = [.. _clients.Values.Where(c => c.AskedAt == null).OrderBy(c => c.Slot)];
+        List<LobbyMember> list = [.. members.Select(c => new LobbyMember(c.Slot, c.Name, c.LobbyCar, c.Ready))];
+        foreach (Client c in members)
+        {
+            _w.Clear();
+            new LobbyState(_o.Coop!, (byte)_o.MaxPlayers, c.Slot, LobbyState.NoHost, (byte)_o.LobbyMinPlayers, list, c.LobbyCar).Write(_w);
+            c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+        }
+    }
+
+    void LobbyChat(string name, string text)
+    {
+        _w.Clear();
+        new LobbyChat(name, text).Write(_w);
+        foreach (Client c in _clients.Values) c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+    }
+
+    /// <summary>Who waits in the co-op lobby: their slot, name and whether they are ready.</summary>
+    public IReadOnlyList<(string Slot, string Name, bool Ready)> LobbyPlayers
+    {
+        get { lock (_lock) return _lobby ? [.. _clients.Values.Where(c => c.AskedAt == null).OrderBy(c => c.Slot).Select(c => (c.Slot.ToString(), c.Name, c.Ready))] : []; }
+    }
+
+    /// <summary>Starts the co-op mission from the lobby: null when it starts, else why not.
+    /// Without <paramref name="force"/> everyone there must be ready.</summary>
+    public string? StartLobby(bool force)
+    {
+        lock (_lock)
+        {
+            if (!_lobby) return "the mission has already started";
+            List<Client> members = [.. _clients.Values.Where(c => c.AskedAt == null)];
+            if (members.Count == 0) return "nobody is in the lobby";
+            if (!force && !members.All(c => c.Ready)) return "not everyone is ready";
+            StartMission();
+            return null;
+        }
+    }
+
+    void StartMission()
+    {
+        List<Client> members = [.. _clients.Values.Where(c => c.AskedAt == null).OrderBy(c => c.Slot)];
+        Host = Build(_o.Coop!, [.. members.Select(c => MeleeHost.ParseCarSpec(c.LobbyCar) ?? "")]);
+        _lobby = false;
+        _nextTick = Now;
+        Log?.Invoke($"the co-op mission {_o.Coop} starts with {members.Count} players");
+        foreach (Client c in members) Seat(c);
+    }
+
+    // ---- invites ----
+
+    /// <summary>How many joins wait for the host's answer.</summary>
+    public int InvitesWaiting { get { lock (_lock) return _clients.Values.Count(c => c.AskedAt != null); } }
+
+    /// <summary>The join the host is asked about now: its name and the seconds left to answer.</summary>
+    public (string Name, double SecondsLeft)? PendingInvite
+    {
+        get
+        {
+            lock (_lock)
+                return Asked() is { } c ? (c.Name, Math.Max(0, Protocol.InviteSeconds - (Now - c.AskedAt!.Value))) : null;
+        }
+    }
+
+    Client? Asked() =>
+        _clients.Values.Where(c => c.AskedAt != null).OrderBy(c => c.HeldAt).ThenBy(c => c.AskedAt).FirstOrDefault();
+
+    /// <summary>Answers the join asked about now; returns its name, or null when nobody waits.
+    /// Hold keeps it waiting behind the others.</summary>
+    public string? AnswerInvite(InviteAnswer answer)
+    {
+        lock (_lock)
+        {
+            if (Asked() is not { } c) return null;
+            switch (answer)
+            {
+                case InviteAnswer.Allow: Admit(c); break;
+                case InviteAnswer.Refuse:
+                    _clients.Remove(c.Peer);
+                    Drop(c, Protocol.InviteDeclined);
+                    Log?.Invoke($"{c.Name} was turned away");
+                    break;
+                default:
+                    c.HeldAt = ++_held;
+                    if (Asked() is { } next && next != c) InviteAsked?.Invoke(next.Name);
+                    break;
+            }
+            return c.Name;
+        }
+    }
+
+    void ExpireInvites(double now)
+    {
+        foreach (Client c in _clients.Values.Where(c => c.AskedAt is { } at && now - at > Protocol.InviteSeconds).ToList())
+        {
+            _clients.Remove(c.Peer);
+            Drop(c, Protocol.InviteTimedOut);
+            Log?.Invoke($"{c.Name} was not answered in time");
+        }
+    }
+
+    void Drop(Client c, string why)
+    {
+        NetDataWriter d = new();
+        d.Put(why);
+        c.Peer.Disconnect(d);
+    }
+
+    // ---- the host's commands ----
+
+    /// <summary>A line from the host: chat in the lobby or the game.</summary>
+    public void Chat(string text)
+    {
+        lock (_lock)
+        {
+            if (text.Length > Protocol.MaxChat) text = text[..Protocol.MaxChat];
+            if (_lobby) LobbyChat("host", text);
+            else _events.Add(new ChatEvent(-1, text));
+        }
+    }
+
+    /// <summary>Finds a player (or bot) by slot number or by name.</summary>
+    (Client? Client, MeleeHost.Bot? Bot, string? Why) Find(string who)
+    {
+        who = who.Trim();
+        if (int.TryParse(who, out int slot)) return Find(slot);
+        List<string> names = [.. _clients.Values.Select(c => c.Name).Concat(Host.Bots.Select(b => b.Name))];
+        string? name = VoiceNames.Match(names, who);
+        if (name == null) return (null, null, $"nobody named {who}");
+        return (_clients.Values.FirstOrDefault(c => c.Name == name), Host.Bots.FirstOrDefault(b => b.Name == name), null);
+    }
+
+    (Client? Client, MeleeHost.Bot? Bot, string? Why) Find(int slot) =>
+        _clients.Values.FirstOrDefault(c => c.Slot == slot) is { } c ? (c, null, null)
+        : Host.Bots.FirstOrDefault(b => b.Slot == slot) is { } b ? (null, b, null)
+        : (null, null, $"nobody in slot {slot}");
+
+    /// <summary>Boots a player or bot named by name or slot: null when done, else why not.</summary>
+    public string? Kick(string who) { lock (_lock) return Boot(Find(who), Protocol.Booted); }
+
+    /// <summary>Boots the player or bot in a slot: null when done, else why not.</summary>
+    public string? Kick(int slot) { lock (_lock) return Boot(Find(slot), Protocol.Booted); }
+
+    string? Boot((Client? Client, MeleeHost.Bot? Bot, string? Why) f, string why)
+    {
+        if (f.Why != null) return f.Why;
+        if (f.Bot is { } bot)
+        {
+            Host.Bots.Remove(bot);
+            _events.Add(new RemoveEvent(Host.SerialOf(bot.Player.Car)));
+            Host.Remove(bot.Player);
+            _events.Add(new LeftEvent(bot.Slot, bot.Name));
+            Log?.Invoke($"{bot.Name} was booted");
+            return null;
+        }
+        Client c = f.Client!;
+        Drop(c, why);
+        Gone(c.Peer, why == Protocol.Banned ? "was banned" : "was booted");
+        return null;
+    }
+
+    /// <summary>Boots a player and refuses their name and address for the rest of the game; a name
+    /// nobody plays under is banned as it is. Null when done.</summary>
+    public string? Ban(string who)
+    {
+        lock (_lock)
+        {
+            var f = Find(who);
+            if (f.Why != null)
+            {
+                if (int.TryParse(who.Trim(), out _)) return f.Why;
+                _banned.Add(who.Trim());
+                return null;
+            }
+            string name = f.Client?.Name ?? f.Bot!.Name;
+            _banned.Add(name);
+            if (f.Client is { } c && !IPAddress.IsLoopback(IPAddress.Parse(c.Address))) _bannedAddress[c.Address] = name;
+            return Boot(f, Protocol.Banned);
+        }
+    }
+
+    /// <summary>Lifts a ban: null when done, else why not.</summary>
+    public string? Unban(string name)
+    {
+        lock (_lock)
+        {
+            string? found = _banned.FirstOrDefault(b => b.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (found == null) return $"{name} is not banned";
+            _banned.Remove(found);
+            foreach (string a in _bannedAddress.Where(x => x.Value == found).Select(x => x.Key).ToList()) _bannedAddress.Remove(a);
+            return null;
+        }
+    }
+
+    /// <summary>The names refused for the rest of the game.</summary>
+    public IReadOnlyList<string> Banned { get { lock (_lock) return [.. _banned]; } }
+
+    /// <summary>Mutes (or unmutes) a player's CB voice for everyone: null when done, else why not.</summary>
+    public string? CbMute(string who, bool mute)
+    {
+        lock (_lock)
+        {
+            var f = Find(who);
+            if (f.Client is not { } c) return f.Why ?? $"{who} is a bot";
+            if (mute ? !_muted.Add(c.Name) : !_muted.Remove(c.Name)) return mute ? $"{c.Name} is already muted" : $"{c.Name} is not muted";
+            CbTell(c, mute);
+            return null;
+        }
+    }
+
+    void CbTell(Client c, bool mute)
+    {
+        _w.Clear(); _w.U8((byte)MsgType.CbMute); _w.Bool(mute);
+        c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+    }
+
+    /// <summary>The players muted on the CB.</summary>
+    public IReadOnlyList<string> CbMuted { get { lock (_lock) return [.. _muted]; } }
+
+    /// <summary>Runs <paramref name="f"/> on the game between two ticks.</summary>
+    public T Invoke<T>(Func<MeleeHost, T> f) { lock (_lock) return f(Host); }
+
+    /// <summary>Runs <paramref name="a"/> on the game between two ticks.</summary>
+    public void Invoke(Action<MeleeHost> a) { lock (_lock) a(Host); }
+
+    // ---- finding the game: LAN queries and anet ----
+
+    void Unconnected(IPEndPoint from, ReadOnlySpan<byte> data)
+    {
+        if (HostMigration.TryReadProbe(data, out var kind, out ulong token))
+        {
+            if (token == _gameToken && kind == HostMigration.ProbeKind.Client)
+                _net.SendUnconnectedMessage(HostMigration.Probe(HostMigration.ProbeKind.Server, token), from);
+            return;
+        }
+        if (Discovery.IsQuery(data))
+        {
+            NetWriter w = new(SessionInfo.AnswerBytes);
+            Info().Write(w);
+            _net.SendUnconnectedMessage(w.ToArray(), from);
+            return;
+        }
+        _anet?.HandleUnconnected(from, data);
+    }
+
+    SessionInfo Info() => new(
+        _gameToken, Protocol.Version, _o.Name, Host.Arena, _clients.Count + Host.Bots.Count, _o.MaxPlayers, _o.TeamPlay, _o.InviteOnly,
+        _o.MaxScore, _o.TimeLimit, _over && !CarriesOn,
+        [.. Host.Seats.Select(s => new SessionDriver(s.Name, s.CarFile, s.Team)).Concat(Host.Bots.Select(b => new SessionDriver(b.Name, b.Player.CarFile, (byte)b.Player.Team)))],
+        Host.Game?.Rules.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)_o.CtfTeams,
+        Locked: _o.Password.Length > 0, Restrictions: _o.Restrictions, Hidden: _o.AllowHidden, Coop: _o.Coop != null,
+        RateHz: (byte)_o.Rate.Label, Lobby: _lobby, Turrets: _o.AllowTurrets, CarReset: _o.AllowCarReset, Cb: _o.AllowCb,
+        Crosshair: _o.AllowCrosshair, CoopDamage: _o.CoopDamage, CoopScale: _o.CoopScale, RollingStart: _o.CoopRollingStart,
+        IgnitionStaysOn: _o.IgnitionStaysOn, Turrets1997: _o.Turrets1997);
+
+    /// <summary>Lists the game on these anet servers, for as long as it runs.</summary>
+    public void ListOn(IEnumerable<(string host, int port)> servers, AnetAddress? privateOverride = null)
+    {
+        lock (_lock)
+        {
+            _anet?.Dispose();
+            _anet = new AnetHost(new LiteNetAnetTransport(_net, _layer), servers, Describe,
+                (ep, d) => _net.SendUnconnectedMessage(d, ep), 18726, privateOverride);
+            _anet.Log += m => Log?.Invoke("anet: " + m);
+        }
+    }
+
+    AnetGame Describe()
+    {
+        bool nitro = new GameInstall(_o.Install).IsNitro;
+        I26SessionTag tag = new(Protocol.Version, nitro, _o.TeamPlay, _o.InviteOnly, _over && !CarriesOn,
+            Host.Game?.Rules.Kind ?? _o.Kind, _o.CtfTeams, _o.Goal, Host.Arena,
+            Locked: _o.Password.Length > 0, Hidden: _o.AllowHidden, Coop: _o.Coop != null, Lobby: _lobby);
+        int players = _clients.Count + Host.Bots.Count;
+        return new AnetGame(_o.Name, _o.MaxPlayers, players, players < _o.MaxPlayers && !(_o.Coop != null && !_lobby), tag.Write());
+    }
+
+    // ---- host migration ----
+
+    double _nextState;
+    uint _stateId;
+
+    /// <summary>Names a successor among the players who offer to host, and keeps it supplied with
+    /// the game's state and every tick's inputs after it.</summary>
+    void Migration(uint tick)
+    {
+        if (_successor == null && _clients.Values.FirstOrDefault(c => c.CanHost && c.Seat != null && c.Slot != MigrationOwner) is { } pick)
+        {
+            _successor = pick.Slot;
+            List<IPEndPoint> eps = [.. pick.Local.Select(a => new IPEndPoint(a, pick.HostPort)), new IPEndPoint(IPAddress.Parse(pick.Address), pick.HostPort)];
+            foreach (Client c in _clients.Values.Where(c => c.Seat != null))
+            {
+                _w.Clear();
+                new SuccessorInfo(pick.Slot, pick.Name, eps, _gameToken, c.SeatToken, _o.Name).Write(_w);
+                c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+            }
+            _nextState = 0;
+        }
+        if (_successor is not { } slot || _clients.Values.FirstOrDefault(c => c.Slot == slot) is not { } heir) return;
+        if (Now >= _nextState)
+        {
+            _nextState = Now + HostMigration.StateSeconds;
+            byte[] state = Host.Session.Snapshot();
+            _stateId++;
+            for (int at = 0; at < state.Length || at == 0; at += HostMigration.StateChunk)
+            {
+                _w.Clear();
+                MigrationBuffer.WriteStatePiece(_w, _stateId, tick, state, at, Math.Min(HostMigration.StateChunk, state.Length - at));
+                heir.Peer.Send(_w.Span, HostMigration.Channel, DeliveryMethod.ReliableOrdered);
+                if (state.Length == 0) break;
+            }
+        }
+        _w.Clear();
+        MigrationBuffer.WriteLog(_w, tick, false, true, [.. Host.Seats.Select(s => (s.Slot, s.LastInput))]);
+        heir.Peer.Send(_w.Span, HostMigration.Channel, DeliveryMethod.ReliableOrdered);
+    }
+
+    public void Dispose()
+    {
+        _stop = true;
+        _thread?.Join(2000);
+        lock (_lock)
+        {
+            NetDataWriter d = new();
+            d.Put(HostMigration.HostLeavingReason);
+            foreach (Client c in _clients.Values) c.Peer.Disconnect(d);
+            _net.PollEvents();
+            _anet?.Dispose();
+            _net.Stop();
+        }
+    }
+}

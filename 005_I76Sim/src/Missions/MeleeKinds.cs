@@ -1,0 +1,32 @@
+namespace I76.Sim.Missions;
+
+/// <summary>What a melee is played for. Several members are one value under the names callers use.</summary>
+public enum MeleeKind : byte
+{
+    DeathMatch = 0, Deathmatch = DeathMatch, Combat = DeathMatch,
+    Race = 1,
+    Capture = 2, Ctf = Capture, CTF = Capture, CaptureTheFlag = Capture,
+}
+
+/// <summary>What a melee's scores count (<see cref="MeleeRules.Goal"/>); the default resolves from the kind.</summary>
+public enum MeleeGoal : byte
+{
+    Default = 0, None = Default,
+    Kills = 1, KillCount = Kills,
+    Points = 2,
+    Laps = 3,
+    Captures = 4,
+    Timed = 5,
+}
+
+/// <summary>Why a co-op seat came back (<see cref="CoopRespawned"/>).</summary>
+public enum CoopReturn
+{
+    Died,
+    LeftMap,
+    Gate,
+    Joined,
+}
+
+/// <summary>Who is credited with a melee player's death, and when it happened.</summary>
+public sealed record DeathCredit(MeleePlayer? Killer, float At);

@@ -1,0 +1,91 @@
+namespace I76.Sim.Session;
+
+/// <summary>
+/// The held driver state of a tick (<see cref="CarInput.Buttons"/>). Bits 0 to 3 are the driving
+/// keys; bit 6+i is hardpoint i (<see cref="CarInput.Hardpoint"/>). Several members are the same bit
+/// under the names different callers use.
+/// </summary>
+[Flags]
+public enum CarButtons : uint
+{
+    None = 0,
+    ThrottleUp = 1u << 0, Up = ThrottleUp,
+    ThrottleDown = 1u << 1, Down = ThrottleDown,
+    SteerLeft = 1u << 2, Left = SteerLeft,
+    SteerRight = 1u << 3, Right = SteerRight,
+    ETB = 1u << 4,
+    Fire = 1u << 5, Weapon = Fire,
+    Hardpoint1 = 1u << 6,
+    Hardpoint2 = 1u << 7,
+    Hardpoint3 = 1u << 8,
+    Hardpoint4 = 1u << 9,
+    Hardpoint5 = 1u << 10,
+    Horn = 1u << 11,
+    /// <summary>The axes carry the steer and throttle.</summary>
+    Analog = 1u << 12, Special1 = Analog, Trigger = Analog,
+    TimeBased = 1u << 13,
+    Cockpit = 1u << 14, MachineGun = Cockpit,
+    RaiseRightArm = 1u << 15, MachineGunFire = RaiseRightArm,
+    RaiseLeftArm = 1u << 16, TurretFire = RaiseLeftArm,
+}
+
+/// <summary>
+/// One-shot presses of a tick (<see cref="CarInput.Commands"/>). <see cref="CommandQueue"/> walks the
+/// bits up from <see cref="Reverse"/>, so Reverse is the lowest.
+/// </summary>
+[Flags]
+public enum CarCommands : uint
+{
+    None = 0,
+    Reverse = 1u << 0,
+    ShiftUp = 1u << 1,
+    ShiftDown = 1u << 2,
+    Start = 1u << 3,
+    Lights = 1u << 4,
+    CycleWeapon = 1u << 5,
+    CycleWeaponPrev = 1u << 6,
+    WeaponLinkToggle = 1u << 7,
+    Special1 = 1u << 8,
+    Special2 = 1u << 9,
+    Special3 = 1u << 10,
+    Target = 1u << 11,
+    NextTarget = 1u << 12,
+    PrevTarget = 1u << 13,
+    FrontalTarget = 1u << 14,
+    ResetTarget = 1u << 15,
+    RadarRange = 1u << 16,
+    RadarRangeReset = 1u << 17,
+    RadarCameraToggle = 1u << 18,
+    Poetry = 1u << 19,
+    ResetUpright = 1u << 20,
+    SelfDestruct = 1u << 21,
+    RaiseDead = 1u << 22,
+    Stamper = 1u << 23,
+    ForcedStamp = 1u << 24,
+    SkipLatch = 1u << 25,
+    CheatGetDown = 1u << 26,
+    CheatFlatFL = 1u << 27,
+    CheatFlatFR = 1u << 28,
+    CheatFlatRL = 1u << 29,
+    CheatFlatRR = 1u << 30,
+}
+
+/// <summary>The cheat words of <see cref="CheatTyper"/>.</summary>
+public enum Cheat
+{
+    None,
+    WiggleBurger, Wiggle = WiggleBurger,
+    Freelance,
+    GetDown,
+    FlatFrontLeft,
+    FlatFrontRight,
+    FlatBackLeft,
+    FlatBackRight,
+    ThirdNostril,
+}
+
+/// <summary>A driver's key hold times (seconds) for <see cref="KeyRamp"/>.</summary>
+public struct DriverState
+{
+    public float HoldUp, HoldDown, HoldLeft, HoldRight;
+}

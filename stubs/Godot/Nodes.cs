@@ -1,0 +1,785 @@
+// Stand-in for the Godot 4 engine (not the engine's code): the node tree, SceneTree, viewports, timers
+// and tweens. Nodes keep their children, names and groups; the SceneTree runs their virtuals when the
+// host steps it (MainLoop._Initialize/_PhysicsProcess/_Process); nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Godot;
+
+public partial class Node : GodotObject
+{
+    public const int NotificationEnterTree = 10, NotificationExitTree = 11, NotificationMovedInParent = 12, NotificationReady = 13,
+        NotificationPaused = 14, NotificationUnpaused = 15, NotificationPhysicsProcess = 16, NotificationProcess = 17,
+        NotificationParented = 18, NotificationUnparented = 19, NotificationPredelete = 1,
+        NotificationWMMouseEnter = 1002, NotificationWMMouseExit = 1003, NotificationWMWindowFocusIn = 1004,
+        NotificationWMWindowFocusOut = 1005, NotificationWMCloseRequest = 1006, NotificationWMGoBackRequest = 1007,
+        NotificationWMSizeChanged = 1008, NotificationApplicationFocusIn = 2016, NotificationApplicationFocusOut = 2017,
+        NotificationApplicationPaused = 2015, NotificationApplicationResumed = 2014, NotificationCrash = 2012;
+
+    public enum ProcessModeEnum : long { Inherit, Pausable, WhenPaused, Always, Disabled }
+    public enum InternalMode : long { Disabled, Front, Back }
+
+    public new class MethodName : GodotObject.MethodName
+    {
+        public static readonly StringName AddChild = "add_child", QueueFree = "queue_free", RemoveChild = "remove_child";
+    }
+    public new class SignalName : GodotObject.SignalName
+    {
+        public static readonly StringName Ready = "ready", TreeEntered = "tree_entered", TreeExiting = "tree_exiting", TreeExited = "tree_exited";
+    }
+
+    readonly List<Node> _children = new();
+    readonly HashSet<StringName> _groups = new();
+    Node _parent;
+    internal SceneTree _tree;
+    bool _readied, _queued;
+    bool? _process, _physics, _input, _unhandled;
+    StringName _name = "";
+
+    public StringName Name
+    {
+        get => _name;
+        set { _name = value ?? ""; if (_parent != null) _parent.UniqueName(this); }
+    }
+    public ProcessModeEnum ProcessMode { get; set; }
+    public int ProcessPriority { get; set; }
+    public string SceneFilePath { get; set; } = "";
+    public Node Owner { get; set; }
+
+    public event Action Ready { add => On(SignalName.Ready, value); remove => Off(SignalName.Ready, value); }
+    public event Action TreeEntered { add => On(SignalName.TreeEntered, value); remove => Off(SignalName.TreeEntered, value); }
+    public event Action TreeExiting { add => On(SignalName.TreeExiting, value); remove => Off(SignalName.TreeExiting, value); }
+    public event Action TreeExited { add => On(SignalName.TreeExited, value); remove => Off(SignalName.TreeExited, value); }
+
+    public virtual void _EnterTree() { }
+    public virtual void _ExitTree() { }
+    public virtual void _Ready() { }
+    public virtual void _Process(double delta) { }
+    public virtual void _PhysicsProcess(double delta) { }
+    public virtual void _Input(InputEvent @event) { }
+    public virtual void _UnhandledInput(InputEvent @event) { }
+    public virtual void _UnhandledKeyInput(InputEvent @event) { }
+    public virtual void _ShortcutInput(InputEvent @event) { }
+
+    public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
+    {
+        if (node._parent != null) { GD.PushError($"Can't add child '{node.Name}' to '{Name}', already has a parent '{node._parent.Name}'."); return; }
+        node._parent = this;
+        _children.Add(node);
+        UniqueName(node);
+        node.Notification(NotificationParented);
+        if (_tree != null) { node.PropagateEnter(_tree); node.PropagateReady(); }
+    }
+    public void AddSibling(Node sibling, bool forceReadableName = false)
+    {
+        _parent?.AddChild(sibling, forceReadableName);
+        if (_parent != null) _parent.MoveChild(sibling, GetIndex() + 1);
+    }
+    public void RemoveChild(Node node)
+    {
+        if (node._parent != this) return;
+        if (node._tree != null) node.PropagateExit();
+        _children.Remove(node);
+        node._parent = null;
+        node.Notification(NotificationUnparented);
+    }
+    public void Reparent(Node newParent, bool keepGlobalTransform = true)
+    {
+        var gt = (this as Node3D)?.GlobalTransform;
+        _parent?.RemoveChild(this);
+        newParent.AddChild(this);
+        if (keepGlobalTransform && gt is { } g && this is Node3D n3) n3.GlobalTransform = g;
+    }
+    void UniqueName(Node child)
+    {
+        string baseName = child._name;
+        if (string.IsNullOrEmpty(baseName)) baseName = "@" + child.GetType().Name;
+        string n = baseName; int i = 2;
+        while (_children.Any(c => c != child && c._name == n)) n = baseName + (baseName.StartsWith('@') ? "@" : "") + i++;
+        child._name = n;
+    }
+    public void MoveChild(Node child, int toIndex)
+    {
+        if (!_children.Remove(child)) return;
+        if (toIndex < 0) toIndex += _children.Count + 1;
+        _children.Insert(Math.Clamp(toIndex, 0, _children.Count), child);
+        child.Notification(NotificationMovedInParent);
+    }
+    public int GetIndex(bool includeInternal = false) => _parent?._children.IndexOf(this) ?? -1;
+    public Node GetParent() => _parent;
+    public T GetParent<T>() where T : class => _parent as T;
+    public Node GetChild(int idx, bool includeInternal = false) => _children[idx < 0 ? idx + _children.Count : idx];
+    public T GetChild<T>(int idx, bool includeInternal = false) where T : class => GetChild(idx) as T;
+    public int GetChildCount(bool includeInternal = false) => _children.Count;
+    public Godot.Collections.Array<Node> GetChildren(bool includeInternal = false) => new(_children);
+    public bool IsAncestorOf(Node node) { for (var p = node?._parent; p != null; p = p._parent) if (p == this) return true; return false; }
+    public SceneTree GetTree() => _tree;
+    public bool IsInsideTree() => _tree != null;
+    public bool IsNodeReady() => _readied;
+    public Window GetWindow() => _tree?.Root;
+    public Viewport GetViewport() { for (var n = _parent; n != null; n = n._parent) if (n is Viewport v) return v; return this as Viewport; }
+    public NodePath GetPath() => _parent == null ? (this is Window && _tree != null ? "/root" : (string)Name) : (string)_parent.GetPath() + "/" + Name;
+
+    public Node GetNodeOrNull(NodePath path)
+    {
+        string p = path;
+        if (string.IsNullOrEmpty(p)) return this;
+        Node cur = this;
+        if (p.StartsWith('/')) { cur = _tree?.Root; p = p.TrimStart('/'); if (p.StartsWith("root")) p = p[4..].TrimStart('/'); }
+        foreach (var part in p.Split('/', StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (cur == null) return null;
+            cur = part switch
+            {
+                "." => cur,
+                ".." => cur._parent,
+                _ when part.StartsWith('%') => cur.FindChild(part[1..], true, true),
+                _ => cur._children.FirstOrDefault(c => c.Name == part),
+            };
+        }
+        return cur;
+    }
+    public T GetNodeOrNull<T>(NodePath path) where T : class => GetNodeOrNull(path) as T;
+    public Node GetNode(NodePath path) => GetNodeOrNull(path) ?? throw new InvalidOperationException($"Node not found: \"{path}\" (relative to \"{GetPath()}\").");
+    public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
+    public bool HasNode(NodePath path) => GetNodeOrNull(path) != null;
+    public Node FindChild(string pattern, bool recursive = true, bool owned = true)
+    {
+        foreach (var c in _children)
+        {
+            if (Match(c.Name, pattern)) return c;
+            if (recursive && c.FindChild(pattern, true, owned) is { } f) return f;
+        }
+        return null;
+    }
+    public Godot.Collections.Array<Node> FindChildren(string pattern, string type = "", bool recursive = true, bool owned = true)
+    {
+        var r = new Godot.Collections.Array<Node>();
+        foreach (var c in _children)
+        {
+            if (Match(c.Name, pattern) && (type == "" || c.IsClass(type))) r.Add(c);
+            if (recursive) foreach (var f in c.FindChildren(pattern, type, true, owned)) r.Add(f);
+        }
+        return r;
+    }
+    static bool Match(string s, string pattern) => System.Text.RegularExpressions.Regex.IsMatch(s,
+        "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$");
+    public bool IsClass(string cls) { for (var t = GetType(); t != null; t = t.BaseType) if (t.Name == cls) return true; return false; }
+    public string GetClass() { var t = GetType(); while (t.Assembly != typeof(Node).Assembly) t = t.BaseType; return t.Name; }
+
+    public void AddToGroup(StringName group, bool persistent = false) => _groups.Add(group);
+    public void RemoveFromGroup(StringName group) => _groups.Remove(group);
+    public bool IsInGroup(StringName group) => _groups.Contains(group);
+    public Godot.Collections.Array<StringName> GetGroups() => new(_groups);
+
+    public void SetProcess(bool enable) => _process = enable;
+    public void SetPhysicsProcess(bool enable) => _physics = enable;
+    public void SetProcessInput(bool enable) => _input = enable;
+    public void SetProcessUnhandledInput(bool enable) => _unhandled = enable;
+    public bool IsProcessing() => _process ?? Overrides(nameof(_Process));
+    public bool IsPhysicsProcessing() => _physics ?? Overrides(nameof(_PhysicsProcess));
+    public bool IsProcessingInput() => _input ?? Overrides(nameof(_Input));
+    public bool IsProcessingUnhandledInput() => _unhandled ?? Overrides(nameof(_UnhandledInput));
+    public double GetProcessDeltaTime() => _tree?.LastDelta ?? 0;
+    public double GetPhysicsProcessDeltaTime() => 1.0 / Engine.PhysicsTicksPerSecond;
+
+    /// <summary>Whether this node runs now (pause and process mode).</summary>
+    public bool CanProcess()
+    {
+        var mode = ProcessMode;
+        for (var n = this; mode == ProcessModeEnum.Inherit && n._parent != null; n = n._parent) mode = n._parent.ProcessMode;
+        bool paused = _tree?.Paused ?? false;
+        return mode switch { ProcessModeEnum.Disabled => false, ProcessModeEnum.Always => true, ProcessModeEnum.WhenPaused => paused, _ => !paused };
+    }
+
+    public void QueueFree() { if (_queued || _freed) return; _queued = true; SceneTree.QueueDelete(this); }
+    public bool IsQueuedForDeletion() => _queued;
+    internal override void OnFree()
+    {
+        _parent?.RemoveChild(this);
+        foreach (var c in _children.ToArray()) c.Free();
+        Notification(NotificationPredelete);
+    }
+
+    public Tween CreateTween() { var t = new Tween { _bound = this }; SceneTree.Tweens.Add(t); return t; }
+
+    internal void PropagateEnter(SceneTree tree)
+    {
+        _tree = tree;
+        Notification(NotificationEnterTree);
+        _EnterTree();
+        EmitSignal(SignalName.TreeEntered);
+        tree.NodeEntered(this);
+        foreach (var c in _children.ToArray()) if (c._parent == this) c.PropagateEnter(tree);
+    }
+    internal void PropagateReady()
+    {
+        foreach (var c in _children.ToArray()) if (c._parent == this && c._tree != null) c.PropagateReady();
+        if (_readied || _tree == null) return;
+        _readied = true;
+        Notification(NotificationReady);
+        _Ready();
+        EmitSignal(SignalName.Ready);
+    }
+    internal void PropagateExit()
+    {
+        EmitSignal(SignalName.TreeExiting);
+        foreach (var c in _children.ToArray().Reverse()) if (c._tree != null) c.PropagateExit();
+        _ExitTree();
+        Notification(NotificationExitTree);
+        var tree = _tree;
+        _tree = null;
+        tree?.NodeLeft(this);
+        EmitSignal(SignalName.TreeExited);
+    }
+    internal void Collect(List<Node> into)
+    {
+        into.Add(this);
+        foreach (var c in _children) c.Collect(into);
+    }
+
+}
+
+public partial class GodotObject
+{
+    internal void On(StringName signal, Delegate d) { if (d != null) Connect(signal, Callable.FromDelegate(d)); }
+    internal void Off(StringName signal, Delegate d) { if (d != null) Disconnect(signal, Callable.FromDelegate(d)); }
+}
+
+public readonly partial struct Callable
+{
+    internal static Callable FromDelegate(Delegate d)
+    {
+        var ps = d.Method.GetParameters();
+        return new(d, v => Variant.From(d.DynamicInvoke(ps.Select((p, i) => i < v.Length ? Variant.ToObject(v[i], p.ParameterType) : p.DefaultValue).ToArray())));
+    }
+}
+
+public partial class Resource : RefCounted
+{
+    string _path = "";
+    public string ResourcePath { get => _path; set { _path = value ?? ""; if (_path.Length > 0) ResourceLoader.Cache[_path] = this; } }
+    public string ResourceName { get; set; } = "";
+    public bool ResourceLocalToScene { get; set; }
+    public void TakeOverPath(string path) => ResourcePath = path;
+    public Rid GetRid() => _rid.IsValid ? _rid : _rid = Rid.New();
+    Rid _rid;
+    public virtual Resource Duplicate(bool subresources = false) => (Resource)MemberwiseClone();
+    public void EmitChanged() => EmitSignal("changed");
+    public event Action Changed { add => On("changed", value); remove => Off("changed", value); }
+}
+
+/// <summary>A scene here is the root node's class (Pack records it, Instantiate makes a new one).</summary>
+public partial class PackedScene : Resource
+{
+    public enum GenEditState : long { Disabled, Instance, Main, MainInherited }
+    System.Type _root;
+    string _name;
+    public Error Pack(Node path) { _root = path.GetType(); _name = path.Name; return Error.Ok; }
+    public bool CanInstantiate() => _root != null;
+    public Node Instantiate(GenEditState editState = GenEditState.Disabled)
+    {
+        if (_root == null) return null;
+        var n = (Node)Activator.CreateInstance(_root);
+        if (!string.IsNullOrEmpty(_name)) n.Name = _name;
+        n.SceneFilePath = ResourcePath;
+        return n;
+    }
+    public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class => Instantiate(editState) as T;
+}
+
+public partial class MainLoop : GodotObject
+{
+    public virtual void _Initialize() { }
+    public virtual bool _PhysicsProcess(double delta) => false;
+    public virtual bool _Process(double delta) => false;
+    public virtual void _Finalize() { }
+}
+
+public partial class SceneTree : MainLoop
+{
+    public new class SignalName : GodotObject.SignalName
+    {
+        public static readonly StringName ProcessFrame = "process_frame", PhysicsFrame = "physics_frame", NodeAdded = "node_added",
+            NodeRemoved = "node_removed", TreeChanged = "tree_changed";
+    }
+    static readonly Queue<Action> _deferred = new();
+    static readonly List<Node> _deleteQueue = new();
+    internal static readonly List<Tween> Tweens = new();
+    internal static readonly List<SceneTreeTimer> Timers = new();
+    internal static SceneTree Current;
+
+    public Window Root { get; } = new() { Name = "root" };
+    public Node CurrentScene { get; set; }
+    public bool Paused { get; set; }
+    public bool AutoAcceptQuit { get; set; } = true;
+    public bool QuitOnGoBack { get; set; } = true;
+    /// <summary>The exit code once Quit was called; null while running.</summary>
+    public int? QuitCode { get; private set; }
+    internal double LastDelta;
+
+    public event Action ProcessFrame { add => On(SignalName.ProcessFrame, value); remove => Off(SignalName.ProcessFrame, value); }
+    public event Action PhysicsFrame { add => On(SignalName.PhysicsFrame, value); remove => Off(SignalName.PhysicsFrame, value); }
+    public event Action<Node> NodeAdded { add => On(SignalName.NodeAdded, value); remove => Off(SignalName.NodeAdded, value); }
+    public event Action<Node> NodeRemoved { add => On(SignalName.NodeRemoved, value); remove => Off(SignalName.NodeRemoved, value); }
+
+    public SceneTree() { Current = this; Engine.MainLoop = this; }
+
+    public override void _Initialize() { Root.PropagateEnter(this); Root.PropagateReady(); }
+    public void Quit(int exitCode = 0) => QuitCode ??= exitCode;
+    public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
+    {
+        var t = new SceneTreeTimer { TimeLeft = timeSec, _always = processAlways };
+        Timers.Add(t);
+        return t;
+    }
+    public Tween CreateTween() { var t = new Tween(); Tweens.Add(t); return t; }
+    public Godot.Collections.Array<Node> GetNodesInGroup(StringName group)
+    {
+        var all = new List<Node>(); Root.Collect(all);
+        return new(all.Where(n => n.IsInGroup(group)));
+    }
+    public Node GetFirstNodeInGroup(StringName group) => GetNodesInGroup(group).FirstOrDefault();
+    public void CallGroup(StringName group, StringName method, params Variant[] args) { foreach (var n in GetNodesInGroup(group)) n.Call(method, args); }
+    public int GetNodeCount() { var all = new List<Node>(); Root.Collect(all); return all.Count; }
+    public long GetFrame() => Engine.GetProcessFrames();
+
+    public Error ChangeSceneToPacked(PackedScene packed)
+    {
+        Deferred(() =>
+        {
+            var old = CurrentScene;
+            if (old != null) { Root.RemoveChild(old); old.Free(); }
+            CurrentScene = packed.Instantiate();
+            if (CurrentScene != null) Root.AddChild(CurrentScene);
+        });
+        return Error.Ok;
+    }
+    public Error ChangeSceneToFile(string path) => ResourceLoader.Load<PackedScene>(path) is { } p ? ChangeSceneToPacked(p) : Error.CantOpen;
+    public Error ReloadCurrentScene()
+    {
+        if (CurrentScene == null) return Error.Unconfigured;
+        if (ResourceLoader.Load<PackedScene>(CurrentScene.SceneFilePath) is { } p) return ChangeSceneToPacked(p);
+        var again = new PackedScene(); again.Pack(CurrentScene);
+        return ChangeSceneToPacked(again);
+    }
+
+    internal void NodeEntered(Node n) => EmitSignal(SignalName.NodeAdded, n);
+    internal void NodeLeft(Node n) => EmitSignal(SignalName.NodeRemoved, n);
+
+    internal static void Deferred(Action a) { lock (_deferred) _deferred.Enqueue(a); }
+    internal static void QueueDelete(Node n) { lock (_deleteQueue) _deleteQueue.Add(n); }
+
+    /// <summary>Runs queued deferred calls and frees nodes queued for deletion.</summary>
+    public void FlushDeferred()
+    {
+        for (int round = 0; round < 64; round++)
+        {
+            Action[] calls; lock (_deferred) { calls = _deferred.ToArray(); _deferred.Clear(); }
+            Node[] del; lock (_deleteQueue) { del = _deleteQueue.ToArray(); _deleteQueue.Clear(); }
+            if (calls.Length == 0 && del.Length == 0) return;
+            foreach (var c in calls) c();
+            foreach (var n in del) n.Free();
+        }
+    }
+
+    List<Node> Snapshot() { var all = new List<Node>(); Root.Collect(all); return all.OrderBy(n => n.ProcessPriority).ToList(); }
+
+    public override bool _PhysicsProcess(double delta)
+    {
+        EmitSignal(SignalName.PhysicsFrame);
+        foreach (var n in Snapshot())
+        {
+            if (n._tree != this || !n.CanProcess()) continue;
+            if (n is RigidBody3D rb) rb.Integrate(delta);
+            if (n.IsPhysicsProcessing()) { n.Notification(Node.NotificationPhysicsProcess); n._PhysicsProcess(delta); }
+        }
+        FlushDeferred();
+        return QuitCode != null;
+    }
+
+    public override bool _Process(double delta)
+    {
+        LastDelta = delta;
+        Engine.Frames++;
+        Input.Flush(Root);
+        EmitSignal(SignalName.ProcessFrame);
+        foreach (var n in Snapshot())
+        {
+            if (n._tree != this || !n.CanProcess()) continue;
+            if (n.IsProcessing()) { n.Notification(Node.NotificationProcess); n._Process(delta); }
+        }
+        foreach (var t in Timers.ToArray()) t.Advance(delta, Paused);
+        foreach (var t in Tweens.ToArray()) t.Advance(delta, Paused);
+        foreach (var n in Snapshot()) if (n is CanvasItem ci && n._tree == this) ci.DrawIfQueued();
+        FlushDeferred();
+        RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePreDraw);
+        Engine.Drawn++;
+        RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePostDraw);
+        FlushDeferred();
+        return QuitCode != null;
+    }
+
+    public override void _Finalize()
+    {
+        if (Root._tree != null) Root.PropagateExit();
+        FlushDeferred();
+    }
+}
+
+public partial class SceneTreeTimer : RefCounted
+{
+    public new class SignalName : GodotObject.SignalName { public static readonly StringName Timeout = "timeout"; }
+    public double TimeLeft { get; set; }
+    internal bool _always;
+    public event Action Timeout { add => On(SignalName.Timeout, value); remove => Off(SignalName.Timeout, value); }
+    internal void Advance(double delta, bool paused)
+    {
+        if (paused && !_always) return;
+        TimeLeft -= delta;
+        if (TimeLeft > 0) return;
+        SceneTree.Timers.Remove(this);
+        EmitSignal(SignalName.Timeout);
+    }
+}
+
+public partial class Timer : Node
+{
+    public new class SignalName : Node.SignalName { public static readonly StringName Timeout = "timeout"; }
+    public enum TimerProcessCallback : long { Physics, Idle }
+    public double WaitTime { get; set; } = 1;
+    public bool OneShot { get; set; }
+    public bool Autostart { get; set; }
+    public bool Paused { get; set; }
+    public double TimeLeft { get; private set; }
+    public TimerProcessCallback ProcessCallback { get; set; } = TimerProcessCallback.Idle;
+    bool _running;
+    public event Action Timeout { add => On(SignalName.Timeout, value); remove => Off(SignalName.Timeout, value); }
+    public void Start(double timeSec = -1) { if (timeSec > 0) WaitTime = timeSec; TimeLeft = WaitTime; _running = true; }
+    public void Stop() { _running = false; TimeLeft = 0; }
+    public bool IsStopped() => !_running;
+    public override void _Notification(int what)
+    {
+        if (what == NotificationReady && Autostart) Start();
+        if (what == NotificationProcess && _running && !Paused)
+        {
+            TimeLeft -= GetProcessDeltaTime();
+            if (TimeLeft > 0) return;
+            if (OneShot) { _running = false; TimeLeft = 0; } else TimeLeft += WaitTime;
+            EmitSignal(SignalName.Timeout);
+        }
+    }
+    internal bool Ticking => _running;
+}
+
+public partial class Viewport : Node
+{
+    public new class SignalName : Node.SignalName { public static readonly StringName SizeChanged = "size_changed"; }
+    public enum Msaa : long { Disabled, Msaa2X, Msaa4X, Msaa8X, Max }
+    public enum ScreenSpaceAAEnum : long { Disabled, Fxaa, Smaa, Max }
+    public enum Scaling3DModeEnum : long { Bilinear, Fsr, Fsr2, Metalfx, Max }
+    public enum DebugDrawEnum : long { Disabled, Unshaded, Lighting, Overdraw, Wireframe }
+    public enum AnisotropicFiltering : long { Disabled, Anisotropy2X, Anisotropy4X, Anisotropy8X, Anisotropy16X, Max }
+    public enum DefaultCanvasItemTextureFilter : long { Nearest, Linear, LinearWithMipmaps, NearestWithMipmaps, Max }
+    internal Vector2I _size = new(1280, 720);
+    readonly Rid _rid = Rid.New();
+    readonly ViewportTexture _tex = new();
+    internal bool _handled;
+    internal Control _focus;
+    internal Vector2 _mouse;
+    public event Action SizeChanged { add => On(SignalName.SizeChanged, value); remove => Off(SignalName.SizeChanged, value); }
+    public Msaa Msaa3D { get; set; }
+    public Msaa Msaa2D { get; set; }
+    public ScreenSpaceAAEnum ScreenSpaceAA { get; set; }
+    public bool UseTaa { get; set; }
+    public bool UseDebanding { get; set; }
+    public bool UseOcclusionCulling { get; set; }
+    public bool TransparentBg { get; set; }
+    public bool Disable3D { get; set; }
+    public bool OwnWorld3D { get; set; }
+    public bool Snap2DTransformsToPixel { get; set; }
+    public bool Snap2DVerticesToPixel { get; set; }
+    public float Scaling3DScale { get; set; } = 1;
+    public Scaling3DModeEnum Scaling3DMode { get; set; }
+    public float MeshLodThreshold { get; set; } = 1;
+    public DebugDrawEnum DebugDraw { get; set; }
+    public AnisotropicFiltering AnisotropicFilteringLevel { get; set; }
+    public DefaultCanvasItemTextureFilter CanvasItemDefaultTextureFilter { get; set; } = DefaultCanvasItemTextureFilter.Linear;
+    public bool GuiDisableInput { get; set; }
+    public Camera3D GetCamera3D()
+    {
+        var all = new List<Node>(); Collect(all);
+        return all.OfType<Camera3D>().FirstOrDefault(c => c.Current && c.GetViewport() == this) ?? all.OfType<Camera3D>().FirstOrDefault(c => c.GetViewport() == this);
+    }
+    public ViewportTexture GetTexture() { _tex._size = _size; return _tex; }
+    public Rect2 GetVisibleRect() => new(Vector2.Zero, _size);
+    public Vector2 GetMousePosition() => _mouse;
+    public Rid GetViewportRid() => _rid;
+    public void SetInputAsHandled() => _handled = true;
+    public bool IsInputHandled() => _handled;
+    public void GuiReleaseFocus() { var f = _focus; _focus = null; f?.FocusLost(); }
+    public Control GuiGetFocusOwner() => _focus != null && _focus.IsInsideTree() ? _focus : null;
+    public Control GuiGetHoveredControl() => Control.At(this, _mouse);
+    public void WarpMouse(Vector2 position) => _mouse = position;
+
+    /// <summary>Delivers an event as the engine does: _Input, then GUI, then _UnhandledInput (deepest, last child first).</summary>
+    public void PushInput(InputEvent @event, bool inLocalCoords = false)
+    {
+        if (@event is InputEventMouse m) _mouse = m.Position;
+        _handled = false;
+        var all = new List<Node>(); Collect(all); all.Reverse();
+        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.IsProcessingInput()) n._Input(@event); }
+        if (!_handled && !GuiDisableInput) Control.Gui(this, @event);
+        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.Overrides(nameof(_ShortcutInput))) n._ShortcutInput(@event); }
+        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.IsProcessingUnhandledInput()) n._UnhandledInput(@event); }
+        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && @event is InputEventKey && n.Overrides(nameof(_UnhandledKeyInput))) n._UnhandledKeyInput(@event); }
+    }
+
+    /// <summary>Sets the size (the host's window size) and tells listeners.</summary>
+    internal void Resize(Vector2I size) { if (size == _size) return; _size = size; EmitSignal(SignalName.SizeChanged); }
+}
+
+public partial class Window : Viewport
+{
+    public enum ModeEnum : long { Windowed, Minimized, Maximized, Fullscreen, ExclusiveFullscreen }
+    public enum ContentScaleModeEnum : long { Disabled, CanvasItems, Viewport }
+    public enum ContentScaleAspectEnum : long { Ignore, Keep, KeepWidth, KeepHeight, Expand }
+    public Vector2I Size { get => _size; set => Resize(value); }
+    public Vector2I Position { get; set; }
+    public Vector2I MinSize { get; set; }
+    public ModeEnum Mode { get; set; }
+    public string Title { get; set; } = "";
+    public bool Borderless { get; set; }
+    public Vector2I ContentScaleSize { get; set; }
+    public ContentScaleModeEnum ContentScaleMode { get; set; }
+    public ContentScaleAspectEnum ContentScaleAspect { get; set; }
+    public float ContentScaleFactor { get; set; } = 1;
+    public bool HasFocus() => true;
+}
+
+public partial class SubViewport : Viewport
+{
+    public enum UpdateMode : long { Disabled, Once, WhenVisible, WhenParentVisible, Always }
+    public enum ClearMode : long { Always, Never, Once }
+    public Vector2I Size { get => _size; set => Resize(value); }
+    public UpdateMode RenderTargetUpdateMode { get; set; } = UpdateMode.WhenVisible;
+    public ClearMode RenderTargetClearMode { get; set; }
+}
+
+public partial class ViewportTexture : Texture2D
+{
+    internal Vector2I _size;
+    public override int GetWidth() => _size.X;
+    public override int GetHeight() => _size.Y;
+    public override Image GetImage() => Image.CreateEmpty(Math.Max(1, _size.X), Math.Max(1, _size.Y), false, Image.Format.Rgba8);
+}
+
+/// <summary>Tweens advance with the frames the SceneTree runs; properties are set by name through reflection.</summary>
+public partial class Tween : RefCounted
+{
+    public new class SignalName : GodotObject.SignalName
+    {
+        public static readonly StringName Finished = "finished", StepFinished = "step_finished", LoopFinished = "loop_finished";
+    }
+    public enum TransitionType : long { Linear, Sine, Quint, Quart, Quad, Expo, Elastic, Cubic, Circ, Bounce, Back, Spring }
+    public enum EaseType : long { In, Out, InOut, OutIn }
+    public enum TweenProcessMode : long { Physics, Idle }
+    public enum TweenPauseMode : long { Bound, Stop, Process }
+
+    internal Node _bound;
+    readonly List<List<Tweener>> _steps = new();
+    bool _parallelNext, _allParallel, _running = true, _killed;
+    int _step, _loops = 1, _loopsDone;
+    TransitionType _trans; EaseType _ease = EaseType.InOut;
+    TweenPauseMode _pause;
+    float _speed = 1;
+    public event Action Finished { add => On(SignalName.Finished, value); remove => Off(SignalName.Finished, value); }
+
+    Tweener Append(Tweener t)
+    {
+        t.Trans = _trans; t.Ease = _ease;
+        if ((_parallelNext || _allParallel) && _steps.Count > 0) _steps[^1].Add(t); else _steps.Add(new() { t });
+        _parallelNext = false;
+        return t;
+    }
+    public PropertyTweener TweenProperty(GodotObject @object, NodePath property, Variant finalVal, double duration)
+        => (PropertyTweener)Append(new PropertyTweener(@object, property, finalVal, duration));
+    public CallbackTweener TweenCallback(Callable callback) => (CallbackTweener)Append(new CallbackTweener(callback));
+    public IntervalTweener TweenInterval(double time) => (IntervalTweener)Append(new IntervalTweener(time));
+    public MethodTweener TweenMethod(Callable method, Variant from, Variant to, double duration) => (MethodTweener)Append(new MethodTweener(method, from, to, duration));
+    public Tween SetParallel(bool parallel = true) { _allParallel = parallel; return this; }
+    public Tween Parallel() { _parallelNext = true; return this; }
+    public Tween Chain() { _parallelNext = false; return this; }
+    public Tween SetLoops(int loops = 0) { _loops = loops; return this; }
+    public Tween SetTrans(TransitionType trans) { _trans = trans; return this; }
+    public Tween SetEase(EaseType ease) { _ease = ease; return this; }
+    public Tween SetPauseMode(TweenPauseMode mode) { _pause = mode; return this; }
+    public Tween SetProcessMode(TweenProcessMode mode) => this;
+    public Tween SetSpeedScale(float speed) { _speed = speed; return this; }
+    public Tween BindNode(Node node) { _bound = node; return this; }
+    public void Kill() { _killed = true; _running = false; SceneTree.Tweens.Remove(this); }
+    public void Stop() { _running = false; _step = 0; }
+    public void Pause() => _running = false;
+    public void Play() => _running = true;
+    public bool IsRunning() => _running && !_killed;
+    public bool IsValid() => !_killed;
+
+    internal void Advance(double delta, bool paused)
+    {
+        if (!_running || _killed) return;
+        if (_bound != null && (!GodotObject.IsInstanceValid(_bound))) { Kill(); return; }
+        if (_pause == TweenPauseMode.Bound && _bound != null ? !_bound.CanProcess() : _pause != TweenPauseMode.Process && paused) return;
+        delta *= _speed;
+        while (delta >= 0 && _step < _steps.Count)
+        {
+            double rest = double.MaxValue;
+            foreach (var t in _steps[_step]) rest = Math.Min(rest, t.Step(delta));
+            if (_steps[_step].Any(t => !t.Done)) return;
+            delta = Math.Max(0, rest);
+            _step++;
+            EmitSignal(SignalName.StepFinished, _step - 1);
+            if (_step < _steps.Count) continue;
+            _loopsDone++;
+            if (_loops == 0 || _loopsDone < _loops)
+            {
+                EmitSignal(SignalName.LoopFinished, _loopsDone);
+                _step = 0; foreach (var s in _steps) foreach (var t in s) t.Reset();
+                if (_steps.All(s => s.All(t => t.Duration <= 0))) { _running = false; return; }
+                continue;
+            }
+            _running = false;
+            SceneTree.Tweens.Remove(this);
+            EmitSignal(SignalName.Finished);
+            return;
+        }
+    }
+
+    internal static double Interp(TransitionType trans, EaseType ease, double t)
+    {
+        double In(double x) => trans switch
+        {
+            TransitionType.Linear => x,
+            TransitionType.Sine => 1 - Math.Cos(x * Math.PI / 2),
+            TransitionType.Quad => x * x,
+            TransitionType.Cubic => x * x * x,
+            TransitionType.Quart => x * x * x * x,
+            TransitionType.Quint => x * x * x * x * x,
+            TransitionType.Expo => x == 0 ? 0 : Math.Pow(2, 10 * (x - 1)),
+            TransitionType.Circ => 1 - Math.Sqrt(1 - x * x),
+            TransitionType.Back => x * x * (2.70158 * x - 1.70158),
+            _ => x,
+        };
+        return ease switch
+        {
+            EaseType.In => In(t),
+            EaseType.Out => 1 - In(1 - t),
+            EaseType.InOut => t < 0.5 ? In(t * 2) / 2 : 1 - In((1 - t) * 2) / 2,
+            _ => t < 0.5 ? (1 - In(1 - t * 2)) / 2 : 0.5 + In(t * 2 - 1) / 2,
+        };
+    }
+
+    internal static Variant Lerp(Variant a, Variant b, double w) => (a.Obj, b.Obj) switch
+    {
+        (float x, _) => (float)(x + (b.AsSingle() - x) * w),
+        (double x, _) => x + (b.AsDouble() - x) * w,
+        (int x, _) => (int)Math.Round(x + (b.AsInt32() - x) * w),
+        (long x, _) => (long)Math.Round(x + (b.AsInt64() - x) * w),
+        (Vector2 x, Vector2 y) => x.Lerp(y, (float)w),
+        (Vector3 x, Vector3 y) => x.Lerp(y, (float)w),
+        (Color x, Color y) => x.Lerp(y, (float)w),
+        _ => w >= 1 ? b : a,
+    };
+}
+
+public abstract partial class Tweener : RefCounted
+{
+    internal double Duration, Elapsed, Delay;
+    internal bool Done, Started;
+    internal Tween.TransitionType Trans; internal Tween.EaseType Ease;
+    internal double Step(double delta)
+    {
+        if (Done) return delta;
+        Elapsed += delta;
+        double t = Elapsed - Delay;
+        if (t < 0) return -1;
+        if (!Started) { Started = true; Start(); }
+        if (t >= Duration) { Apply(1); Done = true; return t - Duration; }
+        Apply(Duration <= 0 ? 1 : Tween.Interp(Trans, Ease, t / Duration));
+        return -1;
+    }
+    internal void Reset() { Elapsed = 0; Done = false; Started = false; }
+    internal virtual void Start() { }
+    internal abstract void Apply(double w);
+}
+
+public partial class PropertyTweener : Tweener
+{
+    readonly GodotObject _obj; readonly string _prop, _sub; Variant _from, _to; bool _hasFrom, _relative;
+    internal PropertyTweener(GodotObject o, NodePath property, Variant to, double duration)
+    {
+        _obj = o; var parts = ((string)property).Split(':'); _prop = parts[0]; _sub = parts.Length > 1 ? parts[1] : null; _to = to; Duration = duration;
+    }
+    public PropertyTweener From(Variant value) { _from = value; _hasFrom = true; return this; }
+    public PropertyTweener FromCurrent() { _from = Read(); _hasFrom = true; return this; }
+    public PropertyTweener AsRelative() { _relative = true; return this; }
+    public PropertyTweener SetDelay(double delay) { Delay = delay; return this; }
+    public PropertyTweener SetTrans(Tween.TransitionType trans) { Trans = trans; return this; }
+    public PropertyTweener SetEase(Tween.EaseType ease) { Ease = ease; return this; }
+    Variant Read()
+    {
+        var v = _obj.Get(_prop);
+        if (_sub == null) return v;
+        return v.Obj switch
+        {
+            Color c => _sub switch { "r" => c.R, "g" => c.G, "b" => c.B, _ => c.A },
+            Vector2 p => _sub == "x" ? p.X : p.Y,
+            Vector3 p => _sub == "x" ? p.X : _sub == "y" ? p.Y : p.Z,
+            _ => v,
+        };
+    }
+    void Write(Variant value)
+    {
+        if (_sub == null) { _obj.Set(_prop, value); return; }
+        var v = _obj.Get(_prop); float f = value.AsSingle();
+        Variant nv = v.Obj switch
+        {
+            Color c => _sub switch { "r" => new Color(f, c.G, c.B, c.A), "g" => new Color(c.R, f, c.B, c.A), "b" => new Color(c.R, c.G, f, c.A), _ => new Color(c, f) },
+            Vector2 p => _sub == "x" ? new Vector2(f, p.Y) : new Vector2(p.X, f),
+            Vector3 p => _sub == "x" ? new Vector3(f, p.Y, p.Z) : _sub == "y" ? new Vector3(p.X, f, p.Z) : new Vector3(p.X, p.Y, f),
+            _ => value,
+        };
+        _obj.Set(_prop, nv);
+    }
+    internal override void Start()
+    {
+        if (!_hasFrom) _from = Read();
+        if (_relative) _to = Tween.Lerp(_from, _to, 1) is var _ && _from.Obj is Vector3 a && _to.Obj is Vector3 b ? a + b : _from.Obj is float fa ? fa + _to.AsSingle() : _to;
+    }
+    internal override void Apply(double w) { if (GodotObject.IsInstanceValid(_obj)) Write(Tween.Lerp(_from, _to, w)); }
+}
+
+public partial class CallbackTweener : Tweener
+{
+    readonly Callable _c;
+    internal CallbackTweener(Callable c) { _c = c; }
+    public CallbackTweener SetDelay(double delay) { Delay = delay; return this; }
+    internal override void Apply(double w) { if (w >= 1) _c.Call(); }
+}
+
+public partial class IntervalTweener : Tweener
+{
+    internal IntervalTweener(double time) { Duration = time; }
+    internal override void Apply(double w) { }
+}
+
+public partial class MethodTweener : Tweener
+{
+    readonly Callable _c; readonly Variant _from, _to;
+    internal MethodTweener(Callable c, Variant from, Variant to, double duration) { _c = c; _from = from; _to = to; Duration = duration; }
+    public MethodTweener SetDelay(double delay) { Delay = delay; return this; }
+    public MethodTweener SetTrans(Tween.TransitionType trans) { Trans = trans; return this; }
+    public MethodTweener SetEase(Tween.EaseType ease) { Ease = ease; return this; }
+    internal override void Apply(double w) => _c.Call(Tween.Lerp(_from, _to, w));
+}

@@ -1,0 +1,170 @@
+// Stand-in: the tiny-install writer. It writes a small install in the original game's formats,
+// each worked out from the project's readers and no fuller than they read, with its own plain
+// content: flat terrain, box meshes, plain colours, silence.
+using System.Numerics;
+using static TinyInstall.Fmt;
+
+namespace TinyInstall;
+
+public static class InstallWriter
+{
+    /// <summary>The five cars the server's benchmark bots drive: file stem, node code, name, colour.</summary>
+    static readonly (string Stem, string Code, string Name, (byte, byte, byte) Colour)[] Cars =
+    [
+        ("vppirna", "PI", "Red box", (200, 40, 40)), ("vcgcour", "CG", "Blue box", (40, 60, 200)),
+        ("valepre", "LE", "Green box", (40, 170, 60)), ("vfypony", "FY", "Yellow box", (220, 200, 40)),
+        ("vdstag", "DS", "Grey box", (130, 130, 130)),
+    ];
+
+    /// <summary>The arena's middle: the terrain covers tile cells 1-2 in both directions, 640 units each.</summary>
+    public const float Mid = 1280, Ground = 10;
+
+    /// <summary>Writes the install into <paramref name="root"/> (created if needed).</summary>
+    public static void Write(string root)
+    {
+        Directory.CreateDirectory(root);
+        var zfs = new List<(string, byte[])>();
+        void Z(string name, byte[] data) => zfs.Add((name, data));
+        void Geo(string node, Vector3 lo, Vector3 hi, (byte, byte, byte) c) => Z(node + ".geo", Files.Box(node, lo, hi, c));
+
+        // Cars: .vcf (VCFC, SPEC, WEPN), .vdf (VDFC, VGEO tree, HLOC hardpoints), .vtf (VTFC).
+        foreach (var (stem, code, name, colour) in Cars)
+        {
+            string body = code + "11BODY", cab = code + "11CABN";
+            Z(stem + "1.vcf", Bwd2(
+                Chunk("VCFC", Rec(129, (0, "Stock"), (16, stem + ".vdf"), (29, stem + "1.vtf"), (54, "twf.wdf"), (67, "twr.wdf"), (80, "null"),
+                    (93, Enumerable.Repeat(40, 4).SelectMany(BitConverter.GetBytes).ToArray()),
+                    (109, Enumerable.Repeat(60, 4).SelectMany(BitConverter.GetBytes).ToArray()))),
+                Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)),
+                Chunk("WEPN", Rec(17, (0, 0u), (4, "gmg.gdf"))), Chunk("WEPN", Rec(17, (0, 1u), (4, "grkt.gdf")))));
+            Z(stem + ".vdf", Bwd2(
+                Chunk("VDFC", Rec(77, (0, name))),
+                Nodes("VGEO", Node(100, body, "WORLD", [0, 0, 0]), Node(100, cab, body, [0, 0, -0.4f])),
+                Chunk("HLOC", Rec(76, (0, "HPGUNR"), (16, 0u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { 0.45f, 1.3f, 1.6f }))),
+                Chunk("HLOC", Rec(76, (0, "HPGUNL"), (16, 1u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { -0.45f, 1.3f, 1.6f })))));
+            Z(stem + "1.vtf", Bwd2(Chunk("VTFC", Rec(1212, (0, stem + "1"), (13, "Plain")))));
+            Geo(body, new(-0.95f, 0.3f, -2.3f), new(0.95f, 1.0f, 2.3f), colour);
+            Geo(cab, new(-0.8f, 1.0f, -1.0f), new(0.8f, 1.5f, 0.6f), colour);
+        }
+        // Wheels: WDFC (name, hit points +40, grip +44, radius +48, code +52) and a WGEO pair each.
+        foreach (var (file, z) in new[] { ("twf", 1.45f), ("twr", -1.45f) })
+            Z(file + ".wdf", Bwd2(Chunk("WDFC", Rec(66, (0, "Box tyre"), (40, 50), (44, 1f), (48, 0.35f), (52, file))),
+                Nodes("WGEO", Node(100, "TW11RWL", "WORLD", [0.95f, 0.35f, z]), Node(100, "TW11LWL", "WORLD", [-0.95f, 0.35f, z]))));
+        Geo("TW11RWL", new(0, -0.35f, -0.35f), new(0.3f, 0.35f, 0.35f), (30, 30, 30));
+        Geo("TW11LWL", new(-0.3f, -0.35f, -0.35f), new(0, 0.35f, 0.35f), (30, 30, 30));
+
+        // Weapons: GDFC (see GizmoDef.Read), four gun points (GPOF), GGEO mount geometry; rockets add ORDF and OGEO.
+        byte[] Gdf(string name, uint tier, uint damage, float mass, string code, float life, float rate, float speed, uint kind, uint ammo, float spread, string sound)
+            => Rec(164, (0, name), (16, 2u), (20, tier), (44, damage), (48, 100u), (52, mass), (56, code), (70, life), (74, 0f), (78, rate),
+                (82, 1u), (86, speed), (90, kind), (94, ammo), (98, spread), (115, sound));
+        byte[] Gpof = Chunk("GPOF", Enumerable.Range(0, 4).Select(_ => Rec(48, (0, Identity), (36, new[] { 0f, 0.1f, 0.6f }))).ToArray());
+        byte[] Ordf(uint kind, float speed, uint tracer, string[] xdf, string[] wav)
+            => Chunk("ORDF", Rec(137, (0, kind), (4, speed), (8, 0f), (12, 4u), (16, tracer), (33, xdf[0]), (59, xdf[1]), (85, xdf[2]), (46, wav[0]), (72, wav[1]), (98, wav[2])));
+        Z("gmg.gdf", Bwd2(Chunk("GDFC", Gdf("Box gun", 1, 3, 50, "gmg", 2, 10, 300, 18, 1000, 0.05f, "wmgr1.wav")), Gpof,
+            Nodes("GGEO", Node(100, "GMGP11BX", "WORLD", [0, 0, 0])),
+            Ordf(18, 300, 240, ["xbulg1.xdf", "xbulc1.xdf", "xbulb1.xdf"], ["wmgr2.wav", "wmgr1.wav", "wmgr2.wav"])));
+        Z("grkt.gdf", Bwd2(Chunk("GDFC", Gdf("Box rockets", 2, 60, 80, "grkt", 4, 1, 150, 12, 20, 0, "wmgr2.wav")), Gpof,
+            Nodes("GGEO", Node(100, "GRKP11BX", "WORLD", [0, 0, 0])),
+            Ordf(12, 150, 0, ["xcarx1.xdf", "xbldx1.xdf", "xbldx1.xdf"], ["vexplode.wav", "vexplode.wav", "vexplode.wav"]),
+            Nodes("OGEO", Node(100, "GRKO11RK", "WORLD", [0, 0, 0]))));
+        Geo("GMGP11BX", new(-0.1f, -0.1f, -0.3f), new(0.1f, 0.1f, 0.5f), (60, 60, 60));
+        Geo("GRKP11BX", new(-0.2f, -0.2f, -0.4f), new(0.2f, 0.2f, 0.5f), (90, 90, 60));
+        Geo("GRKO11RK", new(-0.08f, -0.08f, -0.4f), new(0.08f, 0.08f, 0.4f), (230, 230, 230));
+
+        // Effects: XDFC (frames, life +24, splash damage +28, radius +32) and one XGEO card.
+        foreach (var (file, splash) in new[] { ("xcarx1", 0f), ("xbldx1", 0f), ("xcars1", 0f), ("xbulg1", 0f), ("xbulc1", 0f), ("xbulb1", 0f) })
+            Z(file + ".xdf", Bwd2(Chunk("XDFC", Rec(40, (0, 4u), (24, 0.6f), (28, splash), (32, 0f))), Nodes("XGEO", Node(100, "XFIREBAL", "WORLD", [0, 0, 0]))));
+        Geo("XFIREBAL", new(-1, -1, -0.05f), new(1, 1, 0.05f), (250, 150, 30));
+
+        // A structure: SDFC (name, explosion +44, sound +57) and one SGEO part with its hit points.
+        Z("tbox.sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box house"), (44, "xbldx1.xdf"), (57, "vexplode.wav"))),
+            Nodes("SGEO", Node(120, "BX1_BODY", "WORLD", [0, 0, 0], type: 2, hp: 400))));
+        Geo("BX1_BODY", new(-6, 0, -6), new(6, 7, 6), (160, 150, 130));
+
+        // Parts table: tables of 16-byte names, then ENGN/BRAK (hit points, mass +8, code +12) and SUSP (mass +12, code +16).
+        byte[] Names(string tag, string name) => Chunk(tag, BitConverter.GetBytes(1), Rec(16, (0, name)));
+        Z("compnent.cdf", Bwd2(Names("NTBL", "Box engine"), Names("BTBL", "Box brakes"), Names("STBL", "Box springs"),
+            Chunk("ENGN", Rec(32, (0, 100), (8, 150f), (12, "eng1"))), Chunk("BRAK", Rec(32, (0, 100), (8, 20f), (12, "brk1"))),
+            Chunk("SUSP", Rec(32, (0, 100), (12, 40f), (16, "sus1")))));
+
+        Z("tiny.act", Files.Palette());
+        foreach (string w in new[] { "vexplode.wav", "wmgr1.wav", "wmgr2.wav" }) Z(w, Files.Wav());
+        Shell.Archive(Z);
+
+        File.WriteAllBytes(Path.Combine(root, "I76.ZFS"), Files.Zfs(zfs));
+        File.WriteAllBytes(Path.Combine(root, "i76.exe"), Tactics.Exe());
+        string miss = Directory.CreateDirectory(Path.Combine(root, "miss16")).FullName;
+        File.WriteAllBytes(Path.Combine(miss, "tiny.ter"), Terrain());
+        File.WriteAllBytes(Path.Combine(miss, "m05.msn"), Mission("Tiny Flats", Arena(), null));
+        File.WriteAllBytes(Path.Combine(miss, "t01.msn"), Mission("Tiny Trip", Trip(), Script()));
+        File.WriteAllBytes(Path.Combine(miss, "a01.msn"), Mission("Tiny Training", Trip(), Script()));
+        Shell.Write(root);
+    }
+
+    /// <summary>One .ter tile: 128x128 u16 samples, height in the low 12 bits (100 = 10 units), surface 0.</summary>
+    static byte[] Terrain() => Enumerable.Repeat(BitConverter.GetBytes((ushort)(Ground * 10)), 128 * 128).SelectMany(x => x).ToArray();
+
+    /// <summary>A mission (.msn): WDEF/WRLD world settings, TDEF with ZONE (terrain name) and ZMAP (tile count and
+    /// the 80x80 tile grid), ODEF with one OBJ per placed object, ADEF with the FSM script when there is one.</summary>
+    static byte[] Mission(string title, IEnumerable<byte[]> objects, byte[]? fsm)
+    {
+        // WRLD: CD track, 13-byte names from +4 (palette at +30), hour +147, eight 20-byte surfaces from +151, arena name +315.
+        var wrld = new Buf().I(1).S("", 26).S("tiny.act", 13).S("", 104).I(12);
+        for (int i = 0; i < 8; i++) wrld.F(1.9f, 0.03f, 0, 0).I(0);
+        wrld.I(0).S(title, 16);
+        var zmap = new byte[1 + 6400];
+        zmap[0] = 1;
+        Array.Fill(zmap, (byte)0xFF, 1, 6400);
+        foreach (int cell in new[] { 81, 82, 161, 162 }) zmap[1 + cell] = 0;
+        var chunks = new List<byte[]>
+        {
+            Chunk("WDEF", Chunk("WRLD", wrld.Bytes)),
+            Chunk("TDEF", Chunk("ZONE", Rec(14, (1, "tiny.ter"))), Chunk("ZMAP", zmap)),
+            Chunk("ODEF", objects.Select(o => Chunk("OBJ", o)).ToArray()),
+        };
+        if (fsm is not null) chunks.Add(Chunk("ADEF", Chunk("FSM", fsm)));
+        return Bwd2(chunks);
+    }
+
+    /// <summary>A placed object (OBJ): 8-byte name, rotation at 8, position at 44, object type at 92, flags at 96
+    /// (16 = the player; team in bits 16-18).</summary>
+    static byte[] Obj(string name, float x, float z, uint type, uint flags = 0, double yaw = 0)
+        => Rec(100, (0, name), (8, Yaw(yaw)), (44, new[] { Mid + x, Ground, Mid + z }), (92, type), (96, flags));
+
+    /// <summary>The melee arena m05: eight spawn points round the middle, two regeneration points, four houses.</summary>
+    static IEnumerable<byte[]> Arena()
+    {
+        for (int i = 0; i < 8; i++)
+        {
+            double a = i * 45;
+            yield return Obj("spawn", 150 * (float)Math.Sin(a * Math.PI / 180), 150 * (float)Math.Cos(a * Math.PI / 180), 1, yaw: a + 180);
+        }
+        yield return Obj("regen", 0, 40, 1);
+        yield return Obj("regen", 0, -40, 1);
+        foreach (var (x, z) in new[] { (60f, 60f), (-60f, 60f), (60f, -60f), (-60f, -60f) }) yield return Obj("tbox", x, z, 11);
+    }
+
+    /// <summary>The trip and co-op missions: the player's car, one enemy car, two houses.</summary>
+    static IEnumerable<byte[]> Trip() =>
+    [
+        Obj("vppirna1", 0, -100, 1, 0x10010), Obj("vcgcour1", 0, 100, 1, 0x20000, 180),
+        Obj("tbox", 50, 0, 11), Obj("tbox", -50, 0, 11),
+    ];
+
+    /// <summary>The FSM payload as MissionFile.ReadFsmProgram reads it: counted tables of 40-byte prototype names,
+    /// 48-byte actors (40-byte label, the object's 8 name bytes), 40-byte sounds, paths (40-byte name, count,
+    /// points), threads (start pc, argument count, 40 argument cells), the int data, then (opcode, arg) code.
+    /// One thread that yields forever (opcode 10 jumps to 0), the two cars as actors, one path round the middle.</summary>
+    static byte[] Script()
+    {
+        var b = new Buf().I(0);
+        b.I(2).S("player", 40).S("vppirna1", 8).S("enemy", 40).S("vcgcour1", 8);
+        b.I(0);
+        b.I(1).S("loop", 40).I(4);
+        foreach (var (x, z) in new[] { (-100f, -100f), (100f, -100f), (100f, 100f), (-100f, 100f) }) b.F(Mid + x, Ground, Mid + z);
+        b.I(1).I(0).I(0).Zero(160);
+        b.I(0);
+        b.I(1).I(10).I(0);
+        return b.Bytes;
+    }
+}
