@@ -58,6 +58,7 @@ public static class GameKeys
 
     /// <summary>The effective key for one command.</summary>
     public static string KeyOf(int id) => Map.KeyOf(id);
+    public static string KeyOf(GameKey key) => Map.KeyOf((int)key);
 
     /// <summary>Apply: rows matching the install's key for their command are left out of the file, so the file is an overlay rather than a mirror.</summary>
     public static void SaveMine(IReadOnlyDictionary<int, string> keys)
@@ -161,4 +162,35 @@ public static class GameKeys
 
     /// <summary>The external-view commands are contiguous from LeftView; 0 for anything else.</summary>
     public static int ViewOf(GameKey g) => (int)g is >= (int)GameKey.LeftView and <= (int)GameKey.Follow3Cam ? (int)g : 0;
+}
+
+/// <summary>
+/// The game's keyboard commands by their command ids in gamekey.map (<see cref="GameKeyMap"/>);
+/// several names share an id where the mission and the network host read one key two ways.
+/// </summary>
+public enum GameKey
+{
+    None = 0,
+    /// <summary>Driving controls come from the input map, never from gamekey.map.</summary>
+    Accelerate = 1, Brake = 2,
+    Screenshot = 10,                    // SAVE_SCREEN
+    NextRearMirror = 11,                // TOGGLE_REARVIEW
+    CameraShot = 12,                    // TOGGLE_GOSTPIT_DETAIL
+    /// <summary>The view commands, 13 (binoculars) to 25; PRESET_VIEW_n is 13 + n.</summary>
+    LeftView = 13, Follow3Cam = 25,
+    Escape = 34,                        // MAIN_MENU
+    SelfDestruct = 37, NewCar = SelfDestruct,
+    ReplayHint = 38, CbMode = ReplayHint,   // RAISE_DEAD
+    Chat = 39,                          // CHAT_SENDTOALL
+    FireGun = 41, FireMissile = FireGun,    // INVITE_ACCEPT
+    Skip = 42, NextMissile = Skip,          // INVITE_DECLINE
+    Exit = 43, PrevMissile = Exit,          // INVITE_SKIP
+    /// <summary>BOOT_1 to BOOT_7.</summary>
+    Primary = 44, Septenary = 50,
+    Pause = 51,                         // PAUSE_GAME
+    NetAbort = 52,                      // EXIT_SIM_FAIL
+    ToggleCourierCut = 84,              // TOGGLE_FRAMERATE
+    PopVehicleCamera = 92, MaterialsToggle = PopVehicleCamera,  // TOGGLE_VIDEOMODE
+    ExtInstruments = 93,                // TOGGLE_2DGPIT_EXT
+    ResetUpright = 112,
 }

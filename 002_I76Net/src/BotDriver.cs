@@ -23,7 +23,7 @@ public sealed class BotDriver
     readonly Dictionary<int, CarInfo> _info;
     JoinAccept _learnt;
 
-    public BotDriver(bool roams, int seed) { _roams = roams; _rng = new Random(seed); _info = new(); _trail = new(); }
+    public BotDriver(bool roams = false, int seed = 1) { _roams = roams; _rng = new Random(seed); _info = new(); _trail = new(); }
 
     public void Learn(CarInfo info) => _info[info.Serial] = info;
 

@@ -409,7 +409,7 @@ public sealed partial class ClientWorld
         Flags = b.Flags;
         WriteScript(a, b);
         _lastOwn = Predicted ? null : b.Own;
-        PreviousFlags = a?.Flags ?? Array.Empty<FlagState>();
+        PreviousFlags = a?.Flags ?? (IReadOnlyList<FlagState>)Array.Empty<FlagState>();
         _named.Clear();                    // cars already known and not named are simply absent
         foreach (var c in b.Cars)
             if (!Cars.ContainsKey(c.Serial) && !_removed.Contains(c.Serial))

@@ -136,5 +136,5 @@ public sealed record CameraState(Vector3 Eye, Vector3? LookAt, Rows? Basis)
 
     /// <summary>Split-screen's only uses (<c>vloadgame.c</c> <c>LOCAL_CAMERA1..3</c>): player 2's first extra screen, then up.</summary>
     public static List<(byte Index, CameraState State)> PersonalOf(ScriptHost h) =>
-        [.. h.PersonalViews.OrderBy(x => x.Index).Select(x => ((byte)x.Index, Of(x.View)))];
+        [.. h.PersonalViews.OrderBy(x => x.Seat).Select(x => ((byte)x.Seat, Of(x.Camera)))];
 }

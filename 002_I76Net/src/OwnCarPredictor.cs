@@ -57,12 +57,12 @@ public sealed class OwnCarPredictor
     private Vector3 _posOffset;
     private Quaternion _rotOffset;
 
-    public OwnCarPredictor(ClientWorld world, MeleeClient client)
+    public OwnCarPredictor(ClientWorld world, MeleeClient client, bool fire = true)
     {
         World = world;
         _client = client;
         _damage = new PredictDamage(world.Setup.Damage);
-        Shots = new OwnShots(world);
+        Shots = fire ? new OwnShots(world) : null;
     }
 
     /// <summary>The rounds the local player fired, reconciled together with the car.</summary>

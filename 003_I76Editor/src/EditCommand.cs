@@ -16,10 +16,10 @@ public interface IEditCommand
 }
 
 /// <summary>What a terrain brush does.</summary>
-public enum BrushKind { Raise, Lower, Smooth, Flatten, Level, Noise, Surface }
+public enum BrushKind { Raise, Lower, Smooth, Flatten, Level, Rough, Surface }
 
 /// <summary>Which falloff shape a terrain brush uses.</summary>
-public enum Falloff { Smooth, Linear, Sharp, Plateau }
+public enum Falloff { Smooth, Linear, Hard, Plateau }
 
 public static class Units
 {

@@ -1,5 +1,4 @@
 using I76.Formats.Mission;
-using I76.Formats.World;
 
 namespace I76.Editor;
 

@@ -135,7 +135,7 @@ public static class NewMap
 
   /// The maps in the add-on folder, for the start dialogue's list: file
   /// name, the name the game shows, and the path.
-  public static List<(string File, string Name, string Path)> UserMaps(string? addonDir)
+  public static List<(string Stem, string Title, string Path)> UserMaps(string? addonDir)
   {
     var maps = new List<(string, string, string)>();
     // A null or missing add-on folder gives an empty list rather than an error.

@@ -29,7 +29,7 @@ class Program
         int Num(string n, int d) => V(n) is { } v ? int.Parse(v, CultureInfo.InvariantCulture) : d;
         if (rv.Contains("--help") || rv.Contains("-h"))
         {
-            Console.WriteLine("i26-server [--install DIR] [--game i76|nitro] [--coop MISSION] [--arena m05] [--port 7676] [--max 32] [--autostart] [--start-when N] [--ai N] [--teams] [--max-score S] [--time-limit SECONDS] [--name NAME] [--kind combat|race|ctf] [--goal laps|captures|points|kills] [--goal-value N|unlimited] [--ctf-teams 2-4] [--rate 20|24|25|28|30|40|60] [--upload MBIT] [--seed N] [--password WORD] [--restrict a,b,c] [--hidden] [--bot-car N=MODEL[:VARIANT]]... [--bot-cars-file PATH] [--invite-only] [--rotate a,b,c] [--once] [--round-pause 15] [--anet HOST[:PORT]]... [--share-maps|--no-share-maps] [--no-car-reset] [--no-cb] [--crosshair] [--coop-damage F] [--coop-scale N] [--coop-rolling-start] [--no-ignition-off] [--turrets-1997] [--map-max-mb 16] [--map-rate 256]");
+            Console.WriteLine("i26-server [--install DIR] [--game i76|nitro] [--coop MISSION] [--arena m05] [--port 7676] [--max 32] [--autostart] [--start-when N] [--ai N] [--teams] [--max-score S] [--time-limit SECONDS] [--name NAME] [--kind combat|race|ctf] [--goal laps|captures|points|kills] [--goal-value N|unlimited] [--ctf-teams 2-4] [--rate 20|24|25|28|30|40|60] [--upload MBIT] [--seed N] [--password WORD] [--restrict a,b,c] [--hidden] [--bot-car N=MODEL[:VARIANT]]... [--bot-cars-file PATH] [--invite-only] [--rotate a,b,c] [--once] [--round-pause 15] [--anet HOST[:PORT]]... [--share-maps|--no-share-maps] [--no-car-reset] [--no-cb] [--crosshair] [--coop-damage F] [--coop-scale N] [--coop-rolling-start] [--no-ignition-off] [--turrets] [--turrets-1997] [--map-max-mb 16] [--map-rate 256] [--bots N] [--bots-ai N] [--bot-skill SKILL] [--bots-to PORT] [--bots-lag MS[,LOSS[,SPREAD]]]");
             return 0;
         }
 
@@ -58,7 +58,7 @@ class Program
             if (install != null) { Console.Error.WriteLine("no such folder: " + install); return 2; }
             // An unknown --game value throws. Finding no game at all exits with 2, and FindGame
             // has already printed where it looked.
-            if ((install = FindGame(V("--game")?.ToLowerInvariant() switch { "i76" => GogGame.Interstate76, "nitro" => GogGame.NitroPack, null => null, _ => throw new ArgumentException("--game is i76 or nitro") })) is null) return 2;
+            if ((install = FindGame(V("--game")?.ToLowerInvariant() switch { "i76" => GogGame.I76, "nitro" => GogGame.Nitro, null => null, _ => throw new ArgumentException("--game is i76 or nitro") })) is null) return 2;
         }
         // --coop names the mission, which is played in place of an arena.
         string? coop = V("--coop") is { } co ? RoundPlan.Normalize(co).ToLowerInvariant() : null;
@@ -315,6 +315,6 @@ class Program
         GameInstall gi = new(install);
         if (gi.FindMission("m05") != null) return "m05";
         // Falls back to "m05" when the install lists no missions.
-        return gi.ListMissions().Select(Path.GetFileName).FirstOrDefault() ?? "m05";
+        return gi.ListMissions(".cbt").Select(Path.GetFileName).FirstOrDefault() ?? "m05";
     }
 }

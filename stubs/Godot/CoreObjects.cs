@@ -95,7 +95,6 @@ public partial class GodotObject : IDisposable
 
     public Variant Call(StringName method, params Variant[] args) => Callable.Invoke(this, method, args);
     public void CallDeferred(StringName method, params Variant[] args) => SceneTree.Deferred(() => Callable.Invoke(this, method, args));
-    public void SetDeferred(StringName property, Variant value) => SceneTree.Deferred(() => Set(property, value));
 
     public void Set(StringName property, Variant value)
     {
@@ -117,14 +116,13 @@ public partial class GodotObject : IDisposable
     public void SetMeta(StringName name, Variant value) => (_meta ??= new())[name] = value;
     public Variant GetMeta(StringName name, Variant @default = default) => _meta != null && _meta.TryGetValue(name, out var v) ? v : @default;
     public bool HasMeta(StringName name) => _meta != null && _meta.ContainsKey(name);
-    public void RemoveMeta(StringName name) => _meta?.Remove(name);
 
     public override string ToString() => $"<{GetType().Name}#{_id}>";
 
     internal bool Overrides(string method)
     {
         var m = GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-        return m != null && m.DeclaringType.Assembly != typeof(GodotObject).Assembly;
+        return m != null && m.GetBaseDefinition().DeclaringType != m.DeclaringType;
     }
 }
 
@@ -249,7 +247,12 @@ public readonly partial struct Variant : IEquatable<Variant>
     public float AsSingle() => _o == null ? 0 : Convert.ToSingle(_o);
     public double AsDouble() => _o == null ? 0 : Convert.ToDouble(_o);
     public string AsString() => _o switch { null => "", bool b => b ? "true" : "false", IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture), _ => _o.ToString() };
-    public StringName AsStringName() => new(AsString());
+    public Godot.Rid AsRid() => _o is Godot.Rid r ? r : default;
+    public Godot.Vector2I AsVector2I() => _o is Godot.Vector2I v ? v : default;
+    public int[] AsInt32Array() => _o as int[] ?? Array.Empty<int>();
+    public Godot.Vector2[] AsVector2Array() => _o as Godot.Vector2[] ?? Array.Empty<Godot.Vector2>();
+    public Godot.Vector3[] AsVector3Array() => _o as Godot.Vector3[] ?? Array.Empty<Godot.Vector3>();
+    public float[] AsFloat32Array() => _o as float[] ?? Array.Empty<float>();
     public Godot.Vector2 AsVector2() => _o is Godot.Vector2 v ? v : default;
     public Godot.Vector3 AsVector3() => _o is Godot.Vector3 v ? v : default;
     public Godot.Color AsColor() => _o is Godot.Color v ? v : default;
@@ -298,6 +301,16 @@ public readonly partial struct Variant : IEquatable<Variant>
     public static implicit operator Variant(Godot.Vector2[] v) => new(v);
     public static implicit operator Variant(Godot.Vector3[] v) => new(v);
     public static implicit operator Variant(Godot.Color[] v) => new(v);
+    public static implicit operator Variant(Godot.Vector4[] v) => new(v);
+    public static explicit operator string[](Variant v) => v.AsStringArray();
+    public static explicit operator byte[](Variant v) => v.AsByteArray();
+    public static explicit operator int[](Variant v) => v.AsInt32Array();
+    public static explicit operator float[](Variant v) => v.AsFloat32Array();
+    public static explicit operator Godot.Vector2[](Variant v) => v.AsVector2Array();
+    public static explicit operator Godot.Vector3[](Variant v) => v.AsVector3Array();
+    public static explicit operator Godot.Vector2I(Variant v) => v.AsVector2I();
+    public static explicit operator Collections.Dictionary(Variant v) => v.AsGodotDictionary();
+    public static explicit operator Collections.Array(Variant v) => v.AsGodotArray();
 
     public static explicit operator bool(Variant v) => v.AsBool();
     public static explicit operator int(Variant v) => v.AsInt32();
@@ -327,9 +340,20 @@ public static partial class GD
     public static T Load<T>(string path) where T : class => ResourceLoader.Load<T>(path);
     public static Resource Load(string path) => ResourceLoader.Load(path);
     public static float Randf() => _rng.NextSingle();
-    public static uint Randi() => (uint)_rng.NextInt64(0, uint.MaxValue + 1L);
     public static double RandRange(double from, double to) => from + _rng.NextDouble() * (to - from);
     public static int RandRange(int from, int to) => _rng.Next(Math.Min(from, to), Math.Max(from, to) + 1);
-    public static void Randomize() => _rng = new Random();
     public static void Seed(ulong seed) => _rng = new Random((int)seed);
+}
+
+public partial class RandomNumberGenerator : RefCounted
+{
+    Random _r = new();
+    ulong _seed;
+    public ulong Seed { get => _seed; set { _seed = value; _r = new Random((int)(value ^ value >> 32)); } }
+    public ulong State { get; set; }
+    public float Randf() => _r.NextSingle();
+    public float RandfRange(float from, float to) => from + _r.NextSingle() * (to - from);
+    public int RandiRange(int from, int to) => _r.Next(Math.Min(from, to), Math.Max(from, to) + 1);
+    public float Randfn(float mean = 0, float deviation = 1)
+        => mean + deviation * MathF.Sqrt(-2f * MathF.Log(1f - _r.NextSingle())) * MathF.Cos(2f * MathF.PI * _r.NextSingle());
 }

@@ -99,7 +99,6 @@ public struct Vector3 : IEquatable<Vector3>
     public readonly Vector3 Cross(Vector3 b) => new(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
     public readonly float DistanceTo(Vector3 b) => (b - this).Length();
     public readonly float DistanceSquaredTo(Vector3 b) => (b - this).LengthSquared();
-    public readonly Vector3 DirectionTo(Vector3 b) => (b - this).Normalized();
     public readonly Vector3 Lerp(Vector3 to, float w) => new(X + (to.X - X) * w, Y + (to.Y - Y) * w, Z + (to.Z - Z) * w);
     public readonly Vector3 Abs() => new(MathF.Abs(X), MathF.Abs(Y), MathF.Abs(Z));
     public readonly Vector3 Floor() => new(MathF.Floor(X), MathF.Floor(Y), MathF.Floor(Z));
@@ -112,10 +111,8 @@ public struct Vector3 : IEquatable<Vector3>
     public readonly Vector3 Rotated(Vector3 axis, float angle) => new Basis(axis, angle) * this;
     public readonly Vector3 Reflect(Vector3 n) => 2 * n * Dot(n) - this;
     public readonly Vector3 Slide(Vector3 n) => this - n * Dot(n);
-    public readonly float AngleTo(Vector3 to) => MathF.Atan2(Cross(to).Length(), Dot(to));
     public readonly bool IsZeroApprox() => Mathf.IsZeroApprox(X) && Mathf.IsZeroApprox(Y) && Mathf.IsZeroApprox(Z);
     public readonly bool IsEqualApprox(Vector3 b) => Mathf.IsEqualApprox(X, b.X) && Mathf.IsEqualApprox(Y, b.Y) && Mathf.IsEqualApprox(Z, b.Z);
-    public readonly Vector3 LimitLength(float len = 1f) { float l = Length(); return l > len && l > 0 ? this * (len / l) : this; }
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3 operator -(Vector3 a) => new(-a.X, -a.Y, -a.Z);
@@ -151,6 +148,7 @@ public struct Vector4 : IEquatable<Vector4>
     public static Vector4 Zero => new(0, 0, 0, 0);
     public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
+    public float this[int i] { readonly get => i switch { 0 => X, 1 => Y, 2 => Z, _ => W }; set { if (i == 0) X = value; else if (i == 1) Y = value; else if (i == 2) Z = value; else W = value; } }
     public static Vector4 operator *(Vector4 a, float s) => new(a.X * s, a.Y * s, a.Z * s, a.W * s);
     public static bool operator ==(Vector4 a, Vector4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
     public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
@@ -192,9 +190,12 @@ public struct Color : IEquatable<Color>
         uint v = uint.Parse(s, NumberStyles.HexNumber);
         return s.Length == 6 ? new Color(v << 8 | 0xFF) : new Color(v);
     }
+    public readonly Color SrgbToLinear() => new(ToLin(R), ToLin(G), ToLin(B), A);
+    public readonly Color LinearToSrgb() => new(ToSrgb(R), ToSrgb(G), ToSrgb(B), A);
+    static float ToLin(float c) => c < 0.04045f ? c * (1f / 12.92f) : MathF.Pow((c + 0.055f) * (1f / 1.055f), 2.4f);
+    static float ToSrgb(float c) => c < 0.0031308f ? 12.92f * c : 1.055f * MathF.Pow(c, 1f / 2.4f) - 0.055f;
     public readonly Color Lerp(Color to, float w) => new(R + (to.R - R) * w, G + (to.G - G) * w, B + (to.B - B) * w, A + (to.A - A) * w);
     public readonly Color Lightened(float amount) => new(R + (1 - R) * amount, G + (1 - G) * amount, B + (1 - B) * amount, A);
-    public readonly Color Darkened(float amount) => new(R * (1 - amount), G * (1 - amount), B * (1 - amount), A);
     public readonly uint ToRgba32() => (uint)Math.Clamp(R8, 0, 255) << 24 | (uint)Math.Clamp(G8, 0, 255) << 16 | (uint)Math.Clamp(B8, 0, 255) << 8 | (uint)Math.Clamp(A8, 0, 255);
     public readonly string ToHtml(bool withAlpha = true)
     {
@@ -225,6 +226,8 @@ public static class Colors
     public static Color Blue => new(0, 0, 1);
     public static Color Yellow => new(1, 1, 0);
     public static Color Gray => new(0.745f, 0.745f, 0.745f);
+    public static Color Lime => new(0, 1, 0);
+    public static Color Orange => new(1, 0.647059f, 0);
 }
 
 public struct Rect2 : IEquatable<Rect2>
@@ -232,6 +235,8 @@ public struct Rect2 : IEquatable<Rect2>
     public Vector2 Position, Size;
     public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
     public Rect2(float x, float y, float w, float h) { Position = new(x, y); Size = new(w, h); }
+    public Rect2(Vector2 position, float width, float height) { Position = position; Size = new(width, height); }
+    public Rect2(float x, float y, Vector2 size) { Position = new(x, y); Size = size; }
     public Vector2 End { readonly get => Position + Size; set => Size = value - Position; }
     public readonly float Area => Size.X * Size.Y;
     public readonly bool HasArea() => Size.X > 0 && Size.Y > 0;
@@ -258,6 +263,8 @@ public struct Rect2I : IEquatable<Rect2I>
     public Vector2I Position, Size;
     public Rect2I(Vector2I position, Vector2I size) { Position = position; Size = size; }
     public Rect2I(int x, int y, int w, int h) { Position = new(x, y); Size = new(w, h); }
+    public Rect2I(Vector2I position, int width, int height) { Position = position; Size = new(width, height); }
+    public Rect2I(int x, int y, Vector2I size) { Position = new(x, y); Size = size; }
     public Vector2I End { readonly get => Position + Size; set => Size = value - Position; }
     public readonly int Area => Size.X * Size.Y;
     public readonly bool HasArea() => Size.X > 0 && Size.Y > 0;
@@ -292,6 +299,7 @@ public struct Aabb : IEquatable<Aabb>
     public Aabb(Vector3 position, Vector3 size) { Position = position; Size = size; }
     public Vector3 End { readonly get => Position + Size; set => Size = value - Position; }
     public readonly Vector3 GetCenter() => Position + Size * 0.5f;
+    public readonly float GetLongestAxisSize() => MathF.Max(Size.X, MathF.Max(Size.Y, Size.Z));
     public readonly bool HasPoint(Vector3 p) => p.X >= Position.X && p.Y >= Position.Y && p.Z >= Position.Z && p.X <= End.X && p.Y <= End.Y && p.Z <= End.Z;
     public readonly Aabb Grow(float by) => new(Position - Vector3.One * by, Size + Vector3.One * (2 * by));
     public readonly Aabb Merge(Aabb b) { var p = Position.Min(b.Position); return new(p, End.Max(b.End) - p); }
@@ -368,6 +376,9 @@ public struct Basis : IEquatable<Basis>
     }
     public static Basis Identity => new(Vector3.Right, Vector3.Up, Vector3.Back);
     public Vector3 this[int column] { readonly get => column == 0 ? X : column == 1 ? Y : Z; set { if (column == 0) X = value; else if (column == 1) Y = value; else Z = value; } }
+    public Vector3 Column0 { readonly get => X; set => X = value; }
+    public Vector3 Column1 { readonly get => Y; set => Y = value; }
+    public Vector3 Column2 { readonly get => Z; set => Z = value; }
     public Vector3 Row0 { readonly get => new(X.X, Y.X, Z.X); set { X.X = value.X; Y.X = value.Y; Z.X = value.Z; } }
     public Vector3 Row1 { readonly get => new(X.Y, Y.Y, Z.Y); set { X.Y = value.X; Y.Y = value.Y; Z.Y = value.Z; } }
     public Vector3 Row2 { readonly get => new(X.Z, Y.Z, Z.Z); set { X.Z = value.X; Y.Z = value.Y; Z.Z = value.Z; } }
@@ -406,7 +417,6 @@ public struct Basis : IEquatable<Basis>
         if (m.Y.Y > m.Z.Z) { float s = MathF.Sqrt(1 + m.Y.Y - m.X.X - m.Z.Z) * 2; return new((m.Y.X + m.X.Y) / s, 0.25f * s, (m.Z.Y + m.Y.Z) / s, (m.Z.X - m.X.Z) / s); }
         { float s = MathF.Sqrt(1 + m.Z.Z - m.X.X - m.Y.Y) * 2; return new((m.Z.X + m.X.Z) / s, (m.Z.Y + m.Y.Z) / s, 0.25f * s, (m.X.Y - m.Y.X) / s); }
     }
-    public readonly Quaternion GetQuaternion() => GetRotationQuaternion();
     public static Basis LookingAt(Vector3 target, Vector3? up = null, bool useModelFront = false)
     {
         var z = -target.Normalized(); if (useModelFront) z = -z;
@@ -437,18 +447,9 @@ public struct Transform3D : IEquatable<Transform3D>
     public readonly Transform3D Inverse() { var bt = Basis.Transposed(); return new(bt, bt * -Origin); }
     public readonly Transform3D Orthonormalized() => new(Basis.Orthonormalized(), Origin);
     public readonly Transform3D Translated(Vector3 o) => new(Basis, Origin + o);
-    public readonly Transform3D TranslatedLocal(Vector3 o) => new(Basis, Origin + Basis * o);
     public readonly Transform3D Scaled(Vector3 s) => new(Basis.Scaled(s), Origin * s);
-    public readonly Transform3D ScaledLocal(Vector3 s) => new(Basis * Basis.FromScale(s), Origin);
     public readonly Transform3D Rotated(Vector3 axis, float angle) { var r = new Basis(axis, angle); return new(r * Basis, r * Origin); }
-    public readonly Transform3D RotatedLocal(Vector3 axis, float angle) => new(Basis * new Basis(axis, angle), Origin);
     public readonly Transform3D LookingAt(Vector3 target, Vector3? up = null, bool useModelFront = false) => new(Basis.LookingAt(target - Origin, up, useModelFront), Origin);
-    public readonly Transform3D InterpolateWith(Transform3D to, float w)
-    {
-        var s = Basis.GetScale().Lerp(to.Basis.GetScale(), w);
-        var q = Basis.GetRotationQuaternion().Slerp(to.Basis.GetRotationQuaternion(), w);
-        return new(new Basis(q).Scaled(s), Origin.Lerp(to.Origin, w));
-    }
     public static Transform3D operator *(Transform3D a, Transform3D b) => new(a.Basis * b.Basis, a * b.Origin);
     public static Vector3 operator *(Transform3D t, Vector3 v) => t.Basis * v + t.Origin;
     public static Vector3 operator *(Vector3 v, Transform3D t) => (v - t.Origin) * t.Basis;
@@ -472,6 +473,7 @@ public struct Transform2D : IEquatable<Transform2D>
     public Vector2 X, Y, Origin;
     public Transform2D(float rotation, Vector2 origin) { float c = MathF.Cos(rotation), s = MathF.Sin(rotation); X = new(c, s); Y = new(-s, c); Origin = origin; }
     public Transform2D(Vector2 x, Vector2 y, Vector2 origin) { X = x; Y = y; Origin = origin; }
+    public Transform2D(float xx, float xy, float yx, float yy, float ox, float oy) { X = new(xx, xy); Y = new(yx, yy); Origin = new(ox, oy); }
     public static Transform2D Identity => new(new(1, 0), new(0, 1), Vector2.Zero);
     public static Vector2 operator *(Transform2D t, Vector2 v) => t.X * v.X + t.Y * v.Y + t.Origin;
     public static Transform2D operator *(Transform2D a, Transform2D b) => new(a.X * b.X.X + a.Y * b.X.Y, a.X * b.Y.X + a.Y * b.Y.Y, a * b.Origin);
@@ -490,11 +492,6 @@ public struct Plane : IEquatable<Plane>
     public Plane(Vector3 normal, Vector3 point) { Normal = normal; D = normal.Dot(point); }
     public Plane(Vector3 a, Vector3 b, Vector3 c) { Normal = (a - c).Cross(a - b).Normalized(); D = Normal.Dot(a); }
     public readonly float DistanceTo(Vector3 p) => Normal.Dot(p) - D;
-    public readonly Vector3? IntersectsRay(Vector3 from, Vector3 dir)
-    {
-        float den = Normal.Dot(dir); if (MathF.Abs(den) < 1e-6f) return null;
-        float t = (D - Normal.Dot(from)) / den; return t < 0 ? null : from + dir * t;
-    }
     public static bool operator ==(Plane a, Plane b) => a.Normal == b.Normal && a.D == b.D;
     public static bool operator !=(Plane a, Plane b) => !(a == b);
     public readonly bool Equals(Plane o) => this == o;
@@ -508,6 +505,7 @@ public struct Projection : IEquatable<Projection>
     public Vector4 X, Y, Z, W;
     public Projection(Vector4 x, Vector4 y, Vector4 z, Vector4 w) { X = x; Y = y; Z = z; W = w; }
     public Projection(Transform3D t) { X = new(t.Basis.X.X, t.Basis.X.Y, t.Basis.X.Z, 0); Y = new(t.Basis.Y.X, t.Basis.Y.Y, t.Basis.Y.Z, 0); Z = new(t.Basis.Z.X, t.Basis.Z.Y, t.Basis.Z.Z, 0); W = new(t.Origin.X, t.Origin.Y, t.Origin.Z, 1); }
+    public static Vector4 operator *(Projection p, Vector4 v) => p.X * v.X + p.Y * v.Y + p.Z * v.Z + p.W * v.W;
     public static Projection Identity => new(new(1, 0, 0, 0), new(0, 1, 0, 0), new(0, 0, 1, 0), new(0, 0, 0, 1));
     public static bool operator ==(Projection a, Projection b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
     public static bool operator !=(Projection a, Projection b) => !(a == b);
@@ -561,16 +559,10 @@ public static class Mathf
     public static double Log(double s) => Math.Log(s);
     public static float Floor(float s) => MathF.Floor(s);
     public static double Floor(double s) => Math.Floor(s);
-    public static float Ceil(float s) => MathF.Ceiling(s);
-    public static double Ceil(double s) => Math.Ceiling(s);
     public static float Round(float s) => MathF.Round(s, MidpointRounding.AwayFromZero);
     public static double Round(double s) => Math.Round(s, MidpointRounding.AwayFromZero);
     public static int RoundToInt(float s) => (int)MathF.Round(s, MidpointRounding.AwayFromZero);
     public static int RoundToInt(double s) => (int)Math.Round(s, MidpointRounding.AwayFromZero);
-    public static int FloorToInt(float s) => (int)MathF.Floor(s);
-    public static int FloorToInt(double s) => (int)Math.Floor(s);
-    public static int CeilToInt(float s) => (int)MathF.Ceiling(s);
-    public static int CeilToInt(double s) => (int)Math.Ceiling(s);
     public static float Sign(float s) => MathF.Sign(s);
     public static int Sign(double s) => Math.Sign(s);
     public static int Sign(int s) => Math.Sign(s);
@@ -585,8 +577,6 @@ public static class Mathf
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Lerp(float from, float to, float w) => from + (to - from) * w;
     public static double Lerp(double from, double to, double w) => from + (to - from) * w;
-    public static float InverseLerp(float from, float to, float v) => (v - from) / (to - from);
-    public static double InverseLerp(double from, double to, double v) => (v - from) / (to - from);
     public static float LerpAngle(float from, float to, float w) { float d = (to - from) % Tau; return from + (2 * d % Tau - d) * w; }
     public static float MoveToward(float from, float to, float delta) => MathF.Abs(to - from) <= delta ? to : from + MathF.Sign(to - from) * delta;
     public static double MoveToward(double from, double to, double delta) => Math.Abs(to - from) <= delta ? to : from + Math.Sign(to - from) * delta;

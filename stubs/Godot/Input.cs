@@ -45,12 +45,9 @@ public partial class InputEvent : Resource
     public int Device { get; set; }
     public virtual bool IsPressed() => false;
     public virtual bool IsEcho() => false;
-    public bool IsReleased() => !IsPressed();
     public bool IsAction(StringName action, bool exactMatch = false) => InputMap.Matches(action, this);
     public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false)
         => IsPressed() && (allowEcho || !IsEcho()) && InputMap.Matches(action, this);
-    public bool IsActionReleased(StringName action, bool exactMatch = false) => !IsPressed() && InputMap.Matches(action, this);
-    public virtual string AsText() => GetType().Name;
 }
 
 public partial class InputEventFromWindow : InputEvent { public long WindowId { get; set; } }
@@ -61,7 +58,6 @@ public partial class InputEventWithModifiers : InputEventFromWindow
     public bool CtrlPressed { get; set; }
     public bool AltPressed { get; set; }
     public bool MetaPressed { get; set; }
-    public bool CommandOrControlAutoremap { get; set; }
     internal Key Mods => (ShiftPressed ? (Key)KeyModifierMask.MaskShift : 0) | (CtrlPressed ? (Key)KeyModifierMask.MaskCtrl : 0)
         | (AltPressed ? (Key)KeyModifierMask.MaskAlt : 0) | (MetaPressed ? (Key)KeyModifierMask.MaskMeta : 0);
 }
@@ -76,9 +72,6 @@ public partial class InputEventKey : InputEventWithModifiers
     public long Unicode { get; set; }
     public override bool IsPressed() => Pressed;
     public override bool IsEcho() => Echo;
-    public Key GetKeycodeWithModifiers() => Keycode | Mods;
-    public Key GetPhysicalKeycodeWithModifiers() => PhysicalKeycode | Mods;
-    public override string AsText() => Keycode.ToString();
 }
 
 public partial class InputEventMouse : InputEventWithModifiers
@@ -101,16 +94,13 @@ public partial class InputEventMouseButton : InputEventMouse
 public partial class InputEventMouseMotion : InputEventMouse
 {
     public Vector2 Relative { get; set; }
-    public Vector2 ScreenRelative { get; set; }
     public Vector2 Velocity { get; set; }
-    public float Pressure { get; set; }
 }
 
 public partial class InputEventJoypadButton : InputEvent
 {
     public JoyButton ButtonIndex { get; set; }
     public bool Pressed { get; set; }
-    public float Pressure { get; set; }
     public override bool IsPressed() => Pressed;
 }
 
@@ -134,7 +124,6 @@ public static partial class InputMap
         ["ui_up"] = (new[] { Key.Up }, new[] { JoyButton.DpadUp }),
         ["ui_down"] = (new[] { Key.Down }, new[] { JoyButton.DpadDown }),
     };
-    public static bool HasAction(StringName action) => _a.ContainsKey(action);
     internal static bool Matches(string action, InputEvent e) => _a.TryGetValue(action, out var m) && e switch
     {
         InputEventKey k => m.keys.Contains(k.Keycode) || m.keys.Contains(k.PhysicalKeycode),
@@ -161,7 +150,6 @@ public static partial class Input
     static Vector2 _mousePos;
 
     public static MouseModeEnum MouseMode { get; set; }
-    public static bool UseAccumulatedInput { get; set; } = true;
     public static event Action<long, bool> JoyConnectionChanged
     {
         add => _hub.On(SignalName.JoyConnectionChanged, value);
@@ -177,15 +165,9 @@ public static partial class Input
         => _keys.Any(k => InputMap.Matches(action, new InputEventKey { Keycode = k }));
     public static Godot.Collections.Array<int> GetConnectedJoypads() { lock (_queue) return new(_joyNames.Keys.OrderBy(k => k)); }
     public static bool IsJoyKnown(int device) { lock (_queue) return _joyNames.ContainsKey(device); }
-    public static string GetJoyName(int device) { lock (_queue) return _joyNames.TryGetValue(device, out var n) ? n : ""; }
-    public static string GetJoyGuid(int device) => "";
     public static Godot.Collections.Dictionary GetJoyInfo(int device) => new();
     public static void StartJoyVibration(int device, float weakMagnitude, float strongMagnitude, float duration = 0) { }
     public static void StopJoyVibration(int device) { }
-    public static Vector2 GetLastMouseVelocity() => Vector2.Zero;
-    public static MouseButtonMask GetMouseButtonMask() { lock (_queue) return (_mouse.Contains(MouseButton.Left) ? MouseButtonMask.Left : 0) | (_mouse.Contains(MouseButton.Right) ? MouseButtonMask.Right : 0) | (_mouse.Contains(MouseButton.Middle) ? MouseButtonMask.Middle : 0); }
-    public static void WarpMouse(Vector2 position) => _mousePos = position;
-    public static void SetDefaultCursorShape(CursorShape shape = CursorShape.Arrow) { }
 
     /// <summary>Takes the event into the held state now and queues it for the tree's next frame.</summary>
     public static void ParseInputEvent(InputEvent @event)

@@ -62,6 +62,10 @@ public partial class Node : GodotObject
     public virtual void _UnhandledInput(InputEvent @event) { }
     public virtual void _UnhandledKeyInput(InputEvent @event) { }
     public virtual void _ShortcutInput(InputEvent @event) { }
+    /// <summary>The engine's own per-frame work for a node (timers, players), run whether or not _Process is.</summary>
+    internal virtual void InternalProcess(double delta) { }
+    internal virtual void InternalEnter() { }
+    internal virtual void InternalReady() { }
 
     public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
     {
@@ -72,11 +76,6 @@ public partial class Node : GodotObject
         node.Notification(NotificationParented);
         if (_tree != null) { node.PropagateEnter(_tree); node.PropagateReady(); }
     }
-    public void AddSibling(Node sibling, bool forceReadableName = false)
-    {
-        _parent?.AddChild(sibling, forceReadableName);
-        if (_parent != null) _parent.MoveChild(sibling, GetIndex() + 1);
-    }
     public void RemoveChild(Node node)
     {
         if (node._parent != this) return;
@@ -84,13 +83,6 @@ public partial class Node : GodotObject
         _children.Remove(node);
         node._parent = null;
         node.Notification(NotificationUnparented);
-    }
-    public void Reparent(Node newParent, bool keepGlobalTransform = true)
-    {
-        var gt = (this as Node3D)?.GlobalTransform;
-        _parent?.RemoveChild(this);
-        newParent.AddChild(this);
-        if (keepGlobalTransform && gt is { } g && this is Node3D n3) n3.GlobalTransform = g;
     }
     void UniqueName(Node child)
     {
@@ -117,8 +109,6 @@ public partial class Node : GodotObject
     public bool IsAncestorOf(Node node) { for (var p = node?._parent; p != null; p = p._parent) if (p == this) return true; return false; }
     public SceneTree GetTree() => _tree;
     public bool IsInsideTree() => _tree != null;
-    public bool IsNodeReady() => _readied;
-    public Window GetWindow() => _tree?.Root;
     public Viewport GetViewport() { for (var n = _parent; n != null; n = n._parent) if (n is Viewport v) return v; return this as Viewport; }
     public NodePath GetPath() => _parent == null ? (this is Window && _tree != null ? "/root" : (string)Name) : (string)_parent.GetPath() + "/" + Name;
 
@@ -144,7 +134,6 @@ public partial class Node : GodotObject
     public T GetNodeOrNull<T>(NodePath path) where T : class => GetNodeOrNull(path) as T;
     public Node GetNode(NodePath path) => GetNodeOrNull(path) ?? throw new InvalidOperationException($"Node not found: \"{path}\" (relative to \"{GetPath()}\").");
     public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
-    public bool HasNode(NodePath path) => GetNodeOrNull(path) != null;
     public Node FindChild(string pattern, bool recursive = true, bool owned = true)
     {
         foreach (var c in _children)
@@ -167,23 +156,16 @@ public partial class Node : GodotObject
     static bool Match(string s, string pattern) => System.Text.RegularExpressions.Regex.IsMatch(s,
         "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$");
     public bool IsClass(string cls) { for (var t = GetType(); t != null; t = t.BaseType) if (t.Name == cls) return true; return false; }
-    public string GetClass() { var t = GetType(); while (t.Assembly != typeof(Node).Assembly) t = t.BaseType; return t.Name; }
 
     public void AddToGroup(StringName group, bool persistent = false) => _groups.Add(group);
-    public void RemoveFromGroup(StringName group) => _groups.Remove(group);
     public bool IsInGroup(StringName group) => _groups.Contains(group);
-    public Godot.Collections.Array<StringName> GetGroups() => new(_groups);
 
     public void SetProcess(bool enable) => _process = enable;
-    public void SetPhysicsProcess(bool enable) => _physics = enable;
-    public void SetProcessInput(bool enable) => _input = enable;
-    public void SetProcessUnhandledInput(bool enable) => _unhandled = enable;
     public bool IsProcessing() => _process ?? Overrides(nameof(_Process));
     public bool IsPhysicsProcessing() => _physics ?? Overrides(nameof(_PhysicsProcess));
     public bool IsProcessingInput() => _input ?? Overrides(nameof(_Input));
     public bool IsProcessingUnhandledInput() => _unhandled ?? Overrides(nameof(_UnhandledInput));
     public double GetProcessDeltaTime() => _tree?.LastDelta ?? 0;
-    public double GetPhysicsProcessDeltaTime() => 1.0 / Engine.PhysicsTicksPerSecond;
 
     /// <summary>Whether this node runs now (pause and process mode).</summary>
     public bool CanProcess()
@@ -203,13 +185,25 @@ public partial class Node : GodotObject
         Notification(NotificationPredelete);
     }
 
+    [Flags] public enum DuplicateFlags : long { Signals = 1, Groups = 2, Scripts = 4, UseInstantiation = 8 }
+    /// <summary>A new node of the same class with the same public settable properties and groups, its children duplicated too.</summary>
+    public Node Duplicate(int flags = 15)
+    {
+        var n = (Node)Activator.CreateInstance(GetType());
+        foreach (var p in GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            if (p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.DeclaringType.Assembly == typeof(Node).Assembly && p.Name != nameof(Owner))
+                try { p.SetValue(n, p.GetValue(this)); } catch (TargetInvocationException) { }
+        if ((flags & (int)DuplicateFlags.Groups) != 0) foreach (var g in _groups) n._groups.Add(g);
+        foreach (var c in _children) n.AddChild(c.Duplicate(flags));
+        return n;
+    }
     public Tween CreateTween() { var t = new Tween { _bound = this }; SceneTree.Tweens.Add(t); return t; }
 
     internal void PropagateEnter(SceneTree tree)
     {
         _tree = tree;
-        Notification(NotificationEnterTree);
-        _EnterTree();
+        SceneTree.Safe(InternalEnter);
+        SceneTree.Safe(() => { Notification(NotificationEnterTree); _EnterTree(); });
         EmitSignal(SignalName.TreeEntered);
         tree.NodeEntered(this);
         foreach (var c in _children.ToArray()) if (c._parent == this) c.PropagateEnter(tree);
@@ -219,16 +213,15 @@ public partial class Node : GodotObject
         foreach (var c in _children.ToArray()) if (c._parent == this && c._tree != null) c.PropagateReady();
         if (_readied || _tree == null) return;
         _readied = true;
-        Notification(NotificationReady);
-        _Ready();
+        SceneTree.Safe(InternalReady);
+        SceneTree.Safe(() => { Notification(NotificationReady); _Ready(); });
         EmitSignal(SignalName.Ready);
     }
     internal void PropagateExit()
     {
         EmitSignal(SignalName.TreeExiting);
         foreach (var c in _children.ToArray().Reverse()) if (c._tree != null) c.PropagateExit();
-        _ExitTree();
-        Notification(NotificationExitTree);
+        SceneTree.Safe(() => { _ExitTree(); Notification(NotificationExitTree); });
         var tree = _tree;
         _tree = null;
         tree?.NodeLeft(this);
@@ -261,13 +254,9 @@ public partial class Resource : RefCounted
 {
     string _path = "";
     public string ResourcePath { get => _path; set { _path = value ?? ""; if (_path.Length > 0) ResourceLoader.Cache[_path] = this; } }
-    public string ResourceName { get; set; } = "";
-    public bool ResourceLocalToScene { get; set; }
-    public void TakeOverPath(string path) => ResourcePath = path;
     public Rid GetRid() => _rid.IsValid ? _rid : _rid = Rid.New();
     Rid _rid;
     public virtual Resource Duplicate(bool subresources = false) => (Resource)MemberwiseClone();
-    public void EmitChanged() => EmitSignal("changed");
     public event Action Changed { add => On("changed", value); remove => Off("changed", value); }
 }
 
@@ -278,7 +267,25 @@ public partial class PackedScene : Resource
     System.Type _root;
     string _name;
     public Error Pack(Node path) { _root = path.GetType(); _name = path.Name; return Error.Ok; }
-    public bool CanInstantiate() => _root != null;
+    /// <summary>A .tscn's root node only: its class is the script's file name (found among the loaded assemblies) or its engine type.</summary>
+    internal static PackedScene FromText(string tscn)
+    {
+        var scripts = new Dictionary<string, string>();
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(tscn, @"\[ext_resource[^\]]*type=""Script""[^\]]*\]"))
+        {
+            var path = System.Text.RegularExpressions.Regex.Match(m.Value, @"path=""([^""]*)""").Groups[1].Value;
+            var id = System.Text.RegularExpressions.Regex.Match(m.Value, @"\bid=""?([^""\s\]]*)").Groups[1].Value;
+            scripts[id] = System.IO.Path.GetFileNameWithoutExtension(path);
+        }
+        var node = System.Text.RegularExpressions.Regex.Match(tscn, @"\[node name=""([^""]*)""(?:\s+type=""([^""]*)"")?\]([^\[]*)");
+        if (!node.Success) return null;
+        var script = System.Text.RegularExpressions.Regex.Match(node.Groups[3].Value, @"script\s*=\s*ExtResource\(\s*""?([^"")]*)");
+        string cls = script.Success && scripts.TryGetValue(script.Groups[1].Value, out var c) ? c : node.Groups[2].Value;
+        var type = AppDomain.CurrentDomain.GetAssemblies().OrderBy(a => a == typeof(Node).Assembly)
+            .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
+            .FirstOrDefault(t => t.Name == cls && typeof(Node).IsAssignableFrom(t) && !t.IsAbstract);
+        return type == null ? null : new PackedScene { _root = type, _name = node.Groups[1].Value };
+    }
     public Node Instantiate(GenEditState editState = GenEditState.Disabled)
     {
         if (_root == null) return null;
@@ -315,7 +322,6 @@ public partial class SceneTree : MainLoop
     public Node CurrentScene { get; set; }
     public bool Paused { get; set; }
     public bool AutoAcceptQuit { get; set; } = true;
-    public bool QuitOnGoBack { get; set; } = true;
     /// <summary>The exit code once Quit was called; null while running.</summary>
     public int? QuitCode { get; private set; }
     internal double LastDelta;
@@ -325,7 +331,18 @@ public partial class SceneTree : MainLoop
     public event Action<Node> NodeAdded { add => On(SignalName.NodeAdded, value); remove => Off(SignalName.NodeAdded, value); }
     public event Action<Node> NodeRemoved { add => On(SignalName.NodeRemoved, value); remove => Off(SignalName.NodeRemoved, value); }
 
-    public SceneTree() { Current = this; Engine.MainLoop = this; }
+    public SceneTree()
+    {
+        Current = this; Engine.MainLoop = this;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(new GodotSynchronizationContext());
+    }
+
+    /// <summary>Runs an engine callback into game code; an exception is logged and the frame goes on, as in the engine.</summary>
+    internal static void Safe(Action a)
+    {
+        try { a(); }
+        catch (Exception e) { GD.PushError(e.ToString()); }
+    }
 
     public override void _Initialize() { Root.PropagateEnter(this); Root.PropagateReady(); }
     public void Quit(int exitCode = 0) => QuitCode ??= exitCode;
@@ -341,10 +358,7 @@ public partial class SceneTree : MainLoop
         var all = new List<Node>(); Root.Collect(all);
         return new(all.Where(n => n.IsInGroup(group)));
     }
-    public Node GetFirstNodeInGroup(StringName group) => GetNodesInGroup(group).FirstOrDefault();
-    public void CallGroup(StringName group, StringName method, params Variant[] args) { foreach (var n in GetNodesInGroup(group)) n.Call(method, args); }
     public int GetNodeCount() { var all = new List<Node>(); Root.Collect(all); return all.Count; }
-    public long GetFrame() => Engine.GetProcessFrames();
 
     public Error ChangeSceneToPacked(PackedScene packed)
     {
@@ -357,7 +371,6 @@ public partial class SceneTree : MainLoop
         });
         return Error.Ok;
     }
-    public Error ChangeSceneToFile(string path) => ResourceLoader.Load<PackedScene>(path) is { } p ? ChangeSceneToPacked(p) : Error.CantOpen;
     public Error ReloadCurrentScene()
     {
         if (CurrentScene == null) return Error.Unconfigured;
@@ -380,8 +393,8 @@ public partial class SceneTree : MainLoop
             Action[] calls; lock (_deferred) { calls = _deferred.ToArray(); _deferred.Clear(); }
             Node[] del; lock (_deleteQueue) { del = _deleteQueue.ToArray(); _deleteQueue.Clear(); }
             if (calls.Length == 0 && del.Length == 0) return;
-            foreach (var c in calls) c();
-            foreach (var n in del) n.Free();
+            foreach (var c in calls) Safe(c);
+            foreach (var n in del) Safe(n.Free);
         }
     }
 
@@ -389,12 +402,12 @@ public partial class SceneTree : MainLoop
 
     public override bool _PhysicsProcess(double delta)
     {
-        EmitSignal(SignalName.PhysicsFrame);
+        Safe(() => EmitSignal(SignalName.PhysicsFrame));
         foreach (var n in Snapshot())
         {
             if (n._tree != this || !n.CanProcess()) continue;
-            if (n is RigidBody3D rb) rb.Integrate(delta);
-            if (n.IsPhysicsProcessing()) { n.Notification(Node.NotificationPhysicsProcess); n._PhysicsProcess(delta); }
+            if (n is RigidBody3D rb) Safe(() => rb.Integrate(delta));
+            if (n.IsPhysicsProcessing()) Safe(() => { n.Notification(Node.NotificationPhysicsProcess); n._PhysicsProcess(delta); });
         }
         FlushDeferred();
         return QuitCode != null;
@@ -405,19 +418,20 @@ public partial class SceneTree : MainLoop
         LastDelta = delta;
         Engine.Frames++;
         Input.Flush(Root);
-        EmitSignal(SignalName.ProcessFrame);
+        Safe(() => EmitSignal(SignalName.ProcessFrame));
         foreach (var n in Snapshot())
         {
             if (n._tree != this || !n.CanProcess()) continue;
-            if (n.IsProcessing()) { n.Notification(Node.NotificationProcess); n._Process(delta); }
+            Safe(() => n.InternalProcess(delta));
+            if (n.IsProcessing()) Safe(() => { n.Notification(Node.NotificationProcess); n._Process(delta); });
         }
-        foreach (var t in Timers.ToArray()) t.Advance(delta, Paused);
-        foreach (var t in Tweens.ToArray()) t.Advance(delta, Paused);
-        foreach (var n in Snapshot()) if (n is CanvasItem ci && n._tree == this) ci.DrawIfQueued();
+        foreach (var t in Timers.ToArray()) Safe(() => t.Advance(delta, Paused));
+        foreach (var t in Tweens.ToArray()) Safe(() => t.Advance(delta, Paused));
+        foreach (var n in Snapshot()) if (n is CanvasItem ci && n._tree == this) Safe(ci.DrawIfQueued);
         FlushDeferred();
-        RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePreDraw);
+        Safe(() => RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePreDraw));
         Engine.Drawn++;
-        RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePostDraw);
+        Safe(() => RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePostDraw));
         FlushDeferred();
         return QuitCode != null;
     }
@@ -427,6 +441,14 @@ public partial class SceneTree : MainLoop
         if (Root._tree != null) Root.PropagateExit();
         FlushDeferred();
     }
+}
+
+/// <summary>Continuations posted from other threads (and async void faults) run on the main thread during the next frame.</summary>
+public sealed class GodotSynchronizationContext : System.Threading.SynchronizationContext
+{
+    public override void Post(System.Threading.SendOrPostCallback d, object state) => SceneTree.Deferred(() => d(state));
+    public override void Send(System.Threading.SendOrPostCallback d, object state) => d(state);
+    public override System.Threading.SynchronizationContext CreateCopy() => this;
 }
 
 public partial class SceneTreeTimer : RefCounted
@@ -454,18 +476,16 @@ public partial class Timer : Node
     public bool Autostart { get; set; }
     public bool Paused { get; set; }
     public double TimeLeft { get; private set; }
-    public TimerProcessCallback ProcessCallback { get; set; } = TimerProcessCallback.Idle;
     bool _running;
     public event Action Timeout { add => On(SignalName.Timeout, value); remove => Off(SignalName.Timeout, value); }
     public void Start(double timeSec = -1) { if (timeSec > 0) WaitTime = timeSec; TimeLeft = WaitTime; _running = true; }
     public void Stop() { _running = false; TimeLeft = 0; }
-    public bool IsStopped() => !_running;
-    public override void _Notification(int what)
+    internal override void InternalReady() { if (Autostart) Start(); }
+    internal override void InternalProcess(double delta)
     {
-        if (what == NotificationReady && Autostart) Start();
-        if (what == NotificationProcess && _running && !Paused)
+        if (_running && !Paused)
         {
-            TimeLeft -= GetProcessDeltaTime();
+            TimeLeft -= delta;
             if (TimeLeft > 0) return;
             if (OneShot) { _running = false; TimeLeft = 0; } else TimeLeft += WaitTime;
             EmitSignal(SignalName.Timeout);
@@ -491,23 +511,16 @@ public partial class Viewport : Node
     internal Vector2 _mouse;
     public event Action SizeChanged { add => On(SignalName.SizeChanged, value); remove => Off(SignalName.SizeChanged, value); }
     public Msaa Msaa3D { get; set; }
-    public Msaa Msaa2D { get; set; }
-    public ScreenSpaceAAEnum ScreenSpaceAA { get; set; }
-    public bool UseTaa { get; set; }
-    public bool UseDebanding { get; set; }
-    public bool UseOcclusionCulling { get; set; }
     public bool TransparentBg { get; set; }
     public bool Disable3D { get; set; }
     public bool OwnWorld3D { get; set; }
-    public bool Snap2DTransformsToPixel { get; set; }
-    public bool Snap2DVerticesToPixel { get; set; }
     public float Scaling3DScale { get; set; } = 1;
     public Scaling3DModeEnum Scaling3DMode { get; set; }
-    public float MeshLodThreshold { get; set; } = 1;
-    public DebugDrawEnum DebugDraw { get; set; }
-    public AnisotropicFiltering AnisotropicFilteringLevel { get; set; }
-    public DefaultCanvasItemTextureFilter CanvasItemDefaultTextureFilter { get; set; } = DefaultCanvasItemTextureFilter.Linear;
     public bool GuiDisableInput { get; set; }
+    public bool HandleInputLocally { get; set; } = true;
+    public bool AudioListenerEnable3D { get; set; }
+    public bool UseHdr2D { get; set; }
+    public AudioListener3D GetAudioListener3D() { var all = new List<Node>(); Collect(all); return all.OfType<AudioListener3D>().FirstOrDefault(); }
     public Camera3D GetCamera3D()
     {
         var all = new List<Node>(); Collect(all);
@@ -518,11 +531,9 @@ public partial class Viewport : Node
     public Vector2 GetMousePosition() => _mouse;
     public Rid GetViewportRid() => _rid;
     public void SetInputAsHandled() => _handled = true;
-    public bool IsInputHandled() => _handled;
     public void GuiReleaseFocus() { var f = _focus; _focus = null; f?.FocusLost(); }
     public Control GuiGetFocusOwner() => _focus != null && _focus.IsInsideTree() ? _focus : null;
     public Control GuiGetHoveredControl() => Control.At(this, _mouse);
-    public void WarpMouse(Vector2 position) => _mouse = position;
 
     /// <summary>Delivers an event as the engine does: _Input, then GUI, then _UnhandledInput (deepest, last child first).</summary>
     public void PushInput(InputEvent @event, bool inLocalCoords = false)
@@ -530,11 +541,11 @@ public partial class Viewport : Node
         if (@event is InputEventMouse m) _mouse = m.Position;
         _handled = false;
         var all = new List<Node>(); Collect(all); all.Reverse();
-        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.IsProcessingInput()) n._Input(@event); }
-        if (!_handled && !GuiDisableInput) Control.Gui(this, @event);
-        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.Overrides(nameof(_ShortcutInput))) n._ShortcutInput(@event); }
-        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.IsProcessingUnhandledInput()) n._UnhandledInput(@event); }
-        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && @event is InputEventKey && n.Overrides(nameof(_UnhandledKeyInput))) n._UnhandledKeyInput(@event); }
+        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.IsProcessingInput()) SceneTree.Safe(() => n._Input(@event)); }
+        if (!_handled && !GuiDisableInput) SceneTree.Safe(() => Control.Gui(this, @event));
+        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.Overrides(nameof(_ShortcutInput))) SceneTree.Safe(() => n._ShortcutInput(@event)); }
+        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.IsProcessingUnhandledInput()) SceneTree.Safe(() => n._UnhandledInput(@event)); }
+        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && @event is InputEventKey && n.Overrides(nameof(_UnhandledKeyInput))) SceneTree.Safe(() => n._UnhandledKeyInput(@event)); }
     }
 
     /// <summary>Sets the size (the host's window size) and tells listeners.</summary>
@@ -551,11 +562,6 @@ public partial class Window : Viewport
     public Vector2I MinSize { get; set; }
     public ModeEnum Mode { get; set; }
     public string Title { get; set; } = "";
-    public bool Borderless { get; set; }
-    public Vector2I ContentScaleSize { get; set; }
-    public ContentScaleModeEnum ContentScaleMode { get; set; }
-    public ContentScaleAspectEnum ContentScaleAspect { get; set; }
-    public float ContentScaleFactor { get; set; } = 1;
     public bool HasFocus() => true;
 }
 
@@ -565,7 +571,6 @@ public partial class SubViewport : Viewport
     public enum ClearMode : long { Always, Never, Once }
     public Vector2I Size { get => _size; set => Resize(value); }
     public UpdateMode RenderTargetUpdateMode { get; set; } = UpdateMode.WhenVisible;
-    public ClearMode RenderTargetClearMode { get; set; }
 }
 
 public partial class ViewportTexture : Texture2D
@@ -607,18 +612,9 @@ public partial class Tween : RefCounted
     public PropertyTweener TweenProperty(GodotObject @object, NodePath property, Variant finalVal, double duration)
         => (PropertyTweener)Append(new PropertyTweener(@object, property, finalVal, duration));
     public CallbackTweener TweenCallback(Callable callback) => (CallbackTweener)Append(new CallbackTweener(callback));
-    public IntervalTweener TweenInterval(double time) => (IntervalTweener)Append(new IntervalTweener(time));
-    public MethodTweener TweenMethod(Callable method, Variant from, Variant to, double duration) => (MethodTweener)Append(new MethodTweener(method, from, to, duration));
-    public Tween SetParallel(bool parallel = true) { _allParallel = parallel; return this; }
     public Tween Parallel() { _parallelNext = true; return this; }
     public Tween Chain() { _parallelNext = false; return this; }
-    public Tween SetLoops(int loops = 0) { _loops = loops; return this; }
-    public Tween SetTrans(TransitionType trans) { _trans = trans; return this; }
-    public Tween SetEase(EaseType ease) { _ease = ease; return this; }
     public Tween SetPauseMode(TweenPauseMode mode) { _pause = mode; return this; }
-    public Tween SetProcessMode(TweenProcessMode mode) => this;
-    public Tween SetSpeedScale(float speed) { _speed = speed; return this; }
-    public Tween BindNode(Node node) { _bound = node; return this; }
     public void Kill() { _killed = true; _running = false; SceneTree.Tweens.Remove(this); }
     public void Stop() { _running = false; _step = 0; }
     public void Pause() => _running = false;
@@ -722,11 +718,6 @@ public partial class PropertyTweener : Tweener
         _obj = o; var parts = ((string)property).Split(':'); _prop = parts[0]; _sub = parts.Length > 1 ? parts[1] : null; _to = to; Duration = duration;
     }
     public PropertyTweener From(Variant value) { _from = value; _hasFrom = true; return this; }
-    public PropertyTweener FromCurrent() { _from = Read(); _hasFrom = true; return this; }
-    public PropertyTweener AsRelative() { _relative = true; return this; }
-    public PropertyTweener SetDelay(double delay) { Delay = delay; return this; }
-    public PropertyTweener SetTrans(Tween.TransitionType trans) { Trans = trans; return this; }
-    public PropertyTweener SetEase(Tween.EaseType ease) { Ease = ease; return this; }
     Variant Read()
     {
         var v = _obj.Get(_prop);
@@ -764,7 +755,6 @@ public partial class CallbackTweener : Tweener
 {
     readonly Callable _c;
     internal CallbackTweener(Callable c) { _c = c; }
-    public CallbackTweener SetDelay(double delay) { Delay = delay; return this; }
     internal override void Apply(double w) { if (w >= 1) _c.Call(); }
 }
 
@@ -778,8 +768,5 @@ public partial class MethodTweener : Tweener
 {
     readonly Callable _c; readonly Variant _from, _to;
     internal MethodTweener(Callable c, Variant from, Variant to, double duration) { _c = c; _from = from; _to = to; Duration = duration; }
-    public MethodTweener SetDelay(double delay) { Delay = delay; return this; }
-    public MethodTweener SetTrans(Tween.TransitionType trans) { Trans = trans; return this; }
-    public MethodTweener SetEase(Tween.EaseType ease) { Ease = ease; return this; }
     internal override void Apply(double w) => _c.Call(Tween.Lerp(_from, _to, w));
 }

@@ -24,8 +24,9 @@ public static class StandIn
         ResPath = Path.GetFullPath(resPath);
         ProjectSettings.Load(Path.Combine(ResPath, "project.godot"));
         string name = ProjectSettings.GetSetting("application/config/name", "Godot Project").AsString();
-        UserPath = userPath ?? Path.Combine(OS.GetDataDir(), "godot", "app_userdata", name);
+        UserPath = Path.GetFullPath(userPath ?? Path.Combine(OS.GetDataDir(), "godot", "app_userdata", name));
         Directory.CreateDirectory(UserPath);
+        ProjectSettings.Load(Path.Combine(ResPath, "project.godot"));
         int dd = Array.IndexOf(args, "--");
         Args = dd < 0 ? args : args[..dd];
         UserArgs = dd < 0 ? Array.Empty<string>() : args[(dd + 1)..];
@@ -40,13 +41,10 @@ public static partial class Engine
     internal static ulong Frames, Drawn;
     internal static MainLoop MainLoop;
     public static int MaxFps { get; set; }
-    public static int PhysicsTicksPerSecond { get; set; } = 60;
-    public static double TimeScale { get; set; } = 1;
     public static ulong GetProcessFrames() => Frames;
     public static ulong GetFramesDrawn() => Drawn;
     public static double GetFramesPerSecond() => Frames == 0 ? 0 : Frames / Math.Max(1e-6, (Stopwatch.GetTimestamp() - Time.Start) / (double)Stopwatch.Frequency);
     public static MainLoop GetMainLoop() => MainLoop;
-    public static bool IsEditorHint() => false;
 }
 
 public static partial class Time
@@ -54,7 +52,6 @@ public static partial class Time
     internal static readonly long Start = Stopwatch.GetTimestamp();
     public static ulong GetTicksMsec() => (ulong)((Stopwatch.GetTimestamp() - Start) * 1000 / Stopwatch.Frequency);
     public static ulong GetTicksUsec() => (ulong)((Stopwatch.GetTimestamp() - Start) * 1_000_000.0 / Stopwatch.Frequency);
-    public static double GetUnixTimeFromSystem() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
 }
 
 public static partial class OS
@@ -62,18 +59,13 @@ public static partial class OS
     static readonly List<Logger> _loggers = new();
     public static string GetName() => OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : OperatingSystem.IsFreeBSD() ? "FreeBSD" : "Linux";
     public static string GetEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) ?? "";
-    public static bool HasEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) != null;
-    public static void SetEnvironment(string variable, string value) => System.Environment.SetEnvironmentVariable(variable, value);
     public static string GetExecutablePath() => System.Environment.ProcessPath ?? "";
     public static string[] GetCmdlineArgs() => StandIn.Args;
     public static string[] GetCmdlineUserArgs() => StandIn.UserArgs;
     public static string GetDataDir() => OperatingSystem.IsWindows()
         ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData)
         : GetEnvironment("XDG_DATA_HOME") is { Length: > 0 } x ? x : Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".local", "share");
-    public static string GetUserDataDir() => StandIn.UserPath;
     public static void DelayUsec(int usec) => System.Threading.Thread.Sleep(usec / 1000);
-    public static void DelayMsec(int msec) => System.Threading.Thread.Sleep(msec);
-    public static int GetProcessorCount() => System.Environment.ProcessorCount;
     public static Error ShellOpen(string uri) { GD.Print($"(stand-in: would open {uri})"); return Error.Ok; }
     public static int Execute(string path, string[] arguments, Godot.Collections.Array output = null, bool readStderr = false, bool openConsole = false)
     {
@@ -90,7 +82,6 @@ public static partial class OS
         catch (Exception) { return -1; }
     }
     public static void AddLogger(Logger logger) { lock (_loggers) _loggers.Add(logger); }
-    public static void RemoveLogger(Logger logger) { lock (_loggers) _loggers.Remove(logger); }
     internal static void Log(string message, bool error)
     {
         Logger[] ls; lock (_loggers) ls = _loggers.ToArray();
@@ -117,33 +108,47 @@ public static partial class ProjectSettings
     static readonly Dictionary<string, Variant> _s = new();
     internal static void Load(string file)
     {
-        _s.Clear();
+        if (!loadingOverride) _s.Clear();
         if (!File.Exists(file)) return;
         string section = "";
-        foreach (var raw in File.ReadAllLines(file))
+        var lines = File.ReadAllLines(file);
+        for (int li = 0; li < lines.Length; li++)
         {
-            var line = raw.Trim();
+            var line = lines[li].Trim();
+            // a value that opens a bracket runs on until its brackets close
+            while (Depth(line) > 0 && li + 1 < lines.Length) line += "\n" + lines[++li].Trim();
             if (line.Length == 0 || line.StartsWith(';')) continue;
             if (line.StartsWith('[')) { section = line.Trim('[', ']'); continue; }
             int eq = line.IndexOf('=');
             if (eq < 0) continue;
             string key = line[..eq].Trim(), val = line[(eq + 1)..].Trim();
             _s[section.Length == 0 ? key : section + "/" + key] = ConfigFile.ParseValue(val);
+            if (section == "shader_globals" && _s[section + "/" + key].Obj is Godot.Collections.Dictionary g && g.TryGetValue("value", out var gv))
+                RenderingServer.GlobalShaderParameterSet(key, gv);
         }
+        if (!loadingOverride && GetSetting("application/config/project_settings_override", "").AsString() is { Length: > 0 } o && StandIn.UserPath != null)
+        {
+            loadingOverride = true;
+            var keep = new Dictionary<string, Variant>(_s);
+            Load(GlobalizePath(o));
+            foreach (var kv in keep) _s.TryAdd(kv.Key, kv.Value);
+            loadingOverride = false;
+        }
+    }
+    static bool loadingOverride;
+    static int Depth(string s)
+    {
+        int d = 0; bool q = false;
+        foreach (char c in s) { if (c == '"') q = !q; else if (!q && c is '{' or '[' or '(') d++; else if (!q && c is '}' or ']' or ')') d--; }
+        return d;
     }
     public static Variant GetSetting(string name, Variant defaultValue = default) => _s.TryGetValue(name, out var v) ? v : defaultValue;
     public static void SetSetting(string name, Variant value) => _s[name] = value;
-    public static bool HasSetting(string name) => _s.ContainsKey(name);
     public static string GlobalizePath(string path)
     {
         if (path.StartsWith("res://")) return Path.Combine(StandIn.ResPath, path[6..]);
         if (path.StartsWith("user://")) return Path.Combine(StandIn.UserPath ?? "", path[7..]);
         return path;
-    }
-    public static string LocalizePath(string path)
-    {
-        var full = Path.GetFullPath(path);
-        return full.StartsWith(StandIn.ResPath) ? "res://" + Path.GetRelativePath(StandIn.ResPath, full).Replace('\\', '/') : path;
     }
 }
 
@@ -177,12 +182,9 @@ public static partial class DisplayServer
     public static Rect2I GetDisplaySafeArea() => new(0, 0, 1920, 1080);
     public static WindowMode WindowGetMode(int windowId = 0) => _mode;
     public static void WindowSetMode(WindowMode mode, int windowId = 0) => _mode = mode;
-    public static VSyncMode WindowGetVsyncMode(int windowId = 0) => _vsync;
     public static void WindowSetVsyncMode(VSyncMode mode, int windowId = 0) => _vsync = mode;
-    public static Vector2I WindowGetSize(int windowId = 0) => Root?.Size ?? new(1280, 720);
     public static void WindowSetSize(Vector2I size, int windowId = 0) { if (Root is { } r) r.Size = size; }
     public static Vector2I WindowGetPosition(int windowId = 0) => Root?.Position ?? default;
     public static void WindowSetPosition(Vector2I position, int windowId = 0) { if (Root is { } r) r.Position = position; }
     public static bool WindowIsFocused(int windowId = 0) => true;
-    public static void WindowSetTitle(string title, int windowId = 0) { if (Root is { } r) r.Title = title; }
 }

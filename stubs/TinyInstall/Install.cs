@@ -27,7 +27,8 @@ public static class InstallWriter
         void Z(string name, byte[] data) => zfs.Add((name, data));
         void Geo(string node, Vector3 lo, Vector3 hi, (byte, byte, byte) c) => Z(node + ".geo", Files.Box(node, lo, hi, c));
 
-        // Cars: .vcf (VCFC, SPEC, WEPN), .vdf (VDFC, VGEO tree, HLOC hardpoints), .vtf (VTFC).
+        // Cars: .vcf (VCFC, SPEC, WEPN), .vdf (VDFC: name, class +20, mass +48; WLOC wheels, VGEO tree, HLOC
+        // hardpoints), .vtf (VTFC).
         foreach (var (stem, code, name, colour) in Cars)
         {
             string body = code + "11BODY", cab = code + "11CABN";
@@ -38,7 +39,8 @@ public static class InstallWriter
                 Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)),
                 Chunk("WEPN", Rec(17, (0, 0u), (4, "gmg.gdf"))), Chunk("WEPN", Rec(17, (0, 1u), (4, "grkt.gdf")))));
             Z(stem + ".vdf", Bwd2(
-                Chunk("VDFC", Rec(77, (0, name))),
+                Chunk("VDFC", Rec(77, (0, name), (20, 1u), (48, 1500f))),
+                Chunk("WLOC", Wloc()),
                 Nodes("VGEO", Node(100, body, "WORLD", [0, 0, 0]), Node(100, cab, body, [0, 0, -0.4f])),
                 Chunk("HLOC", Rec(76, (0, "HPGUNR"), (16, 0u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { 0.45f, 1.3f, 1.6f }))),
                 Chunk("HLOC", Rec(76, (0, "HPGUNL"), (16, 1u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { -0.45f, 1.3f, 1.6f })))));
@@ -88,7 +90,10 @@ public static class InstallWriter
             Chunk("SUSP", Rec(32, (0, 100), (12, 40f), (16, "sus1")))));
 
         Z("tiny.act", Files.Palette());
-        foreach (string w in new[] { "vexplode.wav", "wmgr1.wav", "wmgr2.wav" }) Z(w, Files.Wav());
+        // Sounds the simulation names (engine 0's loop and horn, tyres, hits, radio), all silent.
+        foreach (string w in new[] { "vexplode", "wmgr1", "wmgr2", "eng0", "horn0", "h45ch", "hssr1", "hssr2", "wempty", "cjamm", "bnitro",
+            "tflat", "tturn1", "tturn2", "tturn3", "tturn4", "tskid1", "tskid2", "tskid3", "tskid4", "vcddirt", "vcdsand", "vcdgrav",
+            "fdmg1", "cnote", "cmike", "clockon", "cammo" }) Z(w + ".wav", Files.Wav());
         Shell.Archive(Z);
 
         File.WriteAllBytes(Path.Combine(root, "I76.ZFS"), Files.Zfs(zfs));
@@ -100,6 +105,11 @@ public static class InstallWriter
         File.WriteAllBytes(Path.Combine(miss, "a01.msn"), Mission("Tiny Training", Trip(), Script()));
         Shell.Write(root);
     }
+
+    /// <summary>The body's wheel mounts (WLOC): six 56-byte slots, a transform at +4 each; slots 0/1 front right/left,
+    /// 2/3 the middle pair (none here: zero), 4/5 rear right/left. +X is right, +Z forward.</summary>
+    static byte[] Wloc() => Rec(336, [.. new[] { (0, 0.95f, 1.45f), (1, -0.95f, 1.45f), (4, 0.95f, -1.45f), (5, -0.95f, -1.45f) }
+        .SelectMany(w => new (int, object)[] { (w.Item1 * 56 + 4, Identity), (w.Item1 * 56 + 40, new[] { w.Item2, 0.35f, w.Item3 }) })]);
 
     /// <summary>One .ter tile: 128x128 u16 samples, height in the low 12 bits (100 = 10 units), surface 0.</summary>
     static byte[] Terrain() => Enumerable.Repeat(BitConverter.GetBytes((ushort)(Ground * 10)), 128 * 128).SelectMany(x => x).ToArray();

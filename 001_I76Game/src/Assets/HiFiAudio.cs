@@ -239,6 +239,20 @@ namespace I76.Game.Assets
             return (stream, info, entry);
         }
 
+        /// <summary>A pack entry as a playable stream, with its header facts and size; null when
+        /// the entry can't be read or is no mono or stereo Ogg Vorbis stream.</summary>
+        static (AudioStreamOggVorbis Stream, OggVorbisInfo Info, long Bytes)? Open(AudioPack pack, string entry)
+        {
+            var data = pack.ReadEntry(entry);
+            if (data is null || OggVorbisInfo.Read(data) is not { } info)
+            {
+                GD.PushWarning($"HiFi Audio: {entry} is no Ogg Vorbis track the game can play");
+                return null;
+            }
+            var stream = AudioStreamOggVorbis.LoadFromBuffer(data);
+            return stream is null ? null : (stream, info, data.LongLength);
+        }
+
         // Every entry told about, so each is said once per run.
         static readonly HashSet<string> _told = new(System.StringComparer.OrdinalIgnoreCase);
 

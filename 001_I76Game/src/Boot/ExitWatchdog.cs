@@ -6,6 +6,7 @@ namespace I76.Game.Boot
     using System.Runtime.InteropServices;
     using System.Threading;
     using Godot;
+    using Environment = System.Environment;
 
     /// <summary>
     /// Keeps a quit from leaving the process running: after 1.5 seconds the

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Linq;
 using Godot;
 using I76.Game.Sim;
+using Environment = System.Environment;
 
 /// <summary>
 /// Measures where a frame goes (CPU as what work happens before the render is submitted, GPU as

@@ -1,6 +1,7 @@
 namespace I76.Game.Boot;
 
 using System;
+using Godot;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -10,6 +11,7 @@ using I76.Formats.Input;
 using I76.Formats.Installers;
 using I76.Formats.Shell;
 using I76.Formats.Vfs;
+using Environment = System.Environment;
 
 /// The title screen, when more than one game is present: two logos, black
 /// between them, Left / Right to choose, Enter starts.

@@ -1,6 +1,7 @@
 namespace I76.Game.Boot;
 
 using I76.Formats.Input;
+using Godot;
 using I76.Formats.Installers;
 using I76.Formats.Shell;
 using I76.Formats.Vfs;

@@ -32,7 +32,7 @@ public static class GcStress
                 n++;
             }
         }) { IsBackground = true, Name = "gc-stress", Priority = System.Threading.ThreadPriority.BelowNormal }.Start();
-        GD.Print("gc stress: collecting "
+        Godot.GD.Print("gc stress: collecting "
             + (pauseMs > 0 ? $"every {pauseMs} ms" : "continuously"));
     }
 }

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Godot;
 using I76.Formats.Installers;
 using I76.Formats.Vfs;
+using Environment = System.Environment;
 
 namespace I76.Game.Boot;
 

@@ -25,6 +25,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
+using Environment = System.Environment;
 
 namespace I76.Game.Boot;
 

@@ -7,6 +7,7 @@ using I76.Game.Sim;
 using I76.Game.Ui;
 using I76.Net;
 using I76.Sim.Vehicles;
+using Environment = System.Environment;
 
 namespace I76.Game.Boot;
 

@@ -11,6 +11,7 @@ using I76.Game.Ui;
 using I76.Game.World;
 using I76.Sim.Vehicles;
 using I76.Sim.Weapons;
+using Environment = System.Environment;
 
 namespace I76.Game.Boot;
 

@@ -124,7 +124,7 @@ public partial class Main : Node3D, IDevHost
 		if (!string.IsNullOrEmpty(root))
 		{
 			var app = ExtractionPlaces.AppFolder(OS.GetExecutablePath());
-			ExeRepair.Repair(root, [app, app == null ? null : Path.GetDirectoryName(app), LaunchOptions.LocalRoot()], GD.Print);
+			ExeRepair.Repair(root, [app, app == null ? null : Path.GetDirectoryName(app), LaunchOptions.LocalRoot()], s => GD.Print(s));
 		}
 		CompanionSounds.Locator = LaunchOptions.FindI76Install;
 		_lookSaved = ShellSettings.Load().Look1997;

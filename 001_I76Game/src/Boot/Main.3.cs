@@ -31,6 +31,7 @@ using System.Text;
 using System.Buffers;
 using static Godot.DisplayServer;
 using Vector3 = System.Numerics.Vector3;
+using Engine = Godot.Engine;
 
 namespace I76.Game.Boot;
 

@@ -17,6 +17,7 @@ using I76.Sim.Views;
 using Godot;
 using System;
 using System.Linq;
+using Environment = System.Environment;
 
 namespace I76.Game.Boot;
 

@@ -279,6 +279,8 @@ public partial class Main : Node3D, IDevHost
         var start = StartLoad();
         var builder = start.Builder;
         builder.OffMainThread = true;
+        // A failed build or attach goes where a failed load goes; true when that ended the load.
+        bool failed(Exception e) => LoadFailed(e, loading);
         var job = _buildJob = new BuildJob(builder);
         builder.Cancel = job.Cancel.Token;
         var settings = ShellSettings.Load();
@@ -294,7 +296,18 @@ public partial class Main : Node3D, IDevHost
         MissionBuilder.Trace("build: on its own thread, under the briefing");
         // The build runs with a 64 MiB stack at below-normal priority, so the movie and the main
         // thread keep up.
-        var thread = new Thread(builder.Build, 64 * 1024 * 1024)
+        var thread = new Thread(() =>
+        {
+            // The world, then what is prepared ahead of the scene; a failure is kept for the main
+            // thread, and Done frees the result when the job was given up meanwhile.
+            try
+            {
+                job.World = builder.Build(start.Msn);
+                job.Ahead = MakeAhead(builder, vegLevel);
+            }
+            catch (Exception e) { job.Error = e; }
+            finally { job.Done(); }
+        }, 64 * 1024 * 1024)
         {
             IsBackground = true,
             Priority = ThreadPriority.BelowNormal,

@@ -13,7 +13,6 @@ using I76.Game.Ui;
 using I76.Net;
 using I76.Sim.Ai;
 using I76.Sim;
-using SimDamage = I76.Sim.Combat.Damage;
 using I76.Sim.Missions;
 using I76.Sim.Save;
 using I76.Sim.Session;

@@ -24,6 +24,7 @@ using I76.Sim.Vehicles;
 using I76.Sim.Views;
 using I76.Sim.Weapons;
 using Vector3 = System.Numerics.Vector3;
+using FileAccess = System.IO.FileAccess;
 
 namespace I76.Game.Boot;
 

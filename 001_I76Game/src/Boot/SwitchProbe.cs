@@ -6,6 +6,7 @@ using Godot;
 using I76.Game.Shell;               // Shell, ShellLaunch, GameKind
 using I76.Formats.Installers;       // GogGame
 using I76.Formats.Vfs;              // AssetVfs, GameInstall
+using Environment = System.Environment;
 
 namespace I76.Game.Boot;
 

@@ -8,6 +8,7 @@ using I76.Net;
 using I76.Net.Hud;
 using I76.Server;
 using I76.Sim.Missions;
+using Environment = System.Environment;
 
 namespace I76.Game.Net;
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using I76.Net;
 using I76.Server;
 using I76.Sim.Missions;
+using Environment = System.Environment;
 namespace I76.Game.Net;
 
 /// <summary>One multiplayer session: either a listen server or a host we're playing on.

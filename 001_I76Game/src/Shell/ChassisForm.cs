@@ -70,6 +70,9 @@ public static class GarageInk
     public static readonly Godot.Color Shadow = new(0f, 0f, 0f, 0.92f);
 }
 
+/// <summary>The chassis forms' typefaces: the hand-lettered entries and the printed sans.</summary>
+public enum GFace { Sans, SansBold, Hand }
+
 /// <summary>One text role for the garage -- the 3D tooltips and the 2D richtext
 /// meters name these instead of carrying raw face/size constants around.</summary>
 public readonly record struct GText(GFace Face, float Size)

@@ -4,6 +4,9 @@ using System.Collections.Generic;
 
 namespace I76.Game.Shell;
 
+/// <summary>The paints the form's shapes are filled with.</summary>
+public enum Paint { Ink, Strip, Shadow, Orange }
+
 /// <summary>
 /// The menu tones: a flat colour per paint, plus a table of dithered tones
 /// that each cell of a filled rectangle picks from.

@@ -5,6 +5,7 @@ using System.Linq;
 using Godot;
 using I76.Formats.Shell;
 using I76.Game.Assets;
+using Environment = System.Environment;
 
 namespace I76.Game.Shell;
 

@@ -10,6 +10,7 @@ using I76.Formats.Mission;
 using I76.Formats.Vfs;
 using I76.Sim.Trip;
 using I76.Sim.Vehicles;
+using FileAccess = Godot.FileAccess;
 
 namespace I76.Game.Shell
 {

@@ -2,6 +2,7 @@ using System.Text;
 using Godot;
 using I76.Formats.Shell;
 using I76.Formats.Vfs;
+using FileAccess = Godot.FileAccess;
 
 namespace I76.Game.Shell;
 

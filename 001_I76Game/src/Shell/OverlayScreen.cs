@@ -33,7 +33,7 @@ public abstract class OverlayScreen : ShellScreen
 
     public override bool EscapeOpensOptions => false;
 
-    protected Item Add(int x, int y, Func<string> text, Action? click,
+    protected Item Add(int x, int y, Func<string> text, Action? click = null,
         ShellFont? font = null, int w = -1, int h = -1)
     {
         var i = new Item { X = x, Y = y, Text = text, Click = click, Font = font, W = w, H = h };
@@ -41,7 +41,7 @@ public abstract class OverlayScreen : ShellScreen
         return i;
     }
 
-    protected Item Add(int x, int y, string text, Action? click, ShellFont? font = null) =>
+    protected Item Add(int x, int y, string text, Action? click = null, ShellFont? font = null) =>
         Add(x, y, () => text, click, font);
 
     protected abstract int Record { get; }

@@ -9,6 +9,7 @@ using I76.Sim.Missions;
 using I76.Formats.Audio;
 using I76.Formats.Input;
 using I76.Sim.Trip;
+using FileAccess = Godot.FileAccess;
 
 namespace I76.Game.Shell;
 

@@ -4,6 +4,7 @@ using System.Text;
 using Godot;
 using I76.Formats.Input;
 using I76.Formats.Shell;
+using FileAccess = Godot.FileAccess;
 
 namespace I76.Game.Shell;
 

@@ -6,6 +6,7 @@ using I76.Formats.Input;
 using I76.Formats.Shell;
 using I76.Net;
 using I76.Sim.Missions;
+using Environment = System.Environment;
 
 namespace I76.Game.Shell;
 

@@ -11,6 +11,7 @@ using I76.Sim.Missions;
 using I76.Sim.Session;
 using I76.Sim.Views;
 using I76.Sim.Weapons;
+using Environment = System.Environment;
 
 namespace I76.Game.Shell;
 

@@ -4,6 +4,7 @@ using Godot;
 using I76.Formats.Vfs;
 using I76.Sim.Trip;
 using I76.Sim.Vehicles;
+using FileAccess = Godot.FileAccess;
 
 namespace I76.Game.Shell;
 

@@ -13,6 +13,7 @@ using I76.Sim.Weapons;
 using Double3 = I76.Sim.Math.Double3;
 using Matrix3 = I76.Sim.Math.Rows;
 using I76.Sim.Vehicles;
+using Environment = System.Environment;
 
 namespace I76.Game.Sim;
 

@@ -6,6 +6,7 @@ using Godot;
 using I76.Formats.Assembly;
 using I76.Formats.Geo;
 using I76.Game.Assets;
+using Environment = System.Environment;
 
 namespace I76.Game.Sim;
 

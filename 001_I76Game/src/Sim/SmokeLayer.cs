@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using I76.Game.World;
+using Environment = System.Environment;
 
 namespace I76.Game.Sim;
 

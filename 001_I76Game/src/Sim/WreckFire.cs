@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Godot;
+using Environment = System.Environment;
 
 namespace I76.Game.Sim;
 

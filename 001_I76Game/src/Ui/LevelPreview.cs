@@ -60,7 +60,7 @@ public static class LevelPreview
             Name = NodeName,
             Stream = clip,
             Bus = BusFor(row),
-            ProcessMode = ProcessModeEnum.Always,
+            ProcessMode = Node.ProcessModeEnum.Always,
         };
 
         host.AddChild(player);

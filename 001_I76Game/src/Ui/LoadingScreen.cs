@@ -5,6 +5,7 @@ using Godot;
 using I76.Formats.Shell;
 using I76.Formats.Vfs;
 using I76.Game.Shell;
+using Environment = System.Environment;
 
 namespace I76.Game.Ui;
 
@@ -197,9 +198,9 @@ public partial class LoadingScreen : CanvasLayer
         ProcessMode = ProcessModeEnum.Always;
         // Something black till the first frame lands.
         AddChild(new ColorRect { Color = Colors.Black, AnchorRight = 1, AnchorBottom = 1,
-            MouseFilter = MouseFilterEnum.Ignore });
+            MouseFilter = Control.MouseFilterEnum.Ignore });
         // Starts fully black so the first FadeIn ramps up from black.
-        _root = new Control { AnchorRight = 1, AnchorBottom = 1, MouseFilter = MouseFilterEnum.Ignore,
+        _root = new Control { AnchorRight = 1, AnchorBottom = 1, MouseFilter = Control.MouseFilterEnum.Ignore,
             Modulate = Colors.Black };
         AddChild(_root);
         _status = new Label
@@ -207,7 +208,7 @@ public partial class LoadingScreen : CanvasLayer
             AnchorLeft = 0, AnchorRight = 1, AnchorTop = 1, AnchorBottom = 1,
             OffsetTop = -40, OffsetBottom = -12,
             HorizontalAlignment = HorizontalAlignment.Center,
-            MouseFilter = MouseFilterEnum.Ignore,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
         };
         _status.AddThemeFontSizeOverride("font_size", 18);
         _status.AddThemeColorOverride("font_outline_color", Colors.Black);
@@ -267,7 +268,7 @@ public partial class LoadingScreen : CanvasLayer
             TextureFilter = Faithful ? CanvasItem.TextureFilterEnum.Nearest
                 : smooth ? CanvasItem.TextureFilterEnum.LinearWithMipmaps
                 : CanvasItem.TextureFilterEnum.Linear,
-            MouseFilter = MouseFilterEnum.Ignore,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
             Material = Faithful || smooth || !Install.IsNitro ? null : new ShaderMaterial
             {
                 Shader = GD.Load<Shader>("res://Shaders/sharp_card.gdshader"),

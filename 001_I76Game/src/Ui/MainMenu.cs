@@ -5,6 +5,7 @@ using System.Linq;
 using Godot;
 using I76.Formats.Mission;
 using I76.Formats.Vfs;
+using Environment = System.Environment;
 
 namespace I76.Game.Ui;
 
@@ -58,7 +59,7 @@ public partial class MainMenu : CanvasLayer
         title.AddThemeColorOverride("font_color", new Color(1f, 0.75f, 0.3f));
         box.AddChild(title);
 
-        _list = new ItemList { SizeFlagsVertical = SizeFlags.ExpandFill };
+        _list = new ItemList { SizeFlagsVertical = Control.SizeFlags.ExpandFill };
         _list.AddThemeFontSizeOverride("font_size", 18);
         box.AddChild(_list);
 

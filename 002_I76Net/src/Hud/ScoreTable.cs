@@ -98,7 +98,7 @@ public static class ScoreTable
         // re-added below and never takes one of the nine numbered slots.
         var page_rows = pool.Skip(page * per).Take(per).ToList();
         var numbered = c.Host ? page_rows.Select(p => (p.Slot, p.Name)).ToList()
-                              : new List<(byte, string)>();
+                              : new List<(byte Slot, string Name)>();
 
         var pinned = false;
         var mine = sorted.FirstOrDefault(p => p.Slot == c.MySlot);

@@ -29,6 +29,8 @@ public sealed class MeleeHost
         /// <summary>The round trip to the player, in milliseconds.</summary>
         public int Rtt { get; set; }
         public InputQueue Inputs { get; set; } = new();
+        /// <summary>The session's driver of the car, who takes the seat's inputs.</summary>
+        public Driver? Driver { get; internal set; }
         /// <summary>The input the car was given on the last tick.</summary>
         public CarInput LastInput { get; internal set; }
         public Vehicle Car => Actor.Car;
@@ -56,7 +58,7 @@ public sealed class MeleeHost
 
     readonly AssetVfs _vfs;
     readonly ServerOptions _o;
-    int _nextSerial = 1, _nextSpawn;
+    int _nextSerial = 0x800000;
 
     /// <summary>Builds <paramref name="arena"/> (or, with <paramref name="coopCars"/>, the co-op
     /// mission with one seat per car) from the install the options name.</summary>
@@ -92,8 +94,11 @@ public sealed class MeleeHost
         }
         Setup.Combat.TurretSlew1997 = o.Turrets1997;
         Session = new SimSession(Setup, SessionOptions.Network, o.Rate) { IgnitionStaysOn = o.IgnitionStaysOn };
-        Game?.Start();
         foreach (Vehicle v in Setup.World.Vehicles) SerialOf(v);
+        // The game's own Start would seat a local player; here the seats come as players join, and
+        // the roster's AI cars take the field now, with no slot of their own.
+        for (int i = 0; i < (Game?.Roster.Count ?? 0); i++)
+            Spawn("", Game!.Roster[i], (byte)(i % 2 + 1), null, 1);
         // Bots take the slots after the players' seats, from the top down.
         for (int i = 0; i < o.Bots && Game != null; i++)
         {
@@ -110,60 +115,55 @@ public sealed class MeleeHost
     public int SerialOf(Vehicle v)
     {
         if (Serials.TryGetValue(v, out int s)) return s;
-        Serials[v] = s = _nextSerial++;
-        v.NetId = 0x1000000 | s;
+        // A car that has a vehicle id already (from the session, or a restored game) keeps it;
+        // the server numbers its own from the top half, clear of the session's.
+        if (v.NetId >> 24 == (int)NetKind.Vehicle) s = v.NetId & 0xFFFFFF;
+        else v.NetId = (int)NetKind.Vehicle << 24 | (s = _nextSerial++);
+        Serials[v] = s;
         return s;
     }
 
     /// <summary>A player's car, built and put on the arena's next spawn point (a team's own, in
-    /// team play).</summary>
+    /// capture the flag).</summary>
     public MeleePlayer Spawn(string name, string car, byte team, byte[]? paint, int botSkill = 0, int botSlot = -1)
     {
         MeleeGame game = Game ?? throw new InvalidOperationException("a co-op mission has no melee seats");
-        Vehicle v = game.Build(car, botSkill == 0);
-        v.Paint = paint is { Length: > 0 } ? Formats.Imaging.CarPaint.FromBytes(paint) : _o.PaintOfCar?.Invoke(car);
-        var spots = _o.TeamPlay && team < game.TeamSpawns.Count && game.TeamSpawns[team].Count > 0 ? game.TeamSpawns[team] : game.Spawns;
-        if (spots.Count > 0)
-        {
-            var (rot, at) = spots[_nextSpawn++ % spots.Count];
-            v.Rot = rot;
-            v.Pos = Sim.Math.Double3.From(at);
-        }
-        Entity e = new(name, [], 1u, (botSkill == 0 ? 16u : 0u) | Entity.TeamFlags(_o.TeamPlay ? team : 0)) { Vehicle = v };
-        Setup.Script?.Host.Add(e);
-        Setup.World.Vehicles.Add(v);
-        if (botSkill == 0) Setup.World.Humans.Add(v);
-        MeleePlayer p = new() { Car = v, Entity = e, Name = name, CarFile = car, Paint = v.Paint, BotSkill = botSkill, BotSlot = botSlot };
-        game.Players.Add(p);
-        SerialOf(v);
+        MeleePlayer p = game.Add(car, name, botSkill, _o.TeamPlay || game.Rules.Kind == MeleeKind.Ctf ? team : 0);
+        p.Car.Paint = p.Paint = paint is { Length: > 0 } ? Formats.Imaging.CarPaint.FromBytes(paint) : _o.PaintOfCar?.Invoke(car);
+        if (botSkill == 0) Setup.World.Humans.Add(p.Car);
+        else p.BotSlot = botSlot;
+        SerialOf(p.Car);
         return p;
     }
 
     /// <summary>Takes a player's car out of the game.</summary>
     public void Remove(MeleePlayer p)
     {
+        if (Session.Drivers.FirstOrDefault(d => d.Car == p.Car) is { } d) Session.RemoveDriver(d);
         Game?.Players.Remove(p);
         Setup.World.Vehicles.Remove(p.Car);
         Setup.World.Humans.Remove(p.Car);
+        if (Setup.World.Player == p.Car) Setup.World.Player = null;
         p.Entity.Removed = true;
         Serials.Remove(p.Car);
     }
 
     /// <summary>A seat for a joining player: in a melee a fresh car; in co-op the mission's car of
     /// the next free seat.</summary>
-    public Seat TakeSeat(byte slot, string name, string car, byte team, byte[]? paint)
+    public Seat TakeSeat(byte slot, string name, string car, byte team, byte[]? paint, MeleePlayer? actor = null)
     {
-        MeleePlayer actor;
-        if (Game != null) actor = Spawn(name, car, team, paint);
+        if (actor != null) car = actor.CarFile;
+        else if (Game != null) actor = Spawn(name, car, team, paint);
         else
         {
             // Co-op: seat i drives the i-th human car the mission placed.
             int index = Seats.Count;
-            Vehicle v = Setup.World.Humans[Math.Min(index, Setup.World.Humans.Count - 1)];
+            Vehicle v = Setup.Humans[Math.Min(index, Setup.Humans.Count - 1)];
             car = index < CoopCars.Count ? CoopCars[index] : car;
             actor = new MeleePlayer { Car = v, Entity = Setup.Script?.Host.Of(v) ?? new Entity(name, [], 1u, 16u), Name = name, CarFile = car };
         }
-        Seat s = new() { Slot = slot, Name = name, Actor = actor, Team = team, CarFile = car, Paint = paint, Inputs = new InputQueue(_o.Rate) };
+        Seat s = new() { Slot = slot, Name = name, Actor = actor, Team = team, CarFile = car, Paint = paint, Inputs = new InputQueue(_o.Rate),
+            Driver = Session.Drivers.FirstOrDefault(d => d.Car == actor.Car) ?? Session.AddDriver(actor.Car) };
         Seats.Add(s);
         return s;
     }
@@ -171,13 +171,12 @@ public sealed class MeleeHost
     /// <summary>One step of the game: each player's car gets its next queued input.</summary>
     public void Tick()
     {
-        var humans = Setup.World.Humans;
-        CarInput[] inputs = new CarInput[humans.Count];
+        var drivers = Session.Drivers;
+        CarInput[] inputs = new CarInput[drivers.Count];
         foreach (Seat s in Seats)
         {
             CarInput input = s.LastInput = s.Inputs.Next();
-            int i = humans.IndexOf(s.Car);
-            if (i >= 0) inputs[i] = input;
+            for (int i = 0; i < drivers.Count; i++) if (drivers[i] == s.Driver) inputs[i] = input;
         }
         Session.Tick(inputs);
     }

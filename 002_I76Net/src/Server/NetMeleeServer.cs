@@ -3,6 +3,7 @@ using System.Net;
 using System.Numerics;
 using LiteNetLib;
 using LiteNetLib.Utils;
+using NetEvent = I76.Net.NetEvent;
 using I76.Formats.Vfs;
 using I76.Net;
 using I76.Net.Anet;
@@ -42,6 +43,8 @@ public sealed class NetMeleeServer : IDisposable
         public ulong SeatToken = (ulong)Random.Shared.NextInt64();
         public IReadOnlyList<IPAddress> Local = [];
         public ushort HostPort;
+        /// <summary>The car a migrated player gets back.</summary>
+        public MeleePlayer? Rejoined;
     }
 
     readonly ServerOptions _o;
@@ -109,7 +112,6 @@ public sealed class NetMeleeServer : IDisposable
             AutoRecycle = true, UnconnectedMessagesEnabled = true, ChannelsCount = 2, DisconnectTimeout = 15000, UpdateTime = 5,
         };
         _listener.ConnectionRequestEvent += Request;
-        _listener.PeerConnectedEvent += _ => { };
         _listener.PeerDisconnectedEvent += (p, info) => Gone(p, "left");
         _listener.NetworkReceiveEvent += (p, reader, channel, method) =>
         {
@@ -185,7 +187,8 @@ public sealed class NetMeleeServer : IDisposable
         Host.Tick();
         uint tick = (uint)Host.Session.Ticks;
         Scores();
-        if (!_over && Host.Game is { Over: true }) End(false);
+        if (!_over && Host.Game is { Over: true } g) End(g.Rules.TimeLimit > 0 && g.Clock >= g.Rules.TimeLimit);
+        else if (!_over && Host.Game == null && Host.Setup.Script?.Host.End != null) End(false);
         List<(int Serial, EntityRec Rec)> cars = [.. Host.Setup.World.Vehicles
             .Select(v => (Serial: Host.SerialOf(v), Rec: CarState.Capture(v).Rec(tick))).OrderBy(x => x.Serial)];
         EventBatch? batch = _events.Count > 0 ? new EventBatch(tick, [.. _events]) : null;
@@ -230,7 +233,7 @@ public sealed class NetMeleeServer : IDisposable
 
     Scoreboard Board(uint tick) => new(tick, Host.Session.Ticks * _o.Rate.TickSeconds,
         [.. Players().Select(p => new PlayerRow(p.Slot, p.Name, p.Team, p.Player.Score, p.Player.Kills, p.Player.Deaths,
-            (ushort)Math.Min(p.Ping, ushort.MaxValue), Host.SerialOf(p.Player.Car), !p.Player.Destroyed))];
+            (ushort)Math.Min(p.Ping, ushort.MaxValue), Host.SerialOf(p.Player.Car), !p.Player.Destroyed))]);
 
     /// <summary>A score event for every player whose numbers changed this tick.</summary>
     void Scores()
@@ -250,7 +253,8 @@ public sealed class NetMeleeServer : IDisposable
     {
         _over = true;
         OverAt = Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
-        var best = Players().OrderByDescending(p => p.Player.Score).FirstOrDefault();
+        MeleePlayer? winner = Host.Game?.Winner;
+        var best = Players().FirstOrDefault(p => p.Player == winner);
         _events.Add(new EndEvent(timeUp, best.Name == null ? (sbyte)-1 : (sbyte)best.Slot, best.Team, best.Player?.Score ?? 0));
         _roundAt = Now + _o.RoundPause;
         Log?.Invoke(best.Name == null ? "the round is over" : $"the round is over: {best.Name} won with {best.Player!.Score} points"
@@ -309,10 +313,15 @@ public sealed class NetMeleeServer : IDisposable
         // A name already playing gets a number.
         for (int k = 2; _clients.Values.Any(c => c.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) || Host.Bots.Any(b => b.Name.Equals(name, StringComparison.OrdinalIgnoreCase)); k++)
             name = j.Name.Trim() + " " + k;
+        // A player rejoining after a host migration takes back their slot and car.
+        MeleePlayer? was = null;
+        if (j.Rejoin is var (again, _) && Host.Game?.Players.FirstOrDefault(p => !p.IsBot && p.Name == j.Name.Trim()
+            && !Host.Seats.Any(s => s.Actor == p)) is { } back && !_clients.Values.Any(c => c.Slot == again))
+        { was = back; slot = again; name = back.Name; }
         NetPeer peer = r.Accept();
-        Client c = new() { Peer = peer, Request = j, Slot = slot, Name = name, Address = address, LobbyCar = j.Car };
+        Client c = new() { Peer = peer, Request = j, Slot = slot, Name = name, Address = address, LobbyCar = j.Car, Rejoined = was };
         _clients[peer] = c;
-        if (_o.InviteOnly)
+        if (_o.InviteOnly && was == null)
         {
             c.AskedAt = Now;
             _w.Clear(); _w.U8((byte)MsgType.Waiting); peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
@@ -344,7 +353,8 @@ public sealed class NetMeleeServer : IDisposable
     {
         string car = MeleeHost.ParseCarSpec(c.Request.Car) ?? _o.BotCars[0];
         byte team = _o.TeamPlay ? (byte)Math.Clamp((int)c.Request.Team, 1, Math.Max(2, _o.CtfTeams)) : (byte)0;
-        c.Seat = Host.TakeSeat(c.Slot, c.Name, car, team, c.Request.Paint);
+        c.Seat = Host.TakeSeat(c.Slot, c.Name, car, team, c.Request.Paint, c.Rejoined);
+        c.Rejoined = null;
         c.Snaps = new SnapshotEncoder(_o.Rate);
         c.Board.Clear();
         MeleeRules? rules = Host.Game?.Rules;
@@ -650,7 +660,7 @@ public sealed class NetMeleeServer : IDisposable
     {
         lock (_lock)
         {
-            string? found = _banned.FirstOrDefault(b => b.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase));
+            string? found = VoiceNames.Match(_banned, name.Trim());
             if (found == null) return $"{name} is not banned";
             _banned.Remove(found);
             foreach (string a in _bannedAddress.Where(x => x.Value == found).Select(x => x.Key).ToList()) _bannedAddress.Remove(a);
@@ -781,6 +791,17 @@ public sealed class NetMeleeServer : IDisposable
         heir.Peer.Send(_w.Span, HostMigration.Channel, DeliveryMethod.ReliableOrdered);
     }
 
+    /// <summary>Carries on a game handed over by its old host: its state restored, its players'
+    /// cars kept for them to rejoin.</summary>
+    internal void Resume(MigrationHandoff h)
+    {
+        lock (_lock)
+        {
+            Host.Session.Restore(h.State);
+            foreach (Vehicle v in Host.Setup.World.Vehicles) Host.SerialOf(v);
+        }
+    }
+
     public void Dispose()
     {
         _stop = true;
@@ -792,6 +813,7 @@ public sealed class NetMeleeServer : IDisposable
             foreach (Client c in _clients.Values) c.Peer.Disconnect(d);
             _net.PollEvents();
             _anet?.Dispose();
+            _anet = null;
             _net.Stop();
         }
     }

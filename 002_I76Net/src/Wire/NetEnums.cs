@@ -1,15 +1,17 @@
 namespace I76.Net
 {
-    /// <summary>Where a <see cref="MeleeClient"/> stands with its host.</summary>
+    /// <summary>Where a <see cref="MeleeClient"/> stands with its host. Several members are one
+    /// value under the names callers use.</summary>
     public enum ClientState : byte
     {
-        Disconnected,
+        /// <summary>The connection is over; the game's screens call that GameOver or Won.</summary>
+        Disconnected, GameOver = Disconnected, Won = Disconnected,
         Connecting,
         /// <summary>The host offered a map this client must answer (<see cref="MeleeClient.ReadyMap"/>, <see cref="MeleeClient.DownloadMap"/>).</summary>
-        MapOffered,
+        MapOffered, MapOffer = MapOffered, AwaitingMap = MapOffered,
         Downloading,
-        InLobby,
-        Joined,
+        InLobby, Lobby = InLobby,
+        Joined, InGame = Joined,
         Migrating,
         Rejected,
     }
@@ -22,7 +24,7 @@ namespace I76.Net
     public enum CameraFlags : byte { None = 0, Car = 1, Frozen = 2 }
 
     /// <summary>How a joiner can have the host's map.</summary>
-    public enum MapChoice : byte { Installed, Cached, Download, Unavailable, Refused }
+    public enum MapChoice : byte { Installed, Cached, Download, Unavailable, Refused = Unavailable }
 
     /// <summary>Where an anet client stands with its listing server.</summary>
     public enum AnetState : byte { Idle, Resolving, Connecting, Online, Offline }
@@ -30,13 +32,13 @@ namespace I76.Net
 
 namespace I76.Net.Hud
 {
-    public enum FeedKind : byte { Info, System, Chat, Cb, Join, Leave, Link, Kill, YouDied, YourKill }
+    public enum FeedKind : byte { Info, System, Chat, Cb, Join, Leave, Link = Leave, Kill, YouDied, YourKill }
 
-    public enum ScoreLineKind : byte { Team, Player }
+    public enum ScoreLineKind : byte { Team, Player, Driver = Player, Entry = Player }
 
     /// <summary>By slot, or ranked by the mode's metric.</summary>
-    public enum ScoreOrder : byte { Port, Ranked }
+    public enum ScoreOrder : byte { Port, Stats = Port, Ranked, Score = Ranked, Panel = Ranked }
 
     /// <summary>What a click on a board row does to that player.</summary>
-    public enum BootPick : byte { None, Ask, Boot }
+    public enum BootPick : byte { None, Ask, Boot, Kick = Boot }
 }

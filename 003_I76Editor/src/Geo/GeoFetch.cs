@@ -19,9 +19,13 @@ using System.Text;
 /// </summary>
 public sealed partial class GeoFetch
 {
+    /// <summary>Where the Terrarium tiles are served; I26_GEO_ELEVATION_URL names another host.</summary>
+    public static string ElevationBase =>
+        Environment.GetEnvironmentVariable("I26_GEO_ELEVATION_URL") is { Length: > 0 } env
+            ? env.TrimEnd('/') : "https://s3.amazonaws.com/elevation-tiles-prod";
+
     /// <summary>Terrarium tile address, formatted with zoom, x and y.</summary>
-    public const string TileUrl =
-        "https://s3.amazonaws.com/elevation-tiles-prod/terrarium/{0}/{1}/{2}.png";
+    public static string TileUrl => ElevationBase + "/terrarium/{0}/{1}/{2}.png";
 
     private readonly HttpClient _http;
 
@@ -58,8 +62,13 @@ public sealed partial class GeoFetch
     /// <summary>Each server across every round, so the command line can say which is being asked.</summary>
     public Action<string, int>? OverpassTrying { get; set; }
 
-    /// <summary>Public Overpass endpoints, in the order they are asked.</summary>
-    public static readonly string[] OverpassServers =
+    /// <summary>Public Overpass endpoints, in the order they are asked; I26_GEO_OVERPASS_URL names
+    /// the one server to ask instead (its base address, without /api/interpreter).</summary>
+    public static string[] OverpassServers =>
+        Environment.GetEnvironmentVariable("I26_GEO_OVERPASS_URL") is { Length: > 0 } env
+            ? [env.TrimEnd('/') + "/api/interpreter"] : PublicOverpassServers;
+
+    private static readonly string[] PublicOverpassServers =
     [
         "https://overpass.openstreetmap.fr/api/interpreter",
         "https://overpass-api.de/api/interpreter",

@@ -61,7 +61,7 @@ public static class GeoMapBuilder
         var heights = PackedHeights.Pack(SampleElevation(elev, grid));
         rep.Heights = heights;
 
-        var project = MapProject.CreateBlank(opt.Name, opt.DisplayName, opt.Nitro ? ".cbt" : ".lvl", grid.Cols, grid.Rows, rot: 0, row0: grid.Row0, col0: grid.Col0);
+        var project = MapProject.CreateBlank(opt.Name, opt.DisplayName, opt.Nitro ? ".cbt" : ".lvl", grid.Cols, grid.Rows, row: grid.Row0, col: grid.Col0);
         int sw = grid.Cols * SamplesPerTile;
         // The packed heights are local to the grid, so the tile origin (Col0, Row0) × 128 is added
         // to reach the terrain's absolute sample index.
@@ -166,7 +166,7 @@ public static class GeoMapBuilder
         // bridge span's surface takes its deck's height, which is only known
         // after laying.
         for (var r = laid.Count - 1; r >= 0; r--)
-            RoadSurface.Update(doc, new HeightRecorder(doc), null, laid[r].Edit);
+            RoadSurface.Update(doc, new HeightRecorder(doc), null, laid[r].Edit, store.Roads);
 
         return store;
     }

@@ -9,7 +9,7 @@ public sealed record GeoMapRequest(double LatA, double LonA, double LatB, double
     string DisplayName, GeoGame Game, bool AllRoads, int Hour, string OutDir);
 
 /// <summary>Which part of the job a progress report belongs to, for the dialog's bar.</summary>
-public enum GeoStage { Checking, Terrain, Roads, Building, Writing, Done }
+public enum GeoStage { Locate, Checking, Terrain, Roads, Building, Writing, Done }
 
 /// <summary>What a progress callback gets at each step.</summary>
 /// <param name="Fraction">0..1 across the whole job.</param>
@@ -85,7 +85,7 @@ public static class GeoMapJob {
         // The folder is created before saving, so a new output path does not fail the write.
         Directory.CreateDirectory(r.OutDir);
         GeoMapOutput.Save(proj, opt, r.OutDir,
-            r.Game is GeoGame.Original or GeoGame.Both, r.Game is GeoGame.Nitro or GeoGame.Both,
+            r.Game is GeoGame.I76 or GeoGame.Both, r.Game is GeoGame.Nitro or GeoGame.Both,
             out string? lvl, out string? cbt);
         var log = Path.Combine(r.OutDir, r.Stem + "_geo.txt");
         File.WriteAllText(log, GeoMapOutput.Readme(opt, report, lvl, cbt, r.AllRoads,

@@ -131,7 +131,7 @@ public static class GeoMapOutput {
            + "filled up to the deck (the engine puts a road on the ground, and no bridge pieces are laid), a tunnel is left on the surface.");
         // Road kinds are listed with the longest total length first.
         foreach (var kv in r.ByHighway.OrderByDescending(k => k.Value.Metres))
-            Nl(F($"    {kv.Key,-16} {kv.Value.Count,5} roads {kv.Value.Metres / 1000.0,7:0.0} km"));
+            Nl(F($"    {kv.Key,-16} {kv.Value.Ways,5} roads {kv.Value.Metres / 1000.0,7:0.0} km"));
         Nl(F($"  {r.Bridges} bridge roads (the deepest fill {r.MaxBridgeFill:0} m) and {r.Tunnels} tunnel roads. ")
            + "Junctions are plain overlaps of roads (no intersection pieces).");
         if (!allRoads) Nl("  Residential streets and other minor roads are not in this map (run with --roads all).");

@@ -13,8 +13,10 @@ public static class GeoServices
     /// <summary>Standard slippy tiles, 256 px, the whole planet at zoom 0.</summary>
     public const string DefaultTileUrl = "https://tile.openstreetmap.org/{z}/{x}/{y}.png";
 
-    /// <summary>Address search.</summary>
-    public const string NominatimUrl = "https://nominatim.openstreetmap.org/search";
+    /// <summary>Address search; I26_GEO_NOMINATIM_URL names another host (its base address).</summary>
+    public static string NominatimUrl =>
+        (Environment.GetEnvironmentVariable("I26_GEO_NOMINATIM_URL") is { Length: > 0 } env
+            ? env.TrimEnd('/') : "https://nominatim.openstreetmap.org") + "/search";
 
     /// <summary>Shown, clearly, on a placed track: the free services need saying.</summary>
     public

@@ -589,6 +589,17 @@ public sealed class Junctions {
     /// <summary>The open map the ground is levelled in; without one nothing is levelled.</summary>
     public IMapDocument? LevelDoc { get; set; }
 
+    /// <summary>Road <paramref name="index"/> replaced by <paramref name="after"/>, the ground graded to
+    /// it when <paramref name="conform"/>; run before <see cref="Settle"/>.</summary>
+    public IEditCommand Replace(int index, RoadEdit after, bool conform = true)
+        => RoadEditing.Replace(LevelDoc, roads, index, after, 0, after.Points.Count - 1, conform);
+
+    /// <summary>Road <paramref name="index"/> taken out, its surface given back.</summary>
+    public IEditCommand Remove(int index) => RoadEditing.Bulldoze(LevelDoc, roads, index);
+
+    /// <summary>Road <paramref name="index"/> laid with another kind.</summary>
+    public IEditCommand SetKind(int index, uint kind) => RoadEditing.Retype(LevelDoc, roads, index, kind);
+
     /// <summary>What may stand at a road end.</summary>
     public static IReadOnlyList<RoadEnd> EndChoices(uint kind) => kind % 3 != 0
         ? new[] { RoadEnd.Open, RoadEnd.Cap }

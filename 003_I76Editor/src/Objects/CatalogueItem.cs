@@ -37,6 +37,8 @@ public sealed class CatalogueItem
     /// </summary>
     public bool IsTunnel => TunnelZ1 > TunnelZ0;
     public MarkerKind Marker { get; set; }
+    /// <summary>Where the item stands in its catalogue's list, as the editor's scripts name it.</summary>
+    [JsonIgnore] public int CatalogueIndex { get; set; }
 
     public float MinX { get; set; }
     public float MinY { get; set; }
@@ -57,7 +59,7 @@ public sealed class CatalogueItem
             return new[]
             {
                 new Attach(new Vector3(TunnelX, 0, TunnelZ0), new Vector2(0, -1), TunnelWidth, true),
-                new Attach(new Vector3(TunnelX, 0, TunnelZ1), new Vector2(0, 1), TunnelWidth),
+                new Attach(new Vector3(TunnelX, 0, TunnelZ1), new Vector2(0, 1), TunnelWidth, false),
             };
         // Fallback: ends at the footprint's middle x on its two z faces, one facing -z and one +z;
         // a box from x -4 to 6 gives ends at x 1, 10 wide.
@@ -65,7 +67,7 @@ public sealed class CatalogueItem
         return new[]
         {
             new Attach(new Vector3(x, 0, MinZ), new Vector2(0, -1), MaxX - MinX, true),
-            new Attach(new Vector3(x, 0, MaxZ), new Vector2(0, 1), MaxX - MinX),
+            new Attach(new Vector3(x, 0, MaxZ), new Vector2(0, 1), MaxX - MinX, false),
         };
     }
     [JsonIgnore] public Vector3 Min => new(MinX, MinY, MinZ);

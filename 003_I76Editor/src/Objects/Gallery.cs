@@ -60,7 +60,7 @@ public static class Gallery
         // The player spawn sits near the map's corner.
         project.Mission.Objects.RemoveAll(o => o.IsPlayer);
         // The spawn is added after every player object is removed, so the map has exactly one.
-        project.Mission.Objects.Add(MapObject.Spawn(new Vector3(origin.X + 30, 10, origin.Y + 30), id: 0));
+        project.Mission.Objects.Add(MapObject.Spawn(new Vector3(origin.X + 30, 10, origin.Y + 30), team: 0));
 
         // Objects and spawn share height 10, the same value passed to CreateFlat.
         var laid = Layout(items, 10, origin);

@@ -468,7 +468,7 @@ namespace I76.Editor.Objects
                     if (cached != null && cached.Key == key && cached.Version == CacheVersion && cached.Items.Count > 0)
                     {
                         log?.Invoke($"object catalogue: {cached.Items.Count} items from the cache");
-                        return cached.Items;
+                        return Numbered(cached.Items);
                     }
                 }
             }
@@ -486,6 +486,12 @@ namespace I76.Editor.Objects
             {
             }
 
+            return Numbered(items);
+        }
+
+        private static List<CatalogueItem> Numbered(List<CatalogueItem> items)
+        {
+            for (int i = 0; i < items.Count; i++) items[i].CatalogueIndex = i;
             return items;
         }
 

@@ -4,7 +4,7 @@ using I76.Editor.Objects;
 namespace I76.Editor.Objects;
 
 /// <summary>What kind of change was made to an object.</summary>
-public enum ChangeKind { Added, Removed, Changed }
+public enum ChangeKind { Added, Removed, Changed, Moved = Changed }
 
 /// <summary>
 /// Concrete undoable commands on one ObjectLayer; each carries size 1 except Group, which sums its

@@ -1,6 +1,4 @@
 using System.Numerics;
-using I76.Editor.Dirt;
-using I76.Editor.Assets;
 using I76.Editor.Objects;
 using I76.Formats.Assembly;
 using I76.Formats.Mission.Edit;
@@ -385,7 +383,7 @@ public static class RoadStructures
 
         var built = new ObjectCommands.Group(
             plan.Pieces.Count == 1 ? "Bridge (" + plan.Pieces[0].Item.Name + ")" : $"Bridge ({plan.Pieces.Count} pieces)",
-            [command, new ObjectCommands.Place(layer, placed)]);
+            [command, new ObjectCommands.Place(layer, placed, "Place")]);
 
         var message = $"Bridge: {plan.Tiling!.Describe()}, {plan.Run:0} m" +
             (piers > 0 ? $", {piers} pier{(piers == 1 ? "" : "s")} of ground" : "") +
@@ -439,7 +437,7 @@ public static class RoadStructures
         var obj = MapObject.Create(piece.Item.Name, piece.Item.Type,
             new Vector3(piece.Origin.X, y, piece.Origin.Y), piece.Yaw);
         var placed = layer.Add(obj);
-        commands.Add(new ObjectCommands.Place(layer, [placed]));
+        commands.Add(new ObjectCommands.Place(layer, [placed], "Place"));
 
         var command = new ObjectCommands.Group("Tunnel (" + piece.Item.Name + ")", commands);
         return new Result(command, [placed], road, 0, 0,

@@ -1,7 +1,5 @@
 using System.Numerics;
 using I76.Editor.Objects;
-using I76.Formats.Mesh;
-using I76.Formats.Road;
 
 namespace I76.Editor.Roads;
 

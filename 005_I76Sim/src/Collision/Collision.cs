@@ -2,6 +2,8 @@ using System.Numerics;
 
 namespace I76.Sim.Collision;
 
+using Math = System.Math;
+
 /// A collision polygon: plane normal N, plane distance D and its vertices V.
 /// Node is the owning node, -1 when there is none.
 public sealed record Poly(Vector3 N, float D, Vector3[] V)

@@ -7,6 +7,8 @@ using I76.Sim.Vehicles;
 
 namespace I76.Sim.Collision;
 
+using Math = System.Math;
+
 /// <summary>A static world object or structure and its collision geometry.</summary>
 public sealed class StaticObject
 {
@@ -344,6 +346,24 @@ public sealed class StaticObject
         // restored.
         _intact = null; _uncollapsed = null;
         _gates = false; Collapsed = false; Revision = 0;
+    }
+
+    internal void Save(I76.Sim.Save.SaveWriter w)
+    {
+        // Load reads these back in this order.
+        w.Int(Hp); w.Int(MaxHp);
+        w.Bool(Destroyed); w.Bool(Thrown);
+        w.Bool(Collapsed);
+        w.Int(Revision);
+        w.Bool(_gates);
+        w.Bool(_intact is not null);
+        w.V3(Centre); w.F32(Radius); w.F32(BoundRadius);
+        w.VarU((ulong)Nodes.Count);
+        foreach (var n in Nodes)
+        {
+            w.Int(n.Hp); w.Int(n.MaxHp); w.Bool(n.Destroyed);
+            if (n.Gate is { } g) { w.F32(g.X); w.F32(g.Target); w.Bool(g.Moving); }
+        }
     }
 
     internal void Load(I76.Sim.Save.SaveReader r)

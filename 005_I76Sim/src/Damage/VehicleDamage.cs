@@ -8,6 +8,8 @@ using I76.Sim.Weapons;
 
 namespace I76.Sim.Damage;
 
+using Math = System.Math;
+
 /// <summary>
 /// A damageable component of a vehicle. Apply takes a damage packet and returns
 /// true when the part is destroyed by it.
@@ -342,7 +344,7 @@ public sealed class VehicleDamage
         for (int i = 0; i < weapons.Count && i < 7; i++)
             d.Slots[10 + i] = new WeaponPart(weapons[i]);
         for (int i = 0; i < b.Specials.Count && i < 3; i++)
-            if (b.Specials[i] != 0) d.Slots[17 + i] = new SpecialPart(b.Specials[i]);
+            if (b.Specials[i] != 0) d.Slots[17 + i] = new SpecialPart((byte)b.Specials[i]);
 
         // Each call registers a slot in every row whose bit is set in the mask; 9 puts slot 0 in
         // rows 0 and 3.
@@ -386,7 +388,7 @@ public sealed class VehicleDamage
             d.Chassis[i] = d.ChassisMax[i] = d.ChassisMirror[i] = b.Chassis[i];
         d.ArmourMirror[4] = d.ChassisMirror[4] = 100;
         for (int i = 0; i < b.Specials.Count && i < 3; i++)
-            if (b.Specials[i] != 0) d.Slots[17 + i] = new SpecialPart(b.Specials[i]);
+            if (b.Specials[i] != 0) d.Slots[17 + i] = new SpecialPart((byte)b.Specials[i]);
         return d;
     }
 

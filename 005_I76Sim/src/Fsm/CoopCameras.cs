@@ -2,6 +2,8 @@ using I76.Formats.Mission;
 
 namespace I76.Sim.Fsm;
 
+using FsmOp = I76.Formats.Fsm.FsmOp;
+
 /// <summary>
 /// Sorts the camera pushes of a mission script for coop play. Who a camera is
 /// trained on is <i>data</i> in these scripts: the argument to camobjobj /
@@ -25,7 +27,7 @@ public static class CoopCameras
         {
             // Only pushcam sites are classified; every other op is skipped before any routine is
             // decoded.
-            if (p.Code[pc].Op != CoopFsmMonitor.OpFunc) continue;
+            if (p.Code[pc].Opcode != FsmOp.Exec) continue;
             if (Name(p, pc) != "pushcam") continue;
             // Entries are assumed sorted ascending, so the last entry at or below pc owns this
             // push; a pc before every entry falls back to routine 0.
@@ -86,7 +88,7 @@ public static class CoopCameras
     {
         // Threads starting at this entry decide whose cell a pointer names; with none, ownership
         // stays unknown.
-        var threads = Enumerable.Range(0, p.Threads.Count).Where(t => p.Threads[t].Pc == entry).ToList();
+        var threads = Enumerable.Range(0, p.Threads.Count).Where(t => p.Threads[t].StartPc == entry).ToList();
         // Whose entry it is, whether that is the player's decision.
         bool Player(int n) => threads.Count > 0 && threads.All(t =>
         {
@@ -125,15 +127,15 @@ public static class CoopCameras
             var (o, a) = p.Code[n];
             switch (o)
             {
-                case CoopFsmMonitor.OpRet: continue;
-                case CoopFsmMonitor.OpJmp: case CoopFsmMonitor.OpFork: st.Push((int)a); continue;
+                case FsmOp.Return: continue;
+                case FsmOp.Jump: case FsmOp.Call: st.Push((int)a); continue;
                 // A conditional jump may go either way, so both the fall-through and the target
                 // are walked.
-                case CoopFsmMonitor.OpJrf: st.Push(n + 1); st.Push((int)a); continue;
+                case FsmOp.BranchIfFalse: st.Push(n + 1); st.Push((int)a); continue;
                 // A goto is noted but still falls through, so the rest of the thread is checked
                 // too.
-                case CoopFsmMonitor.OpGoto: call = true; break;
-                case CoopFsmMonitor.OpFunc:
+                case FsmOp.Yield: call = true; break;
+                case FsmOp.Exec:
                     string f = Name(p, n);
                     // The walk ends at popcam, so ops after the pop never affect the verdict.
                     if (f == "popcam") continue;
@@ -204,11 +206,11 @@ public static class CoopCameras
             var (o, a) = p.Code[n];
             switch (o)
             {
-                case CoopFsmMonitor.OpRet: continue;
-                case CoopFsmMonitor.OpJmp: case CoopFsmMonitor.OpFork: st.Push((int)a); continue;
-                case CoopFsmMonitor.OpJrf: st.Push(n + 1); st.Push((int)a); continue;
-                case CoopFsmMonitor.OpGoto: return false;
-                case CoopFsmMonitor.OpFunc:
+                case FsmOp.Return: continue;
+                case FsmOp.Jump: case FsmOp.Call: st.Push((int)a); continue;
+                case FsmOp.BranchIfFalse: st.Push(n + 1); st.Push((int)a); continue;
+                case FsmOp.Yield: return false;
+                case FsmOp.Exec:
                 {
                     string f = Name(p, n);
                     if (!Allowed.Contains(f) && !CamObjects.ContainsKey(f)
@@ -223,8 +225,8 @@ public static class CoopCameras
 
     private static string Name(FsmProgram p, int pc)
     {
-        if (p.Code[pc].Op != CoopFsmMonitor.OpFunc) return "";
-        int id = (int)p.Code[pc].Arg;
+        if (p.Code[pc].Opcode != FsmOp.Exec) return "";
+        int id = (int)p.Code[pc].Param;
         // An out-of-range prototype id gives the empty name, which matches no known op.
         if (id < 0 || id >= p.Prototypes.Count) return "";
         return p.Prototypes[id].ToLowerInvariant();

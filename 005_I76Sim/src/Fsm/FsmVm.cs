@@ -1,9 +1,12 @@
 using System.Numerics;
 using I76.Formats.Mission;
+using I76.Sim.Ai;
 using I76.Sim.Rng;
 using I76.Sim.Save;
 
 namespace I76.Sim.Fsm;
+
+using FsmOp = I76.Formats.Fsm.FsmOp;
 
 /// <summary>
 /// Runs a mission FSM against a host. One instance per mission load; the program
@@ -261,7 +264,7 @@ public sealed partial class FsmVm
         if (!cond && t.GatePc != t.Pc) return false;
         // The gate's vehicle argument is read the same way the instruction would have read it,
         // following a pointer if the slot holds one.
-        var r = site.ArgOp == (uint)FsmOp.ArgLocalRef
+        var r = site.ArgOp == FsmOp.ArgLocal
             ? t.Stack[t.Fp + site.Arg].Ptr ?? new Ref(false, t.Fp + site.Arg, t)
             : new Ref(false, t.Fp + site.Arg, t);
         int i = Get(r);
@@ -471,15 +474,13 @@ public sealed partial class FsmVm
 
             var (op, arg) = _p.Code[t.Pc];
             int a = (int)arg;
-            switch ((FsmOp)op)
+            switch ((int)op)
             {
-                case FsmOp.PushInt:
+                case FsmOp.PushImm:
                     t.Stack[t.Sp++] = new Slot { Value = a };
                     t.Pc++;
                     break;
-                case FsmOp.PushGlobal:
-                    // Despite its name this pushes a pointer to a stack slot of the current frame,
-                    // not a global cell.
+                case FsmOp.PushLocalAddr:
                     t.Stack[t.Sp++] = new Slot { Ptr = new Ref(false, t.Fp + a, t) };
                     t.Pc++;
                     break;
@@ -487,28 +488,28 @@ public sealed partial class FsmVm
                     t.Stack[t.Sp++] = t.Stack[t.Fp + a];
                     t.Pc++;
                     break;
-                case FsmOp.ArgLocal:
+                case FsmOp.ArgLocalAddr:
                     t.Args.Add(new Ref(false, t.Fp + a, t));
                     t.Pc++;
                     break;
-                case FsmOp.ArgLocalRef:
+                case FsmOp.ArgLocal:
                     var slot = t.Stack[t.Fp + a];
                     t.Args.Add(slot.Ptr ?? new Ref(false, t.Fp + a, t));
                     t.Pc++;
                     break;
-                // Pop adds to Sp and Unwind subtracts, each by the instruction's argument.
-                case FsmOp.Pop:
+                // Alloc adds to Sp and Free subtracts, each by the instruction's argument.
+                case FsmOp.Alloc:
                     t.Sp += a;
                     t.Pc++;
                     break;
-                case FsmOp.Unwind:
+                case FsmOp.Free:
                     t.Sp -= a;
                     t.Pc++;
                     break;
                 case FsmOp.Jump:
                     t.Pc = a;
                     break;
-                case FsmOp.JumpFalse:
+                case FsmOp.BranchIfFalse:
                     // JumpFalse falls through when the last test held and jumps when it did not.
                     t.Pc = t.Cond ? t.Pc + 1 : a;
                     break;
@@ -539,7 +540,7 @@ public sealed partial class FsmVm
                     if (t.Sp <= 0) return true;
                     break;
                 }
-                case FsmOp.Prototype:
+                case FsmOp.Exec:
                     Exec(t, a);
                     // Args are cleared before checking _restart, so Start begins the restarted
                     // thread with an empty argument list.

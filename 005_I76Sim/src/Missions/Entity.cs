@@ -240,7 +240,7 @@ public sealed class Entity
 
     // --- its scripted controls ---
 
-    public readonly Queue<(float, float, float, int)> Controls;
+    public readonly Queue<(float Braccel, float Steer, float Reverse, int Brake)> Controls;
     public bool ControlDone;
     public bool ScriptDriven;
 

@@ -30,3 +30,11 @@ public enum CoopReturn
 
 /// <summary>Who is credited with a melee player's death, and when it happened.</summary>
 public sealed record DeathCredit(MeleePlayer? Killer, float At);
+
+/// <summary>How well a melee's bots drive and shoot (<see cref="MeleePlayer.BotSkill"/>: 0 is the human).</summary>
+public enum BotSkill
+{
+    Easy = 1,
+    Normal = 2, Medium = Normal,
+    Vigilante = 3,
+}

@@ -1,4 +1,5 @@
 using I76.Formats.Mission;
+using I76.Sim.Ai;
 using I76.Sim.Damage;
 using I76.Sim.Fsm;
 using I76.Sim.Missions;

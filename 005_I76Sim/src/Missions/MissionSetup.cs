@@ -558,7 +558,7 @@ public sealed class MissionSetup
             // found by probing from 2 units above their placed height.
             pos.Y = car.ObjectClass is >= 8 and <= 9
                 ? terrain.Height(pos.X, pos.Z)
-                : ground.Query(pos.X, pos.Y + 2, pos.Z).Ground;
+                : ground.Query(pos.X, pos.Y + 2, pos.Z).Height;
             car.Pos = new(pos.X, pos.Y, pos.Z);
             VehicleStep.PrimeWheels(car, ground);
             world.Vehicles.Add(car);
@@ -576,7 +576,7 @@ public sealed class MissionSetup
             world.Coop = true;
             // The script's paths are read only when scripts are on, and are used to find room
             // beside the player.
-            paths = script && w.Mission.ReadFsmProgram() is { } fsm ? fsm.Paths.Select(x => x.Points).ToList() : null;
+            paths = script && w.Mission.ReadFsmProgram() is { } fsm ? fsm.Paths.Select(x => (IReadOnlyList<Vector3>)x.Points).ToList() : null;
             humans.Add((playerFile, first));
             // An empty seat line takes the player's car.
             for (int con = 1; con < coop.Cars.Count; con++)

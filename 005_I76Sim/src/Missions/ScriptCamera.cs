@@ -343,10 +343,10 @@ public sealed class ScriptCamera
         .Saved("_op", "_a", "_o", "_path", "_arrived", "_onPath", "_seg", "_t", "_invLen", "_target", "_dir",
                "_cam", "Depth", "Eye", "LookAt", "Basis", "PrevEye", "PrevLookAt", "_cut", "_stack", "_heldLook",
                "_heldBasis")
-        .Structural(because: "the terrain's height, linked by the script host", "_ground")
-        .Transient(because: "a network client's mirror says whether the view is the player's own scene, every frame",
+        .Structural(why: "the terrain's height, linked by the script host", "_ground")
+        .Transient(why: "a network client's mirror says whether the view is the player's own scene, every frame",
             "Personal")
-        .Transient(because: "the host's log", "Log");
+        .Transient(why: "the host's log", "Log");
 
     internal void Save(SaveWriter w)
     {

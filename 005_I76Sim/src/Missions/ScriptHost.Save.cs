@@ -73,6 +73,42 @@ public sealed partial class ScriptHost
         }
     }
 
+    internal void Save(SaveWriter w)
+    {
+        // Load reads these back in this order, field for field.
+        w.F32(Now);
+        w.Int(FsmTick);
+        w.F32(FrameDelta);
+        w.Int(_playerDrivenTick);
+        w.Int(SkipPolled);
+        w.Bool(End is not null);
+        if (End is { } end) { w.Bool(end.Success); w.F32(end.At); w.Int(end.FailMessage); }
+        Ptable.Save(w);
+        foreach (var e in Entities) e.Save(w, Roads?.Pieces);
+        w.Ints(Objectives.Flags);
+        Cb.Save(w);
+        View.Save(w);
+        w.VarU((ulong)_personal.Count);
+        foreach (var (seat, (camera, started)) in _personal.OrderBy(kv => kv.Key))
+        {
+            w.Int(seat);
+            w.F32(started);
+            camera.Save(w);
+        }
+        w.Bool(Coop is not null);
+        if (Coop is { } c)
+        {
+            w.Bool(c.LeadMoved);
+            w.Bool(c.WasCutscene);
+            foreach (var s in c.Seats)
+            {
+                w.NF32(s.RespawnAt);
+                w.Int(s.Deaths);
+                w.Bool(s.Present);
+            }
+        }
+    }
+
     internal void Load(SaveReader r)
     {
         // The read order must match the save order field for field.

@@ -1001,7 +1001,7 @@ public sealed partial class ScriptHost : IFsmHost
         }
     }
 
-    public void CbSay(string sound, object? speaker, int priority)
+    public void CbSay(string sound, object? speaker = null, int priority = 3)
         => Cb.Say(sound, speaker, priority);
 
     public bool CbEmpty => Cb.Empty;
@@ -1228,7 +1228,7 @@ public sealed partial class ScriptHost : IFsmHost
         foreach (var s in sc.World.Objects)
             // The target's own static and cars' statics do not block.
             if (s.Solid && s.Vehicle is null && !ReferenceEquals(s, E(b).Static) && s.Polys.Count > 0
-                && StaticWorld.RayMesh(s.Polys, from, d).Item2 is not null)
+                && StaticWorld.RayMesh(s.Polys, from, d, 1f).Item2 is not null)
                 return false;
         return true;
     }

@@ -89,7 +89,8 @@ public sealed record SnapshotHeader(int Version, SessionBuild Build, Session.Sim
         save.Bytes(host ?? []);
         var compressed = Pack(body);
         save.Int(compressed.Length);
-        var header = save.ToArray(), snapshot = new byte[header.Length + compressed.Length];
+        var header = save.ToArray();
+        var snapshot = new byte[header.Length + compressed.Length];
         // The body sits right after the header, so Read finds it as data.Length - bodyLength;
         // anything appended after the body would shift that offset.
         header.CopyTo(snapshot, 0); compressed.CopyTo(snapshot, header.Length);

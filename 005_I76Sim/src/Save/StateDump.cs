@@ -11,6 +11,8 @@ using I76.Sim.Weapons;
 
 namespace I76.Sim.Save;
 
+using Math = System.Math;
+
 /// <summary>
 /// The round-trip comparator (§7.3): a sorted, diffable rendering of everything
 /// the audit calls saveable. A home object prints as its session key, and a
@@ -98,7 +100,7 @@ public sealed class StateDump
             {
                 // A field the audit does not know has a null kind and is dumped deeply, like a
                 // Saved one.
-                var kind = Audit.KindOf(f)?.Kind;
+                var kind = Audit.KindOf(f)?.K;
                 // A Transient field is not state this round trip carries. A Structural
                 // one is not dumped as a whole but shown shallowly: by value, key or count.
                 if (kind == SaveKind.Transient) continue;

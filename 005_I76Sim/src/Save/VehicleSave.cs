@@ -51,6 +51,7 @@ public static class VehicleSave
             "Ground", "PrevTarget", "PrevRate", "AtLimit", "Marking", "Y1", "Y2")
          .Structural("the wheel's mount and its suspension filter, from the car's files (InitSuspension)",
             "Offset", "TravelMax", "TravelMin", "A1", "A2", "B0");
+        a.For<Wheel>().Structural("the wheel's damage part, linked when the car's health is made", "Part");
         // Other is written as an object reference, so the snapshot keeps which object was hit
         // rather than a copy of it.
         a.For<Contact>().Saved("Hit", "Other", "OtherMass", "OtherVel",

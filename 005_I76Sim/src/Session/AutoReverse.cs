@@ -1,5 +1,7 @@
 namespace I76.Sim.Session;
 
+using Math = System.Math;
+
 /// <summary>
 /// S trigger: reverse gear behind a tap from standstill, brake-latched like the auto-box so the end
 /// tick chooses. Sets the Reverse command; HoldTicks is the post-apply latch, wall-clock so the

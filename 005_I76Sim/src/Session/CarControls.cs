@@ -1,3 +1,5 @@
+using I76.Sim.Vehicles;
+
 namespace I76.Sim.Session;
 
 /// <summary>
@@ -88,4 +90,12 @@ public enum Cheat
 public struct DriverState
 {
     public float HoldUp, HoldDown, HoldLeft, HoldRight;
+}
+
+/// <summary>The car's state flags under the names the session's callers read them by.</summary>
+public static class CarFlags
+{
+    public const VehicleFlags Death = VehicleFlags.Dead;
+    public const VehicleFlags EngineRunning = VehicleFlags.EngineOn;
+    public const VehicleFlags EngineDestroyed = VehicleFlags.EngineDestruction;
 }

@@ -119,7 +119,7 @@ public static class DevTools
         uint start = g.Ammo;
         // Build specials are used before loadout specials; with neither, no magazine upgrades
         // apply.
-        var specials = v.Build?.Specials ?? v.Loadout?.Specials ?? System.Array.Empty<int>();
+        var specials = (IEnumerable<int>?)v.Build?.Specials ?? v.Loadout?.Specials ?? System.Array.Empty<int>();
         return Specials.HeatedSeatsAmmo((int)start, specials);
     }
 

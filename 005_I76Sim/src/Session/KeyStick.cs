@@ -1,5 +1,7 @@
 namespace I76.Sim.Session;
 
+using Math = System.Math;
+
 using System.Numerics;
 using I76.Sim.Vehicles;
 

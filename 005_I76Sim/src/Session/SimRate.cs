@@ -3,6 +3,8 @@ using I76.Sim.Vehicles;
 
 namespace I76.Sim.Session;
 
+using Math = System.Math;
+
 /// <summary>
 /// One simulation rate the engine offers. The physics clock runs at one of these and
 /// the client holds a frame rate that is a whole number of its ticks.

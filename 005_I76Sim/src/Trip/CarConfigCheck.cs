@@ -5,6 +5,8 @@ using I76.Sim.Vehicles;
 
 namespace I76.Sim.Trip;
 
+using Math = System.Math;
+
 /// <summary>The host's checks of a player's chosen car configuration.</summary>
 public static class CarConfigCheck
 {

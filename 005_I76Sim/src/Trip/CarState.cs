@@ -4,11 +4,13 @@ using I76.Sim.Weapons;
 
 namespace I76.Sim.Trip;
 
+using Math = System.Math;
+
 /// <summary>
 /// A car's wear carried between missions: the engine, brakes, suspension and
 /// wheels' health in quarters, and each weapon's hardpoint, health and ammunition.
 /// </summary>
-public sealed record CarState(int EngineHp, int BrakeHp, int SuspensionHp, int[] Wheels, List<(int, int, int)> Weapons)
+public sealed record CarState(int EngineHp, int BrakeHp, int SuspensionHp, int[] Wheels, List<(int Hardpoint, int Health, int Ammo)> Weapons)
 {
     /// <summary>
     /// Health is stored in quarters. An Hp of 250 is stored as 62 and restored as 248, never above

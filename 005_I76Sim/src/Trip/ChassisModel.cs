@@ -145,7 +145,7 @@ public sealed class ChassisModel
     {
         // A freshly fitted part always starts at full hit points and in the Van state, whatever
         // the slot held before.
-        Inv.Install(slot, new PartNode(part, part.MaxHp, PartState.Van), forced: true, sameName: sameName);
+        Inv.Install(slot, new PartNode(part, part.MaxHp, PartState.Van), catalogue: true, sameName: sameName);
         Changed = true;
     }
 
@@ -191,7 +191,7 @@ public sealed class ChassisModel
     public void FitAxle(Axle a, PartDef wheel)
     {
         foreach (int s in WheelSlots(a))
-            Inv.Install(s, new PartNode(wheel, wheel.MaxHp, PartState.Van) { Exact = true }, forced: true);
+            Inv.Install(s, new PartNode(wheel, wheel.MaxHp, PartState.Van) { Exact = true }, catalogue: true);
         Changed = true;
     }
 

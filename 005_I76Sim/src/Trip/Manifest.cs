@@ -1,5 +1,7 @@
 namespace I76.Sim.Trip;
 
+using Math = System.Math;
+
 using I76.Formats.Shell;
 using I76.Formats.Vfs;
 

@@ -20,6 +20,9 @@ public sealed class PartsDatabase
 {
     public List<PartDef> Parts { get; } = new();
 
+    /// <summary>Part types: the components, the wheels (.wdf), and the front and rear weapons (.gdf).</summary>
+    public const int TypeEngine = 2, TypeSusp = 3, TypeBrake = 4, TypeWheel = 5, TypeFront = 7, TypeRear = 8;
+
     /// <summary>Repair credit per part type.</summary>
     public static readonly int[] RepairCost = { 0, 1, 4, 3, 2, 1, 2, 2, 2, 1, 1, 2, 5, 5, 0 };
 

@@ -5,6 +5,8 @@ using I76.Sim.Vehicles;
 
 namespace I76.Sim.Trip;
 
+using Math = System.Math;
+
 /// <summary>Salvage gathered during a trip, held as groups of (type, items). Types come from
 /// TypeOf: 0 = `.wdf` weapons, 1 = `.gdf` gear, 2 = engines `eng##`, 3 = suspension `sus##`,
 /// 4 = brakes `bra##`, 5 = chassis specials `spc##`. Salvageable dead cars add every intact

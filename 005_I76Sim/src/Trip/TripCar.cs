@@ -4,6 +4,8 @@ using I76.Formats.Bwd2;
 
 namespace I76.Sim.Trip;
 
+using Math = System.Math;
+
 /// <summary><c>TripCar.cs</c> — the BWD2 car section (<c>VCFC</c>/<c>SPEC</c>/<c>WEPN</c>): decode, encode,
 /// part names, and the player's weapon mounts.</summary>
 public sealed class TripCar

@@ -2,6 +2,8 @@ using System.Text.Json;
 
 namespace I76.Sim.Trip;
 
+using Math = System.Math;
+
 /// <summary>
 /// A part picked up after a mission, looked up by stem. A health of -1 together with
 /// <paramref name="RandomCondition"/> rolls the part's condition when it is added.

@@ -11,7 +11,9 @@ namespace I76.Sim.Trip
         Car = 1,
         Van = 2,
         Repair = 3,
-        Field = 4
+        Field = 4,
+        /// <summary>Salvage carried off the field, not yet in the van.</summary>
+        Bag = 5
     }
 
     /// <summary>

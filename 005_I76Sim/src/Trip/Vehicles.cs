@@ -3,6 +3,8 @@ using I76.Formats.Bwd2;
 
 namespace I76.Sim.Trip;
 
+using Math = System.Math;
+
 /// <summary><c>Vehicles.cs</c> — a diagnosable car part with its health, state, severity and repair cost.</summary>
 public sealed class PartNode(PartDef part, int health, PartState state, int slot = -1)
 {

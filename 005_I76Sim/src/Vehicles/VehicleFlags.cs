@@ -4,8 +4,8 @@ using System.Numerics;
 namespace I76.Sim.Vehicles
 {
     /// <summary>
-    /// Values are single bits and combine with bitwise OR; bits 4, 7, 8, 14, 17, 19 and 20 are
-    /// unassigned here.
+    /// Values are single bits and combine with bitwise OR; bit 7 is the helicopter's Landed
+    /// (HeliStep) and bit 31 is unassigned here.
     /// </summary>
     [Flags]
     public enum VehicleFlags : uint
@@ -27,6 +27,34 @@ namespace I76.Sim.Vehicles
         Blending = 1u << 13,
         LoadBasedCornering = 1u << 16,
         Disabled = 1u << 15,
-        Honking = 1u << 21
+        Honking = 1u << 21,
+        /// <summary>A damage-state change waits for the end-of-frame latch pass.</summary>
+        Update = 1u << 4,
+        /// <summary>The death latch: set with Dead, cleared once the latch pass has run.</summary>
+        Death = 1u << 8,
+        Ignited = 1u << 14,
+        Enabled = 1u << 17,
+        EngineDestruction = 1u << 19,
+        EngineReviving = 1u << 20,
+        DestroyedChassis = 1u << 22,
+        LotsOfGrip = 1u << 23,
+        FarStepped = 1u << 24,
+        TerrainContact = 1u << 25,
+        TouchingGround = 1u << 26,
+        GlancingTouch = 1u << 27,
+        Nitro = 1u << 28,
+        /// <summary>The car stands on a bridge deck.</summary>
+        Bridged = 1u << 29,
+        /// <summary>The car takes no damage.</summary>
+        NotDestructible = 1u << 30,
+        // The same bits under the names other callers use.
+        FlagChopperDisabled = Disabled,
+        Destroyed = Dead,
+        InAir = Airborne,
+        Drifting = Sliding,
+        EngineRunning = EngineOn,
+        IgnitionStarted = Ignited,
+        BlendingWithTerrain = Blending,
+        Boost = Nitro,
     }
 }

@@ -22,6 +22,8 @@ public sealed class Wheel
     public bool AtLimit;
     public double Y1, Y2;                // the low-pass filter's second-order delay line
     public bool Marking;
+    /// <summary>The wheel's damage part, set when the car's health is made.</summary>
+    public Damage.WheelPart? Part;
     // Filter coefficients from the corner frequency and damping ratio.
     public double A1 = -1.2789602, A2 = 0.49, B0 = 0.2110398;
     /// <summary>The wheel's mount in chassis space at its current travel.</summary>

@@ -182,6 +182,31 @@ public sealed class Combat
         });
     }
 
+    /// <summary>A network client's own car ahead of the server: its triggered weapons fire into
+    /// <see cref="PredictedRounds"/>, shown until the server's rounds take their place.</summary>
+    internal void Predict(Vehicle v, float dt, bool fresh)
+    {
+        if (v.Armory is not { } a) return;
+        foreach (var w in a.Weapons)
+        {
+            w.WaitA = MathF.Max(0, w.WaitA - dt);
+            bool fire = w.Trigger && IsLive(v) && w.Hp > 0 && (w.Ammo > 0 || UnlimitedAmmo);
+            if (fire && w.WaitA <= 0)
+            {
+                int before = Rounds.Count;
+                Fire(v, w);
+                // The round goes to the predicted list; a replayed tick shows nothing new.
+                for (int i = Rounds.Count - 1; i >= before; i--)
+                {
+                    if (fresh) PredictedRounds.Add(Rounds[i]);
+                    Rounds.RemoveAt(i);
+                }
+            }
+            w.WasFiring = fire;
+            w.Trigger = false;
+        }
+    }
+
     private void FlyRounds(float dt)
     {
         for (int i = Rounds.Count - 1; i >= 0; i--)
@@ -272,11 +297,11 @@ public sealed class Combat
         return speed * (w.Def.Life > 0 ? w.Def.Life : 3f);
     }
 
-    /// <summary>Whether a can see b: no structure and no rise of the ground stands between their bodies.</summary>
-    public bool CanSee(Vehicle a, Vehicle b)
+    /// <summary>Whether a can see b (a car or a structure): no structure and no rise of the ground stands between them.</summary>
+    public bool CanSee(Vehicle a, object b)
     {
         var from = Collider(a).Centre;
-        var to = Collider(b).Centre;
+        var to = b is Vehicle v ? Collider(v).Centre : b is StaticObject o ? o.Centre : from;
         return Clear(from, to);
     }
 

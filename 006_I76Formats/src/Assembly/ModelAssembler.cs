@@ -127,7 +127,7 @@ public sealed class ModelAssembler(AssetVfs vfs)
             var fileName = Bin.CStr(vcf.Data, hull.PayloadOffset + 54 + 13 * wi, 13);
             // An empty name or the literal "null" marks an unused wheel slot.
             if (fileName.Length == 0 || fileName.Equals("null", StringComparison.OrdinalIgnoreCase) || arr.TryRead(fileName) is not { } vwb) continue;
-            var wnodes = new Bwd2File(vwb).SceneNodes().Where(t => t.Type == "WGEO").SelectMany(t => t.Nodes).ToList();
+            var wnodes = new Bwd2File(vwb).SceneNodes().Where(t => t.Tag == "WGEO").SelectMany(t => t.Nodes).ToList();
             // Slot wi fills corners 2·wi and 2·wi+1: slot 1 gives corners 2 (right) and 3 (left).
             foreach (var (corner, side) in new[] { (wi * 2, "RWL"), (wi * 2 + 1, "LWL") })
             {
@@ -222,7 +222,7 @@ public sealed class ModelAssembler(AssetVfs vfs)
     /// run over the SGEO (scenery) or VGEO (vehicle) chunk.</summary>
     private AssembledModel AssembleTree(string definition, string kind, Bwd2File def, string chunk, Func<string, bool>? variantOk = null, List<string>? tmts = null)
     {
-        var nodes = def.SceneNodes().Where(t => t.Type == chunk).SelectMany(t => t.Nodes).ToList();
+        var nodes = def.SceneNodes().Where(t => t.Tag == chunk).SelectMany(t => t.Nodes).ToList();
         // Duplicates are keyed by name and parent together, upper-cased, so a node repeated under
         // two different parents survives twice while an exact repeat is dropped.
         var seen = new HashSet<(string, string)>();

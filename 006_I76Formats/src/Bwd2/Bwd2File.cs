@@ -118,7 +118,7 @@ public sealed class Bwd2File(byte[] data)
             ReadTransform(Data, q + 8)) : null;
     }
 
-    public List<(string Class, List<SceneNode>)> SceneNodes()
+    public List<(string Tag, List<SceneNode> Nodes)> SceneNodes()
     {
         var groups = new List<(string, List<SceneNode>)>();
         foreach (var c in Chunks)
@@ -244,7 +244,7 @@ public sealed class Bwd2File(byte[] data)
     public string? FileType() => Chunks.Where(c => TypeChunks.ContainsKey(c.Tag))
         .Select(c => TypeChunks[c.Tag]).FirstOrDefault();
 
-    public (string, string, string)? VcfcFields()
+    public (string Name, string Body, string Vtf)? VcfcFields()
     {
         if (First("VCFC") is not { } c) return null;
         int p = c.PayloadOffset;

@@ -16,6 +16,6 @@ public sealed record EffectDef(string File, uint Frames, float Life, float Splas
         // ignored.
         return new EffectDef(file, Bin.U32(b.Data, p), Bin.F32(b.Data, p + 24),
             Bin.F32(b.Data, p + 28), Bin.F32(b.Data, p + 32),
-            b.SceneNodes().Where(t => t.Kind == "XGEO").SelectMany(t => t.Nodes).ToList());
+            b.SceneNodes().Where(t => t.Tag == "XGEO").SelectMany(t => t.Nodes).ToList());
     }
 }

@@ -145,9 +145,9 @@ public sealed record GizmoDef(
             Bin.U32(d, o + 90), Bin.U32(d, o + 94), Bin.F32(d, o + 98),
             Bin.CStr(d, o + 102, 13), Bin.CStr(d, o + 115, 13), Bin.U32(d, o + 128),
             gp,
-            groups.Where(t => t.Title == "GGEO").SelectMany(t => t.Nodes).ToList(),
+            groups.Where(t => t.Tag == "GGEO").SelectMany(t => t.Nodes).ToList(),
             ordn,
-            groups.Where(t => t.Title == "OGEO").SelectMany(t => t.Nodes).ToList())
+            groups.Where(t => t.Tag == "OGEO").SelectMany(t => t.Nodes).ToList())
         {
             // Read only when the GDFC payload is long enough to hold them.
             PlateOn = df.PayloadSize >= 148 ? Bin.CStr(d, o + 132, 16) : "",

@@ -91,7 +91,7 @@ public static class FsmRoutines
     /// </summary>
     public static bool IsRoutineStart(IReadOnlyList<FsmInstr> code, int pc)
     {
-        while (pc < code.Count && (code[pc].Op == FsmOp.PushImm || code[pc].Op == FsmOp.AllocLocals)) pc++;
+        while (pc < code.Count && (code[pc].Op == FsmOp.PushImm || code[pc].Op == FsmOp.Alloc)) pc++;
         // The jump must land on the very next instruction. For example, two pushed locals at 100
         // and 101 followed by a jump at 102 to 103 make a start at 100.
         if (pc < code.Count && code[pc].Op == FsmOp.Jump) return code[pc].Arg == pc + 1;
@@ -124,10 +124,10 @@ public static class FsmRoutines
         {
             int start = pc;
             var lo = new List<int?>();
-            while (At(pc).op is FsmOp.AllocLocals or FsmOp.PushImm)
+            while (At(pc).op is FsmOp.Alloc or FsmOp.PushImm)
             {
                 var (op, arg) = At(pc);
-                if (op == FsmOp.AllocLocals)
+                if (op == FsmOp.Alloc)
                 {
                     // The 1..1024 range turns away counts that would flood the local list from
                     // data that is not really a routine.
@@ -262,7 +262,7 @@ public static class FsmRoutines
             // Scratch slots are numbered from one past the locals, so with 3 locals the first
             // immediate parks in slot 4.
             int slot = _nloc + 1;
-            while (At(pc).op is FsmOp.PushImm or FsmOp.PushRef or FsmOp.PushValue or FsmOp.Store or FsmOp.PushRefValue)
+            while (At(pc).op is FsmOp.PushImm or FsmOp.PushLocalAddr or FsmOp.PushLocal or FsmOp.ArgLocalAddr or FsmOp.ArgLocal)
             {
                 var (op, arg) = At(pc);
                 switch (op)
@@ -274,16 +274,16 @@ public static class FsmRoutines
                         // emitter.
                         parked[slot++] = arg;
                         break;
-                    case FsmOp.Store:
+                    case FsmOp.ArgLocalAddr:
                         // A store into a parked slot is read back as the immediate itself; any
                         // other slot is a real local.
                         refs.Add(parked.TryGetValue(arg, out var value) ? FsmArg.Imm(value) : FsmArg.Local(arg));
                         break;
-                    case FsmOp.PushRefValue:
+                    case FsmOp.ArgLocal:
                         // A negative operand means a parameter, so -3 reads parameter 3.
                         refs.Add(arg < 0 ? FsmArg.Param(-arg) : FsmArg.LocalValue(arg));
                         break;
-                    case FsmOp.PushValue:
+                    case FsmOp.PushLocal:
                         pushed.Add(arg < 0 ? FsmArg.Param(-arg) : FsmArg.LocalValue(arg));
                         slot++;
                         break;
@@ -302,12 +302,12 @@ public static class FsmRoutines
                 pc++;
                 // The optional Start that follows is the emitter's immediate count and is
                 // consumed, not checked.
-                if (At(pc).op == FsmOp.Start) pc++;
+                if (At(pc).op == FsmOp.Free) pc++;
                 // An exec takes the references, while a call takes the pushes; each kind of
                 // statement ignores the other list.
                 return (new FsmStmt(target, refs, -1), pc);
             }
-            if (next == FsmOp.CallRoutine)
+            if (next == FsmOp.Call)
                 return (new FsmStmt(-1, pushed, target), pc + 1);
             // Pushes left without an exec or a call mean this is not a statement, so the parse
             // fails rather than losing them.
@@ -322,11 +322,11 @@ public static class FsmRoutines
             var (jop, end) = At(pc + 1);
             // An or is a branch over the jump right after it, followed by a jump to the end of the
             // right side, which must itself start another condition item.
-            bool ok = op == FsmOp.Branch && skip == pc + 2 && jop == FsmOp.Jump;
+            bool ok = op == FsmOp.BranchIfFalse && skip == pc + 2 && jop == FsmOp.Jump;
             if (ok)
             {
                 var item = At(end).op;
-                ok = item is FsmOp.Branch or FsmOp.SubOp;
+                ok = item is FsmOp.BranchIfFalse or FsmOp.Not;
             }
             return ok;
         }
@@ -341,8 +341,8 @@ public static class FsmRoutines
             while (true)
             {
                 var (op, arg) = At(pc);
-                if (op == FsmOp.SubOp) { items.Add((Item.Not, pc, 0, null)); pc++; continue; }
-                if (op == FsmOp.Branch)
+                if (op == FsmOp.Not) { items.Add((Item.Not, pc, 0, null)); pc++; continue; }
+                if (op == FsmOp.BranchIfFalse)
                 {
                     if (IsOrBranch(pc))
                     {
@@ -352,7 +352,7 @@ public static class FsmRoutines
                     }
                     // A branch landing on another condition item is an and; any other branch
                     // closes the condition.
-                    if (At(arg).op is FsmOp.Branch or FsmOp.SubOp)
+                    if (At(arg).op is FsmOp.BranchIfFalse or FsmOp.Not)
                     {
                         items.Add((Item.And, pc, arg, null));
                         pc++;
@@ -433,7 +433,7 @@ public static class FsmRoutines
             // The state index is filled in later by Routine; here it is -1 and the raw address
             // travels back through the returned int.
             if (op == FsmOp.Jump) exit = FsmExit.To(-1);
-            else if (op == FsmOp.Exit) exit = FsmExit.Return(arg);
+            else if (op == FsmOp.Return) exit = FsmExit.Return(arg);
             else throw new ParseError($"rule at {pc}: no jump or return (op {op})");
             pc++;
             if (pc != cond)
@@ -482,10 +482,10 @@ public static class FsmRoutines
                 if (!v.HasValue) { nullRun++; continue; }
                 // Runs of null slots are merged, so two adjacent allocLocals in the input would
                 // not survive the round trip and fall back to raw.
-                if (nullRun > 0) { k.o.Add(new FsmInstr(FsmOp.AllocLocals, nullRun)); nullRun = 0; }
+                if (nullRun > 0) { k.o.Add(new FsmInstr(FsmOp.Alloc, nullRun)); nullRun = 0; }
                 k.o.Add(new FsmInstr(FsmOp.PushImm, v.Value));
             }
-            if (nullRun > 0) k.o.Add(new FsmInstr(FsmOp.AllocLocals, nullRun));
+            if (nullRun > 0) k.o.Add(new FsmInstr(FsmOp.Alloc, nullRun));
             k.o.Add(new FsmInstr(FsmOp.Jump, Here(ref k) + 1));
 
             var first = new int[r.States.Count];
@@ -502,7 +502,7 @@ public static class FsmRoutines
                     // the rule is known.
                     k.o.Add(default);
                     foreach (var st in u.Body) StmtCode(st, ref k);
-                    if (u.Exit.IsReturn) k.o.Add(new FsmInstr(FsmOp.Exit, u.Exit.Value));
+                    if (u.Exit.IsReturn) k.o.Add(new FsmInstr(FsmOp.Return, u.Exit.Value));
                     else
                     {
                         // A rule names its next state by its index; the jump is filled
@@ -514,7 +514,7 @@ public static class FsmRoutines
                     }
                     // The branch skips past the whole rule, exit included, which matches the check
                     // in Rule.
-                    k.o[jz] = new FsmInstr(FsmOp.Branch, Here(ref k));
+                    k.o[jz] = new FsmInstr(FsmOp.BranchIfFalse, Here(ref k));
                 }
                 foreach (var st in s.During) StmtCode(st, ref k);
                 k.o.Add(new FsmInstr(FsmOp.Yield, first[si]));
@@ -544,13 +544,13 @@ public static class FsmRoutines
                 foreach (var a in s.Args)
                     k.o.Add(a.Kind switch
                     {
-                        FsmArgKind.Param => new FsmInstr(FsmOp.PushValue, -a.Value),
+                        FsmArgKind.Param => new FsmInstr(FsmOp.PushLocal, -a.Value),
                         FsmArgKind.Imm => new FsmInstr(FsmOp.PushImm, a.Value),
-                        FsmArgKind.LocalValue => new FsmInstr(FsmOp.PushValue, a.Value),
-                        _ => new FsmInstr(FsmOp.PushRef, a.Value),
+                        FsmArgKind.LocalValue => new FsmInstr(FsmOp.PushLocal, a.Value),
+                        _ => new FsmInstr(FsmOp.PushLocalAddr, a.Value),
                     });
                 // A call's target goes through the same mapping as branch operands.
-                k.o.Add(new FsmInstr(FsmOp.CallRoutine, k.target(s.CallTarget)));
+                k.o.Add(new FsmInstr(FsmOp.Call, k.target(s.CallTarget)));
                 return;
             }
             if (s.Proto < 0 || s.Proto >= k.protoCount) throw new ArgumentException($"prototype {s.Proto} is not in the table");
@@ -565,22 +565,22 @@ public static class FsmRoutines
                         k.o.Add(new FsmInstr(FsmOp.PushImm, a.Value));
                         // The slot numbering restarts for each statement, mirroring Stmt's
                         // per-statement parked slots.
-                        k.o.Add(new FsmInstr(FsmOp.Store, k.nloc + imms));
+                        k.o.Add(new FsmInstr(FsmOp.ArgLocalAddr, k.nloc + imms));
                         break;
                     case FsmArgKind.Param:
-                        k.o.Add(new FsmInstr(FsmOp.PushRefValue, -a.Value));
+                        k.o.Add(new FsmInstr(FsmOp.ArgLocal, -a.Value));
                         break;
                     case FsmArgKind.Local:
-                        k.o.Add(new FsmInstr(FsmOp.Store, a.Value));
+                        k.o.Add(new FsmInstr(FsmOp.ArgLocalAddr, a.Value));
                         break;
                     default:
-                        k.o.Add(new FsmInstr(FsmOp.PushRefValue, a.Value));
+                        k.o.Add(new FsmInstr(FsmOp.ArgLocal, a.Value));
                         break;
                 }
             k.o.Add(new FsmInstr(FsmOp.Exec, s.Proto));
             // Start carries the number of parked immediates; it is emitted only when there is at
             // least one.
-            if (imms > 0) k.o.Add(new FsmInstr(FsmOp.Start, imms));
+            if (imms > 0) k.o.Add(new FsmInstr(FsmOp.Free, imms));
         }
 
         internal static void CondCode(FsmExpr e, ref EmitContext k)
@@ -594,7 +594,7 @@ public static class FsmRoutines
                     CondCode(n.E, ref k);
                     // Not follows its operand, which is why the parser applies it to the term to
                     // its left.
-                    k.o.Add(new FsmInstr(FsmOp.SubOp, 0));
+                    k.o.Add(new FsmInstr(FsmOp.Not, 0));
                     return;
                 case FsmExpr.And a:
                     CondCode(a.L, ref k);
@@ -603,13 +603,13 @@ public static class FsmRoutines
                     CondCode(a.R, ref k);
                     // The And branch skips over its right side, so its target marks where the
                     // right side ends.
-                    k.o[j1] = new FsmInstr(FsmOp.Branch, Here(ref k));
+                    k.o[j1] = new FsmInstr(FsmOp.BranchIfFalse, Here(ref k));
                     return;
                 case FsmExpr.Or z:
                     CondCode(z.L, ref k);
                     // This branch hops over the jump that follows it; the jump then skips the
                     // right side.
-                    k.o.Add(new FsmInstr(FsmOp.Branch, Here(ref k) + 2));
+                    k.o.Add(new FsmInstr(FsmOp.BranchIfFalse, Here(ref k) + 2));
                     int j = k.o.Count;
                     k.o.Add(default);
                     CondCode(z.R, ref k);

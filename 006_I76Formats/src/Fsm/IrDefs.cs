@@ -19,7 +19,7 @@ public sealed class ScriptDef {
 }
 public sealed class GlobalDef {
     public required string Name { get; set; }
-    public ScriptValue? Value { get; set; }
+    public ScriptValue Value { get; set; }
     public string? Description { get; set; }
 }
 public sealed class ActorDef {

@@ -11,7 +11,7 @@ public static class MissionScriptFile
 {
     /// <summary>The FSM script payload of a mission file, or empty when the mission has none.</summary>
     public static byte[] Payload(byte[] file)
-        => BwdTree.Parse(file).Subs("ADEF", "FSM\0").Select(s => s.chunk.Payload).FirstOrDefault()
+        => BwdTree.Parse(file).Subs("ADEF", "FSM\0").Select(s => s.Sub.Payload).FirstOrDefault()
            ?? [];
 
     /// <summary>Decompile the mission file's script into verbs and threads.</summary>
@@ -34,10 +34,10 @@ public static class MissionScriptFile
         // The tree is parsed once and both edited and re-serialised, so every chunk the script
         // does not touch is written back from the same nodes.
         var tree = BwdTree.Parse(file);
-        var fsm = tree.Subs("ADEF", "FSM\0").Select(s => s.chunk).FirstOrDefault();
+        var fsm = tree.Subs("ADEF", "FSM\0").Select(s => s.Sub).FirstOrDefault();
         // Each object definition's first 8 bytes go to the compiler; payloads shorter than that
         // are skipped, so the list can be shorter than the object count.
-        var inits = tree.Subs("ODEF", "OBJ\0").Select(s => s.chunk.Payload)
+        var inits = tree.Subs("ODEF", "OBJ\0").Select(s => s.Sub.Payload)
                         .Where(p => p.Length >= 8).Select(p => p[..8]).ToList();
         var payload = MissionScriptCompiler.Compile(doc, fsm?.Payload ?? [], inits).ToBytes();
         if (fsm is not null)

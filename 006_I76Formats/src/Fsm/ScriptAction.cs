@@ -11,6 +11,9 @@ public readonly record struct ScriptValue(int Number, RefKind? Kind = null, stri
     /// </summary>
     public static ScriptValue Ref(RefKind k, string key) => new(0, k, key);
 
+    /// <summary>Whether it names an item rather than holding a plain number.</summary>
+    public bool IsRef => Kind is not null;
+
     /// <summary>
     /// Numbers print with the invariant culture so the readable text is the same on every machine
     /// locale.

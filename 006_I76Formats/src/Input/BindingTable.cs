@@ -138,7 +138,8 @@ public sealed class BindingTable
     /// </summary>
     public bool PadButtonBound(int padButton, string? except = null)
     {
-        var id = VirtualStick.DiscreteIdOfPadButton(padButton);
+        // Read as a standard pad with only this button held, so a D-pad button maps to its hat id.
+        var id = VirtualStick.DiscreteIdOfPadButton(padButton, new PadRaw(0, 0, 0, 0, 0, 0, 1UL << padButton));
         if (id < 0) return false;
         return Blocks.Any(b => !b.Command.Equals(except, StringComparison.OrdinalIgnoreCase) &&
             b.Terms.Any(t => JoystickBank.DeviceOf(t.Device) >= 0 &&

@@ -14,7 +14,7 @@ public interface IRumbleSink
 }
 
 /// <summary>One shot a car fired this frame: its hardpoint slot and the weapon's class, tier and rate.</summary>
-public readonly record struct WeaponShot(int Slot, int Class, int Tier, float Rate);
+public readonly record struct WeaponShot(int Slot, uint Class, uint Tier, float Rate);
 
 /// <summary>
 /// The analog controls a pad axis can drive (<see cref="Rows"/>), each read from the first pad

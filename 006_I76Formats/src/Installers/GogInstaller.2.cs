@@ -311,7 +311,7 @@ public sealed class GogInstaller
                     using FileStream fs = new(current, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16);
                     src.CopyTo(fs, 1 << 16);
                 },
-                complete: d =>
+                verified: d =>
                 {
                     List<GogEntry> outs = byData[d.Index];
                     // current is cleared here, since from now on the part files are either moved
@@ -349,7 +349,7 @@ public sealed class GogInstaller
                     }
                 },
                 progress, cancel,
-                chunkName: d => byData.TryGetValue(d.Index, out List<GogEntry>? o) ? o[0].RelativePath : $"#{d.Index}");
+                describe: d => byData.TryGetValue(d.Index, out List<GogEntry>? o) ? o[0].RelativePath : $"#{d.Index}");
             foreach ((string tmp, string final) in deferred)
             {
                 File.Move(tmp, final, true);

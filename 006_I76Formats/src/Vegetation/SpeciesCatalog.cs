@@ -151,7 +151,7 @@ public static class SpeciesCatalog
 
             var ti = Shapes.Tube(mesh, s.A, s.B, s.Ra, s.Rb, n, s.Side,
                 Vector4.Lerp(st.BarkBase, st.BarkTip, t01), Vector4.Lerp(st.BarkBase, st.BarkTip, t11),
-                Sway(s.A), Sway(s.B), AtlasCell.Bark, reuseRingTube: reuse);
+                Sway(s.A), Sway(s.B), AtlasCell.Bark, from: reuse);
             // The entry is keyed by the end point, so a later tube ending at the same point
             // replaces the earlier entry. A negative index, meaning no tube was emitted, leaves
             // the map untouched.
@@ -190,8 +190,8 @@ public static class SpeciesCatalog
             col = new Vector4(col.X * interior, col.Y * interior, col.Z * interior, 1f);
             var up = Turtle.Rotate(l.Up, l.Dir, rng.Range(0f, MathF.PI * 2f));
             Shapes.Cards(mesh, l.Pos, l.Dir, up, l.Size, st.Leaf, col, Sway(l.Pos) * 1.1f,
-                centre, st.LeafPlanes, centreFrac: 0.35f, roundness: st.Roundness,
-                caps: st.Caps && detail == 0 && MathF.Abs(l.Dir.Y) > 0.5f); // viewed end-on from above
+                centre, st.LeafPlanes, lift: 0.35f, roundness: st.Roundness,
+                cap: st.Caps && detail == 0 && MathF.Abs(l.Dir.Y) > 0.5f); // viewed end-on from above
         }
 
         // ---- pads ----
@@ -490,7 +490,7 @@ public static class SpeciesCatalog
         {
             Shapes.Tube(mesh, Vector3.Zero, new Vector3(0, trunk, 0),
                 kind == YuccaKind.Torrey ? 0.12f : 0.085f, kind == YuccaKind.Torrey ? 0.09f : 0.07f,
-                detail == 0 ? 6 : 4, Vector3.UnitX, wood, wood, swayBottom: 0f, swayTop: 0.3f,
+                detail == 0 ? 6 : 4, Vector3.UnitX, wood, wood, swayA: 0f, swayB: 0.3f,
                 AtlasCell.Bark);
 
             // Dead skirt sheathing the upper trunk.
@@ -509,9 +509,9 @@ public static class SpeciesCatalog
                 var deadCol = kind == YuccaKind.Torrey ? Srgb(168, 156, 128) : dry;
                 Shapes.Blade(mesh, new Vector3(0, y, 0) + rad * (kind == YuccaKind.Torrey ? 0.1f : 0.08f), up, rad * 0.08f,
                     kind == YuccaKind.Torrey ? rng.Range(0.4f, 0.6f) : rng.Range(0.3f, 0.45f), spread,
-                    segs: 1, Vary(deadCol, ref rng, 0.08f), Vary(deadCol, ref rng, 0.10f) * 0.85f,
-                    swayBottom: y / top * 0.3f, swayTop: y / top * 0.3f, AtlasCell.DeadLeaves,
-                    pivot: new Vector3(0, y + 0.1f, 0));
+                    segments: 1, Vary(deadCol, ref rng, 0.08f), Vary(deadCol, ref rng, 0.10f) * 0.85f,
+                    swayBase: y / top * 0.3f, swayTip: y / top * 0.3f, AtlasCell.DeadLeaves,
+                    crown: new Vector3(0, y + 0.1f, 0));
             }
         }
 
@@ -552,12 +552,12 @@ public static class SpeciesCatalog
 
                 Shapes.Blade(mesh, head + dir * 0.04f, dir,
                     new Vector3(0, kind == YuccaKind.Torrey ? -0.03f : -0.06f, 0), len,
-                    width, segs: detail == 0 ? 2 : 1, Vary(g, ref rng, 0.06f), Vary(d, ref rng, 0.06f),
-                    swayBottom: (head.Y + 0.2f) / (top + 0.2f) * 0.7f,
-                    swayTop: (head.Y + 0.2f) / (top + 0.2f), AtlasCell.Blade,
-                    spread: kind == YuccaKind.Torrey ? 0.25f : 0f, lean: 0f, pinch: 0.002f,
-                    trim: kind == YuccaKind.Torrey ? 0.35f : 0f,
-                    pivot: trunk > 0f ? head : head - new Vector3(0, 0.25f, 0), 0.7f);
+                    width, segments: detail == 0 ? 2 : 1, Vary(g, ref rng, 0.06f), Vary(d, ref rng, 0.06f),
+                    swayBase: (head.Y + 0.2f) / (top + 0.2f) * 0.7f,
+                    swayTip: (head.Y + 0.2f) / (top + 0.2f), AtlasCell.Blade,
+                    keel: kind == YuccaKind.Torrey ? 0.25f : 0f, twist: 0f, tipWidth: 0.002f,
+                    belly: kind == YuccaKind.Torrey ? 0.35f : 0f,
+                    crown: trunk > 0f ? head : head - new Vector3(0, 0.25f, 0), 0.7f);
             }
 
             if (r != 0) continue; // flower stalk rides the main rosette only
@@ -588,8 +588,8 @@ public static class SpeciesCatalog
                 var normal = Vector3.Normalize(new Vector3(MathF.Cos(az) * 0.6f, 1f, MathF.Sin(az) * 0.6f));
                 Shapes.Cards(mesh, p, normal, Vector3.UnitX, h * size * (1.2f - 0.4f * t),
                     AtlasCell.YuccaFlowers, Srgb(250, 246, 226),
-                    swayScale: 0.9f, centre: stem1 - new Vector3(0, h * 0.25f, 0),
-                    planes: 2, centreFrac: 0.35f, roundness: 0.5f);
+                    sway: 0.9f, crown: stem1 - new Vector3(0, h * 0.25f, 0),
+                    planes: 2, lift: 0.35f, roundness: 0.5f);
             }
         }
 
@@ -739,11 +739,11 @@ public static class SpeciesCatalog
             colBase.W = colTip.W = 1f;
             // Grass bends under wind, so sway = whole blade above the root
             Shapes.Blade(m, at + dir * (crown * rF), up, droop, bladeLen, f.Width * rng.Range(0.75f, 1.3f) * MathF.Sqrt(sc),
-                segs: tipped ? 2 : 3,
+                segments: tipped ? 2 : 3,
                 colBase: colBase, colTip: colTip,
-                swayBottom: 0f, swayTop: 1f,
-                skin: AtlasCell.Grass, spread: 0f, lean: rng.Range(-1.4f, 1.4f), pinch: 0f, trim: 0f,
-                pivot: null, 0.6f, 0.6f, rng.Float());
+                swayBase: 0f, swayTip: 1f,
+                cell: AtlasCell.Grass, keel: 0f, twist: rng.Range(-1.4f, 1.4f), tipWidth: 0f, belly: 0f,
+                crown: null, 0.6f, 0.6f, rng.Float());
         }
 
         // When only blades are wanted, the method returns here, before thatch and stems consume
@@ -762,9 +762,9 @@ public static class SpeciesCatalog
             var tc = (Vary(Vector4.Lerp(f.Dry, ashy, rng.Range(0.3f, 0.8f)), ref rng, 0.08f) * 0.78f) with { W = 1f };
             Shapes.Blade(m, at + d * (crown * rF2), tDir, -Vector3.UnitY * rng.Range(0.1f, 0.5f),
                 len * rng.Range(0.15f, 0.35f), f.Width * 1.8f * MathF.Sqrt(sc),
-                segs: 2, colBase: tc * 0.85f, colTip: tc, swayBottom: 0f, swayTop: 0.3f,
-                skin: AtlasCell.Grass, spread: 0f, lean: rng.Range(-1f, 1f), pinch: 0f, trim: 0f,
-                pivot: null, 0.6f, 0.6f, rng.Float());
+                segments: 2, colBase: tc * 0.85f, colTip: tc, swayBase: 0f, swayTip: 0.3f,
+                cell: AtlasCell.Grass, keel: 0f, twist: rng.Range(-1f, 1f), tipWidth: 0f, belly: 0f,
+                crown: null, 0.6f, 0.6f, rng.Float());
         }
 
         // Flower and seedhead stems standing over the clump.
@@ -792,8 +792,8 @@ public static class SpeciesCatalog
             var tip = Along(1f);
             var headDir = Vector3.Normalize(dir + droop * 2f);
             Shapes.Blade(m, base_, dir, droop, height, 0.0045f, 3, stemTint * 0.85f, stemTint,
-                swayBottom: 0f, swayTop: 1.1f, AtlasCell.Grass, spread: 0f, lean: 0f, pinch: 0.003f, trim: 0f,
-                pivot: null, 0.6f, 0.6f, 0f);
+                swayBase: 0f, swayTip: 1.1f, AtlasCell.Grass, keel: 0f, twist: 0f, tipWidth: 0.003f, belly: 0f,
+                crown: null, 0.6f, 0.6f, 0f);
             // A tiny offset keeps the cross product from being a zero vector when the head points
             // straight up, before it is normalised.
             var side = Vector3.Normalize(Vector3.Cross(headDir, Vector3.UnitY) + new Vector3(0.0001f));
@@ -805,8 +805,8 @@ public static class SpeciesCatalog
                     var dirOut = s == 0 ? side : -side;
                     Shapes.Blade(m, anchor, Vector3.Normalize(dirOut + headDir * 0.5f), new Vector3(0, -0.5f, 0),
                         0.045f, 0.011f, 2, Srgb(132, 104, 82), Srgb(168, 140, 104),
-                        swayBottom: 1.1f, swayTop: 1.2f, AtlasCell.Grass, spread: 0f, lean: 0.6f, pinch: 0f, trim: 0f,
-                        pivot: null, 0.6f, 0.6f, rng.Float());
+                        swayBase: 1.1f, swayTip: 1.2f, AtlasCell.Grass, keel: 0f, twist: 0.6f, tipWidth: 0f, belly: 0f,
+                        crown: null, 0.6f, 0.6f, rng.Float());
                 }
             }
             else if (kind == GrassKind.Sideoats)
@@ -825,7 +825,7 @@ public static class SpeciesCatalog
                 for (var s = 0; s < 2; s++)
                 {
                     Shapes.Cards(m, Along(0.8f - 0.16f * s), headDir, Vector3.UnitX, 0.12f * sc,
-                        AtlasCell.Panicle, Srgb(236, 232, 222), 1.1f, Along(0.5f), planes: 1, centreFrac: 0.35f, roundness: 0.3f);
+                        AtlasCell.Panicle, Srgb(236, 232, 222), 1.1f, Along(0.5f), planes: 1, lift: 0.35f, roundness: 0.3f);
                 }
             }
             else
@@ -851,7 +851,7 @@ public static class SpeciesCatalog
             var up = Turtle.Rotate(Vector3.UnitX, normal, p * MathF.PI / pairs);
             Shapes.Cards(mesh, centre - normal * radius, normal, up, 2f * radius,
                 AtlasCell.Tumbleweed, Vary(dry, ref rng, 0.06f), 0.6f, centre - new Vector3(0, radius, 0),
-                planes: 1, centreFrac: 0.5f, roundness: 0.8f);
+                planes: 1, lift: 0.5f, roundness: 0.8f);
         }
         return mesh;
     }
@@ -886,7 +886,7 @@ public static class SpeciesCatalog
             var size = 2f * rng.Range(0.92f, 1.05f);
             Shapes.Cards(mesh, centre - normal * (size * 0.5f), normal, up, size,
                 AtlasCell.Tumbleweed, Vary(dry, ref rng, 0.07f), 0.6f, centre,
-                planes: 1, centreFrac: 0.5f, roundness: 0.8f);
+                planes: 1, lift: 0.5f, roundness: 0.8f);
         }
         PlantShading.Bake(mesh, null);
         return mesh;
@@ -907,7 +907,7 @@ public static class SpeciesCatalog
             var normal = new Vector3(MathF.Cos(u), 0, MathF.Sin(u));
             Shapes.Cards(mesh, Vector3.Zero, Vector3.UnitY, normal, height * 1.6f,
                 AtlasCell.Forb, Vary(gold, ref rng, 0.06f), 0.8f,
-                new Vector3(0f, -height * 0.4f, 0f), planes: 1, centreFrac: 0.5f, roundness: 0.6f);
+                new Vector3(0f, -height * 0.4f, 0f), planes: 1, lift: 0.5f, roundness: 0.6f);
         }
         return mesh;
     }
@@ -1078,7 +1078,7 @@ public static class SpeciesCatalog
         {
             Shapes.Cards(mesh, near - dir * 0.05f, dir, Shapes.AnyPerpendicular(dir), 0.24f,
                 AtlasCell.RedFlowers, Srgb(250, 244, 240), 1.1f, near - dir * 0.6f,
-                planes: detail == 2 ? 1 : 2, centreFrac: 0.45f, roundness: 0.4f);
+                planes: detail == 2 ? 1 : 2, lift: 0.45f, roundness: 0.4f);
         }
         return mesh;
     }
@@ -1137,10 +1137,10 @@ public static class SpeciesCatalog
             var d = outer ? dry : olive;
             var p = new Vector3(0f, -0.1f - 0.12f * (1f - MathF.Abs(dir.Y)), 0f);
             Shapes.Blade(mesh, trunkTop + dir * 0.05f, dir, p, len,
-                width, segs: detail == 0 ? 2 : 1,
+                width, segments: detail == 0 ? 2 : 1,
                 Vary(g, ref rng, 0.06f), Vary(d, ref rng, 0.08f),
-                swayBottom: 0.3f, swayTop: 1f, AtlasCell.Blade, spread: 0,
-                lean: rng.Range(-0.6f, 0.6f), pinch: width * 0.3f, trim: 0f, pivot: trunkTop, 0.7f);
+                swayBase: 0.3f, swayTip: 1f, AtlasCell.Blade, keel: 0,
+                twist: rng.Range(-0.6f, 0.6f), tipWidth: width * 0.3f, belly: 0f, crown: trunkTop, 0.7f);
         }
 
         if (form.Float() < 0.3f)
@@ -1151,15 +1151,15 @@ public static class SpeciesCatalog
             var stem1 = stem0 + tilt * h;
             var wood = Srgb(150, 132, 92);
             Shapes.Tube(mesh, stem0, stem1, 0.025f, 0.01f, detail == 0 ? 5 : 3,
-                Vector3.UnitX, wood, wood, swayBottom: 0.4f, swayTop: 1f, AtlasCell.Bark);
+                Vector3.UnitX, wood, wood, swayA: 0.4f, swayB: 1f, AtlasCell.Bark);
             var clusters = detail switch { 1 => 3, 0 => 7, _ => 2 };
             for (var c = 0; c < clusters; c++)
             {
                 var t = 0.52f + 0.44f * c / clusters;
                 var p = Vector3.Lerp(stem0, stem1, t);
                 Shapes.Cards(mesh, p, stem1 - stem0, Vector3.UnitX, h * (0.5f / clusters + 0.08f),
-                    AtlasCell.Panicle, Srgb(236, 222, 180), swayScale: 1f,
-                    centre: p - (stem1 - stem0) * 0.1f, planes: 2, centreFrac: 0.5f, roundness: 0.3f);
+                    AtlasCell.Panicle, Srgb(236, 222, 180), sway: 1f,
+                    crown: p - (stem1 - stem0) * 0.1f, planes: 2, lift: 0.5f, roundness: 0.3f);
             }
         }
 
@@ -1191,8 +1191,8 @@ public static class SpeciesCatalog
                 len, width, detail switch { 1 => 3, 0 => 4, _ => 2 },
                 Vary(bad ? dry : green, ref rng, 0.07f),
                 Vary(bad ? dry : sheath, ref rng, 0.08f),
-                swayBottom: 0f, swayTop: 1f, AtlasCell.Grass, spread: 0,
-                lean: rng.Range(-1f, 1f), pinch: width * 0.2f);
+                swayBase: 0f, swayTip: 1f, AtlasCell.Grass, keel: 0,
+                twist: rng.Range(-1f, 1f), tipWidth: width * 0.2f);
         }
 
         if (form.Float() < 0.3f)
@@ -1202,12 +1202,12 @@ public static class SpeciesCatalog
             var tip = Vector3.Normalize(tipDir) * h;
             var stem = Srgb(170, 160, 112);
             Shapes.Tube(mesh, Vector3.Zero, tip, 0.01f, 0.005f, 3,
-                Vector3.UnitX, stem, stem, swayBottom: 0f, swayTop: 1f, AtlasCell.Bark);
+                Vector3.UnitX, stem, stem, swayA: 0f, swayB: 1f, AtlasCell.Bark);
             var segs = detail == 0 ? 3 : 1;
             for (var c = 0; c < segs; c++)
             {
                 Shapes.Cards(mesh, tip * (0.62f + 0.12f * c), tip, Vector3.UnitX, h * 0.4f,
-                    AtlasCell.Panicle, Srgb(244, 236, 206), 1.1f, tip * 0.4f, planes: 2, centreFrac: 0.45f, roundness: 0.3f);
+                    AtlasCell.Panicle, Srgb(244, 236, 206), 1.1f, tip * 0.4f, planes: 2, lift: 0.45f, roundness: 0.3f);
             }
         }
 
@@ -1241,8 +1241,8 @@ public static class SpeciesCatalog
             Shapes.Blade(mesh, rad * 0.05f + new Vector3(0f, 0.05f, 0f), dir, droop,
                 len, width, detail == 0 ? 3 : 2,
                 Vary(grey, ref rng, 0.05f), Vary(teal, ref rng, 0.05f),
-                swayBottom: 0.1f, swayTop: 0.3f, AtlasCell.AgaveBlade,
-                spread: 0.3f, lean: 0f, pinch: 0.012f, trim: 0.55f);
+                swayBase: 0.1f, swayTip: 0.3f, AtlasCell.AgaveBlade,
+                keel: 0.3f, twist: 0f, tipWidth: 0.012f, belly: 0.55f);
         }
 
         if (form.Float() < 0.1f)
@@ -1252,7 +1252,7 @@ public static class SpeciesCatalog
             var stem1 = Vector3.Normalize(tip) * h;
             var wood = Srgb(140, 120, 82);
             Shapes.Tube(mesh, new Vector3(0f, 0.2f, 0f), stem1, 0.05f, 0.02f,
-                detail == 0 ? 5 : 3, Vector3.UnitX, wood, wood, swayBottom: 0.1f, swayTop: 1f, AtlasCell.Bark);
+                detail == 0 ? 5 : 3, Vector3.UnitX, wood, wood, swayA: 0.1f, swayB: 1f, AtlasCell.Bark);
             var segs = detail == 2 ? 3 : 7;
             for (var c = 0; c < segs; c++)
             {
@@ -1261,7 +1261,7 @@ public static class SpeciesCatalog
                 var az = c * 2.39996f;
                 var outward = new Vector3(MathF.Cos(az), 0.35f, MathF.Sin(az));
                 var pp = p + Vector3.Normalize(outward) * (0.35f * (1.2f - t));
-                if (detail < 2) Shapes.Tube(mesh, p, pp, 0.012f, 0.008f, 3, Vector3.UnitY, wood, wood, swayBottom: 1f, swayTop: 1.1f, AtlasCell.Bark);
+                if (detail < 2) Shapes.Tube(mesh, p, pp, 0.012f, 0.008f, 3, Vector3.UnitY, wood, wood, swayA: 1f, swayB: 1.1f, AtlasCell.Bark);
                 Shapes.Cards(mesh, pp - new Vector3(0f, 0.08f, 0f), Vector3.UnitY, outward, 0.32f,
                     AtlasCell.YuccaFlowers, Srgb(240, 206, 90), 1.1f, p,
                     detail == 2 ? 1 : 2, 0.4f, 0.5f, false);
@@ -1304,8 +1304,8 @@ public static class SpeciesCatalog
                 Shapes.Blade(mesh, center + rad * 0.02f, dir, droop,
                     len, width, detail == 0 ? 2 : 1,
                     Vary(green, ref rr, 0.07f), Vary(olive, ref rr, 0.07f),
-                    swayBottom: 0.1f, swayTop: 0.4f, AtlasCell.AgaveBlade,
-                    spread: 0.4f, pinch: 0.002f, trim: 0.35f);
+                    swayBase: 0.1f, swayTip: 0.4f, AtlasCell.AgaveBlade,
+                    keel: 0.4f, tipWidth: 0.002f, belly: 0.35f);
             }
         }
 
@@ -1315,13 +1315,13 @@ public static class SpeciesCatalog
             var tip = Vector3.Normalize(new Vector3(form.Range(-0.08f, 0.08f), 1, form.Range(-0.08f, 0.08f))) * h;
             var stem = Srgb(140, 128, 84);
             Shapes.Tube(mesh, new Vector3(0f, 0.1f, 0f), tip, 0.018f, 0.006f, 3,
-                Vector3.UnitX, stem, stem, swayBottom: 0.1f, swayTop: 1f, AtlasCell.Bark);
+                Vector3.UnitX, stem, stem, swayA: 0.1f, swayB: 1f, AtlasCell.Bark);
             var clusters = detail switch { 1 => 2, 0 => 4, _ => 2 };
             for (var c = 0; c < clusters; c++)
             {
                 Shapes.Cards(mesh, tip * (0.55f + 0.42f * c / clusters), tip, Vector3.UnitX, h * 0.18f,
-                    AtlasCell.Panicle, Srgb(220, 196, 120), swayScale: 1f,
-                    centre: tip * 0.4f, planes: 2, centreFrac: 0.5f, roundness: 0.3f);
+                    AtlasCell.Panicle, Srgb(220, 196, 120), sway: 1f,
+                    crown: tip * 0.4f, planes: 2, lift: 0.5f, roundness: 0.3f);
             }
         }
 
@@ -1349,8 +1349,8 @@ public static class SpeciesCatalog
                 Shapes.Card(mesh, Vector3.Zero,
                     new Vector3(MathF.Cos(a), 0, MathF.Sin(a)), Vector3.UnitY,
                     height * 1.1f, height * 1.05f, AtlasCell.Candelilla,
-                    Vary(Srgb(236, 240, 236), ref rng, 0.05f), swayScale: 0.9f,
-                    centre: new Vector3(0f, -height * 0.5f, 0f), roundness: 0.5f);
+                    Vary(Srgb(236, 240, 236), ref rng, 0.05f), sway: 0.9f,
+                    crown: new Vector3(0f, -height * 0.5f, 0f), roundness: 0.5f);
             }
             return mesh;
         }
@@ -1375,10 +1375,10 @@ public static class SpeciesCatalog
             var B = A + dirB * (reach * 0.5f);
             var col = Vary(wood, ref rng, 0.06f);
             var lo = Shapes.Tube(mesh, pivot, A, 0.0055f, 0.005f, 3, rad,
-                col, col, swayBottom: 0f, swayTop: 0.5f,
+                col, col, swayA: 0f, swayB: 0.5f,
                 AtlasCell.Blade);
             Shapes.Tube(mesh, A, B, 0.005f, 0.0042f, 3, rad,
-                col, col * 1.05f, swayBottom: 0.5f, swayTop: 1f,
+                col, col * 1.05f, swayA: 0.5f, swayB: 1f,
                 AtlasCell.Blade, 1f, 1, 0f, true, 0f, 0ul, lo);
         }
         return mesh;
@@ -1405,8 +1405,8 @@ public static class SpeciesCatalog
                 Shapes.Card(mesh, Vector3.Zero,
                     new Vector3(MathF.Cos(a), 0, MathF.Sin(a)), Vector3.UnitY,
                     spread * 0.85f, bladeLen * 0.7f, AtlasCell.Buffalograss,
-                    Vary(Srgb(146, 146, 106), ref rng, 0.07f), swayScale: 0.6f,
-                    centre: new Vector3(0f, -0.4f, 0f), roundness: 0.5f);
+                    Vary(Srgb(146, 146, 106), ref rng, 0.07f), sway: 0.6f,
+                    crown: new Vector3(0f, -0.4f, 0f), roundness: 0.5f);
             }
             return mesh;
         }
@@ -1438,10 +1438,10 @@ public static class SpeciesCatalog
                 var cbase = Vary(tanBlade ? turfTan : topGreen, ref rng, 0.08f);
                 var ctip = tanBlade ? cbase * 1.05f : Vector4.Lerp(cbase, turfTan, 0.5f);
                 cbase.W = ctip.W = 1f;
-                Shapes.Blade(mesh, bpos + radial * 0.01f, dir, droop, len, rng.Range(0.008f, 0.011f), segs: 3,
-                    cbase * 0.85f, ctip, swayBottom: 0f, swayTop: 1f,
-                    AtlasCell.Grass, spread: 0f, lean: rng.Range(-1.2f, 1.2f), pinch: 0.002f, trim: 0f,
-                    pivot: null, 0.6f, 0.6f, rng.Float());
+                Shapes.Blade(mesh, bpos + radial * 0.01f, dir, droop, len, rng.Range(0.008f, 0.011f), segments: 3,
+                    cbase * 0.85f, ctip, swayBase: 0f, swayTip: 1f,
+                    AtlasCell.Grass, keel: 0f, twist: rng.Range(-1.2f, 1.2f), tipWidth: 0.002f, belly: 0f,
+                    crown: null, 0.6f, 0.6f, rng.Float());
             }
         }
 
@@ -1470,7 +1470,7 @@ public static class SpeciesCatalog
             var a = a0w + p * MathF.PI / planes + rng.Range(-0.2f, 0.2f);
             Shapes.Card(mesh, Vector3.Zero, new Vector3(MathF.Cos(a), 0, MathF.Sin(a)), Vector3.UnitY,
                 h * widthK, h, cell, Vary(Srgb(248, 248, 244), ref rng, 0.05f),
-                swayScale: 0.9f, centre: new Vector3(0f, -h * 0.4f, 0f), roundness: 0.55f);
+                sway: 0.9f, crown: new Vector3(0f, -h * 0.4f, 0f), roundness: 0.55f);
         }
         return mesh;
     }

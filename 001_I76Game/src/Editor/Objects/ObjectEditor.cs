@@ -65,7 +65,7 @@ public partial class ObjectEditor : Node
     private VBoxContainer _inspectBox;
     private VBoxContainer _checkBox;
     private ItemList _list;
-    private LineEdit _search;
+    private Godot.LineEdit _search;
     private Label _hoverLabel;
     private Label _checkTitle;
     private Control _boxRect;

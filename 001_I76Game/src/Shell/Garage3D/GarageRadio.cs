@@ -7,6 +7,7 @@ using I76.Formats.Audio;
 using I76.Formats.Vfs;
 using I76.Game.Assets;
 using Godot;
+using Environment = System.Environment;
 
 namespace I76.Game.Shell.Garage3D;
 

@@ -106,6 +106,34 @@ public static class FsmPaths
         return list;
     }
 
+    /// <summary>Whether the payload can take a path table: it parses up to the table, or it is empty
+    /// (a map with no script yet).</summary>
+    public static bool CanHold(byte[] payload) => payload.Length == 0 || Locate(payload) != null;
+
+    /// <summary>
+    /// The payload with its path table replaced by <paramref name="paths"/>; an empty payload gets
+    /// three empty streams ahead of the table. Everything after the table is kept.
+    /// </summary>
+    public static byte[] Write(byte[] payload, IReadOnlyList<PathEntry> paths)
+    {
+        var (at, end) = payload.Length == 0 ? (12, 12) : Locate(payload) ?? throw new InvalidDataException("the script does not parse up to its path table");
+        using var o = new MemoryStream();
+        o.Write(payload.Length == 0 ? new byte[12] : payload.AsSpan(0, at));
+        Span<byte> n = stackalloc byte[4];
+        BinaryPrimitives.WriteUInt32LittleEndian(n, (uint)paths.Count);
+        o.Write(n);
+        foreach (var p in paths)
+        {
+            o.Write(Label(p));
+            BinaryPrimitives.WriteUInt32LittleEndian(n, (uint)p.Points.Count);
+            o.Write(n);
+            foreach (var v in p.Points)
+                foreach (var f in new[] { v.X, v.Y, v.Z }) { BinaryPrimitives.WriteSingleLittleEndian(n, f); o.Write(n); }
+        }
+        if (payload.Length > 0) o.Write(payload.AsSpan(end));
+        return o.ToArray();
+    }
+
     /// <summary>
     /// 39 characters at most, so the 40-byte label always keeps at least one trailing NUL.
     /// </summary>

@@ -1,0 +1,40 @@
+namespace I76.Game;
+
+using System;
+using System.Linq;
+using I76.Formats.Input;
+
+/// <summary>
+/// One binding's chord: every term must be in its state (down for a plus term, up otherwise).
+/// A pad term for a pad that isn't there, or for a control that pad lacks, is dead: it neither
+/// helps nor hinders the chord.
+/// </summary>
+public static class InputChord
+{
+    /// <summary>An axis bound as a button is down past half its travel.</summary>
+    private const int AxisDown = 32768;
+
+    public static bool IsDead(InputTerm t, JoystickBank pads)
+    {
+        int dev = JoystickBank.DeviceOf(t.Device);
+        return dev >= 0 && !pads.HasDiscrete(dev, t.Channel) && !pads.HasAnalog(dev, t.Channel);
+    }
+
+    /// <summary>Whether a term is down: a pad term from the polled pads, any other through
+    /// <paramref name="down"/>.</summary>
+    public static bool Held(InputTerm t, JoystickBank pads, Func<InputTerm, bool> down)
+    {
+        int dev = JoystickBank.DeviceOf(t.Device);
+        if (dev < 0) return down(t);
+        return pads.HasDiscrete(dev, t.Channel)
+            ? pads.Held(dev, t.Channel)
+            : Math.Abs(pads.Analog(dev, t.Channel)) > AxisDown;
+    }
+
+    /// <summary>Whether the chord holds: its live terms all in their states, one of them down.</summary>
+    public static bool Holds(InputTerm[] terms, JoystickBank pads, Func<InputTerm, bool> down)
+    {
+        var live = terms.Where(t => !IsDead(t, pads)).ToList();
+        return live.Any(t => t.Plus) && live.All(t => Held(t, pads, down) == t.Plus);
+    }
+}

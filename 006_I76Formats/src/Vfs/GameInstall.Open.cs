@@ -1,0 +1,30 @@
+namespace I76.Formats.Vfs;
+
+public sealed partial class GameInstall
+{
+    /// <summary>
+    /// An install at <paramref name="root"/>. Every file and folder under it is listed once, level by
+    /// level, so a name found nearer the root wins over a deeper one of the same name. An install
+    /// holding nitro.zfs is Nitro's. A folder with no play archive (I76.ZFS or nitro.zfs) is no install:
+    /// that throws <see cref="FileNotFoundException"/>.
+    /// </summary>
+    public GameInstall(string root)
+    {
+        Root = Path.GetFullPath(root);
+        _top = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var level = new List<string> { Root };
+        while (level.Count > 0)
+        {
+            var next = new List<string>();
+            foreach (var dir in level)
+                foreach (var (name, path) in Listing(dir).OrderBy(p => p.Key, StringComparer.OrdinalIgnoreCase))
+                {
+                    _top.TryAdd(name, path);
+                    if (Directory.Exists(path)) next.Add(path);
+                }
+            level = next;
+        }
+        if (ZfsPath is null) throw new FileNotFoundException($"{Root} holds no I76.ZFS or nitro.zfs");
+        Profile = _top.ContainsKey("nitro.zfs") ? GameProfile.Nitro : GameProfile.BaseGame;
+    }
+}

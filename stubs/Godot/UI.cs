@@ -1,0 +1,653 @@
+// Stand-in for the Godot 4 engine (not the engine's code): CanvasItem, Control and the UI widgets the game
+// builds. Controls keep their layout values, text and items, run _Draw when redrawn and _GuiInput on the
+// events the viewport hands them; drawing calls are accepted and draw nothing.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Godot;
+
+public enum HorizontalAlignment : long { Left, Center, Right, Fill }
+public enum VerticalAlignment : long { Top, Center, Bottom, Fill }
+public enum Side : long { Left, Top, Right, Bottom }
+
+public partial class CanvasItem : Node
+{
+    public const int NotificationDraw = 30, NotificationVisibilityChanged = 31, NotificationEnterCanvas = 32, NotificationExitCanvas = 33;
+    public enum TextureFilterEnum : long { ParentNode, Nearest, Linear, NearestWithMipmaps, LinearWithMipmaps, NearestWithMipmapsAnisotropic, LinearWithMipmapsAnisotropic, Max }
+    public enum TextureRepeatEnum : long { ParentNode, Disabled, Enabled, Mirror, Max }
+    public new class SignalName : Node.SignalName
+    {
+        public static readonly StringName Draw = "draw", VisibilityChanged = "visibility_changed", Hidden = "hidden";
+    }
+    bool _visible = true, _redraw = true;
+    public bool Visible
+    {
+        get => _visible;
+        set { if (_visible == value) return; _visible = value; _redraw = true; Notification(NotificationVisibilityChanged); EmitSignal(SignalName.VisibilityChanged); }
+    }
+    public Color Modulate { get; set; } = Colors.White;
+    public bool ShowBehindParent { get; set; }
+    public bool TopLevel { get; set; }
+    public TextureFilterEnum TextureFilter { get; set; }
+    public Material Material { get; set; }
+    public event Action Draw { add => On(SignalName.Draw, value); remove => Off(SignalName.Draw, value); }
+    public event Action VisibilityChanged { add => On(SignalName.VisibilityChanged, value); remove => Off(SignalName.VisibilityChanged, value); }
+
+    public virtual void _Draw() { }
+    public void Show() => Visible = true;
+    public void Hide() => Visible = false;
+    public bool IsVisibleInTree()
+    {
+        for (Node n = this; n != null; n = n.GetParent())
+        {
+            if (n is CanvasItem c && !c.Visible) return false;
+            if (n is CanvasLayer l && !l.Visible) return false;
+        }
+        return IsInsideTree();
+    }
+    public void QueueRedraw() => _redraw = true;
+    internal void DrawIfQueued()
+    {
+        if (!_redraw || !IsVisibleInTree()) return;
+        _redraw = false;
+        Notification(NotificationDraw);
+        _Draw();
+        EmitSignal(SignalName.Draw);
+    }
+    public Rid GetCanvasItem() => _ci.IsValid ? _ci : _ci = Rid.New();
+    Rid _ci;
+    public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? Vector2.Zero;
+    public Rect2 GetViewportRect() => GetViewport()?.GetVisibleRect() ?? default;
+
+    // Drawing: accepted, nothing drawn.
+    public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
+    public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1f, bool antialiased = false) { }
+    public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
+    public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1f, bool antialiased = false) { }
+    public void DrawPolyline(Vector2[] points, Color color, float width = -1f, bool antialiased = false) { }
+    public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[] uvs = null, Texture2D texture = null) { }
+    public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) { }
+    public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) { }
+    public void DrawStyleBox(StyleBox styleBox, Rect2 rect) { }
+    public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, Color? modulate = null,
+        TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal, float oversampling = 0f) { }
+    public void DrawStringOutline(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int size = 1, Color? modulate = null,
+        TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal, float oversampling = 0f) { }
+    public void DrawSetTransform(Vector2 position, float rotation = 0f, Vector2? scale = null) { }
+    public void DrawSetTransformMatrix(Transform2D xform) { }
+}
+
+public partial class Node2D : CanvasItem
+{
+    public Vector2 Position { get; set; }
+    public float Rotation { get; set; }
+    public Vector2 Scale { get; set; } = Vector2.One;
+    public Vector2 GlobalPosition
+    {
+        get { var p = Position; for (var n = GetParent(); n != null; n = n.GetParent()) if (n is Node2D d) p += d.Position; return p; }
+        set { var pp = Vector2.Zero; for (var n = GetParent(); n != null; n = n.GetParent()) if (n is Node2D d) pp += d.Position; Position = value - pp; }
+    }
+}
+
+public partial class CanvasLayer : Node
+{
+    public int Layer { get; set; } = 1;
+    public bool Visible { get; set; } = true;
+    public Vector2 Offset { get; set; }
+    public Vector2 Scale { get; set; } = Vector2.One;
+    public float Rotation { get; set; }
+    public void Show() => Visible = true;
+    public void Hide() => Visible = false;
+}
+
+public partial class Control : CanvasItem
+{
+    public new class MethodName : Node.MethodName { public static readonly StringName GrabFocus = "grab_focus", ReleaseFocus = "release_focus"; }
+    public new class SignalName : CanvasItem.SignalName
+    {
+        public static readonly StringName Resized = "resized", GuiInput = "gui_input", MouseEntered = "mouse_entered", MouseExited = "mouse_exited",
+            FocusEntered = "focus_entered", FocusExited = "focus_exited", MinimumSizeChanged = "minimum_size_changed";
+    }
+    public enum LayoutPreset : long { TopLeft, TopRight, BottomLeft, BottomRight, CenterLeft, CenterTop, CenterRight, CenterBottom, Center, LeftWide, TopWide, RightWide, BottomWide, VcenterWide, HcenterWide, FullRect }
+    public enum LayoutPresetMode : long { Minsize, KeepWidth, KeepHeight, KeepSize }
+    public enum GrowDirection : long { Begin, End, Both }
+    [Flags] public enum SizeFlags : long { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3, ShrinkCenter = 4, ShrinkEnd = 8 }
+    public enum MouseFilterEnum : long { Stop, Pass, Ignore }
+    public enum FocusModeEnum : long { None, Click, All }
+    public enum CursorShape : long { Arrow, Ibeam, PointingHand, Cross, Wait, Busy, Drag, CanDrop, Forbidden, Vsize, Hsize, Bdiagsize, Fdiagsize, Move, Vsplit, Hsplit, Help }
+    public enum LayoutDirectionEnum : long { Inherited, Locale, Ltr, Rtl }
+
+    Vector2 _size;
+    public float AnchorLeft { get; set; }
+    public float AnchorTop { get; set; }
+    public float AnchorRight { get; set; }
+    public float AnchorBottom { get; set; }
+    public float OffsetLeft { get; set; }
+    public float OffsetTop { get; set; }
+    public float OffsetRight { get; set; }
+    public float OffsetBottom { get; set; }
+    public GrowDirection GrowHorizontal { get; set; } = GrowDirection.End;
+    public GrowDirection GrowVertical { get; set; } = GrowDirection.End;
+    public Vector2 Position { get; set; }
+    public Vector2 Size { get => _size.Max(GetCombinedMinimumSize()); set { if (_size == value) return; _size = value; QueueRedraw(); EmitSignal(SignalName.Resized); } }
+    public Vector2 CustomMinimumSize { get; set; }
+    public Vector2 Scale { get; set; } = Vector2.One;
+    public float Rotation { get; set; }
+    public SizeFlags SizeFlagsHorizontal { get; set; } = SizeFlags.Fill;
+    public SizeFlags SizeFlagsVertical { get; set; } = SizeFlags.Fill;
+    public MouseFilterEnum MouseFilter { get; set; } = MouseFilterEnum.Stop;
+    public FocusModeEnum FocusMode { get; set; }
+    public CursorShape MouseDefaultCursorShape { get; set; }
+    public bool ClipContents { get; set; }
+    public string TooltipText { get; set; } = "";
+    public Theme Theme { get; set; }
+    public NodePath FocusNeighborLeft { get; set; } = new();
+    public NodePath FocusNeighborRight { get; set; } = new();
+
+    public event Action MinimumSizeChanged { add => On(SignalName.MinimumSizeChanged, value); remove => Off(SignalName.MinimumSizeChanged, value); }
+    public event Action Resized { add => On(SignalName.Resized, value); remove => Off(SignalName.Resized, value); }
+    public event Action<InputEvent> GuiInput { add => On(SignalName.GuiInput, value); remove => Off(SignalName.GuiInput, value); }
+    public event Action MouseEntered { add => On(SignalName.MouseEntered, value); remove => Off(SignalName.MouseEntered, value); }
+    public event Action MouseExited { add => On(SignalName.MouseExited, value); remove => Off(SignalName.MouseExited, value); }
+    public event Action FocusEntered { add => On(SignalName.FocusEntered, value); remove => Off(SignalName.FocusEntered, value); }
+    public event Action FocusExited { add => On(SignalName.FocusExited, value); remove => Off(SignalName.FocusExited, value); }
+
+    public virtual void _GuiInput(InputEvent @event) { }
+    public virtual Vector2 _GetMinimumSize() => Vector2.Zero;
+    internal virtual Vector2 OwnMinimumSize() => Vector2.Zero;
+    public Vector2 GetMinimumSize() => Overrides(nameof(_GetMinimumSize)) ? _GetMinimumSize() : OwnMinimumSize();
+    public Vector2 GetCombinedMinimumSize() => GetMinimumSize().Max(CustomMinimumSize);
+    public void UpdateMinimumSize() => EmitSignal(SignalName.MinimumSizeChanged);
+    public void ResetSize() => Size = GetCombinedMinimumSize();
+    public Vector2 GlobalPosition
+    {
+        get { var p = Position; for (var n = GetParent(); n != null && n is not CanvasLayer && n is not Viewport; n = n.GetParent()) if (n is Control c) p += c.Position; return p; }
+        set => Position = value - (GlobalPosition - Position);
+    }
+    public Rect2 GetRect() => new(Position, Size);
+    public Rect2 GetGlobalRect() => new(GlobalPosition, Size);
+    public Vector2 GetParentAreaSize() => GetParent() is Control c ? c.Size : GetViewportRect().Size;
+
+    public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
+    {
+        (AnchorLeft, AnchorTop, AnchorRight, AnchorBottom) = preset switch
+        {
+            LayoutPreset.TopLeft => (0f, 0f, 0f, 0f), LayoutPreset.TopRight => (1f, 0f, 1f, 0f), LayoutPreset.BottomLeft => (0f, 1f, 0f, 1f),
+            LayoutPreset.BottomRight => (1f, 1f, 1f, 1f), LayoutPreset.CenterLeft => (0f, .5f, 0f, .5f), LayoutPreset.CenterTop => (.5f, 0f, .5f, 0f),
+            LayoutPreset.CenterRight => (1f, .5f, 1f, .5f), LayoutPreset.CenterBottom => (.5f, 1f, .5f, 1f), LayoutPreset.Center => (.5f, .5f, .5f, .5f),
+            LayoutPreset.LeftWide => (0f, 0f, 0f, 1f), LayoutPreset.TopWide => (0f, 0f, 1f, 0f), LayoutPreset.RightWide => (1f, 0f, 1f, 1f),
+            LayoutPreset.BottomWide => (0f, 1f, 1f, 1f), LayoutPreset.VcenterWide => (.5f, 0f, .5f, 1f), LayoutPreset.HcenterWide => (0f, .5f, 1f, .5f),
+            _ => (0f, 0f, 1f, 1f),
+        };
+        Layout();
+    }
+    public void SetOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
+    {
+        OffsetLeft = OffsetTop = OffsetRight = OffsetBottom = 0; Layout();
+    }
+    public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
+    {
+        SetAnchorsPreset(preset); SetOffsetsPreset(preset, resizeMode, margin);
+    }
+    /// <summary>Places this control from its anchors and offsets in its parent's area.</summary>
+    internal void Layout()
+    {
+        if (GetParent() is Container) return;
+        var area = GetParentAreaSize();
+        var tl = new Vector2(AnchorLeft * area.X + OffsetLeft, AnchorTop * area.Y + OffsetTop);
+        var br = new Vector2(AnchorRight * area.X + OffsetRight, AnchorBottom * area.Y + OffsetBottom);
+        Position = tl; Size = (br - tl).Max(Vector2.Zero);
+    }
+
+    // Theme overrides: kept and read back.
+    readonly Dictionary<(string, string), object> _theme = new();
+    public void AddThemeColorOverride(StringName name, Color color) => _theme[("color", name)] = color;
+    public void AddThemeConstantOverride(StringName name, int constant) => _theme[("constant", name)] = constant;
+    public void AddThemeFontOverride(StringName name, Font font) => _theme[("font", name)] = font;
+    public void AddThemeFontSizeOverride(StringName name, int fontSize) => _theme[("font_size", name)] = fontSize;
+    public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => _theme[("stylebox", name)] = stylebox;
+    T Themed<T>(string kind, string name, T fallback)
+    {
+        for (Node n = this; n != null; n = n.GetParent())
+            if (n is Control c)
+            {
+                if (c._theme.TryGetValue((kind, name), out var v) && v is T t) return t;
+                if (c.Theme?.Find(kind, name) is T tt) return tt;
+            }
+        return fallback;
+    }
+    public int GetThemeConstant(StringName name, StringName themeType = null) => Themed("constant", name, 0);
+    public Font GetThemeFont(StringName name, StringName themeType = null) => Themed<Font>("font", name, null) ?? ThemeDB.FallbackFont;
+    public int GetThemeFontSize(StringName name, StringName themeType = null) => Themed("font_size", name, ThemeDB.FallbackFontSize);
+
+    // Focus.
+    public void GrabFocus()
+    {
+        if (GetViewport() is not { } vp || vp._focus == this) return;
+        var old = vp._focus; vp._focus = this;
+        old?.FocusLost();
+        EmitSignal(SignalName.FocusEntered); QueueRedraw();
+    }
+    internal void FocusLost() { EmitSignal(SignalName.FocusExited); QueueRedraw(); }
+    public void ReleaseFocus() { if (GetViewport() is { } vp && vp._focus == this) vp.GuiReleaseFocus(); }
+    public bool HasFocus() => GetViewport()?._focus == this;
+    public void AcceptEvent() => GetViewport()?.SetInputAsHandled();
+    public Control FindNextValidFocus() => Focusables().SkipWhile(c => c != this).Skip(1).FirstOrDefault() ?? Focusables().FirstOrDefault();
+    public Control FindPrevValidFocus() => Focusables().TakeWhile(c => c != this).LastOrDefault() ?? Focusables().LastOrDefault();
+    IEnumerable<Control> Focusables()
+    {
+        var all = new List<Node>(); (GetTree()?.Root ?? (Node)this).Collect(all);
+        return all.OfType<Control>().Where(c => c.FocusMode == FocusModeEnum.All && c.IsVisibleInTree());
+    }
+
+    internal override void InternalEnter() => Layout();
+
+    /// <summary>The topmost visible control under a point that takes the mouse.</summary>
+    internal static Control At(Viewport vp, Vector2 p)
+    {
+        var all = new List<Node>(); vp.Collect(all);
+        return all.OfType<Control>().Reverse().FirstOrDefault(c => c.MouseFilter != MouseFilterEnum.Ignore && c.IsVisibleInTree() && c.GetGlobalRect().HasPoint(p));
+    }
+    /// <summary>GUI delivery: mouse events to the control under the pointer (then up its parents while they pass), keys to the focused control.</summary>
+    internal static void Gui(Viewport vp, InputEvent e)
+    {
+        if (e is InputEventMouse m)
+        {
+            for (var c = At(vp, m.Position); c != null; c = c.GetParent() as Control)
+            {
+                if (c.MouseFilter == MouseFilterEnum.Ignore) continue;
+                c.GuiEvent(e);
+                if (vp._handled || c.MouseFilter == MouseFilterEnum.Stop) { vp._handled = true; return; }
+            }
+        }
+        else if (vp.GuiGetFocusOwner() is { } f && f.IsVisibleInTree())
+        {
+            f.GuiEvent(e);
+            if (!vp._handled && e.IsPressed() && e is InputEventKey k)
+            {
+                Control next = k.Keycode == Key.Tab ? (k.ShiftPressed ? f.FindPrevValidFocus() : f.FindNextValidFocus()) : null;
+                if (next != null) { next.GrabFocus(); vp._handled = true; }
+            }
+        }
+    }
+    internal void GuiEvent(InputEvent e)
+    {
+        if (e is InputEventMouseButton { Pressed: true } && FocusMode != FocusModeEnum.None) GrabFocus();
+        _GuiInput(e);
+        EmitSignal(SignalName.GuiInput, e);
+        if (GetViewport() is { _handled: false }) BuiltInInput(e);
+    }
+    internal virtual void BuiltInInput(InputEvent e) { }
+}
+
+public partial class Container : Control
+{
+}
+
+public partial class BoxContainer : Container
+{
+    public enum AlignmentMode : long { Begin, Center, End }
+    public AlignmentMode Alignment { get; set; }
+    public bool Vertical { get; set; }
+    internal override Vector2 OwnMinimumSize()
+    {
+        var kids = GetChildren().OfType<Control>().Where(c => c.Visible).Select(c => c.GetCombinedMinimumSize()).ToList();
+        int sep = GetThemeConstant("separation"); float gaps = Math.Max(0, kids.Count - 1) * sep;
+        return Vertical ? new(kids.Select(k => k.X).DefaultIfEmpty().Max(), kids.Sum(k => k.Y) + gaps)
+                        : new(kids.Sum(k => k.X) + gaps, kids.Select(k => k.Y).DefaultIfEmpty().Max());
+    }
+}
+public partial class VBoxContainer : BoxContainer { public VBoxContainer() { Vertical = true; } }
+public partial class HBoxContainer : BoxContainer { }
+public partial class GridContainer : Container { public int Columns { get; set; } = 1; }
+public partial class MarginContainer : Container { }
+public partial class CenterContainer : Container { }
+public partial class PanelContainer : Container { }
+public partial class Panel : Control { }
+public partial class Separator : Control { }
+public partial class HSeparator : Separator { }
+public partial class VSeparator : Separator { }
+
+/// <summary>A file dialog: keeps its settings; no window opens here, so it never picks a file.</summary>
+public partial class FileDialog : Window
+{
+    public new class SignalName : Viewport.SignalName
+    {
+        public static readonly StringName FileSelected = "file_selected", DirSelected = "dir_selected", Canceled = "canceled", FilesSelected = "files_selected";
+    }
+    public enum FileModeEnum : long { OpenFile, OpenFiles, OpenDir, OpenAny, SaveFile }
+    public enum AccessEnum : long { Resources, Userdata, Filesystem }
+    public FileModeEnum FileMode { get; set; } = FileModeEnum.SaveFile;
+    public AccessEnum Access { get; set; }
+    public string CurrentDir { get; set; } = "";
+    public string[] Filters { get; set; } = System.Array.Empty<string>();
+    public bool UseNativeDialog { get; set; }
+    public bool Visible { get; set; }
+    public event Action<string> FileSelected { add => On(SignalName.FileSelected, value); remove => Off(SignalName.FileSelected, value); }
+    public event Action<string> DirSelected { add => On(SignalName.DirSelected, value); remove => Off(SignalName.DirSelected, value); }
+    public event Action Canceled { add => On(SignalName.Canceled, value); remove => Off(SignalName.Canceled, value); }
+    public void PopupCentered(Vector2I minsize = default) => Visible = true;
+}
+
+public partial class ScrollContainer : Container
+{
+    public enum ScrollMode : long { Disabled, Auto, ShowAlways, ShowNever, Reserve }
+    public ScrollMode HorizontalScrollMode { get; set; } = ScrollMode.Auto;
+    public ScrollMode VerticalScrollMode { get; set; } = ScrollMode.Auto;
+    public bool FollowFocus { get; set; }
+    readonly VScrollBar _v = new(); readonly HScrollBar _h = new();
+    public VScrollBar GetVScrollBar() => _v;
+    public void EnsureControlVisible(Control control) { }
+}
+
+public partial class SubViewportContainer : Container
+{
+    public bool Stretch { get; set; }
+}
+
+public partial class Range : Control
+{
+    public new class SignalName : Control.SignalName { public static readonly StringName ValueChanged = "value_changed", Changed = "changed"; }
+    double _value;
+    public double MinValue { get; set; }
+    public double MaxValue { get; set; } = 100;
+    public double Step { get; set; } = 1;
+    public double Page { get; set; }
+    public bool Rounded { get; set; }
+    public bool AllowGreater { get; set; }
+    public bool AllowLesser { get; set; }
+    public double Value { get => _value; set { var v = Clamp(value); if (v == _value) return; _value = v; QueueRedraw(); EmitSignal(SignalName.ValueChanged, v); } }
+    public event Action<double> ValueChanged { add => On(SignalName.ValueChanged, value); remove => Off(SignalName.ValueChanged, value); }
+    public void SetValueNoSignal(double value) => _value = Clamp(value);
+    double Clamp(double v)
+    {
+        if (Step > 0) v = Math.Round((v - MinValue) / Step) * Step + MinValue;
+        if (Rounded) v = Math.Round(v);
+        if (!AllowGreater) v = Math.Min(v, MaxValue - Page);
+        if (!AllowLesser) v = Math.Max(v, MinValue);
+        return v;
+    }
+}
+public partial class Slider : Range { public bool Editable { get; set; } = true; public bool Scrollable { get; set; } = true; public int TickCount { get; set; } }
+public partial class HSlider : Slider { }
+public partial class VSlider : Slider { }
+public partial class ScrollBar : Range { }
+public partial class VScrollBar : ScrollBar { }
+public partial class HScrollBar : ScrollBar { }
+public partial class ProgressBar : Range { public bool ShowPercentage { get; set; } = true; }
+
+public partial class Label : Control
+{
+    string _text = "";
+    public string Text { get => _text; set { _text = value ?? ""; QueueRedraw(); } }
+    public HorizontalAlignment HorizontalAlignment { get; set; }
+    public VerticalAlignment VerticalAlignment { get; set; }
+    public TextServer.AutowrapMode AutowrapMode { get; set; }
+    public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
+    public bool ClipText { get; set; }
+    public LabelSettings LabelSettings { get; set; }
+    public int GetLineHeight(int line = -1) => GetThemeFontSize("font_size");
+    internal override Vector2 OwnMinimumSize()
+    {
+        if (AutowrapMode != TextServer.AutowrapMode.Off || ClipText || TextOverrunBehavior != TextServer.OverrunBehavior.NoTrimming) return new(1, GetLineHeight());
+        var font = GetThemeFont("font"); int size = GetThemeFontSize("font_size");
+        return _text.Split('\n').Select(l => font.GetStringSize(l, HorizontalAlignment.Left, -1, size)).Aggregate(Vector2.Zero, (a, b) => new(Math.Max(a.X, b.X), a.Y + b.Y));
+    }
+}
+
+public partial class LabelSettings : Resource
+{
+    public Font Font { get; set; }
+    public int FontSize { get; set; } = 16;
+    public int OutlineSize { get; set; }
+}
+
+public partial class BaseButton : Control
+{
+    public new class SignalName : Control.SignalName
+    {
+        public static readonly StringName Pressed = "pressed", Toggled = "toggled", ButtonDown = "button_down", ButtonUp = "button_up";
+    }
+    public enum ActionModeEnum : long { Press, Release }
+    bool _pressed;
+    public bool Disabled { get; set; }
+    public bool ToggleMode { get; set; }
+    public bool ButtonPressed { get => _pressed; set { if (_pressed == value) return; _pressed = value; if (ToggleMode) EmitSignal(SignalName.Toggled, value); QueueRedraw(); } }
+    public ActionModeEnum ActionMode { get; set; } = ActionModeEnum.Release;
+    public ButtonGroup ButtonGroup { get; set; }
+    public event Action Pressed { add => On(SignalName.Pressed, value); remove => Off(SignalName.Pressed, value); }
+    public event Action<bool> Toggled { add => On(SignalName.Toggled, value); remove => Off(SignalName.Toggled, value); }
+    public event Action ButtonDown { add => On(SignalName.ButtonDown, value); remove => Off(SignalName.ButtonDown, value); }
+    public event Action ButtonUp { add => On(SignalName.ButtonUp, value); remove => Off(SignalName.ButtonUp, value); }
+    public virtual void _Pressed() { }
+    public void SetPressedNoSignal(bool pressed) => _pressed = pressed;
+    internal void Press()
+    {
+        if (Disabled) return;
+        if (ToggleMode) ButtonPressed = !ButtonPressed;
+        _Pressed();
+        EmitSignal(SignalName.Pressed);
+    }
+    internal override void BuiltInInput(InputEvent e)
+    {
+        bool click = e is InputEventMouseButton { ButtonIndex: MouseButton.Left } mb && (ActionMode == ActionModeEnum.Press ? mb.Pressed : !mb.Pressed);
+        bool key = e is InputEventKey { Pressed: true, Echo: false } && e.IsAction("ui_accept");
+        if (e is InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: true }) EmitSignal(SignalName.ButtonDown);
+        if (e is InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: false }) EmitSignal(SignalName.ButtonUp);
+        if (click || key) { Press(); AcceptEvent(); }
+    }
+}
+
+public partial class ButtonGroup : Resource { public bool AllowUnpress { get; set; } }
+
+public partial class Button : BaseButton
+{
+    string _text = "";
+    public string Text { get => _text; set { _text = value ?? ""; QueueRedraw(); } }
+    public Texture2D Icon { get; set; }
+    public bool Flat { get; set; }
+    public bool ClipText { get; set; }
+    public HorizontalAlignment Alignment { get; set; } = HorizontalAlignment.Center;
+    public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
+    public TextServer.AutowrapMode AutowrapMode { get; set; }
+    public Button() { FocusMode = FocusModeEnum.All; }
+    internal override Vector2 OwnMinimumSize()
+    {
+        var s = GetThemeFont("font").GetStringSize(_text, HorizontalAlignment.Left, -1, GetThemeFontSize("font_size"));
+        return s + new Vector2(8, 8);
+    }
+}
+public partial class CheckBox : Button { public CheckBox() { ToggleMode = true; } }
+public partial class CheckButton : Button { public CheckButton() { ToggleMode = true; } }
+public partial class LinkButton : BaseButton { public string Text { get; set; } = ""; public string Uri { get; set; } = ""; }
+
+public partial class OptionButton : Button
+{
+    public new class SignalName : BaseButton.SignalName { public static readonly StringName ItemSelected = "item_selected"; }
+    readonly List<(string text, int id)> _items = new();
+    int _selected = -1;
+    readonly Dictionary<int, Variant> _meta = new();
+    public int Selected { get => _selected; set => Select(value); }
+    public bool FitToLongestItem { get; set; } = true;
+    public void SetItemMetadata(int idx, Variant metadata) => _meta[idx] = metadata;
+    public Variant GetItemMetadata(int idx) => _meta.TryGetValue(idx, out var v) ? v : default;
+    public int ItemCount => _items.Count;
+    public event Action<long> ItemSelected { add => On(SignalName.ItemSelected, value); remove => Off(SignalName.ItemSelected, value); }
+    public void AddItem(string label, int id = -1) { _items.Add((label, id < 0 ? _items.Count : id)); if (_selected < 0) Select(0); }
+    public void Clear() { _items.Clear(); _meta.Clear(); _selected = -1; Text = ""; }
+    public void Select(int idx) { _selected = idx; Text = idx >= 0 && idx < _items.Count ? _items[idx].text : ""; }
+    public string GetItemText(int idx) => _items[idx].text;
+}
+
+public partial class LineEdit : Control
+{
+    public new class SignalName : Control.SignalName
+    {
+        public static readonly StringName TextChanged = "text_changed", TextSubmitted = "text_submitted", TextChangeRejected = "text_change_rejected";
+    }
+    string _text = "";
+    public string Text { get => _text; set { _text = value ?? ""; CaretColumn = Math.Min(CaretColumn, _text.Length); QueueRedraw(); } }
+    public string PlaceholderText { get; set; } = "";
+    public int MaxLength { get; set; }
+    public bool Editable { get; set; } = true;
+    public bool SelectAllOnFocus { get; set; }
+    public bool ClearButtonEnabled { get; set; }
+    public HorizontalAlignment Alignment { get; set; }
+    public int CaretColumn { get; set; }
+    public event Action<string> TextChanged { add => On(SignalName.TextChanged, value); remove => Off(SignalName.TextChanged, value); }
+    public event Action<string> TextSubmitted { add => On(SignalName.TextSubmitted, value); remove => Off(SignalName.TextSubmitted, value); }
+    public LineEdit() { FocusMode = FocusModeEnum.All; }
+    public void Clear() { Text = ""; }
+    public void Edit() => GrabFocus();
+    void Type(string s)
+    {
+        if (MaxLength > 0 && _text.Length + s.Length > MaxLength) s = s[..Math.Max(0, MaxLength - _text.Length)];
+        if (s.Length == 0) return;
+        _text = _text.Insert(CaretColumn, s); CaretColumn += s.Length; QueueRedraw();
+        EmitSignal(SignalName.TextChanged, _text);
+    }
+    internal override void BuiltInInput(InputEvent e)
+    {
+        if (!Editable || e is not InputEventKey { Pressed: true } k) return;
+        switch (k.Keycode)
+        {
+            case Key.Enter or Key.KpEnter: EmitSignal(SignalName.TextSubmitted, _text); break;
+            case Key.Backspace when CaretColumn > 0: _text = _text.Remove(CaretColumn - 1, 1); CaretColumn--; EmitSignal(SignalName.TextChanged, _text); break;
+            case Key.Delete when CaretColumn < _text.Length: _text = _text.Remove(CaretColumn, 1); EmitSignal(SignalName.TextChanged, _text); break;
+            case Key.Left: CaretColumn = Math.Max(0, CaretColumn - 1); break;
+            case Key.Right: CaretColumn = Math.Min(_text.Length, CaretColumn + 1); break;
+            case Key.Home: CaretColumn = 0; break;
+            case Key.End: CaretColumn = _text.Length; break;
+            default: if (k.Unicode >= 32 && !k.CtrlPressed) Type(char.ConvertFromUtf32((int)k.Unicode)); else return; break;
+        }
+        AcceptEvent();
+    }
+}
+
+public partial class TextureRect : Control
+{
+    public enum ExpandModeEnum : long { KeepSize, IgnoreSize, FitWidth, FitWidthProportional, FitHeight, FitHeightProportional }
+    public enum StretchModeEnum : long { Scale, Tile, Keep, KeepCentered, KeepAspect, KeepAspectCentered, KeepAspectCovered }
+    public Texture2D Texture { get; set; }
+    public ExpandModeEnum ExpandMode { get; set; }
+    public StretchModeEnum StretchMode { get; set; }
+    public bool FlipV { get; set; }
+    internal override Vector2 OwnMinimumSize() => ExpandMode == ExpandModeEnum.KeepSize && Texture != null ? Texture.GetSize() : Vector2.Zero;
+}
+
+public partial class ColorRect : Control { public Color Color { get; set; } = Colors.White; }
+
+public partial class ItemList : Control
+{
+    public new class SignalName : Control.SignalName
+    {
+        public static readonly StringName ItemSelected = "item_selected", ItemActivated = "item_activated", ItemClicked = "item_clicked",
+            MultiSelected = "multi_selected", EmptyClicked = "empty_clicked";
+    }
+    public enum IconModeEnum : long { Top, Left }
+    public enum SelectModeEnum : long { Single, Multi, Toggle }
+    sealed class Item { public string Text; public Texture2D Icon; public bool Selected, Disabled, Selectable = true; public Variant Meta; public string Tooltip = ""; public Color? Custom; }
+    readonly List<Item> _items = new();
+    public int ItemCount => _items.Count;
+    public SelectModeEnum SelectMode { get; set; }
+    public IconModeEnum IconMode { get; set; } = IconModeEnum.Left;
+    public Vector2I FixedIconSize { get; set; }
+    public int FixedColumnWidth { get; set; }
+    public int MaxColumns { get; set; } = 1;
+    public bool SameColumnWidth { get; set; }
+    public bool AllowReselect { get; set; }
+    public int MaxTextLines { get; set; } = 1;
+    public TextServer.OverrunBehavior TextOverrunBehavior { get; set; } = TextServer.OverrunBehavior.TrimEllipsis;
+    public event Action<long> ItemSelected { add => On(SignalName.ItemSelected, value); remove => Off(SignalName.ItemSelected, value); }
+    public event Action<long> ItemActivated { add => On(SignalName.ItemActivated, value); remove => Off(SignalName.ItemActivated, value); }
+    public event Action<long, Vector2, long> ItemClicked { add => On(SignalName.ItemClicked, value); remove => Off(SignalName.ItemClicked, value); }
+    public event Action<long, bool> MultiSelected { add => On(SignalName.MultiSelected, value); remove => Off(SignalName.MultiSelected, value); }
+    public ItemList() { FocusMode = FocusModeEnum.All; }
+    public int AddItem(string text, Texture2D icon = null, bool selectable = true) { _items.Add(new Item { Text = text, Icon = icon, Selectable = selectable }); QueueRedraw(); return _items.Count - 1; }
+    public void Clear() { _items.Clear(); QueueRedraw(); }
+    public void Select(int idx, bool single = true)
+    {
+        if (single || SelectMode == SelectModeEnum.Single) foreach (var i in _items) i.Selected = false;
+        if (idx >= 0 && idx < _items.Count) _items[idx].Selected = true;
+        QueueRedraw();
+    }
+    public void DeselectAll() { foreach (var i in _items) i.Selected = false; }
+    public int[] GetSelectedItems() => _items.Select((it, i) => (it, i)).Where(p => p.it.Selected).Select(p => p.i).ToArray();
+    public string GetItemText(int idx) => _items[idx].Text;
+    public void SetItemIcon(int idx, Texture2D icon) => _items[idx].Icon = icon;
+    public Variant GetItemMetadata(int idx) => _items[idx].Meta;
+    public void SetItemMetadata(int idx, Variant metadata) => _items[idx].Meta = metadata;
+    public void SetItemDisabled(int idx, bool disabled) => _items[idx].Disabled = disabled;
+    public void SetItemTooltip(int idx, string tooltip) => _items[idx].Tooltip = tooltip;
+    public void SetItemCustomFgColor(int idx, Color color) => _items[idx].Custom = color;
+    public void EnsureCurrentIsVisible() { }
+    public int GetItemAtPosition(Vector2 position, bool exact = false) => -1;
+    public VScrollBar GetVScrollBar() => _v;
+    readonly VScrollBar _v = new();
+    internal override void BuiltInInput(InputEvent e)
+    {
+        if (e is not InputEventKey { Pressed: true } k || _items.Count == 0) return;
+        int cur = GetSelectedItems().DefaultIfEmpty(-1).First();
+        int next = k.Keycode switch { Key.Down => Math.Min(cur + 1, _items.Count - 1), Key.Up => Math.Max(cur - 1, 0), _ => -2 };
+        if (next >= 0 && next != cur) { Select(next); EmitSignal(SignalName.ItemSelected, (long)next); AcceptEvent(); }
+        else if (cur >= 0 && e.IsAction("ui_accept")) { EmitSignal(SignalName.ItemActivated, (long)cur); AcceptEvent(); }
+    }
+}
+
+public partial class RichTextLabel : Control
+{
+    public string Text { get; set; } = "";
+    public TextServer.AutowrapMode AutowrapMode { get; set; } = TextServer.AutowrapMode.WordSmart;
+    public void Clear() => Text = "";
+}
+
+public partial class Theme : Resource
+{
+    readonly Dictionary<(string, string), object> _v = new();
+    public Font DefaultFont { get; set; }
+    public int DefaultFontSize { get; set; } = -1;
+    internal object Find(string kind, string name)
+    {
+        foreach (var ((k, n), v) in _v) if (k == kind && n.EndsWith("/" + name)) return v;
+        if (kind == "font" && DefaultFont != null) return DefaultFont;
+        if (kind == "font_size" && DefaultFontSize > 0) return DefaultFontSize;
+        return null;
+    }
+    public void SetColor(StringName name, StringName themeType, Color color) => _v[("color", themeType + "/" + name)] = color;
+}
+
+public static partial class ThemeDB
+{
+    static Font _font;
+    public static Font FallbackFont { get => _font ??= new SystemFont(); set => _font = value; }
+    public static int FallbackFontSize { get; set; } = 16;
+}
+
+public partial class StyleBox : Resource
+{
+    public float ContentMarginLeft { get; set; } = -1;
+    public float ContentMarginTop { get; set; } = -1;
+    public float ContentMarginRight { get; set; } = -1;
+    public float ContentMarginBottom { get; set; } = -1;
+    public void SetContentMarginAll(float offset) => ContentMarginLeft = ContentMarginTop = ContentMarginRight = ContentMarginBottom = offset;
+    public Vector2 GetMinimumSize() => new(Math.Max(0, ContentMarginLeft) + Math.Max(0, ContentMarginRight), Math.Max(0, ContentMarginTop) + Math.Max(0, ContentMarginBottom));
+}
+public partial class StyleBoxEmpty : StyleBox { }
+public partial class StyleBoxFlat : StyleBox
+{
+    public Color BgColor { get; set; } = new(0.6f, 0.6f, 0.6f);
+    public Color BorderColor { get; set; } = new(0.8f, 0.8f, 0.8f);
+    public int BorderWidthLeft { get; set; }
+    public int BorderWidthTop { get; set; }
+    public int BorderWidthRight { get; set; }
+    public int BorderWidthBottom { get; set; }
+    public int CornerRadiusTopLeft { get; set; }
+    public int CornerRadiusTopRight { get; set; }
+    public int CornerRadiusBottomLeft { get; set; }
+    public int CornerRadiusBottomRight { get; set; }
+    public bool AntiAliasing { get; set; } = true;
+    public void SetBorderWidthAll(int width) => BorderWidthLeft = BorderWidthTop = BorderWidthRight = BorderWidthBottom = width;
+    public void SetCornerRadiusAll(int radius) => CornerRadiusTopLeft = CornerRadiusTopRight = CornerRadiusBottomLeft = CornerRadiusBottomRight = radius;
+}
+public partial class StyleBoxTexture : StyleBox { public Texture2D Texture { get; set; } }

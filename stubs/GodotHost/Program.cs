@@ -1,0 +1,146 @@
+// Host example for the Godot 4 engine stand-in (stubs/Godot), not the engine: reads project.godot,
+// makes the main scene's root (and any autoloads), adds it to a SceneTree and runs frames at a fixed
+// step, feeding input events from a small script, until the game quits or N frames have run.
+//
+//   godot-host [--path DIR] [--user DIR] [--frames N] [--fps F] [--size WxH] [--input FILE] [-- game args...]
+//
+// Input script: one event a line, "<frame> <what> <args>", '#' starts a comment:
+//   30 tap Enter          press at frame 30, release at 31 (also: press / release)
+//   90 text abc           types characters (key events with Unicode)
+//   120 click 320 240     left mouse press and release at a point
+//   150 pad 0 A           joypad 0 button tap (the pad is joined first)
+//   600 quit              asks the tree to quit
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Godot;
+
+static class Program
+{
+    static int Main(string[] argv)
+    {
+        int dd = Array.IndexOf(argv, "--");
+        var own = dd < 0 ? argv : argv[..dd];
+        var gameArgs = dd < 0 ? Array.Empty<string>() : argv[(dd + 1)..];
+        string path = Opt(own, "--path") ?? FindGame();
+        string user = Opt(own, "--user");
+        int frames = int.Parse(Opt(own, "--frames") ?? "600");
+        double step = 1.0 / double.Parse(Opt(own, "--fps") ?? "60", System.Globalization.CultureInfo.InvariantCulture);
+        string input = Opt(own, "--input");
+
+        // The engine's own arguments are the host's; the game's come after "--", as with the engine.
+        StandIn.Start(path, user, own.Append("--").Concat(gameArgs).ToArray());
+        var tree = new SceneTree();
+        var size = Opt(own, "--size") is { } s ? s.Split('x') : null;
+        tree.Root.Size = size != null ? new Vector2I(int.Parse(size[0]), int.Parse(size[1]))
+            : new Vector2I(ProjectSettings.GetSetting("display/window/size/viewport_width", 1152).AsInt32(),
+                           ProjectSettings.GetSetting("display/window/size/viewport_height", 648).AsInt32());
+        tree._Initialize();
+
+        // Make sure the game's assembly is loaded so the scene's script class can be found.
+        foreach (var dll in Directory.GetFiles(AppContext.BaseDirectory, "I76.*.dll"))
+            try { Assembly.LoadFrom(dll); } catch (BadImageFormatException) { }
+
+        foreach (var (name, res) in Autoloads())
+        {
+            var node = Make(res);
+            if (node == null) { Console.Error.WriteLine($"godot-host: autoload {name} ({res}) not found"); continue; }
+            node.Name = name;
+            tree.Root.AddChild(node);
+        }
+
+        string main = ProjectSettings.GetSetting("application/run/main_scene", "").AsString();
+        var scene = ResourceLoader.Load<PackedScene>(main);
+        if (scene?.Instantiate() is not { } root) { Console.Error.WriteLine($"godot-host: can't make the main scene '{main}'"); return 2; }
+        tree.Root.AddChild(root);
+        tree.CurrentScene = root;
+        Console.WriteLine($"godot-host: {root.GetType().FullName} from {main}; {frames} frames at {1 / step:0.#} fps");
+
+        var script = input != null ? Script(File.ReadAllLines(input)) : new Dictionary<int, List<Action<SceneTree>>>();
+        int frame = 0;
+        for (; frame < frames; frame++)
+        {
+            if (script.TryGetValue(frame, out var evs)) foreach (var ev in evs) ev(tree);
+            if (tree._PhysicsProcess(step) || tree._Process(step)) break;
+        }
+        tree._Finalize();
+        Console.WriteLine($"godot-host: stopped after {frame} frames" + (tree.QuitCode is { } q ? $", quit with {q}" : ""));
+        return tree.QuitCode ?? 0;
+    }
+
+    static string Opt(string[] a, string name) { int i = Array.IndexOf(a, name); return i >= 0 && i + 1 < a.Length ? a[i + 1] : null; }
+
+    static string FindGame()
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, "001_I76Game", "project.godot"))) return Path.Combine(d.FullName, "001_I76Game");
+        return Directory.GetCurrentDirectory();
+    }
+
+    /// <summary>project.godot's [autoload] entries: name="*res://path" (a script or a scene).</summary>
+    static IEnumerable<(string, string)> Autoloads()
+    {
+        var file = Path.Combine(StandIn.ResPath, "project.godot");
+        bool inside = false;
+        foreach (var line in File.ReadAllLines(file).Select(l => l.Trim()))
+        {
+            if (line.StartsWith('[')) { inside = line == "[autoload]"; continue; }
+            int eq = line.IndexOf('=');
+            if (inside && eq > 0) yield return (line[..eq].Trim(), line[(eq + 1)..].Trim().Trim('"').TrimStart('*'));
+        }
+    }
+
+    static Node Make(string res)
+    {
+        if (res.EndsWith(".tscn")) return ResourceLoader.Load<PackedScene>(res)?.Instantiate();
+        string cls = Path.GetFileNameWithoutExtension(res);
+        var t = AppDomain.CurrentDomain.GetAssemblies().Where(a => a != typeof(Node).Assembly).SelectMany(a => a.GetTypes())
+            .FirstOrDefault(t => t.Name == cls && typeof(Node).IsAssignableFrom(t));
+        return t == null ? null : (Node)Activator.CreateInstance(t);
+    }
+
+    static Dictionary<int, List<Action<SceneTree>>> Script(string[] lines)
+    {
+        var at = new Dictionary<int, List<Action<SceneTree>>>();
+        void Add(int f, Action<SceneTree> a) { if (!at.TryGetValue(f, out var l)) at[f] = l = new(); l.Add(a); }
+        foreach (var raw in lines)
+        {
+            var line = raw.Split('#')[0].Trim();
+            if (line.Length == 0) continue;
+            var w = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            int f = int.Parse(w[0]);
+            string arg = w.Length > 2 ? w[2] : "";
+            switch (w[1])
+            {
+                case "press": Add(f, _ => Key(arg, true)); break;
+                case "release": Add(f, _ => Key(arg, false)); break;
+                case "tap": Add(f, _ => Key(arg, true)); Add(f + 1, _ => Key(arg, false)); break;
+                case "text":
+                    foreach (char c in arg) { Add(f, _ => Input.ParseInputEvent(new InputEventKey { Pressed = true, Unicode = c, Keycode = char.IsLetter(c) ? (Key)char.ToUpperInvariant(c) : (Key)c })); }
+                    break;
+                case "click":
+                    var p = arg.Split(' ').Select(float.Parse).ToArray();
+                    Add(f, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = new Vector2(p[0], p[1]), GlobalPosition = new Vector2(p[0], p[1]) }));
+                    Add(f + 1, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = new Vector2(p[0], p[1]), GlobalPosition = new Vector2(p[0], p[1]) }));
+                    break;
+                case "pad":
+                    var q = arg.Split(' ');
+                    int dev = int.Parse(q[0]); var b = Enum.Parse<JoyButton>(q[1], true);
+                    Add(f, _ => { if (!Input.IsJoyKnown(dev)) StandIn.JoyConnection(dev, true); Input.ParseInputEvent(new InputEventJoypadButton { Device = dev, ButtonIndex = b, Pressed = true }); });
+                    Add(f + 1, _ => Input.ParseInputEvent(new InputEventJoypadButton { Device = dev, ButtonIndex = b, Pressed = false }));
+                    break;
+                case "quit": Add(f, t => t.Quit()); break;
+                default: Console.Error.WriteLine($"godot-host: unknown input line '{raw}'"); break;
+            }
+        }
+        return at;
+    }
+
+    static void Key(string name, bool down)
+    {
+        var k = Enum.Parse<Godot.Key>(name, true);
+        Input.ParseInputEvent(new InputEventKey { Keycode = k, PhysicalKeycode = k, Pressed = down });
+    }
+}

@@ -1,0 +1,116 @@
+using I76.Formats.Assembly;
+using I76.Formats.Audio;
+using I76.Formats.Bwd2;
+using I76.Formats.Exe;
+using I76.Formats.Input;
+using I76.Formats.Mission;
+using I76.Formats.Shell;
+using I76.Formats.Video;
+using I76.Formats.Vfs;
+using Xunit;
+
+namespace I76.Tests.Install;
+
+/// <summary>006's readers read back the tiny install that stubs/TinyInstall writes.</summary>
+public class TinyInstallTests
+{
+    static readonly Lazy<string> Dir = new(() =>
+    {
+        string d = Path.Combine(Path.GetTempPath(), "tiny-install-" + Environment.ProcessId);
+        TinyInstall.InstallWriter.Write(d);
+        return d;
+    });
+
+    static AssetVfs Vfs() => new(new GameInstall(Dir.Value));
+
+    [Fact]
+    public void InstallIsFoundAndItsArchiveServesTheCars()
+    {
+        Assert.True(InstallSearch.IsInstall(Dir.Value));
+        var vfs = Vfs();
+        Assert.False(vfs.Install.IsNitro);
+        Assert.NotNull(vfs.Install.FindMission("m05"));
+        foreach (string car in new[] { "vppirna1.vcf", "vcgcour1.vcf", "valepre1.vcf", "vfypony1.vcf", "vdstag1.vcf" })
+            Assert.True(vfs.InArchive(car) && new Bwd2File(vfs.Read(car)).VcfcFields() is not null, car);
+    }
+
+    [Fact]
+    public void ArenaLoadsWithTerrainSpawnsAndHouses()
+    {
+        var vfs = Vfs();
+        var world = new MissionWorld(vfs, new ModelAssembler(vfs), vfs.Install.FindMission("m05")!);
+        Assert.Equal(8, world.Placements.Count(p => p.Object.Name == "spawn" && p.Object.ObjectType == 1));
+        Assert.Equal(4, world.Placements.Count(p => p.Definition == "tbox.sdf"));
+        Assert.Equal("tiny.act", world.PaletteName);
+        Assert.Equal(10, world.BilinearHeight(TinyInstall.InstallWriter.Mid, TinyInstall.InstallWriter.Mid), 3);
+    }
+
+    [Fact]
+    public void CarsAssembleWithWheelsAndWeapons()
+    {
+        var asm = new ModelAssembler(Vfs());
+        foreach (string car in new[] { "vppirna1.vcf", "vcgcour1.vcf", "valepre1.vcf", "vfypony1.vcf", "vdstag1.vcf" })
+        {
+            AssembledModel m = asm.Assemble(car)!;
+            Assert.Empty(m.MissingGeo);
+            Assert.Equal(4, m.WheelGeos.Count);
+            Assert.Equal(2, m.Gizmos.Count);
+            Assert.True(m.Parts.Count >= 4, car);
+        }
+        Assert.Single(asm.Assemble("tbox.sdf")!.Parts);
+    }
+
+    [Fact]
+    public void CoopMissionCarriesItsScript()
+    {
+        var msn = new MissionFile(new GameInstall(Dir.Value).FindMission("t01")!);
+        FsmProgram p = msn.ReadFsmProgram()!;
+        Assert.True(p.EndsExactly);
+        Assert.Equal(["player", "enemy"], p.Actors.Select(a => a.Type));
+        Assert.Single(p.Threads);
+        Assert.Single(p.Code);
+        Assert.Contains(msn.PlacedObjects(), o => o.IsPlayer);
+    }
+
+    [Fact]
+    public void ExeCarriesTheTacticsTable()
+    {
+        PtEntry[] t = TacticsTable.For(new GameInstall(Dir.Value));
+        Assert.Equal("road_ram", t[1].Name);
+        Assert.Equal("hide", t[33].Name);
+        Assert.NotEmpty(t[0].Rules[0].Options);
+    }
+
+    [Fact]
+    public void WeaponsAndEffectsRead()
+    {
+        var vfs = Vfs();
+        GizmoDef gun = GizmoDef.Read("grkt.gdf", vfs.Read("grkt.gdf"))!;
+        Assert.Equal("xcarx1.xdf", gun.Ordnance!.ImpactXdf[0]);
+        Assert.Single(gun.Geometry);
+        Assert.Equal(0.6f, EffectDef.Read("xcarx1.xdf", vfs.Read("xcarx1.xdf"))!.Life);
+    }
+
+    [Fact]
+    public void MenusDatabaseServesBackgroundsBanksFontsSoundsAndCredits()
+    {
+        var install = new GameInstall(Dir.Value);
+        var db = ShellDatabase.Open(install.FindFile("DATABASE.MW2")!);
+        Assert.Equal((640, 480), (db.Background(26).Width, db.Background(26).Height));
+        Assert.NotNull(db.Bank(36)[0]);
+        Assert.True(db.Font(69).Measure("Tiny") > 0);
+        Assert.True(SoundFiles.Parse(db.Wave(82))!.Seconds > 0);
+        Assert.Contains("Tiny install", db.Credits());
+    }
+
+    [Fact]
+    public void MoviesControlsAndScenariosRead()
+    {
+        var install = new GameInstall(Dir.Value);
+        using (var movie = Smacker.Open(install.FindFile("introf01.smk")!))
+            Assert.True(movie.NextFrame() && !movie.NextFrame());
+        Assert.Equal("Up", InputMapFile.Parse(File.ReadAllText(install.FindFile("input.map")!))["throttle_up"].Key);
+        Assert.Equal("t01", ScenarioDat.Parse(File.ReadAllText(install.Resolve("addon", "SCENARIO.DAT")!)).Characters[0].Missions[0].Stem);
+        Assert.Equal("Driver", NitUserMel.Parse(File.ReadAllBytes(install.FindFile("nituser.mel")!)).MeleeDriver);
+    }
+}

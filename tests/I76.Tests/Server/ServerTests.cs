@@ -1,0 +1,200 @@
+using System.Reflection;
+using I76.Net;
+using I76.Server;
+using Xunit;
+
+namespace I76.Tests.Server;
+
+/// <summary>i26-server's jobs (D1-D7) and the server's join rules, on loopback against the tiny
+/// install. Each server listens on a free port and every wait is bounded.</summary>
+public class ServerTests
+{
+    static readonly Lazy<string> Tiny = new(() =>
+    {
+        string d = Path.Combine(Path.GetTempPath(), "srv-tiny-" + Environment.ProcessId);
+        TinyInstall.InstallWriter.Write(d);
+        return d;
+    });
+
+    static ServerOptions Options(string arena = "m05") => new() { Install = Tiny.Value, Arena = arena, Port = 0, Rounds = false, MaxPlayers = 8 };
+
+    /// <summary>Polls the clients until <paramref name="done"/> holds or 15 s pass.</summary>
+    static bool Until(Func<bool> done, params MeleeClient[] clients)
+    {
+        var until = DateTime.UtcNow.AddSeconds(15);
+        while (DateTime.UtcNow < until)
+        {
+            foreach (var c in clients) c.Poll();
+            if (done()) return true;
+            Thread.Sleep(5);
+        }
+        return false;
+    }
+
+    static MeleeClient Join(NetMeleeServer s, string name, string password = "")
+    {
+        MeleeClient c = new();
+        c.Connect("127.0.0.1", s.Port, name, "vppirna1.vcf", 0, null, password);
+        return c;
+    }
+
+    /// <summary>Runs Program's own Run (the program's start) and returns its exit code and output.</summary>
+    static (int Code, string Out) Run(params string[] args)
+    {
+        Assembly a;
+        try { a = Assembly.Load("i26-server"); } catch (FileNotFoundException) { a = typeof(ServerTests).Assembly; }
+        MethodInfo run = a.GetType("Program")!.GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Static)!;
+        TextWriter o = Console.Out, e = Console.Error;
+        StringWriter w = new();
+        Console.SetOut(w); Console.SetError(w);
+        try { return ((int)run.Invoke(null, [args])!, w.ToString()); }
+        finally { Console.SetOut(o); Console.SetError(e); }
+    }
+
+    [Fact] // D1
+    public void HelpListsTheFlags()
+    {
+        var (code, text) = Run("--help");
+        Assert.Equal(0, code);
+        Assert.Contains("--bots-to PORT", text);
+        Assert.Contains("[--turrets]", text);
+    }
+
+    [Fact] // D7
+    public void TheGameIsFoundThroughInstallOrTheEnvironmentAndAMissingFolderExitsTwo()
+    {
+        var (code, text) = Run("--install", Path.Combine(Tiny.Value, "nowhere"));
+        Assert.Equal(2, code);
+        Assert.Contains("no such folder", text);
+        // Found: the run gets as far as checking the rotation against that install.
+        (code, text) = Run("--install", Tiny.Value, "--rotate", "nosuch");
+        Assert.Equal(2, code);
+        Assert.Contains("no arena nosuch in " + Tiny.Value, text);
+        Environment.SetEnvironmentVariable("I76_INSTALL", Tiny.Value);
+        try { (code, text) = Run("--rotate", "nosuch"); }
+        finally { Environment.SetEnvironmentVariable("I76_INSTALL", null); }
+        Assert.Equal(2, code);
+        Assert.Contains("no arena nosuch in " + Tiny.Value, text);
+    }
+
+    [Fact] // D2
+    public void AnArenaWithAiAndBotsLetsAPlayerInPlaysARoundAndStartsTheNext()
+    {
+        using NetMeleeServer s = new(Options() with { Ai = 2, Bots = 1, Password = "pw", TimeLimit = 2, Rounds = true, RoundPause = 1, Rotation = ["m05"] });
+        Assert.Single(s.Host.Bots);
+        Assert.Equal(3, s.Host.Setup.World.Vehicles.Count);
+        s.Start();
+        using MeleeClient none = Join(s, "Ann");
+        Assert.True(Until(() => none.State == ClientState.Rejected, none));
+        Assert.Equal(Protocol.NeedsPassword, none.Reason);
+        using MeleeClient c = Join(s, "Ann", "pw");
+        Assert.True(Until(() => c.State == ClientState.Joined && c.Scores is { Players.Count: 2 } && c.NewestTick > 0, c));
+        Assert.True(Until(() => c.Rounds == 1 && c.Accept != null, c));
+    }
+
+    [Fact] // D3
+    public void ACoopLobbyWaitsUntilStarted()
+    {
+        using NetMeleeServer s = new(Options("t01") with { Coop = "t01", Lobby = true, MaxPlayers = 2 });
+        s.Start();
+        Assert.True(s.InLobby);
+        Assert.Equal("nobody is in the lobby", s.StartLobby(false));
+        using MeleeClient c = Join(s, "Bea");
+        Assert.True(Until(() => c.State == ClientState.InLobby && s.LobbyPlayers.Count == 1, c));
+        Assert.Equal("not everyone is ready", s.StartLobby(false));
+        Assert.Null(s.StartLobby(true));
+        Assert.True(Until(() => c.State == ClientState.Joined && c.Accept?.Coop != null, c));
+        Assert.False(s.InLobby);
+    }
+
+    [Fact] // D4
+    public void InvitesKicksBansAndMutesActOnThePlayersThere()
+    {
+        using NetMeleeServer s = new(Options() with { Bots = 1, InviteOnly = true });
+        s.Start();
+        string bot = s.Host.Bots[0].Name;
+        using MeleeClient a = Join(s, "Cal"), b = Join(s, "Dee");
+        Assert.True(Until(() => s.InvitesWaiting == 2, a, b));
+        Assert.Equal("Cal", s.PendingInvite?.Name);
+        Assert.Equal("Cal", s.AnswerInvite(InviteAnswer.Hold));
+        Assert.Equal("Dee", s.AnswerInvite(InviteAnswer.Refuse));
+        Assert.Equal("Cal", s.AnswerInvite(InviteAnswer.Allow));
+        Assert.Null(s.AnswerInvite(InviteAnswer.Allow));
+        Assert.True(Until(() => a.State == ClientState.Joined && b.State == ClientState.Disconnected, a, b));
+        Assert.Equal(Protocol.InviteDeclined, b.Reason);
+        Assert.Null(s.CbMute("cal", true));
+        Assert.True(Until(() => a.CbMuted, a));
+        Assert.Equal(new[] { "Cal" }, s.CbMuted);
+        Assert.Null(s.Kick(s.Host.Bots[0].Slot));
+        Assert.Equal("nobody named " + bot, s.Kick(bot));
+        Assert.Null(s.Ban("Cal"));
+        Assert.True(Until(() => a.State == ClientState.Disconnected, a));
+        Assert.Equal(Protocol.Banned, a.Reason);
+        Assert.Equal(new[] { "Cal" }, s.Banned);
+        Assert.Null(s.Unban("cal"));
+        Assert.Equal("cal is not banned", s.Unban("cal"));
+    }
+
+    [Fact] // D5
+    public void BenchmarkBotsJoinARunningServerDirectlyAndThroughTheLagProxy()
+    {
+        using NetMeleeServer s = new(Options());
+        s.Start();
+        Type bots = typeof(ServerTests).Assembly.GetType("I76.ServerTool.Bots") ?? Assembly.Load("i26-server").GetType("I76.ServerTool.Bots")!;
+        foreach (string? lag in new[] { null, "20,0,5" })
+        {
+            var one = (IDisposable)Activator.CreateInstance(bots, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
+                [s.Port, 2, (double)s.Host.Session.TickSeconds, lag, (Action<string>)(_ => { })], null)!;
+            try { Assert.True(Until(() => s.Invoke(h => h.Seats.Count) == 2)); }
+            finally { one.Dispose(); }
+            Assert.True(Until(() => s.Invoke(h => h.Seats.Count) == 0));
+        }
+    }
+
+    [Fact]
+    public void AFullGameAndAWrongPasswordAreRefused()
+    {
+        using NetMeleeServer s = new(Options() with { MaxPlayers = 1, Password = "pw" });
+        s.Start();
+        using MeleeClient wrong = Join(s, "Eve", "nope");
+        Assert.True(Until(() => wrong.State == ClientState.Rejected, wrong));
+        Assert.Equal(Protocol.WrongPassword, wrong.Reason);
+        Thread.Sleep(1100);
+        using MeleeClient first = Join(s, "Fay", "pw");
+        Assert.True(Until(() => first.State == ClientState.Joined, first));
+        Thread.Sleep(1100);
+        using MeleeClient second = Join(s, "Gus", "pw");
+        Assert.True(Until(() => second.State == ClientState.Rejected, second, first));
+        Assert.Equal("The game is full", second.Reason);
+    }
+
+    [Fact]
+    public void AnotherVersionIsRefused()
+    {
+        using NetMeleeServer s = new(Options());
+        s.Start();
+        string? why = null;
+        LiteNetLib.EventBasedNetListener l = new();
+        l.PeerDisconnectedEvent += (_, info) => why = info.AdditionalData.AvailableBytes > 0 ? info.AdditionalData.GetString() : "";
+        LiteNetLib.NetManager m = new(l);
+        m.Start();
+        NetWriter w = new();
+        new JoinRequest(25, "Hal", "vppirna1.vcf", 0, []).Write(w);
+        LiteNetLib.Utils.NetDataWriter d = new();
+        d.Put(w.ToArray());
+        m.Connect("127.0.0.1", s.Port, d);
+        Assert.True(Until(() => { m.PollEvents(); return why != null; }));
+        m.Stop();
+        Assert.Contains("version", why);
+    }
+
+    [Fact]
+    public void CarSpecsAndRotationsParse()
+    {
+        Assert.Equal("vppirna1.vcf", MeleeHost.ParseCarSpec("vppirna"));
+        Assert.Equal("vppirna2.vcf", MeleeHost.ParseCarSpec("VPPIRNA:2"));
+        Assert.Equal("vcgcour3.vcf", MeleeHost.ParseCarSpec("vcgcour3.vcf"));
+        Assert.Null(MeleeHost.ParseCarSpec("not a car"));
+        Assert.Equal(new[] { "m05.cbt", "r01" }, RoundPlan.ParseRotation(" miss16/m05.cbt, ,r01 "));
+    }
+}

@@ -1,0 +1,193 @@
+using I76.Sim.Collision;
+using I76.Sim.Session;
+using I76.Sim.Vehicles;
+using I76.Sim.Weapons;
+using Xunit;
+
+namespace I76.Tests.Sim;
+
+/// <summary>One test per job S1-S10, through the code as the programs join it.</summary>
+public class SimJobTests
+{
+    [Fact]
+    public void S1_BuildsTheMissionScene()
+    {
+        var (_, s) = SimFixture.Build();
+        Assert.NotNull(s.World.Player);
+        Assert.Equal("vppirna1.vcf", s.World.Player!.Definition);
+        Assert.Equal(2, s.World.Vehicles.Count);
+        Assert.All(s.World.Vehicles, v => Assert.NotNull(v.Health));
+        Assert.NotNull(s.World.Player.Armory);
+        Assert.Equal(2, s.Statics.Objects.Count);
+        Assert.IsType<WorldGround>(s.World.Ground);
+        Assert.NotNull(s.Script?.Vm);
+        Assert.Same(s.Combat, s.Script!.Combat);
+        Assert.Same(s.Damage, s.Combat.Damage);
+    }
+
+    [Fact]
+    public void S2_TicksMoveTheCarAndFireItsGuns()
+    {
+        var s = SimFixture.Session();
+        var car = s.World.Player!;
+        var start = car.Pos;
+        for (int i = 0; i < 60; i++) s.Tick([SimFixture.Throttle()]);
+        Assert.Equal(60, s.Ticks);
+        Assert.True(System.Math.Abs(car.Pos.Z - start.Z) > 1, $"moved {car.Pos.Z - start.Z}");
+        int shots = 0;
+        for (int i = 0; i < 10; i++)
+        {
+            s.Tick([new CarInput { Buttons = CarButtons.Fire }]);
+            shots += s.Combat.Events.OfType<ShotFired>().Count(e => e.Shooter == car);
+        }
+        Assert.True(shots > 0);
+    }
+}
+
+public class SimJobTests2
+{
+    [Fact]
+    public void S3_SnapshotRestoresTheSameState()
+    {
+        var s = SimFixture.Session();
+        for (int i = 0; i < 10; i++) s.Tick([SimFixture.Throttle()]);
+        var snap = s.Snapshot();
+        ulong hash = s.StateHash();
+        for (int i = 0; i < 15; i++) s.Tick([SimFixture.Throttle()]);
+        Assert.NotEqual(hash, s.StateHash());
+        var r = s.Restore(snap);
+        Assert.Empty(r.Created);
+        Assert.Empty(r.Dropped);
+        Assert.Equal(10, s.Ticks);
+        Assert.Equal(hash, s.StateHash());
+        Assert.Equal(SimRate.R20, I76.Sim.Save.SnapshotHeader.Read(snap).Rate);
+    }
+
+    [Fact]
+    public void S4_TheMissionScriptRuns()
+    {
+        var s = SimFixture.Session();
+        var vm = s.Script!.Vm!;
+        Assert.Equal(2, vm.Actors.Count);
+        Assert.All(vm.Actors, a => Assert.NotNull(a.Obj));
+        for (int i = 0; i < 20; i++) s.Tick([default]);
+        Assert.True(vm.TickCount > 0);
+        Assert.True(s.Script.Host.Now > 0);
+        Assert.Null(s.Script.Result);
+    }
+}
+
+public class SimJobTests3
+{
+    [Fact]
+    public void S5_TripInventoryFitsRepairsAndCarriesSalvage()
+    {
+        var vfs = SimFixture.Vfs();
+        var db = I76.Sim.Trip.PartsDatabase.Build(vfs);
+        var car = I76.Sim.Trip.TripCar.FromVcf(vfs.Read("vppirna1.vcf"), n => VehicleFactory.EngineCompId(vfs, n));
+        var inv = I76.Sim.Trip.TripInventory.FromCar(car, db, vfs);
+        Assert.Equal("Red box", inv.MakeModel.Trim());
+        Assert.Equal(1500f, inv.VehicleMass);
+        Assert.Contains(inv.Nodes, n => n.Part.Type == I76.Sim.Trip.PartsDatabase.TypeEngine && n.Part.Id == "Box engine");
+        Assert.Contains(inv.Nodes, n => n.Part.Type == I76.Sim.Trip.PartsDatabase.TypeWheel);
+        var engine = inv.Nodes.First(n => n.Part.Type == I76.Sim.Trip.PartsDatabase.TypeEngine);
+        engine.Health = 10;
+        Assert.True(inv.QueueRepair(engine));
+        inv.MissionWon(null, [new("gmg", 40)], db, () => 0);
+        Assert.Equal(engine.Part.MaxHp, engine.Health);
+        Assert.Contains(inv.Nodes, n => n.State == I76.Sim.Trip.PartState.Field && n.Part.Stem == "gmg" && n.Health == 40);
+        var back = I76.Sim.Trip.TripInventory.Load(inv.Save(), db, vfs)!;
+        Assert.Equal(inv.Nodes.Count, back.Nodes.Count);
+    }
+
+    [Fact]
+    public void S6_CarChecksAndWeaponRestrictions()
+    {
+        var vfs = SimFixture.Vfs();
+        var db = I76.Sim.Trip.PartsDatabase.Build(vfs);
+        Assert.NotNull(I76.Sim.Trip.CarConfigCheck.Check(vfs, db, "vppirna", vfs.Read("vppirna1.vcf"), out var error));
+        Assert.Equal("", error);
+        var ban = I76.Sim.Trip.WeaponRestrictions.Parse("2:2, nitrousoxide", vfs, out error);
+        Assert.Equal("", error);
+        Assert.Equal(["grkt.gdf"], ban.Violations(vfs, ["gmg.gdf", "grkt.gdf"]));
+        Assert.Equal([2], ban.SpecialViolations([2, 3]));
+        I76.Sim.Trip.WeaponRestrictions.Parse("lasers", vfs, out error);
+        Assert.Contains("lasers", error);
+    }
+
+    [Fact]
+    public void S7_DamageWearsAndKillsACar()
+    {
+        var (_, setup) = SimFixture.Build();
+        var enemy = setup.World.Vehicles.First(v => v != setup.World.Player);
+        float before = enemy.Health!.HealthPercent();
+        var hit = new DamagePacket { Mask = 1, Attacker = setup.World.Player, Kind = I76.Sim.Damage.DamageKind.Shot };
+        hit.Ch[0] = 30;
+        setup.Damage.Apply(enemy, hit, new System.Numerics.Vector3(0, 0.5f, 2));
+        Assert.True(enemy.Health.HealthPercent() < before);
+        var killed = new List<Vehicle>();
+        setup.Damage.Killed += killed.Add;
+        setup.Damage.Destroy(enemy);
+        Assert.True(I76.Sim.Damage.DamageModel.IsDead(enemy));
+        Assert.Equal([enemy], killed);
+        Assert.Contains(setup.Damage.Events, e => e is I76.Sim.Damage.VehicleKilled k && k.Vehicle == enemy);
+    }
+
+    [Fact]
+    public void S8_PlayerInputIsShaped()
+    {
+        var q = new CommandQueue();
+        q.Push(CarCommands.Lights | CarCommands.Reverse);
+        q.Push(CarCommands.Reverse);
+        Assert.Equal(CarCommands.Lights | CarCommands.Reverse, q.Take());
+        Assert.Equal(CarCommands.Reverse, q.Take());
+        var typer = new CheatTyper();
+        Cheat got = Cheat.None;
+        foreach (char c in "xgetdown") got = typer.Push(0x300 | c);
+        Assert.Equal(Cheat.GetDown, got);
+        Assert.Equal(CarCommands.CheatGetDown, CheatTyper.Command(got));
+        var input = new CarInput { Buttons = CarButtons.ThrottleUp | CarButtons.Hardpoint1 << 2, Commands = CarCommands.Target, Steer = -5 };
+        Span<byte> b = stackalloc byte[CarInput.Size];
+        input.Write(b);
+        Assert.Equal(input, CarInput.Read(b));
+        Assert.True(input.Hardpoint(2));
+        var state = new DriverState();
+        float throttle = 0, steer = 0;
+        KeyRamp.Apply(ref state, input, 0.05f, null, ref throttle, ref steer);
+        Assert.True(throttle > 0);
+    }
+
+    [Fact]
+    public void S9_AMeleeScoresKillsAndEnds()
+    {
+        var rules = new I76.Sim.Missions.MeleeRules { Kind = I76.Sim.Missions.MeleeKind.DeathMatch, Goal = I76.Sim.Missions.MeleeGoal.Kills, GoalValue = 1 };
+        var (_, setup) = SimFixture.Build("m05", ["vcgcour1"], rules);
+        var game = setup.Melee!;
+        game.Start();
+        Assert.Equal(2, game.Players.Count);
+        Assert.Equal(2, setup.World.Vehicles.Count);
+        Assert.Equal(8, game.Spawns.Count);
+        var (me, bot) = (game.Players[0], game.Players[1]);
+        Assert.True(bot.IsBot && !me.IsBot);
+        setup.Damage.Destroy(bot.Car);
+        Assert.Equal(1, me.Kills);
+        Assert.Equal(1, bot.Deaths);
+        game.Frame(0.05f);
+        Assert.True(game.Over);
+    }
+
+    [Fact]
+    public void S10_DevToolsTeleportRepairAndGodMode()
+    {
+        var s = SimFixture.Session();
+        var car = s.World.Player!;
+        Assert.True(DevTools.Teleport(s, car, 1300, 1300, 90));
+        Assert.Equal(1300, car.Pos.X, 3);
+        car.Health!.Armour[0] = 1;
+        Assert.True(DevTools.Repair(s, car));
+        Assert.Equal(car.Health.ArmourMax[0], car.Health.Armour[0]);
+        Assert.True(DevTools.SetGodMode(s, true));
+        Assert.True(DevTools.GodMode(s));
+        Assert.NotEmpty(DevLandmarks.Of(s, (1280, 1180, 0)));
+    }
+}
