@@ -47,6 +47,9 @@ public static class MouseCamera
     /// <summary>The camera a mouse-wheel turn zooms, if any.</summary>
     public static ViewZoom.Kind? WheelView { get; set; }
 
+    /// <summary>Whether a wheel turn zooms a camera now (else it is left to the weapons).</summary>
+    public static bool WheelActive => !WheelCycleWeapon && WheelView is not null;
+
     /// <summary>Zoom the wheel's camera by the given number of notches.</summary>
     public static void Wheel(float notches)
     {

@@ -6,8 +6,9 @@
 //   dotnet run --project stubs/GeoServices -- [--port N] [--seconds N]
 //
 // prints "listening on http://127.0.0.1:PORT"; point I26_GEO_ELEVATION_URL, I26_GEO_OVERPASS_URL and
-// I26_GEO_NOMINATIM_URL at that address. --port 0 (the default) takes a free port; --seconds stops it
-// after that long, Ctrl+C before.
+// I26_GEO_NOMINATIM_URL at that address, and I26_GEO_TILE_URL at http://127.0.0.1:PORT/tiles/{z}/{x}/{y}.png
+// for the dialog's map. --port 0 (the default) takes a free port; --seconds stops it after that long,
+// Ctrl+C before.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -55,6 +56,7 @@ static class Program
     }
 
     static readonly Regex TilePath = new(@"^/terrarium/(\d+)/(\d+)/(\d+)\.png$");
+    static readonly Regex MapTilePath = new(@"^/tiles/(\d+)/(\d+)/(\d+)\.png$");
     static readonly Regex Box = new(@"\(\s*(-?[\d.]+)\s*,\s*(-?[\d.]+)\s*,\s*(-?[\d.]+)\s*,\s*(-?[\d.]+)\s*\)");
 
     static void Serve(HttpListenerContext ctx)
@@ -64,6 +66,8 @@ static class Program
         {
             if (TilePath.Match(path) is { Success: true } t)
                 Reply(ctx, 200, "image/png", Tiles.Png(int.Parse(t.Groups[1].Value), int.Parse(t.Groups[2].Value), int.Parse(t.Groups[3].Value)));
+            else if (MapTilePath.Match(path) is { Success: true } mt)
+                Reply(ctx, 200, "image/png", Tiles.Map(int.Parse(mt.Groups[1].Value), int.Parse(mt.Groups[2].Value), int.Parse(mt.Groups[3].Value)));
             else if (path == "/api/status")
                 Reply(ctx, 200, "text/plain", Encoding.UTF8.GetBytes("Connected as: 0\nRate limit: 0\n2 slots available now.\n"));
             else if (path == "/api/interpreter")
@@ -122,7 +126,23 @@ static class Ground
 /// <summary>Terrarium tiles of <see cref="Ground"/>: 256 x 256 RGB, height = R*256 + G + B/256 - 32768.</summary>
 static class Tiles
 {
-    public static byte[] Png(int z, int x, int y)
+    public static byte[] Png(int z, int x, int y) => Draw(z, x, y, (lat, lon, h) =>
+    {
+        double v = Math.Clamp(h + 32768, 0, 65535.99);
+        int whole = (int)v;
+        return ((byte)(whole >> 8), (byte)whole, (byte)((v - whole) * 256));
+    });
+
+    /// <summary>A map tile for the dialog's slippy map: the ground shaded by height, the roads in white.</summary>
+    public static byte[] Map(int z, int x, int y) => Draw(z, x, y, (lat, lon, h) =>
+    {
+        double px = 360 / 256.0 / Math.Pow(2, z);                // about a pixel, in degrees
+        bool road = Math.Abs(Math.IEEERemainder(lat, 0.004)) < px || Math.Abs(Math.IEEERemainder(lon, 0.005)) < px;
+        byte g = (byte)Math.Clamp(90 + (h - 300) * 1.2, 0, 255);
+        return road && z >= 13 ? ((byte)250, (byte)250, (byte)240) : ((byte)(g * 0.8), g, (byte)(g * 0.6));
+    });
+
+    static byte[] Draw(int z, int x, int y, Func<double, double, double, (byte R, byte G, byte B)> colour)
     {
         const int n = 256;
         var rgb = new byte[n * n * 3];
@@ -134,12 +154,9 @@ static class Tiles
             for (int px = 0; px < n; px++)
             {
                 double lon = (x + (px + 0.5) / n) / scale * 360 - 180;
-                double v = Math.Clamp(Ground.Height(lat, lon) + 32768, 0, 65535.99);
-                int whole = (int)v;
+                var (r, g, b) = colour(lat, lon, Ground.Height(lat, lon));
                 int i = (py * n + px) * 3;
-                rgb[i] = (byte)(whole >> 8);
-                rgb[i + 1] = (byte)whole;
-                rgb[i + 2] = (byte)((v - whole) * 256);
+                (rgb[i], rgb[i + 1], rgb[i + 2]) = (r, g, b);
             }
         }
         return PngFile.Rgb(n, n, rgb);

@@ -42,22 +42,19 @@ public sealed class NodePath : IEquatable<NodePath>
 
 public partial class GodotObject : IDisposable
 {
-    static ulong _nextId = 1;
-    static readonly Dictionary<ulong, WeakReference<GodotObject>> _live = new();
+    static long _nextId;
     readonly Dictionary<StringName, List<(Callable c, uint flags)>> _signals = new();
     Dictionary<StringName, Variant> _meta;
     internal bool _freed;
 
-    public GodotObject() { lock (_live) { _id = _nextId++; _live[_id] = new(this); } }
+    public GodotObject() { _id = (ulong)System.Threading.Interlocked.Increment(ref _nextId); }
     readonly ulong _id;
     public ulong GetInstanceId() => _id;
     public static bool IsInstanceValid(GodotObject instance) => instance is not null && !instance._freed;
-    public static GodotObject InstanceFromId(ulong id)
-        => _live.TryGetValue(id, out var w) && w.TryGetTarget(out var o) && !o._freed ? o : null;
 
     public virtual void _Notification(int what) { }
     public void Notification(int what, bool reversed = false) => _Notification(what);
-    public void Free() { if (_freed) return; OnFree(); _freed = true; lock (_live) _live.Remove(_id); }
+    public void Free() { if (_freed) return; OnFree(); _freed = true; }
     internal virtual void OnFree() { }
     public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
     protected virtual void Dispose(bool disposing) { }

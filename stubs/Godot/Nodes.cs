@@ -60,8 +60,6 @@ public partial class Node : GodotObject
     public virtual void _PhysicsProcess(double delta) { }
     public virtual void _Input(InputEvent @event) { }
     public virtual void _UnhandledInput(InputEvent @event) { }
-    public virtual void _UnhandledKeyInput(InputEvent @event) { }
-    public virtual void _ShortcutInput(InputEvent @event) { }
     /// <summary>The engine's own per-frame work for a node (timers, players), run whether or not _Process is.</summary>
     internal virtual void InternalProcess(double delta) { }
     internal virtual void InternalEnter() { }
@@ -535,7 +533,7 @@ public partial class Viewport : Node
     public Control GuiGetFocusOwner() => _focus != null && _focus.IsInsideTree() ? _focus : null;
     public Control GuiGetHoveredControl() => Control.At(this, _mouse);
 
-    /// <summary>Delivers an event as the engine does: _Input, then GUI, then _UnhandledInput (deepest, last child first).</summary>
+    /// <summary>Delivers an event as the engine does: _Input, then the GUI, then _UnhandledInput (last in tree order first).</summary>
     public void PushInput(InputEvent @event, bool inLocalCoords = false)
     {
         if (@event is InputEventMouse m) _mouse = m.Position;
@@ -543,13 +541,18 @@ public partial class Viewport : Node
         var all = new List<Node>(); Collect(all); all.Reverse();
         foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.IsProcessingInput()) SceneTree.Safe(() => n._Input(@event)); }
         if (!_handled && !GuiDisableInput) SceneTree.Safe(() => Control.Gui(this, @event));
-        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.Overrides(nameof(_ShortcutInput))) SceneTree.Safe(() => n._ShortcutInput(@event)); }
         foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.IsProcessingUnhandledInput()) SceneTree.Safe(() => n._UnhandledInput(@event)); }
-        foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && @event is InputEventKey && n.Overrides(nameof(_UnhandledKeyInput))) SceneTree.Safe(() => n._UnhandledKeyInput(@event)); }
     }
 
     /// <summary>Sets the size (the host's window size) and tells listeners.</summary>
-    internal void Resize(Vector2I size) { if (size == _size) return; _size = size; EmitSignal(SignalName.SizeChanged); }
+    internal void Resize(Vector2I size)
+    {
+        if (size == _size) return;
+        _size = size;
+        var all = new List<Node>(); Collect(all);
+        foreach (var c in all.OfType<Control>()) if (c.GetViewport() == this) c.Layout();
+        EmitSignal(SignalName.SizeChanged);
+    }
 }
 
 public partial class Window : Viewport

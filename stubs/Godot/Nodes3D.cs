@@ -31,7 +31,7 @@ public partial class Node3D : Node
         set => Rotation = new(Mathf.DegToRad(value.X), Mathf.DegToRad(value.Y), Mathf.DegToRad(value.Z));
     }
     public Quaternion Quaternion { get => _t.Basis.GetRotationQuaternion(); set { var s = _t.Basis.GetScale(); _t.Basis = new Basis(value) * Basis.FromScale(s); } }
-    public bool Visible { get => _visible; set { if (_visible == value) return; _visible = value; Notification(NotificationVisibilityChanged); } }
+    public bool Visible { get => _visible; set { if (_visible == value) return; _visible = value; } }
     public bool TopLevel { get; set; }
 
     Node3D Parent3D => TopLevel ? null : GetParent() as Node3D;

@@ -119,14 +119,18 @@ public partial class Control : CanvasItem
     public enum LayoutDirectionEnum : long { Inherited, Locale, Ltr, Rtl }
 
     Vector2 _size;
-    public float AnchorLeft { get; set; }
-    public float AnchorTop { get; set; }
-    public float AnchorRight { get; set; }
-    public float AnchorBottom { get; set; }
-    public float OffsetLeft { get; set; }
-    public float OffsetTop { get; set; }
-    public float OffsetRight { get; set; }
-    public float OffsetBottom { get; set; }
+    // Anchors and offsets place the control once any of them is set; until then Position and Size stand as given.
+    float _al, _at, _ar, _ab, _ol, _ot, _or, _ob;
+    bool _anchored;
+    public float AnchorLeft { get => _al; set { _al = value; Anchored(); } }
+    public float AnchorTop { get => _at; set { _at = value; Anchored(); } }
+    public float AnchorRight { get => _ar; set { _ar = value; Anchored(); } }
+    public float AnchorBottom { get => _ab; set { _ab = value; Anchored(); } }
+    public float OffsetLeft { get => _ol; set { _ol = value; Anchored(); } }
+    public float OffsetTop { get => _ot; set { _ot = value; Anchored(); } }
+    public float OffsetRight { get => _or; set { _or = value; Anchored(); } }
+    public float OffsetBottom { get => _ob; set { _ob = value; Anchored(); } }
+    void Anchored() { _anchored = true; Layout(); }
     public GrowDirection GrowHorizontal { get; set; } = GrowDirection.End;
     public GrowDirection GrowVertical { get; set; } = GrowDirection.End;
     public Vector2 Position { get; set; }
@@ -145,6 +149,7 @@ public partial class Control : CanvasItem
     public NodePath FocusNeighborLeft { get; set; } = new();
     public NodePath FocusNeighborRight { get; set; } = new();
 
+    public const int NotificationThemeChanged = 45;
     public event Action MinimumSizeChanged { add => On(SignalName.MinimumSizeChanged, value); remove => Off(SignalName.MinimumSizeChanged, value); }
     public event Action Resized { add => On(SignalName.Resized, value); remove => Off(SignalName.Resized, value); }
     public event Action<InputEvent> GuiInput { add => On(SignalName.GuiInput, value); remove => Off(SignalName.GuiInput, value); }
@@ -171,7 +176,7 @@ public partial class Control : CanvasItem
 
     public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
     {
-        (AnchorLeft, AnchorTop, AnchorRight, AnchorBottom) = preset switch
+        (_al, _at, _ar, _ab) = preset switch
         {
             LayoutPreset.TopLeft => (0f, 0f, 0f, 0f), LayoutPreset.TopRight => (1f, 0f, 1f, 0f), LayoutPreset.BottomLeft => (0f, 1f, 0f, 1f),
             LayoutPreset.BottomRight => (1f, 1f, 1f, 1f), LayoutPreset.CenterLeft => (0f, .5f, 0f, .5f), LayoutPreset.CenterTop => (.5f, 0f, .5f, 0f),
@@ -180,11 +185,15 @@ public partial class Control : CanvasItem
             LayoutPreset.BottomWide => (0f, 1f, 1f, 1f), LayoutPreset.VcenterWide => (.5f, 0f, .5f, 1f), LayoutPreset.HcenterWide => (0f, .5f, 1f, .5f),
             _ => (0f, 0f, 1f, 1f),
         };
-        Layout();
+        Anchored();
     }
     public void SetOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
     {
-        OffsetLeft = OffsetTop = OffsetRight = OffsetBottom = 0; Layout();
+        var sz = resizeMode == LayoutPresetMode.Minsize ? GetCombinedMinimumSize() : Size;
+        float Start(float a0, float a1, float w) => a0 != a1 || a0 == 0 ? margin : a0 == 1 ? -w - margin : -w / 2;
+        _ol = Start(_al, _ar, sz.X); _or = _al != _ar ? -margin : _ol + sz.X;
+        _ot = Start(_at, _ab, sz.Y); _ob = _at != _ab ? -margin : _ot + sz.Y;
+        Anchored();
     }
     public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
     {
@@ -193,7 +202,7 @@ public partial class Control : CanvasItem
     /// <summary>Places this control from its anchors and offsets in its parent's area.</summary>
     internal void Layout()
     {
-        if (GetParent() is Container) return;
+        if (!_anchored || GetParent() is Container || !IsInsideTree()) return;
         var area = GetParentAreaSize();
         var tl = new Vector2(AnchorLeft * area.X + OffsetLeft, AnchorTop * area.Y + OffsetTop);
         var br = new Vector2(AnchorRight * area.X + OffsetRight, AnchorBottom * area.Y + OffsetBottom);

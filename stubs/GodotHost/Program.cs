@@ -2,7 +2,9 @@
 // makes the main scene's root (and any autoloads), adds it to a SceneTree and runs frames at a fixed
 // step, feeding input events from a small script, until the game quits or N frames have run.
 //
-//   godot-host [--path DIR] [--user DIR] [--frames N] [--fps F] [--size WxH] [--input FILE] [-- game args...]
+//   godot-host [--path DIR] [--user DIR] [--frames N] [--fps F] [--realtime] [--size WxH] [--input FILE] [-- game args...]
+//
+// Frames run as fast as they can unless --realtime paces them to the wall clock.
 //
 // Input script: one event a line, "<frame> <what> <args>", '#' starts a comment:
 //   30 tap Enter          press at frame 30, release at 31 (also: press / release)
@@ -29,6 +31,7 @@ static class Program
         int frames = int.Parse(Opt(own, "--frames") ?? "600");
         double step = 1.0 / double.Parse(Opt(own, "--fps") ?? "60", System.Globalization.CultureInfo.InvariantCulture);
         string input = Opt(own, "--input");
+        bool realtime = own.Contains("--realtime");
 
         // The engine's own arguments are the host's; the game's come after "--", as with the engine.
         StandIn.Start(path, user, own.Append("--").Concat(gameArgs).ToArray());
@@ -60,8 +63,10 @@ static class Program
 
         var script = input != null ? Script(File.ReadAllLines(input)) : new Dictionary<int, List<Action<SceneTree>>>();
         int frame = 0;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         for (; frame < frames; frame++)
         {
+            if (realtime && clock.Elapsed.TotalSeconds < frame * step) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(frame * step - clock.Elapsed.TotalSeconds));
             if (script.TryGetValue(frame, out var evs)) foreach (var ev in evs) ev(tree);
             if (tree._PhysicsProcess(step) || tree._Process(step)) break;
         }

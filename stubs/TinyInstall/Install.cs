@@ -73,9 +73,9 @@ public static class InstallWriter
         Geo("GRKP11BX", new(-0.2f, -0.2f, -0.4f), new(0.2f, 0.2f, 0.5f), (90, 90, 60));
         Geo("GRKO11RK", new(-0.08f, -0.08f, -0.4f), new(0.08f, 0.08f, 0.4f), (230, 230, 230));
 
-        // Effects: XDFC (frames, life +24, splash damage +28, radius +32) and one XGEO card.
-        foreach (var (file, splash) in new[] { ("xcarx1", 0f), ("xbldx1", 0f), ("xcars1", 0f), ("xbulg1", 0f), ("xbulc1", 0f), ("xbulb1", 0f) })
-            Z(file + ".xdf", Bwd2(Chunk("XDFC", Rec(40, (0, 4u), (24, 0.6f), (28, splash), (32, 0f))), Nodes("XGEO", Node(100, "XFIREBAL", "WORLD", [0, 0, 0]))));
+        // Effects: XDFC (frames, life +24; splash damage +28 and radius +32 left 0) and one XGEO card.
+        foreach (string file in new[] { "xcarx1", "xbldx1", "xcars1", "xbulg1", "xbulc1", "xbulb1" })
+            Z(file + ".xdf", Bwd2(Chunk("XDFC", Rec(40, (0, 4u), (24, 0.6f))), Nodes("XGEO", Node(100, "XFIREBAL", "WORLD", [0, 0, 0]))));
         Geo("XFIREBAL", new(-1, -1, -0.05f), new(1, 1, 0.05f), (250, 150, 30));
 
         // A structure: SDFC (name, explosion +44, sound +57) and one SGEO part with its hit points.
@@ -94,15 +94,14 @@ public static class InstallWriter
         foreach (string w in new[] { "vexplode", "wmgr1", "wmgr2", "eng0", "horn0", "h45ch", "hssr1", "hssr2", "wempty", "cjamm", "bnitro",
             "tflat", "tturn1", "tturn2", "tturn3", "tturn4", "tskid1", "tskid2", "tskid3", "tskid4", "vcddirt", "vcdsand", "vcdgrav",
             "fdmg1", "cnote", "cmike", "clockon", "cammo" }) Z(w + ".wav", Files.Wav());
-        Shell.Archive(Z);
 
         File.WriteAllBytes(Path.Combine(root, "I76.ZFS"), Files.Zfs(zfs));
         File.WriteAllBytes(Path.Combine(root, "i76.exe"), Tactics.Exe());
         string miss = Directory.CreateDirectory(Path.Combine(root, "miss16")).FullName;
         File.WriteAllBytes(Path.Combine(miss, "tiny.ter"), Terrain());
-        File.WriteAllBytes(Path.Combine(miss, "m05.msn"), Mission("Tiny Flats", Arena(), null));
-        File.WriteAllBytes(Path.Combine(miss, "t01.msn"), Mission("Tiny Trip", Trip(), Script()));
-        File.WriteAllBytes(Path.Combine(miss, "a01.msn"), Mission("Tiny Training", Trip(), Script()));
+        File.WriteAllBytes(Path.Combine(miss, "m05.msn"), Mission("Tiny Flats", Arena(), null, ""));
+        File.WriteAllBytes(Path.Combine(miss, "t01.msn"), Mission("Tiny Trip", Trip(), Script(), "tbrief.smk"));
+        File.WriteAllBytes(Path.Combine(miss, "a01.msn"), Mission("Tiny Training", Trip(), Script(), "tbrief.smk"));
         Shell.Write(root);
     }
 
@@ -116,10 +115,11 @@ public static class InstallWriter
 
     /// <summary>A mission (.msn): WDEF/WRLD world settings, TDEF with ZONE (terrain name) and ZMAP (tile count and
     /// the 80x80 tile grid), ODEF with one OBJ per placed object, ADEF with the FSM script when there is one.</summary>
-    static byte[] Mission(string title, IEnumerable<byte[]> objects, byte[]? fsm)
+    static byte[] Mission(string title, IEnumerable<byte[]> objects, byte[]? fsm, string briefing)
     {
-        // WRLD: CD track, 13-byte names from +4 (palette at +30), hour +147, eight 20-byte surfaces from +151, arena name +315.
-        var wrld = new Buf().I(1).S("", 26).S("tiny.act", 13).S("", 104).I(12);
+        // WRLD: CD track, 13-byte names from +4 (briefing movie +4, palette +30), hour +147, eight 20-byte surfaces
+        // from +151, arena name +315.
+        var wrld = new Buf().I(1).S(briefing, 13).S("", 13).S("tiny.act", 13).S("", 104).I(12);
         for (int i = 0; i < 8; i++) wrld.F(1.9f, 0.03f, 0, 0).I(0);
         wrld.I(0).S(title, 16);
         var zmap = new byte[1 + 6400];

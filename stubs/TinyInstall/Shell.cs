@@ -13,8 +13,6 @@ static class Shell
     public static bool IsFont(int id) => id is >= 66 and <= 71;
     public static bool IsWave(int id) => id is >= 72 and not Credits;
 
-    public static void Archive(Action<string, byte[]> add) { }
-
     public static void Write(string root)
     {
         void Put(string name, byte[] data)
@@ -27,7 +25,8 @@ static class Shell
 
         Put("DATABASE.MW2", Database());
         Put("loadgame.pcx", Pcx(225));
-        foreach (string m in new[] { "introf01.smk", "credf01.smk" }) Put(m, Smacker());
+        // Movies sit in smk/: the intro and credits the start plays, and the trip missions' briefing.
+        foreach (string m in new[] { "introf01.smk", "credf01.smk", "tbrief.smk" }) Put(Path.Combine("smk", m), Smacker());
         Text("input.map", "# Interstate '76 Input mapping file\n\n" + string.Concat(new[]
         {
             ("throttle_up", "Up"), ("throttle_down", "Down"), ("steer_left", "Left"), ("steer_right", "Right"),

@@ -45,7 +45,8 @@ public partial class Main : Node3D, IDevHost
     private string _sliceWorstAt = "";
     /// <summary>I76_SPAWN_AT's stops: at a mission time, the player is put at a place.</summary>
     private readonly Queue<(float Time, float[] At)> _spawnStops = new();
-    private string? _newMapDir;
+    /// <summary>Where a co-op session's maps from the host go.</summary>
+    private string? _newMapDir = ProjectSettings.GlobalizePath("user://downloaded_maps/session");
     // What a suspended editor hid or held, for Unsuspend to put back.
     private readonly List<(Node Node, ProcessModeEnum Mode)> _stashedModes = [];
     private readonly List<CanvasItem> _stashedItems = [];
@@ -317,6 +318,44 @@ public partial class Main : Node3D, IDevHost
         => _musicInstall != null && CdMusic.Path(_musicInstall, track) is { } path
             ? new AudioStreamMP3 { Data = File.ReadAllBytes(path) }
             : null;
+
+    // ---- the view distance ---------------------------------------------
+
+    /// <summary>The draw distance setting, or I76_DRAW_DISTANCE's (0 the original's, 1 far).</summary>
+    private int _drawDistance = 1;
+
+    private static int DrawDistanceHook(int setting)
+        => int.TryParse(System.Environment.GetEnvironmentVariable("I76_DRAW_DISTANCE"), out int d)
+            ? I76.Formats.Imaging.DrawDistance.Parse(d) : setting;
+
+    /// <summary>The 1997 look always sees as far as the original did.</summary>
+    private int DrawDistanceNow => _mode1997 ? 0 : _drawDistance;
+
+    /// <summary>The far plane and the horizon fog for the draw distance in force: the fog
+    /// closes the original's short view, a far view goes without it.</summary>
+    private void ApplyDrawDistance()
+    {
+        if (_skyFog != null) _skyFog.Visible = DrawDistanceNow == 0;
+        if (_cam != null) ActiveCamera.Far = I76.Formats.Imaging.DrawDistance.CameraFar(DrawDistanceNow);
+    }
+
+    /// <summary>The session's map folder, made when a map is to be downloaded into it.</summary>
+    private void EnsureMapDir()
+    {
+        if (_newMapDir != null) Directory.CreateDirectory(_newMapDir);
+    }
+
+    /// <summary>The effect views under <paramref name="node"/>, which the warm-up lets run
+    /// while the tree is paused; the simulation itself is not among them.</summary>
+    private static void Collect(Node node, List<Node> into)
+    {
+        foreach (var child in node.GetChildren())
+        {
+            if (child is I76.Game.Sim.CombatView or I76.Game.Sim.DamageView or DropShadows or GpuParticles3D)
+                into.Add(child);
+            else Collect(child, into);
+        }
+    }
 
     // ---- the build ----------------------------------------------------
 

@@ -402,7 +402,7 @@ public partial class Main : Node3D
     void SpawnCar(string requested)
     {
         // The steps are run all at once to the end with nothing shown in between.
-        foreach (object _ in SpawnCarSteps(requested, false)) { }
+        foreach (object _ in SpawnAsync(requested, false)) { }
     }
 
     void LeavePlaytest()
@@ -438,7 +438,7 @@ public partial class Main : Node3D
         AddChild(_combatView);
     }
 
-    System.Threading.Tasks.Task WarmEffects() => RunSteps(WarmSteps(false), false);
+    System.Threading.Tasks.Task WarmEffects() => RunSteps(WarmUpEffects(false), false);
 
     (Godot.Mesh, Godot.Material)? LightPool()
     {

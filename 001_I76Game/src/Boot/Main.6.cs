@@ -548,7 +548,7 @@ public partial class Main : Node3D, IDevHost
             await RunSteps(FinishSteps(true), true);
             await EndSlice();
             view.Disable3D = no3D;
-            await RunSteps(WarmSteps(true), true);
+            await RunSteps(WarmUpEffects(true), true);
             await EndSlice();
             GD.Print($"briefing load: {_slices} slices on the main thread under the movie, the longest {_sliceWorst:0.0} ms ({_sliceWorstAt})");
             return true;

@@ -519,7 +519,7 @@ public partial class Main : Node3D, IDevHost
             if (_builder?.World != null)
             {
                 yield return null;
-                foreach (var _ in SpawnCarSteps(_opt.Drive, sliced)) yield return _;
+                foreach (var _ in SpawnAsync(_opt.Drive, sliced)) yield return _;
                 I76.Game.World.MissionBuilder.Trace("car spawned");
                 yield return null;
                 if (_car is { } pcar && _damageView != null) _damageView.Prewarm(pcar);

@@ -3,6 +3,7 @@ using System.Globalization;
 using Godot;
 using I76.Game.Sim;
 using I76.Sim.Views;
+using Environment = System.Environment;
 
 namespace I76.Game.Camera;
 

@@ -9,6 +9,8 @@ using I76.Sim.Damage;
 using I76.Sim.Math;
 using I76.Sim.Vehicles;
 using I76.Sim.Weapons;
+using I76.Game.Shell;
+using I76.Game.Ui;
 
 /// <summary>
 /// Writes a stream of frames and events about the driven vehicle for another program to

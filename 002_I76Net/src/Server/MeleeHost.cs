@@ -6,6 +6,7 @@ using I76.Net;
 using I76.Sim.Missions;
 using I76.Sim.Rng;
 using I76.Sim.Session;
+using I76.Sim.Trip;
 using I76.Sim.Vehicles;
 
 namespace I76.Server;
@@ -23,17 +24,19 @@ public sealed class MeleeHost
         public required byte Slot { get; init; }
         public required string Name { get; init; }
         public required MeleePlayer Actor { get; set; }
-        public required byte Team { get; init; }
-        public required string CarFile { get; set; }
-        public byte[]? Paint { get; set; }
+        internal byte Team { get; init; }
+        internal string CarFile { get; set; } = "";
+        internal byte[]? Paint { get; set; }
+        /// <summary>The player's own car file, checked, when they sent one.</summary>
+        internal byte[]? Vcf { get; set; }
         /// <summary>The round trip to the player, in milliseconds.</summary>
         public int Rtt { get; set; }
-        public InputQueue Inputs { get; set; } = new();
+        internal InputQueue Inputs { get; set; } = new();
         /// <summary>The session's driver of the car, who takes the seat's inputs.</summary>
-        public Driver? Driver { get; internal set; }
+        internal Driver? Driver { get; set; }
         /// <summary>The input the car was given on the last tick.</summary>
-        public CarInput LastInput { get; internal set; }
-        public Vehicle Car => Actor.Car;
+        internal CarInput LastInput { get; set; }
+        internal Vehicle Car => Actor.Car;
     }
 
     /// <summary>A computer player: it holds a slot and scores like a player.</summary>
@@ -48,15 +51,20 @@ public sealed class MeleeHost
     public SimSession Session { get; }
     /// <summary>The melee; null in a co-op mission.</summary>
     public MeleeGame? Game => Setup.Melee;
-    public string Arena { get; }
+    internal string Arena { get; }
     public List<Seat> Seats { get; } = [];
     public List<Bot> Bots { get; } = [];
     /// <summary>The serial each car goes by on the wire.</summary>
-    public Dictionary<Vehicle, int> Serials { get; } = [];
+    internal Dictionary<Vehicle, int> Serials { get; } = [];
     /// <summary>The co-op seat cars the mission was built with, host's seat first.</summary>
-    public IReadOnlyList<string> CoopCars { get; } = [];
+    internal IReadOnlyList<string> CoopCars { get; } = [];
 
     readonly AssetVfs _vfs;
+    PartsDatabase? _parts;
+    /// <summary>The install's files, as the game was built from them.</summary>
+    internal AssetVfs Vfs => _vfs;
+    /// <summary>The install's parts, that players' own car files are checked against.</summary>
+    internal PartsDatabase Parts => _parts ??= PartsDatabase.Build(_vfs);
     readonly ServerOptions _o;
     int _nextSerial = 0x800000;
 
@@ -112,7 +120,7 @@ public sealed class MeleeHost
     }
 
     /// <summary>The wire serial of a car, given it on first sight.</summary>
-    public int SerialOf(Vehicle v)
+    internal int SerialOf(Vehicle v)
     {
         if (Serials.TryGetValue(v, out int s)) return s;
         // A car that has a vehicle id already (from the session, or a restored game) keeps it;
@@ -125,7 +133,7 @@ public sealed class MeleeHost
 
     /// <summary>A player's car, built and put on the arena's next spawn point (a team's own, in
     /// capture the flag).</summary>
-    public MeleePlayer Spawn(string name, string car, byte team, byte[]? paint, int botSkill = 0, int botSlot = -1)
+    internal MeleePlayer Spawn(string name, string car, byte team, byte[]? paint, int botSkill = 0, int botSlot = -1)
     {
         MeleeGame game = Game ?? throw new InvalidOperationException("a co-op mission has no melee seats");
         MeleePlayer p = game.Add(car, name, botSkill, _o.TeamPlay || game.Rules.Kind == MeleeKind.Ctf ? team : 0);
@@ -137,7 +145,7 @@ public sealed class MeleeHost
     }
 
     /// <summary>Takes a player's car out of the game.</summary>
-    public void Remove(MeleePlayer p)
+    internal void Remove(MeleePlayer p)
     {
         if (Session.Drivers.FirstOrDefault(d => d.Car == p.Car) is { } d) Session.RemoveDriver(d);
         Game?.Players.Remove(p);
@@ -150,7 +158,7 @@ public sealed class MeleeHost
 
     /// <summary>A seat for a joining player: in a melee a fresh car; in co-op the mission's car of
     /// the next free seat.</summary>
-    public Seat TakeSeat(byte slot, string name, string car, byte team, byte[]? paint, MeleePlayer? actor = null)
+    internal Seat TakeSeat(byte slot, string name, string car, byte team, byte[]? paint, MeleePlayer? actor = null)
     {
         if (actor != null) car = actor.CarFile;
         else if (Game != null) actor = Spawn(name, car, team, paint);

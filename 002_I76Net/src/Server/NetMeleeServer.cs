@@ -4,11 +4,13 @@ using System.Numerics;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using NetEvent = I76.Net.NetEvent;
+using CarState = I76.Net.CarState;
 using I76.Formats.Vfs;
 using I76.Net;
 using I76.Net.Anet;
 using I76.Sim.Missions;
 using I76.Sim.Session;
+using I76.Sim.Trip;
 using I76.Sim.Vehicles;
 
 namespace I76.Server;
@@ -45,6 +47,8 @@ public sealed class NetMeleeServer : IDisposable
         public ushort HostPort;
         /// <summary>The car a migrated player gets back.</summary>
         public MeleePlayer? Rejoined;
+        /// <summary>The player's own car file, checked.</summary>
+        public byte[]? Vcf;
     }
 
     readonly ServerOptions _o;
@@ -294,18 +298,20 @@ public sealed class NetMeleeServer : IDisposable
         catch (Exception x) when (x is WireException or IndexOutOfRangeException or ArgumentOutOfRangeException)
         { Refuse(r, "not an I76 join"); return; }
         string address = r.RemoteEndPoint.Address.ToString();
-        if (j.Version != Protocol.Version) { Refuse(r, $"the host runs version {Protocol.Version}, this game {j.Version}"); return; }
-        if (_banned.Contains(j.Name.Trim()) || _bannedAddress.ContainsKey(address)) { Refuse(r, Protocol.Banned); return; }
+        if (j.Version != Protocol.Version) { Refuse(r, $"the host runs version {Protocol.Version}, this game {j.Version}", j.Name); return; }
+        if (_banned.Contains(j.Name.Trim()) || _bannedAddress.ContainsKey(address)) { Refuse(r, Protocol.Banned, j.Name); return; }
         if (_o.Password.Length > 0)
         {
-            if (j.Password.Length == 0) { Refuse(r, Protocol.NeedsPassword); return; }
+            if (j.Password.Length == 0) { Refuse(r, Protocol.NeedsPassword, j.Name); return; }
             if (_passwordTries.TryGetValue(address, out double last) && Now - last < Protocol.PasswordRetrySeconds)
-            { Refuse(r, Protocol.PasswordTooSoon); return; }
+            { Refuse(r, Protocol.PasswordTooSoon, j.Name); return; }
             _passwordTries[address] = Now;
-            if (j.Password != _o.Password) { Refuse(r, Protocol.WrongPassword); return; }
+            if (j.Password != _o.Password) { Refuse(r, Protocol.WrongPassword, j.Name); return; }
         }
-        if (_clients.Count + Host.Bots.Count >= _o.MaxPlayers) { Refuse(r, "The game is full"); return; }
-        if (_o.Coop != null && !_lobby && _clients.Count >= Host.CoopCars.Count) { Refuse(r, "The mission has started"); return; }
+        if (_clients.Count + Host.Bots.Count >= _o.MaxPlayers) { Refuse(r, "The game is full", j.Name); return; }
+        if (_o.Coop != null && !_lobby && _clients.Count >= Host.CoopCars.Count) { Refuse(r, "The mission has started", j.Name); return; }
+        string car = MeleeHost.ParseCarSpec(j.Car) ?? _o.BotCars[0];
+        if (CarRefused(car, j.Config, out byte[]? own) is { } refused) { Refuse(r, refused, j.Name); return; }
         byte slot = 0;
         while (_clients.Values.Any(c => c.Slot == slot) || Host.Bots.Any(b => b.Slot == slot)) slot++;
         string name = j.Name.Trim().Length == 0 ? "Player " + (slot + 1) : j.Name.Trim();
@@ -319,7 +325,7 @@ public sealed class NetMeleeServer : IDisposable
             && !Host.Seats.Any(s => s.Actor == p)) is { } back && !_clients.Values.Any(c => c.Slot == again))
         { was = back; slot = again; name = back.Name; }
         NetPeer peer = r.Accept();
-        Client c = new() { Peer = peer, Request = j, Slot = slot, Name = name, Address = address, LobbyCar = j.Car, Rejoined = was };
+        Client c = new() { Peer = peer, Request = j, Slot = slot, Name = name, Address = address, LobbyCar = j.Car, Rejoined = was, Vcf = own };
         _clients[peer] = c;
         if (_o.InviteOnly && was == null)
         {
@@ -332,8 +338,26 @@ public sealed class NetMeleeServer : IDisposable
         Admit(c);
     }
 
-    static void Refuse(ConnectionRequest r, string why)
+    /// <summary>Why a player's car is not let in: their own car file fails the install's checks,
+    /// or it carries weapons the host restricts; null when it is let in.</summary>
+    string? CarRefused(string car, byte[] config, out byte[]? own)
     {
+        string error = "";
+        own = config.Length > 0
+            ? CarConfigCheck.Check(Host.Vfs, Host.Parts, Stem(car), config, out error, _o.AllowHidden, _o.AllowTurrets)
+            : null;
+        byte[]? vcf = config.Length > 0 ? own : Host.Vfs.TryRead(car);
+        if (vcf == null) return config.Length > 0 ? "The host refused your car: " + error : "The host has no car " + car;
+        List<string> banned = _o.Restrictions.Violations(Host.Vfs, TripCar.FromVcf(vcf).Weapons.Select(w => w.Gizmo));
+        return banned.Count > 0 ? "Your car carries weapons the host restricts: " + string.Join(", ", banned) : null;
+    }
+
+    /// <summary>A car file's model: "vppirna1.vcf" is vppirna.</summary>
+    static string Stem(string car) => System.Text.RegularExpressions.Regex.Replace(Path.GetFileNameWithoutExtension(car), @"\d+$", "");
+
+    void Refuse(ConnectionRequest r, string why, string who = "a join")
+    {
+        Log?.Invoke($"refused {who} from {r.RemoteEndPoint}: {why}");
         NetDataWriter d = new();
         d.Put(why);
         r.Reject(d);
@@ -352,8 +376,11 @@ public sealed class NetMeleeServer : IDisposable
     void Seat(Client c)
     {
         string car = MeleeHost.ParseCarSpec(c.Request.Car) ?? _o.BotCars[0];
+        // A player's own car file goes by a name of its own, so it shadows no stock car.
+        if (c.Vcf != null) AssetVfs.Addon[car = $"{Stem(car)}_{c.Slot}.vcf"] = c.Vcf;
         byte team = _o.TeamPlay ? (byte)Math.Clamp((int)c.Request.Team, 1, Math.Max(2, _o.CtfTeams)) : (byte)0;
         c.Seat = Host.TakeSeat(c.Slot, c.Name, car, team, c.Request.Paint, c.Rejoined);
+        c.Seat.Vcf = c.Vcf;
         c.Rejoined = null;
         c.Snaps = new SnapshotEncoder(_o.Rate);
         c.Board.Clear();
@@ -379,7 +406,7 @@ public sealed class NetMeleeServer : IDisposable
         string name = seat?.Name ?? bot?.Name ?? "";
         sbyte owner = seat != null ? (sbyte)seat.Slot : bot != null ? (sbyte)bot.Slot : (sbyte)-1;
         byte team = (byte)(seat?.Team ?? bot?.Player.Team ?? 0);
-        return new CarInfo(Host.SerialOf(v), def, owner, team, name, null, seat?.Paint);
+        return new CarInfo(Host.SerialOf(v), def, owner, team, name, seat?.Vcf, seat?.Paint);
     }
 
     void Gone(NetPeer p, string why)

@@ -68,10 +68,12 @@ public sealed class MeleeGame
     public int Kills => Human?.Kills ?? 0;
     public int Score => Human?.Score ?? 0;
 
-    /// <summary>Puts the human and every bot on the field, the human first.</summary>
+    /// <summary>Puts the human and every bot on the field, the human first: in the car the mission build
+    /// placed for the player when there is one.</summary>
     public void Start()
     {
-        Add(PlayerCar, "Player", 0, 0);
+        if (World.Player is { } own && Host.Of(own) is { } seat) Seat(own, seat, PlayerCar, "Player", 0);
+        else Add(PlayerCar, "Player", 0, 0);
         for (int i = 0; i < Roster.Count; i++)
             Add(Roster[i], $"Bot {i + 1}{BotNames.Suffix}", 1, Rules.TeamPlay ? 1 + (i + 1) % 2 : 0);
     }
@@ -89,6 +91,12 @@ public sealed class MeleeGame
         if (human && World.Player is null) World.Player = v;
         var e = new Entity(name, [], 1u, 0x10u | (uint)(System.Math.Clamp(team, 0, 7) << 16)) { Vehicle = v };
         Host.Add(e);
+        return Seat(v, e, car, name, botSkill);
+    }
+
+    private MeleePlayer Seat(Vehicle v, Entity e, string car, string name, int botSkill)
+    {
+        bool human = botSkill == 0;
         var p = new MeleePlayer { Car = v, Entity = e, Name = name, CarFile = car, BotSkill = botSkill, BotSlot = human ? -1 : Players.Count(x => x.IsBot) };
         Players.Add(p);
         if (!human) World.Ai[v] = (new AiBlock { Skill = 0.5f + 0.1f * System.Math.Min(botSkill, 5) }, _ => null);

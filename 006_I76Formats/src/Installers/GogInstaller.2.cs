@@ -300,7 +300,7 @@ public sealed class GogInstaller
         try
         {
             // Each stored file is decompressed once; the callback writes it to a .i26part file
-            // beside the first entry's destination, and complete then fans it out to every entry
+            // beside the first entry's destination, and verified then fans it out to every entry
             // sharing it.
             InnoExtractor.Run(Setup, byData.Values.Select(g => g[0].Data),
                 (d, src) =>

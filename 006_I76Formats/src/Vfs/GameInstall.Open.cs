@@ -2,9 +2,13 @@ namespace I76.Formats.Vfs;
 
 public sealed partial class GameInstall
 {
+    /// <summary>How many folder levels the name map takes in; an install's data sits at most three deep.</summary>
+    public const int ListingDepth = 4;
+
     /// <summary>
-    /// An install at <paramref name="root"/>. Every file and folder under it is listed once, level by
-    /// level, so a name found nearer the root wins over a deeper one of the same name. An install
+    /// An install at <paramref name="root"/>. Every file and folder under it, down to
+    /// <see cref="ListingDepth"/> levels, is listed once, level by level, so a name found nearer the
+    /// root wins over a deeper one of the same name. An install
     /// holding nitro.zfs is Nitro's. A folder with no play archive (I76.ZFS or nitro.zfs) is no install:
     /// that throws <see cref="FileNotFoundException"/>.
     /// </summary>
@@ -13,7 +17,7 @@ public sealed partial class GameInstall
         Root = Path.GetFullPath(root);
         _top = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var level = new List<string> { Root };
-        while (level.Count > 0)
+        for (int depth = 0; depth < ListingDepth && level.Count > 0; depth++)
         {
             var next = new List<string>();
             foreach (var dir in level)

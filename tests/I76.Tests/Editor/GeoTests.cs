@@ -3,6 +3,7 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using I76.Editor.Geo;
 using I76.Formats.Mission.Edit;
+using I76.Formats.Vfs;
 using Xunit;
 
 namespace I76.Tests.Editor;
@@ -50,7 +51,8 @@ public class GeoTests
             var fetch = new GeoFetch(TestMaps.TempDir(), http) { OverpassRounds = 1 };
             var stages = new List<GeoStage>();
             using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
-            Assert.Equal("drycrk", GeoMapJob.Run(r, fetch, null, p => stages.Add(p.Stage), cts.Token));
+            var install = new GameInstall(TestMaps.Tiny.Value);
+            Assert.Equal("drycrk", GeoMapJob.Run(r, fetch, install, p => stages.Add(p.Stage), cts.Token));
 
             Assert.Equal(GeoStage.Done, stages[^1]);
             Assert.True(fetch.TilesDownloaded > 0);
@@ -59,6 +61,7 @@ public class GeoTests
             var map = MapProject.Load(Path.Combine(outDir, "drycrk.lvl"));
             Assert.NotEmpty(map.Mission.Roads);
             Assert.Equal("Dry Creek", map.Mission.ArenaName);
+            Assert.Equal("tiny.act", map.Mission.Look!.Palette);      // the grassland look, fitted to this install
             var heights = Enumerable.Range(0, 50).Select(i => map.HeightAt(map.WorldBounds().X + 20 * i + 10, map.WorldBounds().Y + 300)!.Value).ToList();
             Assert.True(heights.Max() - heights.Min() > 1, "the stand-in's hills reach the map");
         }

@@ -1,5 +1,7 @@
 using I76.Editor;
+using I76.Editor.Geo;
 using I76.Formats.Mission;
+using I76.Formats.Vfs;
 using Xunit;
 
 namespace I76.Tests.Editor;
@@ -27,6 +29,18 @@ public class LookTests
         Assert.Equal(file, doc.Look);
         Assert.False(doc.Modified);
         Assert.Equal(2, fired);
+    }
+
+    [Fact]
+    public void TheInstallsLooksAreListedAndAMissingOneIsSwappedAndNoted()
+    {
+        var catalog = MapLookCatalog.Scan(new AssetVfs(new GameInstall(TestMaps.Tiny.Value)));
+        var tiny = Assert.Single(catalog.Palettes);
+        Assert.Equal("tiny.act", tiny.Name);
+        var notes = new List<string>();
+        var look = GeoMapOutput.Checked(GeoMapOutput.GrasslandLook(), catalog, notes);
+        Assert.Equal("tiny.act", look.Palette);
+        Assert.Contains(notes, n => n.StartsWith("palette 'p17_16.act'"));
     }
 
     [Fact]

@@ -3,7 +3,10 @@ using I76.Editor;
 using I76.Editor.Objects;
 using I76.Editor.Paths;
 using I76.Editor.Roads;
+using I76.Formats.Assembly;
+using I76.Formats.Mission;
 using I76.Formats.Mission.Edit;
+using I76.Formats.Vfs;
 using Xunit;
 
 namespace I76.Tests.Editor;
@@ -29,23 +32,37 @@ public class SessionTests
         return (doc, path, dir);
     }
 
-    // E4: an editing session over a saved map: roads, objects and the parked view key.
+    // E4: an editing session over an installed arena, opened as the editor binds the loaded world:
+    // roads, paths, objects and the look, and the parked 3D view keyed on the document's revision.
     [Fact]
     public void OpensASession()
     {
-        var (doc, _, _) = Open();
-        Assert.Equal(1, doc.Roads.Count);
-        Assert.Single(doc.Layer!.Spawns);
+        var install = new GameInstall(TestMaps.Tiny.Value);
+        var vfs = new AssetVfs(install);
+        var world = new MissionWorld(vfs, new ModelAssembler(vfs), install.FindMission("m05")!);
+        var roads = RoadStore.FromMission(world.Mission.Data);
+        var doc = new TerrainDocument(world.Terrain, world.Mission.Name, WorldSettings.ArenaName(world.Mission)?.Trim(),
+            world.Mission.Path, install.AddonDir, install, roads)
+        {
+            Paths = PathStore.FromMission(world.Mission.Data),
+            Layer = new ObjectLayer(MapDocument.Load(world.Mission.Path), _ => null, roads),
+        };
+        doc.InitLook(MapLook.Of(WorldSettings.Read(world.Mission)), null!);
+
+        Assert.Equal("Tiny Flats", doc.Name);
+        Assert.Equal(8, doc.Layer.Spawns.Count());
+        Assert.Equal("tiny.act", doc.Look.Palette);
+        Assert.Equal(100, doc.GetHeight(256, 256));              // the arena's ground at 10 m
         Assert.False(doc.Modified);
-        Assert.False(doc.NeedsSaveAs);
+        Assert.True(doc.NeedsSaveAs);                             // a shipped map is saved under a new name
 
         var disposed = new List<string>();
         var stash = new ViewStash<string>(disposed.Add);
-        stash.Hold("view", "sess1", doc.Revision);
-        Assert.Equal("view", stash.Take("sess1", doc.Revision));
-        stash.Hold("view", "sess1", doc.Revision);
-        doc.SetHeight(1300, 1300, 1234);
-        Assert.Null(stash.Take("sess1", doc.Revision));          // an edit made the parked view stale
+        stash.Hold("view", "m05", doc.Revision);
+        Assert.Equal("view", stash.Take("m05", doc.Revision));
+        stash.Hold("view", "m05", doc.Revision);
+        doc.SetHeight(256, 256, 1234);
+        Assert.Null(stash.Take("m05", doc.Revision));            // an edit made the parked view stale
         Assert.Equal(["view"], disposed);
     }
 

@@ -11,6 +11,14 @@ internal static class TestMaps
     public static MapProject Blank(string name = "t1", int raw = 1000, int tiles = 2)
         => MapProject.CreateBlank(name, "Test", ".cbt", tiles, tiles, raw, 10, 10);
 
+    /// <summary>The tiny install stubs/TinyInstall writes, once per run.</summary>
+    public static readonly Lazy<string> Tiny = new(() =>
+    {
+        string d = Path.Combine(Path.GetTempPath(), "editor-tiny-" + Environment.ProcessId);
+        TinyInstall.InstallWriter.Write(d);
+        return d;
+    });
+
     public static TerrainDocument Doc(MapProject p) => new(p.Terrain, p.Name);
 
     public static string TempDir()

@@ -34,7 +34,7 @@ public class InstallerTests
 
     /// <summary>A single-file Inno Setup 5.5.0 installer (ANSI) holding one file, {app}\I76.ZFS,
     /// in one LZMA-compressed chunk.</summary>
-    static byte[] Setup(bool corruptPiece = false)
+    static byte[] Setup(bool corruptPiece = false, bool badSum = false)
     {
         var h = new Bytes();
         Strs(h, "Interstate '76", "Interstate '76 1.0", "{pf}\\I76", "", "", "", "", "", "", "", "", "", "");
@@ -51,7 +51,7 @@ public class InstallerTests
         h.I32(0).I32(0);                                                  // the two trailing tables
 
         var data = new Bytes().U32(0).U32(0).U32(0).Zero(8).Zero(0).U32((uint)Payload.Length).U32(0)
-            .U32((uint)(5 + PayloadLzma.Length)).U32(0).U8(SHA1.HashData(Payload)).Zero(8).Zero(8).U8(0x80, 0);
+            .U32((uint)(5 + PayloadLzma.Length)).U32(0).U8(SHA1.HashData(badSum ? [.. Payload, 0] : Payload)).Zero(8).Zero(8).U8(0x80, 0);
 
         byte[] id = new byte[64];
         Encoding.ASCII.GetBytes("Inno Setup Setup Data (5.5.0)").CopyTo(id, 0);
@@ -81,7 +81,13 @@ public class InstallerTests
             Assert.Equal("I76.ZFS", Assert.Single(gog.Entries).RelativePath);
             Assert.Equal(Payload, gog.ReadFile("I76.ZFS"));
             Assert.Equal(GogGame.I76, GameDiscovery.InstallerKindByName(path));
+            var done = gog.ExtractTo(Path.Combine(dir, "i76"));
+            Assert.Equal((1, (long)Payload.Length), (done.Files, done.Bytes));
+            Assert.Equal(Payload, File.ReadAllBytes(Path.Combine(dir, "i76", "I76.ZFS")));
+            Assert.True(File.Exists(Path.Combine(dir, "i76", GogInstaller.MarkerName)));
 
+            File.WriteAllBytes(path, Setup(badSum: true));
+            Assert.Equal(InstallerError.ChecksumMismatch, Assert.Throws<InstallerException>(() => GogInstaller.Open(path).ReadFile("I76.ZFS")).Kind);
             File.WriteAllBytes(path, Setup(corruptPiece: true));
             Assert.Equal(InstallerError.Corrupt, Assert.Throws<InstallerException>(() => InnoSetup.Open(path)).Kind);
             File.WriteAllBytes(path, new byte[0x100]);

@@ -75,4 +75,17 @@ public class MissionTests
         Assert.Equal("t01.ter", back.TerrainName);
         Assert.Throws<ArgumentException>(() => doc.Look = doc.Look! with { Palette = "much_too_long.act" });
     }
+
+    [Fact]
+    public void RevisionEightWorldHasNoHorizonAndAnEarlierHour()
+    {
+        var wrld = new byte[331];
+        BitConverter.GetBytes(21).CopyTo(wrld, 134);                 // the hour, 13 bytes early
+        var look = MapLook.Read(wrld, 8);
+        Assert.Equal(("", 21), (look.Horizon, look.Hour));
+        (look with { Horizon = "h.hzd", Hour = 5 }).WriteTo(wrld, 8, 0);
+        Assert.Equal(0, wrld[134 + 4]);
+        Assert.Equal(("", 5), (MapLook.Read(wrld, 8).Horizon, MapLook.Read(wrld, 8).Hour));
+        Assert.Equal(0, BitConverter.ToInt32(wrld, 147));
+    }
 }

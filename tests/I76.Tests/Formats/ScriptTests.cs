@@ -36,4 +36,12 @@ public class ScriptTests
         Assert.Equal(fsm, again);
         Assert.Contains("success(1)", yaml2);
     }
+
+    [Fact]
+    public void AStepHasExactlyOneShape()
+    {
+        var e = Assert.Throws<ScriptError>(() => MissionScriptYaml.Read("scripts:\n  s:\n    steps:\n      - do: [inc(n)]\n        wait: []\n"));
+        Assert.Contains("one of do, wait_until, wait, repeat", e.Message);
+        Assert.Throws<ScriptError>(() => MissionScriptYaml.Read("scripts:\n  s:\n    description: no steps\n"));
+    }
 }

@@ -114,6 +114,9 @@ public class SmallFormatTests
         Assert.Equal(65536, axes.Throttle);                      // the key steps the throttle to full
         Assert.True(axes.Active(pads));
         Assert.Equal(-8192, AxisControls.Wire(axes.Steer));
+        var dpad = BindingTable.Parse("SHOW_MAP {\n +joystick1 HatUp\n}\n");
+        Assert.True(dpad.PadButtonBound(11));                    // the D-pad's up button is the hat's up
+        Assert.False(dpad.PadButtonBound(11, except: "SHOW_MAP"));
         var map = InputMapFile.Parse(InputMapFile.Write(new Dictionary<string, InputBinding> { ["honk"] = InputMapFile.WithShellRule("honk", "Keyboard", "H") }));
         Assert.Equal(InputMapFile.ShellExclusions, map["honk"].Exclude);
     }

@@ -70,6 +70,7 @@ public class TinyInstallTests
         Assert.Single(p.Threads);
         Assert.Single(p.Code);
         Assert.Contains(msn.PlacedObjects(), o => o.IsPlayer);
+        Assert.Equal("tbrief.smk", WorldSettings.Read(msn).Briefing);
     }
 
     [Fact]
@@ -107,7 +108,7 @@ public class TinyInstallTests
     public void MoviesControlsAndScenariosRead()
     {
         var install = new GameInstall(Dir.Value);
-        using (var movie = Smacker.Open(install.FindFile("introf01.smk")!))
+        using (var movie = Smacker.Open(Path.Combine(install.FindDir("smk")!, "introf01.smk")))
             Assert.True(movie.NextFrame() && !movie.NextFrame());
         Assert.Equal("Up", InputMapFile.Parse(File.ReadAllText(install.FindFile("input.map")!))["throttle_up"].Key);
         Assert.Equal("t01", ScenarioDat.Parse(File.ReadAllText(install.Resolve("addon", "SCENARIO.DAT")!)).Characters[0].Missions[0].Stem);

@@ -1,5 +1,4 @@
 using Xunit;
-using System.Net;
 using AnetStandIn;
 using I76.Net;
 using I76.Net.Anet;
@@ -29,12 +28,10 @@ public class FindingTests
     static AnetGame Game(string name) => new(name, 8, 1, true,
         new I26SessionTag(26, false, false, false, false, MeleeKind.DeathMatch, 2, MeleeGoal.Kills, "test.msn").Write());
 
-    static NetManager Socket(out AnetLayer layer, Func<IPEndPoint, byte[], bool>? unconnected = null)
+    static NetManager Socket(out AnetLayer layer)
     {
-        var l = new EventBasedNetListener();
         layer = new AnetLayer();
-        var n = new NetManager(l, layer) { UnconnectedMessagesEnabled = true, IPv6Enabled = false };
-        if (unconnected is not null) l.NetworkReceiveUnconnectedEvent += (ep, r, _) => unconnected(ep, r.GetRemainingBytes());
+        var n = new NetManager(new EventBasedNetListener(), layer) { UnconnectedMessagesEnabled = true, IPv6Enabled = false };
         n.Start();
         return n;
     }

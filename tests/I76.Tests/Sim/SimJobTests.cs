@@ -42,10 +42,7 @@ public class SimJobTests
         }
         Assert.True(shots > 0);
     }
-}
 
-public class SimJobTests2
-{
     [Fact]
     public void S3_SnapshotRestoresTheSameState()
     {
@@ -75,10 +72,7 @@ public class SimJobTests2
         Assert.True(s.Script.Host.Now > 0);
         Assert.Null(s.Script.Result);
     }
-}
 
-public class SimJobTests3
-{
     [Fact]
     public void S5_TripInventoryFitsRepairsAndCarriesSalvage()
     {
@@ -93,9 +87,9 @@ public class SimJobTests3
         var engine = inv.Nodes.First(n => n.Part.Type == I76.Sim.Trip.PartsDatabase.TypeEngine);
         engine.Health = 10;
         Assert.True(inv.QueueRepair(engine));
-        inv.MissionWon(null, [new("gmg", 40)], db, () => 0);
+        inv.MissionWon(null, [new("gmg.gdf", 40)], db, () => 0);
         Assert.Equal(engine.Part.MaxHp, engine.Health);
-        Assert.Contains(inv.Nodes, n => n.State == I76.Sim.Trip.PartState.Field && n.Part.Stem == "gmg" && n.Health == 40);
+        Assert.Contains(inv.Nodes, n => n.State == I76.Sim.Trip.PartState.Field && n.Part.Stem == "gmg.gdf" && n.Health == 40);
         var back = I76.Sim.Trip.TripInventory.Load(inv.Save(), db, vfs)!;
         Assert.Equal(inv.Nodes.Count, back.Nodes.Count);
     }
@@ -146,7 +140,7 @@ public class SimJobTests3
         foreach (char c in "xgetdown") got = typer.Push(0x300 | c);
         Assert.Equal(Cheat.GetDown, got);
         Assert.Equal(CarCommands.CheatGetDown, CheatTyper.Command(got));
-        var input = new CarInput { Buttons = CarButtons.ThrottleUp | CarButtons.Hardpoint1 << 2, Commands = CarCommands.Target, Steer = -5 };
+        var input = new CarInput { Buttons = CarButtons.ThrottleUp | CarButtons.Hardpoint3, Commands = CarCommands.Target, Steer = -5 };
         Span<byte> b = stackalloc byte[CarInput.Size];
         input.Write(b);
         Assert.Equal(input, CarInput.Read(b));
@@ -161,7 +155,7 @@ public class SimJobTests3
     public void S9_AMeleeScoresKillsAndEnds()
     {
         var rules = new I76.Sim.Missions.MeleeRules { Kind = I76.Sim.Missions.MeleeKind.DeathMatch, Goal = I76.Sim.Missions.MeleeGoal.Kills, GoalValue = 1 };
-        var (_, setup) = SimFixture.Build("m05", ["vcgcour1"], rules);
+        var (_, setup) = SimFixture.Build("m05", ["vcgcour1.vcf"], rules);
         var game = setup.Melee!;
         game.Start();
         Assert.Equal(2, game.Players.Count);
@@ -169,8 +163,15 @@ public class SimJobTests3
         Assert.Equal(8, game.Spawns.Count);
         var (me, bot) = (game.Players[0], game.Players[1]);
         Assert.True(bot.IsBot && !me.IsBot);
-        setup.Damage.Destroy(bot.Car);
+        for (int i = 0; i < 500 && !I76.Sim.Damage.DamageModel.IsDead(bot.Car); i++)
+        {
+            var shot = new DamagePacket { Mask = 7, Attacker = me.Car };
+            shot.Ch[0] = shot.Ch[1] = shot.Ch[2] = shot.Ch[3] = 500;
+            setup.Damage.Apply(bot.Car, shot, new System.Numerics.Vector3(0, 0.5f, 2));
+        }
+        Assert.True(I76.Sim.Damage.DamageModel.IsDead(bot.Car), $"flags {bot.Car.Flags} hp {bot.Car.Health?.HealthPercent()} deaths {bot.Deaths}");
         Assert.Equal(1, me.Kills);
+        Assert.Equal(100, me.Score);
         Assert.Equal(1, bot.Deaths);
         game.Frame(0.05f);
         Assert.True(game.Over);

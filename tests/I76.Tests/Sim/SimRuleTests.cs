@@ -1,0 +1,109 @@
+using System.Numerics;
+using I76.Sim.Ai;
+using I76.Sim.Missions;
+using I76.Sim.Save;
+using I76.Sim.Session;
+using I76.Sim.Weapons;
+using Xunit;
+
+namespace I76.Tests.Sim;
+
+/// <summary>The rules the jobs rest on: wire bit orders, determinism, the snapshot's refusals, scoring.</summary>
+public class SimRuleTests
+{
+    [Fact]
+    public void InputBitsKeepTheirWireOrder()
+    {
+        // CarInput.Hardpoint(i) reads bit 6+i; CommandQueue walks up from Reverse, the lowest flag.
+        Assert.Equal(64u, (uint)CarButtons.Hardpoint1);
+        Assert.True(new CarInput { Buttons = CarButtons.Hardpoint5 }.Hardpoint(4));
+        Assert.Equal(1u, (uint)CarCommands.Reverse);
+        var q = new CommandQueue();
+        q.Push(CarCommands.CheatFlatRR);
+        Assert.Equal(CarCommands.CheatFlatRR, q.Take());
+        Assert.Equal(CarCommands.None, q.Take());
+        // Typing lets only the cockpit and arm bits through.
+        var typed = new CarInput { Buttons = CarButtons.Up | CarButtons.Cockpit | CarButtons.RaiseLeftArm, Throttle = 9 }.WhileTyping();
+        Assert.Equal(CarButtons.Cockpit | CarButtons.RaiseLeftArm, typed.Buttons);
+        Assert.Equal(0, typed.Throttle);
+    }
+
+    [Fact]
+    public void TwoRunsWithTheSameInputsAgree()
+    {
+        var a = SimFixture.Session();
+        var b = SimFixture.Session();
+        for (int i = 0; i < 30; i++)
+        {
+            var input = new CarInput { Buttons = CarButtons.Analog | (i % 7 == 0 ? CarButtons.Fire : 0), Throttle = 20000, Steer = (short)(i * 300) };
+            a.Tick([input]);
+            b.Tick([input]);
+        }
+        Assert.Equal(a.StateHash(), b.StateHash());
+        Assert.Equal(StateDump.Of(a), StateDump.Of(b));
+    }
+
+    [Fact]
+    public void RestoreRefusesAnotherRateOrBuild()
+    {
+        var s = SimFixture.Session();
+        var snap = s.Snapshot();
+        var (_, setup) = SimFixture.Build();
+        var faster = new SimSession(setup, SessionOptions.SinglePlayer, SimRate.R40);
+        Assert.Throws<SnapshotMismatchException>(() => faster.Restore(snap));
+        var (_, setup2) = SimFixture.Build();
+        var other = new SimSession(setup2, SessionOptions.SinglePlayer, SimRate.R20) { Build = new SessionBuild { Mission = "t02" } };
+        var ex = Assert.Throws<SnapshotMismatchException>(() => other.Restore(snap));
+        Assert.Contains("t02", ex.Message);
+        Assert.Throws<SnapshotFormatException>(() => s.Restore([1, 2, 3]));
+    }
+
+    [Fact]
+    public void EveryFieldOfTheSessionTypesIsAudited()
+    {
+        var audit = SaveAudit.All;
+        foreach (var t in new[] { typeof(SimSession), typeof(Combat), typeof(MeleeGame), typeof(Driver), typeof(MeleePlayer) })
+        {
+            var named = audit.Of(t);
+            Assert.NotNull(named);
+            foreach (var f in SaveAudit.FieldsOf(t))
+                Assert.True(named!.ContainsKey(SaveAudit.NameOf(f)), $"{t.Name}.{SaveAudit.NameOf(f)} is not audited");
+        }
+    }
+
+    [Fact]
+    public void ExplosionsNameTheirEffectFiles()
+    {
+        Assert.Equal("xcarx1.xdf", Combat.ExplosionFile("x1_carx1"));
+        Assert.Equal("x2_bld.xdf", Combat.ExplosionFile("x2_bld.xdf"));
+        var s = SimFixture.Session();
+        s.Combat.Explode("x1_bldx1", Vector3.Zero, null);
+        Assert.Single(s.Combat.Events.OfType<Explosion>());
+        s.Combat.Explode("x1_nothing", Vector3.Zero, null);
+        Assert.Single(s.Combat.Events.OfType<Explosion>());
+    }
+
+    [Fact]
+    public void TheGoalResolvesFromTheKind()
+    {
+        Assert.Equal(MeleeGoal.Laps, new MeleeRules { Kind = MeleeKind.Race }.ResolvedGoal);
+        Assert.Equal(MeleeGoal.Captures, new MeleeRules { Kind = MeleeKind.Ctf }.ResolvedGoal);
+        Assert.Equal(250, new MeleeRules { MaxScore = 250 }.ResolvedValue);
+        Assert.Equal(0, new MeleeRules { Kind = MeleeKind.Race, MaxScore = 250 }.ResolvedValue);
+        // A captures match reads the best member, not the team's total.
+        var rows = new[] { (1, 0, 2), (1, 0, 2), (2, 0, 3) };
+        Assert.Equal(3, GoalCount.Leader(MeleeGoal.Captures, true, rows));
+        Assert.Equal(4, GoalCount.Leader(MeleeGoal.Kills, true, rows));
+    }
+
+    [Fact]
+    public void TheGroundCarriesOnStructureRoofsAndHeadingsWrap()
+    {
+        var (_, setup) = SimFixture.Build();
+        var house = setup.Statics.Objects[0];
+        var top = setup.Ground.Query(house.Centre.X, 100, house.Centre.Z).Height;
+        Assert.True(top > setup.Ground.BareHeight(house.Centre.X, house.Centre.Z) + 5, $"top {top}");
+        Assert.Equal(setup.Ground.BareHeight(house.Centre.X, house.Centre.Z), setup.Ground.Query(house.Centre.X, 11, house.Centre.Z).Height);
+        Assert.Equal(-0.2f, AiDriver.AngleDelta(MathF.PI - 0.1f, -MathF.PI + 0.1f - 0.4f + 0.2f), 4);
+    }
+}
