@@ -28,6 +28,17 @@ public static class BootSplash
         new(new(195, 415, 263, 31), new(187, 408, 280, 44), new("PLEASE STAND BY...", 37f, 0f, 6.34f, 36.884f, 0.062f, null, 18.625f, false, false, 0x6D6D6D)),
     };
 
+    /// <summary>The stand-by card's text fitting, the base game's card or Nitro's: the box the
+    /// words are painted into and how they are set.</summary>
+    internal static (Rect2I Box, ImpactLabels.Spec Spec) StandBy(bool nitro)
+    {
+        var line = Lines[nitro ? 1 : 0];
+        return (line.Box, line.Spec);
+    }
+
+    /// <summary>Where the stand-by card's own words stand (its measured ink).</summary>
+    internal static Rect2I StandByInk(bool nitro) => Lines[nitro ? 1 : 0].Ink;
+
     /// <summary>Whether the Impact face is installed at the default rendering.</summary>
     static bool ImpactInstalled() =>
         HdAssets.Impact(TextServer.FontAntialiasing.Gray, TextServer.Hinting.Light) != null;

@@ -157,6 +157,10 @@ public sealed partial class GodotPads : IPadSource
         return generic.Count > 0 && generic.All(HatKnown);
     }
 
+    /// <summary>Whether a generic stick's hat is told apart from its buttons: true where the
+    /// device's own reading could be opened, which reports the hat by itself.</summary>
+    static bool HatKnown(int device) => NativeSticks.Read(device) is not null;
+
     /// <summary>Turn what Godot's mapping reported as a button into what the device's own
     /// reading says, for a generic device that has one.</summary>
     ///
@@ -187,14 +191,14 @@ public sealed partial class GodotPads : IPadSource
                 axes[i] = GenericStick.Dead(Input.GetJoyAxis(d, (JoyAxis)i), dead);
             // The device's own reading, where one could be opened, gives the buttons and hat.
             if (NativeSticks.Read(d) is { } read)
-                return PadRaw.OfGeneric(axes, HatSplit.RawBits(ref read.Stick), hatOnAxes: false);
+                return PadRaw.OfGeneric(axes, HatSplit.RawBits(ref read.Stick), hatIsButtons: true);
             ulong states = 0;
             // Generic devices get buttons 0..35, which fits in the 64-bit mask; standard pads get
             // only 0..20.
             for (int b = 0; b <= 35; b++)
                 if (Input.IsJoyButtonPressed(d, (JoyButton)b))
                     states |= 1UL << b;
-            return PadRaw.OfGeneric(axes, states, hatOnAxes: !HatOnButtons);
+            return PadRaw.OfGeneric(axes, states, hatIsButtons: HatOnButtons);
         }
         ulong buttons = 0;
         for (int b = 0; b <= 20; b++)
@@ -224,7 +228,7 @@ public sealed partial class GodotPads : IPadSource
         return s != null && (a = [.. s.Split(',').Select(t =>
             float.TryParse(t, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : 0f)])
             is { Length: 6 }
-            ? new PadRaw(a[0], a[1], a[2], a[3], a[4], a[5]) : null;
+            ? new PadRaw(a[0], a[1], a[2], a[3], a[4], a[5], 0) : null;
     }
 
     /// <summary>

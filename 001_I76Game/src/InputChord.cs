@@ -38,3 +38,19 @@ public static class InputChord
         return live.Any(t => t.Plus) && live.All(t => Held(t, pads, down) == t.Plus);
     }
 }
+
+/// <summary>
+/// Modifier keys whose release the engine lost (the window was away when they came up): the
+/// engine still holds them down while a fresh event says they are up.
+/// </summary>
+public static class StaleModifiers
+{
+    [Flags]
+    public enum Mods { None = 0, Shift = 1, Ctrl = 2, Alt = 4 }
+
+    /// <summary>The modifiers held by <paramref name="engine"/> that the event's own
+    /// <paramref name="claim"/> says are up; none for a modifier key's own event, whose flags
+    /// may not show its change yet.</summary>
+    public static Mods Stale(Mods engine, Mods claim, bool isModifierPress)
+        => isModifierPress ? Mods.None : engine & ~claim;
+}

@@ -98,7 +98,6 @@ internal sealed class PlayerCore
 public partial class AudioStreamPlayer : Node
 {
     public new class SignalName : Node.SignalName { public static readonly StringName Finished = "finished"; }
-    public enum MixTargetEnum : long { Stereo, Surround, Center }
     internal readonly PlayerCore Core = new();
     public AudioStream Stream { get => Core.Stream; set { Core.Stream = value; Core.Playing = false; } }
     public float VolumeDb { get; set; }
@@ -164,7 +163,7 @@ public partial class AudioEffectCapture : AudioEffect
     public void ClearBuffer() { }
 }
 public partial class AudioEffectHardLimiter : AudioEffect { public float CeilingDb { get; set; } = -0.3f; public float PreGainDb { get; set; } public float Release { get; set; } = 0.1f; }
-public partial class AudioEffectFilter : AudioEffect { public float CutoffHz { get; set; } = 2000; public float Resonance { get; set; } = 0.5f; public float Gain { get; set; } = 1; }
+public partial class AudioEffectFilter : AudioEffect { public float CutoffHz { get; set; } = 2000; public float Gain { get; set; } = 1; }
 public partial class AudioEffectLowPassFilter : AudioEffectFilter { }
 public partial class AudioEffectHighPassFilter : AudioEffectFilter { }
 public partial class AudioEffectReverb : AudioEffect

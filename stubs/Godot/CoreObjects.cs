@@ -60,7 +60,6 @@ public partial class GodotObject : IDisposable
     protected virtual void Dispose(bool disposing) { }
 
     public class MethodName { }
-    public class PropertyName { }
     public class SignalName { }
 
     public enum ConnectFlags : long { Deferred = 1, Persist = 2, OneShot = 4, ReferenceCounted = 8 }
@@ -116,11 +115,13 @@ public partial class GodotObject : IDisposable
 
     public override string ToString() => $"<{GetType().Name}#{_id}>";
 
-    internal bool Overrides(string method)
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<(Type, string), bool> _overrides = new();
+    /// <summary>Whether this object's class overrides an engine virtual (the engine only calls those).</summary>
+    internal bool Overrides(string method) => _overrides.GetOrAdd((GetType(), method), k =>
     {
-        var m = GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        var m = k.Item1.GetMethod(k.Item2, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         return m != null && m.GetBaseDefinition().DeclaringType != m.DeclaringType;
-    }
+    });
 }
 
 public partial class RefCounted : GodotObject { }
@@ -351,6 +352,4 @@ public partial class RandomNumberGenerator : RefCounted
     public float Randf() => _r.NextSingle();
     public float RandfRange(float from, float to) => from + _r.NextSingle() * (to - from);
     public int RandiRange(int from, int to) => _r.Next(Math.Min(from, to), Math.Max(from, to) + 1);
-    public float Randfn(float mean = 0, float deviation = 1)
-        => mean + deviation * MathF.Sqrt(-2f * MathF.Log(1f - _r.NextSingle())) * MathF.Cos(2f * MathF.PI * _r.NextSingle());
 }

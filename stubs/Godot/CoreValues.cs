@@ -328,15 +328,6 @@ public struct Quaternion : IEquatable<Quaternion>
     public readonly Quaternion Normalized() { float l = Length(); return new(X / l, Y / l, Z / l, W / l); }
     public readonly Quaternion Inverse() => new(-X, -Y, -Z, W);
     public readonly float Dot(Quaternion b) => X * b.X + Y * b.Y + Z * b.Z + W * b.W;
-    public readonly Quaternion Slerp(Quaternion to, float w)
-    {
-        float cos = Dot(to); var t = to;
-        if (cos < 0) { cos = -cos; t = new(-to.X, -to.Y, -to.Z, -to.W); }
-        float s0, s1;
-        if (1 - cos > 1e-6f) { float om = MathF.Acos(cos), sin = MathF.Sin(om); s0 = MathF.Sin((1 - w) * om) / sin; s1 = MathF.Sin(w * om) / sin; }
-        else { s0 = 1 - w; s1 = w; }
-        return new(s0 * X + s1 * t.X, s0 * Y + s1 * t.Y, s0 * Z + s1 * t.Z, s0 * W + s1 * t.W);
-    }
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
         a.W * b.X + a.X * b.W + a.Y * b.Z - a.Z * b.Y,
         a.W * b.Y + a.Y * b.W + a.Z * b.X - a.X * b.Z,
@@ -407,7 +398,7 @@ public struct Basis : IEquatable<Basis>
         var m = Orthonormalized(); float m12 = m.Z.Y;
         if (m12 < 1 - 1e-6f && m12 > -1 + 1e-6f)
             return new(MathF.Asin(-m12), MathF.Atan2(m.Z.X, m.Z.Z), MathF.Atan2(m.X.Y, m.Y.Y));
-        return new(m12 >= 1 ? -MathF.PI / 2 : MathF.PI / 2, MathF.Atan2(-m.X.Z, m.X.X), 0);
+        return m12 >= 1 ? new(-MathF.PI / 2, -MathF.Atan2(m.Y.X, m.X.X), 0) : new(MathF.PI / 2, MathF.Atan2(m.Y.X, m.X.X), 0);
     }
     public readonly Quaternion GetRotationQuaternion()
     {

@@ -150,7 +150,7 @@ public partial class ConfigFile : RefCounted
         bool b => b ? "true" : "false",
         string s => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") + "\"",
         StringName n => "&" + Encode((string)n),
-        float f => F(f),
+        float f => f.ToString("R", CultureInfo.InvariantCulture) is var t && (t.Contains('.') || t.Contains('E') || t.Contains("inf") || t.Contains("NaN")) ? t : t + ".0",
         double d => F(d),
         int or long or uint or ulong or short or byte => Convert.ToString(v.Obj, CultureInfo.InvariantCulture),
         Vector2 p => $"Vector2({F(p.X)}, {F(p.Y)})",
@@ -281,11 +281,6 @@ public static partial class ResourceLoader
     }
 }
 
-public static partial class ResourceSaver
-{
-    public static Error Save(Resource resource, string path = "", SaverFlags flags = 0) => Error.Unavailable;
-    [Flags] public enum SaverFlags : long { None = 0 }
-}
 
 public partial class HttpClient : RefCounted
 {

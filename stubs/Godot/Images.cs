@@ -20,8 +20,6 @@ public partial class Image : Resource
     public enum Interpolation : long { Nearest, Bilinear, Cubic, Trilinear, Lanczos }
     public enum CompressMode : long { S3Tc, Etc, Etc2, Bptc, Astc, Max }
     public enum CompressSource : long { Generic, Srgb, Normal }
-    public enum UsedChannels : long { L, La, R, Rg, Rgb, Rgba }
-    public enum AlphaMode : long { None, Bit, Blend }
 
     int _w, _h;
     Format _fmt = Format.L8;
@@ -237,12 +235,6 @@ public partial class Image : Resource
     public void FlipY() { var c = (Image)Duplicate(); for (int y = 0; y < _h; y++) for (int x = 0; x < _w; x++) SetPixel(x, y, c.GetPixel(x, _h - 1 - y)); }
     public void CopyFrom(Image src) => SetData(src._w, src._h, src._mips, src._fmt, src._data);
     public override Resource Duplicate(bool subresources = false) { var i = new Image(); i.CopyFrom(this); return i; }
-    public AlphaMode DetectAlpha()
-    {
-        bool bit = false;
-        for (int y = 0; y < _h; y++) for (int x = 0; x < _w; x++) { float a = GetPixel(x, y).A; if (a < 1 && a > 0) return AlphaMode.Blend; if (a == 0) bit = true; }
-        return bit ? AlphaMode.Bit : AlphaMode.None;
-    }
 
     // PNG: 8-bit RGBA out; 1-16 bit grey, RGB, palette, grey+alpha and RGBA in (no interlace).
     public Error SavePng(string path)
@@ -280,6 +272,11 @@ public partial class Image : Resource
     /// <summary>Only PNG is decoded here.</summary>
     public Error LoadJpgFromBuffer(byte[] buffer) => Error.Unavailable;
     public Error LoadWebpFromBuffer(byte[] buffer) => Error.Unavailable;
+    static int Paeth(int a, int b, int c)
+    {
+        int pa = Math.Abs(b - c), pb = Math.Abs(a - c), pc = Math.Abs(a + b - 2 * c);
+        return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
+    }
     public Error LoadPngFromBuffer(byte[] buffer)
     {
         if (buffer == null || buffer.Length < 8 || buffer[0] != 137 || buffer[1] != 80) return Error.FileCorrupt;
@@ -319,7 +316,7 @@ public partial class Image : Resource
                 cur[i] = (byte)(cur[i] + f switch
                 {
                     1 => a, 2 => b, 3 => (a + b) / 2,
-                    4 => Math.Abs(b - c) <= Math.Abs(a - c) && Math.Abs(b - c) <= Math.Abs(a + b - 2 * c) ? (Math.Abs(a + b - 2 * c) < Math.Abs(a - c) && Math.Abs(a + b - 2 * c) < Math.Abs(b - c) ? c : b) : (Math.Abs(a - c) <= Math.Abs(a + b - 2 * c) ? a : c),
+                    4 => Paeth(a, b, c),
                     _ => 0,
                 });
             }
@@ -374,12 +371,6 @@ public partial class ImageTexture : Texture2D
 /// <summary>A texture loaded from res:// (a PNG read into an Image).</summary>
 public partial class CompressedTexture2D : ImageTexture { }
 
-public partial class PlaceholderTexture2D : Texture2D
-{
-    public Vector2 Size { get; set; } = new(1, 1);
-    public override int GetWidth() => (int)Size.X;
-    public override int GetHeight() => (int)Size.Y;
-}
 
 public partial class TextureLayered : Texture { }
 

@@ -50,9 +50,7 @@ public partial class InputEvent : Resource
         => IsPressed() && (allowEcho || !IsEcho()) && InputMap.Matches(action, this);
 }
 
-public partial class InputEventFromWindow : InputEvent { public long WindowId { get; set; } }
-
-public partial class InputEventWithModifiers : InputEventFromWindow
+public partial class InputEventWithModifiers : InputEvent
 {
     public bool ShiftPressed { get; set; }
     public bool CtrlPressed { get; set; }

@@ -425,6 +425,7 @@ public partial class SceneTree : MainLoop
         }
         foreach (var t in Timers.ToArray()) Safe(() => t.Advance(delta, Paused));
         foreach (var t in Tweens.ToArray()) Safe(() => t.Advance(delta, Paused));
+        foreach (var n in Snapshot()) if (n is Container box && n._tree == this && box.IsVisibleInTree()) Safe(box.Sort);
         foreach (var n in Snapshot()) if (n is CanvasItem ci && n._tree == this) Safe(ci.DrawIfQueued);
         FlushDeferred();
         Safe(() => RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePreDraw));
@@ -465,42 +466,12 @@ public partial class SceneTreeTimer : RefCounted
     }
 }
 
-public partial class Timer : Node
-{
-    public new class SignalName : Node.SignalName { public static readonly StringName Timeout = "timeout"; }
-    public enum TimerProcessCallback : long { Physics, Idle }
-    public double WaitTime { get; set; } = 1;
-    public bool OneShot { get; set; }
-    public bool Autostart { get; set; }
-    public bool Paused { get; set; }
-    public double TimeLeft { get; private set; }
-    bool _running;
-    public event Action Timeout { add => On(SignalName.Timeout, value); remove => Off(SignalName.Timeout, value); }
-    public void Start(double timeSec = -1) { if (timeSec > 0) WaitTime = timeSec; TimeLeft = WaitTime; _running = true; }
-    public void Stop() { _running = false; TimeLeft = 0; }
-    internal override void InternalReady() { if (Autostart) Start(); }
-    internal override void InternalProcess(double delta)
-    {
-        if (_running && !Paused)
-        {
-            TimeLeft -= delta;
-            if (TimeLeft > 0) return;
-            if (OneShot) { _running = false; TimeLeft = 0; } else TimeLeft += WaitTime;
-            EmitSignal(SignalName.Timeout);
-        }
-    }
-    internal bool Ticking => _running;
-}
 
 public partial class Viewport : Node
 {
     public new class SignalName : Node.SignalName { public static readonly StringName SizeChanged = "size_changed"; }
     public enum Msaa : long { Disabled, Msaa2X, Msaa4X, Msaa8X, Max }
-    public enum ScreenSpaceAAEnum : long { Disabled, Fxaa, Smaa, Max }
     public enum Scaling3DModeEnum : long { Bilinear, Fsr, Fsr2, Metalfx, Max }
-    public enum DebugDrawEnum : long { Disabled, Unshaded, Lighting, Overdraw, Wireframe }
-    public enum AnisotropicFiltering : long { Disabled, Anisotropy2X, Anisotropy4X, Anisotropy8X, Anisotropy16X, Max }
-    public enum DefaultCanvasItemTextureFilter : long { Nearest, Linear, LinearWithMipmaps, NearestWithMipmaps, Max }
     internal Vector2I _size = new(1280, 720);
     readonly Rid _rid = Rid.New();
     readonly ViewportTexture _tex = new();
@@ -558,8 +529,6 @@ public partial class Viewport : Node
 public partial class Window : Viewport
 {
     public enum ModeEnum : long { Windowed, Minimized, Maximized, Fullscreen, ExclusiveFullscreen }
-    public enum ContentScaleModeEnum : long { Disabled, CanvasItems, Viewport }
-    public enum ContentScaleAspectEnum : long { Ignore, Keep, KeepWidth, KeepHeight, Expand }
     public Vector2I Size { get => _size; set => Resize(value); }
     public Vector2I Position { get; set; }
     public Vector2I MinSize { get; set; }
@@ -571,7 +540,6 @@ public partial class Window : Viewport
 public partial class SubViewport : Viewport
 {
     public enum UpdateMode : long { Disabled, Once, WhenVisible, WhenParentVisible, Always }
-    public enum ClearMode : long { Always, Never, Once }
     public Vector2I Size { get => _size; set => Resize(value); }
     public UpdateMode RenderTargetUpdateMode { get; set; } = UpdateMode.WhenVisible;
 }
@@ -593,7 +561,6 @@ public partial class Tween : RefCounted
     }
     public enum TransitionType : long { Linear, Sine, Quint, Quart, Quad, Expo, Elastic, Cubic, Circ, Bounce, Back, Spring }
     public enum EaseType : long { In, Out, InOut, OutIn }
-    public enum TweenProcessMode : long { Physics, Idle }
     public enum TweenPauseMode : long { Bound, Stop, Process }
 
     internal Node _bound;
@@ -761,15 +728,4 @@ public partial class CallbackTweener : Tweener
     internal override void Apply(double w) { if (w >= 1) _c.Call(); }
 }
 
-public partial class IntervalTweener : Tweener
-{
-    internal IntervalTweener(double time) { Duration = time; }
-    internal override void Apply(double w) { }
-}
 
-public partial class MethodTweener : Tweener
-{
-    readonly Callable _c; readonly Variant _from, _to;
-    internal MethodTweener(Callable c, Variant from, Variant to, double duration) { _c = c; _from = from; _to = to; Duration = duration; }
-    internal override void Apply(double w) => _c.Call(Tween.Lerp(_from, _to, w));
-}

@@ -9,7 +9,6 @@ namespace Godot;
 
 public partial class Node3D : Node
 {
-    public enum RotationEditModeEnum : long { Euler, Quaternion, Basis }
     Transform3D _t = Transform3D.Identity;
     bool _visible = true;
     public Transform3D Transform { get => _t; set => _t = value; }
@@ -49,11 +48,6 @@ public partial class Node3D : Node
     {
         get => GlobalTransform.Basis;
         set { var g = GlobalTransform; g.Basis = value; GlobalTransform = g; }
-    }
-    public Vector3 GlobalRotation
-    {
-        get => GlobalTransform.Basis.GetEuler();
-        set { var g = GlobalTransform; var s = g.Basis.GetScale(); g.Basis = Basis.FromEuler(value) * Basis.FromScale(s); GlobalTransform = g; }
     }
     public void Show() => Visible = true;
     public void Hide() => Visible = false;
@@ -101,8 +95,6 @@ public partial class GeometryInstance3D : VisualInstance3D
 {
     public enum ShadowCastingSetting : long { Off, On, DoubleSided, ShadowsOnly }
     public enum GIModeEnum : long { Disabled, Static, Dynamic }
-    public enum LightmapScaleEnum : long { Scale1X, Scale2X, Scale4X, Scale8X, Max }
-    public enum VisibilityRangeFadeModeEnum : long { Disabled, Self, Dependencies }
     readonly Dictionary<string, Variant> _params = new();
     public Material MaterialOverride { get; set; }
     public ShadowCastingSetting CastShadow { get; set; } = ShadowCastingSetting.On;
@@ -116,9 +108,7 @@ public partial class GeometryInstance3D : VisualInstance3D
 
 public partial class MeshInstance3D : GeometryInstance3D
 {
-    readonly Dictionary<int, Material> _surf = new();
     public Mesh Mesh { get; set; }
-    public Material GetSurfaceOverrideMaterial(int surface) => _surf.TryGetValue(surface, out var m) ? m : null;
     public override Aabb GetAabb() => Mesh?.GetAabb() ?? default;
 }
 
@@ -192,11 +182,9 @@ public partial class TorusMesh : PrimitiveMesh
 }
 
 public partial class CameraAttributes : Resource { public float ExposureMultiplier { get; set; } = 1; public bool AutoExposureEnabled { get; set; } }
-public partial class CameraAttributesPractical : CameraAttributes { public bool DofBlurFarEnabled { get; set; } public float DofBlurFarDistance { get; set; } = 10; }
 
 public partial class Light3D : VisualInstance3D
 {
-    public enum BakeMode : long { Disabled, Static, Dynamic }
     public Color LightColor { get; set; } = Colors.White;
     public float LightEnergy { get; set; } = 1;
     public float LightSpecular { get; set; } = 0.5f;
@@ -229,15 +217,12 @@ public partial class SpotLight3D : Light3D
 public partial class DirectionalLight3D : Light3D
 {
     public enum ShadowMode : long { Orthogonal, Parallel2Splits, Parallel4Splits }
-    public enum SkyModeEnum : long { LightAndSky, LightOnly, SkyOnly }
     public ShadowMode DirectionalShadowMode { get; set; } = ShadowMode.Parallel4Splits;
     public float DirectionalShadowMaxDistance { get; set; } = 100;
 }
 
 public partial class GpuParticles3D : GeometryInstance3D
 {
-    public enum DrawOrderEnum : long { Index, Lifetime, ReverseLifetime, ViewDepth }
-    public enum TransformAlignEnum : long { Disabled, ZBillboard, YToVelocity, ZBillboardYToVelocity }
     public bool Emitting { get; set; } = true;
     public int Amount { get; set; } = 8;
     public double Lifetime { get; set; } = 1;

@@ -41,12 +41,8 @@ public partial class BaseMaterial3D : Material
     public enum TransparencyEnum : long { Disabled, Alpha, AlphaScissor, AlphaHash, AlphaDepthPrePass }
     public enum ShadingModeEnum : long { Unshaded, PerPixel, PerVertex }
     public enum CullModeEnum : long { Back, Front, Disabled }
-    public enum BlendModeEnum : long { Mix, Add, Sub, Mul, PremultAlpha }
-    public enum DepthDrawModeEnum : long { OpaqueOnly, Always, Disabled }
     public enum BillboardModeEnum : long { Disabled, Enabled, FixedY, Particles }
     public enum TextureFilterEnum : long { Nearest, Linear, NearestWithMipmaps, LinearWithMipmaps, NearestWithMipmapsAnisotropic, LinearWithMipmapsAnisotropic, Max }
-    public enum DiffuseModeEnum : long { Burley, Lambert, LambertWrap, Toon }
-    public enum SpecularModeEnum : long { SchlickGgx, Toon, Disabled }
     public enum TextureParam : long { Albedo, Metallic, Roughness, Emission, Normal, Rim, Clearcoat, Flowmap, AmbientOcclusion, Heightmap, Subsurface, SubsurfaceTransmittance, Backlight, Refraction, Detail, DetailAlbedo, DetailNormal, Orm, Max }
     public enum Flags : long { DisableDepthTest, AlbedoFromVertexColor, SrgbVertexColor, UsePointSize, FixedSize, BillboardKeepScale, Uv1UseTriplanar, Uv2UseTriplanar, Uv1UseWorldTriplanar, Uv2UseWorldTriplanar, AoOnUv2, EmissionOnUv2, AlbedoTextureForceSrgb, DontReceiveShadows, DisableAmbientLight, UseShadowToOpacity, UseTextureRepeat, InvertHeightmap, SubsurfaceModeSkin, ParticleTrailsMode, AlbedoTextureMsdf, DisableFog, Max }
     readonly HashSet<Flags> _flags = new();
@@ -80,7 +76,6 @@ public partial class BaseMaterial3D : Material
     public Texture2D GetTexture(TextureParam param) => _tex.TryGetValue(param, out var t) ? t : null;
 }
 public partial class StandardMaterial3D : BaseMaterial3D { }
-public partial class OrmMaterial3D : BaseMaterial3D { }
 
 public partial class ParticleProcessMaterial : Material
 {
@@ -236,7 +231,6 @@ public partial class SurfaceTool : RefCounted
     public void SetColor(Color color) => _color = color;
     public void SetNormal(Vector3 normal) => _normal = normal;
     public void SetUV(Vector2 uv) => _tuv = uv;
-    public void AddVertex(Vertex3 vertex) { }
     public void AddVertex(Vector3 vertex)
     {
         _v.Add(vertex);
@@ -245,7 +239,6 @@ public partial class SurfaceTool : RefCounted
         if (_tuv is { } t) _uv.Add(t);
         if (_tuv2 is { } t2) _uv2.Add(t2);
     }
-    public struct Vertex3 { }
     public void Index() { }
     public Godot.Collections.Array CommitToArrays()
     {
@@ -270,7 +263,6 @@ public partial class SurfaceTool : RefCounted
 public partial class MultiMesh : Resource
 {
     public enum TransformFormatEnum : long { Transform2D, Transform3D }
-    public enum PhysicsInterpolationQualityEnum : long { Fast, High }
     Transform3D[] _t = Array.Empty<Transform3D>();
     Color[] _c = Array.Empty<Color>(), _d = Array.Empty<Color>();
     int _count;
@@ -333,8 +325,6 @@ public partial class Environment : Resource
     public enum AmbientSource : long { Bg, Disabled, Color, Sky }
     public enum ReflectionSource : long { Bg, Disabled, Sky }
     public enum ToneMapper : long { Linear, Reinhardt, Filmic, Aces, Agx }
-    public enum FogModeEnum : long { Exponential, Depth }
-    public enum GlowBlendModeEnum : long { Additive, Screen, Softlight, Replace, Mix }
     public BGMode BackgroundMode { get; set; }
     public Color BackgroundColor { get; set; } = Colors.Black;
     public Sky Sky { get; set; }
@@ -355,7 +345,6 @@ public partial class Environment : Resource
 
 public partial class Sky : Resource
 {
-    public enum RadianceSizeEnum : long { Size32, Size64, Size128, Size256, Size512, Size1024, Size2048, Max }
     public enum ProcessModeEnum : long { Automatic, Quality, Incremental, Realtime }
     public Material SkyMaterial { get; set; }
     public ProcessModeEnum ProcessMode { get; set; }
@@ -376,20 +365,12 @@ public partial class CompositorEffect : Resource
 public partial class RenderData : GodotObject
 {
 }
-public partial class RenderSceneBuffers : RefCounted { }
-public partial class RenderSceneBuffersRD : RenderSceneBuffers
-{
-}
-public partial class RenderSceneData : GodotObject
-{
-}
 
 /// <summary>The rendering server: keeps global shader parameters and answers queries about a renderer that draws nothing.</summary>
 public static partial class RenderingServer
 {
     public enum ViewportMsaa : long { Disabled, Msaa2X, Msaa4X, Msaa8X, Max }
     public enum ShadowQuality : long { Hard, SoftVeryLow, SoftLow, SoftMedium, SoftHigh, SoftUltra, Max }
-    public enum GlobalShaderParameterType { }
     public class SignalName
     {
         public static readonly StringName FramePreDraw = "frame_pre_draw", FramePostDraw = "frame_post_draw";
@@ -416,7 +397,6 @@ public static partial class RenderingServer
     public static void DirectionalSoftShadowFilterSetQuality(ShadowQuality quality) { }
     public static void SetDefaultClearColor(Color color) { }
     public static void ForceSync() { }
-    public enum RenderingInfo : long { TotalObjectsInFrame, TotalPrimitivesInFrame, TotalDrawCallsInFrame, TextureMemUsed, BufferMemUsed, VideoMemUsed }
     public static void FreeRid(Rid rid) { }
 }
 
@@ -435,7 +415,6 @@ public partial class RenderingDevice : GodotObject
     public enum RenderPrimitive : long { Points, Lines, LinesWithAdjacency, Linestrips, LinestripsWithAdjacency, Triangles, TrianglesWithAdjacency, TriangleStrips, TriangleStripsWithAjacency, TriangleStripsWithRestartIndex, TesselationPatch }
     public enum BlendFactor : long { Zero, One, SrcColor, OneMinusSrcColor, DstColor, OneMinusDstColor, SrcAlpha, OneMinusSrcAlpha, DstAlpha, OneMinusDstAlpha }
     public enum BlendOperation : long { Add, Subtract, ReverseSubtract, Minimum, Maximum }
-    public enum CompareOperator : long { Never, Less, Equal, LessOrEqual, Greater, NotEqual, GreaterOrEqual, Always }
     public enum PolygonCullMode : long { Disabled, Front, Back }
     [Flags] public enum DrawFlags : long { Default = 0, ClearColor0 = 1, ClearColorAll = 255, IgnoreColorAll = 65280, ClearDepth = 65536, IgnoreDepth = 131072, ClearStencil = 262144, IgnoreStencil = 524288, ClearAll = 327935, IgnoreAll = 720640 }
     [Flags] public enum PipelineDynamicStateFlags : long { }
@@ -485,7 +464,7 @@ public partial class RDTextureFormat : RefCounted
     public RenderingDevice.TextureUsageBits UsageBits { get; set; }
 }
 public partial class RDPipelineRasterizationState : RefCounted { public RenderingDevice.PolygonCullMode CullMode { get; set; } }
-public partial class RDPipelineMultisampleState : RefCounted { public RenderingDevice.TextureSamples SampleCount { get; set; } }
+public partial class RDPipelineMultisampleState : RefCounted { }
 public partial class RDPipelineDepthStencilState : RefCounted
 {
 }
@@ -507,6 +486,4 @@ public partial class RDShaderSource : RefCounted
     public string SourceFragment { get; set; } = "";
 }
 public partial class RDPipelineSpecializationConstant : RefCounted { }
-public partial class RDShaderSpirV : Resource { public string CompileErrorVertex { get; set; } = ""; public string CompileErrorFragment { get; set; } = ""; public string CompileErrorCompute { get; set; } = ""; public string GetStageCompileError(RenderingDevice.ShaderStage stage) => ""; }
-public partial class RDVertexAttribute : RefCounted { }
-public partial class RDAttachmentFormat : RefCounted { }
+public partial class RDShaderSpirV : Resource { public string CompileErrorVertex { get; set; } = ""; public string CompileErrorFragment { get; set; } = ""; }

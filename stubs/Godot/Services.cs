@@ -91,7 +91,6 @@ public static partial class OS
 
 public partial class Logger : RefCounted
 {
-    public enum ErrorType : long { Error, Warning, Script, Shader }
     public virtual void _LogMessage(string message, bool error) { }
     public virtual void _LogError(string function, string file, int line, string code, string rationale, bool editorNotify,
         int errorType, Godot.Collections.Array<ScriptBacktrace> scriptBacktraces) { }

@@ -15,7 +15,6 @@ public partial class CanvasItem : Node
 {
     public const int NotificationDraw = 30, NotificationVisibilityChanged = 31, NotificationEnterCanvas = 32, NotificationExitCanvas = 33;
     public enum TextureFilterEnum : long { ParentNode, Nearest, Linear, NearestWithMipmaps, LinearWithMipmaps, NearestWithMipmapsAnisotropic, LinearWithMipmapsAnisotropic, Max }
-    public enum TextureRepeatEnum : long { ParentNode, Disabled, Enabled, Mirror, Max }
     public new class SignalName : Node.SignalName
     {
         public static readonly StringName Draw = "draw", VisibilityChanged = "visibility_changed", Hidden = "hidden";
@@ -57,7 +56,6 @@ public partial class CanvasItem : Node
     }
     public Rid GetCanvasItem() => _ci.IsValid ? _ci : _ci = Rid.New();
     Rid _ci;
-    public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? Vector2.Zero;
     public Rect2 GetViewportRect() => GetViewport()?.GetVisibleRect() ?? default;
 
     // Drawing: accepted, nothing drawn.
@@ -76,18 +74,6 @@ public partial class CanvasItem : Node
         TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal, float oversampling = 0f) { }
     public void DrawSetTransform(Vector2 position, float rotation = 0f, Vector2? scale = null) { }
     public void DrawSetTransformMatrix(Transform2D xform) { }
-}
-
-public partial class Node2D : CanvasItem
-{
-    public Vector2 Position { get; set; }
-    public float Rotation { get; set; }
-    public Vector2 Scale { get; set; } = Vector2.One;
-    public Vector2 GlobalPosition
-    {
-        get { var p = Position; for (var n = GetParent(); n != null; n = n.GetParent()) if (n is Node2D d) p += d.Position; return p; }
-        set { var pp = Vector2.Zero; for (var n = GetParent(); n != null; n = n.GetParent()) if (n is Node2D d) pp += d.Position; Position = value - pp; }
-    }
 }
 
 public partial class CanvasLayer : Node
@@ -116,7 +102,6 @@ public partial class Control : CanvasItem
     public enum MouseFilterEnum : long { Stop, Pass, Ignore }
     public enum FocusModeEnum : long { None, Click, All }
     public enum CursorShape : long { Arrow, Ibeam, PointingHand, Cross, Wait, Busy, Drag, CanDrop, Forbidden, Vsize, Hsize, Bdiagsize, Fdiagsize, Move, Vsplit, Hsplit, Help }
-    public enum LayoutDirectionEnum : long { Inherited, Locale, Ltr, Rtl }
 
     Vector2 _size;
     // Anchors and offsets place the control once any of them is set; until then Position and Size stand as given.
@@ -290,8 +275,26 @@ public partial class Control : CanvasItem
     internal virtual void BuiltInInput(InputEvent e) { }
 }
 
+/// <summary>Containers place their visible control children each frame (SceneTree calls Sort); the base fills its rect.</summary>
 public partial class Container : Control
 {
+    internal IEnumerable<Control> Kids => GetChildren().OfType<Control>().Where(c => c.Visible && !c.TopLevel);
+    internal override Vector2 OwnMinimumSize() => Kids.Select(c => c.GetCombinedMinimumSize()).Aggregate(Vector2.Zero, (a, b) => a.Max(b));
+    internal virtual void Sort() { foreach (var c in Kids) Place(c, new Rect2(Vector2.Zero, Size)); }
+    /// <summary>Puts a child in a rect by its size flags (fill, or shrink to its minimum at the begin/center/end).</summary>
+    internal static void Place(Control c, Rect2 r)
+    {
+        var min = c.GetCombinedMinimumSize();
+        float Axis(SizeFlags f, float at, float room, float need, out float size)
+        {
+            if ((f & SizeFlags.Fill) != 0) { size = room; return at; }
+            size = Math.Min(need, room);
+            return (f & SizeFlags.ShrinkCenter) != 0 ? at + (room - size) / 2 : (f & SizeFlags.ShrinkEnd) != 0 ? at + room - size : at;
+        }
+        float x = Axis(c.SizeFlagsHorizontal, r.Position.X, r.Size.X, min.X, out float w);
+        float y = Axis(c.SizeFlagsVertical, r.Position.Y, r.Size.Y, min.Y, out float h);
+        c.Position = new(x, y); c.Size = new(w, h);
+    }
 }
 
 public partial class BoxContainer : Container
@@ -306,12 +309,53 @@ public partial class BoxContainer : Container
         return Vertical ? new(kids.Select(k => k.X).DefaultIfEmpty().Max(), kids.Sum(k => k.Y) + gaps)
                         : new(kids.Sum(k => k.X) + gaps, kids.Select(k => k.Y).DefaultIfEmpty().Max());
     }
+    internal override void Sort()
+    {
+        var kids = Kids.ToList(); if (kids.Count == 0) return;
+        int sep = GetThemeConstant("separation");
+        float Along(Vector2 v) => Vertical ? v.Y : v.X;
+        var mins = kids.Select(c => Along(c.GetCombinedMinimumSize())).ToList();
+        float room = Along(Size), extra = Math.Max(0, room - mins.Sum() - sep * (kids.Count - 1));
+        var expand = kids.Select(c => ((Vertical ? c.SizeFlagsVertical : c.SizeFlagsHorizontal) & SizeFlags.Expand) != 0).ToList();
+        int nx = expand.Count(e => e);
+        float at = nx > 0 ? 0 : Alignment switch { AlignmentMode.Center => extra / 2, AlignmentMode.End => extra, _ => 0 };
+        for (int i = 0; i < kids.Count; i++)
+        {
+            float len = mins[i] + (expand[i] ? extra / nx : 0);
+            var r = Vertical ? new Rect2(0, at, Size.X, len) : new Rect2(at, 0, len, Size.Y);
+            Place(kids[i], r);
+            at += len + sep;
+        }
+    }
 }
 public partial class VBoxContainer : BoxContainer { public VBoxContainer() { Vertical = true; } }
 public partial class HBoxContainer : BoxContainer { }
-public partial class GridContainer : Container { public int Columns { get; set; } = 1; }
-public partial class MarginContainer : Container { }
-public partial class CenterContainer : Container { }
+public partial class GridContainer : Container
+{
+    public int Columns { get; set; } = 1;
+    Vector2 Cell => Kids.Select(c => c.GetCombinedMinimumSize()).Aggregate(Vector2.Zero, (a, b) => a.Max(b));
+    internal override Vector2 OwnMinimumSize()
+    {
+        int n = Kids.Count(), cols = Math.Max(1, Math.Min(Columns, n)), rows = (n + cols - 1) / cols;
+        return new(Cell.X * cols + GetThemeConstant("h_separation") * (cols - 1), Cell.Y * rows + GetThemeConstant("v_separation") * Math.Max(0, rows - 1));
+    }
+    internal override void Sort()
+    {
+        int i = 0, cols = Math.Max(1, Columns); var cell = Cell;
+        foreach (var c in Kids) { Place(c, new Rect2((i % cols) * (cell.X + GetThemeConstant("h_separation")), (i / cols) * (cell.Y + GetThemeConstant("v_separation")), cell)); i++; }
+    }
+}
+public partial class MarginContainer : Container
+{
+    Rect2 Inner => new(GetThemeConstant("margin_left"), GetThemeConstant("margin_top"),
+        Size.X - GetThemeConstant("margin_left") - GetThemeConstant("margin_right"), Size.Y - GetThemeConstant("margin_top") - GetThemeConstant("margin_bottom"));
+    internal override Vector2 OwnMinimumSize() => base.OwnMinimumSize() + new Vector2(GetThemeConstant("margin_left") + GetThemeConstant("margin_right"), GetThemeConstant("margin_top") + GetThemeConstant("margin_bottom"));
+    internal override void Sort() { foreach (var c in Kids) Place(c, Inner); }
+}
+public partial class CenterContainer : Container
+{
+    internal override void Sort() { foreach (var c in Kids) { var m = c.GetCombinedMinimumSize(); c.Position = ((Size - m) / 2).Floor(); c.Size = m; } }
+}
 public partial class PanelContainer : Container { }
 public partial class Panel : Control { }
 public partial class Separator : Control { }
@@ -345,9 +389,15 @@ public partial class ScrollContainer : Container
     public ScrollMode HorizontalScrollMode { get; set; } = ScrollMode.Auto;
     public ScrollMode VerticalScrollMode { get; set; } = ScrollMode.Auto;
     public bool FollowFocus { get; set; }
-    readonly VScrollBar _v = new(); readonly HScrollBar _h = new();
+    readonly VScrollBar _v = new();
     public VScrollBar GetVScrollBar() => _v;
     public void EnsureControlVisible(Control control) { }
+    internal override Vector2 OwnMinimumSize()
+    {
+        var m = base.OwnMinimumSize();
+        return new(HorizontalScrollMode == ScrollMode.Disabled ? m.X : 0, VerticalScrollMode == ScrollMode.Disabled ? m.Y : 0);
+    }
+    internal override void Sort() { foreach (var c in Kids) Place(c, new Rect2(Vector2.Zero, Size.Max(c.GetCombinedMinimumSize()))); }
 }
 
 public partial class SubViewportContainer : Container
@@ -378,12 +428,10 @@ public partial class Range : Control
         return v;
     }
 }
-public partial class Slider : Range { public bool Editable { get; set; } = true; public bool Scrollable { get; set; } = true; public int TickCount { get; set; } }
+public partial class Slider : Range { public bool Editable { get; set; } = true; }
 public partial class HSlider : Slider { }
-public partial class VSlider : Slider { }
 public partial class ScrollBar : Range { }
 public partial class VScrollBar : ScrollBar { }
-public partial class HScrollBar : ScrollBar { }
 public partial class ProgressBar : Range { public bool ShowPercentage { get; set; } = true; }
 
 public partial class Label : Control
@@ -468,8 +516,7 @@ public partial class Button : BaseButton
     }
 }
 public partial class CheckBox : Button { public CheckBox() { ToggleMode = true; } }
-public partial class CheckButton : Button { public CheckButton() { ToggleMode = true; } }
-public partial class LinkButton : BaseButton { public string Text { get; set; } = ""; public string Uri { get; set; } = ""; }
+public partial class LinkButton : BaseButton { public string Text { get; set; } = ""; }
 
 public partial class OptionButton : Button
 {
@@ -604,12 +651,6 @@ public partial class ItemList : Control
     }
 }
 
-public partial class RichTextLabel : Control
-{
-    public string Text { get; set; } = "";
-    public TextServer.AutowrapMode AutowrapMode { get; set; } = TextServer.AutowrapMode.WordSmart;
-    public void Clear() => Text = "";
-}
 
 public partial class Theme : Resource
 {
@@ -659,4 +700,3 @@ public partial class StyleBoxFlat : StyleBox
     public void SetBorderWidthAll(int width) => BorderWidthLeft = BorderWidthTop = BorderWidthRight = BorderWidthBottom = width;
     public void SetCornerRadiusAll(int radius) => CornerRadiusTopLeft = CornerRadiusTopRight = CornerRadiusBottomLeft = CornerRadiusBottomRight = radius;
 }
-public partial class StyleBoxTexture : StyleBox { public Texture2D Texture { get; set; } }

@@ -42,9 +42,11 @@ static class Program
                            ProjectSettings.GetSetting("display/window/size/viewport_height", 648).AsInt32());
         tree._Initialize();
 
-        // Make sure the game's assembly is loaded so the scene's script class can be found.
-        foreach (var dll in Directory.GetFiles(AppContext.BaseDirectory, "I76.*.dll"))
-            try { Assembly.LoadFrom(dll); } catch (BadImageFormatException) { }
+        // The game's assembly (project.godot's dotnet/project/assembly_name) is loaded so its script classes can be found.
+        string asm = ProjectSettings.GetSetting("dotnet/project/assembly_name", "").AsString();
+        if (asm.Length > 0)
+            try { Assembly.Load(new AssemblyName(asm)); }
+            catch (FileNotFoundException) { Console.Error.WriteLine($"godot-host: the game's assembly {asm} is not beside the host"); }
 
         foreach (var (name, res) in Autoloads())
         {

@@ -136,13 +136,13 @@ public partial class FrameProfiler : Node
             // Iterates a copy because entries are removed from _hide inside the loop.
             foreach (var name in _hide.ToArray())
             {
-                foreach (var n in GetTree().Root.FindChildren(name, "Node3D", true, false))
+                foreach (var found in GetTree().Root.FindChildren(name, "Node3D", true, false))
                 {
-                    ((Node3D)n).Visible = false;
+                    ((Node3D)found).Visible = false;
                     // A name is dropped once any match is hidden; names with no match yet are
                     // retried every 5 frames, since nodes can load late.
                     _hide.Remove(name);
-                    GD.Print($"hidden at frame {_frames}: {n.GetPath()}");
+                    GD.Print($"hidden at frame {_frames}: {found.GetPath()}");
                 }
             }
         }

@@ -27,7 +27,7 @@ public partial class Main : Node3D, IDevHost
         MapChoice choice;
         try
         {
-            choice = cache.Choose(install, offer, maxBytes, ref cached);
+            choice = cache.Choose(install, offer, maxBytes, out cached);
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {

@@ -3,7 +3,6 @@ using System.Globalization;
 using Godot;
 using I76.Game.Sim;
 using I76.Sim.Views;
-using Environment = System.Environment;
 
 namespace I76.Game.Camera;
 
@@ -39,9 +38,9 @@ public partial class ChaseCamera : Godot.Camera3D
     {
         Fov = 73.74f;
         // Start-up overrides for the chase yaw (degrees) and distance.
-        if (float.TryParse(Environment.GetEnvironmentVariable("I76_CHASE_YAW"), NumberStyles.Float, CultureInfo.InvariantCulture, out var yaw))
+        if (float.TryParse(System.Environment.GetEnvironmentVariable("I76_CHASE_YAW"), NumberStyles.Float, CultureInfo.InvariantCulture, out var yaw))
             _orbit.Yaw = _yawT = Mathf.DegToRad(yaw);
-        if (float.TryParse(Environment.GetEnvironmentVariable("I76_CHASE_ZOOM"), NumberStyles.Float, CultureInfo.InvariantCulture, out var zoom))
+        if (float.TryParse(System.Environment.GetEnvironmentVariable("I76_CHASE_ZOOM"), NumberStyles.Float, CultureInfo.InvariantCulture, out var zoom))
             _zoomT = _zoom = Math.Clamp(zoom, 1f, 10f);
     }
 

@@ -12,7 +12,7 @@ namespace I76.Game.Shell;
 /// Outcome of a networked match. TeamPlay defaults to false and Kind to MeleeKind.Classic, so
 /// callers that omit them get a classic free-for-all result.
 /// </summary>
-public sealed record NetResult(System.Collections.Generic.IReadOnlyList<StandingRow> Rows, string Error, bool TeamPlay = false, I76.Sim.Missions.MeleeKind Kind = default);
+public sealed record NetResult(System.Collections.Generic.IReadOnlyList<StandingRow> Rows, string Error, bool TeamPlay = false, I76.Sim.Missions.MeleeKind Kind = I76.Sim.Missions.MeleeKind.Classic);
 
 public sealed record MeleeResult(string Driver, string Model, int Deaths, int Kills, int Score, bool Won, float Mass);
 

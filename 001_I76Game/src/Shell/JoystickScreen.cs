@@ -20,7 +20,7 @@ public sealed class JoystickScreen : OverlayScreen
 
     protected override int Record => 16;
 
-    private static string NameOf(int entry) => ControlsScreen.Names[Array.IndexOf(Entries, entry)].Name;
+    private static string NameOf(int entry) => ControlsScreen.Names[Array.IndexOf(Entries, entry)].text;
 
     private readonly BindingTable _given;
     private readonly BindingTable _map;

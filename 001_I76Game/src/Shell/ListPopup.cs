@@ -39,6 +39,9 @@ public sealed class ListPopup : ShellScreen
     int _scroll, _w, _h;
 
     public int Cursor { get; init; }
+    /// <summary>A picker: a click moves the cursor and Done takes the row under it; it opens
+    /// scrolled to its newest (last) rows.</summary>
+    public bool Select { get; init; }
     public bool PadPicks { get; init; }
     public override bool OwnsPad => true;
     public bool CursorShown { get; set; }

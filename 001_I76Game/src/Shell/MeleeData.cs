@@ -38,8 +38,8 @@ namespace I76.Game.Shell
         /// <summary>The number of models that are not hidden bodies.</summary>
         public int StockCount => Models.Count(m => !m.HiddenModel);
 
-        public static readonly (string Path, string Title)[] Arenas = MissionTitles.BaseArenas;
-        public static readonly (string Path, string Title)[] Scenarios = MissionTitles.BaseScenarios;
+        public static readonly (string Caption, string File)[] Arenas = MissionTitles.BaseArenas;
+        public static readonly (string Caption, string File)[] Scenarios = MissionTitles.BaseScenarios;
 
         /// <summary>The driver-name pool.</summary>
         public static string[] DriverNames => MeleeDrivers.Names;

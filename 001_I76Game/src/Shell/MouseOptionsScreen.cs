@@ -55,7 +55,7 @@ public sealed class MouseOptionsScreen : OverlayScreen
     private const int NameW = 132, LeftValW = 118, RightValW = 122;
 
     /// <summary>The display name of a command entry, from the controls page's name table.</summary>
-    private static string NameOf(int entry) => ControlsScreen.Names[Array.IndexOf(Entries, entry)].Left;
+    private static string NameOf(int entry) => ControlsScreen.Names[Array.IndexOf(Entries, entry)].text;
 
     /// <summary>The back row's slot labels.</summary>
     internal static readonly string[] SlotText =

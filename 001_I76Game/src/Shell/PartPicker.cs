@@ -23,6 +23,8 @@ public sealed partial class PartPicker : ShellScreen
     public (int L, int R, int T, int B)? Down { get; init; }
     public required List<PartNode> Items { get; init; }
     public int Visible { get; init; } = 11;
+    /// <summary>A list with arrows scrolls a page of <see cref="Visible"/> rows; without them every row shows.</summary>
+    private bool Scrolls => Up is not null || Down is not null;
     public Vector2I RowAt { get; init; } = new(17, 48);
     public required GarageScreen Owner { get; init; }
     public Action<PartNode> Picked { get; set; } = _ => { };

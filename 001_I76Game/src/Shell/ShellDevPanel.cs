@@ -149,7 +149,7 @@ public partial class ShellDevPanel : Control
 
     static HBoxContainer Row(params Control[] items)
     {
-        var h = DevScale.Sep(new HBoxContainer());
+        var h = DevScale.Sep(new HBoxContainer(), 6);
         foreach (var c in items) h.AddChild(c);
         return h;
     }

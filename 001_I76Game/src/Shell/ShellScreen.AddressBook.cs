@@ -350,7 +350,7 @@ public sealed class AddressBookPopup : ShellScreen
                     }
                 }
                 else if ((id is not (4 or 5) || _sel >= 0) && (id != 8 || _sel >= 0))
-                    regions.Add(PadRegion.Of(new(X + l, X + r, Y + t, Y + b)));
+                    regions.Add(PadRegion.Of((X + l, X + r, Y + t, Y + b)));
             }
             return regions;
         }

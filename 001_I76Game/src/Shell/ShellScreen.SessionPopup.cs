@@ -193,7 +193,7 @@ public sealed class SessionPopup : ShellScreen
     private static readonly (int, int, int, int) RulesUp = (408, 424, 34, 49);
     private static readonly (int, int, int, int) RulesDown = (408, 424, 123, 138);
     private PadRegion Reg((int a, int b, int c, int d) r) =>
-        PadRegion.Of(new(r.a + X, r.b + X, r.c + Y, r.d + Y));
+        PadRegion.Of((r.a + X, r.b + X, r.c + Y, r.d + Y));
     public override IReadOnlyList<PadRegion> PadRegions => NitroLayout
         ? [Reg(RulesUp), Reg(RulesDown), Reg(Done)] : [Reg(Done)];
 

@@ -9,9 +9,9 @@ public static class Coords
     /// Negating Z flips handedness, so applying the conversion twice gives back the original
     /// vector.
     /// </summary>
-    public static Godot.Vector3 ToGodot(Vector3 v) => new(v.X, v.Y, -v.Z);
+    public static Godot.Vector3 ToGodot(this Vector3 v) => new(v.X, v.Y, -v.Z);
     public static Godot.Vector3 ToGodot(double x, double y, double z) => new((float)x, (float)y, (float)-z);
-    public static Vector3 ToGame(Godot.Vector3 v) => new(v.X, v.Y, -v.Z);
+    public static Vector3 ToGame(this Godot.Vector3 v) => new(v.X, v.Y, -v.Z);
 
     /// <summary>A 3x3 rotation stored as nine floats, mirrored in Z on both sides and handed
     /// to the Basis constructor as columns.</summary>

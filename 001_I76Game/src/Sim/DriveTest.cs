@@ -71,7 +71,7 @@ public sealed class DriveTest
         }
         if (_route is { } path) // drive _routeSpeed along the path, wires/traffic aside — the win-rate probe
         {
-            var p = new Vector2(v.Pos.X, v.Pos.Z);
+            var p = new Vector2((float)v.Pos.X, (float)v.Pos.Z);
             // Rewind to wherever along the route we actually are, else a loop crossing itself
             // captures us at the far branch; -1 (no lap yet) = start after the closest marker.
             if (_rk < 0) _rk = (Enumerable.Range(0, path.Count).MinBy(i => Vector2.Distance(p, path[i])) + 1) % path.Count;

@@ -47,7 +47,7 @@ public static class DevSettings
     };
 
     /// Each setting's key beside its value, two settings to a row of the grid.
-    public static void Build(VBoxContainer col, ShellSettings settings, System.Action<ShellSettings, DevSetting> changed)
+    public static void Build(VBoxContainer col, ShellSettings settings, System.Action<ShellSettings, DevSetting> changed = null)
     {
         // The legend, once.
         HBoxContainer legend = DevScale.Sep(new HBoxContainer(), 10);

@@ -213,8 +213,8 @@ public partial class MainMenu : CanvasLayer
         // Arenas first, then scenarios.
         foreach (var table in new[] { Shell.MeleeData.Arenas, Shell.MeleeData.Scenarios })
             for (int i = 0; i < table.Length; i++)
-                if (string.Equals(table[i].Id, id, StringComparison.OrdinalIgnoreCase))
-                    return table[i].Name;
+                if (string.Equals(table[i].File, id, StringComparison.OrdinalIgnoreCase))
+                    return table[i].Caption;
 
         // Not a stage the shell offers: the mission's own script still names where it is fought.
         try

@@ -107,7 +107,7 @@ public partial class PlacedTrees : Node3D
             var looks = s.BuildTiers(VegHash.Mix(VegHash.Of(s.Id), (ulong)v));
             // Scale comes from tier 0's height, and the same factor is applied to every tier so
             // the tiers line up; the 0.1 floor avoids dividing by zero for a flat mesh.
-            float scale = height / MathF.Max(0.1f, looks[0].Bounds().Size.Y);
+            float scale = height / MathF.Max(0.1f, looks[0].Bounds() is var (lo, hi) ? hi.Y - lo.Y : 0f);
             foreach (var l in looks)
             {
                 for (int i = 0; i < l.Positions.Count; i++) l.Positions[i] *= scale;

@@ -5,6 +5,7 @@ using I76.Formats.Vfs;
 using I76.Net;
 using I76.Sim.Missions;
 using I76.Sim.Rng;
+using I76.Sim.Save;
 using I76.Sim.Session;
 using I76.Sim.Trip;
 using I76.Sim.Vehicles;
@@ -80,10 +81,13 @@ public sealed class MeleeHost
         ModelAssembler asm = new(_vfs);
         MissionWorld world = new(_vfs, asm, path);
         CrtRand rand = new((uint)o.Seed);
+        CoopSetup? coop = null;
+        MeleeRules? rules = null;
+        List<string>? roster = null;
         if (coopCars != null)
         {
             CoopCars = coopCars;
-            Setup = CoopMission.Build(_vfs, world, asm, new CoopSetup(coopCars)
+            Setup = CoopMission.Build(_vfs, world, asm, coop = new CoopSetup(coopCars)
             {
                 DamageFactor = o.CoopDamage, ExtraEnemies = o.CoopScale, RollingStart = o.CoopRollingStart,
             }, rand, o.Seed);
@@ -92,8 +96,8 @@ public sealed class MeleeHost
         {
             (MeleeKind fileKind, _) = ServerOptions.KindOf(path);
             // The AI cars are the arena's roster, taken in turn from the AI car list.
-            List<string> roster = [.. Enumerable.Range(0, o.Ai).Select(i => o.AiCars[i % o.AiCars.Count])];
-            Setup = MissionSetup.Build(_vfs, world, asm, null, default, false, rand, roster, new MeleeRules
+            roster = [.. Enumerable.Range(0, o.Ai).Select(i => o.AiCars[i % o.AiCars.Count])];
+            Setup = MissionSetup.Build(_vfs, world, asm, null, default, false, rand, roster, rules = new MeleeRules
             {
                 Network = true, TeamPlay = o.TeamPlay, MaxScore = o.MaxScore, TimeLimit = o.TimeLimit,
                 Kind = Equals(o.Kind, default(MeleeKind)) ? fileKind : o.Kind,
@@ -101,7 +105,16 @@ public sealed class MeleeHost
             }, o.Seed);
         }
         Setup.Combat.TurretSlew1997 = o.Turrets1997;
-        Session = new SimSession(Setup, SessionOptions.Network, o.Rate) { IgnitionStaysOn = o.IgnitionStaysOn };
+        // What the game was built from rides in its savestates, so a successor can build the same.
+        Session = new SimSession(Setup, SessionOptions.Network, o.Rate)
+        {
+            IgnitionStaysOn = o.IgnitionStaysOn,
+            Build = new SessionBuild
+            {
+                Mission = arena, Install = SessionBuild.InstallIdentity(install, arena), Script = coop != null,
+                Melee = roster, Rules = rules, Coop = coop,
+            },
+        };
         foreach (Vehicle v in Setup.World.Vehicles) SerialOf(v);
         // The game's own Start would seat a local player; here the seats come as players join, and
         // the roster's AI cars take the field now, with no slot of their own.
@@ -164,10 +177,10 @@ public sealed class MeleeHost
         else if (Game != null) actor = Spawn(name, car, team, paint);
         else
         {
-            // Co-op: seat i drives the i-th human car the mission placed.
-            int index = Seats.Count;
-            Vehicle v = Setup.Humans[Math.Min(index, Setup.Humans.Count - 1)];
-            car = index < CoopCars.Count ? CoopCars[index] : car;
+            // Co-op: a player takes the first of the mission's human cars no seat holds.
+            Vehicle v = Setup.Humans.FirstOrDefault(h => !Seats.Any(x => x.Car == h)) ?? Setup.Humans[^1];
+            int index = Setup.Humans.IndexOf(v);
+            car = index < CoopCars.Count && CoopCars[index].Length > 0 ? CoopCars[index] : car;
             actor = new MeleePlayer { Car = v, Entity = Setup.Script?.Host.Of(v) ?? new Entity(name, [], 1u, 16u), Name = name, CarFile = car };
         }
         Seat s = new() { Slot = slot, Name = name, Actor = actor, Team = team, CarFile = car, Paint = paint, Inputs = new InputQueue(_o.Rate),

@@ -1,5 +1,6 @@
 using I76.Formats.Vfs;
 using I76.Net;
+using I76.Sim.Missions;
 using I76.Sim.Save;
 
 namespace I76.Server;
@@ -32,10 +33,16 @@ public sealed class MigrationStandby(string install, Action<string> log) : IHost
     {
         SnapshotHeader head = SnapshotHeader.Read(h.State);
         if (MapDir != null) GameInstall.SessionMapDir = MapDir;
-        NetMeleeServer s = new(new ServerOptions
+        // The game is built again as the old host built it, then given the handed-over state.
+        SessionBuild b = head.Build;
+        MeleeRules r = b.Rules ?? MeleeRules.SinglePlayer;
+        ServerOptions defaults = new();
+        NetMeleeServer s = new(defaults with
         {
-            Install = install, Arena = head.Build.Mission ?? "", Port = h.Port, Rate = head.Rate, ListenHost = true,
-            HostMigration = true,
+            Install = install, Arena = b.Mission, Port = h.Port, Rate = head.Rate, ListenHost = true, HostMigration = true,
+            Ai = b.Melee?.Count ?? 0, AiCars = b.Melee is { Count: > 0 } m ? m : defaults.AiCars,
+            Kind = r.Kind, TeamPlay = r.TeamPlay, MaxScore = r.MaxScore, TimeLimit = r.TimeLimit, Goal = r.Goal,
+            GoalValue = r.GoalValue, CtfTeams = r.CtfTeams, IgnitionStaysOn = r.IgnitionStaysOn,
         });
         s.Log += log;
         s.Resume(h);

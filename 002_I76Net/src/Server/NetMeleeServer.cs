@@ -386,7 +386,7 @@ public sealed class NetMeleeServer : IDisposable
         c.Board.Clear();
         MeleeRules? rules = Host.Game?.Rules;
         CoopInfo? coop = _o.Coop == null ? null
-            : new CoopInfo(Host.CoopCars, 5f, (byte)Host.Seats.IndexOf(c.Seat), [], []);
+            : new CoopInfo(Host.CoopCars, 5f, (byte)Host.Setup.Humans.IndexOf(c.Seat.Car), [], []);
         JoinAccept a = new(c.Slot, Host.SerialOf(c.Seat.Car), Host.Arena, (uint)Host.Session.Ticks, c.Seat.CarFile,
             _o.TeamPlay, _o.MaxScore, _o.TimeLimit, rules?.RespawnDelay ?? 5f, [.. Host.Setup.World.Vehicles.Select(Info)], [],
             rules?.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)_o.CtfTeams, (byte)_o.Rate.Label)

@@ -141,7 +141,7 @@ namespace I76.Editor.Objects
                     foreach (MapObject o in doc.Objects)
                     {
                         string name = o.Name.TrimStart('#').ToLowerInvariant();
-                        if (name.Length == 0 || o.IsPlayer || o.Role != MapRole.World)
+                        if (name.Length == 0 || o.IsPlayer || o.Role != MapRole.Object)
                         {
                             continue;
                         }

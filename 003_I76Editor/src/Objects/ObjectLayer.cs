@@ -21,7 +21,7 @@ public enum ObjectCategory
 {
     Buildings, Structures, Roadside, Props, Vegetation, Fences, RoadPieces, Markers, Scripted, Waypoints, Settings,
     Building = Buildings, Tower = Buildings, Bridges = Structures, Structure = Structures, Tunnel = Structures,
-    Prop = Props, Plants = Vegetation, Plant = Vegetation, Travel = RoadPieces, Marker = Markers, Script = Scripted,
+    Prop = Props, Plants = Vegetation, Plant = Buildings, Travel = RoadPieces, Marker = Markers, Script = Scripted,
 }
 
 /// <summary>

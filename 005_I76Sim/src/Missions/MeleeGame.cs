@@ -99,7 +99,8 @@ public sealed class MeleeGame
         bool human = botSkill == 0;
         var p = new MeleePlayer { Car = v, Entity = e, Name = name, CarFile = car, BotSkill = botSkill, BotSlot = human ? -1 : Players.Count(x => x.IsBot) };
         Players.Add(p);
-        if (!human) World.Ai[v] = (new AiBlock { Skill = 0.5f + 0.1f * System.Math.Min(botSkill, 5) }, _ => null);
+        // A bot drives and shoots the better the higher its skill: Easy at half, Vigilante at full.
+        if (!human) e.Ai.SetSkill(25 * (botSkill + 1), 25 * (botSkill + 1));
         if (Rules.Kind == MeleeKind.Race && Checkpoints.Count > 0) _race[p] = new RaceTracker(Checkpoints);
         Spawned?.Invoke(v, name);
         return p;

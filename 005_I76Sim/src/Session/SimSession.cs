@@ -210,7 +210,11 @@ public sealed class SimSession
         return d;
     }
 
-    public void RemoveDriver(Driver d) => _drivers.Remove(d);
+    /// <summary>The driver leaves: its car's ignition is cut unless the session keeps it on.</summary>
+    public void RemoveDriver(Driver d)
+    {
+        if (_drivers.Remove(d) && !IgnitionStaysOn) d.Car.Flags &= ~VehicleFlags.EngineOn;
+    }
 
     /// <summary>Every car of the session, in the world's order.</summary>
     public IReadOnlyList<Vehicle> AllCars() => World.Vehicles.ToList();
@@ -420,7 +424,9 @@ public sealed class SimSession
             if (!byId.Remove(id, out var v))
             {
                 if (Script?.Melee is not { } g || def is null) throw r.Mismatch($"car {id:x} ({def}) is not in the rebuilt mission");
+                // A human's car carries its handguns, which its shape tells.
                 v = g.Build(def, false);
+                if (!VehicleSave.Shape(v).AsSpan().SequenceEqual(shape)) v = g.Build(def, true);
                 v.NetId = id;
                 created.Add(v);
             }

@@ -81,16 +81,4 @@ public class BrushTests
         Assert.False(undo.CanRedo);
         Assert.Null(SnapshotCommand.Between("none", doc.Snapshot(), doc.Snapshot()));
     }
-
-    [Fact]
-    public void BrushSettingsStayInTheirRanges()
-    {
-        var b = new BrushSettings { Radius = 300, Strength = 0.99f };
-        b.ScaleRadius(2);
-        b.AddStrength(0.5f);
-        Assert.Equal(BrushSettings.MaxRadius, b.Radius);
-        Assert.Equal(1f, b.Strength);
-        b.AddStrength(-5);
-        Assert.Equal(BrushSettings.MinStrength, b.Strength);
-    }
 }

@@ -94,6 +94,22 @@ public class GeoTests
         Assert.Equal(GeoFetch.OverpassServers.Length, handler.Asked);
     }
 
+    private sealed class Unreachable : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct)
+            => throw new HttpRequestException("Connection refused");
+    }
+
+    [Fact]
+    public void UnreachableServersAreNamedAndTheTilesFailLoudly()
+    {
+        var fetch = new GeoFetch(TestMaps.TempDir(), new HttpClient(new Unreachable())) { OverpassRounds = 1 };
+        var e = Assert.Throws<IOException>(() => fetch.Overpass(GeoFetch.HighwayQuery(30, 48, 30.01, 48.01)));
+        Assert.Contains("none of the road servers answered", e.Message);
+        var t = Assert.Throws<HttpRequestException>(() => fetch.Terrain(30, 48, 30.01, 48.01));
+        Assert.StartsWith("Could not reach the download servers", GeoMapJob.Explain(t));
+    }
+
     [Theory]
     [InlineData(200, "{\"elements\":[]}", OverpassOutcome.Good)]
     [InlineData(503, "", OverpassOutcome.Busy)]

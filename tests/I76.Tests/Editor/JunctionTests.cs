@@ -23,8 +23,10 @@ public class JunctionTests
     [Fact]
     public void IntersectionSettles()
     {
-        var doc = TestMaps.Doc(TestMaps.Blank());
+        var project = TestMaps.Blank();
+        var doc = TestMaps.Doc(project);
         var pieces = new PieceStore();
+        doc.Roads.Pieces = pieces;
         var j = new Junctions(doc.Roads, pieces, p => RoadTerrain.Ground(doc, p.X, p.Y)) { LevelDoc = doc };
         var undo = new UndoStack(doc);
         undo.Push(Edit(j, () => Draw(doc, new(6500, 6450), new(6500, 6750)), "Road"));
@@ -35,6 +37,9 @@ public class JunctionTests
         Assert.Equal(PieceShape.T, t.Def.Shape);
         Assert.Equal(3, doc.Roads.Count);                          // the through road in two, the stem
         Assert.Equal(3, j.Connected(t).Count(c => c));
+        doc.Roads.WriteTo(project.Mission);                         // what a save writes
+        Assert.Equal(PieceShape.T, Assert.Single(new PieceStore(project.Mission.Objects).Items).Def.Shape);
+        Assert.Equal(3, project.Mission.Roads.Count);
 
         undo.Undo();
         Assert.Equal(0, pieces.Count);

@@ -21,10 +21,12 @@ internal static class TestMaps
 
     public static TerrainDocument Doc(MapProject p) => new(p.Terrain, p.Name);
 
+    /// <summary>A fresh folder under the system's temp folder, removed when the test run ends.</summary>
     public static string TempDir()
     {
         var d = Path.Combine(Path.GetTempPath(), "i76-editor-" + Guid.NewGuid().ToString("N")[..10]);
         Directory.CreateDirectory(d);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(d, true); } catch (IOException) { } };
         return d;
     }
 

@@ -189,6 +189,16 @@ public class ServerTests
     }
 
     [Fact]
+    public void ACarWithRestrictedWeaponsIsRefused()
+    {
+        using NetMeleeServer s = new(Options() with { Restrictions = I76.Sim.Trip.WeaponRestrictions.Parse("all", null, out _) });
+        s.Start();
+        using MeleeClient c = Join(s, "Jo");
+        Assert.True(Until(() => c.State == ClientState.Rejected, c));
+        Assert.StartsWith("Your car carries weapons the host restricts", c.Reason);
+    }
+
+    [Fact]
     public void CarSpecsAndRotationsParse()
     {
         Assert.Equal("vppirna1.vcf", MeleeHost.ParseCarSpec("vppirna"));

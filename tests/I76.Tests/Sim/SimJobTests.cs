@@ -34,13 +34,27 @@ public class SimJobTests
         for (int i = 0; i < 60; i++) s.Tick([SimFixture.Throttle()]);
         Assert.Equal(60, s.Ticks);
         Assert.True(System.Math.Abs(car.Pos.Z - start.Z) > 1, $"moved {car.Pos.Z - start.Z}");
-        int shots = 0;
-        for (int i = 0; i < 10; i++)
+        // The enemy stands ahead, facing the player: the guns hit it.
+        var enemy = s.World.Vehicles.Single(v => v != car);
+        float health = enemy.Health!.HealthPercent();
+        int shots = 0, hits = 0;
+        for (int i = 0; i < 40; i++)
         {
-            s.Tick([new CarInput { Buttons = CarButtons.Fire }]);
+            s.Tick([new CarInput { Buttons = i < 20 ? CarButtons.Fire : 0 }]);
             shots += s.Combat.Events.OfType<ShotFired>().Count(e => e.Shooter == car);
+            hits += s.Combat.Events.OfType<Impact>().Count(e => e.Victim == enemy);
         }
         Assert.True(shots > 0);
+        Assert.True(hits > 0);
+        Assert.True(enemy.Health.HealthPercent() < health);
+        // Driven on, the car runs into the enemy and pushes it, never passing through.
+        double enemyZ = enemy.Pos.Z;
+        for (int i = 0; i < 300; i++)
+        {
+            s.Tick([SimFixture.Throttle()]);
+            Assert.True(car.Pos.Z < enemy.Pos.Z);
+        }
+        Assert.True(enemy.Pos.Z > enemyZ + 10);
     }
 
     [Fact]

@@ -100,10 +100,13 @@ public class SimRuleTests
     public void TheGroundCarriesOnStructureRoofsAndHeadingsWrap()
     {
         var (_, setup) = SimFixture.Build();
-        var house = setup.Statics.Objects[0];
-        var top = setup.Ground.Query(house.Centre.X, 100, house.Centre.Z).Height;
-        Assert.True(top > setup.Ground.BareHeight(house.Centre.X, house.Centre.Z) + 5, $"top {top}");
-        Assert.Equal(setup.Ground.BareHeight(house.Centre.X, house.Centre.Z), setup.Ground.Query(house.Centre.X, 11, house.Centre.Z).Height);
-        Assert.Equal(-0.2f, AiDriver.AngleDelta(MathF.PI - 0.1f, -MathF.PI + 0.1f - 0.4f + 0.2f), 4);
+        var box = setup.Statics.AddBox("deck", 11, new Vector3(1000, 10, 1000), new Vector3(1010, 12, 1010));
+        var ground = setup.Ground;
+        // A probe at or a little under the deck stands on it; one well under it stays on the terrain.
+        Assert.Equal(12f, ground.Query(1005, 12.2, 1005).Height, 3);
+        Assert.Equal(12f, ground.Query(1005, 11.6, 1005).Height, 3);
+        Assert.Equal(ground.BareHeight(1005, 1005), ground.Query(1005, 10.5, 1005).Height, 3);
+        Assert.Equal(ground.BareHeight(1020, 1005), ground.Query(1020, 12.2, 1005).Height, 3);
+        Assert.Equal(0.2f, AiDriver.AngleDelta(MathF.PI - 0.1f, -MathF.PI + 0.1f), 4);
     }
 }

@@ -128,14 +128,14 @@ public partial class GarageCar : Node3D
             var t = hardpoint.Transform.Translation;
             // The heading is always zero here, and only the origin is stored, converted to Godot
             // axes and shifted by the floor offset.
-            Hardpoints[(int)hardpoint.Id] = (Coords.ToGodot(new(t[0], t[1], t[2])) + Node.Position, Vector3.Zero);
+            Hardpoints[(int)hardpoint.Id] = (Coords.ToGodot(new System.Numerics.Vector3(t[0], t[1], t[2])) + Node.Position, Vector3.Zero);
         }
 
         // A helicopter records no wheel locations.
         foreach (var location in parts.Model.Locations.Where(l => !IsHeli && l.Tag == "WLOC"))
         {
             var v = location.Transform.Translation;
-            Wheels[location.Index] = Coords.ToGodot(new(v[0], v[1], v[2])) + Node.Position;
+            Wheels[location.Index] = Coords.ToGodot(new System.Numerics.Vector3(v[0], v[1], v[2])) + Node.Position;
         }
     }
 }
