@@ -111,3 +111,24 @@ public static class MouseCamera
         ViewZoom.Kind? remembered, ViewZoom.Kind? now, bool overlaid, bool keepZoom) =>
         overlaid || now == remembered ? (remembered, false) : (now, now is not null && !keepZoom);
 }
+
+/// <summary>What the mouse pointer does: free over the menus and an unfocused window, grabbed
+/// while it steers a camera, hidden (and kept in the window when asked) while the game plays.</summary>
+public static class CursorPolicy
+{
+    /// <param name="direct">A mission takes the mouse directly (no menu, no pointer mode).</param>
+    /// <param name="chaseCam">The chase camera is the view.</param>
+    /// <param name="level">The mouse camera setting; 0 is off.</param>
+    /// <param name="activated">The window has the focus.</param>
+    /// <param name="confine">The pointer is to stay in the window.</param>
+    /// <param name="cockpitView">The cockpit is the view, free looking allowed.</param>
+    /// <param name="cockpitLook">The mouse looks about in the cockpit.</param>
+    public static CursorMode For(bool direct, bool chaseCam, int level, bool activated, bool confine,
+        bool cockpitView, bool cockpitLook)
+    {
+        if (!activated) return CursorMode.Visible;
+        if (!direct) return confine ? CursorMode.Confined : CursorMode.Visible;
+        if ((chaseCam && level > 0) || (cockpitView && cockpitLook)) return CursorMode.Captured;
+        return confine ? CursorMode.ConfinedHidden : CursorMode.Hidden;
+    }
+}

@@ -70,6 +70,7 @@ public partial class Image : Resource
     public Format GetFormat() => _fmt;
     public byte[] GetData() => (byte[])_data.Clone();
     public bool IsEmpty() => _w == 0 || _h == 0;
+    public bool HasMipmaps() => _mips;
     public Error GenerateMipmaps(bool renormalize = false) { _mips = true; return Error.Ok; }
     public void ClearMipmaps() => _mips = false;
     public int GetMipmapCount() => _mips ? (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(_w, _h)))) : 0;

@@ -108,7 +108,9 @@ public partial class GeometryInstance3D : VisualInstance3D
 
 public partial class MeshInstance3D : GeometryInstance3D
 {
+    readonly Dictionary<int, Material> _surf = new();
     public Mesh Mesh { get; set; }
+    public void SetSurfaceOverrideMaterial(int surface, Material material) => _surf[surface] = material;
     public override Aabb GetAabb() => Mesh?.GetAabb() ?? default;
 }
 

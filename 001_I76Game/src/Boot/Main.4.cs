@@ -102,7 +102,7 @@ public partial class Main : Node3D, IDevHost {
 	/// Instant build: builds, adds, applies. Tests drive this.
 	void AddDropShadows() {
 		// The steps are drained in one go, which gives a non-staged build in a single call.
-		foreach (_ in AddDropShadowsSteps(false)) { }
+		foreach (var _ in AddDropShadowsSteps(false)) { }
 	}
 
 	/// One budget's worth per step while staged.
@@ -264,7 +264,7 @@ public partial class Main : Node3D, IDevHost {
 	}
 
 	void SetMode1997(bool on) {
-		foreach (_ in SetMode1997Steps(on)) { }
+		foreach (var _ in SetMode1997Steps(on)) { }
 	}
 
 	/// The look change in steps, one budget each. Asking for the modern look while it is not
@@ -375,10 +375,10 @@ public partial class Main : Node3D, IDevHost {
 		bool activated = DisplayServer.WindowIsFocused() || System.Environment.GetEnvironmentVariable("I76_MOUSE") != null;
 		bool direct = inMission && (_netHud is not { Pointer: true });
 		CursorMode wanted = CursorPolicy.For(direct, chaseCam, MouseCamera.Level, activated, MouseCamera.Confine, cockpitView, MouseCamera.CockpitLook);
-		MouseCamera.CockpitActive = wanted == CursorMode.Grab && cockpitView && !_gamePaused;
+		MouseCamera.CockpitActive = wanted == CursorMode.Captured && cockpitView && !_gamePaused;
 		// The mouse drives the camera only while grabbed and unpaused. In the cockpit it always
 		// does; on the chase view it does unless the chase is orbiting on its own.
-		MouseCamera.Active = wanted == CursorMode.Grab && !_gamePaused && (cockpitView || _chase.Orbit?.Invoke() != true);
+		MouseCamera.Active = wanted == CursorMode.Captured && !_gamePaused && (cockpitView || _chase.Orbit?.Invoke() != true);
 		// The wheel zooms the live exterior view unless the mouse orbits.
 		MouseCamera.WheelView = inMission && !CameraHeld && !_gamePaused && _chase.Orbit?.Invoke() != true ? WheelViewNow() : null;
 		TrackViewForZoom(inMission, _sim != null && (_inMenu || _menu != null || _picture != null || _reconfig != null || _dev != null || _gamePaused));
@@ -417,9 +417,9 @@ public partial class Main : Node3D, IDevHost {
 
 	static void ApplyCursor(CursorMode mode) {
 		Godot.Input.MouseModeEnum want = mode switch {
-			CursorMode.Grab => Godot.Input.MouseModeEnum.Captured,
-			CursorMode.Play => Godot.Input.MouseModeEnum.ConfinedHidden,
-			CursorMode.Free => Godot.Input.MouseModeEnum.Hidden,
+			CursorMode.Captured => Godot.Input.MouseModeEnum.Captured,
+			CursorMode.ConfinedHidden => Godot.Input.MouseModeEnum.ConfinedHidden,
+			CursorMode.Hidden => Godot.Input.MouseModeEnum.Hidden,
 			CursorMode.Confined => Godot.Input.MouseModeEnum.Confined,
 			_ => Godot.Input.MouseModeEnum.Visible,
 		};

@@ -11,6 +11,7 @@ using Godot;
 using I76.Formats.Imaging;
 using I76.Formats.Input;
 using I76.Formats.Vfs;
+using I76.Game.Assets;
 using I76.Game.Camera;
 using I76.Game.Editor;
 using I76.Game.Ui;
@@ -261,7 +262,7 @@ public partial class Main : Node3D, IDevHost
         {
             string? path = vfs.FindMission(_opt.Mission);
             if (path != null)
-                briefing = WorldSettings.Read(new I76.Formats.Mission.MissionFile(path))?.Briefing;
+                briefing = I76.Formats.Mission.WorldSettings.Read(new I76.Formats.Mission.MissionFile(path))?.Briefing;
         }
         catch (Exception e) when (e is IOException or InvalidDataException or ArgumentException)
         {

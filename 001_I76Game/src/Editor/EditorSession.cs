@@ -26,6 +26,12 @@ public static class EditorSession
     public static string PlaytestNoRay { get; set; }
     // The install the running world reads from: its own, or the override granted for the session.
     public static GameInstall Install { get; set; }
+    // The world the game loaded for the session, handed over by the loader.
+    public static MissionWorld World { get; set; }
+    // Where the bakes of the session's install are cached, and the install they are baked from; null until
+    // an install is known.
+    public static string CacheDir => Install == null ? null : ProjectSettings.GlobalizePath("user://cache/bake");
+    public static string Source => Install?.Root;
     public static ushort[] Samples { get; private set; }
     public static bool Modified { get; private set; }
     public static UndoStack Undo { get; private set; }
@@ -95,6 +101,7 @@ public static class EditorSession
         Paths = null;
         Layer = null;
         Look = null;
+        World = null;
         StyleTab = -1;
         // The intersection session and the stash are dropped before the store ends, so nothing
         // from this world is carried into the next Begin.

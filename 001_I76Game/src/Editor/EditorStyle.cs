@@ -33,11 +33,12 @@ public static class EditorStyle
         l.AddThemeConstantOverride("shadow_offset_x", 2);
         l.AddThemeConstantOverride("shadow_offset_y", 2);
     }
-    public static void Body(Label l, float size, bool dim = false, Color? colour = null)
+    public static void Body(Label l, float size, bool dim = false, Color? color = null, bool italic = false)
     {
-        l.AddThemeFontOverride("font", HudStyle.Bold);
+        // Italic is the bold face slanted, as the HUD fonts carry no italic.
+        l.AddThemeFontOverride("font", italic ? new FontVariation { BaseFont = HudStyle.Bold, VariationTransform = new Transform2D(1f, 0.2f, 0f, 1f, 0f, 0f) } : HudStyle.Bold);
         l.AddThemeFontSizeOverride("font_size", (int)size);
-        l.AddThemeColorOverride("font_color", colour ?? (dim ? HudStyle.ParchmentDim : HudStyle.Parchment));
+        l.AddThemeColorOverride("font_color", color ?? (dim ? HudStyle.ParchmentDim : HudStyle.Parchment));
         // Labels let the mouse through, so text over a control does not block its clicks.
         l.MouseFilter = Control.MouseFilterEnum.Ignore;
     }
@@ -71,6 +72,8 @@ public static class EditorStyle
         b.AddThemeColorOverride("font_hover_pressed_color", HudStyle.Ink);
         b.AddThemeColorOverride("font_disabled_color", new Color(HudStyle.ParchmentDim, 0.45f));
     }
+    /// <summary>A tool button of the left column, in the size the terrain tools use.</summary>
+    public static void Toolbar(Button b, float s) => Style(b, s, 22f);
     public static Button Button(string text, System.Action onPress, float s, float size = 20f, bool toggle = false)
     {
         var b = new Button { Text = text, ToggleMode = toggle };

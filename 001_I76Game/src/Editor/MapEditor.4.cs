@@ -26,6 +26,7 @@ public partial class MapEditor
         // UI scale follows the window height against 1080 pixels, limited to 0.8–2.4. For example,
         // at 1440 pixels it is 1.33.
         _s = Math.Clamp(GetViewport().GetVisibleRect().Size.Y / 1080f, 0.8f, 2.4f);
+        EditorUi.Scale = _s;
         float s = _s;
 
         _layer = new CanvasLayer { Layer = 30, Name = "EditorUi" };

@@ -4,6 +4,7 @@ using Godot;
 using I76.Editor;
 using I76.Formats.Mission;
 using I76.Formats.Vfs;
+using I76.Game.Net;
 
 namespace I76.Game.Editor;
 

@@ -156,7 +156,7 @@ public partial class MapEditor : Node
         SyncUi();
         GetViewport().SizeChanged += OnResize;
         HookStart();
-        SwitchTimer.Mark("editor ready", clearSwitchStamp: false);
+        SwitchTimer.Mark("editor ready", false);
     }
 
     /// <summary>

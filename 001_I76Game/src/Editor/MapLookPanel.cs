@@ -113,7 +113,7 @@ public partial class MapLookPanel : PanelContainer
         _list.AddThemeColorOverride("font_color", HudStyle.Parchment);
         _list.AddThemeColorOverride("font_selected_color", HudStyle.Ink);
         _list.AddThemeColorOverride("font_hovered_color", HudStyle.Amber);
-        _list.AddThemeStyleboxOverride("panel", EditorStyle.Flat(new Color(0.06f, 0.04f, 0.025f, 0.6f), 5, s, padding: 4));
+        _list.AddThemeStyleboxOverride("panel", EditorStyle.Flat(new Color(0.06f, 0.04f, 0.025f, 0.6f), 5, s, margin: 4));
         _list.AddThemeStyleboxOverride("selected", EditorStyle.Flat(HudStyle.Amber, 5, s));
         _list.AddThemeStyleboxOverride("selected_focus", EditorStyle.Flat(HudStyle.Amber, 5, s));
         _list.AddThemeStyleboxOverride("hovered", EditorStyle.Flat(new Color(0.34f, 0.18f, 0.09f, 0.9f), 5, s));
@@ -125,7 +125,7 @@ public partial class MapLookPanel : PanelContainer
         col.AddChild(_list);
 
         _note = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart };
-        EditorStyle.Body(_note, 13 * s, bright: true);
+        EditorStyle.Body(_note, 13 * s);
         col.AddChild(_note);
 
         var foot = new HBoxContainer();

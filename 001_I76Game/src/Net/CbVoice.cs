@@ -113,6 +113,22 @@ public partial class CbVoice : Node
         _talkers.Values.Where(t => t.Slot >= 0 && _t - t.LastHeard < 0.5)
             .Select(t => (NameOf(t.Slot), TeamOf(t.Slot)));
 
+    public CbVoice()
+    {
+        // The microphone and whether the CB starts on come from the settings; the voice test harness
+        // from the environment: I76_CB_INPUT (wav to send), I76_CB_RECORD (wav of what is heard),
+        // I76_CB_DELAY (seconds), I76_CB_PRESS=1 (hold the key), I76_CB_QUIT=1 (quit when done).
+        var s = ShellSettings.Load();
+        _micDevice = s.CbMic;
+        Enabled = s.CbVoice;
+        string? Env(string name) => System.Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : null;
+        _inputFile = Env("I76_CB_INPUT");
+        _recordFile = Env("I76_CB_RECORD");
+        _fileDelay = double.TryParse(Env("I76_CB_DELAY"), System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 3;
+        _pressHook = Env("I76_CB_PRESS") == "1";
+        _quitWhenDone = Env("I76_CB_QUIT") == "1";
+    }
+
     public override void _Ready()
     {
         Active = this;

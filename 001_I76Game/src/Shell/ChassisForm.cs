@@ -21,7 +21,7 @@ public sealed class PartsCatalogScreen : ShellScreen
     public override void Repaint()
     {
         //Background 4 is the whole catalogue panel; its back button is (249,452)-(388,469).
-        Frame.LoadBackground(Shell.Db, 4, clearMessage: true);
+        Frame.LoadBackground(Shell.Db, 4, true);
     }
 
     /// <summary>

@@ -135,6 +135,19 @@ public sealed class ControllerScreen : OverlayScreen
 
     internal static int RowY(int slot) => RowTop + slot * RowH;
 
+    /// <summary>The page's ruled lines: the outer frame and the two rules beside the pad.</summary>
+    internal static IEnumerable<Rect2I> FrameRules() =>
+    [
+        new(Outer.Position.X, Outer.Position.Y, Outer.Size.X, 2), new(Outer.Position.X, Outer.End.Y - 2, Outer.Size.X, 2),
+        new(Outer.Position.X, Outer.Position.Y, 2, Outer.Size.Y), new(Outer.End.X - 2, Outer.Position.Y, 2, Outer.Size.Y),
+        new(LeftRule, Outer.Position.Y, 1, Outer.Size.Y), new(RightRule, Outer.Position.Y, 1, Outer.Size.Y),
+    ];
+
+    /// <summary>A table's ruled lines: the outer frame, a rule between its two columns and one under each row.</summary>
+    internal static IEnumerable<Rect2I> TableRules() =>
+        FrameRules().Take(4).Append(new(320, Outer.Position.Y, 1, Outer.Size.Y))
+            .Concat(Enumerable.Range(1, Rows - 1).Select(i => new Rect2I(Outer.Position.X, RowY(i), Outer.Size.X, 1)));
+
     internal static Vector2 P(Vector2 rel) => C + rel;
 
     internal enum StickPart { None, Press, X, Y }

@@ -113,7 +113,7 @@ public sealed partial class FieldSalvageScreen : GarageBase
             {
                 continue;
             }
-            if (n.State == PartState.Salvaged)
+            if (n.State == PartState.Field)
             {
                 // Salvaged parts of list 1 come back at full health.
                 if (list == 1)
@@ -124,11 +124,11 @@ public sealed partial class FieldSalvageScreen : GarageBase
             }
             else if (list == 2 && _lists[2].Count > 10)
             {
-                n.State = PartState.Salvaged;
+                n.State = PartState.Field;
                 n.Slot = -1;
                 SortIn(7, n);
             }
-            else if (list != 1 || n.State != PartState.Equipped || n.Health >= n.Part.MaxHp)
+            else if (list != 1 || n.State != PartState.Car || n.Health >= n.Part.MaxHp)
             {
                 if (list == 2)
                 {
@@ -138,8 +138,8 @@ public sealed partial class FieldSalvageScreen : GarageBase
                 {
                     // Equipped parts go before the first part that is not equipped, so equipped
                     // ones stay at the top of the row.
-                    int idle = _lists[list].FindIndex(x => x.State != PartState.Equipped);
-                    if (n.State == PartState.Equipped && idle >= 0)
+                    int idle = _lists[list].FindIndex(x => x.State != PartState.Car);
+                    if (n.State == PartState.Car && idle >= 0)
                     {
                         _lists[list].Insert(idle, n);
                     }
@@ -397,18 +397,18 @@ public sealed partial class FieldSalvageScreen : GarageBase
         }
         var n = _lists[from][k];
         _lists[from].RemoveAt(k);
-        if (n.State == PartState.Salvaged)
+        if (n.State == PartState.Field)
         {
-            n.State = PartState.Usable;
+            n.State = PartState.Van;
         }
         else
         {
-            if (n.State == PartState.Queued)
+            if (n.State == PartState.Repair)
             {
                 // A queued part is taken off the queue before it is salvaged.
                 Inv.Unqueue(n);
             }
-            n.State = PartState.Salvaged;
+            n.State = PartState.Field;
             n.Slot = -1;
         }
         if (Regions[to].Salvage)
@@ -484,5 +484,9 @@ public sealed partial class FieldSalvageScreen : GarageBase
         int Y0,
         int Y1,
         (int X0, int X1, int Y0, int Y1)? Up = null,
-        (int X0, int X1, int Y0, int Y1)? Down = null);
+        (int X0, int X1, int Y0, int Y1)? Down = null)
+    {
+        /// <summary>Salvage lists scroll, so only they have arrows.</summary>
+        public bool Salvage => Up is not null;
+    }
 }

@@ -34,7 +34,7 @@ public static class FormLetters
         byte hot = f.Nearest(FormInk.Ink);
         if (f.HdFonts != null)
         {
-            if (f.Label(box, text, hot, font: 0)) return;
+            if (f.Label(box, text, hot, px: 0)) return;
         }
         else if (Raster(text, box.Size.Y, box.Size.X) is (var rs, var rw, var rh))
         {
@@ -63,7 +63,7 @@ public static class FormLetters
         int top = capTop;
         var box = new Rect2I(x, top, rw, rh);
         if (f.HdFonts != null)
-            f.Label(box, text, f.Nearest(FormInk.Ink), font: 0);
+            f.Label(box, text, f.Nearest(FormInk.Ink), px: 0);
         else
             Blend(f, (rs, rw, rh), x, top, FormInk.Ink);
         return x + rw;

@@ -46,7 +46,7 @@ public abstract class GarageBase : TripScreen
     }
 
     protected static string Legend(PartNode n)
-        => n.State switch { PartState.FireLeft => "{ ", PartState.FireAll => "| ", PartState.FireRight => "} ", _ => "" };
+        => n.State switch { PartState.Car => "{ ", PartState.Van => "| ", PartState.Repair => "} ", _ => "" };
 
     protected static int Damage(PartNode n)
     {

@@ -167,22 +167,19 @@ public sealed class ImportSavesScreen : BookmarkScreen
         var (entry, save, file) = _found[Picked];
         try
         {
-            var imp = OriginalSaveImporter.Convert(save, Shell.Parts, Shell.Vfs);
-            var json = System.Text.Json.JsonSerializer.Serialize(
-                imp, new System.Text.Json.JsonSerializerOptions
-                { WriteIndented = true, ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.Preserve });
-            if (!_found.Any(f => f.Entry.File.Equals(entry.File, StringComparison.OrdinalIgnoreCase)))
-                _found.Add((entry, save, file));
+            var imp = OriginalSaveImport.Convert(entry, save, Shell.Parts, Shell.Vfs);
+            foreach (var note in imp.Notes) Godot.GD.Print($"import save {file}: {note}");
+            var json = imp.Inventory.Save();
+            // The bookmarks are the player's own list, not the found saves this screen shows.
+            var marks = Bookmarks.Load();
             // The same save twice is the same bookmark.
-            if (!Marks.Entries.Any(m => m.Mission == imp.Mission && m.Name == imp.Name
+            if (!marks.Entries.Any(m => m.Mission == imp.Mission && m.Name == imp.Name
                 && m.State == imp.State && Bookmarks.CarJson(m.Stem) == json))
             {
-                var stem = Marks.NextStem();
-                var note = $"{imp.Game} - {imp.Mission}, {imp.Player}";
-                Bookmarks.ImportJson(stem, json, Bookmarks.Limitation2(json, save.Version > 5),
-                    Bookmarks.IdLine(file, save.Time), note);
-                Marks.Entries.Add(new Bookmarks.Entry(save.Scene, imp.Mission, stem, imp.State, false, false));
-                Marks.Save();
+                var stem = marks.NextStem();
+                Bookmarks.WriteCar(stem, json);
+                marks.Entries.Add(new Bookmarks.Entry(imp.Mission, imp.Name, stem, imp.State, imp.NoSalvage, false));
+                marks.Save();
             }
         }
         catch (Exception x) when (x is InvalidDataException or IOException or UnauthorizedAccessException or ArgumentException)

@@ -56,7 +56,7 @@ namespace I76.Game.Shell
 
         public MeleeData(AssetVfs vfs, bool hidden = false)
             : this(vfs, WithHidden(vfs,
-                CarTable.BaseModels.Select(m => (m.Id, m.Stem, m.Variants,
+                CarTable.BaseModels.Select(m => (m.ArtId, m.Stem, m.Tries,
                     (int?)null, false)).ToList(), hidden, artId: 23, art: null),
                   "user://addon", hidden) { }
 
@@ -229,7 +229,7 @@ namespace I76.Game.Shell
             var result = VariantFiles.Delete(ProjectSettings.GlobalizePath(AddonDir),
                 m.Stem, m.Base, count, n);
             // Files on disk are renumbered first; memory is only shifted when that succeeded.
-            if (result != VariantFiles.Result.Ok) return result;
+            if (result != VariantFiles.Result.Done) return result;
             // Shifts each later variant down one, e.g. deleting 2 of 4 moves 3 to 2 and 4 to 3,
             // matching the renamed files.
             for (int i = n; i < count; i++)

@@ -290,7 +290,7 @@ public sealed class MouseOptionsScreen : OverlayScreen
             if (_map.Of(command).Any(b => !BindingTable.IsPad(b) && b.Terms.Length > 0
                 && b.Terms[0].Device.Equals("mouse", StringComparison.OrdinalIgnoreCase)
                 && b.Terms[0].Channel.Equals(channel, StringComparison.OrdinalIgnoreCase)))
-                _map.ClearOn(command, keyboard: false);
+                _map.ClearOn(command, pad: false);
         }
     }
 

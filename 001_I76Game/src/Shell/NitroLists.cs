@@ -25,7 +25,7 @@ public static class NitroLists
     public static List<(string, string)> Arenas(GameInstall install, string ext)
     {
         // The user's arenas are included, and nested folders are searched too.
-        var list = Named(install.ListMissions(ext, user: true, nested: true));
+        var list = Named(install.ListMissions(ext, addon: true));
         // Only the combat list gets the base levels appended, so a race or other list stays to its
         // own extension.
         if (ext.Equals(".cbt", StringComparison.OrdinalIgnoreCase))
@@ -43,11 +43,11 @@ public static class NitroLists
         // The set holds bare stems, compared without case, so "arena.CBT" hides "Arena.lvl".
         var converted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var ext in (string[])[".cbt", ".rac", ".cf2", ".cf3", ".cf4", ".msn"])
-            foreach (var file in install.ListMissions(ext, user: true, nested: true))
+            foreach (var file in install.ListMissions(ext, addon: true))
                 converted.Add(Path.GetFileNameWithoutExtension(file));
         // A .lvl is dropped when any of those formats has the same stem, so the level appears
         // once, under its converted file.
-        return install.ListMissions(".lvl", user: true, nested: true)
+        return install.ListMissions(".lvl", addon: true)
             .Where(f => !converted.Contains(Path.GetFileNameWithoutExtension(f)));
     }
 
@@ -60,7 +60,7 @@ public static class NitroLists
         (string, string)[] executable = MeleeData.Arenas;
         // This takes the install's levels only (user: false), not a user's, and no other level is
         // left out.
-        var library = Named(install.ListMissions(".lvl", user: false, nested: true));
+        var library = Named(install.ListMissions(".lvl", addon: false));
         var all = new List<(string, string)>(executable.Length + library.Count);
         // The list is sized to both lengths, then filled through the span. Every index is written
         // exactly once below, so no default rows remain.

@@ -110,24 +110,24 @@ public static class OriginalSaveImport
             }
             var state = part.State switch
             {
-                1 => PartState.Mounted,
+                1 => PartState.Car,
                 3 => PartState.Repair,
-                4 => PartState.FieldSalvage,
-                _ => PartState.InVan,
+                4 => PartState.Field,
+                _ => PartState.Van,
             };
             // Field Salvage weapons don't count toward the cap. Only the twelfth counted weapon
             // and those after it move.
-            if (part.Type is 7 or 8 && state != PartState.FieldSalvage && ++weaponsSeen > WeaponListCap)
+            if (part.Type is 7 or 8 && state != PartState.Field && ++weaponsSeen > WeaponListCap)
             {
                 notes.Add($"{part.Name}: past the garage's {WeaponListCap} weapons, in Field Salvage as the original puts it");
-                state = PartState.FieldSalvage;
+                state = PartState.Field;
             }
             // A mounted part starts in the van. It becomes Mounted only once a slot claims it
             // below. Negative wear is clamped to 0.
             nodes[i] = new PartNode(found, Math.Max(part.Condition, 0),
-                state == PartState.Mounted ? PartState.InVan : state, -1)
+                state == PartState.Car ? PartState.Van : state, -1)
             {
-                Saved = state == PartState.FieldSalvage ? PartState.FieldSalvage : PartState.InVan,
+                Saved = state == PartState.Field ? PartState.Field : PartState.Van,
             };
         }
 
@@ -135,7 +135,7 @@ public static class OriginalSaveImport
         // its slot empty.
         var mounted = Enumerable.Range(0, nodes.Length)
             .Where(i => nodes[i] is { } n && save.Inventory[i].State == 1
-                && n.State != PartState.FieldSalvage)
+                && n.State != PartState.Field)
             .ToList();
         for (int i = 0; i < inventory.Slots.Count; i++)
         {
@@ -156,8 +156,8 @@ public static class OriginalSaveImport
             // different parts.
             mounted.Remove(match);
             var node = nodes[match]!;
-            node.State = PartState.Mounted;
-            node.Saved = PartState.Mounted;
+            node.State = PartState.Car;
+            node.Saved = PartState.Car;
             node.Slot = i;
         }
 

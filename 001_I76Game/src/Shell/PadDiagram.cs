@@ -163,7 +163,7 @@ public partial class PadDiagram : Control
                 DrawRect(new Rect2(T(c.Position), c.Size * _s), new Color(_rule, 0.8f + 0.2f * (float)rng.NextDouble()), true, -1, false);
             }
         }
-        Font font = HdAssets.Arial(bold: true, aa: TextServer.FontAntialiasing.Gray, hint: TextServer.Hinting.Light);
+        Font font = HdAssets.Arial(bold: true, aa: TextServer.FontAntialiasing.Gray, hinting: TextServer.Hinting.Light);
         if (font is null) return;
         Caps(font, "CONTROLLER CONFIGURATION", new Vector2(320f, 33), 29f, 0.86f, ControllerScreen.TitleInk, 1.6f);
         for (int i = 0; i < ControllerScreen.Slots.Length; ++i)
@@ -240,7 +240,7 @@ public partial class PadDiagram : Control
         Hatch(body, 3.4f, _shade, 0.6f, other: true,  y0: ControllerScreen.C.Y + 58, y1: ControllerScreen.C.Y + 80);
         Pen(body, 1.9f, _ink, 3, true);
 
-        List<Vector2> hull = ControllerScreen.Spline([
+        Vector2[] hull = ControllerScreen.Spline([
             new Vector2(-100, 28), new Vector2(-62, 43), new Vector2(0, 40),
             new Vector2(62, 43), new Vector2(100, 28)], 6, false);
         Vector2[] omega = hull.Select(R).ToArray();

@@ -269,7 +269,7 @@ public sealed class ScenarioScreen : ShellScreen
 
     private void VariantPopup()
     {
-        VariantPopups.Show(Shell, _font, _data, _model, _variant, showAuto: true,
+        VariantPopups.Show(Shell, _font, _data, _model, _variant, nitro: true,
             v => { _variant = v; Repaint(); },
             (n, left) => { _variant = I76.Formats.Shell.VariantFiles.Remap(_variant, n, left); _user.ScenarioVariant = Math.Clamp(_user.ScenarioVariant, 1, left); },
             Repaint);

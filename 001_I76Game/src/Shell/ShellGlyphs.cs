@@ -81,7 +81,7 @@ public static class ShellGlyphs
 		int x = Pad, y = Pad, rowH = s + 2 * Pad;
 		// Only codes 33 to 255 that the font holds get a cell; the space and control codes never
 		// do, so callers must skip chars that have no cell.
-		for (int ch = 33; ch < Math.Min(256, f.Count); ch++)
+		for (int ch = 33; ch < 256; ch++)
 			if (f.Glyph((char)ch) is (var w, _))
 			{
 				int cw = w * Scale;

@@ -156,7 +156,7 @@ public sealed class ShellSettings
         }
         // A network game always runs at difficulty 1 whatever is stored; otherwise the stored
         // value is clamped to 0 - 2.
-        c.Difficulty = c.NetworkGame ? 1 : Math.Clamp(Difficulty, 0, 2);
+        c.Difficulty = c.NetSession ? 1 : Math.Clamp(Difficulty, 0, 2);
         // The 1997 turret slew is applied only to a local, non-remote sim, so a client never
         // overrides the host's setting.
         if (!c.NetSession && !c.RemoteSim)

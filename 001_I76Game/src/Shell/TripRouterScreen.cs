@@ -64,7 +64,7 @@ public sealed class NoRepairScreen : TripScreen
         Repaint();
     }
 
-    public override void Repaint() => Frame.LoadBackground(Shell.Db, Record, clear: true);
+    public override void Repaint() => Frame.LoadBackground(Shell.Db, Record, true);
 
     private void NextMission()
     { if (Unconscious)
@@ -108,7 +108,7 @@ public sealed class ChooseVehicleScreen : TripScreen
     private I76.Formats.Shell.SpriteBank _bank = null!;
 
     public override void Enter() { _bank = Shell.Db.Bank(64); Repaint(); }
-    public override void Repaint() { Frame.LoadBackground(Shell.Db, 27, clear: true); _hot = -1; }
+    public override void Repaint() { Frame.LoadBackground(Shell.Db, 27, true); _hot = -1; }
     public override bool HoverShows => true;
 
     /// <summary>

@@ -690,7 +690,7 @@ public partial class CarNode : Node3D
 
     // Pure mesh construction — no Godot node state — so it may run off the
     // main thread.
-    public static LampMeshes BuildLamps(MeshBuilder meshes, AssembledModel m, AssembledModel? intact)
+    public static LampMeshes BuildLamps(MeshBuilder meshes, AssembledModel m, AssembledModel? intact = null)
     {
         // Without an intact model nothing is floating, and no held set is built.
         HashSet<(ModelPart, GeoFace)> floating = intact == null ? new HashSet<(ModelPart, GeoFace)>()

@@ -170,7 +170,7 @@ public sealed class CarPartsCache
         List<(int, Mesh, System.Numerics.Vector3)> list = new List<(int, Mesh, System.Numerics.Vector3)>();
         bool flag = true;
         // For helicopters the filter drops every location, so the list stays empty.
-        using (List<I76.Formats.Bwd2.Location>.Enumerator enumerator = System.Linq.Enumerable.Where(model.Locations, (I76.Formats.Bwd2.Location l) => !heli && l.Tag == "WLOC").GetEnumerator())
+        using (IEnumerator<I76.Formats.Bwd2.Location> enumerator = System.Linq.Enumerable.Where(model.Locations, (I76.Formats.Bwd2.Location l) => !heli && l.Tag == "WLOC").GetEnumerator())
         {
             while (enumerator.MoveNext())
             {

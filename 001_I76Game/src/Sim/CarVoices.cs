@@ -129,14 +129,14 @@ public sealed class CarVoices
         // The horn is held only while the key is down, flag 0x20 is clear, controls are not
         // suspended or captured, and no local cutscene is running. A remote session ignores the
         // cutscene check.
-        bool horn = sim != null && (sim.Flags & 0x20u) == 0 && !Controls.Suspended && _driver.InputHeld?.Invoke() != true && (_driver.Remote != null || !_driver.Session.Cutscene) && Controls.Down("HONK_HORN");
+        bool horn = sim != null && ((uint)sim.Flags & 0x20u) == 0 && !Controls.Suspended && _driver.InputHeld?.Invoke() != true && (_driver.Remote != null || !_driver.Session.Cutscene) && Controls.Down("HONK_HORN");
         Held(ref _horn, horn, player, "Horn", (horn && sim != null) ? HornName(sim) : null);
         bool wind = player != null && _driver.InCockpit?.Invoke() != true;
         Held(ref _wind, wind, player, "Wind", "adwind.wav");
         foreach (CarNode car in _driver.Cars)
         {
             // Other cars honk when flag 0x200000 is set and 0x20 is clear.
-            if (car != player && (car.Sim.Flags & 0x200020u) == 0x200000u)
+            if (car != player && ((uint)car.Sim.Flags & 0x200020u) == 0x200000u)
             {
                 // Remote and AI horns share one map, so a car never plays two horns at once.
                 Once(_others, car.Sim, HornName(car.Sim), "RemoteHorn");

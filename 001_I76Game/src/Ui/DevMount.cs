@@ -3,4 +3,4 @@ using System.Collections.Generic;
 namespace I76.Game.Ui;
 
 /// <summary>One designer-editable mount (an armour panel, a weapon, a utility or a module).</summary>
-public sealed record DevMount(uint Hardpoint, string Label, string Current, IReadOnlyList<(string Id, string Name)> Options);
+public sealed record DevMount(uint Hardpoint, string Label, string Current, IReadOnlyList<(string Component, string Name)> Options);

@@ -179,8 +179,10 @@ public sealed class MeleeHost
         {
             // Co-op: a player takes the first of the mission's human cars no seat holds.
             Vehicle v = Setup.Humans.FirstOrDefault(h => !Seats.Any(x => x.Car == h)) ?? Setup.Humans[^1];
-            int index = Setup.Humans.IndexOf(v);
-            car = index < CoopCars.Count && CoopCars[index].Length > 0 ? CoopCars[index] : car;
+            int index = Setup.Humans.ToList().IndexOf(v);
+            // An empty seat car is the mission's own car for that seat.
+            car = index < CoopCars.Count && CoopCars[index].Length > 0 ? CoopCars[index]
+                : Setup.Cars.FirstOrDefault(x => x.Vehicle == v).File ?? car;
             actor = new MeleePlayer { Car = v, Entity = Setup.Script?.Host.Of(v) ?? new Entity(name, [], 1u, 16u), Name = name, CarFile = car };
         }
         Seat s = new() { Slot = slot, Name = name, Actor = actor, Team = team, CarFile = car, Paint = paint, Inputs = new InputQueue(_o.Rate),

@@ -6,14 +6,12 @@ using I76.Sim.Save;
 namespace I76.Server;
 
 /// <summary>
-/// Host migration on a player's machine: it keeps the newest savestate the host sent, and when
-/// this machine is named to take over, starts a server from it on the port the player was using,
-/// for everyone to rejoin.
+/// Host migration on a player's machine: it checks each savestate the host sends, and when this
+/// machine is named to take over, starts a server from the handed-over state on the port the
+/// player was using, for everyone to rejoin.
 /// </summary>
 public sealed class MigrationStandby(string install, Action<string> log) : IHostSuccessor, IDisposable
 {
-    byte[]? _state;
-
     /// <summary>The server this machine became, once it took over; null before.</summary>
     public NetMeleeServer? Server { get; private set; }
     /// <summary>Where the host's map was downloaded to, when it was one this game lacked.</summary>
@@ -21,14 +19,10 @@ public sealed class MigrationStandby(string install, Action<string> log) : IHost
 
     /// <summary>A complete savestate from the host: checked now, so a state that can't be used
     /// fails while the host is still there.</summary>
-    public void Prepare(byte[] state)
-    {
-        SnapshotHeader.Read(state);
-        _state = state;
-    }
+    public void Prepare(byte[] state) => SnapshotHeader.Read(state);
 
-    /// <summary>Starts the server from the handed-over state, with the ticks logged after it
-    /// applied, on the port the player's own connection used.</summary>
+    /// <summary>Starts the server from the handed-over state, on the port the player's own
+    /// connection used.</summary>
     public Task TakeOver(MigrationHandoff h) => Task.Run(() =>
     {
         SnapshotHeader head = SnapshotHeader.Read(h.State);
@@ -52,9 +46,5 @@ public sealed class MigrationStandby(string install, Action<string> log) : IHost
         Server = s;
     });
 
-    public void Dispose()
-    {
-        _state = null;
-        Server?.Dispose();
-    }
+    public void Dispose() => Server?.Dispose();
 }

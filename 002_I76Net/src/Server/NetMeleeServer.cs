@@ -113,7 +113,7 @@ public sealed class NetMeleeServer : IDisposable
             MapNote = $"{Host.Arena} is an add-on map ({Path.GetDirectoryName(file)}): players need it in their own game";
         _net = new NetManager(_listener, _layer)
         {
-            AutoRecycle = true, UnconnectedMessagesEnabled = true, ChannelsCount = 2, DisconnectTimeout = 15000, UpdateTime = 5,
+            AutoRecycle = true, UnconnectedMessagesEnabled = true, BroadcastReceiveEnabled = true, ChannelsCount = 2, DisconnectTimeout = 15000, UpdateTime = 5,
         };
         _listener.ConnectionRequestEvent += Request;
         _listener.PeerDisconnectedEvent += (p, info) => Gone(p, "left");
@@ -260,6 +260,8 @@ public sealed class NetMeleeServer : IDisposable
         MeleePlayer? winner = Host.Game?.Winner;
         var best = Players().FirstOrDefault(p => p.Player == winner);
         _events.Add(new EndEvent(timeUp, best.Name == null ? (sbyte)-1 : (sbyte)best.Slot, best.Team, best.Player?.Score ?? 0));
+        _events.Add(new GameOverEvent([.. Players().OrderByDescending(p => p.Player.Score).Select(p => (p.Slot, p.Player.Score))],
+            CarriesOn ? _o.RoundPause : 0));
         _roundAt = Now + _o.RoundPause;
         Log?.Invoke(best.Name == null ? "the round is over" : $"the round is over: {best.Name} won with {best.Player!.Score} points"
             + (CarriesOn ? $"; the next starts in {_o.RoundPause} s" : ""));
@@ -386,7 +388,7 @@ public sealed class NetMeleeServer : IDisposable
         c.Board.Clear();
         MeleeRules? rules = Host.Game?.Rules;
         CoopInfo? coop = _o.Coop == null ? null
-            : new CoopInfo(Host.CoopCars, 5f, (byte)Host.Setup.Humans.IndexOf(c.Seat.Car), [], []);
+            : new CoopInfo(Host.CoopCars, 5f, (byte)Host.Setup.Humans.ToList().IndexOf(c.Seat.Car), [], []);
         JoinAccept a = new(c.Slot, Host.SerialOf(c.Seat.Car), Host.Arena, (uint)Host.Session.Ticks, c.Seat.CarFile,
             _o.TeamPlay, _o.MaxScore, _o.TimeLimit, rules?.RespawnDelay ?? 5f, [.. Host.Setup.World.Vehicles.Select(Info)], [],
             rules?.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)_o.CtfTeams, (byte)_o.Rate.Label)

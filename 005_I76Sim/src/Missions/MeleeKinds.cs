@@ -3,9 +3,11 @@ namespace I76.Sim.Missions;
 /// <summary>What a melee is played for. Several members are one value under the names callers use.</summary>
 public enum MeleeKind : byte
 {
-    DeathMatch = 0, Deathmatch = DeathMatch, Combat = DeathMatch,
+    DeathMatch = 0, Deathmatch = DeathMatch, Combat = DeathMatch, Classic = DeathMatch, Demolition = DeathMatch, Free = DeathMatch,
+    /// <summary>The team battle: a deathmatch played by teams (<see cref="MeleeRules.TeamPlay"/>).</summary>
+    TeamBG = DeathMatch,
     Race = 1,
-    Capture = 2, Ctf = Capture, CTF = Capture, CaptureTheFlag = Capture,
+    Capture = 2, Ctf = Capture, CTF = Capture, CaptureTheFlag = Capture, TeamCapture = Capture,
 }
 
 /// <summary>What a melee's scores count (<see cref="MeleeRules.Goal"/>); the default resolves from the kind.</summary>

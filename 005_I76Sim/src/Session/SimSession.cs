@@ -299,10 +299,11 @@ public sealed class SimSession
         if (cycle || prev || link) a.Select(cycle, link, out _, prev);
     }
 
-    /// <summary>The live car after the current radar target, nearest first, stepping the given way.</summary>
+    /// <summary>The live car after the current radar target, nearest first, stepping the given way; the player's
+    /// side does not target its own.</summary>
     private Vehicle? NextTarget(Vehicle v, int step)
     {
-        var near = World.Vehicles.Where(o => o != v && Combat.IsLive(o) && !World.IsPlayerSide(o) || o != v && Combat.IsLive(o) && !World.IsPlayerSide(v))
+        var near = World.Vehicles.Where(o => o != v && Combat.IsLive(o) && !(World.IsPlayerSide(v) && World.IsPlayerSide(o)))
             .OrderBy(o => (o.Pos.ToVector3() - v.Pos.ToVector3()).LengthSquared()).ToList();
         if (near.Count == 0) return null;
         int at = Combat.RadarTarget.GetValueOrDefault(v) is { } cur ? near.IndexOf(cur) : -1;

@@ -56,5 +56,8 @@ namespace I76.Sim.Vehicles
         IgnitionStarted = Ignited,
         BlendingWithTerrain = Blending,
         Boost = Nitro,
+        Oiled = NoGripOnLowSurface,
+        SurfaceGrip = LoadBasedCornering,
+        Wrecked = DestroyedChassis,
     }
 }

@@ -60,7 +60,8 @@ public sealed class Combat
     /// <summary>God mode: firing spends no ammunition.</summary>
     public bool UnlimitedAmmo { get; set; }
 
-    /// <summary>This tick's shots, hits, explosions and clicks; cleared at the start of each <see cref="Frame"/>.</summary>
+    /// <summary>The shots, hits, explosions and clicks since the game layer last cleared them (it reads and clears
+    /// them once a drawn frame, which may hold several ticks).</summary>
     public List<CombatEvent> Events { get; } = new();
     public List<Round> Rounds { get; } = new();
     /// <summary>A network client's own shots, shown before the server confirms them.</summary>
@@ -128,7 +129,6 @@ public sealed class Combat
     /// <summary>One tick: the weapons fire, the rounds fly, the triggers are released.</summary>
     public void Frame(float dt)
     {
-        Events.Clear();
         foreach (var v in World.Vehicles)
             if (v.Armory is { } a) FireWeapons(v, a, dt);
         if (!RemoteSim) FlyRounds(dt);

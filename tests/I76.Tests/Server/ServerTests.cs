@@ -199,6 +199,18 @@ public class ServerTests
     }
 
     [Fact]
+    public void ALanQueryIsAnsweredWithTheGame()
+    {
+        using NetMeleeServer s = new(Options() with { Name = "Tiny game", Bots = 1, Password = "pw" });
+        s.Start();
+        using SessionBrowser b = new();
+        b.Ask("127.0.0.1", s.Port);
+        Assert.True(Until(() => { b.Poll(); return b.Sessions.Count == 1; }));
+        SessionInfo i = b.Sessions[0].Info;
+        Assert.Equal(("Tiny game", "m05", 1, true), (i.Name, i.Arena, i.Players, i.Locked));
+    }
+
+    [Fact]
     public void CarSpecsAndRotationsParse()
     {
         Assert.Equal("vppirna1.vcf", MeleeHost.ParseCarSpec("vppirna"));

@@ -43,6 +43,7 @@ public class SimJobTests
             s.Tick([new CarInput { Buttons = i < 20 ? CarButtons.Fire : 0 }]);
             shots += s.Combat.Events.OfType<ShotFired>().Count(e => e.Shooter == car);
             hits += s.Combat.Events.OfType<Impact>().Count(e => e.Victim == enemy);
+            s.Combat.Events.Clear();
         }
         Assert.True(shots > 0);
         Assert.True(hits > 0);
@@ -72,6 +73,11 @@ public class SimJobTests
         Assert.Equal(10, s.Ticks);
         Assert.Equal(hash, s.StateHash());
         Assert.Equal(SimRate.R20, I76.Sim.Save.SnapshotHeader.Read(snap).Rate);
+        // A scripted single-player mission checkpoints once at the start of real play.
+        var policy = I76.Sim.Save.CheckpointPolicy.For(s, true)!;
+        s.Tick([default]);
+        Assert.Equal("start", policy.Due(s));
+        Assert.Null(policy.Due(s));
     }
 
     [Fact]
@@ -98,6 +104,11 @@ public class SimJobTests
         Assert.Equal(1500f, inv.VehicleMass);
         Assert.Contains(inv.Nodes, n => n.Part.Type == I76.Sim.Trip.PartsDatabase.TypeEngine && n.Part.Id == "Box engine");
         Assert.Contains(inv.Nodes, n => n.Part.Type == I76.Sim.Trip.PartsDatabase.TypeWheel);
+        // Buying: a catalogue part fitted on the first weapon slot replaces what stood there.
+        int gun = inv.Slots.FindIndex(x => x.Type == I76.Sim.Trip.PartsDatabase.TypeFront);
+        var rockets = db.ByStem("grkt.gdf")!;
+        inv.Install(gun, new I76.Sim.Trip.PartNode(rockets, rockets.MaxHp, I76.Sim.Trip.PartState.Van), catalogue: true);
+        Assert.Same(rockets, inv.InSlot(gun)!.Part);
         var engine = inv.Nodes.First(n => n.Part.Type == I76.Sim.Trip.PartsDatabase.TypeEngine);
         engine.Health = 10;
         Assert.True(inv.QueueRepair(engine));
@@ -177,6 +188,8 @@ public class SimJobTests
         Assert.Equal(8, game.Spawns.Count);
         var (me, bot) = (game.Players[0], game.Players[1]);
         Assert.True(bot.IsBot && !me.IsBot);
+        Assert.True(I76.Sim.Missions.BotNames.IsBot(bot.Name));
+        Assert.Same(setup.World.Player, me.Car);
         for (int i = 0; i < 500 && !I76.Sim.Damage.DamageModel.IsDead(bot.Car); i++)
         {
             var shot = new DamagePacket { Mask = 7, Attacker = me.Car };

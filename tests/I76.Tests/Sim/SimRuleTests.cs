@@ -109,4 +109,50 @@ public class SimRuleTests
         Assert.Equal(ground.BareHeight(1020, 1005), ground.Query(1020, 12.2, 1005).Height, 3);
         Assert.Equal(0.2f, AiDriver.AngleDelta(MathF.PI - 0.1f, -MathF.PI + 0.1f), 4);
     }
+
+    [Fact]
+    public void ACoopGateIsFoundByTheFormatsOpcodes()
+    {
+        // loadcell-inst (player cell), exec iswithin, branch-if-false past the body,
+        // loadcell (the zone), exec triggergate, return: the numbers are 006's FsmOp.
+        var code = new (uint, uint)[] { (5, unchecked((uint)-2)), (13, 0), (9, 5), (4, 2), (13, 1), (12, 0) };
+        var p = new I76.Formats.Mission.FsmProgram(["iswithin", "triggergate"], [], [], [], [(0, 1, [0])], [42], code, true);
+        var sites = I76.Sim.Fsm.CoopGates.Analyze(p, v => v == 42);
+        var site = Assert.Single(sites).Value;
+        Assert.Equal((1, 4, 4u, 2), (site.Test, site.GatePc, site.ArgOp, site.Arg));
+        Assert.Empty(I76.Sim.Fsm.CoopGates.Analyze(p, v => v == 7));
+    }
+
+    [Fact]
+    public void ARoadAnswersARouteAlongIt()
+    {
+        Vector3[] line = [.. Enumerable.Range(0, 11).Select(i => new Vector3(i * 10, 0, 0))];
+        var road = new RoadNetwork([new RoadPiece { Points = line, Left = line, Centre = new Vector2(50, 0), End = true }]);
+        var route = RoadRoute.TryRoute(road, 0, 0, 100, 5, 0)!;
+        Assert.Equal(new PathNode(0, 0, 1), route[0]);
+        Assert.Equal(new PathNode(100, 5, 0), route[^1]);
+        Assert.All(route.SkipLast(1), n => Assert.Equal(1f, n.Flag));
+        // Backwards too, and nothing for a goal far off the road.
+        Assert.Equal(new PathNode(100, 0, 1), RoadRoute.TryRoute(road, 100, 0, 0, 0, 0)![0]);
+        Assert.Null(RoadRoute.TryRoute(road, 0, 0, 100, 300, 0));
+    }
+
+    [Fact]
+    public void AMeleeRestoresIntoAFreshBuildMakingItsCarsAgain()
+    {
+        var (_, setup) = SimFixture.Build("m05", ["vcgcour1.vcf"]);
+        setup.Melee!.Start();
+        var s = new SimSession(setup, SessionOptions.SinglePlayer, SimRate.R20);
+        for (int i = 0; i < 5; i++) s.Tick([]);
+        var snap = s.Snapshot();
+        ulong hash = s.StateHash();
+        var (_, fresh) = SimFixture.Build("m05", ["vcgcour1.vcf"]);
+        var t = new SimSession(fresh, SessionOptions.SinglePlayer, SimRate.R20);
+        var r = t.Restore(snap);
+        var made = Assert.Single(r.Created);
+        Assert.Equal("vcgcour1.vcf", made.Definition);
+        Assert.Equal(2, fresh.Melee!.Players.Count);
+        Assert.Same(made, fresh.Melee.Players[1].Car);
+        Assert.Equal(hash, t.StateHash());
+    }
 }

@@ -349,7 +349,7 @@ public partial class ObjectEditor : Node
             var (e, from) = _dragFrom[0];
             var item = ItemOf(e.Name);
             var snap = EffectiveSnap;
-            if (item != null && item.Area > 0 && e.Role == MapRole.None)
+            if (item != null && item.Area > 0 && e.Role == MapRole.Object)
             {
                 // Snapping works on the footprint centre, not the origin, so the item is offset by
                 // d from its original footprint.

@@ -61,9 +61,9 @@ public partial class ObjectEditor : Node
     CatalogueItem ItemFor(EditObject e) => e.Role switch
     {
         MapRole.Spawn => MarkerItem(MarkerKind.Spawn),
-        MapRole.Regeneration => MarkerItem(MarkerKind.Regeneration),
+        MapRole.Regen => MarkerItem(MarkerKind.Regeneration),
         MapRole.Checkpoint => MarkerItem(MarkerKind.Checkpoint),
-        MapRole.FlagBase => MarkerItem(MarkerKind.FlagBase, e.Data.Number),
+        MapRole.Flag => MarkerItem(MarkerKind.FlagBase, e.Data.Number),
         // anything else is copied as a plain catalogue item of its own type
         _ => new CatalogueItem { Name = e.Name, Type = e.Data.ObjectType,
             Definition = e.Placement.Definition ?? "", Category = ObjectCategory.Prop },
@@ -196,7 +196,7 @@ public partial class ObjectEditor : Node
         ClearChildren(_route);
         int spawnN = 0, regenN = 0;
         var line = new List<(Godot.Vector3 p, int n)>();
-        bool rc = ModeNow.mode == MapMode.Race;
+        bool rc = ModeNow.Mode == MapMode.Race;
         foreach (var e in Layer.Items)
         {
             var pos = e.Position;
@@ -212,9 +212,9 @@ public partial class ObjectEditor : Node
                     m = MarkerView.Spawn(rc ? $"T{(t > 0 ? t : 1)}  {spawnN}" : spawnN.ToString(),
                         rc ? MarkerView.TeamColour(t > 0 ? t : 1) : MarkerView.SpawnGreen);
                     break;
-                case MapRole.Regeneration: regenN++; m = MarkerView.Regen(MarkerView.RegenOrange); break;
+                case MapRole.Regen: regenN++; m = MarkerView.Regen(MarkerView.RegenOrange); break;
                 case MapRole.Checkpoint: m = MarkerView.Checkpoint(e.Data.Number, true); break;
-                case MapRole.FlagBase: m = MarkerView.FlagBase(e.Data.Number); break;
+                case MapRole.Flag: m = MarkerView.FlagBase(e.Data.Number); break;
             }
             if (m is null) continue;
             // Markers other than checkpoints take the object's full rotation.
@@ -260,7 +260,7 @@ public partial class ObjectEditor : Node
         UiChecksChanged();
     }
 
-    public (MapMode mode, int regen) ModeNow
+    public (MapMode Mode, int Teams) ModeNow
     {
         get
         {
@@ -331,9 +331,9 @@ public partial class ObjectEditor : Node
         // a flag needs a team from 1 to 4
         if (kind == MarkerKind.FlagBase && (Team is < 1 or > 4)) Team = 1;
         // a spawn carries a team on a race map and none on any other
-        if (kind == MarkerKind.Spawn && ModeNow.mode != MapMode.Race) Team = 0;
+        if (kind == MarkerKind.Spawn && ModeNow.Mode != MapMode.Race) Team = 0;
         // A race spawn always gets a team of at least 1.
-        if (kind == MarkerKind.Spawn && ModeNow.mode == MapMode.Race && Team == 0) Team = 1;
+        if (kind == MarkerKind.Spawn && ModeNow.Mode == MapMode.Race && Team == 0) Team = 1;
         Arm(MarkerItem(kind, Team));
         _tab = ObjectCategory.Marker;
     }

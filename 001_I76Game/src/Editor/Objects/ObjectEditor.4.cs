@@ -25,7 +25,7 @@ public partial class ObjectEditor : Node
             b.ButtonGroup = group;
             tabs.AddChild(b); _tabs[cat] = b;
         }
-        tabs.AddChild(new Control { SizeFlagsHorizontal = SizeFlags.ExpandFill });
+        tabs.AddChild(new Control { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill });
         v.AddChild(tabs);
         // Search, and the options that shape what you place.
         var row = new HBoxContainer { }; row.AddThemeConstantOverride("separation", (int)(8 * s));
@@ -48,14 +48,14 @@ public partial class ObjectEditor : Node
         _teamButton = EditorStyle.Button("", () => CycleTeam(), s, 18);
         _teamButton.TooltipText = "T: the team a spawn or a flag is for; the finish line for a checkpoint";
         row.AddChild(_teamButton);
-        _hoverLabel = new Label { SizeFlagsHorizontal = SizeFlags.ExpandFill, ClipText = true };
+        _hoverLabel = new Label { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, ClipText = true };
         EditorStyle.Body(_hoverLabel, 16 * s);
         row.AddChild(_hoverLabel);
         v.AddChild(row);
         // The items themselves, each with a thumbnail of the game's own model.
         _list = new ItemList
         {
-            SizeFlagsVertical = SizeFlags.ExpandFill, SameColumnWidth = true, MaxTextLines = 3,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill, SameColumnWidth = true, MaxTextLines = 3,
             IconMode = ItemList.IconModeEnum.Top, FixedIconSize = new Vector2I((int)(88 * s), (int)(88 * s)),
             FixedColumnWidth = (int)(150 * s), MaxColumns = 0, AllowReselect = true,
             TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis
@@ -143,7 +143,7 @@ public partial class ObjectEditor : Node
             if (it == Armed) _list.Select(idx);
             // Dims items that are not in melee maps. Markers are never dimmed.
             if (!it.InMelee && it.Marker == MarkerKind.None) _list.SetItemCustomFgColor(idx, new Color(ParchmentDim, 0.8f));
-            _thumbs.Request(it);
+            _thumbs.Request(it, true);
         }
         // Then the whole catalogue, behind the items on show.
         foreach (var it in Catalogue) _thumbs.Request(it, false);

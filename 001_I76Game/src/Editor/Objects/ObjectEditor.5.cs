@@ -152,10 +152,10 @@ public partial class ObjectEditor : Node
             };
             Heading(head);
 
-            if (one.Role == MapRole.Placed)
+            if (one.Role == MapRole.Object)
             {
                 // A blank name is ignored and the old name kept, but the map check still reruns.
-                Field("NAME", EditField(one.Name, v => { if (v.Trim().Length > 0) one.Name = v; UiChecksChanged(); }));
+                Field("NAME", EditField(one.Name, v => { if (v.Trim().Length > 0) EditRecord(one, r => r.Name = v, "Rename " + one.Name); UiChecksChanged(); }));
                 var type = new OptionButton { FocusMode = Control.FocusModeEnum.None };
                 uint[] seenTypes = item?.TypesSeen;
                 // When the catalogue has seen no types for this item, a default list is offered;
@@ -192,11 +192,11 @@ public partial class ObjectEditor : Node
             {
                 var order = new HBoxContainer();
                 order.AddThemeConstantOverride("separation", (int)(5 * s));
-                order.AddChild(EditorStyle.Button("EARLIER", () => Reorder(-1), s, 17));
-                order.AddChild(EditorStyle.Button("LATER", () => Reorder(1), s, 17));
+                order.AddChild(EditorStyle.Button("EARLIER", () => MoveCheckpoint(one, -1), s, 17));
+                order.AddChild(EditorStyle.Button("LATER", () => MoveCheckpoint(one, 1), s, 17));
                 _inspectBox.AddChild(order);
                 _inspectBox.AddChild(EditorStyle.Button(one.Data.Number >= 99 ? "MAKE AN ORDINARY CHECKPOINT" : "MAKE THE FINISH LINE (99)",
-                    () => { one.Data.Number = one.Data.Number >= 99 ? (int)Layer.Checkpoints.Count(c => c.Data.Number < 99) : 99; UiChecksChanged(); }, s, 17));
+                    () => { SetNumber(f => f.Number = one.Data.Number >= 99 ? (int)Layer.Checkpoints.Count(c => c.Data.Number < 99) : 99); UiChecksChanged(); }, s, 17));
             }
 
             // Fields use the invariant culture so a decimal comma locale cannot misread typed or
@@ -209,7 +209,7 @@ public partial class ObjectEditor : Node
                 v => MoveTo(one, one.Position.X, one.Position.Z, ParseF(v, one.Yaw * 180f / MathF.PI) * MathF.PI / 180f), true));
             // Dimensions are shown only for placed objects whose catalogue item has a positive
             // area.
-            if (item != null && item.Area > 0 && one.Role == MapRole.Placed)
+            if (item != null && item.Area > 0 && one.Role == MapRole.Object)
             {
                 var dims = new Label
                 {
@@ -223,8 +223,8 @@ public partial class ObjectEditor : Node
 
         var rotate = new HBoxContainer();
         rotate.AddThemeConstantOverride("separation", (int)(5 * s));
-        rotate.AddChild(EditorStyle.Button("TURN  ,", () => RotateSelection(-SelectionStep(false), true), s, 17));
-        rotate.AddChild(EditorStyle.Button("TURN  .", () => RotateSelection(SelectionStep(false), true), s, 17));
+        rotate.AddChild(EditorStyle.Button("TURN  ,", () => RotateSelection(-SelectionStep(false)), s, 17));
+        rotate.AddChild(EditorStyle.Button("TURN  .", () => RotateSelection(SelectionStep(false)), s, 17));
         rotate.AddChild(EditorStyle.Button("COPY", Copy, s, 17));
         _inspectBox.AddChild(rotate);
         _inspectBox.AddChild(EditorStyle.Button("BULLDOZE  Del", Bulldoze, s, 18));

@@ -19,7 +19,7 @@ public partial class ObjectEditor : Node
         new Dictionary<string, (System.Numerics.Vector3, System.Numerics.Vector3)?>(StringComparer.OrdinalIgnoreCase);
 
     // The palette's category tabs, in display order.
-    private static readonly (ObjectCategory, string)[] Tabs =
+    private static readonly (ObjectCategory Cat, string Name)[] Tabs =
     {
         (ObjectCategory.Buildings, "BUILDINGS"),
         (ObjectCategory.Bridges, "BRIDGES, RAMPS, TUNNELS"),

@@ -253,9 +253,9 @@ public partial class ObjectEditor : Node
     /// </summary>
     public (Vector3 Lo, Vector3 Hi) BoxOf(EditObject e) => e.Role switch
     {
-        MapRole.Marker => (new Vector3(-1.6f, 0f, -2.6f), new Vector3(1.6f, 2.5f, 2.6f)),
+        MapRole.Spawn or MapRole.Regen or MapRole.Checkpoint => (new Vector3(-1.6f, 0f, -2.6f), new Vector3(1.6f, 2.5f, 2.6f)),
         MapRole.Flag => (new Vector3(-3.2f, 0f, -3.2f), new Vector3(3.2f, 1.5f, 3.2f)),
-        MapRole.Opponent => (new Vector3(-1.2f, 0f, -4.6f), new Vector3(1.2f, 9f, 4.6f)),
+        MapRole.Object when e.Data.ObjectType == 1 => (new Vector3(-1.2f, 0f, -4.6f), new Vector3(1.2f, 9f, 4.6f)),
         _ => BoxOfModel(e),
     };
 
@@ -567,7 +567,7 @@ public partial class ObjectEditor : Node
         var f = res.Footprint(item);
         var near = Layer.Items
             .Where(o => Vector2.DistanceSquared(new Vector2(o.Position.X, o.Position.Z), f.Centre) < (f.Radius + 140f) * (f.Radius + 140f)
-                        && o.Role is MapRole.Scenery or MapRole.Structure
+                        && o.Role is MapRole.Object
                         && !o.Locked)
             .Select(FootprintOf);
         return PlaceRules.Check(item, f, near, Ground,

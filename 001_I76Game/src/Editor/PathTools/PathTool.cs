@@ -497,7 +497,7 @@ public sealed partial class PathTool : Node
             groups = live;
         }
         _vis.Show(groups, Active ? _sel : -1, _selPt, _hoverPt, _hoverPath, s,
-            layer: true);
+            labels: true);
         Hint = HintText();
     }
 
@@ -766,7 +766,7 @@ public sealed partial class PathTool : Node
             _list.SetItemTooltip(i, used ? "named by the map's script"
                 : each.First >= Store.Fixed ? "added in the editor" : "the script's");
             if (each.First == _sel) { _list.Select(i); _list.EnsureCurrentIsVisible(); }
-            else _list.SetItemCustomFgColor(i, PathVisuals.Colour(each.First).Lightened(0.3f));
+            else _list.SetItemCustomFgColor(i, PathVisuals.Colour(each.First, false).Lightened(0.3f));
         }
         if (_note is not null)
             _note.Text = Store.HasScript

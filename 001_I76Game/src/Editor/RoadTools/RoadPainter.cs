@@ -30,6 +30,9 @@ public sealed class RoadPainter
 
     public RoadPainter(MissionBuilder builder) { _builder = builder; }
 
+    /// <summary>A repaint is running or waiting to start.</summary>
+    public bool Busy => _job != null || _wanted != null;
+
     public int LastChunks { get; private set; }
     public double LastMs { get; private set; }
 
@@ -71,8 +74,8 @@ public sealed class RoadPainter
         // margin so road edges just past a chunk border still repaint it.
         const float spacing = 5f, chunk = 160f, margin = 12f;
         var origins = TerrainNode.ChunkOrigins(world.Terrain).Where(o =>
-            o.X * spacing < w.Z + margin && o.X * spacing + chunk > w.X - margin &&
-            o.Z * spacing < w.W + margin && o.Z * spacing + chunk > w.Y - margin).ToList();
+            o.X0 * spacing < w.Z + margin && o.X0 * spacing + chunk > w.X - margin &&
+            o.Z0 * spacing < w.W + margin && o.Z0 * spacing + chunk > w.Y - margin).ToList();
         if (origins.Count == 0) return;
         _clock = Stopwatch.StartNew();
         // Immutable inputs for the worker; the pool holds DATA only (no Godot).
@@ -94,7 +97,7 @@ public sealed class RoadPainter
             var indexFaithful = new RoadRaster.Index(flat, tri, chunk);
             Parallel.ForEach(origins, o =>
             {
-                var origin = new Vector2(o.X * spacing, o.Z * spacing);
+                var origin = new Vector2(o.X0 * spacing, o.Z0 * spacing);
                 Image Bake(IReadOnlyList<RoadRaster.FlatQuad> q, RoadRaster.Index ix)
                 {
                     var px = RoadRaster.Bake(q, origin, chunk, Res,
@@ -110,7 +113,7 @@ public sealed class RoadPainter
                 // both looks share one image.
                 bool faithful = fills.Any(f => f.Max.X >= origin.X && f.Max.Y >= origin.Y &&
                     f.Min.X < origin.X + chunk && f.Min.Y < origin.Y + chunk);
-                result[(o.X, o.Z)] = (modern, faithful ? Bake(flat, indexFaithful) : modern);
+                result[(o.X0, o.Z0)] = (modern, faithful ? Bake(flat, indexFaithful) : modern);
             });
             return result.ToDictionary(p => p.Key, p => p.Value);
         });

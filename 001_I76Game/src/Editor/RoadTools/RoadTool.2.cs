@@ -6,6 +6,7 @@ using I76.Editor.Intersections;
 using I76.Editor.Objects;
 using I76.Editor.Roads;
 using I76.Formats.Assembly;
+using I76.Formats.Mission;
 using I76.Formats.Mission.Edit;
 using I76.Game.Editor.Intersections;
 using I76.Sim.Collision;

@@ -47,7 +47,7 @@ namespace I76.Game.Editor.RoadTools
                         _dragSingle ? 0 : Reach, tangent);
                     // The preview sits on the highest of the centre, left and right ground, plus
                     // 0.12 m, so it is not hidden in the terrain on a slope across the road.
-                    _vis.ShowRoad(_dragAfter, _dragAfter.Points.Select(p =>
+                    _vis.ShowRoad(_dragAfter, _dragAfter.Points.Select(p => (float)
                         System.Math.Max(Ground(p.Centre.X, p.Centre.Y),
                         System.Math.Max(Ground(p.Left.X, p.Left.Y), Ground(p.Right.X, p.Right.Y))) + 0.12f).ToArray());
                 }
@@ -305,7 +305,7 @@ namespace I76.Game.Editor.RoadTools
                         case RoadMode.Freehand:
                             ClickDraw(args.Length > 2 && args[2] == "1", false);
                             break;
-                        default: Press(shift: false, ctrl: false, alt: false); break;
+                        default: Press(shift: false, alt: false, dbl: false); break;
                     }
                     // What the UI loop would do a frame later.
                     _planKey = 0;

@@ -37,7 +37,7 @@ public sealed partial class RoadTool : Godot.Node
     private void Resume(System.Numerics.Vector2 at, SnapResult start)
     {
         // A resumed draft always draws a ground road, whatever the build mode.
-        _draft = new RoadDraft { Mode = DrawMode.Road, Start = start };
+        _draft = new RoadDraft { Mode = I76.Editor.Roads.DrawMode.Road, Start = start };
         _draft.Clicks.Add(at);
         // Zeroing the plan key forces UpdateStretch to replan on its next call instead of reusing
         // the last preview.
@@ -49,7 +49,7 @@ public sealed partial class RoadTool : Godot.Node
         if (_draft == null)
         {
             // The first click only opens the draft at the current snap; the second lays the span.
-            _draft = new RoadDraft { Mode = DrawMode.Road, Start = _snap };
+            _draft = new RoadDraft { Mode = I76.Editor.Roads.DrawMode.Road, Start = _snap };
             _draft.Clicks.Add(_snap.Point);
             _planKey = 0;
             return;
@@ -194,7 +194,7 @@ public sealed partial class RoadTool : Godot.Node
         var group = new ButtonGroup { AllowUnpress = true };
         foreach (var (mode, name, key, tip) in Modes)
         {
-            var b = EditorStyle.Button(name + "   " + key, () => SetMode(mode), s, kind: true);
+            var b = EditorStyle.Button(name + "   " + key, () => SetMode(mode), s, toggle: true);
             b.ButtonGroup = group;
             b.TooltipText = tip;
             b.Alignment = HorizontalAlignment.Left;
@@ -214,7 +214,7 @@ public sealed partial class RoadTool : Godot.Node
             {
                 // A second press while the mode is on goes back to the ground
                 if (Active && Build == m) SetBuild(BuildMode.Ground); else SetBuild(m);
-            }, s, kind: true);
+            }, s, toggle: true);
             b.TooltipText = tip;
             b.Alignment = HorizontalAlignment.Left;
             b.CustomMinimumSize = new Vector2(178 * s, 38 * s);
@@ -243,7 +243,7 @@ public sealed partial class RoadTool : Godot.Node
         })
         {
             var m = mode;
-            var b = EditorStyle.Button(text, () => SetBuild(m), s, 17, kind: true);
+            var b = EditorStyle.Button(text, () => SetBuild(m), s, 17, toggle: true);
             b.ButtonGroup = group;
             b.TooltipText = tip;
             b.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
@@ -328,7 +328,7 @@ public sealed partial class RoadTool : Godot.Node
         root.AddChild(_panel);
         var bx = new VBoxContainer { CustomMinimumSize = new Vector2(270 * s, 0) };
         bx.AddThemeConstantOverride("separation", (int)(6 * s));
-        _panel.AddChild(EditorStyle.Scrolling(bx, s));
+        _panel.AddChild(EditorStyle.Scrolling(bx, s, 70, 50));
         var head = new Label { Text = "ROAD" };
         EditorStyle.Title(head, 18 * s);
         bx.AddChild(head);
@@ -344,7 +344,7 @@ public sealed partial class RoadTool : Godot.Node
         // Each kind index is captured per pass, so every button sets its own kind.
         foreach (var kk in new uint[] { 0, 1, 2 })
         {
-            var b = EditorStyle.Button(RoadBuilder.KindName(kk).ToUpperInvariant(), () => SetKindFrom(kk), s, 17, kind: true);
+            var b = EditorStyle.Button(RoadBuilder.KindName(kk).ToUpperInvariant(), () => SetKind(kk, false), s, 17, toggle: true);
             b.ButtonGroup = group;
             b.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             row.AddChild(b);
@@ -359,7 +359,7 @@ public sealed partial class RoadTool : Godot.Node
         var wg = new ButtonGroup();
         foreach (var w in RoadBuilder.Widths)
         {
-            var b = EditorStyle.Button($"{RoadBuilder.WidthName(w).ToUpperInvariant()}   {w:0} m", () => SetWidthFrom((float)w), s, 17, kind: true);
+            var b = EditorStyle.Button($"{RoadBuilder.WidthName(w).ToUpperInvariant()}   {w:0} m", () => SetWidth((float)w, true), s, 17, toggle: true);
             b.ButtonGroup = wg;
             b.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             b.TooltipText = RoadBuilder.IsWideWidth(w)

@@ -117,11 +117,10 @@ public sealed class GarageAssets
         // result is cached.
         using (Serve(name, vcf))
         {
-            var asm = new ModelAssembler(Vfs);
-            asm.SkipParts = new HashSet<string>();
+            var asm = new ModelAssembler(Vfs) { SkipParts = new HashSet<string>() };
             var model = asm.Assemble(name)
                         ?? throw new InvalidDataException($"the garage cannot assemble {name}");
-            made = _cache.Make(model, heli, CarNode.BuildLamps(Meshes, model));
+            made = _cache.Make(model, heli, CarNode.BuildLamps(Meshes, model, null));
         }
         _parts[name] = made;
         _order.Add(name);

@@ -90,7 +90,7 @@ public partial class GarageCar : Node3D
         Vehicle vehicle;
         using (assets.Serve(name, vcf))
             vehicle = VehicleFactory.Create(assets.Vfs, name, false, false, true);
-        bool heli = vehicle.ObjectClass == (uint)Class.Heli;
+        bool heli = vehicle.IsHeli;
         return (name, vehicle, heli, assets.PartsOf(name, vcf, heli));
     }
 

@@ -224,7 +224,7 @@ public static class GarageWarmup
 				DrawUnseen = true,
 				Modulate = new Color(1f, 1f, 1f, 0f),
 			};
-			shell.AddLayer(stage, show: true);
+			shell.AddLayer(stage, underFrame: true);
 			stage.SetLook(shell.Faithful);
 			stage.SetCar(made, paint);
 
