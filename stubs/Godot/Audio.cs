@@ -109,7 +109,7 @@ public partial class AudioStreamPlayer : Node
     public event Action Finished { add => On(SignalName.Finished, value); remove => Off(SignalName.Finished, value); }
     public void Play(float fromPosition = 0) => Core.Play(fromPosition);
     public void Stop() => Core.Playing = false;
-    public float GetPlaybackPosition() => (float)Core.Position;
+    public double GetPlaybackPosition() => Core.Position;
     public void Seek(float toPosition) => Core.Position = toPosition;
     public AudioStreamPlayback GetStreamPlayback() => Core.Playback;
     internal override void InternalProcess(double delta) { if (Core.Advance(delta, PitchScale)) EmitSignal(SignalName.Finished); }
@@ -140,7 +140,7 @@ public partial class AudioStreamPlayer3D : Node3D
     public event Action Finished { add => On(SignalName.Finished, value); remove => Off(SignalName.Finished, value); }
     public void Play(float fromPosition = 0) => Core.Play(fromPosition);
     public void Stop() => Core.Playing = false;
-    public float GetPlaybackPosition() => (float)Core.Position;
+    public double GetPlaybackPosition() => Core.Position;
     public void Seek(float toPosition) => Core.Position = toPosition;
     public AudioStreamPlayback GetStreamPlayback() => Core.Playback;
     internal override void InternalProcess(double delta) { if (Core.Advance(delta, PitchScale)) EmitSignal(SignalName.Finished); }

@@ -497,6 +497,29 @@ public struct Projection : IEquatable<Projection>
     public Vector4 X, Y, Z, W;
     public Projection(Vector4 x, Vector4 y, Vector4 z, Vector4 w) { X = x; Y = y; Z = z; W = w; }
     public Projection(Transform3D t) { X = new(t.Basis.X.X, t.Basis.X.Y, t.Basis.X.Z, 0); Y = new(t.Basis.Y.X, t.Basis.Y.Y, t.Basis.Y.Z, 0); Z = new(t.Basis.Z.X, t.Basis.Z.Y, t.Basis.Z.Z, 0); W = new(t.Origin.X, t.Origin.Y, t.Origin.Z, 1); }
+    /// <summary>The inverse matrix (Gauss-Jordan on the 4x4).</summary>
+    public readonly Projection Inverse()
+    {
+        var m = new float[4, 8];
+        var cols = new[] { X, Y, Z, W };
+        for (int c = 0; c < 4; c++) for (int r = 0; r < 4; r++) { m[r, c] = cols[c][r]; m[r, c + 4] = r == c ? 1 : 0; }
+        for (int c = 0; c < 4; c++)
+        {
+            int piv = c;
+            for (int r = c + 1; r < 4; r++) if (MathF.Abs(m[r, c]) > MathF.Abs(m[piv, c])) piv = r;
+            for (int k = 0; k < 8; k++) (m[c, k], m[piv, k]) = (m[piv, k], m[c, k]);
+            float d = m[c, c]; if (d == 0) return default;
+            for (int k = 0; k < 8; k++) m[c, k] /= d;
+            for (int r = 0; r < 4; r++)
+            {
+                if (r == c) continue;
+                float f = m[r, c];
+                for (int k = 0; k < 8; k++) m[r, k] -= f * m[c, k];
+            }
+        }
+        Vector4 Col(int c) => new(m[0, c + 4], m[1, c + 4], m[2, c + 4], m[3, c + 4]);
+        return new(Col(0), Col(1), Col(2), Col(3));
+    }
     public static Vector4 operator *(Projection p, Vector4 v) => p.X * v.X + p.Y * v.Y + p.Z * v.Z + p.W * v.W;
     public static Projection Identity => new(new(1, 0, 0, 0), new(0, 1, 0, 0), new(0, 0, 1, 0), new(0, 0, 0, 1));
     public static bool operator ==(Projection a, Projection b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;

@@ -36,13 +36,21 @@ public partial class Image : Resource
     static int ChannelBytes(Format f) => f is Format.Rf or Format.Rgf or Format.Rgbf or Format.Rgbaf ? 4 : f is Format.Rh or Format.Rgh or Format.Rgbh or Format.Rgbah ? 2 : 1;
     static bool Compressed(Format f) => f >= Format.Dxt1;
     static int Bpp(Format f) => f is Format.Rgba4444 or Format.Rgb565 ? 2 : f == Format.Rgbe9995 ? 4 : Channels(f) * ChannelBytes(f);
-    static int DataSize(int w, int h, Format f) => Compressed(f)
+    static int LevelSize(int w, int h, Format f) => Compressed(f)
         ? ((w + 3) / 4) * ((h + 3) / 4) * (f is Format.Dxt1 or Format.RgtcR or Format.Etc or Format.Etc2R11 or Format.Etc2Rgb8 or Format.Etc2Rgb8A1 ? 8 : 16)
         : w * h * Bpp(f);
+    /// <summary>Levels after the first, halving down to 1x1 (the engine's count).</summary>
+    static int Levels(int w, int h) { int n = 0; while (w > 1 || h > 1) { w = Math.Max(1, w / 2); h = Math.Max(1, h / 2); n++; } return n; }
+    static int DataSize(int w, int h, Format f, bool mips = false)
+    {
+        int n = LevelSize(w, h, f);
+        if (mips) for (int l = 1; l <= Levels(w, h); l++) n += LevelSize(Math.Max(1, w >> l), Math.Max(1, h >> l), f);
+        return n;
+    }
 
     public static Image CreateEmpty(int width, int height, bool useMipmaps, Format format)
     {
-        var img = new Image(); img.SetData(width, height, useMipmaps, format, new byte[DataSize(width, height, format)]); return img;
+        var img = new Image(); img.SetData(width, height, useMipmaps, format, new byte[DataSize(width, height, format, useMipmaps)]); return img;
     }
     public static Image Create(int width, int height, bool useMipmaps, Format format) => CreateEmpty(width, height, useMipmaps, format);
     public static Image CreateFromData(int width, int height, bool useMipmaps, Format format, byte[] data)
@@ -52,7 +60,7 @@ public partial class Image : Resource
     public void SetData(int width, int height, bool useMipmaps, Format format, byte[] data)
     {
         _w = width; _h = height; _fmt = format; _mips = useMipmaps;
-        int n = DataSize(width, height, format);
+        int n = DataSize(width, height, format, useMipmaps);
         _data = new byte[n];
         Array.Copy(data, _data, Math.Min(n, data.Length));
     }
@@ -71,9 +79,42 @@ public partial class Image : Resource
     public byte[] GetData() => (byte[])_data.Clone();
     public bool IsEmpty() => _w == 0 || _h == 0;
     public bool HasMipmaps() => _mips;
-    public Error GenerateMipmaps(bool renormalize = false) { _mips = true; return Error.Ok; }
-    public void ClearMipmaps() => _mips = false;
-    public int GetMipmapCount() => _mips ? (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(_w, _h)))) : 0;
+    /// <summary>Builds the chain by averaging 2x2 blocks, each level from the one before.</summary>
+    public Error GenerateMipmaps(bool renormalize = false)
+    {
+        if (Compressed(_fmt)) return Error.Unavailable;
+        var data = new byte[DataSize(_w, _h, _fmt, true)];
+        Array.Copy(_data, data, LevelSize(_w, _h, _fmt));
+        var prev = new Image(); prev.SetData(_w, _h, false, _fmt, _data);
+        int off = LevelSize(_w, _h, _fmt);
+        for (int l = 1; l <= Levels(_w, _h); l++)
+        {
+            int w = Math.Max(1, _w >> l), h = Math.Max(1, _h >> l);
+            var next = CreateEmpty(w, h, false, _fmt);
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    int x0 = Math.Min(2 * x, prev._w - 1), x1 = Math.Min(2 * x + 1, prev._w - 1), y0 = Math.Min(2 * y, prev._h - 1), y1 = Math.Min(2 * y + 1, prev._h - 1);
+                    var c = (prev.GetPixel(x0, y0) + prev.GetPixel(x1, y0) + prev.GetPixel(x0, y1) + prev.GetPixel(x1, y1)) / 4f;
+                    if (renormalize) { var v = new Vector3(c.R * 2 - 1, c.G * 2 - 1, c.B * 2 - 1).Normalized(); c = new Color(v.X * 0.5f + 0.5f, v.Y * 0.5f + 0.5f, v.Z * 0.5f + 0.5f, c.A); }
+                    next.SetPixel(x, y, c);
+                }
+            Array.Copy(next._data, 0, data, off, next._data.Length);
+            off += next._data.Length; prev = next;
+        }
+        _data = data; _mips = true;
+        return Error.Ok;
+    }
+    public void ClearMipmaps() { if (_mips) Array.Resize(ref _data, LevelSize(_w, _h, _fmt)); _mips = false; }
+    public int GetMipmapCount() => _mips ? Levels(_w, _h) : 0;
+    public long GetMipmapOffset(int mipmap)
+    {
+        long off = 0;
+        for (int l = 0; l < mipmap; l++) off += LevelSize(Math.Max(1, _w >> l), Math.Max(1, _h >> l), _fmt);
+        return off;
+    }
+    /// <summary>After the first level changes, a held chain is made again from it.</summary>
+    void Remip() { if (_mips) GenerateMipmaps(); }
     public bool IsCompressed() => Compressed(_fmt);
     /// <summary>Block compression is not performed here: the pixels stay as they are.</summary>
     public Error Compress(CompressMode mode, CompressSource source = CompressSource.Generic, AstcFormat astcFormat = AstcFormat.Format4X4) => Error.Ok;
@@ -82,14 +123,19 @@ public partial class Image : Resource
     {
         if (!Compressed(_fmt)) return Error.Ok;
         if (_fmt is not (Format.Dxt1 or Format.Dxt5)) return Error.Unavailable;
-        var outp = new byte[_w * _h * 4];
-        int bw = (_w + 3) / 4, bh = (_h + 3) / 4, bs = _fmt == Format.Dxt1 ? 8 : 16;
-        for (int by = 0; by < bh; by++)
-            for (int bx = 0; bx < bw; bx++)
-                DecodeBlock(_data.AsSpan((by * bw + bx) * bs, bs), _fmt == Format.Dxt5, outp, bx * 4, by * 4);
+        var outp = new byte[DataSize(_w, _h, Format.Rgba8, _mips)];
+        int bs = _fmt == Format.Dxt1 ? 8 : 16, src = 0, dst = 0;
+        for (int l = 0; l <= GetMipmapCount(); l++)
+        {
+            int w = Math.Max(1, _w >> l), h = Math.Max(1, _h >> l), bw = (w + 3) / 4, bh = (h + 3) / 4;
+            for (int by = 0; by < bh; by++)
+                for (int bx = 0; bx < bw; bx++)
+                    DecodeBlock(_data.AsSpan(src + (by * bw + bx) * bs, bs), _fmt == Format.Dxt5, outp, dst, w, h, bx * 4, by * 4);
+            src += bw * bh * bs; dst += w * h * 4;
+        }
         _fmt = Format.Rgba8; _data = outp; return Error.Ok;
     }
-    void DecodeBlock(ReadOnlySpan<byte> b, bool dxt5, byte[] outp, int x0, int y0)
+    static void DecodeBlock(ReadOnlySpan<byte> b, bool dxt5, byte[] outp, int at, int w, int h, int x0, int y0)
     {
         var alpha = new byte[16];
         int c = 0;
@@ -114,8 +160,8 @@ public partial class Image : Resource
         else { pal[2] = ((p0.r + p1.r) / 2, (p0.g + p1.g) / 2, (p0.bl + p1.bl) / 2, 255); pal[3] = (0, 0, 0, 0); }
         for (int i = 0; i < 16; i++)
         {
-            int x = x0 + i % 4, y = y0 + i / 4; if (x >= _w || y >= _h) continue;
-            var p = pal[idx >> (2 * i) & 3]; int o = (y * _w + x) * 4;
+            int x = x0 + i % 4, y = y0 + i / 4; if (x >= w || y >= h) continue;
+            var p = pal[idx >> (2 * i) & 3]; int o = at + (y * w + x) * 4;
             outp[o] = (byte)p.r; outp[o + 1] = (byte)p.g; outp[o + 2] = (byte)p.b; outp[o + 3] = (byte)(dxt5 ? alpha[i] : p.a);
         }
     }
@@ -160,7 +206,7 @@ public partial class Image : Resource
             }
     }
     static int B(float v, int max) => (int)Math.Round(Math.Clamp(v, 0f, 1f) * max);
-    public void Fill(Color color) { for (int y = 0; y < _h; y++) for (int x = 0; x < _w; x++) SetPixel(x, y, color); }
+    public void Fill(Color color) { for (int y = 0; y < _h; y++) for (int x = 0; x < _w; x++) SetPixel(x, y, color); Remip(); }
     public void FillRect(Rect2I rect, Color color)
     {
         var r = rect.Intersection(new Rect2I(0, 0, _w, _h));
@@ -198,15 +244,16 @@ public partial class Image : Resource
     {
         if (format == _fmt) return;
         if (Compressed(_fmt)) Decompress();
-        var old = new Image(); old.SetData(_w, _h, _mips, _fmt, _data);
-        _fmt = format; _data = new byte[DataSize(_w, _h, format)];
+        var old = new Image(); old.SetData(_w, _h, false, _fmt, _data);
+        _fmt = format; _data = new byte[DataSize(_w, _h, format, _mips)];
         if (Compressed(format)) return;
         for (int y = 0; y < _h; y++) for (int x = 0; x < _w; x++) SetPixel(x, y, old.GetPixel(x, y));
+        Remip();
     }
     public void Resize(int width, int height, Interpolation interpolation = Interpolation.Bilinear)
     {
         if (Compressed(_fmt)) return;
-        var old = new Image(); old.SetData(_w, _h, _mips, _fmt, _data);
+        var old = new Image(); old.SetData(_w, _h, false, _fmt, _data);
         int ow = _w, oh = _h;
         _w = width; _h = height; _data = new byte[DataSize(width, height, _fmt)];
         for (int y = 0; y < height; y++)
@@ -220,12 +267,14 @@ public partial class Image : Resource
                 var bot = old.GetPixel(x0, y1).Lerp(old.GetPixel(x1, y1), tx);
                 SetPixel(x, y, top.Lerp(bot, ty));
             }
+        Remip();
     }
     public void Crop(int width, int height)
     {
-        var old = new Image(); old.SetData(_w, _h, _mips, _fmt, _data);
+        var old = new Image(); old.SetData(_w, _h, false, _fmt, _data);
         _w = width; _h = height; _data = new byte[DataSize(width, height, _fmt)];
         BlitRect(old, new Rect2I(0, 0, width, height), Vector2I.Zero);
+        Remip();
     }
     public Image GetRegion(Rect2I region)
     {

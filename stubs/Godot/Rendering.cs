@@ -104,7 +104,7 @@ public partial class ParticleProcessMaterial : Material
     public Texture2D ColorRamp { get; set; }
     public Texture2D ColorInitialRamp { get; set; }
     public Vector3 EmissionShapeOffset { get; set; }
-    public float LifetimeRandomness { get; set; }
+    public double LifetimeRandomness { get; set; }
     public bool TurbulenceEnabled { get; set; }
     public void SetParticleFlag(ParticleFlags flag, bool enable) { if (enable) _flags.Add(flag); else _flags.Remove(flag); }
 }
@@ -364,6 +364,25 @@ public partial class CompositorEffect : Resource
 
 public partial class RenderData : GodotObject
 {
+    public RenderSceneBuffers GetRenderSceneBuffers() => null;
+    public RenderSceneData GetRenderSceneData() => null;
+}
+public partial class RenderSceneBuffers : RefCounted { }
+public partial class RenderSceneBuffersRD : RenderSceneBuffers
+{
+    public Vector2I GetInternalSize() => default;
+    public RenderingServer.ViewportMsaa GetMsaa3D() => RenderingServer.ViewportMsaa.Disabled;
+    public Rid GetTexture(StringName context, StringName name) => default;
+    public Rid GetDepthTexture(bool msaa = false) => default;
+}
+public partial class RenderSceneData : GodotObject
+{
+    public Transform3D GetCamTransform() => Transform3D.Identity;
+    public Projection GetCamProjection() => Projection.Identity;
+}
+public static partial class UniformSetCacheRD
+{
+    public static Rid GetCache(Rid shader, uint set, Godot.Collections.Array<RDUniform> uniforms) => default;
 }
 
 /// <summary>The rendering server: keeps global shader parameters and answers queries about a renderer that draws nothing.</summary>
@@ -384,6 +403,7 @@ public static partial class RenderingServer
     public static Godot.Collections.Array<Godot.Collections.Dictionary> GetShaderParameterList(Rid shader) => new();
     public static bool HasOsFeature(string feature) => feature is "s3tc" or "bptc";
     public static RenderingDevice GetRenderingDevice() => null;
+    public static Rid TextureGetRdTexture(Rid texture, bool srgb = false) => default;
     public static string GetCurrentRenderingMethod() => "gl_compatibility";
     public static string GetCurrentRenderingDriverName() => "none";
     public static string GetVideoAdapterName() => "Stand-in (no GPU)";
@@ -432,6 +452,12 @@ public partial class RenderingDevice : GodotObject
     public Rid RenderPipelineCreate(Rid shader, long framebufferFormat, long vertexFormat, RenderPrimitive primitive, RDPipelineRasterizationState rasterizationState,
         RDPipelineMultisampleState multisampleState, RDPipelineDepthStencilState stencilState, RDPipelineColorBlendState colorBlendState,
         PipelineDynamicStateFlags dynamicStateFlags = 0, uint forRenderPass = 0, Godot.Collections.Array<RDPipelineSpecializationConstant> specializationConstants = null) => default;
+    public Error BufferUpdate(Rid buffer, uint offset, uint sizeBytes, byte[] data) => Error.Ok;
+    public long DrawListBegin(Rid framebuffer, DrawFlags drawFlags = DrawFlags.Default, Color[] clearColorValues = null, float clearDepthValue = 1f, uint clearStencilValue = 0, Rect2? region = null, uint breadcrumb = 0) => -1;
+    public void DrawListBindRenderPipeline(long drawList, Rid renderPipeline) { }
+    public void DrawListBindUniformSet(long drawList, Rid uniformSet, uint setIndex) { }
+    public void DrawListDraw(long drawList, bool useIndices, uint instances, uint proceduralVertexCount = 0) { }
+    public void DrawListEnd() { }
     public uint GetCapturedTimestampsCount() => 0;
     public ulong GetCapturedTimestampsFrame() => 0;
     public ulong GetCapturedTimestampGpuTime(uint index) => 0;

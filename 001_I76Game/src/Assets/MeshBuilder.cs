@@ -72,9 +72,9 @@ public sealed class MeshBuilder
                 if (!undersides && part.ToModel.Rotate(new System.Numerics.Vector3(face.Plane.X, face.Plane.Y, face.Plane.Z)).Y > 0.9f) continue;
                 int frame = texFrame?.Invoke(face.Texture)
                     ?? (useWreck && DamageTextures.Zone(face.Texture) >= 0 ? DamageTextures.WreckFrame : 0);
-                var mat = MaterialOf(model, face, frame, (selfLit && FaceLight.SelfLit(face)) || lamps || sign, !unkeyed);
+                var (mat, textured) = MaterialOf(model, face, frame, (selfLit && FaceLight.SelfLit(face)) || lamps || sign, !unkeyed);
                 if (!surfaces.TryGetValue(mat, out var s)) surfaces[mat] = s = new Surface();
-                s.Add(part, face, pivot, mat.GetShaderParameter("textured").AsBool() ? null : FlatColour(face));
+                s.Add(part, face, pivot, textured ? null : FlatColour(face));
             }
         }
         if (surfaces.Count == 0) return null;
@@ -195,13 +195,14 @@ public sealed class MeshBuilder
         node.SetPaint(paint);
     }
 
-    ShaderMaterial MaterialOf(AssembledModel model, GeoFace face, int frame, bool selfLit, bool keyed)
+    /// <summary>A face's shared material, and whether it draws a texture (else its flat colour).</summary>
+    (ShaderMaterial Mat, bool Textured) MaterialOf(AssembledModel model, GeoFace face, int frame, bool selfLit, bool keyed)
     {
         var mode = MaterialLibrary.ModeOf(face.Unk_0x20, face.Unk_0x21);
-        if (face.Texture.Length == 0 || face.Unk_0x20 == 0) return _materials.For(null, mode, selfLit, keyed);
+        if (face.Texture.Length == 0 || face.Unk_0x20 == 0) return (_materials.For(null, mode, selfLit, keyed), false);
         var file = _resolver.ResolveFace(face.Texture, model.ObjectCode, model.TmtNames, '1', model.VtfMaps, frame);
         if (file is null) lock (Unresolved) Unresolved.Add(face.Texture);
-        return _materials.For(file, mode, selfLit, keyed);
+        return (_materials.For(file, mode, selfLit, keyed), file is not null && _materials.Textures.Get(file) is not null);
     }
 
     static Color FlatColour(GeoFace f) => Color.Color8(f.R, f.G, f.B);

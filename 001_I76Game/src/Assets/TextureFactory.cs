@@ -12,7 +12,7 @@ namespace I76.Game.Assets;
 public sealed class TextureFactory
 {
     /// <summary>One decoded texture: its engine texture and its size.</summary>
-    public sealed record Entry(Texture2D Texture, int Width, int Height);
+    public sealed record Entry(ImageTexture Texture, int Width, int Height);
 
     private readonly TextureResolver _resolver;
     private readonly Palette? _palette;

@@ -152,10 +152,10 @@ public partial class GameChooser : CanvasLayer
             ShellDatabase db = g.InstallDir != null
                 ? ShellDatabase.Open(new GameInstall(g.InstallDir)
                     .FindFile(g.ShellDatabaseName)
-                    ?? throw new FileNotFoundException(g.ShellDatabaseName), file: true)
+                    ?? throw new FileNotFoundException(g.ShellDatabaseName), translate: true)
                 : new ShellDatabase(GogInstaller.Open(g.InstallerPath)
                     .ReadFile(g.ShellDatabaseName)
-                    ?? throw new FileNotFoundException(g.ShellDatabaseName), file: true);
+                    ?? throw new FileNotFoundException(g.ShellDatabaseName), translate: true);
             return Crop(db.Background(26));
         }
         catch (Exception e) when (

@@ -70,7 +70,7 @@ public partial class Main : Node3D, IDevHost
             if (_carsTrace)
                 foreach (var m in World.Cars.Values)
                     if (m.Drawn is { } d && m.Info.Serial != World.OwnSerial)
-                        GD.Print(FormattableString.Invariant(
+                        GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                             $"cars: {Time.GetTicksUsec()} {m.Info.Serial} {d.Item2.X:0.000} {d.Item2.Y:0.000} {d.Item2.Z:0.000} "
                             + $"speed {m.Vehicle.Speed:0.00} interval {m.Track.Interval} extra {m.Track.Extra:0.00} "
                             + $"offset {m.Track.Offset.Length():0.000} extrapolated {m.Track.Extrapolated} "

@@ -5,6 +5,7 @@ using System.Linq;
 using Godot;
 using Environment = System.Environment;   // Godot also has an Environment
 using I76.Formats.Assembly;
+using I76.Formats.Mission;
 using I76.Formats.Vfs;
 using I76.Game.Assets;
 using I76.Game.Editor;
@@ -145,7 +146,7 @@ public partial class Main
         // A priority of -1 processes the sim before nodes left at the default of 0, so views in
         // the same frame see the current tick.
         _sim.ProcessPriority = -1;
-        _sim.FlyCameraActive = () => _camera == Camera.Free;
+        _sim.FlyCameraActive = () => ActiveCamera == (Camera3D)_cam;
         DevSignals.Reset();
         DevSignals.Watching = DevOn;
         ShowSignals();
@@ -171,7 +172,7 @@ public partial class Main
         MissionBuilder.Trace("spawn: combat view");
 
         yield return null;
-        CarNode SpawnNode(Vehicle v, string name) => SpawnCar(v, name, setup.Combat);
+        CarNode SpawnNode(Vehicle v, string name) => MakeCarNode(v, name, setup.Ground);
 
         // The origin stays at zero unless a player car is found. Later steps rebase on whatever it
         // holds.

@@ -24,6 +24,10 @@ public partial class Main : Node3D, IDevHost
     /// <summary>The load's one-line account, printed and shown by the overlay.</summary>
     private string? _status;
 
+    /// <summary>The view commands by their rows in the view table (13 to 25): the seat with the
+    /// binoculars up, the driver's seat, the chase camera.</summary>
+    private enum ViewRow { BackSeat = 13, FirstSeat = 14, Chase = 15 }
+
     // ---- state the partial class's files share -------------------------
     private Dictionary<I76.Sim.Vehicles.Vehicle, I76.Game.Sim.CarNode> _carNodes = new();
     /// <summary>The views left for a target view, for the way back (at most 8).</summary>
@@ -356,6 +360,62 @@ public partial class Main : Node3D, IDevHost
             else Collect(child, into);
         }
     }
+
+    // ---- the sky and the distant terrain --------------------------------
+
+    /// <summary>The mission's light on the scene, a step at a time: the sun along the mission's
+    /// light preset (the moon's, dimmer, at night) and the flat look's ambient, then the distant
+    /// terrain ring when it is asked for (I76_SKY_3D).</summary>
+    private IEnumerable<object> ApplySkySteps()
+    {
+        if (_builder is not { } b || _sun is null) yield break;
+        var light = b.Light;
+        _lightDir = light.Direction;
+        var toLight = I76.Game.Sim.Coords.ToGodot(_lightDir).Normalized();
+        _sun.LookAt(_sun.GlobalPosition - toLight, MathF.Abs(toLight.Dot(Vector3.Up)) > 0.999f ? Vector3.Forward : Vector3.Up);
+        _sun.LightEnergy = 1.2f * light.Intensity * (light.IsDay ? 1f : NightSkyGain);
+        if (_env1997 != null) _env1997.AmbientLightEnergy = light.Ambient;
+        yield return null;
+        if (Horizon3D) StartRingBuild();
+    }
+
+    /// <summary>Takes the distant terrain ring the builder makes on its own thread, if it makes one.</summary>
+    private void StartRingBuild()
+    {
+        if (_ringWait != null || _horizon != null || _builder?.HorizonBuild is not { } build) return;
+        _ringWait = build;
+    }
+
+    /// <summary>Once the ring is built: its mesh made and put in the world, the outside terrain
+    /// told where it stands.</summary>
+    private void PumpRingBuild()
+    {
+        if (_ringWait is not Task<HorizonTerrain> { IsCompleted: true } done) return;
+        _ringWait = null;
+        if (done.IsFaulted)
+        {
+            GD.PrintErr($"distant terrain: not built: {done.Exception!.GetBaseException().Message}");
+            return;
+        }
+        var ring = done.Result;
+        if (!ring.Finish(int.MaxValue)) return;
+        _horizon = ring;
+        if (ring.GetParent() == null) _worldRoot?.AddChild(ring);
+        if (_builder?.OutsideNode is { } outside) outside.Ring = ring;
+    }
+
+    /// <summary>The ring shows once there is a camera to see it from, and in the modern look only.</summary>
+    private void SetHorizonEye()
+    {
+        if (_horizon is null || GetViewport().GetCamera3D() is null) return;
+        _horizon.Visible = !_mode1997;
+        _horizonEyeSet = true;
+    }
+
+    /// <summary>Whether something over the mission holds the player's keys: a menu, the loading
+    /// card, a picture, the Reconfigure screen, the developer panel or the briefing.</summary>
+    private bool KeyHeld() => _inMenu || _menu != null || _loading || _picture != null || _reconfig != null
+        || _dev != null || BriefingUp;
 
     // ---- the build ----------------------------------------------------
 

@@ -67,7 +67,7 @@ public partial class Main : Node3D, IDevHost
             parts = builder.CarParts.Get(carDef, vehicle.IsHeli);
         var asmModel = parts.Model;
         tick("parts");
-        var cn = new CarNode { Name = Path.GetFileNameWithoutExtension(carDef), Definition = carDef, GroundForDisplay = (x, z) => UiFor(vehicle, terrain: true).Terrain(x, z) };
+        var cn = new CarNode { Name = Path.GetFileNameWithoutExtension(carDef), Definition = carDef, GroundForDisplay = ground is null ? null : (x, z) => ground.BareHeight(x, z) };
         // The node is registered before the rest of its setup, so lookups by vehicle find it even
         // if a later step throws.
         _carNodes[vehicle] = cn;
@@ -217,7 +217,7 @@ public partial class Main : Node3D, IDevHost
                     for (int s = 0; s < needleMesh.GetSurfaceCount(); s++)
                         if (needleMesh.SurfaceGetMaterial(s) is ShaderMaterial sm && builder.Materials?.StripCopy(sm) is { } nsm)
                         {
-                            nsm.SetShaderParameter("albedo_color_software", Color.Color8(nrgb.R, nrgb.G, nrgb.B));
+                            nsm.SetShaderParameter("albedo_color_software", Color.Color8(nrgb.r, nrgb.g, nrgb.b));
                             needleMesh.SurfaceSetMaterial(s, nsm);
                         }
                 }
@@ -251,11 +251,11 @@ public partial class Main : Node3D, IDevHost
         // This body has no yield return, so the steps run as one block when enumerated;
         // SetupPlayerCar forces that with Count(). Without enumeration nothing at all runs.
         var builder = _builder!;
-        var cockpitEye = made?.CockpitEye ?? new Vector3(-0.4f, 1.25f, 0f);
+        var cockpitEye = made?.Eye ?? new Vector3(-0.4f, 1.25f, 0f);
         node.Init(vehicle, made?.Body);
         var played = vehicle == _sim!.World.Player;
         if (made?.Interior is not null)
-            node.AttachCockpit(made.Interior, made.CabRings, made.CabTwins, handguns, made.Needle, made.Elts, builder.Speedometer, made.CabRotor, made.CabRotors);
+            node.AttachCockpit(made.Interior, made.Ring1, made.Ring6, handguns, made.Needle, made.Layout, builder.Speedometer, made.CabRotors, made.CabRotorSpecs);
         node.SetLamps(made?.Lamps ?? I76.Game.Sim.CarNode.BuildLamps(builder.Meshes, made?.Model ?? new ModelAssembler(builder.Vfs) { SkipParts = new HashSet<string>() }.Assemble(carDef)));
         foreach ((int weaponIndex, Godot.Mesh mesh) in made?.Weapons ?? I76.Game.Sim.CarNode.BuildTurretMeshes(builder.Vfs, builder.Meshes, vehicle))
             node.AddWeapon(weaponIndex, mesh);

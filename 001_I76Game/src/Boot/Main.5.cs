@@ -311,7 +311,7 @@ public partial class Main : Node3D, IDevHost
         _chase.Fixed = null;
         _tvMode = cmd == 18 ? 8 : 4;
         _tv.Start(cmd == 24 ? TargetViewCamera.View.Reverse
-            : cmd == 25 ? TargetViewCamera.View.Target : TargetViewCamera.View.FixedFront,
+            : cmd == 25 ? TargetViewCamera.View.Target : TargetViewCamera.View.Projectile,
             cmd == 18 ? _latestRound : null);
         _tv.MakeCurrent();
     }

@@ -449,15 +449,15 @@ public partial class Main : Node3D, IDevHost
             // Any other value, or none, builds the meshes ahead.
             if (roundTracks is not { Length: 1 })
                 foreach (var car in setup.Cars)
-                    builder.CarParts.MakeAhead(car.Model, car.Sim.IsHeli);
+                    builder.CarParts.MakeAhead(car.File, car.Vehicle.IsHeli);
             MissionBuilder.Trace("ahead: the cars' meshes");
             // The player car's own in-car parts, by its model name.
             if (setup.World.Player is { } player
-                && setup.Cars.FirstOrDefault(c => c.Sim == player).Model is { } playerModel)
+                && setup.Cars.FirstOrDefault(c => c.Vehicle == player).File is { } playerModel)
                 ahead.Player = MakePlayerCarParts(builder, playerModel);
             MissionBuilder.Trace("ahead: the in-car view");
             ahead.Wrecks = new DamageView.WreckMeshes(builder);
-            ahead.Wrecks.Prewarm(setup.Cars.Where(c => !c.Sim.IsHeli).Select(c => c.Model), !_opt.Mode1997);
+            ahead.Wrecks.Prewarm(setup.Cars.Where(c => !c.Vehicle.IsHeli).Select(c => c.File), !_opt.Mode1997);
             if (WreckFire.Enabled) WreckFire.Shared.Init();
             MissionBuilder.Trace("ahead: the wrecks");
             var bank = ahead.Audio = new AudioBank(builder.Vfs);
@@ -470,8 +470,8 @@ public partial class Main : Node3D, IDevHost
             foreach (var car in setup.Cars)
             {
                 // An emplacement is skipped so that no engine sound is loaded for it.
-                if (car.Sim.IsEmplacement) continue; // No engine sound for an emplacement.
-                string? sound = I76.Sim.Vehicles.VehicleFactory.EngineSound(builder.Vfs, car.Sim.EngineNumber);
+                if (car.Vehicle.IsEmplacement) continue; // No engine sound for an emplacement.
+                string? sound = I76.Sim.Vehicles.VehicleFactory.EngineSound(builder.Vfs, car.Vehicle.EngineNumber);
                 if (sound != null) bank.Get(sound, true);
             }
             MissionBuilder.Trace("ahead: sounds and effect looks");

@@ -4,6 +4,7 @@ using System.Linq;
 using I76.Formats.Vfs;
 using I76.Game.Camera;
 using I76.Game.Editor;
+using I76.Game.Shell;
 using I76.Game.Sim;
 using I76.Game.Ui;
 using I76.Game.World;

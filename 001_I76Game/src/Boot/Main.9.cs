@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Godot;
 using I76.Formats.Assembly;
 using I76.Formats.Shell;
+using I76.Formats.Mission;
 using I76.Formats.Vfs;
 using I76.Game.Assets;
 using I76.Game.Net;
@@ -99,9 +100,9 @@ public partial class Main : Node3D, IDevHost
                 GameInstall.SessionMapDir = _newMapDir;
             }
 
-            loading?.SetStatus($"downloading {offer.Manifest.Name}");
+            loading?.Status = $"downloading {offer.Manifest.Name}";
             byte[] bytes = await CoopMission.Obtain(install, offer, key);
-            loading?.SetStatus("installing");
+            loading?.Status = "installing";
             // Installed under the session's key, the same key used for the co-op preinstall check.
             string path = MapBundle.InstallOnto(install, offer.Manifest, bytes, key);
             Godot.GD.Print($"network: map installed for session {BitConverter.ToString(key)}: {path}  ({offer.Manifest.Name}, {offer.Manifest.Assets.Count} assets)");

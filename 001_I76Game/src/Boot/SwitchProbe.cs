@@ -76,11 +76,11 @@ public partial class SwitchProbe : Node
                 if (Ch is not { } ch || GameChooser.Loading || !Wait(10)) break;
                 // First throws if the chooser lists no tile of that kind, which ends the test with
                 // an exception, not a FAIL line.
-                _baseDir = ch.Games.First(g => g.Game == GogGame.Base).InstallDir;
+                _baseDir = ch.Games.First(g => g.Game == GogGame.I76).InstallDir;
                 _nitroDir = ch.Games.First(g => g.Game == GogGame.Nitro).InstallDir;
                 Check(_baseDir != null && _nitroDir != null, "both games installed");
                 Shot("0_chooser_start");
-                ch.Pick(GogGame.Base);
+                ch.Pick(GogGame.I76);
                 Next(); break;
 
             case 1:                                         // the base game's menus
@@ -137,7 +137,7 @@ public partial class SwitchProbe : Node
             case 6:                                         // back to the chooser, Base this time
                 if (Ch is not { } ch3 || GameChooser.Loading || !Wait(20)) break;
                 Shot("6_chooser_after_second_switch");
-                ch3.Pick(GogGame.Base);
+                ch3.Pick(GogGame.I76);
                 Next(); break;
 
             case 7:                                         // the base menus again — Controls back on Base

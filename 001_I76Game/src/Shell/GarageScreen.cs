@@ -33,7 +33,7 @@ public sealed class GarageScreen : GarageBase, IChassisForm
 
     public override bool EscapeOpensOptions => Melee is null;
     public override bool TextEditing => _naming;
-    public override void StopEditing() { _naming = false; Repaint(); }
+    public override void StopEditing() { _naming = false; _chassis!.Rename(_name); DrawName(); }
 
     public override void Enter()
     {
@@ -61,7 +61,7 @@ public sealed class GarageScreen : GarageBase, IChassisForm
     public override void Repaint()
     {
         Frame.LoadBackground(Shell.Db, Record);
-        Text(F47, NameRow.X0 + 2, NameRow.Y0 + 2, (Melee is null ? Inv.MakeModel : Inv.Car.Variant) + (_naming ? "_" : ""));
+        DrawName();
         for (int i = 0; i < Inv.Slots.Count && i < Rows; i++)
         {
             int y = SlotY + i * P;
@@ -77,6 +77,13 @@ public sealed class GarageScreen : GarageBase, IChassisForm
             var (spent, _) = Inv.RepairTotal();
             Text(F47, Console.X0 + 4, Console.Y0 - P, $"Repairs {spent}/{TripInventory.RepairBudget}");
         }
+    }
+
+    /// <summary>The top row: the car's make, or a melee car's own name while it is typed.</summary>
+    private void DrawName()
+    {
+        Frame.Restore(NameRow.X0, NameRow.Y0, NameRow.X1 - NameRow.X0, NameRow.Y1 - NameRow.Y0);
+        Text(F47, NameRow.X0 + 2, NameRow.Y0 + 2, Melee is null ? Inv.MakeModel : _naming ? _name + "_" : Inv.Car.Variant);
     }
 
     /// <summary>One part as the garage lists it: its wear stroke, then its name after the
@@ -108,7 +115,7 @@ public sealed class GarageScreen : GarageBase, IChassisForm
                 _naming = false;
                 _chassis!.Rename(_name);
             }
-            Repaint();
+            DrawName();
             return;
         }
         if (Melee is not null && Shell.Keys.Contains(Key.Escape)) { CancelMelee(); return; }
@@ -124,7 +131,7 @@ public sealed class GarageScreen : GarageBase, IChassisForm
         }
         if (In(m, Catalogue)) { Shell.Sound(Sfx.Select); Shell.Go(new PartsCatalogScreen { Back = this }); return; }
         if (Melee is null && In(m, Console)) { Shell.Sound(Sfx.Select); Shell.Modal(new InventoryPopup { Owner = this }); return; }
-        if (Melee is not null && In(m, NameRow)) { _name = Inv.Car.Variant; _naming = true; Repaint(); return; }
+        if (Melee is not null && In(m, NameRow)) { _name = Inv.Car.Variant; _naming = true; DrawName(); return; }
         int row = (m.Y - SlotY) / P;
         if (m.X > SlotX && m.X < SlotX + SlotW && m.Y >= SlotY && row < Math.Min(Rows, Inv.Slots.Count)) Pick(row);
     }

@@ -17,6 +17,8 @@ public sealed class LoadBookmarkScreen : BookmarkScreen
         base.Build();
         var (dx, dw) = DeletePlace(Shell.Install.IsNitro, (Small).Measure);
         Add(dx, dw, "Delete", Delete, Small);
+        // The original game's saves come across from here (only the base game has them).
+        if (!Shell.Install.IsNitro) Add(250, 420, "Import", () => Shell.Overlay(new ImportSavesScreen { Direct = Direct }), Small);
     }
 
     /// <summary>Where the Delete button goes and how wide it is: in Nitro it ends at 303, otherwise
@@ -136,8 +138,11 @@ public sealed class ImportSavesScreen : BookmarkScreen
         {
             try
             {
-                foreach (var (e, save, file) in OriginalSaveFolders.Read(folder))
+                foreach (var (e, save, error) in OriginalSaveFolders.Read(folder))
                 {
+                    // A record that doesn't parse can't be brought across; it is only logged.
+                    if (save is null) { Godot.GD.Print($"import saves: {e.File}: {error}"); continue; }
+                    string file = e.File;
                     // File names match without regard to case, so only the first save seen for a
                     // name is kept.
                     if (!_found.Any(f => f.Entry.File.Equals(e.File, StringComparison.OrdinalIgnoreCase)))

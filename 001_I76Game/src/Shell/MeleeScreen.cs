@@ -79,6 +79,14 @@ public sealed class MeleeScreen : OverlayScreen
     private int _seenVersion = -1;
     private bool _naming, _addressing;
     private string _address = "";
+    // The network game's own choices, kept for this visit: what it is played for and its limits,
+    // the weapons it bans, the player's team and the password it is hosted or joined with.
+    private I76.Sim.Missions.MeleeKind _kind = I76.Sim.Missions.MeleeKind.DeathMatch;
+    private int _minutes, _maxScore, _ctfTeams = 2, _team;
+    private bool _teamPlay;
+    private WeaponRestrictions _restrictions = WeaponRestrictions.None;
+    private string _password = "";
+    private static readonly string[] KindNames = ["Deathmatch", "Race", "Capture the flag"];
 
     private bool Network => Mode >= 2;
 
@@ -122,14 +130,22 @@ public sealed class MeleeScreen : OverlayScreen
             () => { _setup.Variant = VariantIndex % Math.Max(1, _data.Models[ModelIndex].Variants.Count) + 1; Save(); });
         Add(80, 182, "Driver", null);
         Add(260, 182, () => _setup.Driver + (_naming ? "_" : ""), () => _naming = true);
+        Add(460, 110, "Car setup", CarSetup);
         if (Mode == 0)
         {
             Add(80, 206, "Opponents", null);
             Add(260, 206, () => Math.Max(1, _setup.Drivers - 1).ToString(), () => { _setup.Drivers = _setup.Drivers % 8 + 1; Save(); });
+            Add(460, 134, "Their cars", BotCars);
         }
         if (Network)
         {
             Add(80, 236, "Host a game", () => Go(null));
+            Add(460, 134, "Game options", GameOptions);
+            Add(460, 158, "Restrictions", Restrictions);
+            if (TeamPopup.ChoiceFor(_kind, _teamPlay, _ctfTeams, false) is not null)
+                Add(460, 182, () => _team > 0 && _team <= Teams.Count ? Teams[_team - 1] : "Team", Team);
+            Add(460, 206, () => _password.Length > 0 ? "Password set" : "Password", () => AskPassword(_setup.Game, null));
+            Add(460, 230, "Address book", AddressBook);
             Add(80, 260, () => "Join by address: " + _address + (_addressing ? "_" : ""), () => _addressing = true);
             var found = _browser?.Sessions ?? [];
             for (int i = 0; i < Math.Min(found.Count, 6); i++)
@@ -137,7 +153,9 @@ public sealed class MeleeScreen : OverlayScreen
                 var f = found[i];
                 string line = $"{ListedName(Shell.Install, f.Info)}  {f.Info.Players}/{f.Info.MaxPlayers}"
                     + (Locked($"{f.EndPoint.Address}:{f.EndPoint.Port}", f.Info.Id) ? "  (password)" : "");
-                Add(100, 284 + 20 * i, line, () => Go(f), Small);
+                bool locked = Locked($"{f.EndPoint.Address}:{f.EndPoint.Port}", f.Info.Id);
+                Add(100, 284 + 20 * i, line, () => { if (locked) AskPassword(ListedName(Shell.Install, f.Info), f); else Go(f); }, Small);
+                Add(560, 284 + 20 * i, "Info", () => Info(f), Small);
             }
         }
         else Add(80, 236, "Start", () => Go(null));
@@ -208,7 +226,9 @@ public sealed class MeleeScreen : OverlayScreen
             {
                 int om = Shell.Rand() % _data.StockCount;
                 int ov = 1 + Shell.Rand() % Math.Max(1, _data.Models[om].Variants.Count);
-                opponents.Add(new MeleeOpponent(names.Length > 0 ? names[i % names.Length] : $"Driver {i + 1}", _data.Vcf(om, ov)));
+                // A car picked for the seat (A.I. CARS) stands; an empty choice is a random one.
+                string pick = i < _setup.BotCars.Count && _setup.BotCars[i].Length > 0 ? _setup.BotCars[i] : _data.Vcf(om, ov);
+                opponents.Add(new MeleeOpponent(names.Length > 0 ? names[i % names.Length] : $"Driver {i + 1}", pick));
             }
             launch = launch with { Opponents = opponents };
         }
@@ -217,7 +237,9 @@ public sealed class MeleeScreen : OverlayScreen
             var net = new NetLaunch(Mode)
             {
                 GameName = _setup.Game, MaxPlayers = _setup.HostDrivers, Bots = _setup.Bots,
-                Rate = _setup.HostRate, Turrets = _setup.HostTurrets,
+                Rate = _setup.HostRate, Turrets = _setup.HostTurrets, BotCars = _setup.BotCars,
+                Kind = _kind, Minutes = _minutes, MaxScore = _maxScore, TeamPlay = _teamPlay, CtfTeams = _ctfTeams,
+                Team = _team, Restrictions = _restrictions, Password = _password,
             };
             if (join is { } f)
                 net = net with { Connect = $"{f.EndPoint.Address}:{f.EndPoint.Port}", Port = f.EndPoint.Port,
@@ -228,4 +250,96 @@ public sealed class MeleeScreen : OverlayScreen
         }
         Shell.Launch(launch);
     }
+
+    /// <summary>The car's own setup: the chassis form on the picked car, back here when it's done.</summary>
+    private void CarSetup()
+    {
+        if (_data.Models.Count == 0) return;
+        Save();
+        Shell.Go(ChassisForm.Create(Shell, new MeleeChassis(ModelIndex, VariantIndex,
+            n => { _setup.Variant = n; Save(); Shell.Go(this); }, () => Shell.Go(this)) { Data = _data }));
+    }
+
+    /// <summary>The A.I. CARS popup: a car for each computer driver, or a random one.</summary>
+    private void BotCars() => Shell.Modal(new BotCarsPopup
+    {
+        Font = Small, Data = _data, Seats = Math.Max(1, _setup.Drivers - 1), Choices = _setup.BotCars,
+        Closed = ok => { if (ok) Save(); Redraw(); },
+    });
+
+    /// <summary>The GAME OPTIONS popup: what the network game is played for, its limits, team
+    /// play, turrets and computer drivers. Cancel puts back what stood before.</summary>
+    private void GameOptions()
+    {
+        var was = (_kind, _minutes, _maxScore, _teamPlay, _setup.HostTurrets, _setup.Bots);
+        Shell.Modal(new GameOptionsPopup
+        {
+            Font = Small,
+            Rows = () =>
+            [
+                new OptionRow("Game", true, false, KindNames[(int)_kind], d => _kind = (I76.Sim.Missions.MeleeKind)(((int)_kind + d + 3) % 3)),
+                new OptionRow("Time limit", true, false, _minutes == 0 ? "None" : $"{_minutes} min", d => _minutes = Math.Clamp(_minutes + 5 * d, 0, 60)),
+                new OptionRow("Score limit", true, false, _maxScore == 0 ? "None" : $"{_maxScore}", d => _maxScore = Math.Clamp(_maxScore + 5 * d, 0, 100)),
+                new OptionRow("Team play", false, _teamPlay, "", _ => _teamPlay = !_teamPlay),
+                new OptionRow("Turrets", false, _setup.HostTurrets, "", _ => _setup.HostTurrets = !_setup.HostTurrets),
+                new OptionRow("Computer drivers", true, false, $"{_setup.Bots}", d => _setup.Bots = Math.Clamp(_setup.Bots + d, 0, 8)),
+            ],
+            Closed = done =>
+            {
+                if (done) Save();
+                else (_kind, _minutes, _maxScore, _teamPlay, _setup.HostTurrets, _setup.Bots) = was;
+                Build();
+                Redraw();
+            },
+        });
+    }
+
+    /// <summary>The weapons and specials the hosted game bans.</summary>
+    private void Restrictions()
+    {
+        bool nitro = Shell.Install.IsNitro;
+        var list = new RestrictionChecklist(RestrictionChecklist.FromInstall(Shell.Vfs, nitro));
+        list.Load(_restrictions);
+        var specials = new SpecialChecklist(nitro);
+        specials.Load(_restrictions);
+        Shell.Modal(new RestrictionsPopup
+        {
+            Font = Small, List = list, Specials = specials, Original = 0,
+            ColumnX = RestrictionChecklist.GridX, RowY = RestrictionChecklist.GridY,
+            Closed = w => { if (w is not null) _restrictions = w; Redraw(); },
+        });
+    }
+
+    /// <summary>The side the player drives for, where the game has sides.</summary>
+    private void Team() => Shell.Modal(new TeamPopup
+    {
+        Font = Small, CtfTeams = _kind == I76.Sim.Missions.MeleeKind.Capture ? _ctfTeams : 0,
+        Picked = t => { if (t >= 0) _team = t; Redraw(); },
+    });
+
+    /// <summary>The password to host with, or to join a game that asked for one with.</summary>
+    private void AskPassword(string game, SessionBrowser.Found? join) => Shell.Modal(new PasswordPopup
+    {
+        Font = Small, Game = game, Mask = true, Text = _password,
+        Closed = p =>
+        {
+            if (p is not null) _password = p;
+            if (p is not null && join is not null) Go(join);
+            else Redraw();
+        },
+    });
+
+    /// <summary>The saved addresses: picking one fills in the address to join.</summary>
+    private void AddressBook() => Shell.Modal(new AddressBookPopup
+    {
+        Font = Small,
+        Picked = e => { if (e is not null) _address = e.Address; Redraw(); },
+    });
+
+    /// <summary>What a listed game is: its arena, players and rules.</summary>
+    private void Info(SessionBrowser.Found f) => Shell.Modal(new SessionPopup
+    {
+        Info = f.Info, Type = f.Info.TeamPlay ? "Team melee" : "Melee", Data = _data, Font = Small,
+        Closed = Redraw,
+    });
 }

@@ -86,10 +86,12 @@ public static class OriginalSaveImport
         foreach (var h in bwd2)
             car.Weapons.Add(((int)h.Id, "null"));
 
-        // FromCar builds the slots from the car. Its own parts and repairs are cleared so that
-        // only the save's parts fill it.
+        // FromCar builds the slots from the car. A save lists only weapons and specials as parts
+        // (OriginalPart), so the engine, springs, brakes and wheels FromCar fitted from the car's
+        // own fields stay; its other parts and repairs are cleared so that the save's parts fill
+        // them.
         var inventory = TripInventory.FromCar(car, db, vfs);
-        inventory.Nodes.Clear();
+        inventory.Nodes.RemoveAll(n => n.Part.Type is not (2 or 3 or 4 or 5));
         inventory.Repairs.Clear();
 
         // The array is indexed like save.Inventory. A null entry is a part the install lacks.
@@ -140,7 +142,7 @@ public static class OriginalSaveImport
         for (int i = 0; i < inventory.Slots.Count; i++)
         {
             var label = LabelFor(inventory.Slots, i, save.Equipped, weaponHp);
-            if (label == null || OriginalSave.IsEmpty(label)) continue;
+            if (label == null || OriginalSave.IsEmpty(label) || inventory.InSlot(i) != null) continue;
             // Type 12 slots are matched against list 13.
             var list = TripInventory.ListOf(inventory.Slots[i].Type == 12 ? 13 : inventory.Slots[i].Type);
             // This lambda's i shadows the slot index. It runs over the remaining mounted part

@@ -455,6 +455,10 @@ public partial class CarNode : Node3D
     // Texture frame per damage zone.
     public int[] ZoneFrames { get; } = new int[5];
     public string Definition { get; set; } = "";
+    /// <summary>The car's name in lists: its definition.</summary>
+    public string Label => Definition;
+    /// <summary>Where the chase camera looks: the car's place, none while it is out of the scene.</summary>
+    public Vector3? ChaseTarget => IsInsideTree() ? GlobalPosition : null;
 
     public int TexFrame(string faceTexture)
     {

@@ -57,6 +57,10 @@ public sealed class DriveTest
                && !d._heading && !d._log && d._route is null ? null : d;
     }
 
+    /// <summary>True when the test drives the car itself; a log-only test leaves the keys to the player.</summary>
+    public bool Drives => _cruise is not null || _steer.Count > 0 || _brake is not null || _boost is not null
+                          || _heading || _route is not null;
+
     public void Controls(Vehicle v, int tick)
     {
         // Captured once on the first call, flattened to the ground plane, as the heading the hold

@@ -23,7 +23,7 @@ public partial class SimDriver : Node
 	public bool HookRemoteScript { get; set; }
 	public Func<bool> InputHeld { get; set; }
 
-	public float Tick => Session.TickSeconds;
+	public float Tick => (float)Session.TickSeconds;
 	public SimWorld World => Session.World;
 	// InputLogPath is read by the tick path, not just logged once.
 	public static readonly string InputLogPath =
@@ -189,7 +189,7 @@ public partial class SimDriver : Node
 		{
 			// The test does not steer during a cutscene but still logs every frame.
 			Session.FrameStarting += () => { var p = Player?.Sim; if (p != null && !Session.Cutscene) _test.Controls(p, Session.Ticks); };
-			Session.FrameDone += () => { var p = Player?.Sim; if (p != null) _test.Log(p, World.Ground, Session.Ticks, Session.TickSeconds); };
+			Session.FrameDone += () => { var p = Player?.Sim; if (p != null) _test.Log(p, World.Ground, Session.Ticks, (float)Session.TickSeconds); };
 		}
 		if (Script == null) return;
 		var host = Script.Host;
@@ -436,7 +436,7 @@ public partial class SimDriver : Node
 		else _arSwapped = _arNeutral = false;
 		// The input is kept before the assist, so the log shows the keys as pressed.
 		_rawInput = raw;
-		if (AssistedSteering) raw = _keysTick.Apply(raw, Session.TickSeconds, null, Player?.Sim is { } v ? KeyStick.MotionOf(v, World.Ground) : default);
+		if (AssistedSteering) raw = _keysTick.Apply(raw, (float)Session.TickSeconds, null, Player?.Sim is { } v ? KeyStick.MotionOf(v, World.Ground) : default);
 		else _keysTick.Reset();
 		return raw;
 	}
@@ -479,6 +479,9 @@ public partial class SimDriver : Node
 	private double _logT, _logMax, _logSum, _logSq;
 	private int _logFrames, _logTicks0 = -1;
 	public bool DevFrozen { get; set; }
+
+	/// <summary>True while the clock runs: neither held nor frozen.</summary>
+	public bool IsRunning => !Hold && !DevFrozen;
 	public double DevTimeScale { get; set; } = 1.0;
 
 	/// <summary>Every two seconds, frames and ticks per second and the frame time's mean, deviation and maximum.</summary>

@@ -59,6 +59,23 @@ public sealed partial class SirenBar : Node3D
     static ShaderMaterial _redFlareMat, _blueFlareMat;
     static QuadMesh _quad;
 
+    /// <summary>A lamp's flare: a glare quad at <paramref name="at"/> in the lamp's colour, its level
+    /// set per frame; one shared material per colour.</summary>
+    MeshInstance3D Flare(Vector3 at, Color tint)
+    {
+        _quad ??= new QuadMesh { Size = new Vector2(1.2f, 1.2f) };
+        ref var mat = ref tint.R > tint.B ? ref _redFlareMat : ref _blueFlareMat;
+        if (mat == null)
+        {
+            mat = new ShaderMaterial { Shader = GD.Load<Shader>("res://Shaders/headlight_glare.gdshader"), RenderPriority = 2 };
+            mat.SetShaderParameter("tint", tint);
+        }
+        var flare = new MeshInstance3D { Mesh = _quad, MaterialOverride = mat, Position = at, Name = "SirenFlare",
+            CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Visible = false };
+        AddChild(flare);
+        return flare;
+    }
+
     /// <summary>Squared distance to the camera at the last Update; MaxValue while hidden or without a camera.</summary>
     float _dist2 = float.MaxValue;
 

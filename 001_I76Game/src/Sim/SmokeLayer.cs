@@ -451,6 +451,27 @@ public partial class SmokeLayer : Node3D
     /// <summary>A puff's alpha factor from its size, clamped to 0.3..3.</summary>
     private static float ThinAlpha(float size) => Math.Clamp(size * 0.5f, 0.3f, 3f);
 
+    /// <summary>
+    /// Thins the puffs the camera sits inside (packed 16 floats each: diameter first, origin in
+    /// floats 3, 7 and 11, density in 13): their densities, weighted by their size, are scaled
+    /// down together to at most <see cref="ThinBudget"/>, so driving through a plume does not
+    /// black out the view.
+    /// </summary>
+    public static void Thin(float[] buf, int count, Camera3D cam)
+    {
+        var eye = cam.GlobalPosition;
+        float sum = 0;
+        for (var i = 0; i < count; i++)
+            if (Inside(buf, i, eye)) sum += buf[i * 16 + 13] * ThinAlpha(buf[i * 16]);
+        if (sum <= ThinBudget) return;
+        var k = ThinBudget / sum;
+        for (var i = 0; i < count; i++)
+            if (Inside(buf, i, eye)) buf[i * 16 + 13] *= k;
+    }
+
+    private static bool Inside(float[] buf, int i, Vector3 eye) =>
+        new Vector3(buf[i * 16 + 3], buf[i * 16 + 7], buf[i * 16 + 11]).DistanceTo(eye) < buf[i * 16] * 0.5f;
+
     /// <summary>A projection's sixteen floats in column-major order, the layout the shader reads as a <c>mat4</c>.</summary>
     private static void Write(Projection p, Span<float> to)
     {
@@ -571,6 +592,87 @@ public partial class SmokeLayer : Node3D
         _rid0 = _t0Rd; _rid1 = _t1Rd;
         // _version is what _Process compares with _seen to rebind the new textures.
         _version++;
+    }
+
+    /// <summary>
+    /// One frame of the layer, on the render thread: the submitted puffs are packed into the
+    /// storage buffer, the view, the cab box, the sun and the lamps into the uniform buffer, and
+    /// the puffs are drawn as instanced quads into the two targets at 1/<see cref="Scale"/> of the
+    /// view's size, reading the scene's depth (the multisampled one where it can).
+    /// </summary>
+    private static void Render(RenderData renderData)
+    {
+        if (!_hasPuffs || renderData.GetRenderSceneBuffers() is not RenderSceneBuffersRD buffers) return;
+        var rd = RenderingServer.GetRenderingDevice();
+        if (rd == null || (!_shaders[0].IsValid && !Setup(rd))) return;
+        var full = buffers.GetInternalSize();
+        if (full.X <= 0 || full.Y <= 0) return;
+        var size = new Vector2I(Math.Max(1, full.X / Scale), Math.Max(1, full.Y / Scale));
+        if (size != _size || !_fb.IsValid) MakeTargets(rd, size);
+        var data = renderData.GetRenderSceneData();
+        var proj = data.GetCamProjection();
+        var camXf = data.GetCamTransform();
+        _reversed ??= SmokeDepth.NearerIsLarger(proj);
+        var msaa = buffers.GetMsaa3D();
+        bool useMsaa = _msaaOk && msaa != RenderingServer.ViewportMsaa.Disabled && _pipelines[1].IsValid;
+        int variant = useMsaa ? 1 : 0;
+        var depth = useMsaa ? buffers.GetTexture("render_buffers", "depth_msaa") : buffers.GetDepthTexture();
+        if (!depth.IsValid || !_pipelines[variant].IsValid) return;
+
+        int count = 0;
+        lock (Lock)
+        {
+            foreach (var s in Slots.Values) count += s.Count;
+            count = Math.Min(count, Capacity);
+            if (_flat == null || _flat.Length < count * Floats) _flat = new float[Math.Max(count, 256) * Floats];
+            int at = 0;
+            foreach (var s in Slots.Values)
+            {
+                int n = Math.Min(s.Count, count - at);
+                if (n <= 0) break;
+                Array.Copy(s.Buf, 0, _flat, at * Floats, n * Floats);
+                at += n;
+            }
+            // view, proj, invproj, invview, cab_inv; then cab_half, sun_light, screen, lcount; then the lamps
+            Write(new Projection(camXf.AffineInverse()), Ubo.AsSpan(0, 16));
+            Write(proj, Ubo.AsSpan(16, 16));
+            Write(proj.Inverse(), Ubo.AsSpan(32, 16));
+            Write(new Projection(camXf), Ubo.AsSpan(48, 16));
+            CabInv.CopyTo(Ubo, 64);
+            Ubo[80] = _cabHalfX; Ubo[81] = _cabHalfY; Ubo[82] = _cabHalfZ; Ubo[83] = DepthView ? 1 : 0;
+            Ubo[84] = _toSun.X; Ubo[85] = _toSun.Y; Ubo[86] = _toSun.Z; Ubo[87] = SceneLight;
+            Ubo[88] = 1f / size.X; Ubo[89] = 1f / size.Y;
+            Ubo[90] = useMsaa ? SmokeDepth.Samples(msaa) : 1; Ubo[91] = _reversed == true ? 1 : 0;
+            Ubo[92] = _lightCount; Ubo[93] = Ubo[94] = Ubo[95] = 0;
+            for (var i = 0; i < MaxLights * 3; i++)
+            {
+                Ubo[96 + i * 4] = LightVec[i].X; Ubo[97 + i * 4] = LightVec[i].Y;
+                Ubo[98 + i * 4] = LightVec[i].Z; Ubo[99 + i * 4] = LightVec[i].W;
+            }
+        }
+        if (count == 0) return;
+        Buffer.BlockCopy(Ubo, 0, _uboBytes, 0, _uboBytes.Length);
+        rd.BufferUpdate(_ubo, 0, (uint)_uboBytes.Length, _uboBytes);
+        int bytes = count * Floats * 4;
+        if (_puffBytes == null || _puffBytes.Length < bytes) _puffBytes = new byte[Capacity * Floats * 4];
+        Buffer.BlockCopy(_flat!, 0, _puffBytes, 0, bytes);
+        rd.BufferUpdate(_ssbo, 0, (uint)bytes, _puffBytes);
+
+        // The noise is the ground's, handed over once as the device's own texture.
+        if (!_setNoise.IsValid) _setNoise = RenderingServer.TextureGetRdTexture(GroundNoise.NoiseTexture().GetRid());
+        var set = UniformSetCacheRD.GetCache(_shaders[variant], 0, new Godot.Collections.Array<RDUniform>
+        {
+            Buf(0, RenderingDevice.UniformType.UniformBuffer, _ubo),
+            Buf(1, RenderingDevice.UniformType.StorageBuffer, _ssbo),
+            Tex(2, _noiseSampler, _setNoise),
+            Tex(3, _sampler, depth),
+        });
+        var list = rd.DrawListBegin(_fb, RenderingDevice.DrawFlags.ClearAll, ClearColors);
+        rd.DrawListBindRenderPipeline(list, _pipelines[variant]);
+        rd.DrawListBindUniformSet(list, set, 0);
+        rd.DrawListDraw(list, false, (uint)count, 4);
+        rd.DrawListEnd();
+        _cleared = true;
     }
 
     /// <summary>Draws the puffs after the opaque pass.</summary>

@@ -21,6 +21,23 @@ public partial class ExtInstruments : Control
         ("zbk_.map",      190, 0, 183, 127),
     ];
 
+    /// <summary>Where the instrument panels stand on a picture of this size, laid out as
+    /// <see cref="_Draw"/> lays them (the 480-line layout, centred); none while the driver looks
+    /// away from them.</summary>
+    public static I76.Net.Hud.HudRect[] Blocks(float width, float height, bool lookingAway)
+    {
+        if (lookingAway) return [];
+        float s = height / 480f;
+        float left = (width - 640 * s) / 2;
+        var blocks = new I76.Net.Hud.HudRect[Slots.Length];
+        for (int i = 0; i < Slots.Length; i++)
+        {
+            var (_, x, y, w, h) = Slots[i];
+            blocks[i] = new I76.Net.Hud.HudRect(left + x * s, y * s, w * s, h * s);
+        }
+        return blocks;
+    }
+
     public required System.Func<Cockpit?> Pit { get; init; }
     public required System.Func<bool> InCockpit { get; init; }
 

@@ -38,6 +38,8 @@ public partial class MoviePlayer : CanvasLayer
     public StandByTag WaitingTag { get;init; }
     bool IsWaiting=>Waiting?.Invoke()??false;
     public event Action Finished;
+    /// <summary>The movie is over or skipped: its last frame held, or on its way out.</summary>
+    public bool Finishing=>_done||_held;
     StandByTag _tag;
     bool _held;
     int _endAfter=-1;
@@ -261,7 +263,7 @@ public partial class MoviePlayer : CanvasLayer
                 var step=Watch(0);
                 // With no first frame, giving up falls to RunOut. That still holds until the scene
                 // is ready instead of ending straight away.
-                if(step==MovieStep.GiveUp){GiveUp("no first frame");RunOut();}
+                if(step==MovieStep.NoFirstFrame){GiveUp("no first frame");RunOut();}
                 return;
             }
             _started=true;
@@ -337,7 +339,7 @@ public partial class MoviePlayer : CanvasLayer
         }
         switch(Watch(target))
         {
-            case MovieStep.RunOut:RunOut();break;
+            case MovieStep.Over:RunOut();break;
             case MovieStep.Stalled:GiveUp("the decoder stopped making frames");RunOut();break;
         }
     }

@@ -58,7 +58,7 @@ public sealed class MissionBuilder(AssetVfs vfs)
 
     /// <summary>The bake cache of the current source.</summary>
     public static BakeCache? Cache { get; } = EditorSession.CacheDir is { } dir && EditorSession.Source is { } src
-        ? new(dir, src, EngineVersion) : null;
+        ? new(dir) : null;
 
     /// <summary>The bake cache, but only while the open terrain document is unmodified —
     /// a modified document no longer matches the committed file.</summary>
@@ -228,8 +228,7 @@ public sealed class MissionBuilder(AssetVfs vfs)
                 var t = tris[i];
                 // FlatTri is copied out, changed and written back; changing the copy alone would
                 // leave the list as it was.
-                t.Texture = -1;
-                tris[i] = t;
+                tris[i] = t with { Texture = -1 };
                 // X,Y hold the minimum corner and Z,W the maximum, in world X/Z.
                 rect = new System.Numerics.Vector4(Math.Min(rect.X, t.Min.X), Math.Min(rect.Y, t.Min.Y),
                     Math.Max(rect.Z, t.Max.X), Math.Max(rect.W, t.Max.Y));
@@ -376,8 +375,8 @@ public sealed class MissionBuilder(AssetVfs vfs)
     {
         // Chunk origins are in terrain units and scaled by 5 to game units; each chunk spans 160
         // game units, and the rasteriser is told so.
-        var bytes = RoadRaster.Bake(flat, new(x0 * 5, z0 * 5), cell: 160f, RoadLayerResolution,
-            i => roadTex?.GetValueOrDefault(i) ?? default, onPieces: 0.06f, tris: tris, index: index);
+        var bytes = RoadRaster.Bake(flat, new(x0 * 5, z0 * 5), size: 160f, RoadLayerResolution,
+            i => roadTex?.GetValueOrDefault(i) ?? default, feather: 0.06f, tris: tris, index: index);
         // Null means the chunk has no road pixels; no image is made.
         if (bytes is null) return null; // roadless chunk
         var img = Image.CreateFromData(RoadLayerResolution, RoadLayerResolution, false, Image.Format.Rgba8, bytes);
@@ -409,7 +408,7 @@ public sealed class MissionBuilder(AssetVfs vfs)
                 .Add(1).Add(EngineVersion).Add(RoadLayerResolution).Add(CompressRoadLayers)
                 .Add(flat).Add(tris);
             // Ordered by index so the key does not depend on dictionary order.
-            foreach (var (i, t) in roadTex?.OrderBy(kv => kv.Key) ?? [])
+            foreach (var (i, t) in roadTex?.OrderBy(kv => kv.Key) ?? Enumerable.Empty<KeyValuePair<int, RoadRaster.Tex>>())
             {
                 h.Add(i);
                 // -1 marks a missing texture, so a missing one and an empty one give different
@@ -459,9 +458,9 @@ public sealed class MissionBuilder(AssetVfs vfs)
         Parallel.ForEach(origins, o =>
         {
             long t0 = Stopwatch.GetTimestamp();
-            byte[]? bytes = RoadRaster.Bake(flat, new(o.X * 5, o.Z * 5), cell: 160f,
+            byte[]? bytes = RoadRaster.Bake(flat, new(o.X * 5, o.Z * 5), size: 160f,
                 RoadLayerResolution, i => roadTex?.GetValueOrDefault(i) ?? default,
-                onPieces: 0.06f, tris: tris, index: index);
+                feather: 0.06f, tris: tris, index: index);
             long t1 = Stopwatch.GetTimestamp();
             // Roadless chunks add their raster time and get no layer and no cache entry.
             if (bytes is null) { Interlocked.Add(ref tRaster, t1 - t0); return; }
@@ -602,6 +601,9 @@ public sealed class MissionBuilder(AssetVfs vfs)
     /// <summary>
     /// Static, so the last stage is shared by every builder in the process.
     /// </summary>
+    /// <summary>The ground's height at game (x, z): the terrain node's, else the world's own.</summary>
+    public float HeightAt(float x, float z) => Terrain?.HeightAt(x, z) ?? (float)World.BilinearHeight(x, z);
+
     public static void Trace(string stage)
     {
         LastStage = stage;

@@ -63,7 +63,7 @@ public partial class RoadNode : Node3D {
             var byMat = new Dictionary<ShaderMaterial, (List<Vector3> V, List<Vector2> U, List<Vector3> N)>();
             for (int i = 0; i + 1 < piece.Points.Length; i++) {
                 if (only != null && !only(piece, i)) continue;
-                var mat = Material(Roads.TextureIndex(piece.Kind, i, side: false));
+                var mat = Material(Roads.TextureIndex(piece.Kind, i, far: false));
                 if (mat == null) continue;
                 if (!byMat.TryGetValue(mat, out var g))
                     byMat[mat] = g = (new(), new(), new());

@@ -123,7 +123,7 @@ public partial class ScenerySpawner : Node3D
 
     /// <summary>Hides a destructible's standing meshes and shows the <paramref name="destroyed"/> mesh
     /// (and its cards, if the model has any) in its place.</summary>
-    public void Destroy(Placement p, Mesh destroyed, AssembledModel? model = null,
+    public void Destroy(Placement p, Mesh? destroyed = null, AssembledModel? model = null,
         Func<ModelPart, GeoFace, bool>? skipFace = null, Func<string, bool>? deadNode = null)
     {
         // With no deadNode test, every spinner of the placement is hidden; with one, only the
@@ -829,7 +829,7 @@ public partial class ScenerySpawner : Node3D
     readonly List<GateInstance> _gates = [];
 
     /// <summary>A destroyed gate wears its wreck mesh, or vanishes where there is none.</summary>
-    public void GateDied(Placement p, string name, Godot.Mesh? wreck)
+    public void GateDied(Placement p, string name, Godot.Mesh? wreck = null)
     {
         foreach (var g in _gates)
             if (g.Placement == p && g.Name.Equals(name, StringComparison.OrdinalIgnoreCase))

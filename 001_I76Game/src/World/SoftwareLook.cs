@@ -115,7 +115,7 @@ public partial class SoftwareLook : Node
         // build the inverse palette map off the main thread
         var built = _palette;
         // The task also writes _lutSide. _Process reads it only after the task has completed.
-        _lutJob = Task.Run(() => SoftwarePalette.BuildLut(built, grid: 64, ref _lutSide));
+        _lutJob = Task.Run(() => SoftwarePalette.BuildLut(built, 64, out _lutSide));
 
         // the luminance table becomes a 64-entry ramp, and the sky band uses the same table
         if (_lum is not null)
@@ -159,7 +159,7 @@ public partial class SoftwareLook : Node
         _grading = Ready && ((_software && !NoFinalPass)
             || (!look1997 && grade));
         RenderingServer.GlobalShaderParameterSet("i76_software", _software);
-        ObjectLight.SetRamp(_software && _ramp is not null ? _ramp : cardRamp, pickVertex: true);
+        ObjectLight.SetRamp(_software && _ramp is not null ? _ramp : cardRamp);
         // The ground texture is bound only when one exists. The on-flag below is what turns it
         // off.
         if (_ground is not null)

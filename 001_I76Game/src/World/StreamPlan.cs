@@ -31,7 +31,7 @@ public static class StreamPlan
 
     /// <summary>Every chunk within the radius of the car, nearest first in rings, each
     /// tagged with its box distance for the load cap.</summary>
-    public static List<(float dist, int x0, int z0)> Within(System.Func<int, int, bool> present,
+    public static List<(float Dist, int X0, int Z0)> Within(System.Func<int, int, bool> present,
         float px, float pz, float radius)
     {
         // The world is 320 chunks across. Scan indices are clamped to that range, so no negative

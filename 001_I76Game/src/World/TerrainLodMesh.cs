@@ -75,7 +75,7 @@ public sealed class TerrainLodMesh
             double x = x0 + (l - 2) * step, z = z0 + (k - 2) * step;
             // winter is written by ref on each call; raw keeps it as Y, while samples keeps the
             // returned point.
-            var p = surf.Point(x, z, ref winter);
+            var p = surf.Point(x, z, out winter);
             samples[k * mlin + l] = p;
             raw[k * mlin + l] = new NVector3((float)p.X, (float)winter, (float)p.Z); // pristine, for the stitch
         }

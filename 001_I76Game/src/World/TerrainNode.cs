@@ -336,8 +336,8 @@ public partial class TerrainNode : Node3D
                 const float caveSpread = 14f;
                 const float chunkWidth = Chunk * SampleSize;
                 var h = Surface.HeightRange(c.X0, c.Z0, Chunk);
-                c.Box = new Aabb(new Vector3(-caveSpread, h.Lo, -chunkWidth - caveSpread),
-                                 new Vector3(chunkWidth + 2 * caveSpread, h.Hi - h.Lo, chunkWidth + 2 * caveSpread));
+                c.Box = new Aabb(new Vector3(-caveSpread, h.Min, -chunkWidth - caveSpread),
+                                 new Vector3(chunkWidth + 2 * caveSpread, h.Max - h.Min, chunkWidth + 2 * caveSpread));
                 c.Mi.CustomAabb = c.Box;
                 if (c.Caster != null) c.Caster.CustomAabb = c.Box;
             }
@@ -374,6 +374,9 @@ public partial class TerrainNode : Node3D
 
     /// <summary>The origin of chunk <paramref name="i"/>, in samples.</summary>
     public (int, int) ChunkOrigin(int i) => (_chunks[i].X0, _chunks[i].Z0);
+
+    /// <summary>The ground's height at game (x, z), from the surface; 0 before one is made.</summary>
+    public float HeightAt(float x, float z) => Surface is { } s ? (float)s.Bilinear(x / SampleSize, z / SampleSize) : 0f;
 
     /// <summary>
     /// Finishes the attach: the chunk list is complete, so the neighbour links can be

@@ -94,7 +94,7 @@ public partial class TumbleweedNode : Node3D
         {
             var pl = placer();
             if (pl is null || pl.Biome.Shrubs.Length == 0) return null;
-            float s = pl.CellSize(VegLayer.Shrubs);
+            float s = pl.CellSize(VegLayer.Shrub);
             int cx = (int)MathF.Floor(p.X / s), cz = (int)MathF.Floor(p.Y / s);
             (Vec2 Centre, float Radius)? best = null;
             float bestDistance = float.MaxValue;
@@ -111,7 +111,7 @@ public partial class TumbleweedNode : Node3D
                     // placed again.
                     if (!_shrubs.TryGetValue((x, z), out var found))
                     {
-                        var instance = pl.PlaceCell(VegLayer.Shrubs, x, z);
+                        var instance = pl.PlaceCell(VegLayer.Shrub, x, z);
                         found = instance is { } i
                             ? (new Vec2(i.Position.X, i.Position.Z),
                                pl.Species[i.Species].Radius * i.Scale)

@@ -5,6 +5,7 @@ using LiteNetLib;
 using LiteNetLib.Utils;
 using NetEvent = I76.Net.NetEvent;
 using CarState = I76.Net.CarState;
+using I76.Formats.Mission;
 using I76.Formats.Vfs;
 using I76.Net;
 using I76.Net.Anet;
@@ -33,6 +34,7 @@ public sealed class NetMeleeServer : IDisposable
         public string Address = "";
         public MeleeHost.Seat? Seat;
         public SnapshotEncoder Snaps = null!;
+        public SnapshotPlanner Planner = new();
         public readonly Dictionary<byte, PlayerRow> Board = [];
         public readonly VoiceLimiter Voice = new();
         public readonly HashSet<byte> Ignored = [];
@@ -49,6 +51,11 @@ public sealed class NetMeleeServer : IDisposable
         public MeleePlayer? Rejoined;
         /// <summary>The player's own car file, checked.</summary>
         public byte[]? Vcf;
+        /// <summary>The player has the host's map (it said so after the offer).</summary>
+        public bool HasMap;
+        /// <summary>Map files still to stream to the player: file index and the next byte.</summary>
+        public readonly List<(int File, long At)> MapSends = [];
+        public double MapCredit;
     }
 
     readonly ServerOptions _o;
@@ -69,7 +76,12 @@ public sealed class NetMeleeServer : IDisposable
     Thread? _thread;
     volatile bool _stop;
     AnetHost? _anet;
-    double _nextTick, _nextBoard, _roundAt;
+    double _nextTick, _nextBoard, _roundAt, _mapAt, _mapCredit;
+    /// <summary>The arena's files when it is an add-on map, offered to each joining player; null for a map the game shipped.</summary>
+    MapFileSet? _map;
+    MapOffer? _offer;
+    /// <summary>The sizes and CRCs of a map the game shipped, for joiners to check their copy against.</summary>
+    MapFingerprint? _print;
     int _round;
     long _held;
     bool _lobby, _over;
@@ -106,11 +118,11 @@ public sealed class NetMeleeServer : IDisposable
         _o = o;
         _lobby = o.Coop != null && o.Lobby;
         Host = Build(o.Arena, o.Coop != null ? Enumerable.Repeat("", o.MaxPlayers).ToList() : null);
-        // An arena from outside the game's own mission folder is an add-on map the players must have too.
-        GameInstall install = new(o.Install);
-        if (install.FindMission(Host.Arena) is { } file && install.MissionDir is { } stock
-            && !Path.GetFullPath(Path.GetDirectoryName(file)!).Equals(Path.GetFullPath(stock), StringComparison.OrdinalIgnoreCase))
-            MapNote = $"{Host.Arena} is an add-on map ({Path.GetDirectoryName(file)}): players need it in their own game";
+        Offer();
+        if (_offer is { } offer)
+            MapNote = offer.Shared
+                ? $"{offer.Mission} is an add-on map: players who lack it are sent it ({offer.TotalSize / 1024} KiB, at most {_o.MapBytesPerSecond / 1024} KiB/s each)"
+                : $"{offer.Mission} is an add-on map, not shared ({offer.Reason}): players need it in their own game";
         _net = new NetManager(_listener, _layer)
         {
             AutoRecycle = true, UnconnectedMessagesEnabled = true, BroadcastReceiveEnabled = true, ChannelsCount = 2, DisconnectTimeout = 15000, UpdateTime = 5,
@@ -131,6 +143,20 @@ public sealed class NetMeleeServer : IDisposable
         bool started = _net.Start(o.Port);
         for (int k = 1; !started && o.ListenHost && k < Discovery.PortsSearched; k++) started = _net.Start(o.Port + k);
         if (!started) throw new IOException($"UDP port {o.Port} is taken");
+    }
+
+    /// <summary>The offer of the current arena's files, when it is an add-on map: shared unless the
+    /// host keeps its maps or the files are over the size it sends.</summary>
+    void Offer()
+    {
+        GameInstall install = new(_o.Install);
+        _map = MapFileSet.Resolve(install, Host.Arena, install.MapDir);
+        _print = MapFingerprint.Of(install, Host.Arena);
+        if (_map == null || install.FindMission(Host.Arena) is not { } path || MapFileSet.IsStockMission(path)) { _map = null; _offer = null; return; }
+        _print = null;
+        long size = _map.Files.Sum(f => f.Size);
+        string reason = !_o.ShareMaps ? "the host does not share maps" : size > _o.MapMaxBytes ? $"it is over the host's {_o.MapMaxBytes / 1024 / 1024} MiB" : "";
+        _offer = MapOffer.Of(_map, reason.Length == 0, reason);
     }
 
     MeleeHost Build(string arena, IReadOnlyList<string>? coopCars)
@@ -161,6 +187,7 @@ public sealed class NetMeleeServer : IDisposable
                     _anet?.Update();
                     double now = Now;
                     ExpireInvites(now);
+                    StreamMaps(now);
                     if (!_lobby)
                     {
                         // A late loop runs the missed ticks back to back, at most a second's worth.
@@ -219,11 +246,34 @@ public sealed class NetMeleeServer : IDisposable
         Dictionary<int, Vehicle> bySerial = Host.Serials.ToDictionary(x => x.Value, x => x.Key);
         _w.Clear();
         SnapshotCodec.WriteHead(_w, tick, seat.Inputs.LastApplied, seat.Inputs.Slack, b, own.ToArray(), null, null, into);
-        SnapshotCodec.WriteCars(_w, tick, _o.Rate.TickSeconds, b, cars, s =>
-            bySerial.TryGetValue(s, out Vehicle? v)
-                ? Interest.Send(Interest.Of(at, ahead, v.Pos.ToVector3(), v == seat.Car), s, tick, _o.Rate)
-                : CarSend.Full, into);
-        SnapshotCodec.WriteRounds(_w, tick, _o.Rate.TickSeconds, b, [], null, into);
+        Interest.Tier TierOf(int s) => bySerial.TryGetValue(s, out Vehicle? v) ? Interest.Of(at, ahead, v.Pos.ToVector3(), v == seat.Car) : Interest.Tier.Full;
+        CarSend SendOf(int s) => Interest.Send(TierOf(s), s, tick, _o.Rate) is var how && how == CarSend.Skip && b?.Cars.ContainsKey(s) != true ? CarSend.Full : how;
+        if (_o.UploadBytesPerSecond <= 0)
+        {
+            SnapshotCodec.WriteCars(_w, tick, _o.Rate.TickSeconds, b, cars, s => Interest.Send(TierOf(s), s, tick, _o.Rate), into);
+            SnapshotCodec.WriteRounds(_w, tick, _o.Rate.TickSeconds, b, [], null, into);
+        }
+        else
+        {
+            // --upload: the host's upload is shared by the players, each given at least the
+            // Protocol's floor. Cars wait their turn by the credit their tier earns them; the
+            // player's own car, and any car not sent for too long, always go.
+            int players = Math.Max(1, _clients.Values.Count(x => x.Seat != null));
+            int budget = (int)(Math.Max(Protocol.MinSnapshotBytesPerSecond, _o.UploadBytesPerSecond / players) * _o.Rate.TickSeconds) - _w.Length;
+            int mine = Host.SerialOf(seat.Car);
+            EntryPlan carPlan = new(), roundPlan = new();
+            SnapshotCodec.Plan(carPlan, tick, _o.Rate.TickSeconds, b, cars, true, s =>
+            {
+                float credit = c.Planner.Grow(true, s, Interest.Growth(TierOf(s), _o.Rate), tick, out uint age);
+                return (SendOf(s), credit, s == mine || age * _o.Rate.TickSeconds > SnapshotPlanner.MaxAgeSeconds);
+            });
+            SnapshotCodec.Plan(roundPlan, tick, _o.Rate.TickSeconds, b, [], false, null);
+            SnapshotPlanner.Select(carPlan, roundPlan, budget);
+            SnapshotCodec.Emit(_w, carPlan, into.Cars);
+            SnapshotCodec.Emit(_w, roundPlan, into.Rounds);
+            c.Planner.Sent(carPlan, tick);
+            c.Planner.Sweep(tick, cars, []);
+        }
         SnapshotCodec.WriteTail(_w, []);
         c.Snaps.Sent(into);
         int max = c.Peer.GetMaxSinglePacketSize(DeliveryMethod.Unreliable);
@@ -274,13 +324,18 @@ public sealed class NetMeleeServer : IDisposable
         string arena = _o.Rotation.Count > 0 ? _o.Rotation[_round % _o.Rotation.Count] : Host.Arena;
         MeleeHost next = Build(arena, null);
         Host = next;
+        Offer();
         _over = false;
         OverAt = null;
         Log?.Invoke($"round {_round + 1}: {arena}");
         foreach (Client c in _clients.Values.Where(c => c.Seat != null).OrderBy(c => c.Slot))
         {
             _w.Clear(); _w.U8((byte)MsgType.NewRound); _w.Str(arena); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
-            Seat(c);
+            // Another add-on map is offered again; the player comes back in once they have it.
+            c.Seat = null;
+            c.HasMap = false;
+            if (_offer != null) Admit(c);
+            else Seat(c);
         }
     }
 
@@ -368,6 +423,12 @@ public sealed class NetMeleeServer : IDisposable
     void Admit(Client c)
     {
         c.AskedAt = null;
+        // A player without the host's add-on map is offered it first, and comes in once they have it.
+        if (_offer != null && !c.HasMap)
+        {
+            _w.Clear(); _offer.Write(_w); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+            return;
+        }
         if (_lobby) { Log?.Invoke($"{c.Name} is in the lobby"); Lobby(); return; }
         Seat(c);
         Log?.Invoke($"{c.Name} joined in slot {c.Slot} ({c.Seat!.CarFile})");
@@ -391,7 +452,8 @@ public sealed class NetMeleeServer : IDisposable
             : new CoopInfo(Host.CoopCars, 5f, (byte)Host.Setup.Humans.ToList().IndexOf(c.Seat.Car), [], []);
         JoinAccept a = new(c.Slot, Host.SerialOf(c.Seat.Car), Host.Arena, (uint)Host.Session.Ticks, c.Seat.CarFile,
             _o.TeamPlay, _o.MaxScore, _o.TimeLimit, rules?.RespawnDelay ?? 5f, [.. Host.Setup.World.Vehicles.Select(Info)], [],
-            rules?.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)_o.CtfTeams, (byte)_o.Rate.Label)
+            rules?.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)_o.CtfTeams, (byte)_o.Rate.Label,
+            _print?.MissionSize ?? 0, _print?.MissionCrc ?? 0, _print?.TerrainSize ?? 0, _print?.TerrainCrc ?? 0, _offer?.Hash)
         {
             Cb = _o.AllowCb, Crosshair = _o.AllowCrosshair, IgnitionStaysOn = _o.IgnitionStaysOn, Turrets1997 = _o.Turrets1997, Coop = coop,
         };
@@ -491,6 +553,19 @@ public sealed class NetMeleeServer : IDisposable
                 c.Ignored.Clear();
                 c.Ignored.UnionWith(ig.Slots);
                 break;
+            case MsgType.MapRequest when _offer is { Shared: true } && _map != null && !c.HasMap:
+                MapRequest want = MapRequest.Read(ref r);
+                if (!want.Hash.AsSpan().SequenceEqual(_offer.Hash)) break;
+                c.MapSends.Clear();
+                foreach (var (file, from) in want.From)
+                    if (file < _map.Files.Count && from < _map.Files[file].Size) c.MapSends.Add((file, from));
+                break;
+            case MsgType.MapReady when _offer != null && !c.HasMap:
+                if (!r.Bytes(32).SequenceEqual(_offer.Hash)) break;
+                c.HasMap = true;
+                c.MapSends.Clear();
+                Admit(c);
+                break;
             case MsgType.HostCandidate:
                 HostCandidate hc = HostCandidate.Read(ref r);
                 c.CanHost = hc.CanHost;
@@ -499,6 +574,36 @@ public sealed class NetMeleeServer : IDisposable
                 break;
         }
     }
+
+    /// <summary>Sends the map files players asked for, each download within its own byte rate and
+    /// all of them together within the total.</summary>
+    void StreamMaps(double now)
+    {
+        double dt = Math.Min(now - _mapAt, 0.25);
+        _mapAt = now;
+        if (_map == null) return;
+        _mapCredit = Math.Min(_mapCredit + dt * _o.MapTotalBytesPerSecond, _o.MapTotalBytesPerSecond * 0.25);
+        foreach (Client c in _clients.Values)
+        {
+            if (c.MapSends.Count == 0) continue;
+            c.MapCredit = Math.Min(c.MapCredit + dt * _o.MapBytesPerSecond, _o.MapBytesPerSecond * 0.25);
+            while (c.MapSends.Count > 0 && c.MapCredit > 0 && _mapCredit > 0)
+            {
+                var (file, at) = c.MapSends[0];
+                MapFileSet.File f = _map.Files[file];
+                int n = (int)Math.Min(Math.Min(MapChunkBytes, f.Size - at), (long)Math.Min(c.MapCredit, _mapCredit) + 1);
+                byte[] data = new byte[n];
+                using (FileStream fs = File.OpenRead(f.Path)) { fs.Position = at; fs.ReadExactly(data); }
+                _w.Clear(); MapChunk.Write(_w, file, (uint)at, data); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+                c.MapCredit -= n;
+                _mapCredit -= n;
+                if (at + n < f.Size) c.MapSends[0] = (file, at + n);
+                else c.MapSends.RemoveAt(0);
+            }
+        }
+    }
+
+    const int MapChunkBytes = 8192;
 
     // ---- the co-op lobby ----
 
@@ -621,6 +726,7 @@ public sealed class NetMeleeServer : IDisposable
             if (text.Length > Protocol.MaxChat) text = text[..Protocol.MaxChat];
             if (_lobby) LobbyChat("host", text);
             else _events.Add(new ChatEvent(-1, text));
+            Log?.Invoke($"<host> {text}");
         }
     }
 

@@ -151,6 +151,31 @@ public class ServerTests
         }
     }
 
+    [Fact] // D2: an add-on arena is offered and streamed before the join
+    public void AnAddOnArenaIsSentToAPlayerWhoLacksIt()
+    {
+        File.Copy(Path.Combine(Tiny.Value, "miss16", "m05.msn"), Path.Combine(Tiny.Value, "ADDON", "x05.msn"), true);
+        using NetMeleeServer s = new(Options("x05") with { MapBytesPerSecond = 16 * 1024 });
+        Assert.Contains("add-on map", s.MapNote);
+        s.Start();
+        using MeleeClient c = Join(s, "Lu");
+        Assert.True(Until(() => c.State == ClientState.MapOffered, c));
+        c.DownloadMap(new MapCache(Path.Combine(Tiny.Value, "cache-" + Guid.NewGuid().ToString("N"))));
+        Assert.True(Until(() => c.State == ClientState.Joined, c));
+        Assert.True(File.Exists(Path.Combine(c.MapDir!, "x05.msn")));
+    }
+
+    [Fact] // D2: --upload
+    public void UnderAnUploadLimitEveryCarStillReachesThePlayer()
+    {
+        using NetMeleeServer s = new(Options() with { Ai = 3, UploadBytesPerSecond = 1 });
+        s.Start();
+        using MeleeClient c = Join(s, "Mo");
+        HashSet<int> seen = [];
+        Assert.True(Until(() => { foreach (var x in c.Snapshots.Values) foreach (var car in x.Cars) seen.Add(car.Serial); return seen.Count == 4; }, c),
+            $"{seen.Count} cars seen, last snapshot {c.LastSnapshotSize} bytes, {c.Snapshots.Count} snapshots");
+    }
+
     [Fact]
     public void AFullGameAndAWrongPasswordAreRefused()
     {

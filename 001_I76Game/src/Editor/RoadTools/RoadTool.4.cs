@@ -37,7 +37,7 @@ public sealed partial class RoadTool : Godot.Node
     private void Resume(System.Numerics.Vector2 at, SnapResult start)
     {
         // A resumed draft always draws a ground road, whatever the build mode.
-        _draft = new RoadDraft { Mode = I76.Editor.Roads.DrawMode.Road, Start = start };
+        _draft = new RoadDraft { Mode = I76.Editor.Roads.DrawMode.Straight, Start = start };
         _draft.Clicks.Add(at);
         // Zeroing the plan key forces UpdateStretch to replan on its next call instead of reusing
         // the last preview.
@@ -49,7 +49,7 @@ public sealed partial class RoadTool : Godot.Node
         if (_draft == null)
         {
             // The first click only opens the draft at the current snap; the second lays the span.
-            _draft = new RoadDraft { Mode = I76.Editor.Roads.DrawMode.Road, Start = _snap };
+            _draft = new RoadDraft { Mode = I76.Editor.Roads.DrawMode.Straight, Start = _snap };
             _draft.Clicks.Add(_snap.Point);
             _planKey = 0;
             return;

@@ -53,7 +53,6 @@ public partial class ModernPhysics : Node3D {
         set {
             _enabled = value;
             Car.Freeze = !value;
-            Car.SetPhysicsProcess(value);
             if (value) { Build(Car.V.Pos); Car.TakeOver(); }
         }
     }
