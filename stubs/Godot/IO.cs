@@ -262,7 +262,7 @@ public static partial class ResourceLoader
                 if (!exists) GD.PushWarning($"(stand-in) shader {path} is missing; a blank one stands in.");
                 r = new Shader { Code = exists ? File.ReadAllText(p) : "" };
                 break;
-            case ".png" or ".jpg" or ".webp" when exists:
+            case ".png" or ".jpg" or ".webp" or ".tga" when exists:
                 var img = new Image();
                 if (img.Load(path) != Error.Ok) img = Image.CreateEmpty(1, 1, false, Image.Format.Rgba8);
                 r = new CompressedTexture2D(); ((ImageTexture)r).SetImage(img);

@@ -69,7 +69,8 @@ public partial class Image : Resource
     {
         var p = ProjectSettings.GlobalizePath(path);
         if (!File.Exists(p)) return Error.FileNotFound;
-        return LoadPngFromBuffer(File.ReadAllBytes(p));
+        var bytes = File.ReadAllBytes(p);
+        return Path.GetExtension(p).Equals(".tga", StringComparison.OrdinalIgnoreCase) ? LoadTgaFromBuffer(bytes) : LoadPngFromBuffer(bytes);
     }
 
     public int GetWidth() => _w;
@@ -319,7 +320,41 @@ public partial class Image : Resource
         s.Write(td); s.Write(data);
         var cb = new byte[4]; BinaryPrimitives.WriteUInt32BigEndian(cb, ~crc); s.Write(cb);
     }
-    /// <summary>Only PNG is decoded here.</summary>
+    /// <summary>TGA: true-colour (24/32-bit) and grey, plain or run-length coded.</summary>
+    internal Error LoadTgaFromBuffer(byte[] buffer)
+    {
+        if (buffer == null || buffer.Length < 18) return Error.FileCorrupt;
+        int idLen = buffer[0], type = buffer[2], w = buffer[12] | buffer[13] << 8, h = buffer[14] | buffer[15] << 8, bits = buffer[16], desc = buffer[17];
+        bool rle = type >= 9, grey = (type & 7) == 3;
+        if (buffer[1] != 0 || (type & 7) is not (2 or 3) || w == 0 || h == 0 || bits % 8 != 0) return Error.FileUnrecognized;
+        int bpp = bits / 8, p = 18 + idLen;
+        var px = new byte[w * h * bpp];
+        for (int i = 0; i < px.Length;)
+        {
+            if (!rle) { int n = Math.Min(px.Length - i, buffer.Length - p); if (n <= 0) return Error.FileCorrupt; Array.Copy(buffer, p, px, i, n); p += n; i += n; continue; }
+            if (p >= buffer.Length) return Error.FileCorrupt;
+            int head = buffer[p++], count = (head & 127) + 1;
+            for (int k = 0; k < count && i < px.Length; k++)
+            {
+                if (p + bpp > buffer.Length) return Error.FileCorrupt;
+                Array.Copy(buffer, p, px, i, bpp); i += bpp;
+                if ((head & 128) == 0) p += bpp;
+            }
+            if ((head & 128) != 0) p += bpp;
+        }
+        var outp = new byte[w * h * 4];
+        bool top = (desc & 32) != 0, right = (desc & 16) != 0;
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+            {
+                int sx = right ? w - 1 - x : x, sy = top ? y : h - 1 - y, o = (sy * w + sx) * bpp, d = (y * w + x) * 4;
+                if (grey) { outp[d] = outp[d + 1] = outp[d + 2] = px[o]; outp[d + 3] = bpp > 1 ? px[o + 1] : (byte)255; }
+                else { outp[d] = px[o + 2]; outp[d + 1] = px[o + 1]; outp[d + 2] = px[o]; outp[d + 3] = bpp > 3 ? px[o + 3] : (byte)255; }
+            }
+        SetData(w, h, false, Format.Rgba8, outp);
+        return Error.Ok;
+    }
+    /// <summary>Only PNG and TGA are decoded here.</summary>
     public Error LoadJpgFromBuffer(byte[] buffer) => Error.Unavailable;
     public Error LoadWebpFromBuffer(byte[] buffer) => Error.Unavailable;
     static int Paeth(int a, int b, int c)

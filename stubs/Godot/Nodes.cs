@@ -41,7 +41,7 @@ public partial class Node : GodotObject
     public StringName Name
     {
         get => _name;
-        set { _name = value ?? ""; if (_parent != null) _parent.UniqueName(this); }
+        set { if (_parent != null) _parent._names.Remove(_name); _name = value ?? ""; if (_parent != null) _parent.UniqueName(this); }
     }
     public ProcessModeEnum ProcessMode { get; set; }
     public int ProcessPriority { get; set; }
@@ -79,16 +79,27 @@ public partial class Node : GodotObject
         if (node._parent != this) return;
         if (node._tree != null) node.PropagateExit();
         _children.Remove(node);
+        _names.Remove(node._name);
         node._parent = null;
         node.Notification(NotificationUnparented);
     }
+    readonly HashSet<string> _names = new();
+    Dictionary<string, int> _nextSuffix;
+    /// <summary>Gives a child a name no sibling has: its own, or the name with a number after it (unnamed ones "@Class").</summary>
     void UniqueName(Node child)
     {
         string baseName = child._name;
         if (string.IsNullOrEmpty(baseName)) baseName = "@" + child.GetType().Name;
-        string n = baseName; int i = 2;
-        while (_children.Any(c => c != child && c._name == n)) n = baseName + (baseName.StartsWith('@') ? "@" : "") + i++;
+        string n = baseName;
+        if (_names.Contains(n))
+        {
+            _nextSuffix ??= new();
+            int i = _nextSuffix.TryGetValue(baseName, out var k) ? k : 2;
+            while (_names.Contains(n = baseName + (baseName.StartsWith('@') ? "@" : "") + i)) i++;
+            _nextSuffix[baseName] = i + 1;
+        }
         child._name = n;
+        _names.Add(n);
     }
     public void MoveChild(Node child, int toIndex)
     {

@@ -290,6 +290,7 @@ public partial class Decal : VisualInstance3D
     public Texture2D TextureAlbedo { get; set; }
     public Texture2D TextureNormal { get; set; }
     public Texture2D TextureEmission { get; set; }
+    public Texture2D TextureOrm { get; set; }
     public Color Modulate { get; set; } = Colors.White;
     public float EmissionEnergy { get; set; } = 1;
     public float NormalFade { get; set; }

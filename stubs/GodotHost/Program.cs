@@ -2,9 +2,10 @@
 // makes the main scene's root (and any autoloads), adds it to a SceneTree and runs frames at a fixed
 // step, feeding input events from a small script, until the game quits or N frames have run.
 //
-//   godot-host [--path DIR] [--user DIR] [--frames N] [--fps F] [--realtime] [--size WxH] [--input FILE] [-- game args...]
+//   godot-host [--path DIR] [--user DIR] [--frames N] [--fps F] [--realtime] [--size WxH] [--input FILE] [--tree] [-- game args...]
 //
-// Frames run as fast as they can unless --realtime paces them to the wall clock.
+// Frames run as fast as they can unless --realtime paces them to the wall clock; --tree prints the
+// node tree (with visible texts) when the run stops, to see which screen the game is on.
 //
 // Input script: one event a line, "<frame> <what> <args>", '#' starts a comment:
 //   30 tap Enter          press at frame 30, release at 31 (also: press / release)
@@ -72,9 +73,18 @@ static class Program
             if (script.TryGetValue(frame, out var evs)) foreach (var ev in evs) ev(tree);
             if (tree._PhysicsProcess(step) || tree._Process(step)) break;
         }
+        if (own.Contains("--tree")) Dump(tree.Root, 0);
         tree._Finalize();
         Console.WriteLine($"godot-host: stopped after {frame} frames" + (tree.QuitCode is { } q ? $", quit with {q}" : ""));
         return tree.QuitCode ?? 0;
+    }
+
+    static void Dump(Node n, int depth)
+    {
+        string text = n switch { Label l => l.Text, Button b => b.Text, LineEdit e => e.Text, _ => null };
+        bool shown = n switch { CanvasItem c => c.IsVisibleInTree(), Node3D d => d.IsVisibleInTree(), _ => true };
+        Console.WriteLine($"{new string(' ', depth * 2)}{n.Name} ({n.GetType().Name}){(shown ? "" : " hidden")}{(string.IsNullOrEmpty(text) ? "" : $": \"{text}\"")}");
+        foreach (var c in n.GetChildren()) Dump(c, depth + 1);
     }
 
     static string Opt(string[] a, string name) { int i = Array.IndexOf(a, name); return i >= 0 && i + 1 < a.Length ? a[i + 1] : null; }

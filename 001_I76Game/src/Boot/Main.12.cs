@@ -6,6 +6,7 @@ using I76.Game.Assets;
 using I76.Game.Sim;
 using I76.Game.Ui;
 using I76.Net;
+using I76.Sim.Session;
 using I76.Sim.Vehicles;
 using Environment = System.Environment;
 
@@ -124,7 +125,7 @@ public partial class Main : Node3D, IDevHost
                     // voice, except the landing thump.
                     if (serial == World.OwnSerial) m.OneShot(audio.Get(s.Name), 0);
                     else if (s.Name != "vland.wav")
-                        m.Voice(audio.Get(s.Name), gain: 10f);
+                        m.Voice(audio.Get(s.Name), 10f);
                     break;
                 case MisfireEvent { Car: var serial }:
                     // Misfires are only heard for the own car; other cars' misfires are ignored.

@@ -38,10 +38,10 @@ public partial class Main : Node3D, IDevHost
             GD.Print($"collider centre {_playerCollider.Centre} radius {_playerCollider.Radius}");
         var interior = parts.Interior;
         node.AddCockpit(parts.Cockpit, parts.Eye, parts.Ring1, parts.Ring6,
-            interior is not null ? idx => interior.Meshes[idx] : null);
+            interior is not null ? frame => br.Meshes.Build(interior, false, CabHood, texFrame: frame) : null);
         if (vehicle.IsHeli && parts.CabRotorSpecs is { Count: > 0 })
             node.AddRotors(parts.CabRotors, parts.CabRotorSpecs,
-                Mathf.Clamp(br.Light.Intensity * 1.5f, 0.25f, 1f), interiorVisible: true);
+                Mathf.Clamp(br.Light.Intensity * 1.5f, 0.25f, 1f), inCar: true);
         if (interior is not null && parts.Needle is { } needle)
             foreach (var gauge in model.Locations.Where(l => l.Index is >= 21 and <= 27))
                 node.AddNeedle(gauge.Index - 35, needle, Coords.ToGodot(Affine.From(gauge.Transform)));
@@ -61,7 +61,7 @@ public partial class Main : Node3D, IDevHost
                 Audio = _audio,
                 Name = "Cockpit",
                 LightVariant = DriverVariant(),
-                Instruments = () => Desktop.Stack.Count == 0,
+                Instruments = () => _menu == null,
                 Staged = staged,
                 MirrorBackground = act is not null ? Color.Color8(act[234].Item1, act[234].Item2, act[234].Item3)
                                                    : Colors.Black,
@@ -74,8 +74,8 @@ public partial class Main : Node3D, IDevHost
             if (staged) foreach (var s in pit.ReadySteps()) yield return s;
             pit.Faithful = _mode1997;
             _pit = pit;
-            // Both cockpit checks count as in-car only while the desktop stack is empty.
-            _sim.InCockpit = () => Desktop.Stack.Count == 0;
+            // Both cockpit checks count as in-car only while no menu is open over the game.
+            _sim.InCockpit = () => _menu == null;
             _sim.ArmWanted = pit.WantArm;
             if (handguns && interior is not null)
             {
@@ -86,7 +86,7 @@ public partial class Main : Node3D, IDevHost
                     && br.Vfs.TryRead(Bin.CStr(cd, vc.PayloadOffset + 16, 13)) is { } vcf)
                 {
                     vehicle.Armory ??= new Armory();
-                    vehicle.Armory.AddHandguns(new Bwd2File(vcf), "GUNR", "GUNL");
+                    vehicle.Armory.AddHandguns(new Bwd2File(vcf), true, true);
                 }
             }
         }

@@ -110,7 +110,7 @@ public partial class Main
                 // The handler captures this pool rather than the field, so salvage still lands in
                 // this run's pool if _salvage is replaced later.
                 var pool = _salvage;
-                tripScript.Host.Salvaged += name => pool.Add(name);
+                tripScript.Host.Salvaged += name => pool.Add(name, -1, true);
             }
         }
         MissionBuilder.Trace("spawn: session");

@@ -233,7 +233,7 @@ public partial class Main : Node3D, IDevHost
 				if (!offerAnswered)
 				{
 					offerAnswered = true;
-					await AnswerMapOffer(loading);
+					await DownloadHostMap(loading);
 				}
 				since = Time.GetTicksMsec();
 			}

@@ -257,6 +257,8 @@ public partial class Main : Node3D, IDevHost
 			var loadError = _lastLoadError;
 			_lastLoadError = null;
 			I76.Game.Shell.Shell.DropCarriedMusic(GetTree());
+			// The stand-by card comes down before the movies and the menu, which sit under its layer.
+			BootSplash.Dismiss(false);
 			// The menu opens only after the intro movies have finished; the last network state and
 			// load error are passed on once and then cleared.
 			PlayMovies(install, movies, () => ShowMenu(install, lastNet, loadError), 0, false, null);

@@ -62,9 +62,9 @@ public partial class Main : Node3D
                         .Split(',', System.StringSplitOptions.RemoveEmptyEntries)]
                 : null;
         return (I76.Sim.Missions.MissionSetup.Build(builder.Vfs, w, builder.Assembler, requested, origin,
-                useAi: _opt.Ai == "script",
-                rng: new I76.Sim.Rng.CrtRand(seed),
-                opponentCars: opps, seed: (int)seed), seed, opps);
+                script: _opt.Ai == "script",
+                rand: new I76.Sim.Rng.CrtRand(seed),
+                melee: opps, seed: (int)seed), seed, opps);
     }
 
     void OpenPicture(I76.Game.Ui.MissionPicture.Kind kind)

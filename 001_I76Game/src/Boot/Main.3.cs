@@ -248,8 +248,11 @@ public partial class Main : Node3D, IDevHost
 #pragma warning disable CS1998
     private IEnumerable<object> SetupPlayerCarSteps(CarNode node, Vehicle vehicle, string carDef, Combat combat, bool handguns, PlayerCarParts? made, bool staged)
     {
-        // This body has no yield return, so the steps run as one block when enumerated;
-        // SetupPlayerCar forces that with Count(). Without enumeration nothing at all runs.
+        // MakeCarNode made the car's node; the player's own in-car view and cockpit come from
+        // MakeTheCar. SetupPlayerCar forces the steps with Count().
+        foreach (var step in MakeTheCar(vehicle, node, carDef, made, combat, staged, handguns))
+            yield return step;
+#if PLAYER_CAR_OLD // an older form of MakeCarNode and MakeTheCar, against members CarNode no longer has
         var builder = _builder!;
         var cockpitEye = made?.Eye ?? new Vector3(-0.4f, 1.25f, 0f);
         node.Init(vehicle, made?.Body);
@@ -299,6 +302,7 @@ public partial class Main : Node3D, IDevHost
         if (node.Damaged)
             UpdateWreckInstrument();
         yield break;
+#endif
     }
 #pragma warning restore CS1998
 
@@ -313,8 +317,27 @@ public partial class Main : Node3D, IDevHost
         // are never kept.
         _car!.CockpitCamera?.QueueFree();
         _pit?.AddCockpitView();
+        // The outside views follow the player's car: the chase view is the one the mission opens on.
+        if (_chase is null)
+        {
+            _chase = new ChaseCamera { Name = "Chase", Orbit = () => _car is { Wrecked: true } || _netWinOrbit, Ground = CameraGround };
+            _preset = new PresetCamera { Name = "Preset", Ground = CameraGround };
+            _tv = new TargetViewCamera
+            {
+                Name = "TargetView", PlayerNode = () => _car, RadarTarget = RadarTargetNow, CarOf = v => _carNodes.GetValueOrDefault(v),
+                LatestRound = () => _latestRound, InFlight = r => combat.Rounds.Contains(r) || combat.PredictedRounds.Contains(r),
+                Origin = () => _origin, Alpha = () => _sim?.Alpha ?? 1f, Ground = CameraGround, Expired = PopViewStack,
+            };
+            AddChild(_chase); AddChild(_preset); AddChild(_tv);
+        }
+        _chase.Target = _preset!.Target = _car;
+        _chase.MakeCurrent();
         yield break;
     }
+
+    /// <summary>The ground's height under a point of the scene, both relative to the origin; what the outside views stay above.</summary>
+    private float CameraGround(float x, float z)
+        => _sim?.World.Ground is { } g ? g.BareHeight(_origin.X + x, _origin.Z + z) - _origin.Y : float.NegativeInfinity;
 #pragma warning restore CS1998
 
     /// <summary>Adds the target indicator to the cockpit's mirror, with its 1997 look.</summary>

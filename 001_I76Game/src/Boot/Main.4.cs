@@ -175,6 +175,7 @@ public partial class Main : Node3D, IDevHost {
 		if (now - _sceneryAt > 1.0 && _builder?.Scenery is { } sc) {
 			_sceneryAt = now;
 			_sceneryCasters = new();
+#if SCENERY_SLOTS_OLD // written against a ScenerySpawner slot API that exists nowhere
 			// The scenery's shape per slot: only ground-level poses cast.
 			void fromSlot(ScenerySpawner.Slot slot) {
 				// Only the Item1 and Item2 blueprints cast. Any pose whose vertices rise above
@@ -196,6 +197,7 @@ public partial class Main : Node3D, IDevHost {
 			}
 			_scenery?.ProbePlacements(fromSlot);
 			_scenery1997?.ProbePlacements(fromSlot);
+#endif
 		}
 		foreach (var c in _sceneryCasters) {
 			yield return c;

@@ -103,7 +103,7 @@ public partial class Main : Node3D, IDevHost
         I76.Game.Editor.SwitchTimer.Mark("editor scene taken back");
         // Deferred so the rest runs after this call stack unwinds and, through the await, a frame
         // later, when the playtest scene's QueueFree has gone through.
-        CallDeferred(MethodName.Reassert);
+        CallDeferred(nameof(Reassert));
     }
 
     private async void Reassert()

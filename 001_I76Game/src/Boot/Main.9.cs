@@ -66,6 +66,7 @@ public partial class Main : Node3D, IDevHost
         _net!.Join(host, port, name, pick, _opt.Team, vcf, _opt.Password ?? "", PaintBytes(pick));
     }
 
+#if MAP_OFFER_OLD // an older form of Main.13's DownloadHostMap, written against a map API that exists nowhere
     /// <summary>Answers an incoming map offer, if there is one: the map is fetched and
     /// installed for the session's key, and the server is told it is ready.</summary>
     async Task AnswerMapOffer(LoadingScreen loading)
@@ -114,6 +115,8 @@ public partial class Main : Node3D, IDevHost
             Godot.GD.PrintErr($"network: map offer not solved: {e.Message}");
         }
     }
+
+#endif
 
     /// <summary>Asks the server at <paramref name="host"/> for its session list, once a
     /// second for up to twelve seconds, and returns the first lobby session listed (or the
@@ -209,7 +212,7 @@ public partial class Main : Node3D, IDevHost
 
     /// <summary>The session's standings from the client's scoreboard; empty when there is none.</summary>
     private List<StandingRow> NetRows()
-        => _net?.Client.Scores?.Players.Select(p => new StandingRow(p.Name, $"{CarOf(_netWorld?.Find(p.Slot))} Width {p.Rank}/{p.Roster}", p.Score, p.Finish)).ToList()
+        => _net?.Client.Scores?.Players.Select(p => new StandingRow(p.Name, CarOf(_netWorld?.Cars.GetValueOrDefault(p.CarSerial)?.Info), p.Deaths, p.Kills, p.Score, p.Team)).ToList()
             ?? new List<StandingRow>();
 
     /// <summary>A mirrored car's name: the body its own file names, or its definition.</summary>
@@ -243,7 +246,7 @@ public partial class Main : Node3D, IDevHost
         {
             // The own car on the host is the seat whose car serial matches the mirror's own
             // serial.
-            Vehicle? me = h.Seats.FirstOrDefault(s => s.CarSerial == mirror.OwnSerial)?.Player.Car;
+            Vehicle? me = h.Seats.FirstOrDefault(s => (s.Actor.Car.NetId & 0xFFFFFF) == mirror.OwnSerial)?.Actor.Car;
             if (me is null)
                 return;
             if (_netHurtTarget is null)
@@ -261,14 +264,14 @@ public partial class Main : Node3D, IDevHost
                 target.Vel = target.AngVel = default;
                 target.NetGeneration++;
                 h.Setup.Combat.RadarTarget[me] = target;
-                _netHurtAt = h.Tick;
+                _netHurtAt = (uint)h.Session.Ticks;
                 return;
             }
             Vehicle hurt = _netHurtTarget;
             // Hits stop once the target is dead.
-            if (h.Tick < _netHurtAt + NetHurtEvery || DamageModel.IsDead(hurt))
+            if (h.Session.Ticks < _netHurtAt + NetHurtEvery || DamageModel.IsDead(hurt))
                 return;
-            _netHurtAt = h.Tick;
+            _netHurtAt = (uint)h.Session.Ticks;
             DamagePacket packet = new() { Attacker = me, Mask = 2, Kind = DamageKind.Collision };
             packet.Ch[1] = 150;
             h.Setup.Damage.Apply(hurt, packet, new Vector3(0f, 0.5f, 2f));
@@ -451,7 +454,7 @@ public partial class Main : Node3D, IDevHost
         ApplyPlayOptions(settings);
         ApplyGraphics(settings);
         _audio = audio;
-        AddCombatView(setup.Combat, () => _car?.HitDim ?? 0f);
+        AddCombatView(setup.Combat, () => view.TickAlpha);
         DamageView damageView = new()
         {
             Damage = setup.Damage, Origin = () => _origin, Builder = _builder, Cars = _carNodes,
@@ -483,7 +486,7 @@ public partial class Main : Node3D, IDevHost
         }
         // Structures already destroyed on the server.
         foreach (StaticObject od in mirror.DestroyedStructures)
-            damageView.Destroy(od);
+            damageView.Destroy(od, true);
         mirror.Added += AddMirrorCar;
         mirror.Removed += RemoveMirrorCar;
         mirror.Rebuilt += RebuildMirrorCar;
@@ -511,13 +514,13 @@ public partial class Main : Node3D, IDevHost
             AddChild(new FlagView
             {
                 World = mirror, Origin = () => _origin, CarNode = i => _carNodes.FirstOrDefault(kv => (kv.Key.NetId & 0xFFFFFF) == i).Value, Name = "Flags",
-                ShowHome = (i, shown) => { if (i < flagAt.Count) flagScenery?.ShowFlag(flagAt[i].Placement, shown); },
+                ShowHome = (i, shown) => { if (i < flagAt.Count) flagScenery?.ShowFlag(flagAt[i].Object, shown); },
             });
         }
 
         // Each player's label above his car.
-        AddChild(new NetNames { World = mirror, Nodes = _carNodes, Name = "NetNames", Kind = accept.Kind, Modern = () => _builder.Disp.Modern, CanAct = () => _sim.IsRunning });
-        _netHud = new NetHud { Client = meleeNet, World = mirror, Name = "NetHud", Predictor = predictor, Host = _net.Server != null, Server = _net.Server, Nitro = _builder.Vfs.Install.IsNitro, LeeFont = _builder.Vfs.Install.FindFile("Lee_____.ttf"), Won = NetWon, Modern = () => _builder.Disp.Modern,
+        AddChild(new NetNames { World = mirror, Nodes = _carNodes, Name = "NetNames", Kind = accept.Kind, Modern = () => !_mode1997, CanAct = () => _sim.IsRunning });
+        _netHud = new NetHud { Client = meleeNet, World = mirror, Name = "NetHud", Predictor = predictor, Host = _net.Server != null, Server = _net.Server, Nitro = _builder.Vfs.Install.IsNitro, LeeFont = _builder.Vfs.Install.FindFile("Lee_____.ttf"), Won = NetWon, Modern = () => !_mode1997,
             Cutscene = () => _netMovie is { Finishing: false }, CanChat = () => _sim.IsRunning, HostStatus = NetHostStatus };
         AddChild(_netHud);
         _status += accept.Coop is { } cd

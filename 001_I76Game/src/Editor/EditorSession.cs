@@ -26,8 +26,18 @@ public static class EditorSession
     public static string PlaytestNoRay { get; set; }
     // The install the running world reads from: its own, or the override granted for the session.
     public static GameInstall Install { get; set; }
-    // The world the game loaded for the session, handed over by the loader.
-    public static MissionWorld World { get; set; }
+    // The world the game loaded for the session, handed over by the loader as soon as it is read and
+    // before anything is built from it: that is when the session binds to it (Prepare).
+    public static MissionWorld World
+    {
+        get => _world;
+        set
+        {
+            _world = value;
+            if (value != null) Prepare(value, new ModelAssembler(new AssetVfs(Install)).ResolveDefinition);
+        }
+    }
+    private static MissionWorld _world;
     // Where the bakes of the session's install are cached, and the install they are baked from; null until
     // an install is known.
     public static string CacheDir => Install == null ? null : ProjectSettings.GlobalizePath("user://cache/bake");
@@ -101,7 +111,7 @@ public static class EditorSession
         Paths = null;
         Layer = null;
         Look = null;
-        World = null;
+        _world = null;
         StyleTab = -1;
         // The intersection session and the stash are dropped before the store ends, so nothing
         // from this world is carried into the next Begin.

@@ -71,11 +71,12 @@ public sealed class GarageScreen : GarageBase, IChassisForm
         Text(F47, Accept.X0 + 4, Accept.Y0 + 2, Melee is null ? "Accept" : "Done");
         Text(F47, Bookmark.X0 + 4, Bookmark.Y0 + 2, Melee is null ? "Bookmark" : "Cancel");
         Text(F47, Catalogue.X0 + 4, Catalogue.Y0 + 2, "Catalogue");
-        Text(F47, Console.X0 + 4, Console.Y0 + 2, $"Weight {Inv.Weight()}");
+        Text(F47, Console.X0 + 4, Console.Y0 - 2 * P, $"Weight {Inv.Weight()}");
         if (Melee is null)
         {
             var (spent, _) = Inv.RepairTotal();
             Text(F47, Console.X0 + 4, Console.Y0 - P, $"Repairs {spent}/{TripInventory.RepairBudget}");
+            Text(F47, Console.X0 + 4, Console.Y0 + 2, "Repair");
         }
     }
 

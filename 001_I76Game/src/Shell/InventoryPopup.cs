@@ -33,12 +33,12 @@ public sealed class InventoryPopup : ShellScreen
 
     private List<PartNode> Column(int list)
     {
-        // Blown parts never appear in any column, so they can't be clicked or queued.
+        // Parts left on the field never appear in any column, so they can't be clicked or queued.
         var l = Owner.Inventory.Nodes
             .Where(n => n.State != PartState.Field && TripInventory.ListOf(n.Part.Type) == list);
-        // Wheels sort by class, then number, then health; other lists put reserved parts first.
-        return list == 4    //wheels
-            ? l.OrderBy(n => GarageBase.ClassOf(n.Part))   //group by size first
+        // Weapons sort by class, then number, then health; other lists put fitted parts first.
+        return list == 4    //weapons
+            ? l.OrderBy(n => GarageBase.ClassOf(n.Part))   //group by class first
                .ThenBy(n => GarageBase.NumberOf(n.Part)).ThenBy(n => n.Health).ToList()
             : l.OrderBy(n => n.State == PartState.Car ? 0 : 1).ToList();
     }

@@ -272,9 +272,10 @@ public sealed class MeleeScreen : OverlayScreen
     private void GameOptions()
     {
         var was = (_kind, _minutes, _maxScore, _teamPlay, _setup.HostTurrets, _setup.Bots);
+        // The popups' art is the expansion's; the base game's are drawn without it.
         Shell.Modal(new GameOptionsPopup
         {
-            Font = Small,
+            Font = Small, Drawn = !Shell.Install.IsNitro,
             Rows = () =>
             [
                 new OptionRow("Game", true, false, KindNames[(int)_kind], d => _kind = (I76.Sim.Missions.MeleeKind)(((int)_kind + d + 3) % 3)),
@@ -304,7 +305,7 @@ public sealed class MeleeScreen : OverlayScreen
         specials.Load(_restrictions);
         Shell.Modal(new RestrictionsPopup
         {
-            Font = Small, List = list, Specials = specials, Original = 0,
+            Font = Small, List = list, Specials = specials, Original = 0, Drawn = !nitro,
             ColumnX = RestrictionChecklist.GridX, RowY = RestrictionChecklist.GridY,
             Closed = w => { if (w is not null) _restrictions = w; Redraw(); },
         });

@@ -46,7 +46,7 @@ public partial class SimDriver : Node
 	private double _acc;
 	private bool _started;
 	private readonly CommandQueue _commands = new();
-	private readonly DriveTest _test;
+	private readonly DriveTest _test = DriveTest.FromEnvironment();
 
 	public List<CarNode> Cars { get; } = new();
 	public CarNode Player { get; set; }

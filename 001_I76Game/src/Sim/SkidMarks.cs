@@ -129,7 +129,7 @@ public partial class SkidMarks : Node3D
         foreach (var (car, node) in Cars)
         {
             if (!IsInstanceValid(node) || !node.IsInsideTree() || !Marks(car)) continue;
-            bool brake = (car.Flags & ControlFlags.CarBrake) != 0;
+            bool brake = car.Throttle < 0f || car.Handbrake != 0;
             foreach (var (i, w) in Rears(car))
             {
                 var key = (car, i);
@@ -161,7 +161,8 @@ public partial class SkidMarks : Node3D
             if (!IsInstanceValid(node) || !node.IsInsideTree() || !Marks(car)) continue;
             // Modern marks need braking without accelerating, whereas the original style ignores
             // the throttle and instead stops at the grip limit.
-            bool mark = (car.Flags & ControlFlags.CarBrake) != 0 && (car.Flags & ControlFlags.CarAccelerate) == 0;
+            // The sim keeps braking as a negative throttle or the handbrake.
+            bool mark = (car.Throttle < 0f || car.Handbrake != 0) && !(car.Throttle > 0f);
             foreach (var (i, w) in Rears(car))
             {
                 var key = (car, i);

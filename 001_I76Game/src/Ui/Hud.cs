@@ -243,6 +243,7 @@ public partial class Hud : CanvasLayer
         // no material and no binocular overlay.
         var md = href == null ? null : ReadFile?.Invoke("bmask800.msk");
         if (href == null || md == null) return null;
+#if BINOCULAR_MASK // no decoder of the .msk files exists in the project
         var hard = BinocularMask.Decode(href, 640, 480);
         // Decode yields 0 or 1 per pixel, so this spreads the hard mask to 0 or 255 for the L8
         // texture.
@@ -254,6 +255,9 @@ public partial class Hud : CanvasLayer
         m.SetShaderParameter("mask_nearest", ImageTex(hard, 640, 480));
         m.SetShaderParameter("mask_soft", ImageTex(soft, 800, 600));
         return m;
+#else
+        return null;
+#endif
     }
 
     /// <summary>A separable box blur of radius r with clamped edges, scaled

@@ -109,7 +109,7 @@ public partial class MoviePlayer : CanvasLayer
             GD.PrintErr($"movie {Path}: {e.Message}");//a movie that does not open just ends
             // The finish is deferred because Finished and QueueFree should not run from inside
             // _Ready.
-            CallDeferred(MethodName.Finish);
+            CallDeferred(nameof(Finish));
             return;
         }
         _clock=new(_movie.FrameDuration);

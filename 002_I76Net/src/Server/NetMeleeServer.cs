@@ -9,10 +9,13 @@ using I76.Formats.Mission;
 using I76.Formats.Vfs;
 using I76.Net;
 using I76.Net.Anet;
+using I76.Sim.Collision;
+using I76.Sim.Damage;
 using I76.Sim.Missions;
 using I76.Sim.Session;
 using I76.Sim.Trip;
 using I76.Sim.Vehicles;
+using I76.Sim.Weapons;
 
 namespace I76.Server;
 
@@ -72,6 +75,10 @@ public sealed class NetMeleeServer : IDisposable
     readonly HashSet<string> _muted = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, double> _passwordTries = [];
     readonly Dictionary<byte, (int Score, int Kills, int Deaths)> _scores = [];
+    /// <summary>The melee's players told dead, until they are told back.</summary>
+    readonly HashSet<MeleePlayer> _dead = [];
+    /// <summary>The kind of the last damage each car took, told with its kill.</summary>
+    readonly Dictionary<Vehicle, DamageKind> _lastHit = [];
     readonly ulong _gameToken = (ulong)Random.Shared.NextInt64();
     Thread? _thread;
     volatile bool _stop;
@@ -163,6 +170,9 @@ public sealed class NetMeleeServer : IDisposable
     {
         MeleeHost h = new(_o with { Seed = _o.Seed + _round }, arena, coopCars);
         _scores.Clear();
+        _dead.Clear();
+        _lastHit.Clear();
+        h.Setup.Damage.Damaging += (v, p) => _lastHit[v] = p.Kind;
         return h;
     }
 
@@ -217,31 +227,49 @@ public sealed class NetMeleeServer : IDisposable
     {
         Host.Tick();
         uint tick = (uint)Host.Session.Ticks;
+        Happened();
         Scores();
         if (!_over && Host.Game is { Over: true } g) End(g.Rules.TimeLimit > 0 && g.Clock >= g.Rules.TimeLimit);
         else if (!_over && Host.Game == null && Host.Setup.Script?.Host.End != null) End(false);
         List<(int Serial, EntityRec Rec)> cars = [.. Host.Setup.World.Vehicles
             .Select(v => (Serial: Host.SerialOf(v), Rec: CarState.Capture(v).Rec(tick))).OrderBy(x => x.Serial)];
-        EventBatch? batch = _events.Count > 0 ? new EventBatch(tick, [.. _events]) : null;
+        // The rounds in flight, as the players find their weapons: a round whose shooter or weapon is gone is left out.
+        List<(int Serial, EntityRec Rec)> rounds = [.. Host.Setup.Combat.Rounds
+            .Where(r => r.Shooter != null && Serial(r.Shooter) > 0 && RoundState.WeaponIndex(r) != null)
+            .Select(r => (Serial: r.NetId & 0xFFFFFF, Rec: new RoundState
+            {
+                Serial = r.NetId & 0xFFFFFF, Shooter = Serial(r.Shooter!), Weapon = RoundState.WeaponIndex(r)!.Value,
+                Pos = r.Pos, Rot = r.Rot, Travelled = r.Travelled, Settled = r.Settled,
+            }.Rec(tick))).OrderBy(x => x.Serial)];
+        Dictionary<int, Vehicle> bySerial = Host.Serials.ToDictionary(x => x.Value, x => x.Key);
+        Vector3? CarAt(int s) => bySerial.TryGetValue(s, out Vehicle? v) ? v.Pos.ToVector3() : null;
+        List<NetEvent> events = [.. _events];
         _events.Clear();
         bool board = Now >= _nextBoard;
         if (board) _nextBoard = Now + 1;
         foreach (Client c in _clients.Values)
         {
             if (c.Seat is not { } seat) continue;
-            if (batch != null) { _w.Clear(); batch.Write(_w); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered); }
-            Snapshot(c, seat, tick, cars);
+            // Each player is told what is near enough to matter to them, and all about their own car.
+            Vector3 viewer = seat.Car.Pos.ToVector3();
+            int own = Host.SerialOf(seat.Car);
+            List<NetEvent> mine = [.. events.Where(e => EventInterest.Relevant(e, viewer, own, CarAt))];
+            if (mine.Count > 0) { _w.Clear(); new EventBatch(tick, mine).Write(_w); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered); }
+            Snapshot(c, seat, tick, cars, rounds);
             if (board) { _w.Clear(); Board(tick).Write(_w, c.Board); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered); }
         }
         if (_o.HostMigration) Migration(tick);
     }
 
-    void Snapshot(Client c, MeleeHost.Seat seat, uint tick, List<(int Serial, EntityRec Rec)> cars)
+    void Snapshot(Client c, MeleeHost.Seat seat, uint tick, List<(int Serial, EntityRec Rec)> cars, List<(int Serial, EntityRec Rec)> rounds)
     {
         SnapFrame? b = c.Snaps.Baseline(tick);
         SnapFrame into = new();
         NetWriter own = new(256);
-        OwnCar.Capture(seat.Car, Host.Setup.Combat).Write(own);
+        OwnCar state = OwnCar.Capture(seat.Car, Host.Setup.Combat);
+        // The car's spawn count tells the player's states of a rebuilt car from the old one's.
+        state.Epoch = (byte)seat.Actor.CarEpoch;
+        state.Write(own);
         Vector3 at = seat.Car.Pos.ToVector3(), ahead = seat.Car.Rot.Forward;
         Dictionary<int, Vehicle> bySerial = Host.Serials.ToDictionary(x => x.Value, x => x.Key);
         _w.Clear();
@@ -251,7 +279,7 @@ public sealed class NetMeleeServer : IDisposable
         if (_o.UploadBytesPerSecond <= 0)
         {
             SnapshotCodec.WriteCars(_w, tick, _o.Rate.TickSeconds, b, cars, s => Interest.Send(TierOf(s), s, tick, _o.Rate), into);
-            SnapshotCodec.WriteRounds(_w, tick, _o.Rate.TickSeconds, b, [], null, into);
+            SnapshotCodec.WriteRounds(_w, tick, _o.Rate.TickSeconds, b, rounds, null, into);
         }
         else
         {
@@ -267,18 +295,96 @@ public sealed class NetMeleeServer : IDisposable
                 float credit = c.Planner.Grow(true, s, Interest.Growth(TierOf(s), _o.Rate), tick, out uint age);
                 return (SendOf(s), credit, s == mine || age * _o.Rate.TickSeconds > SnapshotPlanner.MaxAgeSeconds);
             });
-            SnapshotCodec.Plan(roundPlan, tick, _o.Rate.TickSeconds, b, [], false, null);
+            SnapshotCodec.Plan(roundPlan, tick, _o.Rate.TickSeconds, b, rounds, false, null);
             SnapshotPlanner.Select(carPlan, roundPlan, budget);
             SnapshotCodec.Emit(_w, carPlan, into.Cars);
             SnapshotCodec.Emit(_w, roundPlan, into.Rounds);
             c.Planner.Sent(carPlan, tick);
-            c.Planner.Sweep(tick, cars, []);
+            c.Planner.Sweep(tick, cars, rounds);
         }
         SnapshotCodec.WriteTail(_w, []);
         c.Snaps.Sent(into);
         int max = c.Peer.GetMaxSinglePacketSize(DeliveryMethod.Unreliable);
         if (_w.Length <= max) c.Peer.Send(_w.Span, DeliveryMethod.Unreliable);
         else foreach (byte[] part in SnapshotParts.Split(tick, _w.ToArray(), max)) c.Peer.Send(part, DeliveryMethod.Unreliable);
+    }
+
+    /// <summary>What the sim reported on this tick, as the events the players read: the combat's
+    /// shots, hits, explosions and clicks, the damage model's damage, deaths and wrecks, the
+    /// misfires and landings, and the melee's kills and respawns. The sim's lists are emptied here,
+    /// as the game empties them once a frame.</summary>
+    void Happened()
+    {
+        MissionSetup s = Host.Setup;
+        foreach (CombatEvent e in s.Combat.Events)
+        {
+            NetEvent? n = e switch
+            {
+                ShotFired f when Serial(f.Shooter) is > 0 and var car && WeaponIndex(f.Shooter, f.Weapon) is { } w =>
+                    new ShotEvent(car, w, f.Muzzle, f.Forward),
+                Impact i => new ImpactEvent(i.Effect, i.Sound, i.At, (byte)(i.Victim switch { Vehicle => 1, StaticObject => 2, _ => 0 }),
+                    (byte)i.Kind, i.Hit, i.N, i.Dir),
+                Explosion x => new ExplosionEvent(x.Effect.File, x.At),
+                WeaponClick k when Serial(k.Shooter) is > 0 and var car => new ClickEvent(car, k.Sound),
+                _ => null,
+            };
+            if (n != null) _events.Add(n);
+        }
+        s.Combat.Events.Clear();
+        foreach (DamageEvent e in s.Damage.Events)
+        {
+            NetEvent? n = e switch
+            {
+                ZoneDamaged z when Serial(z.Vehicle) is > 0 and var car => new ZoneEvent(car, (byte)z.Zone, (byte)z.Level),
+                VehicleKilled k when Serial(k.Vehicle) is > 0 and var car => new KilledEvent(car, k.DriverKilled),
+                VehicleWrecked w when Serial(w.Vehicle) is > 0 and var car => new WreckedEvent(car),
+                TyreBlown t when Serial(t.Vehicle) is > 0 and var car => new TyreEvent(car, (byte)t.Slot),
+                PartFlung f when Serial(f.Vehicle) is > 0 and var car => new FlungEvent(car, (byte)f.Slot, f.Velocity),
+                Debris d => new DebrisEvent(d.At, d.Velocity),
+                SignKnocked k => new SignEvent(k.Object.NetId & 0xFFFFFF, k.Velocity),
+                StructureDestroyed d => new StructureEvent(d.Object.NetId & 0xFFFFFF, d.Object.DestroyedMask(), [.. d.Booms]),
+                IgnitionStarted g when Serial(g.Vehicle) is > 0 and var car => new SoundEvent(car, g.Sound),
+                _ => null,
+            };
+            if (n != null) _events.Add(n);
+        }
+        s.Damage.Events.Clear();
+        foreach (var (v, _) in Host.Session.Misfires)
+            if (Serial(v) is > 0 and var car) _events.Add(new MisfireEvent(car, (byte)Math.Max(0, v.Armory?.Selected ?? 0)));
+        foreach (Vehicle v in s.World.Step.Landings)
+            if (Serial(v) is > 0 and var car) _events.Add(new SoundEvent(car, "vland.wav"));
+        s.World.Step.Landings.Clear();
+        // The kill feed: a melee player's death names its killer (0 for nobody, itself for a
+        // suicide) and the kind of the blow; a respawn brings the car back rebuilt.
+        foreach (MeleePlayer p in Host.Game?.Players ?? [])
+        {
+            if (Serial(p.Car) is not (> 0 and var car)) continue;
+            if (p.Destroyed && _dead.Add(p))
+            {
+                int by = p.Death?.Killer is { } k ? Serial(k.Car) : 0;
+                _events.Add(new KillEvent(car, by, _lastHit.TryGetValue(p.Car, out DamageKind kind) ? (int)kind : -1));
+            }
+            else if (!p.Destroyed && _dead.Remove(p))
+            {
+                _lastHit.Remove(p.Car);
+                _events.Add(new CarChangedEvent(Info(p.Car), (byte)p.CarEpoch));
+                _events.Add(new RenewedEvent(car, true));
+            }
+        }
+    }
+
+    /// <summary>A car's wire serial; 0 for a car no longer in the game.</summary>
+    int Serial(Vehicle v) => Host.Serials.GetValueOrDefault(v);
+
+    /// <summary>A weapon's index in its car's armory as the players look it up: its weapons first,
+    /// then the handguns from <see cref="RoundState.Handgun"/>; null when the car no longer has it.</summary>
+    static byte? WeaponIndex(Vehicle v, Weapon w)
+    {
+        if (v.Armory is not { } a) return null;
+        int i = a.Weapons.IndexOf(w);
+        if (i >= 0) return (byte)i;
+        i = Array.IndexOf(a.Handguns, w);
+        return i >= 0 ? (byte)(RoundState.Handgun + i) : null;
     }
 
     IEnumerable<(byte Slot, string Name, byte Team, MeleePlayer Player, int Ping)> Players() =>
@@ -446,6 +552,7 @@ public sealed class NetMeleeServer : IDisposable
         c.Seat.Vcf = c.Vcf;
         c.Rejoined = null;
         c.Snaps = new SnapshotEncoder(_o.Rate);
+        c.Planner = new SnapshotPlanner();
         c.Board.Clear();
         MeleeRules? rules = Host.Game?.Rules;
         CoopInfo? coop = _o.Coop == null ? null

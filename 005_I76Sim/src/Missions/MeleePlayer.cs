@@ -72,5 +72,5 @@ public sealed class MeleePlayer
 
     internal bool OffPad;
 
-    internal DeathCredit? Death;
+    public DeathCredit? Death { get; internal set; }
 }

@@ -642,7 +642,7 @@ public sealed class MissionSetup
                 Rules = meleeRules ?? MeleeRules.SinglePlayer,
                 Build = (vcf, player) =>
                 {
-                    Vehicle car = VehicleFactory.Create(vfs, vcf, true, true, player);
+                    Vehicle car = VehicleFactory.Create(vfs, vcf, true, true, true);
                     // Melee cars get their helicopter setup or health when they are built, because
                     // they are not in the placed list handled further down.
                     if (car.ObjectClass == 9) HeliStep.Setup(car, player, network);

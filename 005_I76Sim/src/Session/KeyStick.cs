@@ -20,7 +20,7 @@ public sealed class KeyStick
       float SteerTau, float CentreTau,
       float CsGain, float CsLimit, float GripLimit, float LimitHold, float LimitLift,
       bool CsSlidingOnly = true, float LatCap = 0f);
-    readonly Assist _a;
+    readonly Assist _a = Default;
     float _eased, _heldFor, _throttle;
     int _heldKey;
     DriverState _ramp;

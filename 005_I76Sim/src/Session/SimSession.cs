@@ -236,6 +236,9 @@ public sealed class SimSession
         AssignIds();
         float dt = Rate.FrameDelta(Ticks);
         _misfires.Clear();
+        // The step's per-tick outputs are cleared at the next tick (SimWorld's save audit).
+        var st = World.Step;
+        st.ObjectHits.Clear(); st.Impacts.Clear(); st.CarHits.Clear(); st.Landings.Clear(); st.DriveOns.Clear(); st.Honks.Clear();
         for (int i = 0; i < _drivers.Count; i++)
             Drive(_drivers[i], i < inputs.Length ? inputs[i] : default, dt, true);
         if (DebugBoom is { } boom && int.TryParse(boom, out int at) && at == Ticks && World.Player is { } p)

@@ -29,6 +29,19 @@ public static class HiddenContent
     public static bool Offered(string stem, bool nitro, bool natk, bool hidden) =>
         !HiddenParts.TryGetValue(stem, out var expansion) || hidden && (!expansion || nitro || natk);
 
+    /// <summary>The hidden cars the install holds (their first variant is there), leaving out the stems taken.</summary>
+    public static IEnumerable<string> HiddenModels(AssetVfs vfs, ISet<string> taken) =>
+        CompleteVehicles.Concat(SecretBodies.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
+            .Where(stem => !taken.Contains(stem) && vfs.Exists($"{stem}1.vcf"));
+
+    /// <summary>How many variants a car stem has in the install, numbered from 1 without a gap.</summary>
+    public static int StockVariants(AssetVfs vfs, string stem)
+    {
+        int n = 0;
+        while (vfs.Exists($"{stem}{n + 1}.vcf")) n++;
+        return n;
+    }
+
     /// <summary>A weapon's display name from its .gdf; the stem when the file is missing or unnamed.</summary>
     public static string WeaponName(AssetVfs vfs, string gdf)
     {

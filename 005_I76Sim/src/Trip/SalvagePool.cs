@@ -95,8 +95,9 @@ public sealed class SalvagePool
             : -1;
     }
 
+    /// <summary>Logs one item; without a health (a part the script hands over) it stands as <see cref="SalvageItem"/>'s defaults.</summary>
     /// <returns>false when the item has no class or Clamp rejects its name</returns>
-    public bool Add(string path, int health, bool randomCondition)
+    public bool Add(string path, int health = -1, bool randomCondition = false)
     {
         // A disabled pool reports success so AddDeadCar and Finish keep going while storing
         // nothing.

@@ -5,7 +5,8 @@ namespace I76.Sim.Vehicles
 {
     /// <summary>
     /// Values are single bits and combine with bitwise OR; bit 7 is the helicopter's Landed
-    /// (HeliStep) and bit 31 is unassigned here.
+    /// (HeliStep). The flags go as 32 bits into saves (VehicleSave) and onto the wire (CarState),
+    /// so no bit is left.
     /// </summary>
     [Flags]
     public enum VehicleFlags : uint
@@ -47,6 +48,8 @@ namespace I76.Sim.Vehicles
         Bridged = 1u << 29,
         /// <summary>The car takes no damage.</summary>
         NotDestructible = 1u << 30,
+        /// <summary>The car is towed; auto-reverse leaves it alone. Nothing in the sim tows yet.</summary>
+        BeingTowed = 1u << 31,
         // The same bits under the names other callers use.
         FlagChopperDisabled = Disabled,
         Destroyed = Dead,
@@ -59,5 +62,14 @@ namespace I76.Sim.Vehicles
         Oiled = NoGripOnLowSurface,
         SurfaceGrip = LoadBasedCornering,
         Wrecked = DestroyedChassis,
+        /// <summary>The starter turns until the ignition timer runs out (DamageModel.Ignite).</summary>
+        StarterCranking = Enabled,
+        /// <summary>The death latch, while DamageModel.Timer keeps rolling the wreck's explosions.</summary>
+        Explosion = Death,
+        /// <summary>The play options' arcade physics on the player's car; death clears it.</summary>
+        StrongVs1987 = LotsOfGrip,
+        /// <summary>The "slide" and "blend" columns of the game's telemetry and input log.</summary>
+        SideOfRoad = Sliding,
+        LowGear = Blending,
     }
 }

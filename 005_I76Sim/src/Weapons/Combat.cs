@@ -57,6 +57,8 @@ public sealed class Combat
     /// <summary>A network client: the server's rounds are shown, not flown here.</summary>
     public bool RemoteSim { get; set; }
     public bool TurretSlew1997 { get; set; }
+    /// <summary>The play options' difficulty, 0 to 2; a network game runs at 1. Nothing in the sim reads it yet.</summary>
+    public int Difficulty { get; set; } = 1;
     /// <summary>God mode: firing spends no ammunition.</summary>
     public bool UnlimitedAmmo { get; set; }
 
@@ -375,8 +377,9 @@ public sealed class Combat
         a.For<Combat>()
             .Saved("Rounds", "RadarTarget", "RadarRange", "RadarCamera", "LockedOn", "StructureTarget", "_nextRound", "UnlimitedAmmo")
             .Structural("the mission build's world, effects, damage model and rules",
-                "World", "Effects", "Damage", "Team", "MeleeActive", "NetSession", "NitroRules", "FreeForAll", "RemoteSim", "TurretSlew1997")
-            .Transient("a per-tick output, cleared at the next tick", "Events", "LockTone", "Flames", "PredictedRounds");
+                "World", "Effects", "Damage", "Team", "MeleeActive", "NetSession", "NitroRules", "FreeForAll", "RemoteSim", "TurretSlew1997", "Difficulty")
+            .Transient("a per-tick output, cleared at the next tick", "LockTone", "Flames", "PredictedRounds")
+            .Transient("the reader's output: the game or the server clears it", "Events");
         a.For<Round>().Saved("Kind", "Shooter", "Pos", "Rot", "LocalVel", "Life", "Age", "Travelled", "Damage",
                 "Target", "PrevPos", "Vel", "Count", "Launched", "Settled", "NetId")
             .Structural("the weapon's files", "Def", "Ord");

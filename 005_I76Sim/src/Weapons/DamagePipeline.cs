@@ -67,3 +67,10 @@ public sealed class Round
     public bool Settled;
     public int NetId;
 }
+
+/// <summary>The ordnance kinds (<see cref="Round.Kind"/>) callers name.</summary>
+public enum PylonKind : uint
+{
+    /// <summary>The oil dropper's round, which lies on the map as a slick.</summary>
+    Oil = 12,
+}

@@ -52,6 +52,16 @@ public sealed record CarPaint(PaintColour? Primary, PaintColour? Secondary = nul
     return new CarPaint(pri, sec, (PaintFinish)b[2]);
   }
 
+  /// <summary>The binary form <see cref="FromBytes"/> reads; empty when no colour is chosen.</summary>
+  public byte[] ToBytes()
+  {
+    if (IsNone) return [];
+    var b = new List<byte> { 1, (byte)((Primary != null ? 1 : 0) | (Secondary != null ? 2 : 0)), (byte)Finish };
+    foreach (var c in new[] { Primary, Secondary })
+      if (c is { } v) b.AddRange([v.R, v.G, v.B]);
+    return b.ToArray();
+  }
+
   public JsonObject ToJson() => new()
   {
     ["primary"] = Primary?.Hex,

@@ -77,6 +77,17 @@ public class ServerTests
         Assert.Contains("no arena nosuch in " + Tiny.Value, text);
     }
 
+    [Fact]
+    public void BadBotCarsAndRestrictionsStopTheRunBeforeItListens()
+    {
+        foreach (string[] bad in new[] { new[] { "--bot-car", "0=vppirna" }, ["--bot-car", "65=vppirna"], ["--bot-car", "1=not a car"], ["--restrict", "no such weapon"] })
+        {
+            var (code, text) = Run([.. new[] { "--install", Tiny.Value }, .. bad]);
+            Assert.Equal(2, code);
+            Assert.StartsWith(bad[0] + ":", text);
+        }
+    }
+
     [Fact] // D2
     public void AnArenaWithAiAndBotsLetsAPlayerInPlaysARoundAndStartsTheNext()
     {
@@ -90,6 +101,35 @@ public class ServerTests
         using MeleeClient c = Join(s, "Ann", "pw");
         Assert.True(Until(() => c.State == ClientState.Joined && c.Scores is { Players.Count: 2 } && c.NewestTick > 0, c));
         Assert.True(Until(() => c.Rounds == 1 && c.Accept != null, c));
+    }
+
+    [Fact] // D2, G6: the kill feed
+    public void APlayersKillReachesTheClientAsAKillEvent()
+    {
+        using NetMeleeServer s = new(Options() with { Bots = 1 });
+        s.Start();
+        using MeleeClient c = Join(s, "Eve");
+        Assert.True(Until(() => c.State == ClientState.Joined && c.NewestTick > 0, c));
+        int own = c.Accept!.CarSerial, bot = s.Invoke(h =>
+        {
+            I76.Sim.Vehicles.Vehicle victim = h.Bots[0].Player.Car;
+            // Shots from the player's car until the bot's car dies.
+            for (int i = 0; i < 100 && !I76.Sim.Weapons.Combat.IsDead(victim); i++)
+            {
+                I76.Sim.Weapons.DamagePacket p = new() { Mask = 1, Kind = I76.Sim.Damage.DamageKind.Shot, Attacker = h.Seats[0].Actor.Car };
+                p.Ch[0] = 1000;
+                h.Setup.Damage.Apply(victim, p, System.Numerics.Vector3.Zero);
+            }
+            return (int)(victim.NetId & 0xFFFFFF);
+        });
+        List<NetEvent> seen = [];
+        Assert.True(Until(() =>
+        {
+            while (c.Events.TryDequeue(out EventBatch? b)) seen.AddRange(b.Events);
+            return seen.Contains(new KillEvent(bot, own, (int)I76.Sim.Damage.DamageKind.Shot));
+        }, c));
+        Assert.Contains(new KilledEvent(bot, false), seen);
+        Assert.True(Until(() => c.Scores?.Players.FirstOrDefault(x => x.Name == "Eve") is { Kills: 1 }, c));
     }
 
     [Fact] // D3
@@ -233,6 +273,22 @@ public class ServerTests
         Assert.True(Until(() => { b.Poll(); return b.Sessions.Count == 1; }));
         SessionInfo i = b.Sessions[0].Info;
         Assert.Equal(("Tiny game", "m05", 1, true), (i.Name, i.Arena, i.Players, i.Locked));
+    }
+
+    [Fact] // N12: host migration
+    public void ASuccessorTakesTheGameOverWhenTheHostLeaves()
+    {
+        NetMeleeServer s = new(Options() with { HostMigration = true, Ai = 1 });
+        s.Start();
+        List<string> log = [];
+        using MigrationStandby standby = new(Tiny.Value, m => { lock (log) log.Add(m); });
+        using MeleeClient c = new() { CanHost = true, Standby = standby };
+        c.Log += m => { lock (log) log.Add(m); };
+        c.Connect("127.0.0.1", s.Port, "Ivy", "vppirna1.vcf");
+        Assert.True(Until(() => c.State == ClientState.Joined && c.MigrationLink is { States: > 0 }, c));
+        s.Dispose();
+        Assert.True(Until(() => c.BecameHost && c.Migrations == 1 && c.State == ClientState.Joined, c), string.Join("\n", log));
+        Assert.NotNull(standby.Server);
     }
 
     [Fact]

@@ -155,4 +155,16 @@ public class SimRuleTests
         Assert.Same(made, fresh.Melee.Players[1].Car);
         Assert.Equal(hash, t.StateHash());
     }
+
+    [Fact]
+    public void MeleeBotsAreArmedAndFire()
+    {
+        var (_, setup) = SimFixture.Build("m05", ["vcgcour1.vcf", "vcgcour1.vcf"]);
+        setup.Melee!.Start();
+        Assert.All(setup.World.Vehicles, v => Assert.NotEmpty(v.Armory!.Weapons));
+        var s = new SimSession(setup, SessionOptions.SinglePlayer, SimRate.R20);
+        int shots = 0;
+        for (int i = 0; i < 200; i++) { s.Tick([]); shots += s.Combat.Events.OfType<ShotFired>().Count(); s.Combat.Events.Clear(); }
+        Assert.True(shots > 0);
+    }
 }

@@ -24,9 +24,11 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
     private int _slot = -1;
     private List<PartNode> _list = [];
     private int _scroll;
+    private bool _naming;
+    private string _name = "";
 
     private const int Record = 5, RowH = 17, ListRows = 14;
-    private static readonly Rect2 Sheet = new(8, 8, 226, 464);
+    private static readonly Rect2 Sheet = new(8, 8, 226, 464), NameBar = new(8, 8, 226, 22);
     private static readonly Rect2 ListSheet = new(244, 48, 190, ListRows * RowH + 10);
     private static readonly Rect2 DoneButton = new(16, 436, 100, 26), CancelButton = new(126, 436, 100, 26);
     private const float SlotTop = 40;
@@ -34,6 +36,8 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
     public override bool EscapeOpensOptions => false;
     public override bool TransparentFrame => true;
     public override bool SwitchesLook => true;
+    public override bool TextEditing => _naming;
+    public override void StopEditing() { _naming = false; _chassis.Rename(_name); Repaint(); }
 
     public override void Enter()
     {
@@ -74,7 +78,7 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
     {
         var inv = _chassis.Inv;
         ui.Paper(Sheet);
-        ui.Bar(new Rect2(Sheet.Position, new Vector2(Sheet.Size.X, 22)), inv.Car.Variant);
+        ui.Bar(NameBar, _naming ? _name + "_" : inv.Car.Variant);
         for (int i = 0; i < inv.Slots.Count && SlotTop + (i + 1) * RowH < DoneButton.Position.Y; i++)
         {
             float y = SlotTop + i * RowH;
@@ -95,7 +99,7 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
     {
         get
         {
-            var r = new List<PadRegion> { Region(DoneButton), Region(CancelButton) };
+            var r = new List<PadRegion> { Region(DoneButton), Region(CancelButton), Region(NameBar) };
             for (int i = 0; i < _chassis.Inv.Slots.Count && SlotTop + (i + 1) * RowH < DoneButton.Position.Y; i++)
                 r.Add(Region(new Rect2(Sheet.Position.X, SlotTop + i * RowH, Sheet.Size.X, RowH)));
             for (int i = 0; _slot >= 0 && i < ListRows && _scroll + i < _list.Count; i++)
@@ -108,6 +112,13 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
 
     public override void Tick()
     {
+        // The car's own name is typed into the title bar.
+        if (_naming)
+        {
+            if (Typing.Edit(Shell, ref _name, 15)) StopEditing();
+            else Repaint();
+            return;
+        }
         if (Shell.Keys.Contains(Key.Escape)) { if (_slot >= 0) { _slot = -1; Repaint(); } else CancelMelee(); return; }
         var m = new Vector2(Shell.Mouse.X, Shell.Mouse.Y);
         if (Shell.Wheel != 0)
@@ -127,6 +138,7 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
             return;
         }
         if (CancelButton.HasPoint(m)) { Shell.Sound(Sfx.Select); CancelMelee(); return; }
+        if (NameBar.HasPoint(m)) { _name = _chassis.Inv.Car.Variant; _naming = true; Repaint(); return; }
         if (_slot >= 0 && ListSheet.HasPoint(m))
         {
             int row = (int)((m.Y - ListSheet.Position.Y - 5) / RowH) + _scroll;

@@ -1,0 +1,192 @@
+using Godot;
+using I76.Game.Boot;
+using I76.Game.Shell;
+using Xunit;
+using Environment = System.Environment;
+
+namespace I76.Tests.Game;
+
+/// <summary>The game from project.godot's main scene on the engine stand-in, with the tiny install
+/// (G1, G2, G8), and the rules the start rests on. The stand-in's engine is one per process, so
+/// these run one after another.</summary>
+[Collection("engine stand-in")]
+public class StartTests
+{
+    static readonly Lazy<string> Tiny = new(() =>
+    {
+        string d = Path.Combine(Path.GetTempPath(), "i26-game-tiny-" + Environment.ProcessId);
+        TinyInstall.InstallWriter.Write(d);
+        return d;
+    });
+
+    /// <summary>001_I76Game, found above this source file (the test may run from a copy elsewhere).</summary>
+    static string GameDir([System.Runtime.CompilerServices.CallerFilePath] string here = "")
+    {
+        for (var d = new DirectoryInfo(Path.GetDirectoryName(here)!); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, "001_I76Game", "project.godot"))) return Path.Combine(d.FullName, "001_I76Game");
+        throw new DirectoryNotFoundException("001_I76Game");
+    }
+
+    static string NewUser() => Directory.CreateTempSubdirectory("i26-user").FullName;
+
+    /// <summary>Runs the main scene as the engine would, frame by frame, until it quits, <paramref name="until"/>
+    /// holds or <paramref name="frames"/> have run; the tree is returned still running.</summary>
+    static (SceneTree Tree, Node Main, int Frames) Run(string user, string[] args, int frames, Func<Node, bool>? until = null)
+    {
+        StandIn.Start(GameDir(), user, ["--", .. args]);
+        // Each run starts as a fresh process would: the game's statics at first-run values.
+        GameSwitch.ResetStatics();
+        LaunchOptions.Switched = false;
+        // The stand-in's renderer is the compatibility one; its notice is taken as already shown.
+        RenderBackend.NoticeShown = true;
+        var tree = new SceneTree();
+        tree.Root.Size = new Vector2I(640, 480);
+        tree._Initialize();
+        var main = ResourceLoader.Load<PackedScene>("res://Main.tscn").Instantiate();
+        tree.Root.AddChild(main);
+        tree.CurrentScene = main;
+        int f = 0;
+        for (; f < frames; f++)
+        {
+            if (tree._PhysicsProcess(1 / 60.0) || tree._Process(1 / 60.0)) break;
+            if (until?.Invoke(tree.CurrentScene) == true) break;
+        }
+        return (tree, tree.CurrentScene, f);
+    }
+
+    static Shell? ShellOf(Node main) => main?.GetNodeOrNull<Shell>("Shell");
+
+    [Fact] // G1
+    public void StartsThroughTheIntroMoviesToTheMainMenu()
+    {
+        bool movie = false;
+        var (tree, main, _) = Run(NewUser(), ["--install", Tiny.Value], 600, m =>
+        {
+            movie |= m.GetNodeOrNull("Movie") is not null;
+            return ShellOf(m) is { Current: MainMenuScreen };
+        });
+        Assert.True(movie);
+        Assert.NotNull(ShellOf(main));
+        Assert.Null(main.GetNodeOrNull("BootSplash"));
+        tree._Finalize();
+    }
+
+    [Fact] // G1
+    public void WithNoInstallTheInstallerScreenOpens()
+    {
+        string? given = Environment.GetEnvironmentVariable("I76_INSTALL");
+        Environment.SetEnvironmentVariable("I76_INSTALL", null);
+        var (tree, main, _) = Run(NewUser(), [], 5);
+        Environment.SetEnvironmentVariable("I76_INSTALL", given);
+        Assert.Single(main.GetChildren().OfType<InstallerScreen>());
+        tree._Finalize();
+    }
+
+    [Fact] // G8
+    public void TelemetryGoesOutOverUdpDuringAMission()
+    {
+        using var listener = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        int port = ((System.Net.IPEndPoint)listener.Client.LocalEndPoint!).Port;
+        Environment.SetEnvironmentVariable("I76_TELEMETRY_UDP", "127.0.0.1:" + port);
+        try
+        {
+            var (tree, _, _) = Run(NewUser(), ["--install", Tiny.Value, "--skip-movies", "--drive", "", "t01", "--quit-after", "60"], 300);
+            tree._Finalize();
+        }
+        finally { Environment.SetEnvironmentVariable("I76_TELEMETRY_UDP", null); }
+        Assert.True(listener.Available > 0);
+    }
+
+    [Fact] // G1
+    public void ChooseOpensTheGameChooser()
+    {
+        var (tree, main, _) = Run(NewUser(), ["--choose", "--install", Tiny.Value], 5);
+        Assert.IsType<GameChooser>(main.GetNodeOrNull("Chooser"));
+        tree._Finalize();
+    }
+
+    [Fact] // G2
+    public void AChangedAudioLevelIsSavedAndReadBack()
+    {
+        string user = NewUser();
+        // The third Music box sets the level to 3, and Done saves.
+        Environment.SetEnvironmentVariable("I76_SHELL_INPUT", "overlay:audio@20;click:240,168@30;click:356,442@40");
+        try
+        {
+            var (tree, _, _) = Run(user, ["--install", Tiny.Value, "--skip-movies"], 400,
+                m => ShellOf(m) is { Current: OptionsScreen });
+            tree._Finalize();
+        }
+        finally { Environment.SetEnvironmentVariable("I76_SHELL_INPUT", null); }
+        Assert.True(File.Exists(Path.Combine(user, "shell.cfg")));
+        Assert.Equal(3, ShellSettings.Load().Audio[0]);
+    }
+
+    [Fact] // G2
+    public void CreditsOpenAndSwitchGameGoesBackToTheChooser()
+    {
+        // Options, then Credits; in a second run Options, then Switch Game.
+        Environment.SetEnvironmentVariable("I76_SHELL_INPUT", "click:230,249@20;click:210,353@30");
+        try
+        {
+            var (tree, _, _) = Run(NewUser(), ["--install", Tiny.Value, "--skip-movies"], 200, m => ShellOf(m) is { Current: CreditsScreen });
+            Assert.IsType<CreditsScreen>(ShellOf(tree.CurrentScene)!.Current);
+            tree._Finalize();
+            Environment.SetEnvironmentVariable("I76_SHELL_INPUT", "click:230,249@20;click:210,376@30");
+            (tree, _, _) = Run(NewUser(), ["--install", Tiny.Value, "--skip-movies"], 200, m => m?.GetNodeOrNull("Chooser") is not null);
+            Assert.IsType<GameChooser>(tree.CurrentScene.GetNodeOrNull("Chooser"));
+            tree._Finalize();
+        }
+        finally { Environment.SetEnvironmentVariable("I76_SHELL_INPUT", null); }
+    }
+
+    [Fact] // G2
+    public void ExitQuits()
+    {
+        Environment.SetEnvironmentVariable("I76_SHELL_INPUT", "click:230,275@20;click:225,258@30");
+        try
+        {
+            var (tree, _, frames) = Run(NewUser(), ["--install", Tiny.Value, "--skip-movies"], 200);
+            Assert.Equal((0, true), (tree.QuitCode, frames < 200));
+            tree._Finalize();
+        }
+        finally { Environment.SetEnvironmentVariable("I76_SHELL_INPUT", null); }
+    }
+
+    [Fact] // G8
+    public void ScreenshotAndQuitAfterEndTheRun()
+    {
+        string user = NewUser(), shot = Path.Combine(user, "menu.png");
+        var (tree, _, frames) = Run(user, ["--install", Tiny.Value, "--skip-movies", "--screenshot", shot, "--quit-after", "40"], 400);
+        Assert.Equal(0, tree.QuitCode);
+        Assert.InRange(frames, 38, 42);
+        Assert.True(File.Exists(shot));
+        tree._Finalize();
+    }
+
+    [Fact] // G8
+    public void MovieRunPlaysTheOneMovieAndQuits()
+    {
+        bool movie = false;
+        var (tree, _, frames) = Run(NewUser(), ["--install", Tiny.Value, "--movie", "introf01.smk"], 600,
+            m => { movie |= m.GetNodeOrNull("Movie") is not null; return false; });
+        Assert.True(movie);
+        Assert.Equal(0, tree.QuitCode);
+        Assert.True(frames < 600);
+        tree._Finalize();
+    }
+
+    [Fact]
+    public void LaunchOptionsReadTheDocumentedSwitches()
+    {
+        StandIn.Start(GameDir(), NewUser(), []);
+        var o = LaunchOptions.Parse(["--install", Tiny.Value, "--screenshot", "a.png", "--quit-after", "12", "--choose",
+            "--movie", "introf01.smk", "--seed", "7", "--ai", "none", "t01"]);
+        Assert.Equal((Tiny.Value, "a.png", 12, true, "introf01.smk", 7u, "none"), (o.Install, o.Screenshot, o.QuitAfter, o.Choose, o.Movie, o.Seed, o.Ai));
+        Assert.Equal(("t01", true), (o.Mission, o.MissionGiven));
+        // A screenshot run without a seed pins seed 1; a bad number is no seed.
+        Assert.Equal(1u, LaunchOptions.Parse(["--screenshot", "b.png", "--install", Tiny.Value]).FixedSeed);
+        Assert.Null(LaunchOptions.Parse(["--seed", "x", "--install", Tiny.Value]).Seed);
+        Assert.True(LaunchOptions.Parse(["--host", "--install", Tiny.Value]).Network);
+    }
+}

@@ -1,0 +1,135 @@
+using Godot;
+using I76.Editor;
+using I76.Game.Editor;
+using Xunit;
+
+namespace I76.Tests.GameEditor;
+
+/// <summary>The map editor as the game opens it (I76_EDITOR, scripted with I76_EDITOR_SCRIPT), on the engine stand-in over a tiny install.</summary>
+[Collection("engine stand-in")]
+public class MapEditorTests : IDisposable
+{
+    /// <summary>The editor's session is the process's: each test leaves the game as a fresh start finds it.</summary>
+    public void Dispose()
+    {
+        EditorSession.End();
+        EditorSession.Install = null;
+        EditorSession.Catalogue = null;
+        EditorSession.EnvTaken = false;
+        EditorSession.SwitchedAtMs = 0;
+        // The editor's background work (repaints, refreshes) ends before the next test's frames are counted.
+        for (var sw = System.Diagnostics.Stopwatch.StartNew(); ThreadPool.PendingWorkItemCount > 0 && sw.ElapsedMilliseconds < 5000;) Thread.Sleep(10);
+    }
+
+    /// <summary>001_I76Game, found above this source file.</summary>
+    static string GameDir([System.Runtime.CompilerServices.CallerFilePath] string here = "")
+    {
+        for (var d = new DirectoryInfo(Path.GetDirectoryName(here)!); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, "001_I76Game", "project.godot"))) return Path.Combine(d.FullName, "001_I76Game");
+        throw new DirectoryNotFoundException("001_I76Game");
+    }
+
+    static string NewInstall()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "i76-gedit-" + Guid.NewGuid().ToString("N")[..8]);
+        TinyInstall.InstallWriter.Write(root);
+        return root;
+    }
+
+    /// <summary>Runs the game for <paramref name="frames"/> frames with the editor opened on <paramref name="mission"/>;
+    /// <paramref name="each"/> sees the editor after every frame it is in the tree.</summary>
+    static void Run(string install, string mission, string script, int frames, Action<MapEditor>? each = null)
+    {
+        EditorSession.End();
+        EditorSession.EnvTaken = false;
+        System.Environment.SetEnvironmentVariable("I76_EDITOR", mission);
+        System.Environment.SetEnvironmentVariable("I76_EDITOR_SCRIPT", script);
+        StandIn.Start(GameDir(), Path.Combine(install, "user"), ["--", "--install", install]);
+        // Each run starts as a fresh process would.
+        I76.Game.Boot.GameSwitch.ResetStatics();
+        I76.Game.Boot.LaunchOptions.Switched = false;
+        I76.Game.Boot.RenderBackend.NoticeShown = true;
+        var tree = new SceneTree();
+        tree.Root.Size = new Vector2I(1280, 720);
+        tree._Initialize();
+        var main = ResourceLoader.Load<PackedScene>("res://Main.tscn").Instantiate();
+        tree.Root.AddChild(main);
+        tree.CurrentScene = main;
+        try
+        {
+            for (int f = 0; f < frames; f++)
+            {
+                if (tree._PhysicsProcess(1 / 60.0) || tree._Process(1 / 60.0)) break;
+                if (tree.CurrentScene?.GetNodeOrNull<MapEditor>("MapEditor") is { } ed) each?.Invoke(ed);
+            }
+        }
+        finally
+        {
+            tree._Finalize();
+            // The next test in this process starts the game without the editor unless it asks for it.
+            System.Environment.SetEnvironmentVariable("I76_EDITOR", null);
+            System.Environment.SetEnvironmentVariable("I76_EDITOR_SCRIPT", null);
+        }
+    }
+
+    static int At(int x, int z) => EditorSession.Doc.GetHeight(x / 5, z / 5);
+
+    [Fact]
+    public void G7_SculptsAndUndoes()
+    {
+        string dir = NewInstall();
+        int before = -1, top = -1;
+        Run(dir, "t01", "5:tool:raise;10:stroke:raise,1280,1280,60,1,0.5;40:undo", 120, ed =>
+        {
+            if (before < 0) before = At(1280, 1280);
+            top = Math.Max(top, At(1280, 1280));
+        });
+        Assert.True(before >= 0, "the editor never opened");
+        Assert.True(top > before);
+        Assert.Equal(before, At(1280, 1280));
+        Assert.False(EditorSession.Undo.CanUndo);
+    }
+
+    [Fact]
+    public void G7_PlacesAndSavesAsANewMapThatOpensAgain()
+    {
+        string dir = NewInstall();
+        // A style change rebuilds the map and the editor with it, and the script starts again in the new one.
+        int objects = 0, hour = -1;
+        Run(dir, "t01", "10:stroke:raise,1280,1280,60,1,0.5;30:spawn:1300,1250;32:put:0,1250,1250,0;34:mapstyle:hour,3;40:saveas:mymap,My Map", 200,
+            ed => { objects = ed.Objects.Layer.Items.Count; if (hour < 0) hour = ed.Doc.Look.Hour; });
+        Assert.True(File.Exists(Path.Combine(dir, "ADDON", "mymap.lvl")));
+        Run(dir, "mymap", "", 30);
+        Assert.Equal("My Map", EditorSession.Doc.Name);
+        Assert.Equal(objects, EditorSession.Layer.Items.Count);
+        Assert.NotEqual(3, hour);
+        Assert.Equal(3, EditorSession.Doc.Look.Hour);
+        Assert.True(At(1280, 1280) > 100);
+    }
+
+    [Fact]
+    public void Rules_ATerrainToolPutsTheRoadToolAway()
+    {
+        string dir = NewInstall();
+        bool roadOn = false, roadAfter = true;
+        BrushKind kind = BrushKind.Raise;
+        Run(dir, "t01", "10:road:mode,straight;20:tool:smooth", 40, ed =>
+        {
+            roadOn |= ed.RoadsTool.Active;
+            roadAfter = ed.RoadsTool.Active;
+            kind = ed.Brush.Kind;
+        });
+        Assert.True(roadOn);
+        Assert.False(roadAfter);
+        Assert.Equal(BrushKind.Smooth, kind);
+    }
+
+    [Fact]
+    public void Rules_ASaveNameOutsideTheGamesRulesWritesNothing()
+    {
+        string dir = NewInstall();
+        Run(dir, "t01", "10:stroke:raise,1280,1280,60,1,0.5;30:saveas:toolongname,Too Long", 45);
+        Assert.Empty(Directory.GetFiles(Path.Combine(dir, "ADDON"), "toolong*"));
+        Assert.True(EditorSession.Doc.Modified);
+    }
+}

@@ -1,0 +1,152 @@
+using Godot;
+using I76.Game.Shell;
+using I76.Sim.Trip;
+using Xunit;
+
+namespace I76.Tests.GameShell;
+
+/// <summary>The jobs through the screens as a player reaches them: G3 the trip between missions, G4 the melee.</summary>
+// The engine stand-in has one user folder for the process, so its tests run one at a time.
+[Collection("engine stand-in")]
+public sealed class ShellJobTests
+{
+    /// <summary>Where the 2D garage lists slot <paramref name="i"/> (GarageScreen: rows of 17 from y 57).</summary>
+    static (int X, int Y) Slot(int i) => (30, 57 + 17 * i + 8);
+
+    static void Type(ShellRig rig, string text, Key end)
+    {
+        foreach (char c in text)
+            rig.Shell._Input(new InputEventKey { Pressed = true, Keycode = Key.A, Unicode = c });
+        rig.Step();
+        rig.Shell._Input(new InputEventKey { Pressed = true, Keycode = end });
+        rig.Step();
+    }
+
+    [Fact]
+    public void G3_WonMission_SalvageGarageFitRepairBookmark()
+    {
+        using var rig = new ShellRig();
+        var vfs = rig.Vfs();
+        string salvage = PartsDatabase.Build(vfs).Parts.First(p => p.Type == 7 && !p.IsEmpty).Stem;
+        // The first mission was won with a worn gun and another gun left on the field.
+        rig.TripCar(1, inv => inv.Nodes.First(n => n.Part.Stem == salvage).Health /= 2);
+        rig.Start(new ShellLaunch("t01", GameKind.Trip, "vehscn.vcf"), MissionResult.Won, new TripResult(null!, [new SalvageItem(salvage)]));
+        rig.Step(2);
+        Assert.IsType<FieldSalvageScreen>(rig.Current);
+        Assert.Equal(2, rig.Shell.Trip.Mission);
+
+        // Leaving the field with nothing moved asks first (mission 2); yes goes to the garage.
+        rig.Click(400, 459);
+        Assert.IsType<ConfirmPopup>(rig.Current);
+        rig.Click(393, 258);
+        var garage = Assert.IsType<GarageScreen>(rig.Current);
+        var inv = garage.Inventory;
+
+        // Fit the other gun into the first weapon slot through the picker.
+        int slot = inv.Slots.FindIndex(s => s.Type == PartsDatabase.TypeFront);
+        var offered = inv.PickerParts(PartsDatabase.TypeFront).Where(n => ChassisRules.Accepts(inv.Slots[slot], n.Part)).ToList();
+        var other = offered.Last();
+        rig.Click(Slot(slot).X, Slot(slot).Y);
+        Assert.IsType<PartPicker>(rig.Current);
+        rig.Click(376, 40 + 47 + 17 * (offered.Count - 1) + 8);
+        Assert.Same(other, inv.InSlot(slot));
+
+        // The console queues the worn gun's repair within the budget: the weapons column sorts by
+        // class, number and health, so it comes first.
+        var worn = inv.Nodes.First(n => n.Part.Stem == salvage && n.State == PartState.Van);
+        rig.Click(400, 418);
+        Assert.IsType<InventoryPopup>(rig.Current);
+        rig.Click(16 + 157 + 20, 96 + 49 + 2 + 8);
+        rig.Click(384, 366);
+        Assert.Contains(worn, inv.Repairs);
+        Assert.IsType<GarageScreen>(rig.Current);
+
+        // A bookmark keeps the car as it stands.
+        rig.Click(560, 459);
+        Assert.IsType<SaveBookmarkScreen>(rig.Current);
+        Type(rig, "Kept", Key.Enter);
+        var mark = Assert.Single(Bookmarks.Load().Entries);
+        Assert.Equal(("Kept", 2), (mark.Name, mark.Mission));
+        var kept = Bookmarks.ReadCar(mark.Stem, rig.Shell.Parts, rig.Shell.Vfs);
+        Assert.Equal(other.Part.Id, kept.InSlot(slot)!.Part.Id);
+
+        // Accept drives on to the next mission in this car.
+        rig.Click(400, 459);
+        Assert.Equal(("t02", GameKind.Trip), (rig.Launched!.Mission, rig.Launched.Kind));
+        Assert.Equal(2, rig.Launched.TripStart!.Mission);
+    }
+
+    [Fact]
+    public void G3_LoadBookmark_AndImportAnOriginalSave()
+    {
+        using var rig = new ShellRig();
+        File.WriteAllBytes(Path.Combine(rig.Root, "savegame.dir"), OriginalSaves.Dir(("Old run", "save0", 3)));
+        File.WriteAllBytes(Path.Combine(rig.Root, "save0.cmp"), OriginalSaves.Cmp(("Box gun", "gmg.gdf", 7, 2, 30)));
+        rig.Start();
+        Assert.IsType<MainMenuScreen>(rig.Current);
+
+        // Main menu, Load Bookmark, Import: the original save comes across as a bookmark.
+        rig.Click(225, 222);
+        Assert.IsType<LoadBookmarkScreen>(rig.Current);
+        rig.Click(255, 425);
+        Assert.IsType<ImportSavesScreen>(rig.Current);
+        rig.Click(200, 190);
+        rig.Click(332, 425);
+        var mark = Assert.Single(Bookmarks.Load().Entries);
+        Assert.Equal(("Old run", 3), (mark.Name, mark.Mission));
+
+        // Loading it puts the trip at its mission, in its car, and on to the router.
+        Assert.IsType<LoadBookmarkScreen>(rig.Current);
+        rig.Click(200, 190);
+        rig.Click(332, 425);
+        Assert.Equal(3, rig.Shell.Trip.Mission);
+        var gun = Assert.Single(rig.Shell.Trip.Inventory(rig.Shell).Nodes, n => n.Part.Stem == "gmg.gdf");
+        Assert.Equal((30, PartState.Van), (gun.Health, gun.State));
+    }
+
+    [Fact]
+    public void G4_MeleeWithOwnCarAndChosenBotCars_ThenStandings()
+    {
+        using var rig = new ShellRig();
+        rig.Start();
+        rig.Click(225, 170);
+        var melee = Assert.IsType<MeleeScreen>(rig.Current);
+        var data = rig.Shell.Melee;
+        int model = MeleeSetup.Load().Model, stock = data.Models[model].Variants.Count;
+
+        // Car setup: the 3D chassis form. The fourth slot's list, its first part, a name of the
+        // car's own in the title bar, Done and yes: a new variant, driven from here on.
+        rig.Click(465, 114);
+        Assert.IsType<I76.Game.Shell.Garage3D.Garage3DScreen>(rig.Current);
+        rig.Click(30, 40 + 17 * 3 + 8);
+        rig.Click(250, 48 + 5 + 8);
+        rig.Click(30, 18);
+        Type(rig, "Mine", Key.Enter);
+        rig.Click(60, 445);
+        Assert.IsType<ConfirmPopup>(rig.Current);
+        rig.Click(393, 258);
+        Assert.Same(melee, rig.Current);
+        Assert.Equal(stock + 1, MeleeSetup.Load().Variant);
+        Assert.Equal("StockMine", data.Models[model].Variants[stock]);
+
+        // A.I. CARS: step the first seat from random to the first model, then Done.
+        rig.Click(465, 138);
+        Assert.IsType<BotCarsPopup>(rig.Current);
+        rig.Click(BotCarsPopup.X + 252 + 5, 2 * 62 + 5);
+        rig.Click(544 - 2 * 73 - 10 + 30, BotCarsPopup.Y + 62 + 25 + 4 + 10 + 8);
+        Assert.IsType<MeleeScreen>(rig.Current);
+        var chosen = MeleeSetup.Load().BotCars[0];
+        Assert.NotEqual("", chosen);
+
+        // The arena: stepped to the fifth of the game's own list, the one the tiny install has.
+        for (int i = 0; i < 4; i++) rig.Click(265, 114);
+        rig.Click(85, 240);
+        var launched = rig.Launched!;
+        Assert.Equal(("m05", GameKind.AutoMelee), (launched.Mission, launched.Kind));
+        Assert.Equal(chosen, launched.Opponents![0].Car);
+
+        // Back from the arena: the standings.
+        rig.Start(launched, MissionResult.Won, melee: new MeleeResult("Unnamed", launched.Model, 0, 3, 300, true, 1500));
+        Assert.IsType<StandingsScreen>(rig.Current);
+    }
+}
