@@ -60,13 +60,13 @@ static class Files
         return b.Bytes;
     }
 
-    /// <summary>A 768-byte .act palette: a 6x6x6 colour cube, then a grey ramp.</summary>
+    /// <summary>A 768-byte .act palette: a 6x6x6 colour cube, then a grey ramp; index 1, the fonts' ink, is white.</summary>
     public static byte[] Palette()
     {
         var p = new byte[768];
         for (int i = 0; i < 256; i++)
         {
-            (int r, int g, int b) = i < 216 ? (i / 36 * 51, i / 6 % 6 * 51, i % 6 * 51) : ((i - 216) * 6, (i - 216) * 6, (i - 216) * 6);
+            (int r, int g, int b) = i == 1 ? (255, 255, 255) : i < 216 ? (i / 36 * 51, i / 6 % 6 * 51, i % 6 * 51) : ((i - 216) * 6, (i - 216) * 6, (i - 216) * 6);
             (p[i * 3], p[i * 3 + 1], p[i * 3 + 2]) = ((byte)r, (byte)g, (byte)b);
         }
         return p;

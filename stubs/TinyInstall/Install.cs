@@ -32,12 +32,15 @@ public static class InstallWriter
         foreach (var (stem, code, name, colour) in Cars)
         {
             string body = code + "11BODY", cab = code + "11CABN";
-            Z(stem + "1.vcf", Bwd2(
+            byte[] vcf = Bwd2(
                 Chunk("VCFC", Rec(129, (0, "Stock"), (16, stem + ".vdf"), (29, stem + "1.vtf"), (54, "twf.wdf"), (67, "twr.wdf"), (80, "null"),
                     (93, Enumerable.Repeat(40, 4).SelectMany(BitConverter.GetBytes).ToArray()),
                     (109, Enumerable.Repeat(60, 4).SelectMany(BitConverter.GetBytes).ToArray()))),
                 Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)),
-                Chunk("WEPN", Rec(17, (0, 0u), (4, "gmg.gdf"))), Chunk("WEPN", Rec(17, (0, 1u), (4, "grkt.gdf")))));
+                Chunk("WEPN", Rec(17, (0, 0u), (4, "gmg.gdf"))), Chunk("WEPN", Rec(17, (0, 1u), (4, "grkt.gdf"))));
+            Z(stem + "1.vcf", vcf);
+            // A trip's stock car for mission NN (01-17) is vpptNN.vcf: here the red box for every mission.
+            if (stem == "vppirna") for (int m = 1; m <= 17; m++) Z($"vppt{m:00}.vcf", vcf);
             Z(stem + ".vdf", Bwd2(
                 Chunk("VDFC", Rec(77, (0, name), (20, 1u), (48, 1500f))),
                 Chunk("WLOC", Wloc()),

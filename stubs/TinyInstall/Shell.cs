@@ -64,12 +64,13 @@ static class Shell
         return b.Bytes;
     }
 
-    /// <summary>A font: height, key colour, first character, glyph count, the widths, then each glyph's pixels.</summary>
+    /// <summary>A font: height, key colour, first character, glyph count, the widths, then each glyph's pixels.
+    /// The ink is index 1 (white in the palette), the index the shell's ink remaps recolour; 0 and 255 key out.</summary>
     static byte[] Font(int height = 12, int width = 6)
     {
         var b = new Buf().U8((byte)height, 0, 32, 96).Raw(Enumerable.Repeat((byte)width, 96).ToArray());
         for (int g = 0; g < 96; g++)
-            for (int y = 0; y < height; y++) b.Raw(Enumerable.Repeat((byte)(y == height - 2 && g > 0 ? 255 : 0), width).ToArray());
+            for (int y = 0; y < height; y++) b.Raw(Enumerable.Repeat((byte)(y == height - 2 && g > 0 ? 1 : 0), width).ToArray());
         return b.Bytes;
     }
 

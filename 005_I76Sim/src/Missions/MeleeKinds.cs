@@ -4,10 +4,11 @@ namespace I76.Sim.Missions;
 public enum MeleeKind : byte
 {
     DeathMatch = 0, Deathmatch = DeathMatch, Combat = DeathMatch, Classic = DeathMatch, Demolition = DeathMatch, Free = DeathMatch,
-    /// <summary>The team battle: a deathmatch played by teams (<see cref="MeleeRules.TeamPlay"/>).</summary>
-    TeamBG = DeathMatch,
     Race = 1,
-    Capture = 2, Ctf = Capture, CTF = Capture, CaptureTheFlag = Capture, TeamCapture = Capture,
+    Capture = 2, Ctf = Capture, CTF = Capture, CaptureTheFlag = Capture,
+    /// <summary>The team variants (a kind played with <see cref="MeleeRules.TeamPlay"/>), for screens only; past 3, the
+    /// values the wire carries (3 marks coop): nothing sends or stores them.</summary>
+    TeamBG = 4, TeamCapture = 5,
 }
 
 /// <summary>What a melee's scores count (<see cref="MeleeRules.Goal"/>); the default resolves from the kind.</summary>

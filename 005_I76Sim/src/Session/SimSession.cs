@@ -232,7 +232,6 @@ public sealed class SimSession
     /// script step, and the combat flies.</summary>
     public void Tick(CarInput[] inputs)
     {
-        FrameStarting?.Invoke();
         AssignIds();
         float dt = Rate.FrameDelta(Ticks);
         _misfires.Clear();
@@ -241,6 +240,8 @@ public sealed class SimSession
         st.ObjectHits.Clear(); st.Impacts.Clear(); st.CarHits.Clear(); st.Landings.Clear(); st.DriveOns.Clear(); st.Honks.Clear();
         for (int i = 0; i < _drivers.Count; i++)
             Drive(_drivers[i], i < inputs.Length ? inputs[i] : default, dt, true);
+        // After the inputs, so what a hook sets on a car (the game's drive test) stands for this frame.
+        FrameStarting?.Invoke();
         if (DebugBoom is { } boom && int.TryParse(boom, out int at) && at == Ticks && World.Player is { } p)
             Setup.Damage.Destroy(p);
         World.Frame(dt);

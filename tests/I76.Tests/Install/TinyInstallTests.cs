@@ -32,6 +32,7 @@ public class TinyInstallTests
         Assert.NotNull(vfs.Install.FindMission("m05"));
         foreach (string car in new[] { "vppirna1.vcf", "vcgcour1.vcf", "valepre1.vcf", "vfypony1.vcf", "vdstag1.vcf" })
             Assert.True(vfs.InArchive(car) && new Bwd2File(vfs.Read(car)).VcfcFields() is not null, car);
+        Assert.True(vfs.InArchive("vppt01.vcf") && vfs.InArchive("vppt17.vcf"));
     }
 
     [Fact]
@@ -100,6 +101,7 @@ public class TinyInstallTests
         Assert.Equal((640, 480), (db.Background(26).Width, db.Background(26).Height));
         Assert.NotNull(db.Bank(36)[0]);
         Assert.True(db.Font(69).Measure("Tiny") > 0);
+        Assert.Equal(1, db.Font(69).InkValue);
         Assert.True(SoundFiles.Parse(db.Wave(82))!.Seconds > 0);
         Assert.Contains("Tiny install", db.Credits());
     }

@@ -167,4 +167,15 @@ public class SimRuleTests
         for (int i = 0; i < 200; i++) { s.Tick([]); shots += s.Combat.Events.OfType<ShotFired>().Count(); s.Combat.Events.Clear(); }
         Assert.True(shots > 0);
     }
+
+    [Fact]
+    public void AFrameStartingHookDrivesTheCarWithNoKeysHeld()
+    {
+        // The game's drive test sets the car's throttle from FrameStarting: the drivers' keys must not undo it.
+        var s = SimFixture.Session();
+        var car = s.World.Player!;
+        s.FrameStarting += () => car.Throttle = 0.9999f;
+        for (int i = 0; i < 60; i++) s.Tick([default]);
+        Assert.True(car.Speed > 1, $"speed {car.Speed}, flags {car.Flags}");
+    }
 }
