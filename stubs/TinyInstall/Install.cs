@@ -85,6 +85,10 @@ public static class InstallWriter
         Z("tbox.sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box house"), (44, "xbldx1.xdf"), (57, "vexplode.wav"))),
             Nodes("SGEO", Node(120, "BX1_BODY", "WORLD", [0, 0, 0], type: 2, hp: 400))));
         Geo("BX1_BODY", new(-6, 0, -6), new(6, 7, 6), (160, 150, 130));
+        // A bridge piece for the editor's bridge tool (a "be" structure of type 12, 10 m wide, 20 m long, a low deck).
+        Z("bebridga.sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box bridge"), (44, "xbldx1.xdf"), (57, "vexplode.wav"))),
+            Nodes("SGEO", Node(120, "BEA_DECK", "WORLD", [0, 0, 0], type: 2, hp: 2000))));
+        Geo("BEA_DECK", new(-5, 0, -10), new(5, 1, 10), (120, 120, 120));
 
         // Parts table: tables of 16-byte names, then ENGN/BRAK (hit points, mass +8, code +12) and SUSP (mass +12, code +16).
         byte[] Names(string tag, string name) => Chunk(tag, BitConverter.GetBytes(1), Rec(16, (0, name)));
@@ -117,7 +121,7 @@ public static class InstallWriter
     static byte[] Terrain() => Enumerable.Repeat(BitConverter.GetBytes((ushort)(Ground * 10)), 128 * 128).SelectMany(x => x).ToArray();
 
     /// <summary>A mission (.msn): WDEF/WRLD world settings, TDEF with ZONE (terrain name) and ZMAP (tile count and
-    /// the 80x80 tile grid), ODEF with one OBJ per placed object, ADEF with the FSM script when there is one.</summary>
+    /// the 80x80 tile grid), ODEF with one OBJ per placed object, empty RDEF and LDEF, ADEF with the FSM script when there is one.</summary>
     static byte[] Mission(string title, IEnumerable<byte[]> objects, byte[]? fsm, string briefing)
     {
         // WRLD: CD track, 13-byte names from +4 (briefing movie +4, palette +30), hour +147, eight 20-byte surfaces
@@ -133,7 +137,10 @@ public static class InstallWriter
         {
             Chunk("WDEF", Chunk("WRLD", wrld.Bytes)),
             Chunk("TDEF", Chunk("ZONE", Rec(14, (1, "tiny.ter"))), Chunk("ZMAP", zmap)),
+            // No roads or lines, but their containers stand, as in every shipped map, for the editor to add to.
+            Chunk("RDEF", Chunk("RREV", BitConverter.GetBytes(1)), Chunk("EXIT")),
             Chunk("ODEF", objects.Select(o => Chunk("OBJ", o)).ToArray()),
+            Chunk("LDEF", Chunk("LREV", BitConverter.GetBytes(1)), Chunk("EXIT")),
         };
         if (fsm is not null) chunks.Add(Chunk("ADEF", Chunk("FSM", fsm)));
         return Bwd2(chunks);
