@@ -1,6 +1,7 @@
 // Stand-in for the Godot 4 engine (not the engine's code): the node tree, SceneTree, viewports, timers
 // and tweens. Nodes keep their children, names and groups; the SceneTree runs their virtuals when the
-// host steps it (MainLoop._Initialize/_PhysicsProcess/_Process); nothing is drawn.
+// host steps it (MainLoop._Initialize/_PhysicsProcess/_Process). A viewport's texture image holds only
+// its visible ColorRects and image-holding TextureRects; nothing else is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -506,7 +507,7 @@ public partial class Viewport : Node
         var all = new List<Node>(); Collect(all);
         return all.OfType<Camera3D>().FirstOrDefault(c => c.Current && c.GetViewport() == this) ?? all.OfType<Camera3D>().FirstOrDefault(c => c.GetViewport() == this);
     }
-    public ViewportTexture GetTexture() { _tex._size = _size; return _tex; }
+    public ViewportTexture GetTexture() { _tex._size = _size; _tex._vp = this; return _tex; }
     public Rect2 GetVisibleRect() => new(Vector2.Zero, _size);
     public Vector2 GetMousePosition() => _mouse;
     public Rid GetViewportRid() => _rid;
@@ -535,6 +536,44 @@ public partial class Viewport : Node
         foreach (var c in all.OfType<Control>()) if (c.GetViewport() == this) c.Layout();
         EmitSignal(SignalName.SizeChanged);
     }
+
+    /// <summary>The picture as far as the stand-in draws: visible ColorRects (filled) and TextureRects holding an image
+    /// (stretched into their rect), by canvas layer, then tree order, alpha-blended at their global rects.
+    /// Text, _Draw calls, shaders and 3D draw nothing.</summary>
+    internal Image Compose()
+    {
+        var img = Image.CreateEmpty(Math.Max(1, _size.X), Math.Max(1, _size.Y), false, Image.Format.Rgba8);
+        if (!TransparentBg) img.Fill(Colors.Black);
+        var all = new List<Node>(); Collect(all);
+        foreach (var c in all.OfType<Control>().Where(c => c.GetViewport() == this && c.IsVisibleInTree()).OrderBy(CanvasLayerOf))
+        {
+            Rect2 r = c.GetGlobalRect();
+            Image src;
+            if (c is ColorRect cr) { src = Image.CreateEmpty(Math.Max(1, (int)r.Size.X), Math.Max(1, (int)r.Size.Y), false, Image.Format.Rgba8); src.Fill(cr.Color); }
+            else if (c is TextureRect { Texture: { } t } tr && t.GetImage() is { } ti && !ti.IsEmpty())
+            {
+                src = ti; src.Convert(Image.Format.Rgba8);
+                Vector2 ts = src.GetSize(), size = r.Size, pos = r.Position;
+                var m = tr.StretchMode;
+                if (m is TextureRect.StretchModeEnum.Keep or TextureRect.StretchModeEnum.KeepCentered) size = ts;
+                else if (m is TextureRect.StretchModeEnum.KeepAspect or TextureRect.StretchModeEnum.KeepAspectCentered or TextureRect.StretchModeEnum.KeepAspectCovered)
+                {
+                    var k = r.Size / ts;
+                    size = ts * (m == TextureRect.StretchModeEnum.KeepAspectCovered ? Math.Max(k.X, k.Y) : Math.Min(k.X, k.Y));
+                }
+                if (m is TextureRect.StretchModeEnum.KeepCentered or TextureRect.StretchModeEnum.KeepAspectCentered or TextureRect.StretchModeEnum.KeepAspectCovered)
+                    pos += (r.Size - size) / 2;
+                if ((int)size.X < 1 || (int)size.Y < 1) continue;
+                src.Resize((int)size.X, (int)size.Y, Image.Interpolation.Nearest);
+                if (tr.FlipV) src.FlipY();
+                r = new Rect2(pos, size);
+            }
+            else continue;
+            img.BlendRect(src, new Rect2I(Vector2I.Zero, src.GetSize()), (Vector2I)r.Position);
+        }
+        return img;
+    }
+    static int CanvasLayerOf(Node n) { for (; n != null; n = n.GetParent()) if (n is CanvasLayer l) return l.Layer; return 0; }
 }
 
 public partial class Window : Viewport
@@ -558,9 +597,10 @@ public partial class SubViewport : Viewport
 public partial class ViewportTexture : Texture2D
 {
     internal Vector2I _size;
+    internal Viewport _vp;
     public override int GetWidth() => _size.X;
     public override int GetHeight() => _size.Y;
-    public override Image GetImage() => Image.CreateEmpty(Math.Max(1, _size.X), Math.Max(1, _size.Y), false, Image.Format.Rgba8);
+    public override Image GetImage() => _vp?.Compose() ?? Image.CreateEmpty(Math.Max(1, _size.X), Math.Max(1, _size.Y), false, Image.Format.Rgba8);
 }
 
 /// <summary>Tweens advance with the frames the SceneTree runs; properties are set by name through reflection.</summary>

@@ -89,6 +89,12 @@ public static class InstallWriter
         Z("bebridga.sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box bridge"), (44, "xbldx1.xdf"), (57, "vexplode.wav"))),
             Nodes("SGEO", Node(120, "BEA_DECK", "WORLD", [0, 0, 0], type: 2, hp: 2000))));
         Geo("BEA_DECK", new(-5, 0, -10), new(5, 1, 10), (120, 120, 120));
+        // The T and X intersection pieces the editor's junctions lay: a flat 10 m square from the piece's corner.
+        foreach (string piece in new[] { "ita21_1", "ixa21_1" })
+        {
+            Z(piece + ".sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box crossing"))), Nodes("SGEO", Node(120, piece.ToUpperInvariant(), "WORLD", [0, 0, 0], type: 2, hp: 1000))));
+            Geo(piece.ToUpperInvariant(), new(0, 0, 0), new(10, 0.05f, 10), (70, 70, 70));
+        }
 
         // Parts table: tables of 16-byte names, then ENGN/BRAK (hit points, mass +8, code +12) and SUSP (mass +12, code +16).
         byte[] Names(string tag, string name) => Chunk(tag, BitConverter.GetBytes(1), Rec(16, (0, name)));

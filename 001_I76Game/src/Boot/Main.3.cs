@@ -329,6 +329,17 @@ public partial class Main : Node3D, IDevHost
                 Origin = () => _origin, Alpha = () => _sim?.Alpha ?? 1f, Ground = CameraGround, Expired = PopViewStack,
             };
             AddChild(_chase); AddChild(_preset); AddChild(_tv);
+            // The heads-up display over the views, and the target in the cockpit's mirror.
+            AddChild(new Hud
+            {
+                Name = "Hud", Variant = DriverVariant(), Car = () => _car?.Sim, Script = _script, Combat = combat,
+                Origin = () => _origin, CarOf = v => _carNodes.GetValueOrDefault(v),
+                InCockpit = () => _car?.CockpitCamera?.Current == true, ExtInstruments = () => _extInstruments, Pit = () => _pit,
+                Cutscene = () => _sim?.Session.Cutscene == true, Network = () => _net != null, Faithful = () => _mode1997,
+                Texture = n => _builder?.Resolver?.FindByStem(n) is { } f ? _builder.Textures?.Get(f)?.Texture : null,
+                Palette = _builder?.ActPalette, Objectives = _objectives, Debug = () => DevOn, ReadFile = n => _builder?.Vfs.TryRead(n),
+            });
+            AddMirrorTarget(combat);
         }
         _chase.Target = _preset!.Target = _car;
         _chase.MakeCurrent();

@@ -119,7 +119,7 @@ public partial class Main : Node3D, IDevHost {
 			// Moonlight at the light preset's intensity.
 			nights = new NightLights {
 				Name = "NightLights",
-				Cars = () => _sim?.Cars,
+				Cars = () => _sim?.Cars ?? [],
 				Ground = (x, z) => _builder.Terrain?.HeightAt(x, z) ?? 0f,
 				MoonIntensity = _builder.Light.Intensity,
 			};

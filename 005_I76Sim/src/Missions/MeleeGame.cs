@@ -52,7 +52,7 @@ public sealed class MeleeGame
     public bool Over { get; private set; }
     public MeleePlayer? Winner { get; private set; }
 
-    /// <summary>A car took the field: the car and its driver's name.</summary>
+    /// <summary>A car took the field: the car and its definition file.</summary>
     public event Action<Vehicle, string>? Spawned;
     /// <summary>A car left the field for good.</summary>
     public event Action<Vehicle>? Removed;
@@ -102,7 +102,7 @@ public sealed class MeleeGame
         // A bot drives and shoots the better the higher its skill: Easy at half, Vigilante at full.
         if (!human) e.Ai.SetSkill(25 * (botSkill + 1), 25 * (botSkill + 1));
         if (Rules.Kind == MeleeKind.Race && Checkpoints.Count > 0) _race[p] = new RaceTracker(Checkpoints);
-        Spawned?.Invoke(v, name);
+        Spawned?.Invoke(v, car);
         return p;
     }
 

@@ -161,6 +161,9 @@ public class StartTests
         Assert.Equal(0, tree.QuitCode);
         Assert.InRange(frames, 38, 42);
         Assert.True(File.Exists(shot));
+        // The shot is the menu the shell drew, not one flat colour.
+        var png = Image.LoadFromFile(shot); png.Convert(Image.Format.Rgba8);
+        Assert.True(png.GetData().Chunk(4).Select(p => BitConverter.ToInt32(p)).Distinct().Skip(1).Any());
         tree._Finalize();
     }
 

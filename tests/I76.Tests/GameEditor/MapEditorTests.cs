@@ -108,6 +108,19 @@ public class MapEditorTests : IDisposable
     }
 
     [Fact]
+    public void G7_SavesARoadAndABridgeThatOpenAgain()
+    {
+        string dir = NewInstall();
+        // A road across the map, then a 45 m bridge: two of the install's 20 m pieces.
+        Run(dir, "t01", "10:road:click,1000,1000;11:road:click,1500,1000;12:road:finish;16:road:build,bridge;"
+            + "20:road:click,1100,1300;22:road:click,1100,1345;30:saveas:bridged,Bridged", 80);
+        Assert.True(File.Exists(Path.Combine(dir, "ADDON", "bridged.lvl")));
+        Run(dir, "bridged", "", 30);
+        Assert.Equal(1, EditorSession.Roads.Count);
+        Assert.Equal(2, EditorSession.Layer.Items.Count(i => i.Name == "bebridga"));
+    }
+
+    [Fact]
     public void Rules_ATerrainToolPutsTheRoadToolAway()
     {
         string dir = NewInstall();

@@ -1,13 +1,20 @@
 using Godot;
 using I76.Game.Boot;
+using I76.Game.Shell;
+using I76.Game.Sim;
+using I76.Sim.Vehicles;
+using I76.Sim.Weapons;
 using Xunit;
 using Environment = System.Environment;
 
 namespace I76.Tests.GameWorld;
 
+/// <summary>A mission of the tiny install played from the game's start on the engine stand-in (G5).
+/// The stand-in's engine is one per process, so these run one after another with the other game tests.</summary>
 [Collection("engine stand-in")]
 public class MissionTests
 {
+    // The exit watchdog would end the test host after a quit.
     static MissionTests() => Environment.SetEnvironmentVariable("I76_EXIT_WATCHDOG", "0");
 
     static readonly Lazy<string> Tiny = new(() =>
@@ -24,7 +31,9 @@ public class MissionTests
         throw new DirectoryNotFoundException("001_I76Game");
     }
 
-    static (SceneTree Tree, Node Main, int Frames) Run(string[] args, int frames, Func<Node, bool>? until = null)
+    /// <summary>Runs project.godot's main scene frame by frame until it quits, <paramref name="until"/> holds
+    /// (given the current scene) or <paramref name="frames"/> have run.</summary>
+    static SceneTree Run(string[] args, int frames, Func<Node, bool> until)
     {
         StandIn.Start(GameDir(), Directory.CreateTempSubdirectory("i26-user").FullName, ["--", .. args]);
         GameSwitch.ResetStatics();
@@ -36,57 +45,82 @@ public class MissionTests
         var main = ResourceLoader.Load<PackedScene>("res://Main.tscn").Instantiate();
         tree.Root.AddChild(main);
         tree.CurrentScene = main;
-        int f = 0;
-        for (; f < frames; f++)
+        for (int f = 0; f < frames; f++)
         {
             if (tree._PhysicsProcess(1 / 60.0) || tree._Process(1 / 60.0)) break;
-            if (until?.Invoke(tree.CurrentScene) == true) break;
+            if (tree.CurrentScene is { } m && until(m)) break;
         }
-        return (tree, tree.CurrentScene, f);
+        return tree;
     }
 
-    internal static string TinyX => Tiny.Value;
-    internal static (SceneTree Tree, Node Main, int Frames) RunX(string[] a, int f, Func<Node, bool>? u = null) => Run(a, f, u);
+    static void Press(Key k) => Input.ParseInputEvent(new InputEventKey { Keycode = k, Pressed = true });
+    static void Release(Key k) => Input.ParseInputEvent(new InputEventKey { Keycode = k, Pressed = false });
 
     [Fact] // G5
-    public void AMissionLoadsDrivesFightsAndEnds()
+    public void AMissionFromTheListIsBuiltDrivenFoughtAndLeftForTheMenu()
     {
-        var err = new StringWriter(); var olderr = Console.Error; Console.SetError(err);
-        I76.Sim.Math.Double3? start = null; int shots = 0, hits = 0, frame = 0; bool hooked = false, menu = false;
-        var (tree, main, frames) = Run(["--install", Tiny.Value, "--skip-movies", "--drive", "", "t01", "--hold-throttle", "--hold-fire"], 900, m =>
+        // Main menu, F9 for the mission list, T01; the car drives and fires on held keys; after 300
+        // frames Esc opens the menu, whose Abort goes back to the main menu.
+        var log = new StringWriter();
+        var stderr = Console.Error;
+        Console.SetError(log);
+        int stage = 0, frames = 0, shots = 0, hits = 0;
+        I76.Sim.Math.Double3 start = default, end = default;
+        bool world = false, hud = false;
+        SimDriver? hooked = null;
+        SceneTree tree;
+        try
         {
-            var sim = m?.GetNodeOrNull<I76.Game.Sim.SimDriver>("Sim");
-            if (sim?.Player?.Sim is { } p) start ??= p.Pos;
-            if (sim != null && !hooked)
+            tree = Run(["--install", Tiny.Value, "--skip-movies", "--seed", "1", "--hold-throttle", "--hold-fire"], 1500, m =>
             {
-                hooked = true;
-                sim.TickRan += (ev, from) =>
+                var shell = m.GetNodeOrNull<Shell>("Shell");
+                switch (stage)
                 {
-                    for (int i = from; i < ev.Count; i++)
-                        if (ev[i] is I76.Sim.Weapons.ShotFired f && f.Shooter == sim.Player.Sim) shots++;
-                        else if (ev[i] is I76.Sim.Weapons.Impact { Victim: I76.Sim.Vehicles.Vehicle v } && v != sim.Player.Sim) hits++;
-                };
-            }
-            if (++frame == 300)
-            {
-                var sd = m.GetNodeOrNull<I76.Game.Sim.SimDriver>("Sim");
-                Console.WriteLine($"start {start} now {sd?.Player?.Sim.Pos} ticks {sd?.Ticks} shots {shots} hits {hits}");
-                foreach (var c in sd.Cars) Console.WriteLine($"car {c.Name} pos {c.Sim.Pos} chassis {string.Join(",", c.Sim.Health?.Chassis ?? [])} armour {string.Join(",", c.Sim.Health?.Armour ?? [])} wreck {c.Sim.Wreck}");
-                Input.ParseInputEvent(new InputEventKey { Keycode = Key.Escape, Pressed = true });
-            }
-            if (frame == 302) Input.ParseInputEvent(new InputEventKey { Keycode = Key.Escape, Pressed = false });
-            if (!menu && m?.GetNodeOrNull("EscapeMenu") is { } layer)
-            {
-                menu = true;
-                Console.WriteLine("menu at " + frame);
-                foreach (var b in layer.FindChildren("*", "Button", true, false).OfType<Button>()) Console.WriteLine(" row " + b.Text);
-                layer.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text.StartsWith("Abort")).EmitSignal(BaseButton.SignalName.Pressed);
-            }
-            return false;
-        });
-        Console.SetError(olderr);
-        Console.WriteLine($"frames {frames} quit {tree.QuitCode} scene {tree.CurrentScene?.Name}");
-        Console.WriteLine("ERR:\n" + string.Join("\n", err.ToString().Split('\n').Take(200)));
+                    case 0 when shell is { Current: MainMenuScreen }:
+                        stage = 1; Press(Key.F9);
+                        break;
+                    case 1 when m.GetNodeOrNull("MissionList")?.FindChildren("*", "ItemList", true, false).FirstOrDefault() is ItemList list:
+                        stage = 2; Release(Key.F9);
+                        list.EmitSignal(ItemList.SignalName.ItemActivated,
+                            Enumerable.Range(0, list.ItemCount).First(i => list.GetItemText(i).StartsWith("T01", StringComparison.OrdinalIgnoreCase)));
+                        break;
+                    case 2 when m.GetNodeOrNull<SimDriver>("Sim") is { Player.Sim: { } car } sim:
+                        if (hooked != sim)
+                        {
+                            hooked = sim; start = car.Pos;
+                            sim.TickRan += (events, from) =>
+                            {
+                                for (int i = from; i < events.Count; i++)
+                                    if (events[i] is ShotFired s && s.Shooter == car) shots++;
+                                    else if (events[i] is Impact { Victim: Vehicle v } && v != car) hits++;
+                            };
+                        }
+                        if (++frames < 300) break;
+                        stage = 3; end = car.Pos;
+                        world = m.FindChild("Terrain", true, false) is I76.Game.World.TerrainNode
+                            && m.FindChild("Roads", true, false) is I76.Game.World.RoadNode
+                            && m.FindChild("Vegetation", true, false) is I76.Game.World.VegetationNode;
+                        hud = m.GetNodeOrNull("Hud/Crosshair") != null && m.GetNodeOrNull("Hud/Target") != null;
+                        Press(Key.Escape);
+                        break;
+                    case 3 when m.GetNodeOrNull("EscapeMenu") is { } menu:
+                        stage = 4; Release(Key.Escape);
+                        menu.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text.StartsWith("Abort"))
+                            .EmitSignal(BaseButton.SignalName.Pressed);
+                        break;
+                    case 4 when shell is { Current: MainMenuScreen }:
+                        stage = 5;
+                        break;
+                }
+                return stage == 5;
+            });
+        }
+        finally { Console.SetError(stderr); }
         tree._Finalize();
+        Assert.Equal(5, stage);
+        Assert.True(world && hud);
+        Assert.True(end.Z - start.Z > 20, $"the car went from {start} to {end}");
+        Assert.True(shots > 0 && hits > 0, $"{shots} shots, {hits} hits");
+        Assert.DoesNotContain("ERROR:", log.ToString());
     }
 }
