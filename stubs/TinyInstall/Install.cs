@@ -16,11 +16,15 @@ public static class InstallWriter
         ("vdstag", "DS", "Grey box", (130, 130, 130)),
     ];
 
+    /// <summary>The five cars' art rows in the shell's car sprites (their base-game model ids).</summary>
+    static readonly int[] Art = [20, 4, 0, 15, 10];
+
     /// <summary>The arena's middle: the terrain covers tile cells 1-2 in both directions, 640 units each.</summary>
     public const float Mid = 1280, Ground = 10;
 
-    /// <summary>Writes the install into <paramref name="root"/> (created if needed).</summary>
-    public static void Write(string root)
+    /// <summary>Writes the install into <paramref name="root"/> (created if needed); <paramref name="nitro"/> writes it
+    /// Nitro-flavoured: the archive as nitro.zfs, the exe as nitro.exe, and the scenario cars' table nitscar.def.</summary>
+    public static void Write(string root, bool nitro = false)
     {
         Directory.CreateDirectory(root);
         var zfs = new List<(string, byte[])>();
@@ -85,6 +89,12 @@ public static class InstallWriter
         Z("tbox.sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box house"), (44, "xbldx1.xdf"), (57, "vexplode.wav"))),
             Nodes("SGEO", Node(120, "BX1_BODY", "WORLD", [0, 0, 0], type: 2, hp: 400))));
         Geo("BX1_BODY", new(-6, 0, -6), new(6, 7, 6), (160, 150, 130));
+        // The CTF arena's flags a1flag1/a1flag2 (red, blue): a structure each, one pole standing at its home.
+        foreach (var (n, c) in new[] { (1, ((byte)200, (byte)40, (byte)40)), (2, ((byte)40, (byte)60, (byte)200)) })
+        {
+            Z($"a1flag{n}.sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box flag"))), Nodes("SGEO", Node(120, $"A1FLAG{n}", "WORLD", [0, 0, 0], type: 2, hp: 1000))));
+            Geo($"A1FLAG{n}", new(-0.1f, 0, -0.1f), new(0.1f, 4, 0.1f), c);
+        }
         // A bridge piece for the editor's bridge tool (a "be" structure of type 12, 10 m wide, 20 m long, a low deck).
         Z("bebridga.sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box bridge"), (44, "xbldx1.xdf"), (57, "vexplode.wav"))),
             Nodes("SGEO", Node(120, "BEA_DECK", "WORLD", [0, 0, 0], type: 2, hp: 2000))));
@@ -108,11 +118,15 @@ public static class InstallWriter
             "tflat", "tturn1", "tturn2", "tturn3", "tturn4", "tskid1", "tskid2", "tskid3", "tskid4", "vcddirt", "vcdsand", "vcdgrav",
             "fdmg1", "cnote", "cmike", "clockon", "cammo" }) Z(w + ".wav", Files.Wav());
 
-        File.WriteAllBytes(Path.Combine(root, "I76.ZFS"), Files.Zfs(zfs));
-        File.WriteAllBytes(Path.Combine(root, "i76.exe"), Tactics.Exe());
+        File.WriteAllBytes(Path.Combine(root, nitro ? "nitro.zfs" : "I76.ZFS"), Files.Zfs(zfs));
+        File.WriteAllBytes(Path.Combine(root, nitro ? "nitro.exe" : "i76.exe"), Tactics.Exe());
+        // Nitro's scenario cars (CarTable.Parse): a count, then 28-byte rows of art id, variants, stock variants, stem.
+        if (nitro) File.WriteAllBytes(Path.Combine(root, "nitscar.def"), [.. BitConverter.GetBytes(Cars.Length),
+            .. Cars.SelectMany((c, i) => Rec(28, (0, Art[i]), (4, 1), (8, 1), (12, c.Stem)))]);
         string miss = Directory.CreateDirectory(Path.Combine(root, "miss16")).FullName;
         File.WriteAllBytes(Path.Combine(miss, "tiny.ter"), Terrain());
         File.WriteAllBytes(Path.Combine(miss, "m05.msn"), Mission("Tiny Flats", Arena(), null, ""));
+        File.WriteAllBytes(Path.Combine(miss, "c01.cf2"), Mission("Tiny Flags", FlagArena(), null, ""));
         File.WriteAllBytes(Path.Combine(miss, "t01.msn"), Mission("Tiny Trip", Trip(), Script(), "tbrief.smk"));
         File.WriteAllBytes(Path.Combine(miss, "a01.msn"), Mission("Tiny Training", Trip(), Script(), "tbrief.smk"));
         Shell.Write(root);
@@ -168,6 +182,18 @@ public static class InstallWriter
         yield return Obj("regen", 0, 40, 1);
         yield return Obj("regen", 0, -40, 1);
         foreach (var (x, z) in new[] { (60f, 60f), (-60f, 60f), (60f, -60f), (-60f, -60f) }) yield return Obj("tbox", x, z, 11);
+    }
+
+    /// <summary>The CTF arena c01 (.cf2: a two-team capture the flag): each team's four spawn points (#spawn1, #spawn2)
+    /// and flag (a1flag1, a1flag2, object type 2) at its own end, two regeneration points, four houses.</summary>
+    static IEnumerable<byte[]> FlagArena()
+    {
+        foreach (var (team, z, yaw) in new[] { (1, -150f, 0.0), (2, 150f, 180.0) })
+        {
+            for (int i = 0; i < 4; i++) yield return Obj($"#spawn{team}", -45 + 30 * i, z, 1, yaw: yaw);
+            yield return Obj($"a1flag{team}", 0, z * 1.2f, 2);
+        }
+        foreach (var o in Arena().Skip(8)) yield return o;
     }
 
     /// <summary>The trip and co-op missions: the player's car, one enemy car, two houses.</summary>

@@ -35,7 +35,10 @@ public class MissionTests
     /// (given the current scene) or <paramref name="frames"/> have run.</summary>
     static SceneTree Run(string[] args, int frames, Func<Node, bool> until)
     {
-        StandIn.Start(GameDir(), Directory.CreateTempSubdirectory("i26-user").FullName, ["--", .. args]);
+        string user = Directory.CreateTempSubdirectory("i26-user").FullName;
+        // No update check goes out from a test.
+        File.WriteAllText(Path.Combine(user, "shell.cfg"), "[port]\n\nupdate_check=false\n");
+        StandIn.Start(GameDir(), user, ["--", .. args]);
         GameSwitch.ResetStatics();
         LaunchOptions.Switched = false;
         RenderBackend.NoticeShown = true;
@@ -122,5 +125,42 @@ public class MissionTests
         Assert.True(end.Z - start.Z > 20, $"the car went from {start} to {end}");
         Assert.True(shots > 0 && hits > 0, $"{shots} shots, {hits} hits");
         Assert.DoesNotContain("ERROR:", log.ToString());
+    }
+
+    [Fact]
+    public void RetryFromTheCheckpointTakesTheMissionBackToIt()
+    {
+        // Checkpoints on, one taken at tick 30; at frame 300 the menu's retry reloads the mission there.
+        Environment.SetEnvironmentVariable("I76_CHECKPOINTS", "1");
+        Environment.SetEnvironmentVariable("I76_CHECKPOINT_AT", "30");
+        int frame = 0, stage = 0, resumedAt = -1;
+        double left = 0, resumed = 0;
+        SceneTree tree;
+        try
+        {
+            tree = Run(["--install", Tiny.Value, "--skip-movies", "--seed", "1", "--drive", "", "t01", "--hold-throttle"], 800, m =>
+            {
+                var sim = m.GetNodeOrNull<SimDriver>("Sim");
+                if (stage == 0 && ++frame == 300 && sim?.Player?.Sim is { } car) { stage = 1; left = car.Pos.Z; Press(Key.Escape); }
+                else if (stage == 1 && m.GetNodeOrNull("EscapeMenu") is { } menu)
+                {
+                    stage = 2; Release(Key.Escape);
+                    menu.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text.StartsWith("Retry"))
+                        .EmitSignal(BaseButton.SignalName.Pressed);
+                }
+                else if (stage == 2 && m.GetNodeOrNull("EscapeMenu") is null && sim?.Player?.Sim is { } again)
+                { stage = 3; resumedAt = sim.Ticks; resumed = again.Pos.Z; }
+                return stage == 3;
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("I76_CHECKPOINTS", null);
+            Environment.SetEnvironmentVariable("I76_CHECKPOINT_AT", null);
+        }
+        tree._Finalize();
+        Assert.Equal(3, stage);
+        Assert.InRange(resumedAt, 30, 31);
+        Assert.True(resumed < left - 20, $"left at z {left}, resumed at z {resumed}");
     }
 }

@@ -4,6 +4,7 @@ using I76.Formats.Bwd2;
 using I76.Formats.Exe;
 using I76.Formats.Input;
 using I76.Formats.Mission;
+using I76.Formats.Mission.Edit;
 using I76.Formats.Shell;
 using I76.Formats.Video;
 using I76.Formats.Vfs;
@@ -115,5 +116,29 @@ public class TinyInstallTests
         Assert.Equal("Up", InputMapFile.Parse(File.ReadAllText(install.FindFile("input.map")!))["throttle_up"].Key);
         Assert.Equal("t01", ScenarioDat.Parse(File.ReadAllText(install.Resolve("addon", "SCENARIO.DAT")!)).Characters[0].Missions[0].Stem);
         Assert.Equal("Driver", NitUserMel.Parse(File.ReadAllBytes(install.FindFile("nituser.mel")!)).MeleeDriver);
+    }
+
+    [Fact]
+    public void NitroInstallIsFoundAsNitroAndItsScenarioDataReads()
+    {
+        string d = Path.Combine(Path.GetTempPath(), "tiny-nitro-" + Environment.ProcessId);
+        TinyInstall.InstallWriter.Write(d, nitro: true);
+        var vfs = new AssetVfs(new GameInstall(d));
+        Assert.True(vfs.Install.IsNitro);
+        var cars = CarTable.NitroScenario(vfs.Install);
+        Assert.Equal(["vppirna", "vcgcour", "valepre", "vfypony", "vdstag"], cars.Select(c => c.Stem));
+        Assert.All(cars, c => Assert.NotNull(new Bwd2File(vfs.Read(c.Stem + "1.vcf")).VcfcFields()));
+        Assert.Equal("t01", vfs.Install.DefaultMission());
+    }
+
+    [Fact]
+    public void FlagArenaCarriesEachTeamsFlagAndSpawns()
+    {
+        var vfs = Vfs();
+        var map = MapDocument.Load(vfs.Install.FindMission("c01")!);
+        Assert.Equal([1, 2], map.WithRole(MapRole.Flag).Select(o => o.Number));
+        Assert.Equal([1, 1, 1, 1, 2, 2, 2, 2], map.WithRole(MapRole.Spawn).Select(o => o.Number));
+        var world = new MissionWorld(vfs, new ModelAssembler(vfs), vfs.Install.FindMission("c01")!);
+        Assert.Equal(["a1flag1.sdf", "a1flag2.sdf"], world.Placements.Where(p => p.Object.ObjectType == 2).Select(p => p.Definition));
     }
 }
