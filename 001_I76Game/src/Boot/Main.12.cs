@@ -23,6 +23,8 @@ public partial class Main : Node3D, IDevHost
             _debug = d is { Length: > 0 } && d != "0";
             _trace = Environment.GetEnvironmentVariable("I76_NET_DEBUG") == "2";
             _bot = Environment.GetEnvironmentVariable("I76_NET_BOT") == "1" ? new BotDriver() : null;
+            _poses = new();
+            _engineOn = new();
         }
 
         public float Advance(double delta, float tickAlpha)
