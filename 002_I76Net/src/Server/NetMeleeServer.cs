@@ -302,7 +302,9 @@ public sealed class NetMeleeServer : IDisposable
             c.Planner.Sent(carPlan, tick);
             c.Planner.Sweep(tick, cars, rounds);
         }
-        SnapshotCodec.WriteTail(_w, []);
+        // A CTF game's flags go with every snapshot: team, state, where it is and the carrier's serial.
+        SnapshotCodec.WriteTail(_w, [.. (Host.Game?.Ctf?.Flags ?? []).Select(f =>
+            new FlagState((byte)f.Team, (byte)f.State, f.Pos.ToVector3(), f.Carrier is { } p ? Host.SerialOf(p.Car) : 0))]);
         c.Snaps.Sent(into);
         int max = c.Peer.GetMaxSinglePacketSize(DeliveryMethod.Unreliable);
         if (_w.Length <= max) c.Peer.Send(_w.Span, DeliveryMethod.Unreliable);
@@ -547,7 +549,7 @@ public sealed class NetMeleeServer : IDisposable
         string car = MeleeHost.ParseCarSpec(c.Request.Car) ?? _o.BotCars[0];
         // A player's own car file goes by a name of its own, so it shadows no stock car.
         if (c.Vcf != null) AssetVfs.Addon[car = $"{Stem(car)}_{c.Slot}.vcf"] = c.Vcf;
-        byte team = _o.TeamPlay ? (byte)Math.Clamp((int)c.Request.Team, 1, Math.Max(2, _o.CtfTeams)) : (byte)0;
+        byte team = _o.TeamPlay || Host.Game?.Rules.Kind == MeleeKind.Ctf ? (byte)Math.Clamp((int)c.Request.Team, 1, Math.Max(2, _o.CtfTeams)) : (byte)0;
         c.Seat = Host.TakeSeat(c.Slot, c.Name, car, team, c.Request.Paint, c.Rejoined);
         c.Seat.Vcf = c.Vcf;
         c.Rejoined = null;

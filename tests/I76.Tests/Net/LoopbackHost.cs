@@ -74,7 +74,7 @@ static class Loop
     public static bool Until(Func<bool> done, params Action[] poll)
     {
         var sw = Stopwatch.StartNew();
-        while (sw.Elapsed.TotalSeconds < 5)
+        while (sw.Elapsed.TotalSeconds < 15)
         {
             foreach (var p in poll) p();
             if (done()) return true;

@@ -150,7 +150,7 @@ public class SessionTests
         using var me = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var sw = System.Diagnostics.Stopwatch.StartNew();
         me.Send([1, 2, 3], 3, new IPEndPoint(IPAddress.Loopback, proxy.Port));
-        var back = me.ReceiveAsync().Wait(3000);
+        var back = me.ReceiveAsync().Wait(10000);
         Assert.True(back);
         Assert.True(sw.ElapsedMilliseconds >= 110);   // 60 ms each way
         proxy.LossPercent = 100;

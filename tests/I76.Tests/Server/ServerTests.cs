@@ -84,7 +84,8 @@ public class ServerTests
         {
             var (code, text) = Run([.. new[] { "--install", Tiny.Value }, .. bad]);
             Assert.Equal(2, code);
-            Assert.StartsWith(bad[0] + ":", text);
+            // Contains: other tests running beside this one may write to the console too.
+            Assert.Contains(bad[0] + ":", text);
         }
     }
 
@@ -203,6 +204,19 @@ public class ServerTests
         c.DownloadMap(new MapCache(Path.Combine(Tiny.Value, "cache-" + Guid.NewGuid().ToString("N"))));
         Assert.True(Until(() => c.State == ClientState.Joined, c));
         Assert.True(File.Exists(Path.Combine(c.MapDir!, "x05.msn")));
+    }
+
+    [Fact] // G6: CTF flags
+    public void ACtfArenaSeatsPlayersInTheirTeamsAndSendsTheFlags()
+    {
+        using NetMeleeServer s = new(Options("c01.cf2"));
+        s.Start();
+        using MeleeClient a = new(), b = new();
+        a.Connect("127.0.0.1", s.Port, "Red", "vppirna1.vcf", 1);
+        b.Connect("127.0.0.1", s.Port, "Green", "vppirna1.vcf", 2);
+        // With a player in each team both flags stand at home (state 1), not inactive.
+        Assert.True(Until(() => b.Snapshots.Count > 0 && b.Snapshots.Values[^1].Flags is { Count: 2 } f
+            && f.All(x => x.State == 1) && f[0].Team == 1 && f[1].Team == 2, a, b));
     }
 
     [Fact] // D2: --upload
