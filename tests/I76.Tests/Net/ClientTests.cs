@@ -66,6 +66,15 @@ public class ClientTests
     }
 
     [Fact]
+    public void A_peer_may_self_destruct_reset_and_stamp_but_not_cheat_or_skip()
+    {
+        var sent = new CarInput { Commands = CarCommands.SelfDestruct | CarCommands.ResetUpright | CarCommands.Stamper | CarCommands.Special1
+            | CarCommands.CheatGetDown | CarCommands.Poetry | CarCommands.SkipLatch };
+        Assert.Equal(CarCommands.SelfDestruct | CarCommands.ResetUpright | CarCommands.Stamper | CarCommands.Special1, new InputQueue().Check(sent).Commands);
+        Assert.True(new InputQueue { AllowSkip = true }.Check(sent).Has(CarCommands.SkipLatch));
+    }
+
+    [Fact]
     public void A_bad_packet_is_counted_and_the_game_goes_on()
     {
         var (host, client) = Joined();
