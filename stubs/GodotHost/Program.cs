@@ -8,7 +8,7 @@
 // node tree (with visible texts) when the run stops, to see which screen the game is on.
 //
 // Input script: one event a line, "<frame> <what> <args>", '#' starts a comment:
-//   30 tap Enter          press at frame 30, release at 31 (also: press / release)
+//   30 tap Enter          press at frame 30, release at 31 (also: press / release; ctrl+Delete holds Ctrl)
 //   90 text abc           types characters (key events with Unicode)
 //   120 click 320 240     left mouse press and release at a point
 //   150 pad 0 A           joypad 0 button tap (the pad is joined first)
@@ -157,7 +157,9 @@ static class Program
 
     static void Key(string name, bool down)
     {
-        var k = Enum.Parse<Godot.Key>(name, true);
-        Input.ParseInputEvent(new InputEventKey { Keycode = k, PhysicalKeycode = k, Pressed = down });
+        // "ctrl+Delete": the key with Ctrl held.
+        bool ctrl = name.StartsWith("ctrl+", StringComparison.OrdinalIgnoreCase);
+        var k = Enum.Parse<Godot.Key>(ctrl ? name[5..] : name, true);
+        Input.ParseInputEvent(new InputEventKey { Keycode = k, PhysicalKeycode = k, Pressed = down, CtrlPressed = ctrl });
     }
 }
