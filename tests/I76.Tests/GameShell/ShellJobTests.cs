@@ -105,6 +105,17 @@ public sealed class ShellJobTests
     }
 
     [Fact]
+    public void G4_TheScenarioListOpensFromTheMainMenuOfANitroInstall()
+    {
+        using var rig = new ShellRig(nitro: true);
+        rig.Start();
+        rig.Click(225, 144);
+        rig.Step(2);
+        // Without the scenario data it reads, the screen goes straight back to the main menu.
+        Assert.IsType<ScenarioScreen>(rig.Current);
+    }
+
+    [Fact]
     public void G4_MeleeWithOwnCarAndChosenBotCars_ThenStandings()
     {
         using var rig = new ShellRig();

@@ -16,9 +16,9 @@ sealed class ShellRig : IDisposable
     public Shell Shell { get; private set; } = null!;
     public ShellLaunch? Launched { get; private set; }
 
-    public ShellRig()
+    public ShellRig(bool nitro = false)
     {
-        TinyInstall.InstallWriter.Write(Root);
+        TinyInstall.InstallWriter.Write(Root, nitro);
         StandIn.Start(Root, User, []);
         // Files the game serves from memory (saved variants, the launched car) are the process's; each test starts without.
         AssetVfs.Addon.Clear();
