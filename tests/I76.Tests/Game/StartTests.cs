@@ -12,7 +12,7 @@ namespace I76.Tests.Game;
 [Collection("engine stand-in")]
 public class StartTests
 {
-    static readonly Lazy<string> Tiny = new(() =>
+    internal static readonly Lazy<string> Tiny = new(() =>
     {
         string d = Path.Combine(Path.GetTempPath(), "i26-game-tiny-" + Environment.ProcessId);
         TinyInstall.InstallWriter.Write(d);
@@ -31,7 +31,7 @@ public class StartTests
 
     /// <summary>Runs the main scene as the engine would, frame by frame, until it quits, <paramref name="until"/>
     /// holds or <paramref name="frames"/> have run; the tree is returned still running.</summary>
-    static (SceneTree Tree, Node Main, int Frames) Run(string user, string[] args, int frames, Func<Node, bool>? until = null)
+    internal static (SceneTree Tree, Node Main, int Frames) Run(string user, string[] args, int frames, Func<Node, bool>? until = null)
     {
         StandIn.Start(GameDir(), user, ["--", .. args]);
         // Each run starts as a fresh process would: the game's statics at first-run values.

@@ -14,46 +14,15 @@ namespace I76.Tests.GameWorld;
 [Collection("engine stand-in")]
 public class MissionTests
 {
-    // The exit watchdog would end the test host after a quit.
-    static MissionTests() => Environment.SetEnvironmentVariable("I76_EXIT_WATCHDOG", "0");
+    static readonly Lazy<string> Tiny = I76.Tests.Game.StartTests.Tiny;
 
-    static readonly Lazy<string> Tiny = new(() =>
-    {
-        string d = Path.Combine(Path.GetTempPath(), "i26-world-tiny-" + Environment.ProcessId);
-        TinyInstall.InstallWriter.Write(d);
-        return d;
-    });
-
-    static string GameDir([System.Runtime.CompilerServices.CallerFilePath] string here = "")
-    {
-        for (var d = new DirectoryInfo(Path.GetDirectoryName(here)!); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "001_I76Game", "project.godot"))) return Path.Combine(d.FullName, "001_I76Game");
-        throw new DirectoryNotFoundException("001_I76Game");
-    }
-
-    /// <summary>Runs project.godot's main scene frame by frame until it quits, <paramref name="until"/> holds
-    /// (given the current scene) or <paramref name="frames"/> have run.</summary>
+    /// <summary>Runs project.godot's main scene as the start tests do, with no update check going out,
+    /// until it quits, <paramref name="until"/> holds (given the current scene) or <paramref name="frames"/> have run.</summary>
     static SceneTree Run(string[] args, int frames, Func<Node, bool> until)
     {
         string user = Directory.CreateTempSubdirectory("i26-user").FullName;
-        // No update check goes out from a test.
         File.WriteAllText(Path.Combine(user, "shell.cfg"), "[port]\n\nupdate_check=false\n");
-        StandIn.Start(GameDir(), user, ["--", .. args]);
-        GameSwitch.ResetStatics();
-        LaunchOptions.Switched = false;
-        RenderBackend.NoticeShown = true;
-        var tree = new SceneTree();
-        tree.Root.Size = new Vector2I(640, 480);
-        tree._Initialize();
-        var main = ResourceLoader.Load<PackedScene>("res://Main.tscn").Instantiate();
-        tree.Root.AddChild(main);
-        tree.CurrentScene = main;
-        for (int f = 0; f < frames; f++)
-        {
-            if (tree._PhysicsProcess(1 / 60.0) || tree._Process(1 / 60.0)) break;
-            if (tree.CurrentScene is { } m && until(m)) break;
-        }
-        return tree;
+        return I76.Tests.Game.StartTests.Run(user, args, frames, m => m is not null && until(m)).Tree;
     }
 
     static void Press(Key k) => Input.ParseInputEvent(new InputEventKey { Keycode = k, Pressed = true });
