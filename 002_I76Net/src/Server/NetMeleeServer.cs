@@ -355,7 +355,6 @@ public sealed class NetMeleeServer : IDisposable
             if (Serial(v) is > 0 and var car) _events.Add(new MisfireEvent(car, (byte)Math.Max(0, v.Armory?.Selected ?? 0)));
         foreach (Vehicle v in s.World.Step.Landings)
             if (Serial(v) is > 0 and var car) _events.Add(new SoundEvent(car, "vland.wav"));
-        s.World.Step.Landings.Clear();
         // The kill feed: a melee player's death names its killer (0 for nobody, itself for a
         // suicide) and the kind of the blow; a respawn brings the car back rebuilt.
         foreach (MeleePlayer p in Host.Game?.Players ?? [])
