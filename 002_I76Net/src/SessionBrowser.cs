@@ -98,14 +98,17 @@ public sealed partial class SessionBrowser : IDisposable
         && (a.MapHash ?? []).AsSpan().SequenceEqual(b.MapHash ?? []);
 
     /// <summary>Ask every local server for its game. The loopback probes straight at its
-    /// ports because broadcast doesn't reach them on some machines.</summary>
+    /// ports because broadcast doesn't reach them on some machines. I76_LAN_BROADCAST, where
+    /// set, is the address the broadcast goes to instead.</summary>
     public void SearchLan(int basePort = 7676)
     {
+        var lan = IPAddress.TryParse(Environment.GetEnvironmentVariable("I76_LAN_BROADCAST"), out var a) ? a : null;
         for (int p = basePort; p < basePort + Discovery.PortsSearched; p++)
         {
             // Both sends go to every port, so one local server can answer twice; the answers merge
             // by Id into a single entry.
-            _net.SendBroadcast(_query, p);
+            if (lan is null) _net.SendBroadcast(_query, p);
+            else _net.SendUnconnectedMessage(_query, new IPEndPoint(lan, p));
             _net.SendUnconnectedMessage(_query, new IPEndPoint(IPAddress.Loopback, p));
         }
         Expire();

@@ -315,7 +315,7 @@ public sealed class MeleeScreen : OverlayScreen
     private void Team() => Shell.Modal(new TeamPopup
     {
         Font = Small, CtfTeams = _kind == I76.Sim.Missions.MeleeKind.Capture ? _ctfTeams : 0,
-        Picked = t => { if (t >= 0) _team = t; Redraw(); },
+        Picked = t => { if (t >= 0) _team = t + 1; Redraw(); },
     });
 
     /// <summary>The password to host with, or to join a game that asked for one with.</summary>

@@ -7,4 +7,8 @@ static class TestSettings
     /// <summary>The game's exit watchdog ends the process 15 s after a quit; in the test host it stays off.</summary>
     [ModuleInitializer]
     internal static void NoExitWatchdog() => System.Environment.SetEnvironmentVariable("I76_EXIT_WATCHDOG", "0");
+
+    /// <summary>The multiplayer menu's LAN search broadcasts; here it stays on this machine.</summary>
+    [ModuleInitializer]
+    internal static void LanOnThisMachine() => System.Environment.SetEnvironmentVariable("I76_LAN_BROADCAST", "127.0.0.1");
 }

@@ -160,4 +160,36 @@ public sealed class ShellJobTests
         rig.Start(launched, MissionResult.Won, melee: new MeleeResult("Unnamed", launched.Model, 0, 3, 300, true, 1500));
         Assert.IsType<StandingsScreen>(rig.Current);
     }
+    [Fact]
+    public void G4_NetworkGameOptionsRestrictionsTeamAndPassword_GoWithTheHostedGame()
+    {
+        using var rig = new ShellRig();
+        rig.Start();
+        rig.Click(225, 196);
+        Assert.IsType<MeleeScreen>(rig.Current);
+
+        // GAME OPTIONS: the fourth row turns team play on; Done.
+        rig.Click(465, 138);
+        Assert.IsType<GameOptionsPopup>(rig.Current);
+        rig.Click(400, 96 + 39 + 3 * 22 + 4);
+        rig.Click(450, 96 + 39 + 5 * 22 + 14 + 6 + 7 + 8);
+        // RESTRICTIONS: "All Weapons", Done.
+        rig.Click(465, 162);
+        Assert.IsType<RestrictionsPopup>(rig.Current);
+        rig.Click(34 + RestrictionChecklist.GridX[3] + 5, 25 + RestrictionChecklist.GridY[17] + 5);
+        rig.Click(34 + 435, 25 + 408);
+        // Team play gives the team button: the second team, Done.
+        rig.Click(465, 186);
+        Assert.IsType<TeamPopup>(rig.Current);
+        rig.Click(191 + 60, 83 + 88);
+        rig.Click(191 + 120, 83 + 294);
+        rig.Click(465, 210);
+        Assert.IsType<PasswordPopup>(rig.Current);
+        Type(rig, "pw", Key.Enter);
+
+        rig.Click(85, 240);
+        var net = rig.Launched!.Net!;
+        Assert.Equal(GameKind.Multiplayer, rig.Launched.Kind);
+        Assert.Equal((true, 2, "pw", true), (net.TeamPlay, net.Team, net.Password, net.Restrictions.All));
+    }
 }
