@@ -12,12 +12,7 @@ internal static class TestMaps
         => MapProject.CreateBlank(name, "Test", ".cbt", tiles, tiles, raw, 10, 10);
 
     /// <summary>The tiny install stubs/TinyInstall writes, once per run.</summary>
-    public static readonly Lazy<string> Tiny = new(() =>
-    {
-        string d = Path.Combine(Path.GetTempPath(), "editor-tiny-" + Environment.ProcessId);
-        TinyInstall.InstallWriter.Write(d);
-        return d;
-    });
+    public static readonly Lazy<string> Tiny = TinyInstalls.Once("editor-tiny");
 
     public static TerrainDocument Doc(MapProject p) => new(p.Terrain, p.Name);
 

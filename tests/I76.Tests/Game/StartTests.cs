@@ -12,12 +12,7 @@ namespace I76.Tests.Game;
 [Collection("engine stand-in")]
 public class StartTests
 {
-    internal static readonly Lazy<string> Tiny = new(() =>
-    {
-        string d = Path.Combine(Path.GetTempPath(), "i26-game-tiny-" + Environment.ProcessId);
-        TinyInstall.InstallWriter.Write(d);
-        return d;
-    });
+    internal static readonly Lazy<string> Tiny = TinyInstalls.Once("i26-game-tiny");
 
     /// <summary>001_I76Game, found above this source file (the test may run from a copy elsewhere).</summary>
     static string GameDir([System.Runtime.CompilerServices.CallerFilePath] string here = "")

@@ -3,6 +3,7 @@ using I76.Net;
 using I76.Net.Hud;
 using I76.Server;
 using I76.Sim.Missions;
+using I76.Tests.Net;
 using Xunit;
 
 namespace I76.Tests.GameNet;
@@ -11,25 +12,10 @@ namespace I76.Tests.GameNet;
 /// loopback against the tiny install, and the HUD's and CB's rules. Every wait is bounded.</summary>
 public class GameNetTests
 {
-    static readonly Lazy<string> Tiny = new(() =>
-    {
-        string d = Path.Combine(Path.GetTempPath(), "gnet-tiny-" + Environment.ProcessId);
-        TinyInstall.InstallWriter.Write(d);
-        return d;
-    });
+    static readonly Lazy<string> Tiny = TinyInstalls.Once("gnet-tiny");
 
     /// <summary>Runs the session's frame until <paramref name="done"/> holds or 15 s pass.</summary>
-    static bool Until(Func<bool> done, NetSession net)
-    {
-        var until = DateTime.UtcNow.AddSeconds(15);
-        while (DateTime.UtcNow < until)
-        {
-            net._Process(0.005);
-            if (done()) return true;
-            Thread.Sleep(5);
-        }
-        return false;
-    }
+    static bool Until(Func<bool> done, NetSession net) => Loop.Until(done, () => net._Process(0.005));
 
     [Fact] // G6
     public async Task The_game_hosts_a_melee_joins_it_chats_to_the_console_and_is_banned_from_it()

@@ -15,12 +15,7 @@ namespace I76.Tests.Install;
 /// <summary>006's readers read back the tiny install that stubs/TinyInstall writes.</summary>
 public class TinyInstallTests
 {
-    static readonly Lazy<string> Dir = new(() =>
-    {
-        string d = Path.Combine(Path.GetTempPath(), "tiny-install-" + Environment.ProcessId);
-        TinyInstall.InstallWriter.Write(d);
-        return d;
-    });
+    static readonly Lazy<string> Dir = TinyInstalls.Once("tiny-install");
 
     static AssetVfs Vfs() => new(new GameInstall(Dir.Value));
 

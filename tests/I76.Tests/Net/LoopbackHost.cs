@@ -70,7 +70,7 @@ sealed class LoopbackHost : IDisposable
 
 static class Loop
 {
-    /// <summary>Polls until the condition holds, for at most five seconds.</summary>
+    /// <summary>Polls until the condition holds, for at most 15 seconds.</summary>
     public static bool Until(Func<bool> done, params Action[] poll)
     {
         var sw = Stopwatch.StartNew();

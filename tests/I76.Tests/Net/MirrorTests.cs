@@ -12,12 +12,7 @@ namespace I76.Tests.Net;
 /// <summary>The client's mirror of the game (N1), on the tiny install's arena.</summary>
 public class MirrorTests
 {
-    static readonly Lazy<string> Tiny = new(() =>
-    {
-        string d = Path.Combine(Path.GetTempPath(), "net-tiny-" + Environment.ProcessId);
-        TinyInstall.InstallWriter.Write(d);
-        return d;
-    });
+    static readonly Lazy<string> Tiny = TinyInstalls.Once("net-tiny");
 
     [Fact] // N1
     public void The_mirror_draws_the_hosts_cars_where_its_snapshots_put_them()

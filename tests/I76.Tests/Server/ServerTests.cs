@@ -1,6 +1,7 @@
 using System.Reflection;
 using I76.Net;
 using I76.Server;
+using I76.Tests.Net;
 using Xunit;
 
 namespace I76.Tests.Server;
@@ -9,27 +10,12 @@ namespace I76.Tests.Server;
 /// install. Each server listens on a free port and every wait is bounded.</summary>
 public class ServerTests
 {
-    static readonly Lazy<string> Tiny = new(() =>
-    {
-        string d = Path.Combine(Path.GetTempPath(), "srv-tiny-" + Environment.ProcessId);
-        TinyInstall.InstallWriter.Write(d);
-        return d;
-    });
+    static readonly Lazy<string> Tiny = TinyInstalls.Once("srv-tiny");
 
     static ServerOptions Options(string arena = "m05") => new() { Install = Tiny.Value, Arena = arena, Port = 0, Rounds = false, MaxPlayers = 8 };
 
     /// <summary>Polls the clients until <paramref name="done"/> holds or 15 s pass.</summary>
-    static bool Until(Func<bool> done, params MeleeClient[] clients)
-    {
-        var until = DateTime.UtcNow.AddSeconds(15);
-        while (DateTime.UtcNow < until)
-        {
-            foreach (var c in clients) c.Poll();
-            if (done()) return true;
-            Thread.Sleep(5);
-        }
-        return false;
-    }
+    static bool Until(Func<bool> done, params MeleeClient[] clients) => Loop.Until(done, [.. clients.Select(c => (Action)c.Poll)]);
 
     static MeleeClient Join(NetMeleeServer s, string name, string password = "")
     {

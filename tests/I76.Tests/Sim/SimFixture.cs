@@ -9,12 +9,7 @@ namespace I76.Tests.Sim;
 /// <summary>The tiny install, written once, and missions built from it as the programs build them.</summary>
 static class SimFixture
 {
-    static readonly Lazy<string> Tiny = new(() =>
-    {
-        string d = Path.Combine(Path.GetTempPath(), "sim-tiny-" + Environment.ProcessId);
-        TinyInstall.InstallWriter.Write(d);
-        return d;
-    });
+    static readonly Lazy<string> Tiny = TinyInstalls.Once("sim-tiny");
 
     public static AssetVfs Vfs() => new(new GameInstall(Tiny.Value));
 
