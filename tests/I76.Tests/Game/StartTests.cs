@@ -25,8 +25,10 @@ public class StartTests
     static string NewUser() => Directory.CreateTempSubdirectory("i26-user").FullName;
 
     /// <summary>Runs the main scene as the engine would, frame by frame, until it quits, <paramref name="until"/>
-    /// holds or <paramref name="frames"/> have run; the tree is returned still running.</summary>
-    internal static (SceneTree Tree, Node Main, int Frames) Run(string user, string[] args, int frames, Func<Node, bool>? until = null)
+    /// holds or <paramref name="frames"/> have run, in a 640x480 window unless <paramref name="size"/> says otherwise;
+    /// the tree is returned still running.</summary>
+    internal static (SceneTree Tree, Node Main, int Frames) Run(string user, string[] args, int frames, Func<Node, bool>? until = null,
+        Vector2I? size = null)
     {
         StandIn.Start(GameDir(), user, ["--", .. args]);
         // Each run starts as a fresh process would: the game's statics at first-run values.
@@ -35,7 +37,7 @@ public class StartTests
         // The stand-in's renderer is the compatibility one; its notice is taken as already shown.
         RenderBackend.NoticeShown = true;
         var tree = new SceneTree();
-        tree.Root.Size = new Vector2I(640, 480);
+        tree.Root.Size = size ?? new Vector2I(640, 480);
         tree._Initialize();
         var main = ResourceLoader.Load<PackedScene>("res://Main.tscn").Instantiate();
         tree.Root.AddChild(main);

@@ -21,14 +21,6 @@ public class MapEditorTests : IDisposable
         for (var sw = System.Diagnostics.Stopwatch.StartNew(); ThreadPool.PendingWorkItemCount > 0 && sw.ElapsedMilliseconds < 5000;) Thread.Sleep(10);
     }
 
-    /// <summary>001_I76Game, found above this source file.</summary>
-    static string GameDir([System.Runtime.CompilerServices.CallerFilePath] string here = "")
-    {
-        for (var d = new DirectoryInfo(Path.GetDirectoryName(here)!); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "001_I76Game", "project.godot"))) return Path.Combine(d.FullName, "001_I76Game");
-        throw new DirectoryNotFoundException("001_I76Game");
-    }
-
     static string NewInstall()
     {
         string root = Path.Combine(Path.GetTempPath(), "i76-gedit-" + Guid.NewGuid().ToString("N")[..8]);
@@ -44,28 +36,18 @@ public class MapEditorTests : IDisposable
         EditorSession.EnvTaken = false;
         System.Environment.SetEnvironmentVariable("I76_EDITOR", mission);
         System.Environment.SetEnvironmentVariable("I76_EDITOR_SCRIPT", script);
-        StandIn.Start(GameDir(), Path.Combine(install, "user"), ["--", "--install", install]);
-        // Each run starts as a fresh process would.
-        I76.Game.Boot.GameSwitch.ResetStatics();
-        I76.Game.Boot.LaunchOptions.Switched = false;
-        I76.Game.Boot.RenderBackend.NoticeShown = true;
-        var tree = new SceneTree();
-        tree.Root.Size = new Vector2I(1280, 720);
-        tree._Initialize();
-        var main = ResourceLoader.Load<PackedScene>("res://Main.tscn").Instantiate();
-        tree.Root.AddChild(main);
-        tree.CurrentScene = main;
+        SceneTree? tree = null;
         try
         {
-            for (int f = 0; f < frames; f++)
+            tree = I76.Tests.Game.StartTests.Run(Path.Combine(install, "user"), ["--install", install], frames, m =>
             {
-                if (tree._PhysicsProcess(1 / 60.0) || tree._Process(1 / 60.0)) break;
-                if (tree.CurrentScene?.GetNodeOrNull<MapEditor>("MapEditor") is { } ed) each?.Invoke(ed);
-            }
+                if (m?.GetNodeOrNull<MapEditor>("MapEditor") is { } ed) each?.Invoke(ed);
+                return false;
+            }, new Vector2I(1280, 720)).Tree;
         }
         finally
         {
-            tree._Finalize();
+            tree?._Finalize();
             // The next test in this process starts the game without the editor unless it asks for it.
             System.Environment.SetEnvironmentVariable("I76_EDITOR", null);
             System.Environment.SetEnvironmentVariable("I76_EDITOR_SCRIPT", null);
