@@ -23,11 +23,7 @@ public sealed partial class MeleeClient
                 break;
             case MsgType.Events:
                 EventBytes += bytes.Length;
-                var batch = EventBatch.Read(ref r);
-                foreach (var e in batch.Events)
-                    if (e is JoinedEvent j) _names.Set(j.Slot, j.Name);
-                    else if (e is LeftEvent l) _names.Remove(l.Slot);
-                Take(batch);
+                Take(EventBatch.Read(ref r));
                 break;
             case MsgType.Scoreboard:
                 Scores = Scoreboard.Read(ref r, _board);

@@ -156,10 +156,10 @@ public sealed class NetMeleeServer : IDisposable
     /// host keeps its maps or the files are over the size it sends.</summary>
     void Offer()
     {
-        GameInstall install = new(_o.Install);
-        _map = MapFileSet.Resolve(install, Host.Arena, install.MapDir);
-        _print = MapFingerprint.Of(install, Host.Arena);
-        if (_map == null || install.FindMission(Host.Arena) is not { } path || MapFileSet.IsStockMission(path)) { _map = null; _offer = null; return; }
+        GameInstall install = Host.Vfs.Install;
+        if (install.FindMission(Host.Arena) is not { } path || MapFileSet.IsStockMission(path))
+        { _print = MapFingerprint.Of(install, Host.Arena); _map = null; _offer = null; return; }
+        _map = MapFileSet.Resolve(install, Host.Arena, install.MapDir)!;
         _print = null;
         long size = _map.Files.Sum(f => f.Size);
         string reason = !_o.ShareMaps ? "the host does not share maps" : size > _o.MapMaxBytes ? $"it is over the host's {_o.MapMaxBytes / 1024 / 1024} MiB" : "";
@@ -245,8 +245,11 @@ public sealed class NetMeleeServer : IDisposable
         Vector3? CarAt(int s) => bySerial.TryGetValue(s, out Vehicle? v) ? v.Pos.ToVector3() : null;
         List<NetEvent> events = [.. _events];
         _events.Clear();
-        bool board = Now >= _nextBoard;
-        if (board) _nextBoard = Now + 1;
+        Scoreboard? board = Now >= _nextBoard ? Board(tick) : null;
+        if (board != null) _nextBoard = Now + 1;
+        // A CTF game's flags go with every snapshot: team, state, where it is and the carrier's serial.
+        List<FlagState> flags = [.. (Host.Game?.Ctf?.Flags ?? []).Select(f =>
+            new FlagState((byte)f.Team, (byte)f.State, f.Pos.ToVector3(), f.Carrier is { } p ? Host.SerialOf(p.Car) : 0))];
         foreach (Client c in _clients.Values)
         {
             if (c.Seat is not { } seat) continue;
@@ -255,13 +258,14 @@ public sealed class NetMeleeServer : IDisposable
             int own = Host.SerialOf(seat.Car);
             List<NetEvent> mine = [.. events.Where(e => EventInterest.Relevant(e, viewer, own, CarAt))];
             if (mine.Count > 0) { _w.Clear(); new EventBatch(tick, mine).Write(_w); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered); }
-            Snapshot(c, seat, tick, cars, rounds);
-            if (board) { _w.Clear(); Board(tick).Write(_w, c.Board); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered); }
+            Snapshot(c, seat, tick, cars, rounds, bySerial, flags);
+            if (board != null) { _w.Clear(); board.Write(_w, c.Board); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered); }
         }
         if (_o.HostMigration) Migration(tick);
     }
 
-    void Snapshot(Client c, MeleeHost.Seat seat, uint tick, List<(int Serial, EntityRec Rec)> cars, List<(int Serial, EntityRec Rec)> rounds)
+    void Snapshot(Client c, MeleeHost.Seat seat, uint tick, List<(int Serial, EntityRec Rec)> cars, List<(int Serial, EntityRec Rec)> rounds,
+        Dictionary<int, Vehicle> bySerial, List<FlagState> flags)
     {
         SnapFrame? b = c.Snaps.Baseline(tick);
         SnapFrame into = new();
@@ -271,7 +275,6 @@ public sealed class NetMeleeServer : IDisposable
         state.Epoch = (byte)seat.Actor.CarEpoch;
         state.Write(own);
         Vector3 at = seat.Car.Pos.ToVector3(), ahead = seat.Car.Rot.Forward;
-        Dictionary<int, Vehicle> bySerial = Host.Serials.ToDictionary(x => x.Value, x => x.Key);
         _w.Clear();
         SnapshotCodec.WriteHead(_w, tick, seat.Inputs.LastApplied, seat.Inputs.Slack, b, own.ToArray(), null, null, into);
         Interest.Tier TierOf(int s) => bySerial.TryGetValue(s, out Vehicle? v) ? Interest.Of(at, ahead, v.Pos.ToVector3(), v == seat.Car) : Interest.Tier.Full;
@@ -302,9 +305,7 @@ public sealed class NetMeleeServer : IDisposable
             c.Planner.Sent(carPlan, tick);
             c.Planner.Sweep(tick, cars, rounds);
         }
-        // A CTF game's flags go with every snapshot: team, state, where it is and the carrier's serial.
-        SnapshotCodec.WriteTail(_w, [.. (Host.Game?.Ctf?.Flags ?? []).Select(f =>
-            new FlagState((byte)f.Team, (byte)f.State, f.Pos.ToVector3(), f.Carrier is { } p ? Host.SerialOf(p.Car) : 0))]);
+        SnapshotCodec.WriteTail(_w, flags);
         c.Snaps.Sent(into);
         int max = c.Peer.GetMaxSinglePacketSize(DeliveryMethod.Unreliable);
         if (_w.Length <= max) c.Peer.Send(_w.Span, DeliveryMethod.Unreliable);
@@ -986,7 +987,7 @@ public sealed class NetMeleeServer : IDisposable
 
     AnetGame Describe()
     {
-        bool nitro = new GameInstall(_o.Install).IsNitro;
+        bool nitro = Host.Vfs.Install.IsNitro;
         I26SessionTag tag = new(Protocol.Version, nitro, _o.TeamPlay, _o.InviteOnly, _over && !CarriesOn,
             Host.Game?.Rules.Kind ?? _o.Kind, _o.CtfTeams, _o.Goal, Host.Arena,
             Locked: _o.Password.Length > 0, Hidden: _o.AllowHidden, Coop: _o.Coop != null, Lobby: _lobby);

@@ -35,8 +35,5 @@ public sealed class NameTable
 {
     readonly Dictionary<byte, string> _names = new();
 
-    public string? this[byte slot] => _names.GetValueOrDefault(slot);
-    public void Set(byte slot, string name) => _names[slot] = name;
-    public void Remove(byte slot) => _names.Remove(slot);
     public void Clear() => _names.Clear();
 }

@@ -86,7 +86,8 @@ public sealed class TerrainSurface : ITerrainSurface
     {
         int i = (int)Math.Floor(fx), j = (int)Math.Floor(fz);
         double u = fx - i, v = fz - j;
-        double a = H(i, j) + (H(i + 1, j) - H(i, j)) * u, b = H(i, j + 1) + (H(i + 1, j + 1) - H(i, j + 1)) * u;
+        float h00 = H(i, j), h10 = H(i + 1, j), h01 = H(i, j + 1), h11 = H(i + 1, j + 1);
+        double a = h00 + (h10 - h00) * u, b = h01 + (h11 - h01) * u;
         return a + (b - a) * v;
     }
 

@@ -1,5 +1,4 @@
 using System.Numerics;
-using System.Text;
 
 namespace I76.Formats.Geo;
 
@@ -33,7 +32,7 @@ public sealed class GeoMesh
         {
             using var r = new BinaryReader(new MemoryStream(data, false));
             r.ReadBytes(8);
-            string name = Text(r.ReadBytes(16));
+            string name = Bin.CStr(r.ReadBytes(16));
             int nv = r.ReadInt32(), nf = r.ReadInt32();
             r.ReadUInt32();
             if (nv < 0 || nf < 0 || (long)nv * 24 > data.Length) throw new InvalidDataException("bad .geo counts");
@@ -50,7 +49,7 @@ public sealed class GeoMesh
                 var plane = new Vector4(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                 r.ReadUInt32();
                 byte f1f = r.ReadByte(), f20 = r.ReadByte(), f21 = r.ReadByte();
-                string tex = Text(r.ReadBytes(13));
+                string tex = Bin.CStr(r.ReadBytes(13));
                 r.ReadBytes(8);
                 var corners = new FaceVertex[nc];
                 for (int c = 0; c < nc; c++)
@@ -67,12 +66,6 @@ public sealed class GeoMesh
     }
 
     private static Vector3 Vec(BinaryReader r) => new(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-
-    private static string Text(byte[] b)
-    {
-        int n = Array.IndexOf(b, (byte)0);
-        return Encoding.Latin1.GetString(b, 0, n < 0 ? b.Length : n);
-    }
 }
 
 /// <summary>One polygon of a <see cref="GeoMesh"/>. A class, so that two equal-looking faces

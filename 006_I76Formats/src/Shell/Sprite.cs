@@ -57,6 +57,8 @@ public sealed class ShellFont
             _glyphs[i] = (w, rec.Slice(at, w * Height).ToArray());
             at += w * Height;
         }
+        InkValue = _glyphs.SelectMany(g => g.Pixels).Where(p => p != Key)
+            .GroupBy(p => p).OrderByDescending(g => g.Count()).Select(g => (int)g.Key).DefaultIfEmpty(-1).First();
     }
 
     /// <summary>The glyph of a character, or null when the font has none.</summary>
@@ -70,8 +72,7 @@ public sealed class ShellFont
     public int Measure(string s) => s.Sum(c => Glyph(c)?.Width ?? 0);
 
     /// <summary>The ink: the commonest index other than the key in all glyphs, or -1 for none.</summary>
-    public int InkValue => _glyphs.SelectMany(g => g.Pixels).Where(p => p != Key)
-        .GroupBy(p => p).OrderByDescending(g => g.Count()).Select(g => (int)g.Key).DefaultIfEmpty(-1).First();
+    public int InkValue { get; }
 }
 
 /// <summary>
