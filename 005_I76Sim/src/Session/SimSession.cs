@@ -264,7 +264,9 @@ public sealed class SimSession
         v.Handbrake = input.Has(CarButtons.ETB) ? 1 : 0;
         if (input.Has(CarButtons.Horn)) v.Flags |= VehicleFlags.Honking; else v.Flags &= ~VehicleFlags.Honking;
         Commands(v, input);
+        // A predicted car's selection is PredictFire's or PredictSelect's, once a tick.
         if (!fire || v.Armory is not { } a) return;
+        Select(v, input);
         var keys = Enumerable.Range(0, 5).Select(input.Hardpoint).ToList();
         var misfired = a.PlayerTriggers(input.Has(CarButtons.Fire), keys);
         if (misfired.Count > 0) _misfires.Add((v, misfired.Count));
@@ -276,7 +278,6 @@ public sealed class SimSession
         if (input.Has(CarCommands.Reverse)) v.Gear = v.Gear < 0 ? 1 : -1;
         if (input.Has(CarCommands.Start)) v.Flags |= VehicleFlags.EngineOn | VehicleFlags.Started;
         if (input.Has(CarCommands.Lights)) v.Flags ^= VehicleFlags.Lights;
-        Select(v, input);
         for (int i = 0; i < 3; i++)
             if (input.Has((CarCommands)((uint)CarCommands.Special1 << i))
                 && Specials.Activate(v, i, World.Time) is { } sound)

@@ -143,7 +143,7 @@ public sealed class Combat
     private void FireWeapons(Vehicle v, Armory a, float dt)
     {
         bool live = IsLive(v);
-        foreach (var w in a.Weapons.Concat(a.Handguns.OfType<Weapon>()))
+        foreach (var w in Guns(a))
         {
             w.WaitA = MathF.Max(0, w.WaitA - dt);
             bool fire = w.Trigger && live && w.Hp > 0;
@@ -161,8 +161,16 @@ public sealed class Combat
         }
     }
 
-    /// <summary>One shot of a weapon: a round (or a burst's worth) leaves the muzzle along the gun.</summary>
+    /// <summary>One shot of a weapon: a round (or a burst's worth) leaves the muzzle along the gun; a remote sim's
+    /// rounds come from the server.</summary>
     private void Fire(Vehicle v, Weapon w)
+    {
+        var round = Shot(v, w);
+        if (!RemoteSim) Rounds.Add(round);
+    }
+
+    /// <summary>A shot's ammunition, wait and event, and the round it sends.</summary>
+    private Round Shot(Vehicle v, Weapon w)
     {
         var g = w.Def;
         var rot = Rows.Concat(w.MuzzleRot, v.Rot);
@@ -171,17 +179,16 @@ public sealed class Combat
         // The rate is shots a second; a weapon with none waits its delay.
         w.WaitA = g.Rate > 0 ? 1f / g.Rate : MathF.Max(g.Delay, 0.05f);
         Events.Add(new ShotFired(v, w, muzzle, rot.Forward));
-        if (RemoteSim) return;
-        float speed = g.Speed > 0 ? g.Speed : g.Ordnance?.TerminalSpeed ?? 100f;
-        var ord = g.Ordnance ?? new OrdnanceDef(g.Kind, speed, 0f, 1, 0, ["", "", "", ""], ["", "", "", ""]);
-        Rounds.Add(new Round
+        float speed = SpeedOf(g);
+        var ord = OrdOf(g);
+        return new Round
         {
             Kind = ord.Kind, Shooter = v, Def = g, Ord = ord,
             Pos = muzzle, PrevPos = muzzle, Rot = rot,
             LocalVel = new Vector3(0, 0, speed), Vel = v.Vel + rot.Forward * speed,
             Life = g.Life > 0 ? g.Life : 3f, Damage = w.Damage,
             Target = RadarTarget.GetValueOrDefault(v), NetId = ++_nextRound,
-        });
+        };
     }
 
     /// <summary>A network client's own car ahead of the server: its triggered weapons fire into
@@ -195,14 +202,9 @@ public sealed class Combat
             bool fire = w.Trigger && IsLive(v) && w.Hp > 0 && (w.Ammo > 0 || UnlimitedAmmo);
             if (fire && w.WaitA <= 0)
             {
-                int before = Rounds.Count;
-                Fire(v, w);
                 // The round goes to the predicted list; a replayed tick shows nothing new.
-                for (int i = Rounds.Count - 1; i >= before; i--)
-                {
-                    if (fresh) PredictedRounds.Add(Rounds[i]);
-                    Rounds.RemoveAt(i);
-                }
+                var round = Shot(v, w);
+                if (fresh) PredictedRounds.Add(round);
             }
             w.WasFiring = fire;
             w.Trigger = false;
@@ -293,21 +295,27 @@ public sealed class Combat
     }
 
     /// <summary>How far a weapon reaches: its round's speed over its life.</summary>
-    public static float Range(Weapon w)
-    {
-        float speed = w.Def.Speed > 0 ? w.Def.Speed : w.Def.Ordnance?.TerminalSpeed ?? 100f;
-        return speed * (w.Def.Life > 0 ? w.Def.Life : 3f);
-    }
+    public static float Range(Weapon w) => SpeedOf(w.Def) * (w.Def.Life > 0 ? w.Def.Life : 3f);
+
+    /// <summary>A round's speed: the weapon's own, else its ordnance's terminal speed, else 100.</summary>
+    private static float SpeedOf(GizmoDef g) => g.Speed > 0 ? g.Speed : g.Ordnance?.TerminalSpeed ?? 100f;
+
+    /// <summary>The ordnance a weapon fires: its own, or a plain round of its kind at its speed.</summary>
+    private static OrdnanceDef OrdOf(GizmoDef g) => g.Ordnance ?? new OrdnanceDef(g.Kind, SpeedOf(g), 0f, 1, 0, ["", "", "", ""], ["", "", "", ""]);
+
+    /// <summary>A car's guns in the order they fire, its hand guns after its weapons; a round names its weapon by
+    /// its place here.</summary>
+    private static List<Weapon> Guns(Armory a) => [.. a.Weapons, .. a.Handguns.OfType<Weapon>()];
 
     /// <summary>Whether a can see b (a car or a structure): no structure and no rise of the ground stands between them.</summary>
     public bool CanSee(Vehicle a, object b)
     {
         var from = Collider(a).Centre;
         var to = b is Vehicle v ? Collider(v).Centre : b is StaticObject o ? o.Centre : from;
-        return Clear(from, to);
+        return Clear(from, to, b);
     }
 
-    private bool Clear(Vector3 from, Vector3 to)
+    private bool Clear(Vector3 from, Vector3 to, object target)
     {
         var d = to - from;
         // The ground is sampled every 10 units along the line.
@@ -319,7 +327,9 @@ public sealed class Combat
         }
         if (World.Ground is IHasStatics hs)
             foreach (var o in hs.World.Objects)
-                if (o.Solid && StaticWorld.RayMesh(o.Polys, from, d, 1f).Item2 is not null) return false;
+                // The target's own static and cars' statics do not block, as in the script's CanSee.
+                if (o.Solid && o.Vehicle is null && !ReferenceEquals(o, target) && StaticWorld.RayMesh(o.Polys, from, d, 1f).Item2 is not null)
+                    return false;
         return true;
     }
 
@@ -393,7 +403,7 @@ public sealed class Combat
         {
             // A round names its weapon by its shooter's slot, so the rebuilt car's files give it back.
             w.Car(r.Shooter);
-            w.Int(r.Shooter?.Armory?.Weapons.FindIndex(x => x.Def == r.Def) ?? -1);
+            w.Int(r.Shooter?.Armory is { } sa ? Guns(sa).FindIndex(x => x.Def == r.Def) : -1);
             w.U32(r.Kind); w.V3(r.Pos); w.Rows(r.Rot); w.V3(r.LocalVel); w.F32(r.Life); w.F32(r.Age);
             w.F32(r.Travelled); w.Int(r.Damage); w.Obj(r.Target); w.V3(r.PrevPos); w.V3(r.Vel);
             w.Int(r.Count); w.Bool(r.Launched); w.Bool(r.Settled); w.Int(r.NetId);
@@ -423,13 +433,13 @@ public sealed class Combat
         {
             var shooter = r.Car();
             int slot = r.Int();
-            var def = shooter?.Armory is { } a && slot >= 0 && slot < a.Weapons.Count ? a.Weapons[slot].Def
+            var def = shooter?.Armory is { } a && Guns(a) is var guns && slot >= 0 && slot < guns.Count ? guns[slot].Def
                 : throw r.Mismatch("a round whose weapon the rebuilt car lacks");
             uint kind = r.U32();
             Rounds.Add(new Round
             {
                 Kind = kind, Shooter = shooter, Def = def,
-                Ord = def.Ordnance ?? new OrdnanceDef(kind, def.Speed, 0f, 1, 0, ["", "", "", ""], ["", "", "", ""]),
+                Ord = OrdOf(def),
                 Pos = r.V3(), Rot = r.Rows(), LocalVel = r.V3(), Life = r.F32(), Age = r.F32(),
                 Travelled = r.F32(), Damage = r.Int(), Target = r.Obj(), PrevPos = r.V3(), Vel = r.V3(),
                 Count = r.Int(), Launched = r.Bool(), Settled = r.Bool(), NetId = r.Int(),
