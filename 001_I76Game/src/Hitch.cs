@@ -30,13 +30,13 @@ public static class Hitch
         }
     }
 
-    /// <summary>The frame's tally as text, the phases that took time only; then cleared.</summary>
-    internal static string TakeTally()
+    /// <summary>The frame's tally as text (when <paramref name="shown"/>), the phases that took time only; then cleared.</summary>
+    internal static string TakeTally(bool shown)
     {
         var text = "";
         for (int i = 0; i < Spent.Length; i++)
         {
-            if (Spent[i] >= 0.05) text += $" {(Phase)i} {Spent[i]:0.0} ms";
+            if (shown && Spent[i] >= 0.05) text += $" {(Phase)i} {Spent[i]:0.0} ms";
             Spent[i] = 0;
         }
         return text;
@@ -60,8 +60,9 @@ public partial class HitchWatch : Node
         ulong now = Time.GetTicksUsec();
         double ms = _last == 0 ? 0 : (now - _last) / 1000.0;
         _last = now;
-        string tally = Hitch.TakeTally();
-        if (ms > Hitch.LimitMs) GD.Print($"hitch: frame {Engine.GetProcessFrames()} took {ms:0} ms:{tally}");
+        bool hitch = ms > Hitch.LimitMs;
+        string tally = Hitch.TakeTally(hitch);
+        if (hitch) GD.Print($"hitch: frame {Engine.GetProcessFrames()} took {ms:0} ms:{tally}");
     }
 }
 

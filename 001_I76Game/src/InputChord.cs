@@ -34,8 +34,14 @@ public static class InputChord
     /// <summary>Whether the chord holds: its live terms all in their states, one of them down.</summary>
     public static bool Holds(InputTerm[] terms, JoystickBank pads, Func<InputTerm, bool> down)
     {
-        var live = terms.Where(t => !IsDead(t, pads)).ToList();
-        return live.Any(t => t.Plus) && live.All(t => Held(t, pads, down) == t.Plus);
+        bool any = false;
+        foreach (var t in terms)
+        {
+            if (IsDead(t, pads)) continue;
+            if (Held(t, pads, down) != t.Plus) return false;
+            any |= t.Plus;
+        }
+        return any;
     }
 }
 

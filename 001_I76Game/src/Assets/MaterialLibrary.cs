@@ -49,7 +49,6 @@ void fragment() {
     private readonly TextureFactory _textures;
     private readonly Dictionary<(string? File, FaceMode Mode, bool SelfLit, bool Keyed), ShaderMaterial> _made = new();
     private readonly Dictionary<string, List<ShaderMaterial>> _byFile = new(System.StringComparer.OrdinalIgnoreCase);
-    private readonly List<(ShaderMaterial Mat, Texture2D[] Frames, float Fps)> _animated = new();
     private readonly List<(ShaderMaterial Mat, Texture2D Tex)> _pending = new();
 
     public MaterialLibrary(TextureFactory textures) => _textures = textures;
@@ -83,12 +82,6 @@ void fragment() {
         }
     }
 
-    /// <summary>Registers an animated material: its frames are shown in turn at <paramref name="fps"/>.</summary>
-    public void AddAnimation(ShaderMaterial m, Texture2D[] frames, float fps)
-    {
-        if (frames.Length > 1) lock (_animated) _animated.Add((m, frames, fps));
-    }
-
     void SetMap(ShaderMaterial m, Texture2D tex)
     {
         if (HoldFlush) lock (_pending) _pending.Add((m, tex));
@@ -105,14 +98,8 @@ void fragment() {
         }
     }
 
-    /// <summary>Advances the shared clock and shows each animated material's frame for it.</summary>
-    public void Animate(double clock)
-    {
-        Clock = clock;
-        lock (_animated)
-            foreach (var (m, frames, fps) in _animated)
-                ShowFrame(m, frames[(int)(clock * fps) % frames.Length]);
-    }
+    /// <summary>Advances the shared clock the animated textures show their frames by.</summary>
+    public void Animate(double clock) => Clock = clock;
 
     public static void ShowFrame(ShaderMaterial mat, Texture2D frame) => mat.SetShaderParameter("albedo_tex", frame);
 
@@ -152,9 +139,6 @@ void fragment() {
         Mode1997 = on;
         RenderingServer.GlobalShaderParameterSet("i76_mode_1997", on);
         yield return null!;
-        List<ShaderMaterial> all;
-        lock (_made) all = _made.Values.ToList();
-        foreach (var m in all) m.SetShaderParameter("mode_1997", on);
         yield return null!;
     }
 

@@ -22,14 +22,4 @@ public sealed record PlayerCarParts(
     Godot.Mesh? Needle,
     EltLayout? Layout,
     Godot.Mesh? CabRotors,
-    List<CarNode.RotorSpec>? CabRotorSpecs)
-{
-    // The exterior's meshes when they were built ahead too; null, the car's setup builds them.
-    public Godot.Mesh? Body { get; init; }
-    public CarNode.LampMeshes? Lamps { get; init; }
-    public List<(int Weapon, Godot.Mesh Mesh)>? Weapons { get; init; }
-    public List<(int Weapon, Godot.Mesh Mesh, System.Numerics.Vector3 Pivot)>? Turrets { get; init; }
-    public Godot.Mesh? Rotors { get; init; }
-    public List<CarNode.RotorSpec>? RotorSpecs { get; init; }
-    public List<(int Index, Godot.Mesh Mesh, System.Numerics.Vector3 Pos)>? Wheels { get; init; }
-}
+    List<CarNode.RotorSpec>? CabRotorSpecs);
