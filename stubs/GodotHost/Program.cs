@@ -1,5 +1,5 @@
 // Host example for the Godot 4 engine stand-in (stubs/Godot), not the engine: reads project.godot,
-// makes the main scene's root (and any autoloads), adds it to a SceneTree and runs frames at a fixed
+// makes the main scene's root, adds it to a SceneTree and runs frames at a fixed
 // step, feeding input events from a small script, until the game quits or N frames have run.
 //
 //   godot-host [--path DIR] [--user DIR] [--frames N] [--fps F] [--realtime] [--size WxH] [--input FILE] [--tree] [-- game args...]
@@ -49,14 +49,6 @@ static class Program
             try { Assembly.Load(new AssemblyName(asm)); }
             catch (FileNotFoundException) { Console.Error.WriteLine($"godot-host: the game's assembly {asm} is not beside the host"); }
 
-        foreach (var (name, res) in Autoloads())
-        {
-            var node = Make(res);
-            if (node == null) { Console.Error.WriteLine($"godot-host: autoload {name} ({res}) not found"); continue; }
-            node.Name = name;
-            tree.Root.AddChild(node);
-        }
-
         string main = ProjectSettings.GetSetting("application/run/main_scene", "").AsString();
         var scene = ResourceLoader.Load<PackedScene>(main);
         if (scene?.Instantiate() is not { } root) { Console.Error.WriteLine($"godot-host: can't make the main scene '{main}'"); return 2; }
@@ -94,28 +86,6 @@ static class Program
         for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
             if (File.Exists(Path.Combine(d.FullName, "001_I76Game", "project.godot"))) return Path.Combine(d.FullName, "001_I76Game");
         return Directory.GetCurrentDirectory();
-    }
-
-    /// <summary>project.godot's [autoload] entries: name="*res://path" (a script or a scene).</summary>
-    static IEnumerable<(string, string)> Autoloads()
-    {
-        var file = Path.Combine(StandIn.ResPath, "project.godot");
-        bool inside = false;
-        foreach (var line in File.ReadAllLines(file).Select(l => l.Trim()))
-        {
-            if (line.StartsWith('[')) { inside = line == "[autoload]"; continue; }
-            int eq = line.IndexOf('=');
-            if (inside && eq > 0) yield return (line[..eq].Trim(), line[(eq + 1)..].Trim().Trim('"').TrimStart('*'));
-        }
-    }
-
-    static Node Make(string res)
-    {
-        if (res.EndsWith(".tscn")) return ResourceLoader.Load<PackedScene>(res)?.Instantiate();
-        string cls = Path.GetFileNameWithoutExtension(res);
-        var t = AppDomain.CurrentDomain.GetAssemblies().Where(a => a != typeof(Node).Assembly).SelectMany(a => a.GetTypes())
-            .FirstOrDefault(t => t.Name == cls && typeof(Node).IsAssignableFrom(t));
-        return t == null ? null : (Node)Activator.CreateInstance(t);
     }
 
     static Dictionary<int, List<Action<SceneTree>>> Script(string[] lines)

@@ -86,6 +86,4 @@ static class Fmt
 
     /// <summary>A geometry chunk (SGEO/VGEO/WGEO/GGEO/OGEO/XGEO): a u32 count, then the node records.</summary>
     public static byte[] Nodes(string tag, params byte[][] records) => Chunk(tag, [BitConverter.GetBytes(records.Length), .. records]);
-
-    public static byte[] Latin1(string s) => Encoding.Latin1.GetBytes(s);
 }

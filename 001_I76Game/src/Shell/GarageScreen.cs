@@ -42,11 +42,7 @@ public sealed class GarageScreen : GarageBase, IChassisForm
         {
             if (Melee is { } mc)
             {
-                _data = mc.Data ?? Shell.Melee;
-                var vfs = Shell.Vfs;
-                var car = TripCar.FromVcf(vfs.Read(_data.Vcf(mc.Model, mc.Variant)), n => VehicleFactory.EngineCompId(vfs, n));
-                _chassis = new ChassisModel(car, Shell.Parts, vfs, Shell.Install.IsNitro, Shell.Settings.HiddenContent,
-                    _data.Colours(mc.Model, mc.Variant)) { UnlimTurrets = Shell.UnlimTurrets };
+                (_data, _chassis) = OpenMelee(Shell, mc);
                 Setup(_chassis.Inv);
             }
             else
@@ -111,12 +107,8 @@ public sealed class GarageScreen : GarageBase, IChassisForm
     {
         if (_naming)
         {
-            if (Typing.Edit(Shell, ref _name, 15))
-            {
-                _naming = false;
-                _chassis!.Rename(_name);
-            }
-            DrawName();
+            if (Typing.Edit(Shell, ref _name, 15)) StopEditing();
+            else DrawName();
             return;
         }
         if (Melee is not null && Shell.Keys.Contains(Key.Escape)) { CancelMelee(); return; }
@@ -159,9 +151,7 @@ public sealed class GarageScreen : GarageBase, IChassisForm
     {
         if (_chassis is null) Inv.Install(slot, n);
         // A melee wheel goes on both corners of its axle.
-        else if (new[] { Axle.Front, Axle.Middle, Axle.Rear }.FirstOrDefault(a => _chassis.WheelSlots(a).Contains(slot), (Axle)(-1)) is var axle
-                 && axle >= 0 && Inv.Slots[slot].Type == PartsDatabase.TypeWheel)
-            _chassis.FitAxle(axle, n.Part);
+        else if (AxleOf(_chassis, slot) is { } axle) _chassis.FitAxle(axle, n.Part);
         else _chassis.Fit(slot, n.Part);
         Repaint();
     }
@@ -179,6 +169,20 @@ public sealed class GarageScreen : GarageBase, IChassisForm
         }
         MeleeDone(Shell, _chassis!, _data!, mc, n => Notice(n), Repaint);
     }
+
+    /// <summary>A melee car's menu data and its chassis, from the car the form was opened on.</summary>
+    internal static (MeleeData, ChassisModel) OpenMelee(Shell shell, MeleeChassis mc)
+    {
+        var data = mc.Data ?? shell.Melee;
+        var vfs = shell.Vfs;
+        var car = TripCar.FromVcf(vfs.Read(data.Vcf(mc.Model, mc.Variant)), n => VehicleFactory.EngineCompId(vfs, n));
+        return (data, new ChassisModel(car, shell.Parts, vfs, shell.Install.IsNitro, shell.Settings.HiddenContent,
+            data.Colours(mc.Model, mc.Variant)) { UnlimTurrets = shell.UnlimTurrets });
+    }
+
+    /// <summary>The axle whose corner the slot is, or null for a slot that is no wheel's.</summary>
+    internal static Axle? AxleOf(ChassisModel chassis, int slot) =>
+        new[] { Axle.Front, Axle.Middle, Axle.Rear }.Where(a => chassis.WheelSlots(a).Contains(slot)).Select(a => (Axle?)a).FirstOrDefault();
 
     /// <summary>Done on a melee car, as <see cref="ChassisModel.PlanDone"/> lays it out: a car that
     /// can't drive or still needs a name of its own gets its notice, an unchanged one goes back as it

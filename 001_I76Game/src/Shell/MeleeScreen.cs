@@ -151,9 +151,8 @@ public sealed class MeleeScreen : OverlayScreen
             for (int i = 0; i < Math.Min(found.Count, 6); i++)
             {
                 var f = found[i];
-                string line = $"{ListedName(Shell.Install, f.Info)}  {f.Info.Players}/{f.Info.MaxPlayers}"
-                    + (Locked($"{f.EndPoint.Address}:{f.EndPoint.Port}", f.Info.Id) ? "  (password)" : "");
                 bool locked = Locked($"{f.EndPoint.Address}:{f.EndPoint.Port}", f.Info.Id);
+                string line = $"{ListedName(Shell.Install, f.Info)}  {f.Info.Players}/{f.Info.MaxPlayers}" + (locked ? "  (password)" : "");
                 Add(100, 284 + 20 * i, line, () => { if (locked) AskPassword(ListedName(Shell.Install, f.Info), f); else Go(f); }, Small);
                 Add(560, 284 + 20 * i, "Info", () => Info(f), Small);
             }

@@ -41,11 +41,7 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
 
     public override void Enter()
     {
-        _data = Melee.Data ?? Shell.Melee;
-        var vfs = Shell.Vfs;
-        var car = TripCar.FromVcf(vfs.Read(_data.Vcf(Melee.Model, Melee.Variant)), n => VehicleFactory.EngineCompId(vfs, n));
-        _chassis = new ChassisModel(car, Shell.Parts, vfs, Shell.Install.IsNitro, Shell.Settings.HiddenContent,
-            _data.Colours(Melee.Model, Melee.Variant)) { UnlimTurrets = Shell.UnlimTurrets };
+        (_data, _chassis) = GarageScreen.OpenMelee(Shell, Melee);
         GarageFonts.Load(Shell.Install.FindFile("Lee_____.ttf"));
         _stage = new GarageStage { Assets = GarageAssets.For(Shell), MusicInstalls = [Shell.Install], MusicLevel = Shell.Settings.Audio[0], Name = "Garage" };
         Shell.AddLayer(_stage, underFrame: true);
@@ -164,7 +160,7 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
         bool old = _stage.Mode1997;
         _stage.Focus(s.Type switch
         {
-            PartsDatabase.TypeWheel when AxleOf(slot) is { } a => GarageViews.Wheel(car, a, old),
+            PartsDatabase.TypeWheel when GarageScreen.AxleOf(_chassis, slot) is { } a => GarageViews.Wheel(car, a, old),
             PartsDatabase.TypeFront or PartsDatabase.TypeRear when s.Hardpoint >= 0 => GarageViews.Hardpoint(car, s.Hardpoint, old),
             PartsDatabase.TypeEngine => GarageViews.Engine(car, old),
             PartsDatabase.TypeSusp or PartsDatabase.TypeBrake => GarageViews.Underside(car, old),
@@ -174,14 +170,11 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
         Repaint();
     }
 
-    private Axle? AxleOf(int slot) =>
-        new[] { Axle.Front, Axle.Middle, Axle.Rear }.Where(a => _chassis.WheelSlots(a).Contains(slot)).Select(a => (Axle?)a).FirstOrDefault();
-
     /// <summary>Fits the part, a wheel on both corners of its axle, and shows the car with it.</summary>
     private void Fit(int slot, PartNode n)
     {
         Shell.Sound(Sfx.Select);
-        if (_chassis.Inv.Slots[slot].Type == PartsDatabase.TypeWheel && AxleOf(slot) is { } a) _chassis.FitAxle(a, n.Part);
+        if (GarageScreen.AxleOf(_chassis, slot) is { } a) _chassis.FitAxle(a, n.Part);
         else _chassis.Fit(slot, n.Part);
         _slot = -1;
         Rebuild();
