@@ -74,8 +74,6 @@ public partial class GodotObject : IDisposable
     {
         if (_signals.TryGetValue(signal, out var list)) { int i = list.FindIndex(e => e.c.Equals(callable)); if (i >= 0) list.RemoveAt(i); }
     }
-    public bool IsConnected(StringName signal, Callable callable)
-        => _signals.TryGetValue(signal, out var list) && list.Exists(e => e.c.Equals(callable));
     public Error EmitSignal(StringName signal, params Variant[] args)
     {
         if (!_signals.TryGetValue(signal, out var list) || list.Count == 0) return Error.Unavailable;
@@ -102,9 +100,11 @@ public partial class GodotObject : IDisposable
         var p = FindProperty(GetType(), property);
         return p != null ? Variant.From(p.GetValue(this)) : GetMeta(property);
     }
+    /// <summary>A snake_case engine name as the C# member's PascalCase.</summary>
+    internal static string Pascal(string name) => string.Concat(name.Split('_').Select(w => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..]));
     internal static PropertyInfo FindProperty(Type t, string name)
     {
-        string pascal = string.Concat(name.Split('_').Select(w => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..]));
+        string pascal = Pascal(name);
         return t.GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
             ?? t.GetProperty(pascal, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
     }
@@ -176,7 +176,7 @@ public readonly partial struct Callable : IEquatable<Callable>
 
     internal static Variant Invoke(GodotObject target, string method, Variant[] args)
     {
-        string pascal = string.Concat(method.Split('_').Select(w => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..]));
+        string pascal = GodotObject.Pascal(method);
         var ms = target.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
             .Where(m => (m.Name == method || m.Name == pascal) && m.GetParameters().Length >= args.Length
                 && m.GetParameters().Skip(args.Length).All(p => p.HasDefaultValue)).ToArray();

@@ -13,10 +13,8 @@ namespace Godot;
 public partial class FileAccess : RefCounted
 {
     public enum ModeFlags : long { Read = 1, Write = 2, ReadWrite = 3, WriteRead = 7 }
-    static Error _openError;
     FileStream _fs;
     string _path;
-    bool _eof;
 
     public static FileAccess Open(string path, ModeFlags flags)
     {
@@ -30,14 +28,9 @@ public partial class FileAccess : RefCounted
                 ModeFlags.ReadWrite => new FileStream(p, FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.Read),
                 _ => new FileStream(p, FileMode.Create, System.IO.FileAccess.ReadWrite, FileShare.Read),
             };
-            _openError = Error.Ok;
             return new FileAccess { _fs = fs, _path = path };
         }
-        catch (FileNotFoundException) { _openError = Error.FileNotFound; }
-        catch (DirectoryNotFoundException) { _openError = Error.FileBadPath; }
-        catch (UnauthorizedAccessException) { _openError = Error.FileNoPermission; }
-        catch (IOException) { _openError = Error.FileCantOpen; }
-        return null;
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
     }
     public static bool FileExists(string path) => File.Exists(ProjectSettings.GlobalizePath(path));
     public static byte[] GetFileAsBytes(string path) { var p = ProjectSettings.GlobalizePath(path); return File.Exists(p) ? File.ReadAllBytes(p) : Array.Empty<byte>(); }
@@ -45,11 +38,11 @@ public partial class FileAccess : RefCounted
 
     public string GetPath() => _path;
     public ulong GetLength() => (ulong)(_fs?.Length ?? 0);
-    public void Seek(ulong position) { _fs.Position = (long)position; _eof = false; }
+    public void Seek(ulong position) => _fs.Position = (long)position;
     public byte[] GetBuffer(long length)
     {
         var b = new byte[Math.Max(0, Math.Min(length, _fs.Length - _fs.Position))];
-        int n = _fs.Read(b, 0, b.Length); if (n < length) _eof = true;
+        int n = _fs.Read(b, 0, b.Length);
         return n == b.Length ? b : b[..n];
     }
     public string GetAsText(bool skipCr = false)
@@ -80,13 +73,7 @@ public partial class DirAccess : RefCounted
         var p = ProjectSettings.GlobalizePath(path);
         return Directory.Exists(p) ? Directory.GetFiles(p).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray() : Array.Empty<string>();
     }
-    public static string[] GetDirectoriesAt(string path)
-    {
-        var p = ProjectSettings.GlobalizePath(path);
-        return Directory.Exists(p) ? Directory.GetDirectories(p).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray() : Array.Empty<string>();
-    }
     public string[] GetFiles() => GetFilesAt(_dir);
-    public string[] GetDirectories() => GetDirectoriesAt(_dir);
     public bool FileExists(string path) => File.Exists(Path.Combine(_dir, path));
     public Error Remove(string path) => RemoveAbsolute(Path.Combine(_dir, path));
 }

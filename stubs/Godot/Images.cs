@@ -52,7 +52,6 @@ public partial class Image : Resource
     {
         var img = new Image(); img.SetData(width, height, useMipmaps, format, new byte[DataSize(width, height, format, useMipmaps)]); return img;
     }
-    public static Image Create(int width, int height, bool useMipmaps, Format format) => CreateEmpty(width, height, useMipmaps, format);
     public static Image CreateFromData(int width, int height, bool useMipmaps, Format format, byte[] data)
     {
         var img = new Image(); img.SetData(width, height, useMipmaps, format, data); return img;

@@ -168,7 +168,6 @@ public partial class Node : GodotObject
     public bool IsClass(string cls) { for (var t = GetType(); t != null; t = t.BaseType) if (t.Name == cls) return true; return false; }
 
     public void AddToGroup(StringName group, bool persistent = false) => _groups.Add(group);
-    public bool IsInGroup(StringName group) => _groups.Contains(group);
 
     public void SetProcess(bool enable) => _process = enable;
     public bool IsProcessing() => _process ?? Overrides(nameof(_Process));
@@ -363,11 +362,6 @@ public partial class SceneTree : MainLoop
         return t;
     }
     public Tween CreateTween() { var t = new Tween(); Tweens.Add(t); return t; }
-    public Godot.Collections.Array<Node> GetNodesInGroup(StringName group)
-    {
-        var all = new List<Node>(); Root.Collect(all);
-        return new(all.Where(n => n.IsInGroup(group)));
-    }
     public int GetNodeCount() { var all = new List<Node>(); Root.Collect(all); return all.Count; }
 
     public Error ChangeSceneToPacked(PackedScene packed)
@@ -437,8 +431,9 @@ public partial class SceneTree : MainLoop
         }
         foreach (var t in Timers.ToArray()) Safe(() => t.Advance(delta, Paused));
         foreach (var t in Tweens.ToArray()) Safe(() => t.Advance(delta, Paused));
-        foreach (var n in Snapshot()) if (n is Container box && n._tree == this && box.IsVisibleInTree()) Safe(box.Sort);
-        foreach (var n in Snapshot()) if (n is CanvasItem ci && n._tree == this) Safe(ci.DrawIfQueued);
+        var late = Snapshot();
+        foreach (var n in late) if (n is Container box && n._tree == this && box.IsVisibleInTree()) Safe(box.Sort);
+        foreach (var n in late) if (n is CanvasItem ci && n._tree == this) Safe(ci.DrawIfQueued);
         FlushDeferred();
         Safe(() => RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePreDraw));
         Engine.Drawn++;
@@ -608,25 +603,20 @@ public partial class Tween : RefCounted
 {
     public new class SignalName : GodotObject.SignalName
     {
-        public static readonly StringName Finished = "finished", StepFinished = "step_finished", LoopFinished = "loop_finished";
+        public static readonly StringName Finished = "finished";
     }
-    public enum TransitionType : long { Linear, Sine, Quint, Quart, Quad, Expo, Elastic, Cubic, Circ, Bounce, Back, Spring }
-    public enum EaseType : long { In, Out, InOut, OutIn }
     public enum TweenPauseMode : long { Bound, Stop, Process }
 
     internal Node _bound;
     readonly List<List<Tweener>> _steps = new();
-    bool _parallelNext, _allParallel, _running = true, _killed;
-    int _step, _loops = 1, _loopsDone;
-    TransitionType _trans; EaseType _ease = EaseType.InOut;
+    bool _parallelNext, _running = true, _killed;
+    int _step;
     TweenPauseMode _pause;
-    float _speed = 1;
     public event Action Finished { add => On(SignalName.Finished, value); remove => Off(SignalName.Finished, value); }
 
     Tweener Append(Tweener t)
     {
-        t.Trans = _trans; t.Ease = _ease;
-        if ((_parallelNext || _allParallel) && _steps.Count > 0) _steps[^1].Add(t); else _steps.Add(new() { t });
+        if (_parallelNext && _steps.Count > 0) _steps[^1].Add(t); else _steps.Add(new() { t });
         _parallelNext = false;
         return t;
     }
@@ -634,21 +624,14 @@ public partial class Tween : RefCounted
         => (PropertyTweener)Append(new PropertyTweener(@object, property, finalVal, duration));
     public CallbackTweener TweenCallback(Callable callback) => (CallbackTweener)Append(new CallbackTweener(callback));
     public Tween Parallel() { _parallelNext = true; return this; }
-    public Tween Chain() { _parallelNext = false; return this; }
     public Tween SetPauseMode(TweenPauseMode mode) { _pause = mode; return this; }
     public void Kill() { _killed = true; _running = false; SceneTree.Tweens.Remove(this); }
-    public void Stop() { _running = false; _step = 0; }
-    public void Pause() => _running = false;
-    public void Play() => _running = true;
-    public bool IsRunning() => _running && !_killed;
-    public bool IsValid() => !_killed;
 
     internal void Advance(double delta, bool paused)
     {
         if (!_running || _killed) return;
         if (_bound != null && (!GodotObject.IsInstanceValid(_bound))) { Kill(); return; }
         if (_pause == TweenPauseMode.Bound && _bound != null ? !_bound.CanProcess() : _pause != TweenPauseMode.Process && paused) return;
-        delta *= _speed;
         while (delta >= 0 && _step < _steps.Count)
         {
             double rest = double.MaxValue;
@@ -656,45 +639,12 @@ public partial class Tween : RefCounted
             if (_steps[_step].Any(t => !t.Done)) return;
             delta = Math.Max(0, rest);
             _step++;
-            EmitSignal(SignalName.StepFinished, _step - 1);
             if (_step < _steps.Count) continue;
-            _loopsDone++;
-            if (_loops == 0 || _loopsDone < _loops)
-            {
-                EmitSignal(SignalName.LoopFinished, _loopsDone);
-                _step = 0; foreach (var s in _steps) foreach (var t in s) t.Reset();
-                if (_steps.All(s => s.All(t => t.Duration <= 0))) { _running = false; return; }
-                continue;
-            }
             _running = false;
             SceneTree.Tweens.Remove(this);
             EmitSignal(SignalName.Finished);
             return;
         }
-    }
-
-    internal static double Interp(TransitionType trans, EaseType ease, double t)
-    {
-        double In(double x) => trans switch
-        {
-            TransitionType.Linear => x,
-            TransitionType.Sine => 1 - Math.Cos(x * Math.PI / 2),
-            TransitionType.Quad => x * x,
-            TransitionType.Cubic => x * x * x,
-            TransitionType.Quart => x * x * x * x,
-            TransitionType.Quint => x * x * x * x * x,
-            TransitionType.Expo => x == 0 ? 0 : Math.Pow(2, 10 * (x - 1)),
-            TransitionType.Circ => 1 - Math.Sqrt(1 - x * x),
-            TransitionType.Back => x * x * (2.70158 * x - 1.70158),
-            _ => x,
-        };
-        return ease switch
-        {
-            EaseType.In => In(t),
-            EaseType.Out => 1 - In(1 - t),
-            EaseType.InOut => t < 0.5 ? In(t * 2) / 2 : 1 - In((1 - t) * 2) / 2,
-            _ => t < 0.5 ? (1 - In(1 - t * 2)) / 2 : 0.5 + In(t * 2 - 1) / 2,
-        };
     }
 
     internal static Variant Lerp(Variant a, Variant b, double w) => (a.Obj, b.Obj) switch
@@ -712,33 +662,29 @@ public partial class Tween : RefCounted
 
 public abstract partial class Tweener : RefCounted
 {
-    internal double Duration, Elapsed, Delay;
+    internal double Duration, Elapsed;
     internal bool Done, Started;
-    internal Tween.TransitionType Trans; internal Tween.EaseType Ease;
     internal double Step(double delta)
     {
         if (Done) return delta;
         Elapsed += delta;
-        double t = Elapsed - Delay;
-        if (t < 0) return -1;
+        double t = Elapsed;
         if (!Started) { Started = true; Start(); }
         if (t >= Duration) { Apply(1); Done = true; return t - Duration; }
-        Apply(Duration <= 0 ? 1 : Tween.Interp(Trans, Ease, t / Duration));
+        Apply(Duration <= 0 ? 1 : t / Duration);
         return -1;
     }
-    internal void Reset() { Elapsed = 0; Done = false; Started = false; }
     internal virtual void Start() { }
     internal abstract void Apply(double w);
 }
 
 public partial class PropertyTweener : Tweener
 {
-    readonly GodotObject _obj; readonly string _prop, _sub; Variant _from, _to; bool _hasFrom, _relative;
+    readonly GodotObject _obj; readonly string _prop, _sub; Variant _from, _to;
     internal PropertyTweener(GodotObject o, NodePath property, Variant to, double duration)
     {
         _obj = o; var parts = ((string)property).Split(':'); _prop = parts[0]; _sub = parts.Length > 1 ? parts[1] : null; _to = to; Duration = duration;
     }
-    public PropertyTweener From(Variant value) { _from = value; _hasFrom = true; return this; }
     Variant Read()
     {
         var v = _obj.Get(_prop);
@@ -764,11 +710,7 @@ public partial class PropertyTweener : Tweener
         };
         _obj.Set(_prop, nv);
     }
-    internal override void Start()
-    {
-        if (!_hasFrom) _from = Read();
-        if (_relative) _to = Tween.Lerp(_from, _to, 1) is var _ && _from.Obj is Vector3 a && _to.Obj is Vector3 b ? a + b : _from.Obj is float fa ? fa + _to.AsSingle() : _to;
-    }
+    internal override void Start() => _from = Read();
     internal override void Apply(double w) { if (GodotObject.IsInstanceValid(_obj)) Write(Tween.Lerp(_from, _to, w)); }
 }
 

@@ -87,7 +87,6 @@ public partial class World3D : Resource
 public partial class VisualInstance3D : Node3D
 {
     public uint Layers { get; set; } = 1;
-    Rid _inst;
     public virtual Aabb GetAabb() => default;
 }
 

@@ -223,11 +223,11 @@ public partial class ImmediateMesh : Mesh
 
 public partial class SurfaceTool : RefCounted
 {
-    readonly List<Vector3> _v = new(), _n = new(); readonly List<Color> _c = new(); readonly List<Vector2> _uv = new(), _uv2 = new(); readonly List<int> _i = new();
-    Color? _color; Vector3? _normal; Vector2? _tuv, _tuv2;
-    Mesh.PrimitiveType _prim; Material _mat;
+    readonly List<Vector3> _v = new(), _n = new(); readonly List<Color> _c = new(); readonly List<Vector2> _uv = new();
+    Color? _color; Vector3? _normal; Vector2? _tuv;
+    Mesh.PrimitiveType _prim;
     public void Begin(Mesh.PrimitiveType primitive) { Clear(); _prim = primitive; }
-    public void Clear() { _v.Clear(); _n.Clear(); _c.Clear(); _uv.Clear(); _uv2.Clear(); _i.Clear(); _color = null; _normal = null; _tuv = null; _tuv2 = null; }
+    public void Clear() { _v.Clear(); _n.Clear(); _c.Clear(); _uv.Clear(); _color = null; _normal = null; _tuv = null; }
     public void SetColor(Color color) => _color = color;
     public void SetNormal(Vector3 normal) => _normal = normal;
     public void SetUV(Vector2 uv) => _tuv = uv;
@@ -237,7 +237,6 @@ public partial class SurfaceTool : RefCounted
         if (_color is { } c) _c.Add(c);
         if (_normal is { } n) _n.Add(n);
         if (_tuv is { } t) _uv.Add(t);
-        if (_tuv2 is { } t2) _uv2.Add(t2);
     }
     public void Index() { }
     public Godot.Collections.Array CommitToArrays()
@@ -247,15 +246,12 @@ public partial class SurfaceTool : RefCounted
         if (_n.Count == _v.Count && _n.Count > 0) a[(int)Mesh.ArrayType.Normal] = _n.ToArray();
         if (_c.Count == _v.Count && _c.Count > 0) a[(int)Mesh.ArrayType.Color] = _c.ToArray();
         if (_uv.Count == _v.Count && _uv.Count > 0) a[(int)Mesh.ArrayType.TexUV] = _uv.ToArray();
-        if (_uv2.Count == _v.Count && _uv2.Count > 0) a[(int)Mesh.ArrayType.TexUV2] = _uv2.ToArray();
-        if (_i.Count > 0) a[(int)Mesh.ArrayType.Index] = _i.ToArray();
         return a;
     }
     public ArrayMesh Commit(ArrayMesh existing = null, ulong flags = 0)
     {
         var m = existing ?? new ArrayMesh();
         m.AddSurfaceFromArrays(_prim, CommitToArrays());
-        if (_mat != null) m.SurfaceSetMaterial(m.GetSurfaceCount() - 1, _mat);
         return m;
     }
 }

@@ -26,7 +26,7 @@ public static class StandIn
         string name = ProjectSettings.GetSetting("application/config/name", "Godot Project").AsString();
         UserPath = Path.GetFullPath(userPath ?? Path.Combine(OS.GetDataDir(), "godot", "app_userdata", name));
         Directory.CreateDirectory(UserPath);
-        ProjectSettings.Load(Path.Combine(ResPath, "project.godot"));
+        ProjectSettings.LoadOverride();
         int dd = Array.IndexOf(args, "--");
         Args = dd < 0 ? args : args[..dd];
         UserArgs = dd < 0 ? Array.Empty<string>() : args[(dd + 1)..];
@@ -105,9 +105,9 @@ public partial class ScriptBacktrace : RefCounted
 public static partial class ProjectSettings
 {
     static readonly Dictionary<string, Variant> _s = new();
-    internal static void Load(string file)
+    internal static void Load(string file, bool over = false)
     {
-        if (!loadingOverride) _s.Clear();
+        if (!over) _s.Clear();
         if (!File.Exists(file)) return;
         string section = "";
         var lines = File.ReadAllLines(file);
@@ -125,16 +125,12 @@ public static partial class ProjectSettings
             if (section == "shader_globals" && _s[section + "/" + key].Obj is Godot.Collections.Dictionary g && g.TryGetValue("value", out var gv))
                 RenderingServer.GlobalShaderParameterSet(key, gv);
         }
-        if (!loadingOverride && GetSetting("application/config/project_settings_override", "").AsString() is { Length: > 0 } o && StandIn.UserPath != null)
-        {
-            loadingOverride = true;
-            var keep = new Dictionary<string, Variant>(_s);
-            Load(GlobalizePath(o));
-            foreach (var kv in keep) _s.TryAdd(kv.Key, kv.Value);
-            loadingOverride = false;
-        }
     }
-    static bool loadingOverride;
+    /// <summary>The override file project.godot names (in user://), over the settings loaded.</summary>
+    internal static void LoadOverride()
+    {
+        if (GetSetting("application/config/project_settings_override", "").AsString() is { Length: > 0 } o) Load(GlobalizePath(o), true);
+    }
     static int Depth(string s)
     {
         int d = 0; bool q = false;
