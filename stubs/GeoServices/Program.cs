@@ -159,7 +159,7 @@ static class Tiles
                 (rgb[i], rgb[i + 1], rgb[i + 2]) = (r, g, b);
             }
         }
-        return PngFile.Rgb(n, n, rgb);
+        return I76.Formats.Export.PngWriter.Encode(n, n, rgb, alpha: false);
     }
 }
 
