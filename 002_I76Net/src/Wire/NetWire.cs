@@ -200,19 +200,9 @@ public static class Wire
     }
 
     /// <summary>The rotation whose rows are these: it turns the unit axes into Right, Up and Forward.</summary>
-    public static Quaternion ToQuat(Rows r)
-    {
-        var m = new Matrix4x4(
-            r.Right.X, r.Right.Y, r.Right.Z, 0,
-            r.Up.X, r.Up.Y, r.Up.Z, 0,
-            r.Forward.X, r.Forward.Y, r.Forward.Z, 0,
-            0, 0, 0, 1);
-        var q = Quaternion.CreateFromRotationMatrix(m);
-        return float.IsFinite(q.X) ? Quaternion.Normalize(q) : Quaternion.Identity;
-    }
+    public static Quaternion ToQuat(Rows r) => OwnCarPredictor.ToQuat(r) is var q && float.IsFinite(q.X) ? q : Quaternion.Identity;
 
-    public static Rows ToRows(Quaternion q) => new(
-        Vector3.Transform(Vector3.UnitX, q), Vector3.Transform(Vector3.UnitY, q), Vector3.Transform(Vector3.UnitZ, q));
+    public static Rows ToRows(Quaternion q) => OwnCarPredictor.ToRows(q);
 
     /// <summary>-range..range in 127 steps a side.</summary>
     public static int Q8(float v, float range) =>
