@@ -149,6 +149,7 @@ public class SimJobTests
         setup.Damage.Destroy(enemy);
         Assert.True(I76.Sim.Damage.DamageModel.IsDead(enemy));
         Assert.Equal([enemy], killed);
+        Assert.Contains(setup.Combat.Events, e => e is Explosion);
         Assert.Contains(setup.Damage.Events, e => e is I76.Sim.Damage.VehicleKilled k && k.Vehicle == enemy);
     }
 

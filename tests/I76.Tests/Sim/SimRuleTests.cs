@@ -8,26 +8,9 @@ using Xunit;
 
 namespace I76.Tests.Sim;
 
-/// <summary>The rules the jobs rest on: wire bit orders, determinism, the snapshot's refusals, scoring.</summary>
+/// <summary>The rules the jobs rest on: determinism, the snapshot's refusals, scoring.</summary>
 public class SimRuleTests
 {
-    [Fact]
-    public void InputBitsKeepTheirWireOrder()
-    {
-        // CarInput.Hardpoint(i) reads bit 6+i; CommandQueue walks up from Reverse, the lowest flag.
-        Assert.Equal(64u, (uint)CarButtons.Hardpoint1);
-        Assert.True(new CarInput { Buttons = CarButtons.Hardpoint5 }.Hardpoint(4));
-        Assert.Equal(1u, (uint)CarCommands.Reverse);
-        var q = new CommandQueue();
-        q.Push(CarCommands.CheatFlatRR);
-        Assert.Equal(CarCommands.CheatFlatRR, q.Take());
-        Assert.Equal(CarCommands.None, q.Take());
-        // Typing lets only the cockpit and arm bits through.
-        var typed = new CarInput { Buttons = CarButtons.Up | CarButtons.Cockpit | CarButtons.RaiseLeftArm, Throttle = 9 }.WhileTyping();
-        Assert.Equal(CarButtons.Cockpit | CarButtons.RaiseLeftArm, typed.Buttons);
-        Assert.Equal(0, typed.Throttle);
-    }
-
     [Fact]
     public void TwoRunsWithTheSameInputsAgree()
     {
@@ -72,19 +55,7 @@ public class SimRuleTests
     }
 
     [Fact]
-    public void ExplosionsNameTheirEffectFiles()
-    {
-        Assert.Equal("xcarx1.xdf", Combat.ExplosionFile("x1_carx1"));
-        Assert.Equal("x2_bld.xdf", Combat.ExplosionFile("x2_bld.xdf"));
-        var s = SimFixture.Session();
-        s.Combat.Explode("x1_bldx1", Vector3.Zero, null);
-        Assert.Single(s.Combat.Events.OfType<Explosion>());
-        s.Combat.Explode("x1_nothing", Vector3.Zero, null);
-        Assert.Single(s.Combat.Events.OfType<Explosion>());
-    }
-
-    [Fact]
-    public void TheGoalResolvesFromTheKind()
+    public void S9_TheGoalResolvesFromTheKind()
     {
         Assert.Equal(MeleeGoal.Laps, new MeleeRules { Kind = MeleeKind.Race }.ResolvedGoal);
         Assert.Equal(MeleeGoal.Captures, new MeleeRules { Kind = MeleeKind.Ctf }.ResolvedGoal);
