@@ -239,14 +239,16 @@ public sealed class LaunchOptions
             }
         }
 
-        // After a game switch the chooser opens again, until a game is picked.
-        if (Switched && Extracted == null) o.Choose = true;
-        if (o.Choose)
+        // Until a game is picked, the chooser opens for --choose, after a game switch, and without
+        // --install when more than one game is found.
+        bool pick = Extracted == null && (o.Choose || Switched || string.IsNullOrEmpty(o.Install));
+        if (pick)
         {
             string app = ExtractionPlaces.AppFolder(OS.GetExecutablePath());
             o.Games = GameDiscovery.Discover(OtherGameDirs(),
                 [app, app == null ? null : Path.GetDirectoryName(app), LocalRoot(), .. ExtractedPlaces]);
         }
+        o.Choose = pick && (o.Choose || Switched || o.Games.Count > 1);
         // A given --install is kept as it is: Main ends the run when it is no install.
         if (string.IsNullOrEmpty(o.Install))
         {

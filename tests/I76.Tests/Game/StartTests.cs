@@ -95,10 +95,24 @@ public class StartTests
     }
 
     [Fact] // G1
-    public void ChooseOpensTheGameChooser()
+    public void WithTwoGamesFoundTheChooserOpensAndAPickedGameReachesItsMainMenu()
     {
-        var (tree, main, _) = Run(NewUser(), ["--choose", "--install", Tiny.Value], 5);
-        Assert.IsType<GameChooser>(main.GetNodeOrNull("Chooser"));
+        string given = Environment.GetEnvironmentVariable("I76_INSTALL")!, nitro = Path.Combine(NewUser(), "nitro");
+        TinyInstall.InstallWriter.Write(nitro, true);
+        Environment.SetEnvironmentVariable("I76_INSTALL", Tiny.Value);
+        Environment.SetEnvironmentVariable("I76_NITRO_INSTALL", nitro);
+        bool chooser = false;
+        var (tree, main, _) = Run(NewUser(), ["--skip-movies"], 300, m =>
+        {
+            if (m.GetNodeOrNull<GameChooser>("Chooser") is { } c) { chooser = true; c.Pick(I76.Formats.Installers.GogGame.Nitro); }
+            return ShellOf(m) is { Current: MainMenuScreen };
+        });
+        Environment.SetEnvironmentVariable("I76_INSTALL", given);
+        Environment.SetEnvironmentVariable("I76_NITRO_INSTALL", null);
+        Assert.True(chooser && ShellSettings.Nitro && ShellOf(main) is { Current: MainMenuScreen });
+        // Once a game is picked, --choose no longer opens the chooser.
+        Assert.False(LaunchOptions.Parse(["--choose"]).Choose);
+        LaunchOptions.Extracted = null;
         tree._Finalize();
     }
 
