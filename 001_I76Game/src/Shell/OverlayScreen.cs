@@ -75,6 +75,13 @@ public abstract class OverlayScreen : ShellScreen
         DrawExtra();
     }
 
+    /// <summary>Draws the screen again, from its background up.</summary>
+    public override void Repaint()
+    {
+        Frame.LoadBackground(Shell.Db, Record);
+        Redraw();
+    }
+
     protected virtual void DrawExtra() { }
     /// <summary>
     /// Items that haven't been drawn still have W at -1 and give no pad region.

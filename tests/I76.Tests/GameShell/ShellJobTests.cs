@@ -105,6 +105,17 @@ public sealed class ShellJobTests
     }
 
     [Fact]
+    public void G1_TheMainMenuIsDrawnAgainWhenItsFirstNoticeCloses()
+    {
+        using var rig = new ShellRig();
+        I76.Game.Boot.RenderBackend.NoticeShown = false;
+        rig.Start(settings: "renderer=\"Vulkan\"\n");
+        rig.Click(318, 263);
+        // The last of the six rows (y 275), which the notice covered, is there again.
+        Assert.True(rig.Shell.Frame.Pixels.Slice(270 * ShellFrame.W, 16 * ShellFrame.W).ToArray().Distinct().Count() > 1);
+    }
+
+    [Fact]
     public void G4_TheScenarioListOpensFromTheMainMenuOfANitroInstall()
     {
         using var rig = new ShellRig(nitro: true);
