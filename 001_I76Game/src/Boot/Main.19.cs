@@ -172,6 +172,7 @@ public partial class Main : Node3D, IDevHost
             LastMelee = _lastMelee,
             LastNet = lastNet,
             LoadError = loadError,
+            AnetServer = _opt.AnetServers.FirstOrDefault(),
             Developer = _opt.Dev,
             OnLaunch = LaunchFromShell,
             OnMissionList = () => AddChild(new MainMenu
@@ -228,7 +229,7 @@ public partial class Main : Node3D, IDevHost
         }
         else if (net.Connect != null) _opt.Connect = net.Connect;
         else _opt.HostListen = true;
-        if (net.ListOn != null) _opt.AnetServers.Add(net.ListOn);
+        if (net.ListOn != null && !_opt.AnetServers.Contains(net.ListOn)) _opt.AnetServers.Add(net.ListOn);
         _opt.GameName = string.IsNullOrEmpty(net.GameName) ? null : net.GameName;
         _opt.MaxPlayers = net.MaxPlayers;
         _opt.Teams = net.TeamPlay;

@@ -83,7 +83,7 @@ public sealed class MeleeScreen : OverlayScreen
     // the weapons it bans, the player's team and the password it is hosted or joined with.
     private I76.Sim.Missions.MeleeKind _kind = I76.Sim.Missions.MeleeKind.DeathMatch;
     private int _minutes, _maxScore, _ctfTeams = 2, _team;
-    private bool _teamPlay;
+    private bool _teamPlay, _inviteOnly;
     private WeaponRestrictions _restrictions = WeaponRestrictions.None;
     private string _password = "";
     private static readonly string[] KindNames = ["Deathmatch", "Race", "Capture the flag"];
@@ -94,15 +94,20 @@ public sealed class MeleeScreen : OverlayScreen
     {
         _setup = MeleeSetup.Load();
         _data = Mode == 1 && Shell.Install.IsNitro ? Shell.ScenarioCars : Shell.Melee;
-        _areas = Mode == 1 ? [.. MeleeData.Scenarios]
-            : Shell.Install.IsNitro ? Shell.NitroArenas : Shell.BaseArenas;
+        PickAreas();
         if (Network)
         {
             _browser = new SessionBrowser { Nitro = Shell.Install.IsNitro };
             _browser.SearchLan();
+            if (I76.Net.Anet.AnetClient.TryParse(Shell.AnetServer ?? "", out var host, out var port)) _browser.List(host, port);
         }
         base.Enter();
     }
+
+    /// <summary>The arenas, the scenarios, or for a co-op game the missions a co-op lobby offers.</summary>
+    private void PickAreas() => _areas = Mode == 1 ? [.. MeleeData.Scenarios]
+        : Network && _setup.CoopHost ? [.. I76.Formats.Mission.MissionTitles.Coop(Shell.Install).Select(m => (m.Title, m.Stem))]
+        : Shell.Install.IsNitro ? Shell.NitroArenas : Shell.BaseArenas;
 
     public override void Leave()
     {
@@ -238,13 +243,17 @@ public sealed class MeleeScreen : OverlayScreen
                 GameName = _setup.Game, MaxPlayers = _setup.HostDrivers, Bots = _setup.Bots,
                 Rate = _setup.HostRate, Turrets = _setup.HostTurrets, BotCars = _setup.BotCars,
                 Kind = _kind, Minutes = _minutes, MaxScore = _maxScore, TeamPlay = _teamPlay, CtfTeams = _ctfTeams,
-                Team = _team, Restrictions = _restrictions, Password = _password,
+                Team = _team, Restrictions = _restrictions, Password = _password, InviteOnly = _inviteOnly,
+                Hidden = Shell.Settings.HiddenContent, ListOn = Shell.AnetServer,
             };
             if (join is { } f)
                 net = net with { Connect = $"{f.EndPoint.Address}:{f.EndPoint.Port}", Port = f.EndPoint.Port,
                     AnetGame = f.Anet?.Session, AnetServer = f.Anet is { } a ? $"{a.Server}:{a.Port}" : null };
             else if (address != null)
                 net = net with { Connect = address };
+            else
+                net = net with { Coop = _setup.CoopHost, CoopDamage = Shell.Settings.CoopDamage, CoopScale = Shell.Settings.CoopScale,
+                    CoopRollingStart = Shell.Settings.CoopRollingStart };
             launch = launch with { Net = net };
         }
         Shell.Launch(launch);
@@ -267,10 +276,10 @@ public sealed class MeleeScreen : OverlayScreen
     });
 
     /// <summary>The GAME OPTIONS popup: what the network game is played for, its limits, team
-    /// play, turrets and computer drivers. Cancel puts back what stood before.</summary>
+    /// play, turrets, computer drivers, invite-only and co-op. Cancel puts back what stood before.</summary>
     private void GameOptions()
     {
-        var was = (_kind, _minutes, _maxScore, _teamPlay, _setup.HostTurrets, _setup.Bots);
+        var was = (_kind, _minutes, _maxScore, _teamPlay, _setup.HostTurrets, _setup.Bots, _inviteOnly, _setup.CoopHost);
         // The popups' art is the expansion's; the base game's are drawn without it.
         Shell.Modal(new GameOptionsPopup
         {
@@ -283,11 +292,14 @@ public sealed class MeleeScreen : OverlayScreen
                 new OptionRow("Team play", false, _teamPlay, "", _ => _teamPlay = !_teamPlay),
                 new OptionRow("Turrets", false, _setup.HostTurrets, "", _ => _setup.HostTurrets = !_setup.HostTurrets),
                 new OptionRow("Computer drivers", true, false, $"{_setup.Bots}", d => _setup.Bots = Math.Clamp(_setup.Bots + d, 0, 8)),
+                new OptionRow("Invite only", false, _inviteOnly, "", _ => _inviteOnly = !_inviteOnly),
+                new OptionRow("Co-op", false, _setup.CoopHost, "", _ => _setup.CoopHost = !_setup.CoopHost),
             ],
             Closed = done =>
             {
                 if (done) Save();
-                else (_kind, _minutes, _maxScore, _teamPlay, _setup.HostTurrets, _setup.Bots) = was;
+                else (_kind, _minutes, _maxScore, _teamPlay, _setup.HostTurrets, _setup.Bots, _inviteOnly, _setup.CoopHost) = was;
+                PickAreas();
                 Build();
                 Redraw();
             },

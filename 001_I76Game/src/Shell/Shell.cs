@@ -103,6 +103,9 @@ public partial class Shell : CanvasLayer
 	public MeleeResult? LastMelee { get; init; }
 	public NetResult? LastNet { get; init; }
 	public string? LoadError { get; init; }
+	/// <summary>The A.NET server the launch options name first (--anet): the multiplayer menu lists its games and
+	/// lists a game hosted there.</summary>
+	public string? AnetServer { get; init; }
 
 	/// <summary>
 	/// Values 0..32767.

@@ -174,16 +174,23 @@ public sealed class ShellJobTests
     [Fact]
     public void G4_NetworkGameOptionsRestrictionsTeamAndPassword_GoWithTheHostedGame()
     {
+        // A game listed on the anet server the game is pointed at shows in the menu.
+        using var server = new AnetStandIn.AnetListingServer();
+        var sock = I76.Tests.Net.FindingTests.Socket(out var layer);
+        using var lister = new I76.Net.Anet.AnetClient(new I76.Net.Anet.LiteNetAnetTransport(sock, layer), "127.0.0.1", server.Port, 18726);
+        lister.Publish(I76.Tests.Net.FindingTests.Game("Listed"));
         using var rig = new ShellRig();
-        rig.Start();
+        rig.Start(settings: "hidden_content=true\n", anet: $"127.0.0.1:{server.Port}");
         rig.Click(225, 196);
-        Assert.IsType<MeleeScreen>(rig.Current);
+        var melee = Assert.IsType<MeleeScreen>(rig.Current);
+        Assert.True(I76.Tests.Net.Loop.Until(() => melee.GamesFound == 1, () => { sock.PollEvents(); lister.Update(); }, () => rig.Step()));
 
-        // GAME OPTIONS: the fourth row turns team play on; Done.
+        // GAME OPTIONS: the fourth row turns team play on, the seventh invite-only; Done.
         rig.Click(465, 138);
         Assert.IsType<GameOptionsPopup>(rig.Current);
         rig.Click(400, 96 + 39 + 3 * 22 + 4);
-        rig.Click(450, 96 + 39 + 5 * 22 + 14 + 6 + 7 + 8);
+        rig.Click(400, 96 + 39 + 6 * 22 + 4);
+        rig.Click(450, 96 + 39 + 7 * 22 + 14 + 6 + 7 + 8);
         // RESTRICTIONS: "All Weapons", Done.
         rig.Click(465, 162);
         Assert.IsType<RestrictionsPopup>(rig.Current);
@@ -202,5 +209,7 @@ public sealed class ShellJobTests
         var net = rig.Launched!.Net!;
         Assert.Equal(GameKind.Multiplayer, rig.Launched.Kind);
         Assert.Equal((true, 2, "pw", true), (net.TeamPlay, net.Team, net.Password, net.Restrictions.All));
+        Assert.Equal((true, true, $"127.0.0.1:{server.Port}"), (net.InviteOnly, net.Hidden, net.ListOn));
+        sock.Stop();
     }
 }

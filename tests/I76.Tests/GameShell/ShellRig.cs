@@ -51,13 +51,13 @@ sealed class ShellRig : IDisposable
     /// <summary>Starts the shell the way the game does after a launch comes back (or at first entry). The settings
     /// have no update check and the OpenGL renderer, which the engine stand-in is taken for.</summary>
     public Shell Start(ShellLaunch? last = null, MissionResult result = MissionResult.FirstEntry, TripResult? trip = null, MeleeResult? melee = null,
-        string settings = "")
+        string settings = "", string? anet = null)
     {
         File.WriteAllText(Path.Combine(User, "shell.cfg"), "[port]\n\nupdate_check=false\nrenderer=\"OpenGL\"\n" + settings);
         // A launch that comes back gets a fresh shell, as the game makes one.
         if (Shell is not null) _tree.Root.RemoveChild(Shell);
         Shell = new Shell { Install = new GameInstall(Root), OnLaunch = l => Launched = l, LastLaunch = last, LastResult = result,
-                            LastTrip = trip, LastMelee = melee, Faithful = true };
+                            LastTrip = trip, LastMelee = melee, Faithful = true, AnetServer = anet };
         _tree.Root.AddChild(Shell);
         Step(2);
         return Shell;

@@ -25,10 +25,10 @@ public class FindingTests
         Assert.True(found.Ping >= 0);
     }
 
-    static AnetGame Game(string name) => new(name, 8, 1, true,
+    internal static AnetGame Game(string name) => new(name, 8, 1, true,
         new I26SessionTag(26, false, false, false, false, MeleeKind.DeathMatch, 2, MeleeGoal.Kills, "test.msn").Write());
 
-    static NetManager Socket(out AnetLayer layer)
+    internal static NetManager Socket(out AnetLayer layer)
     {
         layer = new AnetLayer();
         var n = new NetManager(new EventBasedNetListener(), layer) { UnconnectedMessagesEnabled = true, IPv6Enabled = false };
