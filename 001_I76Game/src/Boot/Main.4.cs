@@ -168,6 +168,13 @@ public partial class Main : Node3D, IDevHost {
 		}
 	}
 
+	/// The scenery items that cast: a group's body and its modern body (ScenerySpawner.Blueprint).
+	const int Item1 = 1, Item2 = 2;
+
+	/// The scenery in the look on show; one spawner wears both looks.
+	ScenerySpawner _scenery => _mode1997 ? null : _builder?.Scenery;
+	ScenerySpawner _scenery1997 => _mode1997 ? _builder?.Scenery : null;
+
 	IEnumerable<(Mesh mesh, Transform3D xform, bool highCorners)> Casters() {
 		double now = Time.GetTicksMsec() / 1000.0;
 		// The scenery caster list is rebuilt at most once a second. UpdateDrops sets _sceneryAt to
@@ -175,7 +182,6 @@ public partial class Main : Node3D, IDevHost {
 		if (now - _sceneryAt > 1.0 && _builder?.Scenery is { } sc) {
 			_sceneryAt = now;
 			_sceneryCasters = new();
-#if SCENERY_SLOTS_OLD // written against a ScenerySpawner slot API that exists nowhere
 			// The scenery's shape per slot: only ground-level poses cast.
 			void fromSlot(ScenerySpawner.Slot slot) {
 				// Only the Item1 and Item2 blueprints cast. Any pose whose vertices rise above
@@ -197,7 +203,6 @@ public partial class Main : Node3D, IDevHost {
 			}
 			_scenery?.ProbePlacements(fromSlot);
 			_scenery1997?.ProbePlacements(fromSlot);
-#endif
 		}
 		foreach (var c in _sceneryCasters) {
 			yield return c;

@@ -59,6 +59,9 @@ public partial class PlacedTrees : Node3D
     /// it holds or not, so asking costs nothing next time.</summary>
     public bool Has(string def, AssembledModel model, HashSet<string> cards) => KindOf(def, model, cards) is not null;
 
+    /// <summary>The height of a tree model this node grows; 0 for any other.</summary>
+    public float HeightOf(string def) => _kinds.GetValueOrDefault(def)?.Height ?? 0f;
+
     private Kind KindOf(string def, AssembledModel model, HashSet<string> cards)
     {
         // A cached null also counts as a hit, so a model that was rejected is never measured

@@ -50,6 +50,47 @@ public partial class ScenerySpawner : Node3D
     public (float, float) FlameExtent => FlameExt;
 
     readonly Dictionary<Placement, Node3D> _destroyedLook = new();
+
+    /// <summary>How far below its origin a body may reach and still stand on the ground: as far as
+    /// a model's floor may lie above its lowest corner.</summary>
+    public const float MaxLift = GroundLevel.MaxAboveLowest;
+
+    /// <summary>What a drawn body is (item 1 a group's body or its unkeyed copy, 2 its modern body)
+    /// and the corners of the box it stands on, in its own frame.</summary>
+    public sealed record Blueprint(int ItemIndex, Vector3[] Vertices);
+    /// <summary>Where an instance stands in the world.</summary>
+    public readonly record struct Pose(Transform3D Transform);
+    /// <summary>One shown instance of a body: its blueprint, the top of its mesh over its origin, the
+    /// body's number, its mesh and its pose.</summary>
+    public sealed record Slot(Blueprint Blueprint, float MeshY, int ModelIndex, Mesh Mesh, Pose Instance);
+
+    /// <summary>The drawn bodies: the node, its item and the height of the tree whose cards it
+    /// stands under (0 for no tree).</summary>
+    readonly List<(Node3D Node, int Item, float Crown)> _bodies = new();
+
+    /// <summary>Hands every shown instance of a body to <paramref name="probe"/>.</summary>
+    public void ProbePlacements(Action<Slot> probe)
+    {
+        for (int i = 0; i < _bodies.Count; i++)
+        {
+            var (node, item, _) = _bodies[i];
+            if (!node.IsVisibleInTree()) continue;
+            var multi = (node as MultiMeshInstance3D)?.Multimesh;
+            var mesh = multi?.Mesh ?? ((MeshInstance3D)node).Mesh;
+            var (lo, hi) = (mesh.GetAabb().Position, mesh.GetAabb().End);
+            var plan = new Blueprint(item, [lo, new(hi.X, lo.Y, lo.Z), new(hi.X, lo.Y, hi.Z), new(lo.X, lo.Y, hi.Z)]);
+            if (multi == null) probe(new Slot(plan, hi.Y, i, mesh, new Pose(node.GlobalTransform)));
+            else
+                for (int k = 0; k < multi.InstanceCount; k++)
+                    // Put hides an instance by zeroing its basis.
+                    if (multi.GetInstanceTransform(k) is var at && at.Basis.Determinant() != 0)
+                        probe(new Slot(plan, hi.Y, i, mesh, new Pose(node.GlobalTransform * at)));
+        }
+    }
+
+    /// <summary>False for a tree's trunk: a body whose top stays under the tree's cards, which cast
+    /// no drop shadow, so the trunk alone would cast a bare pole.</summary>
+    public bool ProbeForestParts(float meshY, int modelIndex) => meshY > _bodies[modelIndex].Crown;
     readonly List<Card> _cards = new();
     readonly Dictionary<string, HashSet<string>?> _cardDefs = new(StringComparer.OrdinalIgnoreCase);
 
@@ -523,6 +564,7 @@ public partial class ScenerySpawner : Node3D
             }
 
             var shown = body == null ? null : Instance(body);
+            if (shown != null) _bodies.Add((shown, 1, Trees.HeightOf(def)));
             // Pieces with cutout faces get a second body built without colour keying; _Process
             // shows it instead while the software look is on in the classic look.
             if (piece && !flat && shown != null && HasCutouts(model!))
@@ -531,6 +573,7 @@ public partial class ScenerySpawner : Node3D
                 if (unkeyedBody != null)
                 {
                     var unkeyedNode = Instance(unkeyedBody);
+                    _bodies.Add((unkeyedNode, 1, 0f));
                     _keyed.Add(shown);
                     _unkeyed.Add(unkeyedNode);
                     unkeyedNode.Visible = false;
@@ -552,6 +595,7 @@ public partial class ScenerySpawner : Node3D
             if (modernBody != null && shown != null)
             {
                 var modernNode = Instance(modernBody);
+                _bodies.Add((modernNode, 2, Trees.HeightOf(def)));
                 _classic.Add(shown);
                 _modernNodes.Add(modernNode);
                 shown.Visible = !_modern;
