@@ -37,9 +37,7 @@ public partial class Main : Node3D, IDevHost
     {
         FrameLimiter.Pace();
         UpdateMouseCapture();
-#if COCKPIT_REACH // neither CockpitReach nor ViewFov exists, and nothing reads the height
         CockpitReach.ViewHeight = I76.Sim.Views.ViewFov.Main;
-#endif
         // I76_PLAYTEST_LOG: the player car's place and speed every 20 frames.
         var aboard = _sim?.World.Player;
         if (aboard != null && OS.GetEnvironment("I76_PLAYTEST_LOG") is { Length: > 0 }
