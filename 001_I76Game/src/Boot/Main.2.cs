@@ -204,6 +204,7 @@ public partial class Main : Node3D
             AddChild(_modern);
             // The car takes its pose from the modern physics.
             _car.LivePose = _modern.LivePose;
+            _modern.ScriptDrives = () => ScriptDrivesPlayer;
         }
         if (_modern is not null) _modern.Enabled = on;
     }
@@ -379,10 +380,11 @@ public partial class Main : Node3D
         bool cmd = _cmdLine && _lastLaunch is null;
         void Finish()
         {
-            // A command-line run quits, keeping its mute setting; any other run goes back to the
-            // menu, which the reload opens since _backToMenu is set.
+            // A command-line run keeps its mute setting on quit; any other run mutes the master
+            // bus so nothing plays while the tree shuts down.
+            AudioServer.SetBusMute(0, !cmd || LaunchOptions.Muted);
+            // Any other run goes back to the menu, which the reload opens since _backToMenu is set.
             if (!cmd) { GetTree().Paused = false; GetTree().ReloadCurrentScene(); return; }
-            AudioServer.SetBusMute(0, LaunchOptions.Muted);
             GetTree().Quit();
         }
 

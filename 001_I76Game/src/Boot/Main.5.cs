@@ -412,7 +412,7 @@ public partial class Main : Node3D, IDevHost
         var pos = CameraGame();
         string t = _status
             + $"\nmode: {(_mode1997 ? "1997 (F12)" : "modern (F12)")}"
-            + $"  physics: {(_modern is { Enabled: true } m ? (!ScriptDrivesPlayer ? "modern (Ctrl+F7)" : "modern, the script drives (Ctrl+F7)") : "original (Ctrl+F7)")}"
+            + $"  physics: {(_modern is { Enabled: true } m ? (m.Active ? "modern (Ctrl+F7)" : "modern, the script drives (Ctrl+F7)") : "original (Ctrl+F7)")}"
             + $"  hour {_builder?.Settings?.Hour} (preset {_builder?.Light.Index}, intensity {_builder?.Light.Intensity:0.###})"
             + $"\ncamera (game): {pos.X:0.0} {pos.Y:0.0} {pos.Z:0.0}";
         if (_car != null)

@@ -291,13 +291,13 @@ public partial class Main : Node3D, IDevHost
 
     /// <summary>The left and right lamp centres for the parts carrying <paramref name="code"/>;
     /// null unless both sides have one.</summary>
-    private static Vector3[]? LampCentres(AssembledModel m, string code, bool rear = false)
+    private static Vector3[]? LampCentres(AssembledModel m, string code, bool rear = true)
     {
         bool mlt(ModelPart p)
         {
             var n = p.NodeName;
             // The code match ignores case, and is a substring match anywhere in the node name.
-            return CarNode.IsLamp(n) && n.ToUpperInvariant().Contains(code);
+            return CarNode.IsLamp(n, rear) && n.ToUpperInvariant().Contains(code);
         }
         var pts = m.Parts.Where(mlt)
             .SelectMany(p => p.Mesh.Vertices.Select(p.ToModel.Apply)).ToList();

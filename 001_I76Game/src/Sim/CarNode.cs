@@ -648,6 +648,9 @@ public partial class CarNode : Node3D
             : tag.Equals(code, StringComparison.OrdinalIgnoreCase);
     }
 
+    // A rear lamp (tail or brake) when rear, a head lamp otherwise.
+    public static bool IsLamp(string node, bool rear) => IsLamp(node) && IsLamp(node, "HLGT") != rear;
+
     private MeshInstance3D? _tail, _brake, _head;
     private MeshInstance3D? _tailGlow, _brakeGlow, _brakeHeld, _tailHeld;
     private HeldLamps? _held;

@@ -57,6 +57,12 @@ public partial class ModernPhysics : Node3D {
         }
     }
 
+    /// <summary>Whether a script holds the wheel of the car; set by the owner.</summary>
+    public System.Func<bool>? ScriptDrives { get; set; }
+
+    /// <summary>The mode is on and the player drives (no script holds the wheel).</summary>
+    public bool Active => _enabled && ScriptDrives?.Invoke() != true;
+
     /// <summary>The car's pose while the mode is on, else null (the sim's pose is drawn).</summary>
     public (Rows Rows, Double3 Origin)? LivePose() => _enabled ? (Car.V.Rot, Car.V.Pos) : null;
 
