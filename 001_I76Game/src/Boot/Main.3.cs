@@ -252,13 +252,13 @@ public partial class Main : Node3D, IDevHost
         // MakeTheCar. SetupPlayerCar forces the steps with Count().
         foreach (var step in MakeTheCar(vehicle, node, carDef, made, combat, staged, handguns))
             yield return step;
-#if PLAYER_CAR_OLD // an older form of MakeCarNode and MakeTheCar, against members CarNode no longer has
+#if PLAYER_CAR_OLD // an older form of MakeCarNode and MakeTheCar, against members that exist nowhere
         var builder = _builder!;
-        var cockpitEye = made?.Eye ?? new Vector3(-0.4f, 1.25f, 0f);
+        var cockpitEye = made?.CockpitEye ?? new Vector3(-0.4f, 1.25f, 0f);
         node.Init(vehicle, made?.Body);
         var played = vehicle == _sim!.World.Player;
         if (made?.Interior is not null)
-            node.AttachCockpit(made.Interior, made.Ring1, made.Ring6, handguns, made.Needle, made.Layout, builder.Speedometer, made.CabRotors, made.CabRotorSpecs);
+            node.AttachCockpit(made.Interior, made.CabRings, made.CabTwins, handguns, made.Needle, made.Elts, builder.Speedometer, made.CabRotor, made.CabRotors);
         node.SetLamps(made?.Lamps ?? I76.Game.Sim.CarNode.BuildLamps(builder.Meshes, made?.Model ?? new ModelAssembler(builder.Vfs) { SkipParts = new HashSet<string>() }.Assemble(carDef)));
         foreach ((int weaponIndex, Godot.Mesh mesh) in made?.Weapons ?? I76.Game.Sim.CarNode.BuildTurretMeshes(builder.Vfs, builder.Meshes, vehicle))
             node.AddWeapon(weaponIndex, mesh);

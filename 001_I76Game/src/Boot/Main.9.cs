@@ -101,9 +101,9 @@ public partial class Main : Node3D, IDevHost
                 GameInstall.SessionMapDir = _newMapDir;
             }
 
-            loading?.Status = $"downloading {offer.Manifest.Name}";
+            loading?.SetStatus($"downloading {offer.Manifest.Name}");
             byte[] bytes = await CoopMission.Obtain(install, offer, key);
-            loading?.Status = "installing";
+            loading?.SetStatus("installing");
             // Installed under the session's key, the same key used for the co-op preinstall check.
             string path = MapBundle.InstallOnto(install, offer.Manifest, bytes, key);
             Godot.GD.Print($"network: map installed for session {BitConverter.ToString(key)}: {path}  ({offer.Manifest.Name}, {offer.Manifest.Assets.Count} assets)");
