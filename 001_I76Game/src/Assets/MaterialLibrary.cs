@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using Godot;
+using I76.Formats.Export;
+using I76.Formats.Geo;
 
 namespace I76.Game.Assets;
 
@@ -11,13 +13,12 @@ namespace I76.Game.Assets;
 /// </summary>
 public sealed class MaterialLibrary
 {
-    /// <summary>How a face draws, from its two texture flag bytes.</summary>
-    public enum FaceMode { Opaque, Cutout, Translucent }
+    /// <summary>The face mode the scenery's cutout test names here: <see cref="ModelObj.FaceMode"/>'s.</summary>
+    public static class FaceMode { public const ModelObj.FaceMode Cutout = ModelObj.FaceMode.Cutout; }
 
-    /// <summary>A nonzero second byte makes a face translucent whatever the first holds; bit 2 of the
-    /// first is a colour-keyed cutout.</summary>
-    public static FaceMode ModeOf(byte flags, byte translucent) =>
-        translucent != 0 ? FaceMode.Translucent : (flags & 4) != 0 ? FaceMode.Cutout : FaceMode.Opaque;
+    /// <summary>How a face draws, from its two texture flag bytes, by <see cref="ModelObj.ModeOf"/>.</summary>
+    public static ModelObj.FaceMode ModeOf(byte flags, byte translucent) =>
+        ModelObj.ModeOf(new GeoFace { Unk_0x20 = flags, Unk_0x21 = translucent });
 
     /// <summary>Seconds of the shared animation clock, set each frame by <see cref="Animate"/>.</summary>
     public static double Clock { get; private set; }
@@ -47,7 +48,7 @@ void fragment() {
     static Shader ObjectShader => _shader ??= new Shader { Code = Code };
 
     private readonly TextureFactory _textures;
-    private readonly Dictionary<(string? File, FaceMode Mode, bool SelfLit, bool Keyed), ShaderMaterial> _made = new();
+    private readonly Dictionary<(string? File, ModelObj.FaceMode Mode, bool SelfLit, bool Keyed), ShaderMaterial> _made = new();
     private readonly Dictionary<string, List<ShaderMaterial>> _byFile = new(System.StringComparer.OrdinalIgnoreCase);
     private readonly List<(ShaderMaterial Mat, Texture2D Tex)> _pending = new();
 
@@ -62,15 +63,15 @@ void fragment() {
     public bool Mode1997 { get; private set; }
 
     /// <summary>The shared material of a texture file (null for a flat colour face).</summary>
-    public ShaderMaterial For(string? file, FaceMode mode, bool selfLit = false, bool keyed = true)
+    public ShaderMaterial For(string? file, ModelObj.FaceMode mode, bool selfLit = false, bool keyed = true)
     {
         lock (_made)
         {
             if (_made.TryGetValue((file, mode, selfLit, keyed), out var m)) return m;
             m = new ShaderMaterial { Shader = ObjectShader };
-            m.SetShaderParameter("cutout", keyed && mode == FaceMode.Cutout);
+            m.SetShaderParameter("cutout", keyed && mode == ModelObj.FaceMode.Cutout);
             m.SetShaderParameter("self_lit", selfLit);
-            if (mode == FaceMode.Translucent) m.RenderPriority = 1;
+            if (mode == ModelObj.FaceMode.Translucent) m.RenderPriority = 1;
             if (file is not null && _textures.Get(file) is { } entry)
             {
                 m.SetShaderParameter("textured", true);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Godot;
 using I76.Formats.Assembly;
+using I76.Formats.Export;
 using I76.Formats.Geo;
 using I76.Formats.Imaging;
 using I76.Game.Sim;
@@ -112,7 +113,7 @@ public sealed class MeshBuilder
         foreach (var f in w.Geo.Faces.Where(f => f.Texture.Length > 0).Select(f => f.Texture).Distinct())
             if (AnimatedTextures(f, model) is { } anim && anim.Frames.Length > 1
                 && _resolver.ResolveFace(f, model.ObjectCode, model.TmtNames, '1', model.VtfMaps) is { } first)
-                (strips ??= new()).Add((_materials.For(first, MaterialLibrary.FaceMode.Cutout), anim.Frames));
+                (strips ??= new()).Add((_materials.For(first, ModelObj.FaceMode.Cutout), anim.Frames));
         Looks.AddOrUpdate(mesh, new WheelLook { Original = mesh, Smooth = smooth, Strips = strips, Rolls = !flying });
         return mesh;
     }
@@ -143,7 +144,7 @@ public sealed class MeshBuilder
         arrays[(int)Mesh.ArrayType.TexUV] = uv.ToArray();
         var mesh = new ArrayMesh();
         MeshArrays.AddSurfaceArrays(mesh, Mesh.PrimitiveType.Triangles, arrays);
-        if (mesh.GetSurfaceCount() > 0) mesh.SurfaceSetMaterial(0, _materials.For(file, MaterialLibrary.FaceMode.Cutout));
+        if (mesh.GetSurfaceCount() > 0) mesh.SurfaceSetMaterial(0, _materials.For(file, ModelObj.FaceMode.Cutout));
         return mesh;
     }
 
@@ -198,7 +199,7 @@ public sealed class MeshBuilder
     /// <summary>A face's shared material, and whether it draws a texture (else its flat colour).</summary>
     (ShaderMaterial Mat, bool Textured) MaterialOf(AssembledModel model, GeoFace face, int frame, bool selfLit, bool keyed)
     {
-        var mode = MaterialLibrary.ModeOf(face.Unk_0x20, face.Unk_0x21);
+        var mode = ModelObj.ModeOf(face);
         if (face.Texture.Length == 0 || face.Unk_0x20 == 0) return (_materials.For(null, mode, selfLit, keyed), false);
         var file = _resolver.ResolveFace(face.Texture, model.ObjectCode, model.TmtNames, '1', model.VtfMaps, frame);
         if (file is null) lock (Unresolved) Unresolved.Add(face.Texture);

@@ -1,4 +1,5 @@
 using I76.Formats.Assembly;
+using I76.Formats.Export;
 using I76.Formats.Geo;
 using I76.Game.Assets;
 using Vec3 = System.Numerics.Vector3;
@@ -15,7 +16,7 @@ public static class WreckSmoke
     /// <summary>A textured, translucent face: a painted smoke or flame sprite.</summary>
     public static bool IsSpriteFace(GeoFace f) =>
         f.Texture.Length > 0 && f.Unk_0x20 != 0
-        && MaterialLibrary.ModeOf(f.Unk_0x20, f.Unk_0x21) == MaterialLibrary.FaceMode.Translucent;
+        && ModelObj.ModeOf(f) == ModelObj.FaceMode.Translucent;
 
     /// <summary>
     /// Where a model's sprites stand, in its frame: the foot of their bounds (lowest point,
