@@ -338,6 +338,8 @@ public partial class Shell : CanvasLayer
 		Settings = ShellSettings.Load();
 		I76.Game.Assets.MaterialLibrary.ApplyCarInteriors(Settings.CarInteriors);
 		MouseCamera.Confine = Settings.KeepMouseInWindow;
+		// The bus levels, and the master bus that a mission's end muted before the reload to the menu.
+		I76.Game.Boot.Main.ApplyAudio(Settings);
 		AddChild(new ColorRect { Color = Colors.Black, AnchorRight = 1, AnchorBottom = 1, MouseFilter = Control.MouseFilterEnum.Ignore });
 		_view = new TextureRect { AnchorRight = 1, AnchorBottom = 1, ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
 			StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered, MouseFilter = Control.MouseFilterEnum.Ignore };
