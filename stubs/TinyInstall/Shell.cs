@@ -34,7 +34,7 @@ static class Shell
         }.Select(b => $"{b.Item1} {{\n   + Keyboard   {b.Item2}\n}}\n")));
         Text("input.def", "# tiny install: no fixed bindings\n");
         Text("gamekey.map", "PRESET_VIEW_1                 F1\nPRESET_VIEW_2                 F2\nPAUSE_GAME                    PAUSE\nSAVE_SCREEN                   Control+P\nSELF_DESTRUCT                 Control+Delete\n");
-        Text(Path.Combine("ADDON", "SCENARIO.DAT"), "# tiny install\nCHAR Tiny_Driver\nMISS 1\nTiny Trip, t01.msn 0 1 1-1\n");
+        Text(Path.Combine("ADDON", "SCENARIO.DAT"), "# tiny install\nCHAR Tiny_Driver\nMISS 1\nTiny Trip, t01.msn, 0 1 1-1\n");
         Put("nituser.mel", Fmt.Rec(140, (0, 1), (4, 1), (16, 1), (20, 2), (24, "Driver"), (56, 1), (68, 1), (108, "Driver")));
     }
 
