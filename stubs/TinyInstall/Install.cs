@@ -37,7 +37,7 @@ public static class InstallWriter
         {
             string body = code + "11BODY", cab = code + "11CABN";
             byte[] vcf = Bwd2(
-                Chunk("VCFC", Rec(129, (0, "Stock"), (16, stem + ".vdf"), (29, stem + "1.vtf"), (54, "twf.wdf"), (67, "twr.wdf"), (80, "null"),
+                Chunk("VCFC", Rec(129, (0, "Stock"), (16, stem + ".vdf"), (29, stem + "1.vtf"), (54, "twf.wdf"), (67, "null"), (80, "twr.wdf"),
                     (93, Enumerable.Repeat(40, 4).SelectMany(BitConverter.GetBytes).ToArray()),
                     (109, Enumerable.Repeat(60, 4).SelectMany(BitConverter.GetBytes).ToArray()))),
                 Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)),
@@ -109,7 +109,7 @@ public static class InstallWriter
         // Parts table: tables of 16-byte names, then ENGN/BRAK (hit points, mass +8, code +12) and SUSP (mass +12, code +16).
         byte[] Names(string tag, string name) => Chunk(tag, BitConverter.GetBytes(1), Rec(16, (0, name)));
         Z("compnent.cdf", Bwd2(Names("NTBL", "Box engine"), Names("BTBL", "Box brakes"), Names("STBL", "Box springs"),
-            Chunk("ENGN", Rec(32, (0, 100), (8, 150f), (12, "eng1"))), Chunk("BRAK", Rec(32, (0, 100), (8, 20f), (12, "brk1"))),
+            Chunk("ENGN", Rec(32, (0, 150), (8, 150f), (12, "eng1"))), Chunk("BRAK", Rec(32, (0, 100), (8, 20f), (12, "brk1"))),
             Chunk("SUSP", Rec(32, (0, 100), (12, 40f), (16, "sus1")))));
 
         Z("tiny.act", Files.Palette());

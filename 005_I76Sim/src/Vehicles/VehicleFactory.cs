@@ -50,7 +50,7 @@ public static class VehicleFactory
                 w.InitSuspension();
             }
         if (v.MiddleRight is null != (v.MiddleLeft is null)) v.MiddleRight = v.MiddleLeft = null;
-        // The axles present (front, middle when there is one, rear) take the tyre files in order; an
+        // The axles present (front, middle when there is one, rear) take their own tyre files; an
         // axle whose file is missing or "null" takes the tyres before it.
         int[] wheelHp = [WheelHp, WheelHp, WheelHp];
         int[] axles = v.MiddleRight is null ? [0, 2] : [0, 1, 2];
@@ -58,7 +58,7 @@ public static class VehicleFactory
         int hp = WheelHp;
         for (int i = 0; i < axles.Length; i++)
         {
-            if (vfs.TryRead(car.Wdf[i]) is { } wb && new Bwd2File(wb).First("WDFC") is { PayloadSize: >= 48 } wdfc)
+            if (vfs.TryRead(car.Wdf[axles[i]]) is { } wb && new Bwd2File(wb).First("WDFC") is { PayloadSize: >= 48 } wdfc)
             {
                 hp = Bin.I32(wb, wdfc.PayloadOffset + 40);
                 grip = Bin.F32(wb, wdfc.PayloadOffset + 44);
