@@ -29,8 +29,9 @@ static class Shell
         foreach (string m in new[] { "introf01.smk", "credf01.smk", "tbrief.smk" }) Put(Path.Combine("smk", m), Smacker());
         Text("input.map", "# Interstate '76 Input mapping file\n\n" + string.Concat(new[]
         {
-            ("throttle_up", "Up"), ("throttle_down", "Down"), ("steer_left", "Left"), ("steer_right", "Right"),
-            ("start_engine", "I"), ("reverse_direction", "R"), ("show_player_scores", "Tab"),
+            ("throttle_up", "GreyUpArrow"), ("throttle_down", "GreyDownArrow"), ("steer_left", "GreyLeftArrow"),
+            ("steer_right", "GreyRightArrow"), ("weapon_fire", "Space"), ("start_engine", "I"), ("reverse_direction", "R"),
+            ("show_player_scores", "Tab"),
         }.Select(b => $"{b.Item1} {{\n   + Keyboard   {b.Item2}\n}}\n")));
         Text("input.def", "# tiny install: no fixed bindings\n");
         Text("gamekey.map", "PRESET_VIEW_1                 F1\nPRESET_VIEW_2                 F2\nPAUSE_GAME                    PAUSE\nSAVE_SCREEN                   Control+P\nSELF_DESTRUCT                 Control+Delete\n");

@@ -108,7 +108,7 @@ public class TinyInstallTests
         var install = new GameInstall(Dir.Value);
         using (var movie = Smacker.Open(Path.Combine(install.FindDir("smk")!, "introf01.smk")))
             Assert.True(movie.NextFrame() && !movie.NextFrame());
-        Assert.Equal("Up", InputMapFile.Parse(File.ReadAllText(install.FindFile("input.map")!))["throttle_up"].Key);
+        Assert.Equal("GreyUpArrow", InputMapFile.Parse(File.ReadAllText(install.FindFile("input.map")!))["throttle_up"].Key);
         Assert.Equal("t01", ScenarioDat.Parse(File.ReadAllText(install.Resolve("addon", "SCENARIO.DAT")!)).Characters[0].Missions[0].Stem);
         Assert.Equal("Driver", NitUserMel.Parse(File.ReadAllBytes(install.FindFile("nituser.mel")!)).MeleeDriver);
     }
