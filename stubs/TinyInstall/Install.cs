@@ -37,11 +37,12 @@ public static class InstallWriter
         {
             string body = code + "11BODY", cab = code + "11CABN";
             byte[] vcf = Bwd2(
-                Chunk("VCFC", Rec(129, (0, "Stock"), (16, stem + ".vdf"), (29, stem + "1.vtf"), (54, "twf.wdf"), (67, "null"), (80, "twr.wdf"),
+                Chunk("VCFC", Rec(129, (0, "Stock"), (16, stem + ".vdf"), (29, stem + "1.vtf"),
+                    (54, "wauto_0a.wdf"), (67, "null"), (80, "wboxr_0a.wdf"),
                     (93, Enumerable.Repeat(40, 4).SelectMany(BitConverter.GetBytes).ToArray()),
                     (109, Enumerable.Repeat(60, 4).SelectMany(BitConverter.GetBytes).ToArray()))),
                 Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)),
-                Chunk("WEPN", Rec(17, (0, 0u), (4, "gmg.gdf"))), Chunk("WEPN", Rec(17, (0, 1u), (4, "grkt.gdf"))));
+                Chunk("WEPN", Rec(17, (0, 0u), (4, "gmlight.gdf"))), Chunk("WEPN", Rec(17, (0, 1u), (4, "grkt.gdf"))));
             Z(stem + "1.vcf", vcf);
             // A trip's stock car for mission NN (01-17) is vpptNN.vcf: here the red box for every mission.
             if (stem == "vppirna") for (int m = 1; m <= 17; m++) Z($"vppt{m:00}.vcf", vcf);
@@ -55,21 +56,23 @@ public static class InstallWriter
             Geo(body, new(-0.95f, 0.3f, -2.3f), new(0.95f, 1.0f, 2.3f), colour);
             Geo(cab, new(-0.8f, 1.0f, -1.0f), new(0.8f, 1.5f, 0.6f), colour);
         }
-        // Wheels: WDFC (name, hit points +40, grip +44, radius +48, code +52) and a WGEO pair each.
-        foreach (var (file, z) in new[] { ("twf", 1.45f), ("twr", -1.45f) })
+        // Wheels: WDFC (name, hit points +40, grip +44, radius +48, code +52) and a WGEO pair each; salvage takes a
+        // tyre by the tier letter at +7 of its name and gives it back as wauto_0 with that letter (SalvagePool).
+        foreach (var (file, z) in new[] { ("wauto_0a", 1.45f), ("wboxr_0a", -1.45f) })
             Z(file + ".wdf", Bwd2(Chunk("WDFC", Rec(66, (0, "Box tyre"), (40, 50), (44, 1f), (48, 0.35f), (52, file))),
                 Nodes("WGEO", Node(100, "TW11RWL", "WORLD", [0.95f, 0.35f, z]), Node(100, "TW11LWL", "WORLD", [-0.95f, 0.35f, z]))));
         Geo("TW11RWL", new(0, -0.35f, -0.35f), new(0.3f, 0.35f, 0.35f), (30, 30, 30));
         Geo("TW11LWL", new(-0.3f, -0.35f, -0.35f), new(0, 0.35f, 0.35f), (30, 30, 30));
 
         // Weapons: GDFC (see GizmoDef.Read), four gun points (GPOF), GGEO mount geometry; rockets add ORDF and OGEO.
+        // The gun's file has a name salvage's table lists.
         byte[] Gdf(string name, uint tier, uint damage, float mass, string code, float life, float rate, float speed, uint kind, uint ammo, float spread, string sound)
             => Rec(164, (0, name), (16, 2u), (20, tier), (44, damage), (48, 100u), (52, mass), (56, code), (70, life), (74, 0f), (78, rate),
                 (82, 1u), (86, speed), (90, kind), (94, ammo), (98, spread), (115, sound));
         byte[] Gpof = Chunk("GPOF", Enumerable.Range(0, 4).Select(_ => Rec(48, (0, Identity), (36, new[] { 0f, 0.1f, 0.6f }))).ToArray());
         byte[] Ordf(uint kind, float speed, uint tracer, string[] xdf, string[] wav)
             => Chunk("ORDF", Rec(137, (0, kind), (4, speed), (8, 0f), (12, 4u), (16, tracer), (33, xdf[0]), (59, xdf[1]), (85, xdf[2]), (46, wav[0]), (72, wav[1]), (98, wav[2])));
-        Z("gmg.gdf", Bwd2(Chunk("GDFC", Gdf("Box gun", 1, 3, 50, "gmg", 2, 10, 300, 18, 1000, 0.05f, "wmgr1.wav")), Gpof,
+        Z("gmlight.gdf", Bwd2(Chunk("GDFC", Gdf("Box gun", 1, 3, 50, "gmg", 2, 10, 300, 18, 1000, 0.05f, "wmgr1.wav")), Gpof,
             Nodes("GGEO", Node(100, "GMGP11BX", "WORLD", [0, 0, 0])),
             Ordf(18, 300, 240, ["xbulg1.xdf", "xbulc1.xdf", "xbulb1.xdf"], ["wmgr2.wav", "wmgr1.wav", "wmgr2.wav"])));
         Z("grkt.gdf", Bwd2(Chunk("GDFC", Gdf("Box rockets", 2, 60, 80, "grkt", 4, 1, 150, 12, 20, 0, "wmgr2.wav")), Gpof,
@@ -106,11 +109,12 @@ public static class InstallWriter
             Geo(piece.ToUpperInvariant(), new(0, 0, 0), new(10, 0.05f, 10), (70, 70, 70));
         }
 
-        // Parts table: tables of 16-byte names, then ENGN/BRAK (hit points, mass +8, code +12) and SUSP (mass +12, code +16).
+        // Parts table: tables of 16-byte names, then ENGN/BRAK (hit points, mass +8, code +12) and SUSP (mass +12, code +16);
+        // the codes are the names salvage gives these parts.
         byte[] Names(string tag, string name) => Chunk(tag, BitConverter.GetBytes(1), Rec(16, (0, name)));
         Z("compnent.cdf", Bwd2(Names("NTBL", "Box engine"), Names("BTBL", "Box brakes"), Names("STBL", "Box springs"),
-            Chunk("ENGN", Rec(32, (0, 150), (8, 150f), (12, "eng1"))), Chunk("BRAK", Rec(32, (0, 100), (8, 20f), (12, "brk1"))),
-            Chunk("SUSP", Rec(32, (0, 100), (12, 40f), (16, "sus1")))));
+            Chunk("ENGN", Rec(32, (0, 150), (8, 150f), (12, "eng01"))), Chunk("BRAK", Rec(32, (0, 100), (8, 20f), (12, "bra01"))),
+            Chunk("SUSP", Rec(32, (0, 100), (12, 40f), (16, "sus01")))));
 
         Z("tiny.act", Files.Palette());
         // Sounds the simulation names (engine 0's loop and horn, tyres, hits, radio), all silent.

@@ -81,7 +81,7 @@ public sealed class ShellJobTests
     {
         using var rig = new ShellRig();
         File.WriteAllBytes(Path.Combine(rig.Root, "savegame.dir"), OriginalSaves.Dir(("Old run", "save0", 3)));
-        File.WriteAllBytes(Path.Combine(rig.Root, "save0.cmp"), OriginalSaves.Cmp(("Box gun", "gmg.gdf", 7, 2, 30)));
+        File.WriteAllBytes(Path.Combine(rig.Root, "save0.cmp"), OriginalSaves.Cmp(("Box gun", "gmlight.gdf", 7, 2, 30)));
         rig.Start();
         Assert.IsType<MainMenuScreen>(rig.Current);
 
@@ -100,7 +100,7 @@ public sealed class ShellJobTests
         rig.Click(200, 190);
         rig.Click(332, 425);
         Assert.Equal(3, rig.Shell.Trip.Mission);
-        var gun = Assert.Single(rig.Shell.Trip.Inventory(rig.Shell).Nodes, n => n.Part.Stem == "gmg.gdf");
+        var gun = Assert.Single(rig.Shell.Trip.Inventory(rig.Shell).Nodes, n => n.Part.Stem == "gmlight.gdf");
         Assert.Equal((30, PartState.Van), (gun.Health, gun.State));
     }
 

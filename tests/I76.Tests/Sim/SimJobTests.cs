@@ -112,9 +112,9 @@ public class SimJobTests
         var engine = inv.Nodes.First(n => n.Part.Type == I76.Sim.Trip.PartsDatabase.TypeEngine);
         engine.Health = 10;
         Assert.True(inv.QueueRepair(engine));
-        inv.MissionWon(null, [new("gmg.gdf", 40)], db, () => 0);
+        inv.MissionWon(null, [new("gmlight.gdf", 40)], db, () => 0);
         Assert.Equal(engine.Part.MaxHp, engine.Health);
-        Assert.Contains(inv.Nodes, n => n.State == I76.Sim.Trip.PartState.Field && n.Part.Stem == "gmg.gdf" && n.Health == 40);
+        Assert.Contains(inv.Nodes, n => n.State == I76.Sim.Trip.PartState.Field && n.Part.Stem == "gmlight.gdf" && n.Health == 40);
         var back = I76.Sim.Trip.TripInventory.Load(inv.Save(), db, vfs)!;
         Assert.Equal(inv.Nodes.Count, back.Nodes.Count);
     }
@@ -128,7 +128,7 @@ public class SimJobTests
         Assert.Equal("", error);
         var ban = I76.Sim.Trip.WeaponRestrictions.Parse("2:2, nitrousoxide", vfs, out error);
         Assert.Equal("", error);
-        Assert.Equal(["grkt.gdf"], ban.Violations(vfs, ["gmg.gdf", "grkt.gdf"]));
+        Assert.Equal(["grkt.gdf"], ban.Violations(vfs, ["gmlight.gdf", "grkt.gdf"]));
         Assert.Equal([2], ban.SpecialViolations([2, 3]));
         I76.Sim.Trip.WeaponRestrictions.Parse("lasers", vfs, out error);
         Assert.Contains("lasers", error);
