@@ -131,7 +131,9 @@ public static class InstallWriter
         File.WriteAllBytes(Path.Combine(miss, "tiny.ter"), Terrain());
         File.WriteAllBytes(Path.Combine(miss, "m05.msn"), Mission("Tiny Flats", Arena(), null, ""));
         File.WriteAllBytes(Path.Combine(miss, "c01.cf2"), Mission("Tiny Flags", FlagArena(), null, ""));
-        File.WriteAllBytes(Path.Combine(miss, "t01.msn"), Mission("Tiny Trip", Trip(), Script(), "tbrief.smk"));
+        // The trip's missions t01-t17 (the trip router walks them to the choose-vehicle screen at 17): one map.
+        byte[] trip = Mission("Tiny Trip", Trip(), Script(), "tbrief.smk");
+        for (int m = 1; m <= 17; m++) File.WriteAllBytes(Path.Combine(miss, $"t{m:00}.msn"), trip);
         File.WriteAllBytes(Path.Combine(miss, "a01.msn"), Mission("Tiny Training", Trip(), Script(), "tbrief.smk"));
         Shell.Write(root);
     }
