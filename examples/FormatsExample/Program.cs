@@ -29,21 +29,26 @@ if (new ModelAssembler(vfs).Assemble(name) is not { } model) { Console.WriteLine
 var palette = vfs.TryRead(WorldSettings.Read(new MissionFile(msnPath)).Palette) is { } act ? new Palette(act) : null;
 var textures = new TextureResolver(vfs);
 var pngs = new Dictionary<string, byte[]>();
+var materials = new Dictionary<string, ObjMaterial>();
 var obj = new ObjMesh();
 int triangles = ModelObj.AddModel(obj, model, p => model.Drawn(p) ? p.NodeName : null, (_, f) =>
 {
-    // A textured face's material is its texture; a flat one's is its colour, as a one-pixel image.
     string? file = ModelObj.Textured(f) ? textures.ResolveFace(f.Texture, model.ObjectCode, model.TmtNames, '1', model.VtfMaps) : null;
-    var tex = textures.Load(file);
-    string mat = tex is not null ? Path.GetFileNameWithoutExtension(file!) : $"flat{f.R:x2}{f.G:x2}{f.B:x2}";
-    pngs.TryAdd(mat, tex is not null ? PngWriter.Encode(tex.Width, tex.Height, TextureReader.ToRgba(tex, palette, true), true)
-        : PngWriter.Encode(1, 1, [f.R, f.G, f.B], false));
-    return mat;
+    if (textures.Load(file) is { } tex)
+    {
+        string texName = Path.GetFileNameWithoutExtension(file!);
+        pngs.TryAdd(texName, PngWriter.Encode(tex.Width, tex.Height, TextureReader.ToRgba(tex, palette, true), true));
+        materials.TryAdd(texName, new ObjMaterial { Name = texName, Texture = texName + ".png" });
+        return texName;
+    }
+    string flat = $"flat{f.R:x2}{f.G:x2}{f.B:x2}";
+    materials.TryAdd(flat, new ObjMaterial { Name = flat, Colour = new(f.R / 255f, f.G / 255f, f.B / 255f) });
+    return flat;
 });
 string stem = Path.Combine(dir, Path.GetFileNameWithoutExtension(name));
 using (var w = new StreamWriter(stem + ".obj")) obj.Write(w, Path.GetFileName(stem) + ".mtl");
-using (var w = new StreamWriter(stem + ".mtl")) MtlWriter.Write(w, pngs.Keys.Select(m => new ObjMaterial { Name = m, Texture = m + ".png" }));
-foreach (var (mat, png) in pngs) File.WriteAllBytes(Path.Combine(dir, mat + ".png"), png);
+using (var w = new StreamWriter(stem + ".mtl")) MtlWriter.Write(w, materials.Values);
+foreach (var (tex, png) in pngs) File.WriteAllBytes(Path.Combine(dir, tex + ".png"), png);
 Console.WriteLine($"model: {name}, {model.Parts.Count} parts, {triangles} triangles -> {stem}.obj, {stem}.mtl, "
-    + string.Join(", ", pngs.Keys.Select(m => Path.Combine(dir, m + ".png"))));
+    + string.Join(", ", pngs.Keys.Select(t => Path.Combine(dir, t + ".png"))));
 return 0;

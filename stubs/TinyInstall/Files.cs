@@ -42,7 +42,7 @@ static class Files
     /// count, face count, reserved; vertices, normals; then each face (index, corner count, RGB, plane,
     /// reserved, three flag bytes, 13-byte texture name, 8 reserved bytes, corners of vertex index,
     /// normal index, U, V). Flat colour, no texture.</summary>
-    public static byte[] Box(string name, Vector3 lo, Vector3 hi, (byte R, byte G, byte B) c)
+    public static byte[] Box(string name, Vector3 lo, Vector3 hi, (byte R, byte G, byte B) c, string texture = "")
     {
         var v = Enumerable.Range(0, 8).Select(i => new Vector3((i & 1) != 0 ? hi.X : lo.X, (i & 2) != 0 ? hi.Y : lo.Y, (i & 4) != 0 ? hi.Z : lo.Z)).ToArray();
         Vector3 mid = (lo + hi) / 2;
@@ -54,7 +54,7 @@ static class Files
         for (int f = 0; f < quads.Length; f++)
         {
             Vector3 n = faceNormal[f];
-            b.I(f).I(4).U8(c.R, c.G, c.B).F(n.X, n.Y, n.Z, Vector3.Dot(n, v[quads[f][0]])).I(0).U8(0, 0, 0).Zero(13).Zero(8);
+            b.I(f).I(4).U8(c.R, c.G, c.B).F(n.X, n.Y, n.Z, Vector3.Dot(n, v[quads[f][0]])).I(0).U8(0, (byte)(texture.Length > 0 ? 1 : 0), 0).S(texture, 13).Zero(8);
             for (int k = 0; k < 4; k++) b.I(quads[f][k]).I(quads[f][k]).F(k is 1 or 2 ? 1 : 0, k >= 2 ? 1 : 0);
         }
         return b.Bytes;

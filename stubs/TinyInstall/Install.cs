@@ -29,7 +29,7 @@ public static class InstallWriter
         Directory.CreateDirectory(root);
         var zfs = new List<(string, byte[])>();
         void Z(string name, byte[] data) => zfs.Add((name, data));
-        void Geo(string node, Vector3 lo, Vector3 hi, (byte, byte, byte) c) => Z(node + ".geo", Files.Box(node, lo, hi, c));
+        void Geo(string node, Vector3 lo, Vector3 hi, (byte, byte, byte) c, string texture = "") => Z(node + ".geo", Files.Box(node, lo, hi, c, texture));
 
         // Cars: .vcf (VCFC, SPEC, WEPN), .vdf (VDFC: name, class +20, mass +48; WLOC wheels, VGEO tree, HLOC
         // hardpoints), .vtf (VTFC).
@@ -54,8 +54,10 @@ public static class InstallWriter
                 Chunk("HLOC", Rec(76, (0, "HPGUNL"), (16, 1u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { -0.45f, 1.3f, 1.6f })))));
             Z(stem + "1.vtf", Bwd2(Chunk("VTFC", Rec(1212, (0, stem + "1"), (13, "Plain")))));
             Geo(body, new(-0.95f, 0.3f, -2.3f), new(0.95f, 1.0f, 2.3f), colour);
-            Geo(cab, new(-0.8f, 1.0f, -1.0f), new(0.8f, 1.5f, 0.6f), colour);
+            Geo(cab, new(-0.8f, 1.0f, -1.0f), new(0.8f, 1.5f, 0.6f), colour, "tcab");
         }
+        // The cabs' texture (.map: width, height, palette indices): blank grey.
+        Z("tcab.map", [.. BitConverter.GetBytes(8), .. BitConverter.GetBytes(8), .. Enumerable.Repeat((byte)240, 64)]);
         // Wheels: WDFC (name, hit points +40, grip +44, radius +48, code +52) and a WGEO pair each; salvage takes a
         // tyre by the tier letter at +7 of its name and gives it back as wauto_0 with that letter (SalvagePool).
         foreach (var (file, z) in new[] { ("wauto_0a", 1.45f), ("wboxr_0a", -1.45f) })
