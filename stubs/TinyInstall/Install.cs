@@ -46,6 +46,8 @@ public static class InstallWriter
             Z(stem + "1.vcf", vcf);
             // A trip's stock car for mission NN (01-17) is vpptNN.vcf: here the red box for every mission.
             if (stem == "vppirna") for (int m = 1; m <= 17; m++) Z($"vppt{m:00}.vcf", vcf);
+            // The cars the choose-vehicle screen offers for mission 17: the red box too.
+            if (stem == "vppirna") foreach (string car in new[] { "vcgcourf", "vgoonf", "vstankf", "vhelif" }) Z(car + ".vcf", vcf);
             Z(stem + ".vdf", Bwd2(
                 Chunk("VDFC", Rec(77, (0, name), (20, 1u), (48, 1500f))),
                 Chunk("WLOC", Wloc()),
