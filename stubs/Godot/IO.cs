@@ -1,6 +1,6 @@
 // Stand-in for the Godot 4 engine (not the engine's code): files, folders, config files, resource
 // loading and HTTP requests. res:// is the game folder and user:// the user folder (see StandIn).
-// HttpRequest makes no connection: every request completes on the next frame with CantConnect.
+// HttpRequest hands its request on to .NET's HttpClient and raises RequestCompleted on the main thread.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -283,16 +283,46 @@ public partial class HttpRequest : Node
         Success, ChunkedBodySizeMismatch, CantConnect, CantResolve, ConnectionError, TlsHandshakeError, NoResponse,
         BodySizeLimitExceeded, BodyDecompressFailed, RequestFailed, DownloadFileCantOpen, DownloadFileWriteError, RedirectLimitReached, Timeout,
     }
-    bool _busy;
+    static readonly System.Net.Http.HttpClient _client = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+    System.Threading.CancellationTokenSource _cancel;
     public double Timeout { get; set; }
     public int DownloadChunkSize { get; set; } = 65536;
     public event Action<long, long, string[], byte[]> RequestCompleted { add => On(SignalName.RequestCompleted, value); remove => Off(SignalName.RequestCompleted, value); }
     public Error Request(string url, string[] customHeaders = null, HttpClient.Method method = HttpClient.Method.Get, string requestData = "")
     {
-        if (_busy) return Error.Busy;
-        _busy = true;
-        SceneTree.Deferred(() => { _busy = false; EmitSignal(SignalName.RequestCompleted, (long)Result.CantConnect, 0L, Array.Empty<string>(), Array.Empty<byte>()); });
+        if (_cancel != null) return Error.Busy;
+        var msg = new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod(method.ToString().ToUpperInvariant()), url);
+        if (!string.IsNullOrEmpty(requestData)) msg.Content = new System.Net.Http.ByteArrayContent(Encoding.UTF8.GetBytes(requestData));
+        foreach (var h in customHeaders ?? Array.Empty<string>())
+            if (h.IndexOf(':') is var i and > 0 && !msg.Headers.TryAddWithoutValidation(h[..i].Trim(), h[(i + 1)..].Trim()))
+                msg.Content?.Headers.TryAddWithoutValidation(h[..i].Trim(), h[(i + 1)..].Trim());
+        var cancel = _cancel = new System.Threading.CancellationTokenSource();
+        if (Timeout > 0) cancel.CancelAfter(TimeSpan.FromSeconds(Timeout));
+        System.Threading.Tasks.Task.Run(async () =>
+        {
+            var r = (Result: Result.Success, Code: 0L, Headers: Array.Empty<string>(), Body: Array.Empty<byte>());
+            try
+            {
+                using var res = await _client.SendAsync(msg, cancel.Token);
+                r.Code = (long)res.StatusCode;
+                r.Headers = res.Headers.Concat(res.Content.Headers).Select(h => h.Key + ": " + string.Join(", ", h.Value)).ToArray();
+                r.Body = await res.Content.ReadAsByteArrayAsync(cancel.Token);
+            }
+            catch (OperationCanceledException) { r = (Result.Timeout, 0, Array.Empty<string>(), Array.Empty<byte>()); }
+            catch (System.Net.Http.HttpRequestException e)
+            {
+                bool name = e.HttpRequestError == System.Net.Http.HttpRequestError.NameResolutionError;
+                r = (name ? Result.CantResolve : Result.CantConnect, 0, Array.Empty<string>(), Array.Empty<byte>());
+            }
+            // A cancelled request, or a freed node, hears nothing.
+            SceneTree.Deferred(() =>
+            {
+                if (_cancel != cancel || !IsInstanceValid(this)) return;
+                _cancel = null;
+                EmitSignal(SignalName.RequestCompleted, (long)r.Result, r.Code, r.Headers, r.Body);
+            });
+        });
         return Error.Ok;
     }
-    public void CancelRequest() => _busy = false;
+    public void CancelRequest() { _cancel?.Cancel(); _cancel = null; }
 }

@@ -11,4 +11,8 @@ static class TestSettings
     /// <summary>The multiplayer menu's LAN search broadcasts; here it stays on this machine.</summary>
     [ModuleInitializer]
     internal static void LanOnThisMachine() => System.Environment.SetEnvironmentVariable("I76_LAN_BROADCAST", "127.0.0.1");
+
+    /// <summary>The update check would ask GitHub; a build with no version makes none.</summary>
+    [ModuleInitializer]
+    internal static void NoUpdateCheck() => System.Environment.SetEnvironmentVariable("I76_UPDATE_VERSION", "dev");
 }
