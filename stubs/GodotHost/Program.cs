@@ -8,9 +8,10 @@
 // node tree (with visible texts) when the run stops, to see which screen the game is on.
 //
 // Input script: one event a line, "<frame> <what> <args>", '#' starts a comment:
-//   30 tap Enter          press at frame 30, release at 31 (also: press / release; ctrl+Delete holds Ctrl)
+//   30 tap Enter          press at frame 30, release at 31 (also: press / release; ctrl+Delete holds Ctrl,
+//                         shift+ Shift, ctrl+shift+ both; a digit 0-9 is its key, Key0..Key9)
 //   90 text abc           types characters (key events with Unicode)
-//   120 click 320 240     left mouse press and release at a point
+//   120 click 320 240     the mouse moves to a point, then a left press (frame 121) and release (122) there
 //   150 pad 0 A           joypad 0 button tap (the pad is joined first)
 //   600 quit              asks the tree to quit
 using System;
@@ -109,8 +110,10 @@ static class Program
                     break;
                 case "click":
                     var p = arg.Split(' ').Select(float.Parse).ToArray();
-                    Add(f, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = new Vector2(p[0], p[1]), GlobalPosition = new Vector2(p[0], p[1]) }));
-                    Add(f + 1, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = new Vector2(p[0], p[1]), GlobalPosition = new Vector2(p[0], p[1]) }));
+                    var to = new Vector2(p[0], p[1]);
+                    Add(f, t => Input.ParseInputEvent(new InputEventMouseMotion { Position = to, GlobalPosition = to, Relative = to - t.Root.GetMousePosition() }));
+                    Add(f + 1, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = to, GlobalPosition = to }));
+                    Add(f + 2, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = to, GlobalPosition = to }));
                     break;
                 case "pad":
                     var q = arg.Split(' ');
@@ -127,9 +130,12 @@ static class Program
 
     static void Key(string name, bool down)
     {
-        // "ctrl+Delete": the key with Ctrl held.
+        // "ctrl+Delete", "shift+X", "ctrl+shift+X": the key with Ctrl and/or Shift held; "1" is the key 1 (Key1).
         bool ctrl = name.StartsWith("ctrl+", StringComparison.OrdinalIgnoreCase);
-        var k = Enum.Parse<Godot.Key>(ctrl ? name[5..] : name, true);
-        Input.ParseInputEvent(new InputEventKey { Keycode = k, PhysicalKeycode = k, Pressed = down, CtrlPressed = ctrl });
+        if (ctrl) name = name[5..];
+        bool shift = name.StartsWith("shift+", StringComparison.OrdinalIgnoreCase);
+        if (shift) name = name[6..];
+        var k = name.Length == 1 && char.IsDigit(name[0]) ? Godot.Key.Key0 + (name[0] - '0') : Enum.Parse<Godot.Key>(name, true);
+        Input.ParseInputEvent(new InputEventKey { Keycode = k, PhysicalKeycode = k, Pressed = down, CtrlPressed = ctrl, ShiftPressed = shift });
     }
 }
