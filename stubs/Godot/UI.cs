@@ -229,6 +229,19 @@ public partial class Control : CanvasItem
     public void AcceptEvent() => GetViewport()?.SetInputAsHandled();
     public Control FindNextValidFocus() => Focusables().SkipWhile(c => c != this).Skip(1).FirstOrDefault() ?? Focusables().FirstOrDefault();
     public Control FindPrevValidFocus() => Focusables().TakeWhile(c => c != this).LastOrDefault() ?? Focusables().LastOrDefault();
+    /// <summary>Where ui_up/down/left/right move focus: the neighbour set for that side, else the engine's best guess,
+    /// the nearest focusable control wholly past that side.</summary>
+    internal Control FocusNeighbor(Side side)
+    {
+        if ((side == Side.Left ? FocusNeighborLeft : side == Side.Right ? FocusNeighborRight : null) is { IsEmpty: false } path)
+            return GetNodeOrNull<Control>(path);
+        var r = GetGlobalRect();
+        bool Past(Rect2 c) => side switch
+        {
+            Side.Top => c.End.Y <= r.Position.Y, Side.Bottom => c.Position.Y >= r.End.Y, Side.Left => c.End.X <= r.Position.X, _ => c.Position.X >= r.End.X,
+        };
+        return Focusables().Where(c => c != this && Past(c.GetGlobalRect())).MinBy(c => c.GetGlobalRect().GetCenter().DistanceTo(r.GetCenter()));
+    }
     IEnumerable<Control> Focusables()
     {
         var all = new List<Node>(); (GetTree()?.Root ?? (Node)this).Collect(all);
@@ -243,7 +256,8 @@ public partial class Control : CanvasItem
         var all = new List<Node>(); vp.Collect(all);
         return all.OfType<Control>().Reverse().FirstOrDefault(c => c.MouseFilter != MouseFilterEnum.Ignore && c.IsVisibleInTree() && c.GetGlobalRect().HasPoint(p));
     }
-    /// <summary>GUI delivery: mouse events to the control under the pointer (then up its parents while they pass), keys to the focused control.</summary>
+    /// <summary>GUI delivery: mouse events to the control under the pointer (then up its parents while they pass), keys to the focused
+    /// control, then Tab and the ui_ arrows move focus if it left them.</summary>
     internal static void Gui(Viewport vp, InputEvent e)
     {
         if (e is InputEventMouse m)
@@ -258,9 +272,11 @@ public partial class Control : CanvasItem
         else if (vp.GuiGetFocusOwner() is { } f && f.IsVisibleInTree())
         {
             f.GuiEvent(e);
-            if (!vp._handled && e.IsPressed() && e is InputEventKey k)
+            if (!vp._handled && e.IsPressed())
             {
-                Control next = k.Keycode == Key.Tab ? (k.ShiftPressed ? f.FindPrevValidFocus() : f.FindNextValidFocus()) : null;
+                Control next = e is InputEventKey { Keycode: Key.Tab } k ? (k.ShiftPressed ? f.FindPrevValidFocus() : f.FindNextValidFocus())
+                    : e.IsAction("ui_up") ? f.FocusNeighbor(Side.Top) : e.IsAction("ui_down") ? f.FocusNeighbor(Side.Bottom)
+                    : e.IsAction("ui_left") ? f.FocusNeighbor(Side.Left) : e.IsAction("ui_right") ? f.FocusNeighbor(Side.Right) : null;
                 if (next != null) { next.GrabFocus(); vp._handled = true; }
             }
         }

@@ -99,7 +99,7 @@ public class MissionTests
     [Fact]
     public void RetryFromTheCheckpointTakesTheMissionBackToIt()
     {
-        // Checkpoints on, one taken at tick 30; at frame 300 the menu's retry reloads the mission there.
+        // Checkpoints on, one taken at tick 30; at frame 300 the menu's retry (Down from Resume, Enter) reloads the mission there.
         Environment.SetEnvironmentVariable("I76_CHECKPOINTS", "1");
         Environment.SetEnvironmentVariable("I76_CHECKPOINT_AT", "30");
         int frame = 0, stage = 0, resumedAt = -1;
@@ -111,12 +111,7 @@ public class MissionTests
             {
                 var sim = m.GetNodeOrNull<SimDriver>("Sim");
                 if (stage == 0 && ++frame == 300 && sim?.Player?.Sim is { } car) { stage = 1; left = car.Pos.Z; Press(Key.Escape); }
-                else if (stage == 1 && m.GetNodeOrNull("EscapeMenu") is { } menu)
-                {
-                    stage = 2; Release(Key.Escape);
-                    menu.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text.StartsWith("Retry"))
-                        .EmitSignal(BaseButton.SignalName.Pressed);
-                }
+                else if (stage == 1 && m.GetNodeOrNull("EscapeMenu") is not null) { stage = 2; Release(Key.Escape); Press(Key.Down); Press(Key.Enter); }
                 else if (stage == 2 && m.GetNodeOrNull("EscapeMenu") is null && sim?.Player?.Sim is { } again)
                 { stage = 3; resumedAt = sim.Ticks; resumed = again.Pos.Z; }
                 return stage == 3;
