@@ -1,7 +1,7 @@
 // Stand-in for the Godot 4 engine (not the engine's code): the node tree, SceneTree, viewports, timers
 // and tweens. Nodes keep their children, names and groups; the SceneTree runs their virtuals when the
 // host steps it (MainLoop._Initialize/_PhysicsProcess/_Process). A viewport's texture image holds only
-// its visible ColorRects and image-holding TextureRects; nothing else is drawn.
+// its visible ColorRects, flat-styled panels and image-holding TextureRects; nothing else is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -432,6 +432,11 @@ public partial class SceneTree : MainLoop
         foreach (var t in Timers.ToArray()) Safe(() => t.Advance(delta, Paused));
         foreach (var t in Tweens.ToArray()) Safe(() => t.Advance(delta, Paused));
         var late = Snapshot();
+        foreach (var n in late.OfType<Control>().Where(c => c._tree == this))
+        {
+            Safe(n.MinimumSizeCheck);
+            if (n.GrowsBack && n.IsVisibleInTree()) Safe(n.Layout);
+        }
         foreach (var n in late) if (n is Container box && n._tree == this && box.IsVisibleInTree()) Safe(box.Sort);
         foreach (var n in late) if (n is CanvasItem ci && n._tree == this) Safe(ci.DrawIfQueued);
         FlushDeferred();
@@ -532,8 +537,8 @@ public partial class Viewport : Node
         EmitSignal(SignalName.SizeChanged);
     }
 
-    /// <summary>The picture as far as the stand-in draws: visible ColorRects (filled) and TextureRects holding an image
-    /// (stretched into their rect), by canvas layer, then tree order, alpha-blended at their global rects.
+    /// <summary>The picture as far as the stand-in draws: visible ColorRects and panels with a flat stylebox (filled) and
+    /// TextureRects holding an image (stretched into their rect), by canvas layer, then tree order, alpha-blended at their global rects.
     /// Text, _Draw calls, shaders and 3D draw nothing.</summary>
     internal Image Compose()
     {
@@ -544,7 +549,8 @@ public partial class Viewport : Node
         {
             Rect2 r = c.GetGlobalRect();
             Image src;
-            if (c is ColorRect cr) { src = Image.CreateEmpty(Math.Max(1, (int)r.Size.X), Math.Max(1, (int)r.Size.Y), false, Image.Format.Rgba8); src.Fill(cr.Color); }
+            if (((c as ColorRect)?.Color ?? (c is Panel or PanelContainer ? c.Themed<StyleBoxFlat>("stylebox", "panel", null)?.BgColor : null)) is { } fill)
+            { src = Image.CreateEmpty(Math.Max(1, (int)r.Size.X), Math.Max(1, (int)r.Size.Y), false, Image.Format.Rgba8); src.Fill(fill); }
             else if (c is TextureRect { Texture: { } t } tr && t.GetImage() is { } ti && !ti.IsEmpty())
             {
                 src = ti; src.Convert(Image.Format.Rgba8);

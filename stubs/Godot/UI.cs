@@ -135,7 +135,11 @@ public partial class Control : CanvasItem
     public NodePath FocusNeighborRight { get; set; } = new();
 
     public const int NotificationThemeChanged = 45;
-    public event Action MinimumSizeChanged { add => On(SignalName.MinimumSizeChanged, value); remove => Off(SignalName.MinimumSizeChanged, value); }
+    public event Action MinimumSizeChanged
+    {
+        add { On(SignalName.MinimumSizeChanged, value); _lastMin ??= Vector2.Zero; }
+        remove => Off(SignalName.MinimumSizeChanged, value);
+    }
     public event Action Resized { add => On(SignalName.Resized, value); remove => Off(SignalName.Resized, value); }
     public event Action<InputEvent> GuiInput { add => On(SignalName.GuiInput, value); remove => Off(SignalName.GuiInput, value); }
     public event Action MouseEntered { add => On(SignalName.MouseEntered, value); remove => Off(SignalName.MouseEntered, value); }
@@ -149,6 +153,13 @@ public partial class Control : CanvasItem
     public Vector2 GetMinimumSize() => Overrides(nameof(_GetMinimumSize)) ? _GetMinimumSize() : OwnMinimumSize();
     public Vector2 GetCombinedMinimumSize() => GetMinimumSize().Max(CustomMinimumSize);
     public void UpdateMinimumSize() => EmitSignal(SignalName.MinimumSizeChanged);
+    Vector2? _lastMin;
+    /// <summary>Raises MinimumSizeChanged, for a control that is listened to, when its contents changed its minimum size
+    /// since the last frame (the tree calls this each frame).</summary>
+    internal void MinimumSizeCheck()
+    {
+        if (_lastMin is { } was && GetCombinedMinimumSize() is var now && now != was) { _lastMin = now; UpdateMinimumSize(); }
+    }
     public void ResetSize() => Size = GetCombinedMinimumSize();
     public Vector2 GlobalPosition
     {
@@ -184,15 +195,21 @@ public partial class Control : CanvasItem
     {
         SetAnchorsPreset(preset); SetOffsetsPreset(preset, resizeMode, margin);
     }
-    /// <summary>Places this control from its anchors and offsets in its parent's area.</summary>
+    /// <summary>Places this control from its anchors and offsets in its parent's area; short of its minimum size, it grows
+    /// the way its grow directions say (Begin: up and left, Both: from its centre).</summary>
     internal void Layout()
     {
         if (!_anchored || GetParent() is Container || !IsInsideTree()) return;
         var area = GetParentAreaSize();
         var tl = new Vector2(AnchorLeft * area.X + OffsetLeft, AnchorTop * area.Y + OffsetTop);
         var br = new Vector2(AnchorRight * area.X + OffsetRight, AnchorBottom * area.Y + OffsetBottom);
-        Position = tl; Size = (br - tl).Max(Vector2.Zero);
+        var lack = (GetCombinedMinimumSize() - (br - tl)).Max(Vector2.Zero);
+        static float Back(GrowDirection g) => g == GrowDirection.Begin ? 1 : g == GrowDirection.Both ? 0.5f : 0;
+        Position = tl - new Vector2(lack.X * Back(GrowHorizontal), lack.Y * Back(GrowVertical));
+        Size = (br - tl).Max(Vector2.Zero);
     }
+    /// <summary>Whether the control's place hangs on its minimum size, which its contents change (the tree lays it out each frame).</summary>
+    internal bool GrowsBack => _anchored && (GrowHorizontal != GrowDirection.End || GrowVertical != GrowDirection.End);
 
     // Theme overrides: kept and read back.
     readonly Dictionary<(string, string), object> _theme = new();
@@ -201,7 +218,7 @@ public partial class Control : CanvasItem
     public void AddThemeFontOverride(StringName name, Font font) => _theme[("font", name)] = font;
     public void AddThemeFontSizeOverride(StringName name, int fontSize) => _theme[("font_size", name)] = fontSize;
     public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => _theme[("stylebox", name)] = stylebox;
-    T Themed<T>(string kind, string name, T fallback)
+    internal T Themed<T>(string kind, string name, T fallback)
     {
         for (Node n = this; n != null; n = n.GetParent())
             if (n is Control c)
