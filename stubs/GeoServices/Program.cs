@@ -69,7 +69,7 @@ static class Program
             else if (MapTilePath.Match(path) is { Success: true } mt)
                 Reply(ctx, 200, "image/png", Tiles.Map(int.Parse(mt.Groups[1].Value), int.Parse(mt.Groups[2].Value), int.Parse(mt.Groups[3].Value)));
             else if (path == "/api/status")
-                Reply(ctx, 200, "text/plain", Encoding.UTF8.GetBytes("Connected as: 0\nRate limit: 0\n2 slots available now.\n"));
+                Reply(ctx, 200, "text/plain", []);
             else if (path == "/api/interpreter")
                 Interpreter(ctx);
             else if (path == "/search")
