@@ -67,8 +67,7 @@ public partial class AudioStreamGeneratorPlayback : AudioStreamPlayback
     internal AudioStreamGeneratorPlayback(AudioStreamGenerator gen) { Gen = gen; }
     int Capacity => (int)(Gen.MixRate * Gen.BufferLength);
     public int GetFramesAvailable() => Math.Max(0, Capacity - (int)Queued);
-    public bool CanPushBuffer(int amount) => GetFramesAvailable() >= amount;
-    public bool PushBuffer(Vector2[] frames) { if (!CanPushBuffer(frames.Length)) return false; Queued += frames.Length; return true; }
+    public bool PushBuffer(Vector2[] frames) { if (GetFramesAvailable() < frames.Length) return false; Queued += frames.Length; return true; }
     public void ClearBuffer() => Queued = 0;
     internal void Drain(double delta) => Queued = Math.Max(0, Queued - delta * Gen.MixRate);
 }
@@ -162,8 +161,17 @@ public partial class AudioEffectCapture : AudioEffect
     public Vector2[] GetBuffer(int frames) => Array.Empty<Vector2>();
     public void ClearBuffer() { }
 }
-public partial class AudioEffectHardLimiter : AudioEffect { public float CeilingDb { get; set; } = -0.3f; public float PreGainDb { get; set; } public float Release { get; set; } = 0.1f; }
-public partial class AudioEffectFilter : AudioEffect { public float CutoffHz { get; set; } = 2000; public float Gain { get; set; } = 1; }
+public partial class AudioEffectHardLimiter : AudioEffect
+{
+    public float CeilingDb { get; set; } = -0.3f;
+    public float PreGainDb { get; set; }
+    public float Release { get; set; } = 0.1f;
+}
+public partial class AudioEffectFilter : AudioEffect
+{
+    public float CutoffHz { get; set; } = 2000;
+    public float Gain { get; set; } = 1;
+}
 public partial class AudioEffectLowPassFilter : AudioEffectFilter { }
 public partial class AudioEffectHighPassFilter : AudioEffectFilter { }
 public partial class AudioEffectReverb : AudioEffect
@@ -179,7 +187,14 @@ public partial class AudioEffectReverb : AudioEffect
 
 public static partial class AudioServer
 {
-    sealed class Bus { public string Name; public float Db; public bool Mute; public string Send = "Master"; public readonly List<AudioEffect> Effects = new(); }
+    sealed class Bus
+    {
+        public string Name;
+        public float Db;
+        public bool Mute;
+        public string Send = "Master";
+        public readonly List<AudioEffect> Effects = new();
+    }
     static readonly List<Bus> _buses = new() { new Bus { Name = "Master", Send = "" } };
     public static int BusCount { get => _buses.Count; set { while (_buses.Count < value) _buses.Add(new Bus { Name = "New Bus" }); while (_buses.Count > Math.Max(1, value)) _buses.RemoveAt(_buses.Count - 1); } }
     public static string InputDevice { get; set; } = "Default";

@@ -53,7 +53,7 @@ public partial class GodotObject : IDisposable
     public static bool IsInstanceValid(GodotObject instance) => instance is not null && !instance._freed;
 
     public virtual void _Notification(int what) { }
-    public void Notification(int what, bool reversed = false) => _Notification(what);
+    internal void Notification(int what) => _Notification(what);
     public void Free() { if (_freed) return; OnFree(); _freed = true; }
     internal virtual void OnFree() { }
     public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
@@ -70,7 +70,7 @@ public partial class GodotObject : IDisposable
         list.Add((callable, flags));
         return Error.Ok;
     }
-    public void Disconnect(StringName signal, Callable callable)
+    internal void Disconnect(StringName signal, Callable callable)
     {
         if (_signals.TryGetValue(signal, out var list)) { int i = list.FindIndex(e => e.c.Equals(callable)); if (i >= 0) list.RemoveAt(i); }
     }
@@ -87,7 +87,6 @@ public partial class GodotObject : IDisposable
     }
     public SignalAwaiter ToSignal(GodotObject source, StringName signal) => new(source, signal);
 
-    public Variant Call(StringName method, params Variant[] args) => Callable.Invoke(this, method, args);
     public void CallDeferred(StringName method, params Variant[] args) => SceneTree.Deferred(() => Callable.Invoke(this, method, args));
 
     public void Set(StringName property, Variant value)
@@ -155,7 +154,6 @@ public readonly partial struct Callable : IEquatable<Callable>
     readonly Func<Variant[], Variant> _args;
     public GodotObject Target { get; }
     public StringName Method { get; }
-    public Delegate Delegate => _d;
 
     public Callable(GodotObject target, StringName method) { Target = target; Method = method; _d = null; _args = null; }
     Callable(Delegate d, Func<Variant[], Variant> args) { _d = d; _args = args; Target = d?.Target as GodotObject; Method = d?.Method.Name; }
@@ -167,7 +165,7 @@ public readonly partial struct Callable : IEquatable<Callable>
     public static Callable From<T0, TResult>(Func<T0, TResult> f) => new(f, v => Variant.From(f(Variant.As<T0>(v[0]))));
     internal static Callable FromArgs(Action<Variant[]> a) => new(a, v => { a(v); return default; });
 
-    public Variant Call(params Variant[] args)
+    internal Variant Call(params Variant[] args)
     {
         if (_args != null) return _args(args);
         return Target is null ? default : Invoke(Target, Method, args);
@@ -250,15 +248,8 @@ public readonly partial struct Variant : IEquatable<Variant>
     public int[] AsInt32Array() => _o as int[] ?? Array.Empty<int>();
     public Godot.Vector2[] AsVector2Array() => _o as Godot.Vector2[] ?? Array.Empty<Godot.Vector2>();
     public Godot.Vector3[] AsVector3Array() => _o as Godot.Vector3[] ?? Array.Empty<Godot.Vector3>();
-    public float[] AsFloat32Array() => _o as float[] ?? Array.Empty<float>();
     public Godot.Vector2 AsVector2() => _o is Godot.Vector2 v ? v : default;
-    public Godot.Vector3 AsVector3() => _o is Godot.Vector3 v ? v : default;
-    public Godot.Color AsColor() => _o is Godot.Color v ? v : default;
-    public GodotObject AsGodotObject() => _o as GodotObject;
     public Collections.Dictionary AsGodotDictionary() => _o as Collections.Dictionary;
-    public Collections.Array AsGodotArray() => _o as Collections.Array;
-    public string[] AsStringArray() => _o as string[] ?? Array.Empty<string>();
-    public byte[] AsByteArray() => _o as byte[] ?? Array.Empty<byte>();
 
     public static implicit operator Variant(bool v) => new(v);
     public static implicit operator Variant(int v) => new(v);
@@ -300,15 +291,13 @@ public readonly partial struct Variant : IEquatable<Variant>
     public static implicit operator Variant(Godot.Vector3[] v) => new(v);
     public static implicit operator Variant(Godot.Color[] v) => new(v);
     public static implicit operator Variant(Godot.Vector4[] v) => new(v);
-    public static explicit operator string[](Variant v) => v.AsStringArray();
-    public static explicit operator byte[](Variant v) => v.AsByteArray();
+    public static explicit operator string[](Variant v) => v._o as string[] ?? Array.Empty<string>();
+    public static explicit operator byte[](Variant v) => v._o as byte[] ?? Array.Empty<byte>();
     public static explicit operator int[](Variant v) => v.AsInt32Array();
-    public static explicit operator float[](Variant v) => v.AsFloat32Array();
     public static explicit operator Godot.Vector2[](Variant v) => v.AsVector2Array();
     public static explicit operator Godot.Vector3[](Variant v) => v.AsVector3Array();
     public static explicit operator Godot.Vector2I(Variant v) => v.AsVector2I();
     public static explicit operator Collections.Dictionary(Variant v) => v.AsGodotDictionary();
-    public static explicit operator Collections.Array(Variant v) => v.AsGodotArray();
 
     public static explicit operator bool(Variant v) => v.AsBool();
     public static explicit operator int(Variant v) => v.AsInt32();
@@ -317,9 +306,7 @@ public readonly partial struct Variant : IEquatable<Variant>
     public static explicit operator double(Variant v) => v.AsDouble();
     public static explicit operator string(Variant v) => v.AsString();
     public static explicit operator Godot.Vector2(Variant v) => v.AsVector2();
-    public static explicit operator Godot.Vector3(Variant v) => v.AsVector3();
-    public static explicit operator Godot.Color(Variant v) => v.AsColor();
-    public static explicit operator GodotObject(Variant v) => v.AsGodotObject();
+    public static explicit operator Godot.Vector3(Variant v) => v._o is Godot.Vector3 x ? x : default;
 
     public bool Equals(Variant o) => Equals(_o, o._o);
     public override bool Equals(object o) => o is Variant v && Equals(v);
@@ -333,7 +320,7 @@ public static partial class GD
     static string Join(object[] what) => string.Concat(what.Select(w => w is IFormattable f ? f.ToString(null, System.Globalization.CultureInfo.InvariantCulture) : w?.ToString() ?? "<null>"));
     public static void Print(params object[] what) { var s = Join(what); Console.WriteLine(s); OS.Log(s, false); }
     public static void PrintErr(params object[] what) { var s = Join(what); Console.Error.WriteLine(s); OS.Log(s, true); }
-    public static void PushError(params object[] what) => PrintErr("ERROR: " + Join(what));
+    internal static void PushError(params object[] what) => PrintErr("ERROR: " + Join(what));
     public static void PushWarning(params object[] what) => PrintErr("WARNING: " + Join(what));
     public static T Load<T>(string path) where T : class => ResourceLoader.Load<T>(path);
     public static Resource Load(string path) => ResourceLoader.Load(path);

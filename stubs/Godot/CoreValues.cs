@@ -111,7 +111,6 @@ public struct Vector3 : IEquatable<Vector3>
     public readonly Vector3 Rotated(Vector3 axis, float angle) => new Basis(axis, angle) * this;
     public readonly Vector3 Reflect(Vector3 n) => 2 * n * Dot(n) - this;
     public readonly Vector3 Slide(Vector3 n) => this - n * Dot(n);
-    public readonly bool IsZeroApprox() => Mathf.IsZeroApprox(X) && Mathf.IsZeroApprox(Y) && Mathf.IsZeroApprox(Z);
     public readonly bool IsFinite() => float.IsFinite(X) && float.IsFinite(Y) && float.IsFinite(Z);
     public readonly bool IsEqualApprox(Vector3 b) => Mathf.IsEqualApprox(X, b.X) && Mathf.IsEqualApprox(Y, b.Y) && Mathf.IsEqualApprox(Z, b.Z);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -170,7 +169,7 @@ public struct Color : IEquatable<Color>
     public int R8 { readonly get => (int)MathF.Round(R * 255f); set => R = value / 255f; }
     public int G8 { readonly get => (int)MathF.Round(G * 255f); set => G = value / 255f; }
     public int B8 { readonly get => (int)MathF.Round(B * 255f); set => B = value / 255f; }
-    public int A8 { readonly get => (int)MathF.Round(A * 255f); set => A = value / 255f; }
+    int A8 { readonly get => (int)MathF.Round(A * 255f); set => A = value / 255f; }
     public readonly float Luminance => 0.2126f * R + 0.7152f * G + 0.0722f * B;
     public static Color Color8(byte r, byte g, byte b, byte a = 255) => new(r / 255f, g / 255f, b / 255f, a / 255f);
     public static Color FromHsv(float h, float s, float v, float a = 1f)
@@ -179,7 +178,7 @@ public struct Color : IEquatable<Color>
         float p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
         return i switch { 0 => new(v, t, p, a), 1 => new(q, v, p, a), 2 => new(p, v, t, a), 3 => new(p, q, v, a), 4 => new(t, p, v, a), _ => new(v, p, q, a) };
     }
-    public static Color FromHtml(string code)
+    static Color FromHtml(string code)
     {
         string s = code.TrimStart('#');
         if (s.Length == 3 || s.Length == 4) s = string.Concat(System.Linq.Enumerable.Select(s, ch => $"{ch}{ch}"));
@@ -371,12 +370,9 @@ public struct Basis : IEquatable<Basis>
     public Vector3 Column0 { readonly get => X; set => X = value; }
     public Vector3 Column1 { readonly get => Y; set => Y = value; }
     public Vector3 Column2 { readonly get => Z; set => Z = value; }
-    public Vector3 Row0 { readonly get => new(X.X, Y.X, Z.X); set { X.X = value.X; Y.X = value.Y; Z.X = value.Z; } }
-    public Vector3 Row1 { readonly get => new(X.Y, Y.Y, Z.Y); set { X.Y = value.X; Y.Y = value.Y; Z.Y = value.Z; } }
-    public Vector3 Row2 { readonly get => new(X.Z, Y.Z, Z.Z); set { X.Z = value.X; Y.Z = value.Y; Z.Z = value.Z; } }
     public Vector3 Scale => GetScale();
     public readonly float Determinant() => X.Dot(Y.Cross(Z));
-    public readonly Basis Transposed() => new(Row0, Row1, Row2);
+    internal readonly Basis Transposed() => new(new(X.X, Y.X, Z.X), new(X.Y, Y.Y, Z.Y), new(X.Z, Y.Z, Z.Z));
     public readonly Basis Inverse()
     {
         float det = Determinant(); var r0 = Y.Cross(Z) / det; var r1 = Z.Cross(X) / det; var r2 = X.Cross(Y) / det;
@@ -387,21 +383,21 @@ public struct Basis : IEquatable<Basis>
         var x = X.Normalized(); var y = (Y - x * x.Dot(Y)).Normalized(); var z = (Z - x * x.Dot(Z) - y * y.Dot(Z)).Normalized();
         return new(x, y, z);
     }
-    public readonly Vector3 GetScale() => new Vector3(X.Length(), Y.Length(), Z.Length()) * (Determinant() < 0 ? -1 : 1);
+    internal readonly Vector3 GetScale() => new Vector3(X.Length(), Y.Length(), Z.Length()) * (Determinant() < 0 ? -1 : 1);
     public readonly Basis Scaled(Vector3 s) => new(new(X.X * s.X, X.Y * s.Y, X.Z * s.Z), new(Y.X * s.X, Y.Y * s.Y, Y.Z * s.Z), new(Z.X * s.X, Z.Y * s.Y, Z.Z * s.Z));
     public readonly Basis Rotated(Vector3 axis, float angle) => new Basis(axis, angle) * this;
     public static Basis FromScale(Vector3 s) => new(new(s.X, 0, 0), new(0, s.Y, 0), new(0, 0, s.Z));
     /// <summary>Euler angles applied in Y, X, Z order (the engine's default).</summary>
     public static Basis FromEuler(Vector3 e, EulerOrder order = EulerOrder.Yxz)
         => new Basis(Vector3.Up, e.Y) * new Basis(Vector3.Right, e.X) * new Basis(Vector3.Back, e.Z);
-    public readonly Vector3 GetEuler(EulerOrder order = EulerOrder.Yxz)
+    internal readonly Vector3 GetEuler(EulerOrder order = EulerOrder.Yxz)
     {
         var m = Orthonormalized(); float m12 = m.Z.Y;
         if (m12 < 1 - 1e-6f && m12 > -1 + 1e-6f)
             return new(MathF.Asin(-m12), MathF.Atan2(m.Z.X, m.Z.Z), MathF.Atan2(m.X.Y, m.Y.Y));
         return m12 >= 1 ? new(-MathF.PI / 2, -MathF.Atan2(m.Y.X, m.X.X), 0) : new(MathF.PI / 2, MathF.Atan2(m.Y.X, m.X.X), 0);
     }
-    public readonly Quaternion GetRotationQuaternion()
+    internal readonly Quaternion GetRotationQuaternion()
     {
         var m = Orthonormalized(); float tr = m.X.X + m.Y.Y + m.Z.Z;
         if (tr > 0) { float s = MathF.Sqrt(tr + 1) * 2; return new((m.Y.Z - m.Z.Y) / s, (m.Z.X - m.X.Z) / s, (m.X.Y - m.Y.X) / s, 0.25f * s); }
@@ -546,7 +542,7 @@ public struct Rid : IEquatable<Rid>
 
 public static class Mathf
 {
-    public const float Pi = MathF.PI, Tau = MathF.PI * 2, Inf = float.PositiveInfinity, NaN = float.NaN, Epsilon = 1e-06f;
+    public const float Pi = MathF.PI, Tau = MathF.PI * 2, NaN = float.NaN, Epsilon = 1e-06f;
     public static float Abs(float s) => MathF.Abs(s);
     public static double Abs(double s) => Math.Abs(s);
     public static int Abs(int s) => Math.Abs(s);
@@ -601,12 +597,11 @@ public static class Mathf
     public static double DegToRad(double d) => d * (Math.PI / 180.0);
     public static float RadToDeg(float r) => r * (180f / Pi);
     public static double RadToDeg(double r) => r * (180.0 / Math.PI);
-    public static float PosMod(float a, float b) { float c = a % b; return c < 0 && b > 0 || c > 0 && b < 0 ? c + b : c; }
-    public static int PosMod(int a, int b) { int c = a % b; return c < 0 && b > 0 || c > 0 && b < 0 ? c + b : c; }
+    static float PosMod(float a, float b) { float c = a % b; return c < 0 && b > 0 || c > 0 && b < 0 ? c + b : c; }
+    static int PosMod(int a, int b) { int c = a % b; return c < 0 && b > 0 || c > 0 && b < 0 ? c + b : c; }
     public static float Wrap(float v, float min, float max) { float r = max - min; return r == 0 ? min : min + PosMod(v - min, r); }
     public static int Wrap(int v, int min, int max) { int r = max - min; return r == 0 ? min : min + PosMod(v - min, r); }
     public static float Snapped(float s, float step) => step != 0 ? MathF.Floor(s / step + 0.5f) * step : s;
     public static bool IsEqualApprox(float a, float b) => a == b || MathF.Abs(a - b) < MathF.Max(Epsilon * MathF.Abs(a), Epsilon);
-    public static bool IsZeroApprox(float s) => MathF.Abs(s) < Epsilon;
     public static bool IsFinite(float s) => float.IsFinite(s);
 }

@@ -118,7 +118,7 @@ public partial class ConfigFile : RefCounted
         try { File.WriteAllText(ProjectSettings.GlobalizePath(path), EncodeToText()); return Error.Ok; }
         catch (Exception) { return Error.FileCantWrite; }
     }
-    public string EncodeToText()
+    string EncodeToText()
     {
         var sb = new StringBuilder();
         foreach (var (sec, d) in _s)
@@ -277,7 +277,10 @@ public partial class HttpClient : RefCounted
 
 public partial class HttpRequest : Node
 {
-    public new class SignalName : Node.SignalName { public static readonly StringName RequestCompleted = "request_completed"; }
+    public new class SignalName : Node.SignalName
+    {
+        public static readonly StringName RequestCompleted = "request_completed";
+    }
     public enum Result : long
     {
         Success, ChunkedBodySizeMismatch, CantConnect, CantResolve, ConnectionError, TlsHandshakeError, NoResponse,

@@ -283,8 +283,7 @@ public partial class Image : Resource
         return img;
     }
     public void FlipY() { var c = (Image)Duplicate(); for (int y = 0; y < _h; y++) for (int x = 0; x < _w; x++) SetPixel(x, y, c.GetPixel(x, _h - 1 - y)); }
-    public void CopyFrom(Image src) => SetData(src._w, src._h, src._mips, src._fmt, src._data);
-    public override Resource Duplicate(bool subresources = false) { var i = new Image(); i.CopyFrom(this); return i; }
+    public override Resource Duplicate(bool subresources = false) { var i = new Image(); i.SetData(_w, _h, _mips, _fmt, _data); return i; }
 
     // PNG: 8-bit RGBA out; 1-16 bit grey, RGB, palette, grey+alpha and RGBA in (no interlace).
     public Error SavePng(string path)
@@ -292,7 +291,7 @@ public partial class Image : Resource
         try { File.WriteAllBytes(ProjectSettings.GlobalizePath(path), SavePngToBuffer()); return Error.Ok; }
         catch (Exception) { return Error.FileCantWrite; }
     }
-    public byte[] SavePngToBuffer()
+    byte[] SavePngToBuffer()
     {
         var src = this;
         if (_fmt != Format.Rgba8) { src = (Image)Duplicate(); src.Convert(Format.Rgba8); }
@@ -444,7 +443,7 @@ public partial class ImageTexture : Texture2D
 {
     Image _img;
     public static ImageTexture CreateFromImage(Image image) { var t = new ImageTexture(); t.SetImage(image); return t; }
-    public void SetImage(Image image) => _img = image == null ? null : (Image)image.Duplicate();
+    internal void SetImage(Image image) => _img = image == null ? null : (Image)image.Duplicate();
     public void Update(Image image) => SetImage(image);
     public override int GetWidth() => _img?.GetWidth() ?? 0;
     public override int GetHeight() => _img?.GetHeight() ?? 0;

@@ -44,8 +44,8 @@ public partial class InputEvent : Resource
 {
     public int Device { get; set; }
     public virtual bool IsPressed() => false;
-    public virtual bool IsEcho() => false;
-    public bool IsAction(StringName action, bool exactMatch = false) => InputMap.Matches(action, this);
+    internal virtual bool IsEcho() => false;
+    internal bool IsAction(StringName action, bool exactMatch = false) => InputMap.Matches(action, this);
     public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false)
         => IsPressed() && (allowEcho || !IsEcho()) && InputMap.Matches(action, this);
 }
@@ -69,7 +69,7 @@ public partial class InputEventKey : InputEventWithModifiers
     public Key KeyLabel { get; set; }
     public long Unicode { get; set; }
     public override bool IsPressed() => Pressed;
-    public override bool IsEcho() => Echo;
+    internal override bool IsEcho() => Echo;
 }
 
 public partial class InputEventMouse : InputEventWithModifiers

@@ -11,24 +11,22 @@ namespace Godot;
 
 public partial class Node : GodotObject
 {
-    public const int NotificationEnterTree = 10, NotificationExitTree = 11, NotificationMovedInParent = 12, NotificationReady = 13,
-        NotificationPaused = 14, NotificationUnpaused = 15, NotificationPhysicsProcess = 16, NotificationProcess = 17,
-        NotificationParented = 18, NotificationUnparented = 19, NotificationPredelete = 1,
-        NotificationWMMouseEnter = 1002, NotificationWMMouseExit = 1003, NotificationWMWindowFocusIn = 1004,
-        NotificationWMWindowFocusOut = 1005, NotificationWMCloseRequest = 1006, NotificationWMGoBackRequest = 1007,
-        NotificationWMSizeChanged = 1008, NotificationApplicationFocusIn = 2016, NotificationApplicationFocusOut = 2017,
-        NotificationApplicationPaused = 2015, NotificationApplicationResumed = 2014, NotificationCrash = 2012;
+    public const int NotificationWMCloseRequest = 1006, NotificationApplicationFocusOut = 2017;
+    internal const int NotificationEnterTree = 10, NotificationExitTree = 11, NotificationMovedInParent = 12,
+        NotificationReady = 13, NotificationPhysicsProcess = 16, NotificationProcess = 17, NotificationParented = 18,
+        NotificationUnparented = 19, NotificationPredelete = 1;
 
     public enum ProcessModeEnum : long { Inherit, Pausable, WhenPaused, Always, Disabled }
     public enum InternalMode : long { Disabled, Front, Back }
 
     public new class MethodName : GodotObject.MethodName
     {
-        public static readonly StringName AddChild = "add_child", QueueFree = "queue_free", RemoveChild = "remove_child";
+        public static readonly StringName AddChild = "add_child", QueueFree = "queue_free",
+            RemoveChild = "remove_child";
     }
     public new class SignalName : GodotObject.SignalName
     {
-        public static readonly StringName Ready = "ready", TreeEntered = "tree_entered", TreeExiting = "tree_exiting", TreeExited = "tree_exited";
+        public static readonly StringName Ready = "ready", TreeExiting = "tree_exiting";
     }
 
     readonly List<Node> _children = new();
@@ -50,9 +48,7 @@ public partial class Node : GodotObject
     public Node Owner { get; set; }
 
     public event Action Ready { add => On(SignalName.Ready, value); remove => Off(SignalName.Ready, value); }
-    public event Action TreeEntered { add => On(SignalName.TreeEntered, value); remove => Off(SignalName.TreeEntered, value); }
     public event Action TreeExiting { add => On(SignalName.TreeExiting, value); remove => Off(SignalName.TreeExiting, value); }
-    public event Action TreeExited { add => On(SignalName.TreeExited, value); remove => Off(SignalName.TreeExited, value); }
 
     public virtual void _EnterTree() { }
     public virtual void _ExitTree() { }
@@ -142,8 +138,6 @@ public partial class Node : GodotObject
         return cur;
     }
     public T GetNodeOrNull<T>(NodePath path) where T : class => GetNodeOrNull(path) as T;
-    public Node GetNode(NodePath path) => GetNodeOrNull(path) ?? throw new InvalidOperationException($"Node not found: \"{path}\" (relative to \"{GetPath()}\").");
-    public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
     public Node FindChild(string pattern, bool recursive = true, bool owned = true)
     {
         foreach (var c in _children)
@@ -165,19 +159,19 @@ public partial class Node : GodotObject
     }
     static bool Match(string s, string pattern) => System.Text.RegularExpressions.Regex.IsMatch(s,
         "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$");
-    public bool IsClass(string cls) { for (var t = GetType(); t != null; t = t.BaseType) if (t.Name == cls) return true; return false; }
+    internal bool IsClass(string cls) { for (var t = GetType(); t != null; t = t.BaseType) if (t.Name == cls) return true; return false; }
 
     public void AddToGroup(StringName group, bool persistent = false) => _groups.Add(group);
 
     public void SetProcess(bool enable) => _process = enable;
-    public bool IsProcessing() => _process ?? Overrides(nameof(_Process));
-    public bool IsPhysicsProcessing() => _physics ?? Overrides(nameof(_PhysicsProcess));
-    public bool IsProcessingInput() => _input ?? Overrides(nameof(_Input));
-    public bool IsProcessingUnhandledInput() => _unhandled ?? Overrides(nameof(_UnhandledInput));
+    internal bool IsProcessing() => _process ?? Overrides(nameof(_Process));
+    internal bool IsPhysicsProcessing() => _physics ?? Overrides(nameof(_PhysicsProcess));
+    internal bool IsProcessingInput() => _input ?? Overrides(nameof(_Input));
+    internal bool IsProcessingUnhandledInput() => _unhandled ?? Overrides(nameof(_UnhandledInput));
     public double GetProcessDeltaTime() => _tree?.LastDelta ?? 0;
 
     /// <summary>Whether this node runs now (pause and process mode).</summary>
-    public bool CanProcess()
+    internal bool CanProcess()
     {
         var mode = ProcessMode;
         for (var n = this; mode == ProcessModeEnum.Inherit && n._parent != null; n = n._parent) mode = n._parent.ProcessMode;
@@ -213,7 +207,6 @@ public partial class Node : GodotObject
         _tree = tree;
         SceneTree.Safe(InternalEnter);
         SceneTree.Safe(() => { Notification(NotificationEnterTree); _EnterTree(); });
-        EmitSignal(SignalName.TreeEntered);
         tree.NodeEntered(this);
         foreach (var c in _children.ToArray()) if (c._parent == this) c.PropagateEnter(tree);
     }
@@ -234,7 +227,6 @@ public partial class Node : GodotObject
         var tree = _tree;
         _tree = null;
         tree?.NodeLeft(this);
-        EmitSignal(SignalName.TreeExited);
     }
     internal void Collect(List<Node> into)
     {
@@ -262,7 +254,7 @@ public readonly partial struct Callable
 public partial class Resource : RefCounted
 {
     string _path = "";
-    public string ResourcePath { get => _path; set { _path = value ?? ""; if (_path.Length > 0) ResourceLoader.Cache[_path] = this; } }
+    internal string ResourcePath { get => _path; set { _path = value ?? ""; if (_path.Length > 0) ResourceLoader.Cache[_path] = this; } }
     public Rid GetRid() => _rid.IsValid ? _rid : _rid = Rid.New();
     Rid _rid;
     public virtual Resource Duplicate(bool subresources = false) => (Resource)MemberwiseClone();
@@ -318,8 +310,8 @@ public partial class SceneTree : MainLoop
 {
     public new class SignalName : GodotObject.SignalName
     {
-        public static readonly StringName ProcessFrame = "process_frame", PhysicsFrame = "physics_frame", NodeAdded = "node_added",
-            NodeRemoved = "node_removed", TreeChanged = "tree_changed";
+        public static readonly StringName ProcessFrame = "process_frame", NodeAdded = "node_added",
+            NodeRemoved = "node_removed";
     }
     static readonly Queue<Action> _deferred = new();
     static readonly List<Node> _deleteQueue = new();
@@ -336,7 +328,6 @@ public partial class SceneTree : MainLoop
     internal double LastDelta;
 
     public event Action ProcessFrame { add => On(SignalName.ProcessFrame, value); remove => Off(SignalName.ProcessFrame, value); }
-    public event Action PhysicsFrame { add => On(SignalName.PhysicsFrame, value); remove => Off(SignalName.PhysicsFrame, value); }
     public event Action<Node> NodeAdded { add => On(SignalName.NodeAdded, value); remove => Off(SignalName.NodeAdded, value); }
     public event Action<Node> NodeRemoved { add => On(SignalName.NodeRemoved, value); remove => Off(SignalName.NodeRemoved, value); }
 
@@ -362,9 +353,9 @@ public partial class SceneTree : MainLoop
         return t;
     }
     public Tween CreateTween() { var t = new Tween(); Tweens.Add(t); return t; }
-    public int GetNodeCount() { var all = new List<Node>(); Root.Collect(all); return all.Count; }
+    internal int GetNodeCount() { var all = new List<Node>(); Root.Collect(all); return all.Count; }
 
-    public Error ChangeSceneToPacked(PackedScene packed)
+    Error ChangeSceneToPacked(PackedScene packed)
     {
         Deferred(() =>
         {
@@ -390,7 +381,7 @@ public partial class SceneTree : MainLoop
     internal static void QueueDelete(Node n) { lock (_deleteQueue) _deleteQueue.Add(n); }
 
     /// <summary>Runs queued deferred calls and frees nodes queued for deletion.</summary>
-    public void FlushDeferred()
+    internal void FlushDeferred()
     {
         for (int round = 0; round < 64; round++)
         {
@@ -406,7 +397,6 @@ public partial class SceneTree : MainLoop
 
     public override bool _PhysicsProcess(double delta)
     {
-        Safe(() => EmitSignal(SignalName.PhysicsFrame));
         foreach (var n in Snapshot())
         {
             if (n._tree != this || !n.CanProcess()) continue;
@@ -440,7 +430,6 @@ public partial class SceneTree : MainLoop
         foreach (var n in late) if (n is Container box && n._tree == this && box.IsVisibleInTree()) Safe(box.Sort);
         foreach (var n in late) if (n is CanvasItem ci && n._tree == this) Safe(ci.DrawIfQueued);
         FlushDeferred();
-        Safe(() => RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePreDraw));
         Engine.Drawn++;
         Safe(() => RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePostDraw));
         FlushDeferred();
@@ -459,13 +448,12 @@ public sealed class GodotSynchronizationContext : System.Threading.Synchronizati
 {
     public override void Post(System.Threading.SendOrPostCallback d, object state) => SceneTree.Deferred(() => d(state));
     public override void Send(System.Threading.SendOrPostCallback d, object state) => d(state);
-    public override System.Threading.SynchronizationContext CreateCopy() => this;
 }
 
 public partial class SceneTreeTimer : RefCounted
 {
     public new class SignalName : GodotObject.SignalName { public static readonly StringName Timeout = "timeout"; }
-    public double TimeLeft { get; set; }
+    internal double TimeLeft { get; set; }
     internal bool _always;
     public event Action Timeout { add => On(SignalName.Timeout, value); remove => Off(SignalName.Timeout, value); }
     internal void Advance(double delta, bool paused)
@@ -517,7 +505,7 @@ public partial class Viewport : Node
     public Control GuiGetHoveredControl() => Control.At(this, _mouse);
 
     /// <summary>Delivers an event as the engine does: _Input, then the GUI, then _UnhandledInput (last in tree order first).</summary>
-    public void PushInput(InputEvent @event, bool inLocalCoords = false)
+    internal void PushInput(InputEvent @event, bool inLocalCoords = false)
     {
         if (@event is InputEventMouse m) _mouse = m.Position;
         _handled = false;

@@ -72,7 +72,7 @@ public partial class Node3D : Node
     public void Translate(Vector3 offset) => _t.Origin += _t.Basis * offset;
     public Vector3 ToLocal(Vector3 globalPoint) => GlobalTransform.AffineInverse() * globalPoint;
     public Vector3 ToGlobal(Vector3 localPoint) => GlobalTransform * localPoint;
-    public World3D GetWorld3D() => _world ??= new World3D();
+    internal World3D GetWorld3D() => _world ??= new World3D();
     static World3D _world;
 }
 
@@ -81,7 +81,7 @@ public partial class World3D : Resource
     public Environment Environment { get; set; }
     public Rid Scenario { get; } = Rid.New();
     public Rid Space { get; } = Rid.New();
-    public PhysicsDirectSpaceState3D DirectSpaceState { get; } = new();
+    internal PhysicsDirectSpaceState3D DirectSpaceState { get; } = new();
 }
 
 public partial class VisualInstance3D : Node3D
@@ -182,7 +182,6 @@ public partial class TorusMesh : PrimitiveMesh
     public int RingSegments { get; set; } = 32;
 }
 
-public partial class CameraAttributes : Resource { public float ExposureMultiplier { get; set; } = 1; public bool AutoExposureEnabled { get; set; } }
 
 public partial class Light3D : VisualInstance3D
 {
@@ -302,6 +301,5 @@ public partial class Decal : VisualInstance3D
 public partial class WorldEnvironment : Node
 {
     public Environment Environment { get; set; }
-    public CameraAttributes CameraAttributes { get; set; }
     public Compositor Compositor { get; set; }
 }

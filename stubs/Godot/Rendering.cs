@@ -51,28 +51,24 @@ public partial class BaseMaterial3D : Material
     public ShadingModeEnum ShadingMode { get; set; } = ShadingModeEnum.PerPixel;
     public CullModeEnum CullMode { get; set; }
     public BillboardModeEnum BillboardMode { get; set; }
-    public bool BillboardKeepScale { get; set; }
     public TextureFilterEnum TextureFilter { get; set; } = TextureFilterEnum.LinearWithMipmaps;
     public Color AlbedoColor { get; set; } = Colors.White;
     public Texture2D AlbedoTexture { get => GetTexture(TextureParam.Albedo); set => SetTexture(TextureParam.Albedo, value); }
     public bool VertexColorUseAsAlbedo { get => GetFlag(Flags.AlbedoFromVertexColor); set => SetFlag(Flags.AlbedoFromVertexColor, value); }
     public bool NoDepthTest { get => GetFlag(Flags.DisableDepthTest); set => SetFlag(Flags.DisableDepthTest, value); }
     public bool FixedSize { get => GetFlag(Flags.FixedSize); set => SetFlag(Flags.FixedSize, value); }
-    public bool DisableAmbientLight { get => GetFlag(Flags.DisableAmbientLight); set => SetFlag(Flags.DisableAmbientLight, value); }
-    public bool DisableFog { get => GetFlag(Flags.DisableFog); set => SetFlag(Flags.DisableFog, value); }
     public float AlphaScissorThreshold { get; set; } = 0.5f;
     public float Metallic { get; set; }
     public float Roughness { get; set; } = 1;
     public bool EmissionEnabled { get; set; }
     public Color Emission { get; set; } = Colors.Black;
     public float EmissionEnergyMultiplier { get; set; } = 1;
-    public bool UsePointSize { get; set; }
     public bool ProximityFadeEnabled { get; set; }
     public float ProximityFadeDistance { get; set; } = 1;
     public bool Grow { get; set; }
-    public void SetFlag(Flags flag, bool enable) { if (enable) _flags.Add(flag); else _flags.Remove(flag); }
-    public bool GetFlag(Flags flag) => _flags.Contains(flag);
-    public void SetTexture(TextureParam param, Texture2D texture) { if (texture == null) _tex.Remove(param); else _tex[param] = texture; }
+    void SetFlag(Flags flag, bool enable) { if (enable) _flags.Add(flag); else _flags.Remove(flag); }
+    bool GetFlag(Flags flag) => _flags.Contains(flag);
+    void SetTexture(TextureParam param, Texture2D texture) { if (texture == null) _tex.Remove(param); else _tex[param] = texture; }
     public Texture2D GetTexture(TextureParam param) => _tex.TryGetValue(param, out var t) ? t : null;
 }
 public partial class StandardMaterial3D : BaseMaterial3D { }
@@ -132,10 +128,16 @@ public partial class Mesh : Resource
 
 public partial class ArrayMesh : Mesh
 {
-    sealed class Surface { public PrimitiveType Prim; public Godot.Collections.Array Arrays; public Material Mat; public ArrayFormat Flags; public string Name = ""; }
+    sealed class Surface
+    {
+        public PrimitiveType Prim;
+        public Godot.Collections.Array Arrays;
+        public Material Mat;
+        public ArrayFormat Flags;
+        public string Name = "";
+    }
     readonly List<Surface> _s = new();
     public Aabb CustomAabb { get; set; }
-    public BlendShapeMode BlendShapeMode { get; set; }
     public void AddSurfaceFromArrays(PrimitiveType primitive, Godot.Collections.Array arrays, Godot.Collections.Array<Godot.Collections.Array> blendShapes = null, Godot.Collections.Dictionary lods = null, ArrayFormat flags = 0)
         => _s.Add(new Surface { Prim = primitive, Arrays = new Godot.Collections.Array(arrays), Flags = flags });
     public override int GetSurfaceCount() => _s.Count;
@@ -154,7 +156,6 @@ public partial class ArrayMesh : Mesh
         return box ?? default;
     }
 }
-public enum BlendShapeMode : long { Normalized, Relative }
 
 public partial class PrimitiveMesh : Mesh
 {
@@ -239,7 +240,7 @@ public partial class SurfaceTool : RefCounted
         if (_tuv is { } t) _uv.Add(t);
     }
     public void Index() { }
-    public Godot.Collections.Array CommitToArrays()
+    Godot.Collections.Array CommitToArrays()
     {
         var a = new Godot.Collections.Array(); a.Resize((int)Mesh.ArrayType.Max);
         a[(int)Mesh.ArrayType.Vertex] = _v.ToArray();
@@ -345,9 +346,19 @@ public partial class Sky : Resource
     public Material SkyMaterial { get; set; }
     public ProcessModeEnum ProcessMode { get; set; }
 }
-public partial class ProceduralSkyMaterial : Material { public float SkyEnergyMultiplier { get; set; } = 1; public Color SkyTopColor { get; set; } public Color SkyHorizonColor { get; set; } public Color GroundBottomColor { get; set; } public Color GroundHorizonColor { get; set; } }
+public partial class ProceduralSkyMaterial : Material
+{
+    public float SkyEnergyMultiplier { get; set; } = 1;
+    public Color SkyTopColor { get; set; }
+    public Color SkyHorizonColor { get; set; }
+    public Color GroundBottomColor { get; set; }
+    public Color GroundHorizonColor { get; set; }
+}
 
-public partial class Compositor : Resource { public Godot.Collections.Array<CompositorEffect> CompositorEffects { get; set; } = new(); }
+public partial class Compositor : Resource
+{
+    public Godot.Collections.Array<CompositorEffect> CompositorEffects { get; set; } = new();
+}
 
 public partial class CompositorEffect : Resource
 {
@@ -388,13 +399,12 @@ public static partial class RenderingServer
     public enum ShadowQuality : long { Hard, SoftVeryLow, SoftLow, SoftMedium, SoftHigh, SoftUltra, Max }
     public class SignalName
     {
-        public static readonly StringName FramePreDraw = "frame_pre_draw", FramePostDraw = "frame_post_draw";
+        public static readonly StringName FramePostDraw = "frame_post_draw";
     }
     sealed class Server : GodotObject { }
     public static GodotObject Singleton { get; } = new Server();
     static readonly Dictionary<string, Variant> _globals = new();
     public static event Action FramePostDraw { add => Singleton.On(SignalName.FramePostDraw, value); remove => Singleton.Off(SignalName.FramePostDraw, value); }
-    public static event Action FramePreDraw { add => Singleton.On(SignalName.FramePreDraw, value); remove => Singleton.Off(SignalName.FramePreDraw, value); }
     public static void GlobalShaderParameterSet(StringName name, Variant value) => _globals[name] = value;
     public static Godot.Collections.Array<Godot.Collections.Dictionary> GetShaderParameterList(Rid shader) => new();
     public static bool HasOsFeature(string feature) => feature is "s3tc" or "bptc";
@@ -421,7 +431,6 @@ public partial class RenderingDevice : GodotObject
 {
     public enum DataFormat : long { R8Unorm = 9, R8G8B8A8Unorm = 37, R16G16B16A16Sfloat = 97, R32Sfloat = 100, R32G32B32A32Sfloat = 109, D32Sfloat = 126 }
     [Flags] public enum TextureUsageBits : long { SamplingBit = 1, ColorAttachmentBit = 2, DepthStencilAttachmentBit = 4, StorageBit = 8, StorageAtomicBit = 16, CpuReadBit = 32, CanUpdateBit = 64, CanCopyFromBit = 128, CanCopyToBit = 256, InputAttachmentBit = 512 }
-    public enum TextureType : long { Type1D, Type2D, Type3D, Cube, Type1DArray, Type2DArray, CubeArray }
     public enum TextureSamples : long { Samples1, Samples2, Samples4, Samples8, Samples16, Samples32, Samples64 }
     public enum SamplerFilter : long { Nearest, Linear }
     public enum SamplerRepeatMode : long { Repeat, MirroredRepeat, ClampToEdge, ClampToBorder, MirrorClampToEdge }
@@ -481,11 +490,13 @@ public partial class RDTextureFormat : RefCounted
     public uint Height { get; set; } = 1;
     public uint Depth { get; set; } = 1;
     public uint Mipmaps { get; set; } = 1;
-    public RenderingDevice.TextureType TextureType { get; set; } = RenderingDevice.TextureType.Type2D;
     public RenderingDevice.TextureSamples Samples { get; set; }
     public RenderingDevice.TextureUsageBits UsageBits { get; set; }
 }
-public partial class RDPipelineRasterizationState : RefCounted { public RenderingDevice.PolygonCullMode CullMode { get; set; } }
+public partial class RDPipelineRasterizationState : RefCounted
+{
+    public RenderingDevice.PolygonCullMode CullMode { get; set; }
+}
 public partial class RDPipelineMultisampleState : RefCounted { }
 public partial class RDPipelineDepthStencilState : RefCounted
 {
@@ -500,7 +511,10 @@ public partial class RDPipelineColorBlendStateAttachment : RefCounted
     public RenderingDevice.BlendFactor DstAlphaBlendFactor { get; set; }
     public RenderingDevice.BlendOperation AlphaBlendOp { get; set; }
 }
-public partial class RDPipelineColorBlendState : RefCounted { public Godot.Collections.Array<RDPipelineColorBlendStateAttachment> Attachments { get; set; } = new(); }
+public partial class RDPipelineColorBlendState : RefCounted
+{
+    public Godot.Collections.Array<RDPipelineColorBlendStateAttachment> Attachments { get; set; } = new();
+}
 public partial class RDShaderSource : RefCounted
 {
     public RenderingDevice.ShaderLanguage Language { get; set; }
@@ -508,4 +522,8 @@ public partial class RDShaderSource : RefCounted
     public string SourceFragment { get; set; } = "";
 }
 public partial class RDPipelineSpecializationConstant : RefCounted { }
-public partial class RDShaderSpirV : Resource { public string CompileErrorVertex { get; set; } = ""; public string CompileErrorFragment { get; set; } = ""; }
+public partial class RDShaderSpirV : Resource
+{
+    public string CompileErrorVertex { get; set; } = "";
+    public string CompileErrorFragment { get; set; } = "";
+}

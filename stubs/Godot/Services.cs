@@ -13,7 +13,7 @@ namespace Godot;
 /// <summary>What the host tells the stand-in before it starts the SceneTree (not an engine class).</summary>
 public static class StandIn
 {
-    public static string ResPath { get; private set; } = Directory.GetCurrentDirectory();
+    internal static string ResPath { get; private set; } = Directory.GetCurrentDirectory();
     public static string UserPath { get; private set; }
     internal static string[] Args = Array.Empty<string>(), UserArgs = Array.Empty<string>();
 

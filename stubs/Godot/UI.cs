@@ -13,17 +13,17 @@ public enum Side : long { Left, Top, Right, Bottom }
 
 public partial class CanvasItem : Node
 {
-    public const int NotificationDraw = 30, NotificationVisibilityChanged = 31, NotificationEnterCanvas = 32, NotificationExitCanvas = 33;
+    internal const int NotificationDraw = 30, NotificationVisibilityChanged = 31;
     public enum TextureFilterEnum : long { ParentNode, Nearest, Linear, NearestWithMipmaps, LinearWithMipmaps, NearestWithMipmapsAnisotropic, LinearWithMipmapsAnisotropic, Max }
     public new class SignalName : Node.SignalName
     {
-        public static readonly StringName Draw = "draw", VisibilityChanged = "visibility_changed", Hidden = "hidden";
+        public static readonly StringName Draw = "draw", Hidden = "hidden";
     }
     bool _visible = true, _redraw = true;
     public bool Visible
     {
         get => _visible;
-        set { if (_visible == value) return; _visible = value; _redraw = true; Notification(NotificationVisibilityChanged); EmitSignal(SignalName.VisibilityChanged); }
+        set { if (_visible == value) return; _visible = value; _redraw = true; Notification(NotificationVisibilityChanged); }
     }
     public Color Modulate { get; set; } = Colors.White;
     public bool ShowBehindParent { get; set; }
@@ -31,7 +31,6 @@ public partial class CanvasItem : Node
     public TextureFilterEnum TextureFilter { get; set; }
     public Material Material { get; set; }
     public event Action Draw { add => On(SignalName.Draw, value); remove => Off(SignalName.Draw, value); }
-    public event Action VisibilityChanged { add => On(SignalName.VisibilityChanged, value); remove => Off(SignalName.VisibilityChanged, value); }
 
     public virtual void _Draw() { }
     public void Show() => Visible = true;
@@ -89,11 +88,15 @@ public partial class CanvasLayer : Node
 
 public partial class Control : CanvasItem
 {
-    public new class MethodName : Node.MethodName { public static readonly StringName GrabFocus = "grab_focus", ReleaseFocus = "release_focus"; }
+    public new class MethodName : Node.MethodName
+    {
+        public static readonly StringName GrabFocus = "grab_focus", ReleaseFocus = "release_focus";
+    }
     public new class SignalName : CanvasItem.SignalName
     {
-        public static readonly StringName Resized = "resized", GuiInput = "gui_input", MouseEntered = "mouse_entered", MouseExited = "mouse_exited",
-            FocusEntered = "focus_entered", FocusExited = "focus_exited", MinimumSizeChanged = "minimum_size_changed";
+        public static readonly StringName Resized = "resized", GuiInput = "gui_input", MouseEntered = "mouse_entered",
+            MouseExited = "mouse_exited", FocusEntered = "focus_entered", FocusExited = "focus_exited",
+            MinimumSizeChanged = "minimum_size_changed";
     }
     public enum LayoutPreset : long { TopLeft, TopRight, BottomLeft, BottomRight, CenterLeft, CenterTop, CenterRight, CenterBottom, Center, LeftWide, TopWide, RightWide, BottomWide, VcenterWide, HcenterWide, FullRect }
     public enum LayoutPresetMode : long { Minsize, KeepWidth, KeepHeight, KeepSize }
@@ -150,7 +153,7 @@ public partial class Control : CanvasItem
     public virtual void _GuiInput(InputEvent @event) { }
     public virtual Vector2 _GetMinimumSize() => Vector2.Zero;
     internal virtual Vector2 OwnMinimumSize() => Vector2.Zero;
-    public Vector2 GetMinimumSize() => Overrides(nameof(_GetMinimumSize)) ? _GetMinimumSize() : OwnMinimumSize();
+    internal Vector2 GetMinimumSize() => Overrides(nameof(_GetMinimumSize)) ? _GetMinimumSize() : OwnMinimumSize();
     public Vector2 GetCombinedMinimumSize() => GetMinimumSize().Max(CustomMinimumSize);
     public void UpdateMinimumSize() => EmitSignal(SignalName.MinimumSizeChanged);
     Vector2? _lastMin;
@@ -167,8 +170,8 @@ public partial class Control : CanvasItem
         set => Position = value - (GlobalPosition - Position);
     }
     public Rect2 GetRect() => new(Position, Size);
-    public Rect2 GetGlobalRect() => new(GlobalPosition, Size);
-    public Vector2 GetParentAreaSize() => GetParent() is Control c ? c.Size : GetViewportRect().Size;
+    internal Rect2 GetGlobalRect() => new(GlobalPosition, Size);
+    Vector2 GetParentAreaSize() => GetParent() is Control c ? c.Size : GetViewportRect().Size;
 
     public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
     {
@@ -183,7 +186,7 @@ public partial class Control : CanvasItem
         };
         Anchored();
     }
-    public void SetOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
+    void SetOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
     {
         var sz = resizeMode == LayoutPresetMode.Minsize ? GetCombinedMinimumSize() : Size;
         float Start(float a0, float a1, float w) => a0 != a1 || a0 == 0 ? margin : a0 == 1 ? -w - margin : -w / 2;
@@ -228,7 +231,7 @@ public partial class Control : CanvasItem
             }
         return fallback;
     }
-    public int GetThemeConstant(StringName name, StringName themeType = null) => Themed("constant", name, 0);
+    internal int GetThemeConstant(StringName name, StringName themeType = null) => Themed("constant", name, 0);
     public Font GetThemeFont(StringName name, StringName themeType = null) => Themed<Font>("font", name, null) ?? ThemeDB.FallbackFont;
     public int GetThemeFontSize(StringName name, StringName themeType = null) => Themed("font_size", name, ThemeDB.FallbackFontSize);
 
@@ -244,8 +247,8 @@ public partial class Control : CanvasItem
     public void ReleaseFocus() { if (GetViewport() is { } vp && vp._focus == this) vp.GuiReleaseFocus(); }
     public bool HasFocus() => GetViewport()?._focus == this;
     public void AcceptEvent() => GetViewport()?.SetInputAsHandled();
-    public Control FindNextValidFocus() => Focusables().SkipWhile(c => c != this).Skip(1).FirstOrDefault() ?? Focusables().FirstOrDefault();
-    public Control FindPrevValidFocus() => Focusables().TakeWhile(c => c != this).LastOrDefault() ?? Focusables().LastOrDefault();
+    internal Control FindNextValidFocus() => Focusables().SkipWhile(c => c != this).Skip(1).FirstOrDefault() ?? Focusables().FirstOrDefault();
+    internal Control FindPrevValidFocus() => Focusables().TakeWhile(c => c != this).LastOrDefault() ?? Focusables().LastOrDefault();
     /// <summary>Where ui_up/down/left/right move focus: the neighbour set for that side, else the engine's best guess,
     /// the nearest focusable control wholly past that side.</summary>
     internal Control FocusNeighbor(Side side)
@@ -400,7 +403,8 @@ public partial class FileDialog : Window
 {
     public new class SignalName : Viewport.SignalName
     {
-        public static readonly StringName FileSelected = "file_selected", DirSelected = "dir_selected", Canceled = "canceled", FilesSelected = "files_selected";
+        public static readonly StringName FileSelected = "file_selected", DirSelected = "dir_selected",
+            Canceled = "canceled";
     }
     public enum FileModeEnum : long { OpenFile, OpenFiles, OpenDir, OpenAny, SaveFile }
     public enum AccessEnum : long { Resources, Userdata, Filesystem }
@@ -440,15 +444,16 @@ public partial class SubViewportContainer : Container
 
 public partial class Range : Control
 {
-    public new class SignalName : Control.SignalName { public static readonly StringName ValueChanged = "value_changed", Changed = "changed"; }
+    public new class SignalName : Control.SignalName
+    {
+        public static readonly StringName ValueChanged = "value_changed", Changed = "changed";
+    }
     double _value;
     public double MinValue { get; set; }
     public double MaxValue { get; set; } = 100;
     public double Step { get; set; } = 1;
     public double Page { get; set; }
     public bool Rounded { get; set; }
-    public bool AllowGreater { get; set; }
-    public bool AllowLesser { get; set; }
     public double Value { get => _value; set { var v = Clamp(value); if (v == _value) return; _value = v; QueueRedraw(); EmitSignal(SignalName.ValueChanged, v); } }
     public event Action<double> ValueChanged { add => On(SignalName.ValueChanged, value); remove => Off(SignalName.ValueChanged, value); }
     public void SetValueNoSignal(double value) => _value = Clamp(value);
@@ -456,8 +461,8 @@ public partial class Range : Control
     {
         if (Step > 0) v = Math.Round((v - MinValue) / Step) * Step + MinValue;
         if (Rounded) v = Math.Round(v);
-        if (!AllowGreater) v = Math.Min(v, MaxValue - Page);
-        if (!AllowLesser) v = Math.Max(v, MinValue);
+        v = Math.Min(v, MaxValue - Page);
+        v = Math.Max(v, MinValue);
         return v;
     }
 }
@@ -476,8 +481,7 @@ public partial class Label : Control
     public TextServer.AutowrapMode AutowrapMode { get; set; }
     public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
     public bool ClipText { get; set; }
-    public LabelSettings LabelSettings { get; set; }
-    public int GetLineHeight(int line = -1) => GetThemeFontSize("font_size");
+    int GetLineHeight(int line = -1) => GetThemeFontSize("font_size");
     internal override Vector2 OwnMinimumSize()
     {
         if (AutowrapMode != TextServer.AutowrapMode.Off || ClipText || TextOverrunBehavior != TextServer.OverrunBehavior.NoTrimming) return new(1, GetLineHeight());
@@ -486,45 +490,32 @@ public partial class Label : Control
     }
 }
 
-public partial class LabelSettings : Resource
-{
-    public Font Font { get; set; }
-    public int FontSize { get; set; } = 16;
-    public int OutlineSize { get; set; }
-}
-
 public partial class BaseButton : Control
 {
     public new class SignalName : Control.SignalName
     {
-        public static readonly StringName Pressed = "pressed", Toggled = "toggled", ButtonDown = "button_down", ButtonUp = "button_up";
+        public static readonly StringName Pressed = "pressed", Toggled = "toggled", ButtonDown = "button_down";
     }
-    public enum ActionModeEnum : long { Press, Release }
     bool _pressed;
     public bool Disabled { get; set; }
     public bool ToggleMode { get; set; }
     public bool ButtonPressed { get => _pressed; set { if (_pressed == value) return; _pressed = value; if (ToggleMode) EmitSignal(SignalName.Toggled, value); QueueRedraw(); } }
-    public ActionModeEnum ActionMode { get; set; } = ActionModeEnum.Release;
     public ButtonGroup ButtonGroup { get; set; }
     public event Action Pressed { add => On(SignalName.Pressed, value); remove => Off(SignalName.Pressed, value); }
     public event Action<bool> Toggled { add => On(SignalName.Toggled, value); remove => Off(SignalName.Toggled, value); }
     public event Action ButtonDown { add => On(SignalName.ButtonDown, value); remove => Off(SignalName.ButtonDown, value); }
-    public event Action ButtonUp { add => On(SignalName.ButtonUp, value); remove => Off(SignalName.ButtonUp, value); }
-    public virtual void _Pressed() { }
     public void SetPressedNoSignal(bool pressed) => _pressed = pressed;
     internal void Press()
     {
         if (Disabled) return;
         if (ToggleMode) ButtonPressed = !ButtonPressed;
-        _Pressed();
         EmitSignal(SignalName.Pressed);
     }
     internal override void BuiltInInput(InputEvent e)
     {
-        bool click = e is InputEventMouseButton { ButtonIndex: MouseButton.Left } mb && (ActionMode == ActionModeEnum.Press ? mb.Pressed : !mb.Pressed);
+        bool click = e is InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: false };
         bool key = e is InputEventKey { Pressed: true, Echo: false } && e.IsAction("ui_accept");
         if (e is InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: true }) EmitSignal(SignalName.ButtonDown);
-        if (e is InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: false }) EmitSignal(SignalName.ButtonUp);
         if (click || key) { Press(); AcceptEvent(); }
     }
 }
@@ -535,7 +526,6 @@ public partial class Button : BaseButton
 {
     string _text = "";
     public string Text { get => _text; set { _text = value ?? ""; QueueRedraw(); } }
-    public Texture2D Icon { get; set; }
     public bool Flat { get; set; }
     public bool ClipText { get; set; }
     public HorizontalAlignment Alignment { get; set; } = HorizontalAlignment.Center;
@@ -553,7 +543,10 @@ public partial class LinkButton : BaseButton { public string Text { get; set; } 
 
 public partial class OptionButton : Button
 {
-    public new class SignalName : BaseButton.SignalName { public static readonly StringName ItemSelected = "item_selected"; }
+    public new class SignalName : BaseButton.SignalName
+    {
+        public static readonly StringName ItemSelected = "item_selected";
+    }
     readonly List<(string text, int id)> _items = new();
     int _selected = -1;
     readonly Dictionary<int, Variant> _meta = new();
@@ -573,7 +566,7 @@ public partial class LineEdit : Control
 {
     public new class SignalName : Control.SignalName
     {
-        public static readonly StringName TextChanged = "text_changed", TextSubmitted = "text_submitted", TextChangeRejected = "text_change_rejected";
+        public static readonly StringName TextChanged = "text_changed", TextSubmitted = "text_submitted";
     }
     string _text = "";
     public string Text { get => _text; set { _text = value ?? ""; CaretColumn = Math.Min(CaretColumn, _text.Length); QueueRedraw(); } }
@@ -583,7 +576,7 @@ public partial class LineEdit : Control
     public bool SelectAllOnFocus { get; set; }
     public bool ClearButtonEnabled { get; set; }
     public HorizontalAlignment Alignment { get; set; }
-    public int CaretColumn { get; set; }
+    internal int CaretColumn { get; set; }
     public event Action<string> TextChanged { add => On(SignalName.TextChanged, value); remove => Off(SignalName.TextChanged, value); }
     public event Action<string> TextSubmitted { add => On(SignalName.TextSubmitted, value); remove => Off(SignalName.TextSubmitted, value); }
     public LineEdit() { FocusMode = FocusModeEnum.All; }
@@ -631,12 +624,20 @@ public partial class ItemList : Control
 {
     public new class SignalName : Control.SignalName
     {
-        public static readonly StringName ItemSelected = "item_selected", ItemActivated = "item_activated", ItemClicked = "item_clicked",
-            MultiSelected = "multi_selected", EmptyClicked = "empty_clicked";
+        public static readonly StringName ItemSelected = "item_selected", ItemActivated = "item_activated",
+            ItemClicked = "item_clicked";
     }
     public enum IconModeEnum : long { Top, Left }
     public enum SelectModeEnum : long { Single, Multi, Toggle }
-    sealed class Item { public string Text; public Texture2D Icon; public bool Selected, Disabled, Selectable = true; public Variant Meta; public string Tooltip = ""; public Color? Custom; }
+    sealed class Item
+    {
+        public string Text;
+        public Texture2D Icon;
+        public bool Selected, Disabled, Selectable = true;
+        public Variant Meta;
+        public string Tooltip = "";
+        public Color? Custom;
+    }
     readonly List<Item> _items = new();
     public int ItemCount => _items.Count;
     public SelectModeEnum SelectMode { get; set; }
@@ -651,7 +652,6 @@ public partial class ItemList : Control
     public event Action<long> ItemSelected { add => On(SignalName.ItemSelected, value); remove => Off(SignalName.ItemSelected, value); }
     public event Action<long> ItemActivated { add => On(SignalName.ItemActivated, value); remove => Off(SignalName.ItemActivated, value); }
     public event Action<long, Vector2, long> ItemClicked { add => On(SignalName.ItemClicked, value); remove => Off(SignalName.ItemClicked, value); }
-    public event Action<long, bool> MultiSelected { add => On(SignalName.MultiSelected, value); remove => Off(SignalName.MultiSelected, value); }
     public ItemList() { FocusMode = FocusModeEnum.All; }
     public int AddItem(string text, Texture2D icon = null, bool selectable = true) { _items.Add(new Item { Text = text, Icon = icon, Selectable = selectable }); QueueRedraw(); return _items.Count - 1; }
     public void Clear() { _items.Clear(); QueueRedraw(); }
@@ -688,12 +688,10 @@ public partial class ItemList : Control
 public partial class Theme : Resource
 {
     readonly Dictionary<(string, string), object> _v = new();
-    public Font DefaultFont { get; set; }
     public int DefaultFontSize { get; set; } = -1;
     internal object Find(string kind, string name)
     {
         foreach (var ((k, n), v) in _v) if (k == kind && n.EndsWith("/" + name)) return v;
-        if (kind == "font" && DefaultFont != null) return DefaultFont;
         if (kind == "font_size" && DefaultFontSize > 0) return DefaultFontSize;
         return null;
     }
@@ -704,7 +702,7 @@ public static partial class ThemeDB
 {
     static Font _font;
     public static Font FallbackFont { get => _font ??= new SystemFont(); set => _font = value; }
-    public static int FallbackFontSize { get; set; } = 16;
+    internal static int FallbackFontSize { get; set; } = 16;
 }
 
 public partial class StyleBox : Resource
@@ -714,7 +712,6 @@ public partial class StyleBox : Resource
     public float ContentMarginRight { get; set; } = -1;
     public float ContentMarginBottom { get; set; } = -1;
     public void SetContentMarginAll(float offset) => ContentMarginLeft = ContentMarginTop = ContentMarginRight = ContentMarginBottom = offset;
-    public Vector2 GetMinimumSize() => new(Math.Max(0, ContentMarginLeft) + Math.Max(0, ContentMarginRight), Math.Max(0, ContentMarginTop) + Math.Max(0, ContentMarginBottom));
 }
 public partial class StyleBoxEmpty : StyleBox { }
 public partial class StyleBoxFlat : StyleBox
@@ -725,11 +722,7 @@ public partial class StyleBoxFlat : StyleBox
     public int BorderWidthTop { get; set; }
     public int BorderWidthRight { get; set; }
     public int BorderWidthBottom { get; set; }
-    public int CornerRadiusTopLeft { get; set; }
-    public int CornerRadiusTopRight { get; set; }
-    public int CornerRadiusBottomLeft { get; set; }
-    public int CornerRadiusBottomRight { get; set; }
     public bool AntiAliasing { get; set; } = true;
     public void SetBorderWidthAll(int width) => BorderWidthLeft = BorderWidthTop = BorderWidthRight = BorderWidthBottom = width;
-    public void SetCornerRadiusAll(int radius) => CornerRadiusTopLeft = CornerRadiusTopRight = CornerRadiusBottomLeft = CornerRadiusBottomRight = radius;
+    public void SetCornerRadiusAll(int radius) { }
 }
