@@ -12,7 +12,7 @@ static class TestSettings
     [ModuleInitializer]
     internal static void LanOnThisMachine() => System.Environment.SetEnvironmentVariable("I76_LAN_BROADCAST", "127.0.0.1");
 
-    /// <summary>The update check would ask GitHub; a build with no version makes none.</summary>
+    /// <summary>No update check: it would ask GitHub.</summary>
     [ModuleInitializer]
     internal static void NoUpdateCheck() => System.Environment.SetEnvironmentVariable("I76_UPDATE_VERSION", "dev");
 }

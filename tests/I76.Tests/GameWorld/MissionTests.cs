@@ -99,7 +99,7 @@ public class MissionTests
     [Fact]
     public void RetryFromTheCheckpointTakesTheMissionBackToIt()
     {
-        // Checkpoints on, one taken at tick 30; at frame 300 the menu's retry (Down from Resume, Enter) reloads the mission there.
+        // Checkpoints on, one taken at tick 30; at frame 300 the menu's retry reloads the mission there.
         Environment.SetEnvironmentVariable("I76_CHECKPOINTS", "1");
         Environment.SetEnvironmentVariable("I76_CHECKPOINT_AT", "30");
         int frame = 0, stage = 0, resumedAt = -1;
