@@ -6,6 +6,7 @@ using I76.Sim.Collision;
 using I76.Sim.Math;
 using I76.Sim.Session;
 using I76.Sim.Vehicles;
+using I76.Sim.Weapons;
 
 namespace I76.Net;
 
@@ -63,6 +64,9 @@ public sealed class OwnCarPredictor
         _client = client;
         _damage = new PredictDamage(world.Setup.Damage);
         Shots = fire ? new OwnShots(world) : null;
+        // The mirror leaves the own car's shots and clicks to the prediction.
+        world.Prediction = this;
+        world.OwnShots = Shots;
     }
 
     /// <summary>The rounds the local player fired, reconciled together with the car.</summary>
@@ -134,7 +138,13 @@ public sealed class OwnCarPredictor
         if (shots != null)
         {
             shots.Tick = k;
+            var combat = World.Setup.Combat;
+            int events = combat.Events.Count, rounds = combat.PredictedRounds.Count;
             World.Session.PredictFire(_driver, fresh);
+            // A fresh tick's rounds wait, each with the weapon that fired it, for the server's count.
+            if (fresh)
+                foreach (var (shot, round) in combat.Events.Skip(events).OfType<ShotFired>().Zip(combat.PredictedRounds.Skip(rounds)))
+                    shots.OnShot(shot.Weapon, round);
         }
         else
             World.Session.PredictSelect(_driver, fresh);
@@ -254,7 +264,8 @@ public sealed class OwnCarPredictor
         _offset = (long)s.Tick - acked;
         // Ghosts are rebuilt before the replay so the replayed ticks run against them.
         BuildGhosts(s);
-        Ready = true;
+        // From the first state on the prediction, not the snapshots, places the own car.
+        World.Predicted = Ready = true;
 
         // Inputs older than the ring holds cannot be replayed: then nothing is.
         uint first = acked + 1, to = _lastInput;

@@ -79,6 +79,8 @@ public sealed class NetMeleeServer : IDisposable
     readonly HashSet<MeleePlayer> _dead = [];
     /// <summary>The kind of the last damage each car took, told with its kill.</summary>
     readonly Dictionary<Vehicle, DamageKind> _lastHit = [];
+    /// <summary>The rounds each weapon fired, told to its player with the car's fire.</summary>
+    readonly Dictionary<Weapon, ushort> _shots = [];
     readonly ulong _gameToken = (ulong)Random.Shared.NextInt64();
     Thread? _thread;
     volatile bool _stop;
@@ -172,6 +174,7 @@ public sealed class NetMeleeServer : IDisposable
         _scores.Clear();
         _dead.Clear();
         _lastHit.Clear();
+        _shots.Clear();
         h.Setup.Damage.Damaging += (v, p) => _lastHit[v] = p.Kind;
         return h;
     }
@@ -275,8 +278,17 @@ public sealed class NetMeleeServer : IDisposable
         state.Epoch = (byte)seat.Actor.CarEpoch;
         state.Write(own);
         Vector3 at = seat.Car.Pos.ToVector3(), ahead = seat.Car.Rot.Forward;
+        // The car's motion, its tuning and its weapons' fire as the tick left them; a motion the
+        // player's hash for the acknowledged tick matches goes as a short confirmation, unless
+        // the player asks for it whole.
+        byte[] motion = OwnMotion.Capture(seat.Car, seat.Driver!).Key();
+        NetWriter slow = new(256), fire = new(256);
+        OwnMotion.SlowMotion.Capture(seat.Car).Write(slow);
+        OwnFire.Capture(seat.Car, w => _shots.GetValueOrDefault(w)).Write(fire);
+        uint hash = OwnMotion.Hash(motion);
+        ushort? confirm = !seat.Inputs.NeedExact && seat.Inputs.HashOf(seat.Inputs.LastApplied) == hash ? (ushort)hash : null;
         _w.Clear();
-        SnapshotCodec.WriteHead(_w, tick, seat.Inputs.LastApplied, seat.Inputs.Slack, b, own.ToArray(), null, null, into);
+        SnapshotCodec.WriteHead(_w, tick, seat.Inputs.LastApplied, seat.Inputs.Slack, b, own.ToArray(), motion, slow.ToArray(), into, fire.ToArray(), confirm);
         Interest.Tier TierOf(int s) => bySerial.TryGetValue(s, out Vehicle? v) ? Interest.Of(at, ahead, v.Pos.ToVector3(), v == seat.Car) : Interest.Tier.Full;
         CarSend SendOf(int s) => Interest.Send(TierOf(s), s, tick, _o.Rate) is var how && how == CarSend.Skip && b?.Cars.ContainsKey(s) != true ? CarSend.Full : how;
         if (_o.UploadBytesPerSecond <= 0)
@@ -321,6 +333,7 @@ public sealed class NetMeleeServer : IDisposable
         MissionSetup s = Host.Setup;
         foreach (CombatEvent e in s.Combat.Events)
         {
+            if (e is ShotFired shot) _shots[shot.Weapon] = (ushort)(_shots.GetValueOrDefault(shot.Weapon) + 1);
             NetEvent? n = e switch
             {
                 ShotFired f when Serial(f.Shooter) is > 0 and var car && WeaponIndex(f.Shooter, f.Weapon) is { } w =>
