@@ -636,7 +636,7 @@ public sealed partial class MeleeClient : IDisposable
         {
             _takeover = Standby!.TakeOver(new MigrationHandoff(
                 _link!.State!, [.. _link.Log],
-                NewestTick, _takeoverPort, Accept!.Slot, MovieName));
+                NewestTick, _takeoverPort, Accept!.Slot, MovieName, Successor!.GameToken));
         }
         catch (Exception x)
         {   // refusing is allowed, silence never is

@@ -119,4 +119,4 @@ public sealed class MigrationBuffer
 /// Lives for the few seconds it takes to run.
 /// </summary>
 public sealed record MigrationHandoff(byte[] State, IReadOnlyList<LoggedTick> Log, uint NewestSeen, int Port, byte Slot,
-	string? Movie = null);
+	string? Movie = null, ulong GameToken = 0);

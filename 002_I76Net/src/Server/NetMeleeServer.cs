@@ -59,6 +59,8 @@ public sealed class NetMeleeServer : IDisposable
         /// <summary>Map files still to stream to the player: file index and the next byte.</summary>
         public readonly List<(int File, long At)> MapSends = [];
         public double MapCredit;
+        /// <summary>The player was told who takes over when the host leaves.</summary>
+        public bool Told;
     }
 
     readonly ServerOptions _o;
@@ -81,7 +83,8 @@ public sealed class NetMeleeServer : IDisposable
     readonly Dictionary<Vehicle, DamageKind> _lastHit = [];
     /// <summary>The rounds each weapon fired, told to its player with the car's fire.</summary>
     readonly Dictionary<Weapon, ushort> _shots = [];
-    readonly ulong _gameToken = (ulong)Random.Shared.NextInt64();
+    /// <summary>The game's token in migration probes: a game taken over keeps its old host's.</summary>
+    ulong _gameToken = (ulong)Random.Shared.NextInt64();
     Thread? _thread;
     volatile bool _stop;
     AnetHost? _anet;
@@ -1020,16 +1023,19 @@ public sealed class NetMeleeServer : IDisposable
         if (_successor == null && _clients.Values.FirstOrDefault(c => c.CanHost && c.Seat != null && c.Slot != MigrationOwner) is { } pick)
         {
             _successor = pick.Slot;
-            List<IPEndPoint> eps = [.. pick.Local.Select(a => new IPEndPoint(a, pick.HostPort)), new IPEndPoint(IPAddress.Parse(pick.Address), pick.HostPort)];
-            foreach (Client c in _clients.Values.Where(c => c.Seat != null))
-            {
-                _w.Clear();
-                new SuccessorInfo(pick.Slot, pick.Name, eps, _gameToken, c.SeatToken, _o.Name).Write(_w);
-                c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
-            }
+            foreach (Client c in _clients.Values) c.Told = false;
             _nextState = 0;
         }
         if (_successor is not { } slot || _clients.Values.FirstOrDefault(c => c.Slot == slot) is not { } heir) return;
+        // Every player is told, one who joins after the successor was named too.
+        List<IPEndPoint> eps = [.. heir.Local.Select(a => new IPEndPoint(a, heir.HostPort)), new IPEndPoint(IPAddress.Parse(heir.Address), heir.HostPort)];
+        foreach (Client c in _clients.Values.Where(c => c.Seat != null && !c.Told))
+        {
+            c.Told = true;
+            _w.Clear();
+            new SuccessorInfo(heir.Slot, heir.Name, eps, _gameToken, c.SeatToken, _o.Name).Write(_w);
+            c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+        }
         if (Now >= _nextState)
         {
             _nextState = Now + HostMigration.StateSeconds;
@@ -1054,6 +1060,7 @@ public sealed class NetMeleeServer : IDisposable
     {
         lock (_lock)
         {
+            _gameToken = h.GameToken;
             Host.Session.Restore(h.State);
             foreach (Vehicle v in Host.Setup.World.Vehicles) Host.SerialOf(v);
         }
