@@ -591,7 +591,8 @@ public sealed class NetMeleeServer : IDisposable
     {
         var seat = Host.Seats.FirstOrDefault(s => s.Car == v);
         var bot = Host.Bots.FirstOrDefault(b => b.Player.Car == v);
-        string def = seat?.CarFile ?? bot?.Player.CarFile ?? Host.Game?.Players.FirstOrDefault(p => p.Car == v)?.CarFile ?? "";
+        // A co-op mission's own cars go by the file they were built from.
+        string def = seat?.CarFile ?? bot?.Player.CarFile ?? Host.Game?.Players.FirstOrDefault(p => p.Car == v)?.CarFile ?? v.Definition ?? "";
         string name = seat?.Name ?? bot?.Name ?? "";
         sbyte owner = seat != null ? (sbyte)seat.Slot : bot != null ? (sbyte)bot.Slot : (sbyte)-1;
         byte team = (byte)(seat?.Team ?? bot?.Player.Team ?? 0);
