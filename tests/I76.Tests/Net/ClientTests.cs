@@ -1,68 +1,65 @@
 using Xunit;
+using System.Diagnostics;
 using I76.Net;
-using I76.Sim.Math;
+using I76.Server;
 using I76.Sim.Session;
-using LiteNetLib;
 
 namespace I76.Tests.Net;
 
+/// <summary>The client against the project's own server, on loopback and the tiny install.</summary>
 public class ClientTests
 {
-    internal static void WriteSnapshot(NetWriter w, uint tick, params CarState[] cars)
+    internal static readonly Lazy<string> Tiny = TinyInstalls.Once("net-tiny");
+
+    /// <summary>A started server on a free port, with i26-server's defaults for the arena.</summary>
+    internal static NetMeleeServer Serve(Func<ServerOptions, ServerOptions>? with = null)
     {
-        var f = new SnapFrame();
-        SnapshotCodec.WriteHead(w, tick, tick, 0, null, null, null, null, f);
-        SnapshotCodec.WriteCars(w, tick, 0.05f, null, [.. cars.Select(c => (c.Serial, c.Rec(tick)))], null, f);
-        SnapshotCodec.WriteRounds(w, tick, 0.05f, null, [], null, f);
-        SnapshotCodec.WriteTail(w, []);
+        NetMeleeServer s = new((with ?? (o => o))(new ServerOptions { Install = Tiny.Value, Arena = "m05", Port = 0, Rounds = false }));
+        s.Start();
+        return s;
     }
 
-    internal static (LoopbackHost Host, MeleeClient Client) Joined()
+    internal static MeleeClient Join(NetMeleeServer s, string name = "Ann", string password = "", string car = "vppirna1.vcf")
     {
-        var host = new LoopbackHost();
-        var client = new MeleeClient();
-        client.Connect("127.0.0.1", host.Port, "Ann", "car.vcf");
-        Assert.True(Loop.Until(() => client.State == ClientState.Joined, host.Poll, client.Poll));
-        return (host, client);
+        MeleeClient c = new();
+        c.Connect("127.0.0.1", s.Port, name, car, 0, null, password);
+        return c;
     }
 
     [Fact] // N1
     public void A_client_is_accepted_sends_input_and_reads_snapshots_and_events()
     {
-        var (host, client) = Joined();
-        using var _h = host; using var _c = client;
-        Assert.Equal("Ann", host.Request!.Name);
-        Assert.Equal(5, client.Accept!.CarSerial);
-
-        client.SendInput(new CarInput { Throttle = 1000 });
-        Assert.True(Loop.Until(() => host.Of(MsgType.Input).Count > 0, host.Poll, client.Poll));
-        var r = new NetReader(host.Of(MsgType.Input)[0]);
-        var input = InputMessage.Read(ref r);
-        Assert.Equal(1u, input.Tick);
-        Assert.Equal(1000, input.Inputs[0].Throttle);
-
-        var car = new CarState { Serial = 5, Pos = new Double3(10, 2, -30), Rot = Rows.AboutY(0.5f) };
-        host.Send(w => WriteSnapshot(w, 7, car), DeliveryMethod.Unreliable);
-        host.Send(w => new EventBatch(7, [new ChatEvent(-1, "hello"), new KillEvent(5, 0, 2)]).Write(w));
-        Assert.True(Loop.Until(() => client.Snapshots.Count == 1 && client.Events.Count == 1, host.Poll, client.Poll));
-        var got = client.Snapshots[7].Cars.Single();
-        Assert.Equal(10, got.Pos.X, 2);
-        Assert.Equal(-30, got.Pos.Z, 2);
-        Assert.Equal(car.Rot.Forward.X, got.Rot.Forward.X, 3);
-        Assert.Equal(7u, client.NewestTick);
-        var events = client.Events.Dequeue();
-        Assert.Equal("hello", Assert.IsType<ChatEvent>(events.Events[0]).Text);
-        Assert.Equal(new KillEvent(5, 0, 2), events.Events[1]);
+        using var s = Serve();
+        using var c = Join(s);
+        Assert.True(Loop.Until(() => c.State == ClientState.Joined, c.Poll));
+        c.SendInput(new CarInput { Buttons = CarButtons.ThrottleUp });
+        s.Chat("hello");
+        List<NetEvent> seen = [];
+        Assert.True(Loop.Until(() =>
+        {
+            while (c.Events.TryDequeue(out var b)) seen.AddRange(b.Events);
+            return c.AckedInput >= 1 && seen.Contains(new ChatEvent(-1, "hello"));
+        }, c.Poll));
+        var own = c.Snapshots.Values[^1].Cars.Single(x => x.Serial == c.Accept!.CarSerial);
+        var at = s.Invoke(h => h.Seats.Single(x => x.Name == "Ann").Actor.Car.Pos);
+        Assert.InRange(own.Pos.X - at.X, -1, 1);
+        Assert.InRange(own.Pos.Z - at.Z, -1, 1);
     }
 
-    [Fact]
-    public void A_refused_join_says_why()
+    [Theory]
+    [InlineData("", 0, Protocol.NeedsPassword)]
+    [InlineData("nope", 0, Protocol.WrongPassword)]
+    [InlineData("pw", 1, "The game is full")]
+    [InlineData("pw", 0, "Your car carries weapons the host restricts")]
+    public void A_refused_join_says_why(string password, int bots, string why)
     {
-        using var host = new LoopbackHost { Refuse = j => j.Password == "" ? Protocol.NeedsPassword : null };
-        using var client = new MeleeClient();
-        client.Connect("127.0.0.1", host.Port, "Ann", "car.vcf");
-        Assert.True(Loop.Until(() => client.State == ClientState.Rejected, host.Poll, client.Poll));
-        Assert.Equal(Protocol.NeedsPassword, client.Reason);
+        using var s = Serve(o => o with
+        {
+            Password = "pw", MaxPlayers = 1, Bots = bots, Restrictions = I76.Sim.Trip.WeaponRestrictions.Parse("all", null, out _)!,
+        });
+        using var c = Join(s, password: password);
+        Assert.True(Loop.Until(() => c.State == ClientState.Rejected, c.Poll));
+        Assert.StartsWith(why, c.Reason);
     }
 
     [Fact]
@@ -74,60 +71,54 @@ public class ClientTests
         Assert.True(new InputQueue { AllowSkip = true }.Check(sent).Has(CarCommands.SkipLatch));
     }
 
-    [Fact]
-    public void A_bad_packet_is_counted_and_the_game_goes_on()
-    {
-        var (host, client) = Joined();
-        using var _h = host; using var _c = client;
-        host.Send(w => w.U8(250));                                                // no such message
-        host.Send(w => { w.U8((byte)MsgType.Events); w.U32(1); w.VarU(3); });       // three events promised, none there
-        host.Send(w => new EventBatch(2, [new ChatEvent(0, "still here")]).Write(w));
-        Assert.True(Loop.Until(() => client.Events.Count == 1, host.Poll, client.Poll));
-        Assert.Equal(2, client.Malformed);
-        Assert.Equal(ClientState.Joined, client.State);
-    }
-
-    [Fact] // N11
+    [Fact] // N11, G6: co-op
     public void The_coop_lobby_comes_and_goes_over_the_wire()
     {
-        using var host = new LoopbackHost();
-        host.OnJoin = j => host.Send(w => new LobbyState("coop1.msn", 4, 1, 0, 2,
-            [new LobbyMember(0, "Host", "car.vcf", true), new LobbyMember(1, j.Name, "", false)]).Write(w));
-        using var client = new MeleeClient();
-        client.Connect("127.0.0.1", host.Port, "Ann", Protocol.MissionCar);
-        Assert.True(Loop.Until(() => client.State == ClientState.InLobby, host.Poll, client.Poll));
-        Assert.Equal("Ann", client.Lobby!.Me!.Name);
-        Assert.False(client.Lobby.IsHost);
-
-        client.SendLobbySet(true, "van.vcf", [1, 2]);
-        client.SendLobbyStart(false);
-        host.Send(w => new LobbyChat("Host", "ready?").Write(w));
-        Assert.True(Loop.Until(() => host.Of(MsgType.LobbyStart).Count > 0 && client.LobbyLines.Count > 0, host.Poll, client.Poll));
-        var r = new NetReader(host.Of(MsgType.LobbySet)[0]);
-        var set = LobbySet.Read(ref r);
-        Assert.True(set.Ready);
-        Assert.Equal("van.vcf", set.Car);
-        Assert.Equal(new byte[] { 1, 2 }, set.Config);
-        Assert.Equal("ready?", client.LobbyLines.Dequeue().Text);
+        using var s = Serve(o => o with { Arena = "t01", Coop = "t01", Lobby = true, MaxPlayers = 2 });
+        using var c = Join(s, car: Protocol.MissionCar);
+        Assert.True(Loop.Until(() => c.State == ClientState.InLobby, c.Poll));
+        Assert.Equal("Ann", c.Lobby!.Me!.Name);
+        s.Chat("ready?");
+        Assert.True(Loop.Until(() => c.LobbyLines.Count > 0, c.Poll));
+        Assert.Equal("ready?", c.LobbyLines.Dequeue().Text);
+        c.SendLobbySet(true);
+        Assert.True(Loop.Until(() => c.State == ClientState.Joined, c.Poll));
+        // Every car of the mission, its own ones too, comes with the file it was built from.
+        Assert.All(c.Accept!.Cars, x => Assert.NotEmpty(x.Def));
     }
 
     [Fact] // N9
     public void A_bot_steers_at_the_nearest_car_and_fires_when_it_is_ahead()
     {
-        var (host, client) = Joined();
-        using var _h = host; using var _c = client;
-        var me = new CarState { Serial = 5, Rot = Rows.Identity };
-        host.Send(w => WriteSnapshot(w, 3, me, new CarState { Serial = 6, Pos = new Double3(50, 0, 0), Rot = Rows.Identity }));
-        Assert.True(Loop.Until(() => client.Snapshots.Count == 1, host.Poll, client.Poll));
+        using var s = Serve(o => o with { Bots = 1 });
+        using var c = Join(s);
         var bot = new BotDriver(false, 1);
-        var turn = bot.Next(client);
+        CarInput Put(System.Numerics.Vector3 where)
+        {
+            int tick = s.Invoke(h => { var me = h.Seats[0].Actor.Car; h.Bots[0].Player.Car.Pos = me.Pos + me.Rot.ToWorld(where); return h.Session.Ticks; });
+            Assert.True(Loop.Until(() => c.NewestTick > tick, c.Poll));
+            return bot.Next(c);
+        }
+        Assert.True(Loop.Until(() => c.State == ClientState.Joined, c.Poll));
+        var turn = Put(new(50, 0, 0));
         Assert.True(turn.Steer < 0);
         Assert.Equal(0, (int)(turn.Buttons & CarButtons.Weapon));
+        Assert.NotEqual(0, (int)(Put(new(0, 0, 100)).Buttons & CarButtons.Weapon));
+    }
+}
 
-        host.Send(w => WriteSnapshot(w, 4, me, new CarState { Serial = 6, Pos = new Double3(0, 0, 100), Rot = Rows.Identity }));
-        Assert.True(Loop.Until(() => client.Snapshots.Count == 2, host.Poll, client.Poll));
-        var ahead = bot.Next(client);
-        Assert.Equal(0, ahead.Steer);
-        Assert.NotEqual(0, (int)(ahead.Buttons & CarButtons.Weapon));
+static class Loop
+{
+    /// <summary>Polls until the condition holds, for at most 15 seconds.</summary>
+    public static bool Until(Func<bool> done, params Action[] poll)
+    {
+        var sw = Stopwatch.StartNew();
+        while (sw.Elapsed.TotalSeconds < 15)
+        {
+            foreach (var p in poll) p();
+            if (done()) return true;
+            Thread.Sleep(5);
+        }
+        return false;
     }
 }

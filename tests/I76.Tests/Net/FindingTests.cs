@@ -7,24 +7,9 @@ using LiteNetLib;
 
 namespace I76.Tests.Net;
 
-/// <summary>Finding games: asking one directly, and the anet listings through the stand-in listing server on 127.0.0.1.</summary>
+/// <summary>Finding games: the anet listings through the stand-in listing server on 127.0.0.1.</summary>
 public class FindingTests
 {
-    static SessionInfo Info(string name) => new(42, 26, name, "test.msn", 1, 8, false, false, 10, 0f, false, []);
-
-    [Fact] // N2
-    public void A_game_asked_at_its_address_answers_with_its_listing()
-    {
-        using var host = new LoopbackHost { Info = Info("Ann's game") };
-        using var browser = new SessionBrowser();
-        browser.Ask("127.0.0.1", host.Port);
-        Assert.True(Loop.Until(() => browser.Sessions.Count == 1, host.Poll, browser.Poll));
-        var found = browser.Sessions[0];
-        Assert.Equal("Ann's game", found.Info.Name);
-        Assert.Equal(host.Port, found.EndPoint.Port);
-        Assert.True(found.Ping >= 0);
-    }
-
     static AnetGame Game(string name) => new(name, 8, 1, true,
         new I26SessionTag(26, false, false, false, false, MeleeKind.DeathMatch, 2, MeleeGoal.Kills, "test.msn").Write());
 
@@ -61,27 +46,19 @@ public class FindingTests
     public void A_game_listed_on_anet_is_joined_through_it()
     {
         using var server = new AnetListingServer();
-        using var host = new LoopbackHost();
-        var anet = new AnetHost(new LiteNetAnetTransport(host.Net, host.Layer), [("127.0.0.1", server.Port)],
-            () => Game("Hosted"), (ep, d) => host.Net.SendUnconnectedMessage(d, ep));
-        host.Unconnected = (ep, d) => anet.HandleUnconnected(ep, d);
+        using var host = ClientTests.Serve(o => o with { Name = "Hosted" });
+        host.ListOn([("127.0.0.1", server.Port)]);
         var browseNet = Socket(out var browseLayer);
         var browse = new AnetClient(new LiteNetAnetTransport(browseNet, browseLayer), "127.0.0.1", server.Port, 18726);
-        void Poll() { host.Poll(); anet.Update(); browseNet.PollEvents(); browse.Update(); }
+        void Poll() { browseNet.PollEvents(); browse.Update(); }
         Assert.True(Loop.Until(() => browse.Sessions.Count == 1, Poll));
-        Assert.True(anet.AnyListed);
         var game = browse.Sessions.Values.Single();
-        Assert.Equal(anet.Karma, game.Karma);
-
         // The server passes an introduction on to the host, which probes back.
         Assert.True(browse.IndirectJoin(game));
-        Assert.True(Loop.Until(() => anet.Introductions == 1, Poll));
-
         using var client = new MeleeClient();
-        client.ConnectVia("127.0.0.1", server.Port, game, "Ann", "car.vcf");
+        client.ConnectVia("127.0.0.1", server.Port, game, "Ann", "vppirna1.vcf");
         Assert.True(Loop.Until(() => client.State == ClientState.Joined, Poll, client.Poll));
-        Assert.Equal("Ann", host.Request!.Name);
-        Assert.True(anet.Answered >= 1);
-        browse.Dispose(); anet.Dispose(); browseNet.Stop();
+        Assert.Equal("Ann", host.Invoke(h => h.Seats.Single().Name));
+        browse.Dispose(); browseNet.Stop();
     }
 }

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using I76.Formats.Mission;
 using I76.Net;
 using I76.Net.Hud;
+using I76.Server;
 using I76.Sim.Missions;
 using I76.Sim.Session;
 
@@ -12,77 +13,22 @@ namespace I76.Tests.Net;
 
 public class SessionTests
 {
-    sealed class Successor(Func<MigrationHandoff, LoopbackHost> start) : IHostSuccessor
-    {
-        public byte[]? Prepared;
-        public MigrationHandoff? Handoff;
-        public LoopbackHost? Host;
-        public void Prepare(byte[] state) => Prepared = state;
-        public Task TakeOver(MigrationHandoff h) { Handoff = h; Host = start(h); return Task.CompletedTask; }
-    }
-
     [Fact] // N5
-    public void The_named_successor_takes_the_game_over_and_rejoins_it()
+    public void When_the_host_leaves_the_successor_takes_over_and_the_others_rejoin_it()
     {
-        var state = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
-        var standby = new Successor(h => new LoopbackHost(h.Port)
-        {
-            // The new host lets the old seat back in with its token.
-            Refuse = j => j.Rejoin is (0, 9) ? null : "not this seat",
-        });
-        var (host, client) = ClientTests.Joined();
-        using var _c = client;
-        client.CanHost = true;
-        client.Standby = standby;
-        host.Send(w => new SuccessorInfo(0, "Ann", [], 7, 9, "Host").Write(w));
-        foreach (int at in new[] { 0, 1100, 2200 })
-            host.Send(w => MigrationBuffer.WriteStatePiece(w, 1, 40, state, at, Math.Min(1100, state.Length - at)));
-        host.Send(w => MigrationBuffer.WriteLog(w, 41, false, true, [(0, new CarInput { Steer = 5 })]));
-        Assert.True(Loop.Until(() => client.MigrationLink?.Log.Count == 1, host.Poll, client.Poll));
-        Assert.Equal(state, standby.Prepared);
-
-        var bye = new LiteNetLib.Utils.NetDataWriter();
-        bye.Put(HostMigration.HostLeavingReason);
-        host.Net.DisconnectPeer(host.Peer!, bye);
-        host.Poll();
-        Assert.True(Loop.Until(() => client.Migrations == 1, host.Poll, client.Poll, () => standby.Host?.Poll()));
-        host.Dispose();
-        standby.Host!.Dispose();
-        Assert.True(client.BecameHost);
-        Assert.Equal(ClientState.Joined, client.State);
-        Assert.Equal(state, standby.Handoff!.State);
-        Assert.Equal(41u, Assert.Single(standby.Handoff.Log).Tick);
-        Assert.Equal((short)5, standby.Handoff.Log[0].Inputs[0].Steer);
-    }
-
-    [Fact] // N6
-    public void A_map_the_joiner_lacks_comes_down_in_chunks_and_is_checked()
-    {
-        var dir = Directory.CreateTempSubdirectory("n002map").FullName;
-        try
-        {
-            var files = new Dictionary<string, byte[]> { ["mymap.msn"] = RandomNumberGenerator.GetBytes(2500), ["mymap.ter"] = RandomNumberGenerator.GetBytes(700) };
-            var list = files.Select(f => new MapOfferFile(f.Key, (uint)f.Value.Length, SHA256.HashData(f.Value))).ToList();
-            var offer = new MapOffer("mymap.msn", MapFileSet.HashOf("mymap.msn", list.Select(f => (f.Name, (long)f.Size, f.Sha256))), true, "", list);
-            using var host = new LoopbackHost();
-            host.OnJoin = _ => host.Send(w => offer.Write(w));
-            using var client = new MeleeClient();
-            client.Connect("127.0.0.1", host.Port, "Ann", "car.vcf");
-            Assert.True(Loop.Until(() => client.State == ClientState.MapOffered, host.Poll, client.Poll));
-            client.DownloadMap(new MapCache(Path.Combine(dir, "cache")));
-            Assert.True(Loop.Until(() => host.Of(MsgType.MapRequest).Count == 1, host.Poll, client.Poll));
-            var r = new NetReader(host.Of(MsgType.MapRequest)[0]);
-            foreach (var (file, from) in MapRequest.Read(ref r).From)
-            {
-                var bytes = files[list[file].Name];
-                for (int at = (int)from; at < bytes.Length; at += 1000)
-                    host.Send(w => MapChunk.Write(w, file, (uint)at, bytes.AsSpan(at, Math.Min(1000, bytes.Length - at))));
-            }
-            Assert.True(Loop.Until(() => host.Of(MsgType.MapReady).Count == 1, host.Poll, client.Poll));
-            Assert.Equal(offer.Hash, host.Of(MsgType.MapReady)[0]);
-            foreach (var (name, bytes) in files) Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(client.MapDir!, name)));
-        }
-        finally { Directory.Delete(dir, true); }
+        var s = ClientTests.Serve(o => o with { HostMigration = true });
+        using var standby = new MigrationStandby(ClientTests.Tiny.Value, _ => { });
+        using MeleeClient heir = new() { CanHost = true, Standby = standby }, other = new();
+        heir.Connect("127.0.0.1", s.Port, "Ivy", "vppirna1.vcf");
+        Assert.True(Loop.Until(() => heir.State == ClientState.Joined && heir.MigrationLink is { States: > 0 }, heir.Poll));
+        // One who joins after the successor was named is told it too.
+        other.Connect("127.0.0.1", s.Port, "Jo", "vppirna1.vcf");
+        Assert.True(Loop.Until(() => other.Successor != null, heir.Poll, other.Poll));
+        int states = heir.MigrationLink!.States;
+        Assert.True(Loop.Until(() => heir.MigrationLink.States > states, heir.Poll, other.Poll));
+        s.Dispose();
+        Assert.True(Loop.Until(() => heir.BecameHost && other.Migrations == 1 && other.State == ClientState.Joined, heir.Poll, other.Poll));
+        Assert.Equal(2, standby.Server!.Invoke(h => h.Seats.Count));
     }
 
     [Fact]

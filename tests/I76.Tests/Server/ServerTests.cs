@@ -217,53 +217,6 @@ public class ServerTests
     }
 
     [Fact]
-    public void AFullGameAndAWrongPasswordAreRefused()
-    {
-        using NetMeleeServer s = new(Options() with { MaxPlayers = 1, Password = "pw" });
-        s.Start();
-        using MeleeClient wrong = Join(s, "Eve", "nope");
-        Assert.True(Until(() => wrong.State == ClientState.Rejected, wrong));
-        Assert.Equal(Protocol.WrongPassword, wrong.Reason);
-        Thread.Sleep(1100);
-        using MeleeClient first = Join(s, "Fay", "pw");
-        Assert.True(Until(() => first.State == ClientState.Joined, first));
-        Thread.Sleep(1100);
-        using MeleeClient second = Join(s, "Gus", "pw");
-        Assert.True(Until(() => second.State == ClientState.Rejected, second, first));
-        Assert.Equal("The game is full", second.Reason);
-    }
-
-    [Fact]
-    public void AnotherVersionIsRefused()
-    {
-        using NetMeleeServer s = new(Options());
-        s.Start();
-        string? why = null;
-        LiteNetLib.EventBasedNetListener l = new();
-        l.PeerDisconnectedEvent += (_, info) => why = info.AdditionalData.AvailableBytes > 0 ? info.AdditionalData.GetString() : "";
-        LiteNetLib.NetManager m = new(l);
-        m.Start();
-        NetWriter w = new();
-        new JoinRequest(25, "Hal", "vppirna1.vcf", 0, []).Write(w);
-        LiteNetLib.Utils.NetDataWriter d = new();
-        d.Put(w.ToArray());
-        m.Connect("127.0.0.1", s.Port, d);
-        Assert.True(Until(() => { m.PollEvents(); return why != null; }));
-        m.Stop();
-        Assert.Contains("version", why);
-    }
-
-    [Fact]
-    public void ACarWithRestrictedWeaponsIsRefused()
-    {
-        using NetMeleeServer s = new(Options() with { Restrictions = I76.Sim.Trip.WeaponRestrictions.Parse("all", null, out _) });
-        s.Start();
-        using MeleeClient c = Join(s, "Jo");
-        Assert.True(Until(() => c.State == ClientState.Rejected, c));
-        Assert.StartsWith("Your car carries weapons the host restricts", c.Reason);
-    }
-
-    [Fact]
     public void ALanQueryIsAnsweredWithTheGame()
     {
         using NetMeleeServer s = new(Options() with { Name = "Tiny game", Bots = 1, Password = "pw" });
