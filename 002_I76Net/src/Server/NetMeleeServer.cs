@@ -59,6 +59,8 @@ public sealed class NetMeleeServer : IDisposable
         /// <summary>Map files still to stream to the player: file index and the next byte.</summary>
         public readonly List<(int File, long At)> MapSends = [];
         public double MapCredit;
+        /// <summary>The player was told who takes over when the host leaves.</summary>
+        public bool Told;
     }
 
     readonly ServerOptions _o;
@@ -79,7 +81,10 @@ public sealed class NetMeleeServer : IDisposable
     readonly HashSet<MeleePlayer> _dead = [];
     /// <summary>The kind of the last damage each car took, told with its kill.</summary>
     readonly Dictionary<Vehicle, DamageKind> _lastHit = [];
-    readonly ulong _gameToken = (ulong)Random.Shared.NextInt64();
+    /// <summary>The rounds each weapon fired, told to its player with the car's fire.</summary>
+    readonly Dictionary<Weapon, ushort> _shots = [];
+    /// <summary>The game's token in migration probes: a game taken over keeps its old host's.</summary>
+    ulong _gameToken = (ulong)Random.Shared.NextInt64();
     Thread? _thread;
     volatile bool _stop;
     AnetHost? _anet;
@@ -172,6 +177,7 @@ public sealed class NetMeleeServer : IDisposable
         _scores.Clear();
         _dead.Clear();
         _lastHit.Clear();
+        _shots.Clear();
         h.Setup.Damage.Damaging += (v, p) => _lastHit[v] = p.Kind;
         return h;
     }
@@ -275,8 +281,17 @@ public sealed class NetMeleeServer : IDisposable
         state.Epoch = (byte)seat.Actor.CarEpoch;
         state.Write(own);
         Vector3 at = seat.Car.Pos.ToVector3(), ahead = seat.Car.Rot.Forward;
+        // The car's motion, its tuning and its weapons' fire as the tick left them; a motion the
+        // player's hash for the acknowledged tick matches goes as a short confirmation, unless
+        // the player asks for it whole.
+        byte[] motion = OwnMotion.Capture(seat.Car, seat.Driver!).Key();
+        NetWriter slow = new(256), fire = new(256);
+        OwnMotion.SlowMotion.Capture(seat.Car).Write(slow);
+        OwnFire.Capture(seat.Car, w => _shots.GetValueOrDefault(w)).Write(fire);
+        uint hash = OwnMotion.Hash(motion);
+        ushort? confirm = !seat.Inputs.NeedExact && seat.Inputs.HashOf(seat.Inputs.LastApplied) == hash ? (ushort)hash : null;
         _w.Clear();
-        SnapshotCodec.WriteHead(_w, tick, seat.Inputs.LastApplied, seat.Inputs.Slack, b, own.ToArray(), null, null, into);
+        SnapshotCodec.WriteHead(_w, tick, seat.Inputs.LastApplied, seat.Inputs.Slack, b, own.ToArray(), motion, slow.ToArray(), into, fire.ToArray(), confirm);
         Interest.Tier TierOf(int s) => bySerial.TryGetValue(s, out Vehicle? v) ? Interest.Of(at, ahead, v.Pos.ToVector3(), v == seat.Car) : Interest.Tier.Full;
         CarSend SendOf(int s) => Interest.Send(TierOf(s), s, tick, _o.Rate) is var how && how == CarSend.Skip && b?.Cars.ContainsKey(s) != true ? CarSend.Full : how;
         if (_o.UploadBytesPerSecond <= 0)
@@ -321,6 +336,7 @@ public sealed class NetMeleeServer : IDisposable
         MissionSetup s = Host.Setup;
         foreach (CombatEvent e in s.Combat.Events)
         {
+            if (e is ShotFired shot) _shots[shot.Weapon] = (ushort)(_shots.GetValueOrDefault(shot.Weapon) + 1);
             NetEvent? n = e switch
             {
                 ShotFired f when Serial(f.Shooter) is > 0 and var car && WeaponIndex(f.Shooter, f.Weapon) is { } w =>
@@ -575,7 +591,8 @@ public sealed class NetMeleeServer : IDisposable
     {
         var seat = Host.Seats.FirstOrDefault(s => s.Car == v);
         var bot = Host.Bots.FirstOrDefault(b => b.Player.Car == v);
-        string def = seat?.CarFile ?? bot?.Player.CarFile ?? Host.Game?.Players.FirstOrDefault(p => p.Car == v)?.CarFile ?? "";
+        // A co-op mission's own cars go by the file they were built from.
+        string def = seat?.CarFile ?? bot?.Player.CarFile ?? Host.Game?.Players.FirstOrDefault(p => p.Car == v)?.CarFile ?? v.Definition ?? "";
         string name = seat?.Name ?? bot?.Name ?? "";
         sbyte owner = seat != null ? (sbyte)seat.Slot : bot != null ? (sbyte)bot.Slot : (sbyte)-1;
         byte team = (byte)(seat?.Team ?? bot?.Player.Team ?? 0);
@@ -1007,16 +1024,19 @@ public sealed class NetMeleeServer : IDisposable
         if (_successor == null && _clients.Values.FirstOrDefault(c => c.CanHost && c.Seat != null && c.Slot != MigrationOwner) is { } pick)
         {
             _successor = pick.Slot;
-            List<IPEndPoint> eps = [.. pick.Local.Select(a => new IPEndPoint(a, pick.HostPort)), new IPEndPoint(IPAddress.Parse(pick.Address), pick.HostPort)];
-            foreach (Client c in _clients.Values.Where(c => c.Seat != null))
-            {
-                _w.Clear();
-                new SuccessorInfo(pick.Slot, pick.Name, eps, _gameToken, c.SeatToken, _o.Name).Write(_w);
-                c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
-            }
+            foreach (Client c in _clients.Values) c.Told = false;
             _nextState = 0;
         }
         if (_successor is not { } slot || _clients.Values.FirstOrDefault(c => c.Slot == slot) is not { } heir) return;
+        // Every player is told, one who joins after the successor was named too.
+        List<IPEndPoint> eps = [.. heir.Local.Select(a => new IPEndPoint(a, heir.HostPort)), new IPEndPoint(IPAddress.Parse(heir.Address), heir.HostPort)];
+        foreach (Client c in _clients.Values.Where(c => c.Seat != null && !c.Told))
+        {
+            c.Told = true;
+            _w.Clear();
+            new SuccessorInfo(heir.Slot, heir.Name, eps, _gameToken, c.SeatToken, _o.Name).Write(_w);
+            c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
+        }
         if (Now >= _nextState)
         {
             _nextState = Now + HostMigration.StateSeconds;
@@ -1041,6 +1061,7 @@ public sealed class NetMeleeServer : IDisposable
     {
         lock (_lock)
         {
+            _gameToken = h.GameToken;
             Host.Session.Restore(h.State);
             foreach (Vehicle v in Host.Setup.World.Vehicles) Host.SerialOf(v);
         }
