@@ -9,7 +9,13 @@ namespace I76.Sim.Ai;
 /// </summary>
 public sealed class BridgeLinks
 {
-    private readonly Dictionary<(int, int), (int, int)> _tree = new();
+    private sealed class Entry
+    {
+        public int FarX, FarZ;
+        public StaticObject Bridge = null!;
+    }
+
+    private readonly Dictionary<(int, int), Entry> _tree = new();
 
     /// <summary>The links of every deck in the static world; null when there are none.</summary>
     public static BridgeLinks? From(StaticWorld world)
@@ -27,8 +33,8 @@ public sealed class BridgeLinks
             var a = c - axis * half; var z = c + axis * half;
             (int, int) ka = (PathSearch.Round(a.X), PathSearch.Round(a.Z)), kz = (PathSearch.Round(z.X), PathSearch.Round(z.Z));
             if (ka == kz) continue;
-            b._tree.TryAdd(ka, kz);
-            b._tree.TryAdd(kz, ka);
+            b._tree.TryAdd(ka, new Entry { FarX = kz.Item1, FarZ = kz.Item2, Bridge = o });
+            b._tree.TryAdd(kz, new Entry { FarX = ka.Item1, FarZ = ka.Item2, Bridge = o });
         }
         return b._tree.Count > 0 ? b : null;
     }
@@ -36,6 +42,8 @@ public sealed class BridgeLinks
     /// <summary>The far end of the bridge whose end is the node (x, z).</summary>
     public bool TryFar(int x, int z, out (int, int) far)
     {
-        return _tree.TryGetValue((x, z), out far);
+        if (_tree.TryGetValue((x, z), out var e)) { far = (e.FarX, e.FarZ); return true; }
+        far = default;
+        return false;
     }
 }

@@ -439,6 +439,8 @@ public sealed class PathSearch
             .Derived("the key tree, rebuilt from the nodes' Seen flags", ["_seen"])
             .Structural("the static world's bridge tree, the same for the rebuilt mission", ["_links"]);
         a.For<BridgeLinks>().Derived("the bridge tree, built from the static world's decks", ["_tree"]);
+        a.For(typeof(BridgeLinks).GetNestedType("Entry", BindingFlags.NonPublic))
+            .Derived("the bridge tree, built from the static world's decks", ["FarX", "FarZ", "Bridge"]);
         a.For<Node>().Saved(["X", "Z", "G", "Step", "H", "F", "Parent", "Children", "Road", "Link", "Seen", "L", "R", "Bal", "Open"]);
     }
 
