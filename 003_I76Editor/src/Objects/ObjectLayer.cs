@@ -19,8 +19,8 @@ public enum MarkerKind
 /// </summary>
 public enum ObjectCategory
 {
-    Buildings, Structures, Roadside, Props, Vegetation, Fences, RoadPieces, Markers, Scripted, Waypoints, Settings,
-    Building = Buildings, Tower = Buildings, Bridges = Structures, Structure = Structures, Tunnel = Structures,
+    Buildings, Structures, Roadside, Props, Vegetation, Fences, RoadPieces, Markers, Scripted, Waypoints, Settings, Tunnel,
+    Building = Buildings, Tower = Buildings, Bridges = Structures, Structure = Structures,
     Prop = Props, Plants = Vegetation, Plant = Buildings, Travel = RoadPieces, Marker = Markers, Script = Scripted,
 }
 
@@ -31,7 +31,7 @@ public enum PlaceProblem { None, OverlapsObject, TooSteep, OnRoad, OffMap, Overl
 
 public enum Severity { Info, Warning, Error }
 
-public enum SnapMode { Off, Grid, Roads, None = Off, Road = Roads, RoadsAndGrid = Roads, Railway = Roads }
+public enum SnapMode { Off, Grid, Roads, Railway, None = Off, Road = Roads, RoadsAndGrid = Roads }
 
 /// <summary>What the object tool is doing: nothing, picking objects, or placing the armed item.</summary>
 public enum ObjectTool { None, Select, Place }

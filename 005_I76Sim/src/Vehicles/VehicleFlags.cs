@@ -54,7 +54,7 @@ namespace I76.Sim.Vehicles
         FlagChopperDisabled = Disabled,
         Destroyed = Dead,
         InAir = Airborne,
-        Drifting = Sliding,
+        Drifting = Blending,
         EngineRunning = EngineOn,
         IgnitionStarted = Ignited,
         BlendingWithTerrain = Blending,
