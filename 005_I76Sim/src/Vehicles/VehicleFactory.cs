@@ -18,9 +18,9 @@ public static class VehicleFactory
     /// <summary>The hit points of a wheel, the engine, the brakes and the suspension of a fresh car.</summary>
     public const int WheelHp = 100, EngineHp = 150, BrakeHp = 100, SuspensionHp = 100;
 
-    /// <summary>A car from its .vcf. <paramref name="melee"/>: built for a melee; <paramref name="requested"/>: the
-    /// car the player chose, whose configuration is kept as its <see cref="Vehicle.Loadout"/>; <paramref name="armed"/>:
-    /// its weapons are mounted.</summary>
+    /// <summary>A car from its .vcf, its configuration kept as its <see cref="Vehicle.Loadout"/>. <paramref name="melee"/>:
+    /// built for a melee; <paramref name="requested"/>: the car the player chose; <paramref name="armed"/>: its weapons are
+    /// mounted.</summary>
     public static Vehicle Create(AssetVfs vfs, string vcf, bool melee, bool requested, bool armed)
     {
         var data = vfs.Read(vcf);
@@ -31,7 +31,7 @@ public static class VehicleFactory
         {
             uint cls = dfc.PayloadSize >= 24 ? Bin.U32(vdf.Data, dfc.PayloadOffset + 20) : 0;
             if (cls != 0) v.ObjectClass = cls;
-            if (dfc.PayloadSize >= 52 && Bin.F32(vdf.Data, dfc.PayloadOffset + 48) is var mass and > 0) v.P.Mass = mass;
+            if (dfc.PayloadSize >= 52 && Bin.F32(vdf.Data, dfc.PayloadOffset + 48) is var mass and > 0) { v.P.Mass = mass; v.P.DriveScale = 1f / mass; }
         }
         // The wheels stand where the body's WLOC puts them; a slot with no offset has no wheel (the middle pair).
         if (vdf is not null)
@@ -76,7 +76,7 @@ public static class VehicleFactory
         if (armed && vdf is not null) v.Armory = Armory.Create(vfs, new Bwd2File(data), vdf);
         v.Build = new VehicleBuild(car.Armour, car.Chassis, wheelHp, EngineHp, BrakeHp, SuspensionHp, 1f,
             car.Specials.Where(s => s != 0).ToList());
-        if (requested) v.Loadout = new Loadout(car.Wdf, car.Engine, car.Suspension, car.Brakes, car.Specials);
+        v.Loadout = new Loadout(car.Wdf, car.Engine, car.Suspension, car.Brakes, car.Specials);
         return v;
     }
 

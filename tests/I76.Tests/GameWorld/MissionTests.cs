@@ -67,7 +67,7 @@ public class MissionTests
                                     else if (events[i] is Impact { Victim: Vehicle v } && v != car) hits++;
                             };
                         }
-                        if (++frames < 300) break;
+                        if (++frames < 480) break;
                         stage = 3; end = car.Pos;
                         world = m.FindChild("Terrain", true, false) is I76.Game.World.TerrainNode
                             && m.FindChild("Roads", true, false) is I76.Game.World.RoadNode

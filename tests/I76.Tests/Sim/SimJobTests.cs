@@ -16,7 +16,7 @@ public class SimJobTests
         Assert.NotNull(s.World.Player);
         Assert.Equal("vppirna1.vcf", s.World.Player!.Definition);
         Assert.Equal(2, s.World.Vehicles.Count);
-        Assert.All(s.World.Vehicles, v => Assert.NotNull(v.Health));
+        Assert.All(s.World.Vehicles, v => Assert.True(v.Health is not null && v.Loadout is not null && s.World.Step.TractionLimit(v, 1) > 0));
         Assert.NotNull(s.World.Player.Armory);
         Assert.Equal(2, s.Statics.Objects.Count);
         Assert.IsType<WorldGround>(s.World.Ground);
