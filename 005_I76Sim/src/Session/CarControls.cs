@@ -23,11 +23,11 @@ public enum CarButtons : uint
     Hardpoint4 = 1u << 9,
     Hardpoint5 = 1u << 10,
     Horn = 1u << 11,
-    /// <summary>The axes carry the steer and throttle.</summary>
-    Analog = 1u << 12, Special1 = Analog, Trigger = Analog,
+    RaiseRightArm = 1u << 12, MachineGunFire = RaiseRightArm,
     TimeBased = 1u << 13,
     Cockpit = 1u << 14, MachineGun = Cockpit,
-    RaiseRightArm = 1u << 15, MachineGunFire = RaiseRightArm,
+    /// <summary>The axes carry the steer and throttle (the 0x8000 button a peer's input needs for them, InputQueue.Check).</summary>
+    Analog = 1u << 15, Special1 = Analog, Trigger = Analog,
     RaiseLeftArm = 1u << 16, TurretFire = RaiseLeftArm,
 }
 

@@ -169,6 +169,7 @@ public class SimJobTests
         Span<byte> b = stackalloc byte[CarInput.Size];
         input.Write(b);
         Assert.Equal(input, CarInput.Read(b));
+        Assert.Equal(30000, new I76.Net.InputQueue().Check(SimFixture.Throttle()).Throttle);
         Assert.True(input.Hardpoint(2));
         var state = new DriverState();
         float throttle = 0, steer = 0;
