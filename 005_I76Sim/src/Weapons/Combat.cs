@@ -57,7 +57,7 @@ public sealed class Combat
     /// <summary>A network client: the server's rounds are shown, not flown here.</summary>
     public bool RemoteSim { get; set; }
     public bool TurretSlew1997 { get; set; }
-    /// <summary>The play options' difficulty, 0 to 2; a network game runs at 1. Nothing in the sim reads it yet.</summary>
+    /// <summary>The play options' difficulty, 0 to 2; a network game runs at 1.</summary>
     public int Difficulty { get; set; } = 1;
     /// <summary>God mode: firing spends no ammunition.</summary>
     public bool UnlimitedAmmo { get; set; }
