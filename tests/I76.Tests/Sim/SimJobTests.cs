@@ -16,7 +16,7 @@ public class SimJobTests
         Assert.NotNull(s.World.Player);
         Assert.Equal("vppirna1.vcf", s.World.Player!.Definition);
         Assert.Equal(2, s.World.Vehicles.Count);
-        Assert.All(s.World.Vehicles, v => Assert.NotNull(v.Health));
+        Assert.All(s.World.Vehicles, v => Assert.True(v.Health is not null && v.Loadout is not null && s.World.Step.TractionLimit(v, 1) > 0));
         Assert.NotNull(s.World.Player.Armory);
         Assert.Equal(2, s.Statics.Objects.Count);
         Assert.IsType<WorldGround>(s.World.Ground);
@@ -170,6 +170,7 @@ public class SimJobTests
         Span<byte> b = stackalloc byte[CarInput.Size];
         input.Write(b);
         Assert.Equal(input, CarInput.Read(b));
+        Assert.Equal(30000, new I76.Net.InputQueue().Check(SimFixture.Throttle()).Throttle);
         Assert.True(input.Hardpoint(2));
         var state = new DriverState();
         float throttle = 0, steer = 0;
