@@ -333,7 +333,7 @@ public sealed class SimSession
     /// damage going to <paramref name="damage"/>.</summary>
     public void PredictTick(Driver d, CarInput input, int ticks, List<Vehicle> order, IStepDamage damage, bool fresh)
     {
-        float dt = Rate.FrameDelta(ticks);
+        float dt = _predictDt = Rate.FrameDelta(ticks);
         Drive(d, input, dt, false);
         var step = World.Step.Damage;
         var heli = World.HeliDamage;
@@ -343,13 +343,16 @@ public sealed class SimSession
         finally { World.Step.Damage = step; World.HeliDamage = heli; }
     }
 
-    /// <summary>The predicted car's triggers from its input; fresh ticks show their shots.</summary>
+    /// <summary>The length of the tick PredictTick stepped last, which the server's fire at that tick also takes.</summary>
+    private float _predictDt;
+
+    /// <summary>The predicted car's triggers from its input over the tick PredictTick stepped; fresh ticks show their shots.</summary>
     public void PredictFire(Driver d, bool fresh)
     {
         if (d.Car.Armory is not { } a) return;
         Select(d.Car, d.Input);
         a.PlayerTriggers(d.Input.Has(CarButtons.Fire), Enumerable.Range(0, 5).Select(d.Input.Hardpoint).ToList());
-        Combat.Predict(d.Car, Rate.TickSeconds, fresh);
+        Combat.Predict(d.Car, _predictDt, fresh);
     }
 
     /// <summary>The predicted car's weapon selection alone.</summary>
@@ -480,7 +483,8 @@ public sealed class SimSession
             .Saved("Ticks", "_ids", "_drivers")
             .Structural("the mission build and the session's settings", "Setup", "Options", "Rate", "Build", "IgnitionStaysOn")
             .Structural("a developer's and a network client's settings, set again by the host", "DebugBoom", "NetEndTick")
-            .Transient("the host's hooks and a per-tick output", "FrameStarting", "FrameDone", "_misfires");
+            .Transient("the host's hooks and a per-tick output", "FrameStarting", "FrameDone", "_misfires")
+            .Transient("a network client's predicted tick length, set again by each predicted tick", "_predictDt");
         a.For<NetIds>().Saved("_next");
         a.For<Driver>().Saved("Generation", "State")
             .Structural("the driver's car and seat", "Car", "Slot")
