@@ -291,6 +291,8 @@ public sealed partial class MeleeClient : IDisposable
             if (e is MovieEvent me) SetMovie(me.Name);
             else if (e is MovieEndEvent) MovieName = null;
             else if (e is EndEvent) EndTick ??= batch.Tick;
+            // The host's game is over when no round follows it.
+            else if (e is GameOverEvent { NextRoundSeconds: <= 0 }) State = ClientState.GameOver;
         }
     }
 

@@ -4,14 +4,17 @@ namespace I76.Net
     /// value under the names callers use.</summary>
     public enum ClientState : byte
     {
-        /// <summary>The connection is over; the game's screens call that GameOver or Won.</summary>
-        Disconnected, GameOver = Disconnected, Won = Disconnected,
+        /// <summary>The connection is over: lost, refused on the way or left.</summary>
+        Disconnected,
+        /// <summary>The host's game is over and no round follows.</summary>
+        GameOver,
+        Won,
         Connecting,
         /// <summary>The host offered a map this client must answer (<see cref="MeleeClient.ReadyMap"/>, <see cref="MeleeClient.DownloadMap"/>).</summary>
         MapOffered, MapOffer = MapOffered, AwaitingMap = MapOffered,
         Downloading,
         InLobby, Lobby = InLobby,
-        Joined, InGame = Joined,
+        Joined, InGame = Joined, Driving = Joined,
         Migrating,
         Rejected,
     }

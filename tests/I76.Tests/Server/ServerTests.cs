@@ -90,10 +90,10 @@ public class ServerTests
         Assert.True(Until(() => c.Rounds == 1 && c.Accept != null, c));
     }
 
-    [Fact] // D2, G6: the kill feed
+    [Fact] // D2, G6: the kill feed, the game's end
     public void APlayersKillReachesTheClientAsAKillEvent()
     {
-        using NetMeleeServer s = new(Options() with { Bots = 1 });
+        using NetMeleeServer s = new(Options() with { Bots = 1, TimeLimit = 8 });
         s.Start();
         using MeleeClient c = Join(s, "Eve");
         Assert.True(Until(() => c.State == ClientState.Joined && c.NewestTick > 0, c));
@@ -117,6 +117,7 @@ public class ServerTests
         }, c));
         Assert.Contains(new KilledEvent(bot, false), seen);
         Assert.True(Until(() => c.Scores?.Players.FirstOrDefault(x => x.Name == "Eve") is { Kills: 1 }, c));
+        Assert.True(Until(() => c.State == ClientState.GameOver, c));
     }
 
     [Fact] // D3

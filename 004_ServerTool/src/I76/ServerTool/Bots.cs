@@ -84,7 +84,7 @@ internal sealed class Bots : IDisposable
 				one.Client.Poll();
 
 				// The joiner half of the ready box: say so, once the lobby has a slot for us.
-				if (one.Client.State == ClientState.InLobby && one.Client.Lobby?.Me is { Ready: false } && now - one.ReadyAt > 0.5)
+				if (one.Client.State == ClientState.Lobby && one.Client.Lobby?.Me is { Ready: false } && now - one.ReadyAt > 0.5)
 				{
 					one.ReadyAt = now;
 					one.Client.SendLobbySet(true);
@@ -92,7 +92,7 @@ internal sealed class Bots : IDisposable
 
 				// Greet the lobby whenever it has grown since the last greeting, so a bot
 				// speaks once per new member count rather than on every poll.
-				if (one.Client.State == ClientState.InLobby && one.Client.Lobby is { } lobby
+				if (one.Client.State == ClientState.Lobby && one.Client.Lobby is { } lobby
 					&& lobby.Members.Count > one.Said && now - one.ReadyAt > 0.3)
 				{
 					one.Said = lobby.Members.Count;
@@ -114,7 +114,7 @@ internal sealed class Bots : IDisposable
 					// sends the missed ticks back to back and the send rate holds on average.
 					// Dividing by ClockScale shortens the step when the clock runs faster.
 					one.Next += _tick / one.Client.ClockScale;
-					if (one.Client.State == ClientState.Joined)
+					if (one.Client.State == ClientState.Driving)
 					{
 						one.Client.SendInput(one.Driver.Next(one.Client));
 						// Asks about unknown cars only every 20th driving tick, not on every
