@@ -39,7 +39,7 @@ class Program
             // --rate is given by its label and turned into a tick length for the benchmark
             // clients.
             SimRate rate = SimRate.FromLabel(Num("--rate", SimRate.Default.Label));
-            using Bots bots = new(int.Parse(endpoint, CultureInfo.InvariantCulture), Num("--bots", 8), rate.TickSeconds, V("--bots-lag"), l => Console.WriteLine($"{DateTime.Now:HH:mm:ss} {l}"));
+            using Bots bots = new(int.Parse(endpoint, CultureInfo.InvariantCulture), Num("--bots", 8), rate.TickSeconds, V("--bots-lag"), l => Console.WriteLine($"{DateTime.Now:HH:mm:ss} {l}"), V("--password") ?? "");
             using ManualResetEventSlim stop = new();
             // Cancelling the event keeps the process alive so that the using blocks dispose the
             // bots before exit.
@@ -190,7 +190,7 @@ class Program
             // --bots N: N benchmark clients playing on this server.
             int bot = Num("--bots", 0);
             using Bots? bots = bot > 0
-                ? new(server.Port, bot, server.Host.Session.TickSeconds, V("--bots-lag"), Say)
+                ? new(server.Port, bot, server.Host.Session.TickSeconds, V("--bots-lag"), Say, o.Password)
                 : null;
             if (o.InviteOnly) Say("invite only: each join is asked about here; answer y (let in), n (turn away) or s (ask about the next first)");
             server.InviteAsked += name => Say($"*** Let {name} join the game? (y / n / s; turned away in 30 s)");

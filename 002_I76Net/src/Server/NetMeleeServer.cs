@@ -145,7 +145,8 @@ public sealed class NetMeleeServer : IDisposable
             catch (ArgumentOutOfRangeException) { }
         };
         _listener.NetworkReceiveUnconnectedEvent += (ep, reader, type) => Unconnected(ep, reader.GetRemainingBytesSpan());
-        _listener.NetworkLatencyUpdateEvent += (p, rtt) => { if (_clients.TryGetValue(p, out Client? c) && c.Seat != null) c.Seat.Rtt = rtt; };
+        // LiteNetLib's latency is one way; the seat shows the round trip.
+        _listener.NetworkLatencyUpdateEvent += (p, _) => { if (_clients.TryGetValue(p, out Client? c) && c.Seat != null) c.Seat.Rtt = p.RoundTripTime; };
         // A game that hosts while it plays takes the next free port of the few a LAN search covers.
         bool started = _net.Start(o.Port);
         for (int k = 1; !started && o.ListenHost && k < Discovery.PortsSearched; k++) started = _net.Start(o.Port + k);
@@ -470,8 +471,8 @@ public sealed class NetMeleeServer : IDisposable
             if (j.Password.Length == 0) { Refuse(r, Protocol.NeedsPassword, j.Name); return; }
             if (_passwordTries.TryGetValue(address, out double last) && Now - last < Protocol.PasswordRetrySeconds)
             { Refuse(r, Protocol.PasswordTooSoon, j.Name); return; }
-            _passwordTries[address] = Now;
-            if (j.Password != _o.Password) { Refuse(r, Protocol.WrongPassword, j.Name); return; }
+            // Only a wrong password starts the wait: players behind one address may join together.
+            if (j.Password != _o.Password) { _passwordTries[address] = Now; Refuse(r, Protocol.WrongPassword, j.Name); return; }
         }
         if (_clients.Count + Host.Bots.Count >= _o.MaxPlayers) { Refuse(r, "The game is full", j.Name); return; }
         if (_o.Coop != null && !_lobby && _clients.Count >= Host.CoopCars.Count) { Refuse(r, "The mission has started", j.Name); return; }

@@ -163,17 +163,18 @@ public class ServerTests
         Assert.Equal("cal is not banned", s.Unban("cal"));
     }
 
-    [Fact] // D5
+    [Fact] // D5, on a locked add-on arena
     public void BenchmarkBotsJoinARunningServerDirectlyAndThroughTheLagProxy()
     {
-        using NetMeleeServer s = new(Options());
+        File.Copy(Path.Combine(Tiny.Value, "miss16", "m05.msn"), Path.Combine(Tiny.Value, "ADDON", "x05.msn"), true);
+        using NetMeleeServer s = new(Options("x05") with { Password = "pw" });
         s.Start();
         Type bots = typeof(ServerTests).Assembly.GetType("I76.ServerTool.Bots") ?? Assembly.Load("i26-server").GetType("I76.ServerTool.Bots")!;
         foreach (string? lag in new[] { null, "20,0,5" })
         {
             var one = (IDisposable)Activator.CreateInstance(bots, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
-                [s.Port, 2, (double)s.Host.Session.TickSeconds, lag, (Action<string>)(_ => { })], null)!;
-            try { Assert.True(Until(() => s.Invoke(h => h.Seats.Count) == 2)); }
+                [s.Port, 2, (double)s.Host.Session.TickSeconds, lag, (Action<string>)(_ => { }), "pw"], null)!;
+            try { Assert.True(Until(() => s.Invoke(h => h.Seats.Count == 2 && (lag == null || h.Seats.All(x => x.Rtt >= 35))))); }
             finally { one.Dispose(); }
             Assert.True(Until(() => s.Invoke(h => h.Seats.Count) == 0));
         }

@@ -32,9 +32,9 @@ internal sealed class Bots : IDisposable
 
 	/// <summary>
 	/// Joins a server on the given local port — or, when <paramref name="lag"/> is given,
-	/// through a lag proxy in front of it.
+	/// through a lag proxy in front of it. The bots give the server's password.
 	/// </summary>
-	public Bots(int port, int n, double tickSeconds, string? lag, Action<string> log)
+	public Bots(int port, int n, double tickSeconds, string? lag, Action<string> log, string password)
 	{
 		_tick = tickSeconds;
 
@@ -61,7 +61,7 @@ internal sealed class Bots : IDisposable
 				Name = MeleeDrivers.Bot(i),
 				Driver = new(roams: i % 2 == 1, seed: i + 1),
 			};
-			one.Client.Connect("127.0.0.1", port, one.Name, Cars[i % Cars.Length]);
+			one.Client.Connect("127.0.0.1", port, one.Name, Cars[i % Cars.Length], password: password);
 			_bots.Add(one);
 		}
 
@@ -82,6 +82,9 @@ internal sealed class Bots : IDisposable
 			foreach (One one in _bots)
 			{
 				one.Client.Poll();
+
+				// The bots share the server's install, so an offered add-on map is theirs already.
+				if (one.Client.State == ClientState.MapOffered) one.Client.ReadyMap();
 
 				// The joiner half of the ready box: say so, once the lobby has a slot for us.
 				if (one.Client.State == ClientState.Lobby && one.Client.Lobby?.Me is { Ready: false } && now - one.ReadyAt > 0.5)
