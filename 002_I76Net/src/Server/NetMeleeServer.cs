@@ -174,6 +174,8 @@ public sealed class NetMeleeServer : IDisposable
         _dead.Clear();
         _lastHit.Clear();
         h.Setup.Damage.Damaging += (v, p) => _lastHit[v] = p.Kind;
+        // The flags' announcements (a capture's among them) go to the players as the server's "***" lines.
+        if (h.Game?.Ctf is { } ctf) ctf.Message += m => { _events.Add(new ChatEvent(-1, m)); Log?.Invoke(m); };
         return h;
     }
 
@@ -493,7 +495,8 @@ public sealed class NetMeleeServer : IDisposable
         NetPeer peer = r.Accept();
         Client c = new() { Peer = peer, Request = j, Slot = slot, Name = name, Address = address, LobbyCar = j.Car, Rejoined = was, Vcf = own };
         _clients[peer] = c;
-        if (_o.InviteOnly && was == null)
+        // A listen host's own game joins first, and is let in without asking.
+        if (_o.InviteOnly && was == null && !(_o.ListenHost && _clients.Count == 1))
         {
             c.AskedAt = Now;
             _w.Clear(); _w.U8((byte)MsgType.Waiting); peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);

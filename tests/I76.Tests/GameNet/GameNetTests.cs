@@ -23,7 +23,7 @@ public class GameNetTests
         var net = new NetSession();
         try
         {
-            var server = await net.Host(new ServerOptions { Install = Tiny.Value, Arena = "m05", Port = 0, Rounds = false, MaxPlayers = 8 });
+            var server = await net.Host(new ServerOptions { Install = Tiny.Value, Arena = "m05", Port = 0, Rounds = false, MaxPlayers = 8, InviteOnly = true, ListenHost = true });
             var log = new List<string>();
             server.Log += m => { lock (log) log.Add(m); };
             net.Join("127.0.0.1", server.Port, "Groove", "vppirna1.vcf", 0);

@@ -194,7 +194,7 @@ public class ServerTests
         Assert.True(File.Exists(Path.Combine(c.MapDir!, "x05.msn")));
     }
 
-    [Fact] // G6: CTF flags
+    [Fact] // G6: CTF flags, announcements
     public void ACtfArenaSeatsPlayersInTheirTeamsAndSendsTheFlags()
     {
         using NetMeleeServer s = new(Options("c01.cf2"));
@@ -205,6 +205,8 @@ public class ServerTests
         // With a player in each team both flags stand at home (state 1), not inactive.
         Assert.True(Until(() => b.Snapshots.Count > 0 && b.Snapshots.Values[^1].Flags is { Count: 2 } f
             && f.All(x => x.State == 1) && f[0].Team == 1 && f[1].Team == 2, a, b));
+        b.Dispose();
+        Assert.True(Until(() => a.Events.Any(x => x.Events.Any(e => e is ChatEvent { From: -1, Text: "*** The Gang Green team has left the game!" })), a));
     }
 
     [Fact] // D2: --upload
