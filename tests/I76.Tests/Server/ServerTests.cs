@@ -46,6 +46,17 @@ public class ServerTests
         Assert.Contains("[--turrets]", text);
     }
 
+    [Fact] // D6
+    public async Task TheGameIsListedOnTheAnetServerItIsGiven()
+    {
+        using AnetStandIn.AnetListingServer anet = new();
+        var run = Task.Run(() => Run("--install", Tiny.Value, "--port", "0", "--name", "Listed", "--time-limit", "1", "--once", "--anet", "127.0.0.1:" + anet.Port));
+        using SessionBrowser b = new();
+        b.List("127.0.0.1", anet.Port);
+        Assert.True(Until(() => { b.Poll(); return b.Sessions.Any(x => x.Info.Name == "Listed"); }));
+        Assert.Equal(0, (await run).Code);
+    }
+
     [Fact] // D7
     public void TheGameIsFoundThroughInstallOrTheEnvironmentAndAMissingFolderExitsTwo()
     {
