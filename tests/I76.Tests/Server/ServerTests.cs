@@ -46,6 +46,17 @@ public class ServerTests
         Assert.Contains("[--turrets]", text);
     }
 
+    [Fact] // D6
+    public async Task TheGameIsListedOnTheAnetServerItIsGiven()
+    {
+        using AnetStandIn.AnetListingServer anet = new();
+        var run = Task.Run(() => Run("--install", Tiny.Value, "--port", "0", "--name", "Listed", "--time-limit", "1", "--once", "--anet", "127.0.0.1:" + anet.Port));
+        using SessionBrowser b = new();
+        b.List("127.0.0.1", anet.Port);
+        Assert.True(Until(() => { b.Poll(); return b.Sessions.Any(x => x.Info.Name == "Listed"); }));
+        Assert.Equal(0, (await run).Code);
+    }
+
     [Fact] // D7
     public void TheGameIsFoundThroughInstallOrTheEnvironmentAndAMissingFolderExitsTwo()
     {
@@ -90,10 +101,10 @@ public class ServerTests
         Assert.True(Until(() => c.Rounds == 1 && c.Accept != null, c));
     }
 
-    [Fact] // D2, G6: the kill feed
+    [Fact] // D2, G6: the kill feed, the game's end
     public void APlayersKillReachesTheClientAsAKillEvent()
     {
-        using NetMeleeServer s = new(Options() with { Bots = 1 });
+        using NetMeleeServer s = new(Options() with { Bots = 1, TimeLimit = 8 });
         s.Start();
         using MeleeClient c = Join(s, "Eve");
         Assert.True(Until(() => c.State == ClientState.Joined && c.NewestTick > 0, c));
@@ -117,6 +128,7 @@ public class ServerTests
         }, c));
         Assert.Contains(new KilledEvent(bot, false), seen);
         Assert.True(Until(() => c.Scores?.Players.FirstOrDefault(x => x.Name == "Eve") is { Kills: 1 }, c));
+        Assert.True(Until(() => c.State == ClientState.GameOver, c));
     }
 
     [Fact] // D3
@@ -162,17 +174,18 @@ public class ServerTests
         Assert.Equal("cal is not banned", s.Unban("cal"));
     }
 
-    [Fact] // D5
+    [Fact] // D5, on a locked add-on arena
     public void BenchmarkBotsJoinARunningServerDirectlyAndThroughTheLagProxy()
     {
-        using NetMeleeServer s = new(Options());
+        File.Copy(Path.Combine(Tiny.Value, "miss16", "m05.msn"), Path.Combine(Tiny.Value, "ADDON", "x05.msn"), true);
+        using NetMeleeServer s = new(Options("x05") with { Password = "pw" });
         s.Start();
         Type bots = typeof(ServerTests).Assembly.GetType("I76.ServerTool.Bots") ?? Assembly.Load("i26-server").GetType("I76.ServerTool.Bots")!;
         foreach (string? lag in new[] { null, "20,0,5" })
         {
             var one = (IDisposable)Activator.CreateInstance(bots, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
-                [s.Port, 2, (double)s.Host.Session.TickSeconds, lag, (Action<string>)(_ => { })], null)!;
-            try { Assert.True(Until(() => s.Invoke(h => h.Seats.Count) == 2)); }
+                [s.Port, 2, (double)s.Host.Session.TickSeconds, lag, (Action<string>)(_ => { }), "pw"], null)!;
+            try { Assert.True(Until(() => s.Invoke(h => h.Seats.Count == 2 && (lag == null || h.Seats.All(x => x.Rtt >= 35))))); }
             finally { one.Dispose(); }
             Assert.True(Until(() => s.Invoke(h => h.Seats.Count) == 0));
         }
@@ -192,7 +205,7 @@ public class ServerTests
         Assert.True(File.Exists(Path.Combine(c.MapDir!, "x05.msn")));
     }
 
-    [Fact] // G6: CTF flags
+    [Fact] // G6: CTF flags, announcements
     public void ACtfArenaSeatsPlayersInTheirTeamsAndSendsTheFlags()
     {
         using NetMeleeServer s = new(Options("c01.cf2"));
@@ -203,6 +216,8 @@ public class ServerTests
         // With a player in each team both flags stand at home (state 1), not inactive.
         Assert.True(Until(() => b.Snapshots.Count > 0 && b.Snapshots.Values[^1].Flags is { Count: 2 } f
             && f.All(x => x.State == 1) && f[0].Team == 1 && f[1].Team == 2, a, b));
+        b.Dispose();
+        Assert.True(Until(() => a.Events.Any(x => x.Events.Any(e => e is ChatEvent { From: -1, Text: "*** The Gang Green team has left the game!" })), a));
     }
 
     [Fact] // D2: --upload
