@@ -33,14 +33,14 @@ public sealed class InventoryPopup : ShellScreen
 
     private List<PartNode> Column(int list)
     {
-        // Parts left on the field never appear in any column, so they can't be clicked or queued.
+        // Blown parts never appear in any column, so they can't be clicked or queued.
         var l = Owner.Inventory.Nodes
-            .Where(n => n.State != PartState.Field && TripInventory.ListOf(n.Part.Type) == list);
-        // Weapons sort by class, then number, then health; other lists put fitted parts first.
-        return list == 4    //weapons
-            ? l.OrderBy(n => GarageBase.ClassOf(n.Part))   //group by class first
+            .Where(n => n.State != PartState.Blown && TripInventory.ListOf(n.Part.Type) == list);
+        // Wheels sort by class, then number, then health; other lists put reserved parts first.
+        return list == 4    //wheels
+            ? l.OrderBy(n => GarageBase.ClassOf(n.Part))   //group by size first
                .ThenBy(n => GarageBase.NumberOf(n.Part)).ThenBy(n => n.Health).ToList()
-            : l.OrderBy(n => n.State == PartState.Car ? 0 : 1).ToList();
+            : l.OrderBy(n => n.State == PartState.Reserved ? 0 : 1).ToList();
     }
 
     public override void Enter()

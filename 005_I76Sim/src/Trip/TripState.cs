@@ -13,7 +13,9 @@ namespace I76.Sim.Trip
         Repair = 3,
         Field = 4,
         /// <summary>Salvage carried off the field, not yet in the van.</summary>
-        Bag = 5
+        Bag = 5,
+        /// <summary>The garage's names: parts left blown on the field, and parts reserved for the car (fitted).</summary>
+        Blown = Field, Reserved = Car,
     }
 
     /// <summary>
