@@ -243,7 +243,7 @@ public partial class Hud : CanvasLayer
         // no material and no binocular overlay.
         var md = href == null ? null : ReadFile?.Invoke("bmask800.msk");
         if (href == null || md == null) return null;
-#if BINOCULAR_MASK // no decoder of the .msk files exists in the project
+#if BINOCULAR_MASK // the .msk files' layout is nowhere in the project's code, so no decoder can be written
         var hard = BinocularMask.Decode(href, 640, 480);
         // Decode yields 0 or 1 per pixel, so this spreads the hard mask to 0 or 255 for the L8
         // texture.
