@@ -90,6 +90,7 @@ public sealed class MissionScript
             Vm?.Tick();
             if (Vm != null) Host.FsmTick = Vm.TickCount;
             Host.ExtrasFrame();
+            Host.OrdersFrame();
         }
 
         var world = Combat;

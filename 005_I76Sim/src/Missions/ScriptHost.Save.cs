@@ -21,7 +21,8 @@ public sealed partial class ScriptHost
             .Structural("a network melee's bot rules, set by its game at its start",
                 "HoldFire", "HoldWeapon")
             .Derived("each car's entity, from the entities and their removal", "_byVehicle")
-            .Transient("the host's hooks", "Logged", "Movie", "CarStarted", "Salvaged");
+            .Transient("the host's hooks", "Logged", "Movie", "CarStarted", "Salvaged")
+            .Transient("the cars ordered this frame, cleared at its end", "_ordered");
         a.For<CoopGroup>()
             .Saved("Seats", "LeadMoved", "WasCutscene")
             .Structural("the build's seats and car builder, and the mission's paths the formation keeps off",

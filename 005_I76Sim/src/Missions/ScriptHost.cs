@@ -651,6 +651,22 @@ public sealed partial class ScriptHost : IFsmHost
             if (NearestHuman(x) is Entity at) Order(x, at, AiOrder.Attack, null, 0, 0, 0, 0, null);
     }
 
+    /// <summary>The cars ordered this frame.</summary>
+    private readonly HashSet<Entity> _ordered = new();
+
+    /// <summary>
+    /// Every computer car not ordered this frame goes on with its standing order, as the melee's
+    /// bots and the get-down's cars, ordered every frame, do.
+    /// </summary>
+    internal void OrdersFrame()
+    {
+        foreach (var e in Entities)
+            if (e is { Order: { } o, Dead: false, Removed: false, Vehicle.IsEmplacement: false }
+                && !IsHumanEntity(e) && !_ordered.Contains(e))
+                Ptable.Issue(e, e.OrderTarget, o, false);
+        _ordered.Clear();
+    }
+
     public SimWorld World { get; }
     public IReadOnlyList<Entity> Entities { get; }
     public Entity? Player { get; }
@@ -826,6 +842,7 @@ public sealed partial class ScriptHost : IFsmHost
         // script; otherwise the order is a fresh one.
         var manual = human && _playerDrivenTick != FsmTick - 1 && _playerDrivenTick != FsmTick;
         if (human) _playerDrivenTick = FsmTick;
+        _ordered.Add(e);
         Ptable.Issue(e, t, order, manual);
         // Copies follow their original's orders; a player's orders never fan out.
         if (!human) OrderExtras(e, t, order, path, speed, followFlag, f1, f2, reference);

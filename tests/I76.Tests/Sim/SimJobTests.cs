@@ -91,6 +91,12 @@ public class SimJobTests
         Assert.True(vm.TickCount > 0);
         Assert.True(s.Script.Host.Now > 0);
         Assert.Null(s.Script.Result);
+        // An attack order given once stands: the enemy closes on the player, who stands 196 m away.
+        var host = s.Script.Host;
+        var enemy = host.Entities.Single(e => e.Vehicle is { } v && v != s.World.Player);
+        host.Order(enemy, host.Player, I76.Sim.Ai.AiOrder.Attack);
+        for (int i = 0; i < 100; i++) s.Tick([default]);
+        Assert.True(System.Numerics.Vector3.Distance(enemy.Position, host.Player!.Position) < 120);
     }
 
     [Fact]
