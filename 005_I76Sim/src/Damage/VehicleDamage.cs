@@ -411,10 +411,10 @@ public sealed class VehicleDamage
             worst = float.Min(worst, Clamp01(g));
         }
         if (dead == gauges.Length) worst = 0f;
-        // Any damaged or destroyed part makes the raw ratio the result, so the value is 0..1 and
-        // the final clamp to 100 never bites; only a fully intact set uses the zone scale.
+        // Any damaged or destroyed part makes its ratio the result, as a percent; only a fully
+        // intact set uses the zone scale.
         float ratio = (worst < 0.9999f || dead > 0)
-            ? worst
+            ? worst * 100f
             : float.Min(PoolRatio(Armour, ArmourMax), PoolRatio(Chassis, ChassisMax)) * 72f - (-28f);
         return ratio < 0 ? 0f : ratio > 100f ? 100f : ratio;
 

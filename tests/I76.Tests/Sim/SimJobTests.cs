@@ -150,6 +150,9 @@ public class SimJobTests
         hit.Ch[0] = 30;
         setup.Damage.Apply(enemy, hit, new System.Numerics.Vector3(0, 0.5f, 2));
         Assert.True(enemy.Health.HealthPercent() < before);
+        // A worn part is the health, in percent: half an engine is half health.
+        enemy.Health.Engine!.Hp = enemy.Health.Engine.Max / 2;
+        Assert.Equal(0.5f, enemy.Health.GaugeFraction(), 0.02f);
         var killed = new List<Vehicle>();
         setup.Damage.Killed += killed.Add;
         setup.Damage.Destroy(enemy);
