@@ -1224,7 +1224,7 @@ public sealed class VehicleStep
         var (nx, _) = VecOps.Split(force, lever);
         accel += nx;
 
-        var c = Vector3.Cross(lever, force);
+        var c = Vector3.Cross(force, lever);
         ref float yaw = ref torque.Y;
         yaw += wr.ToLocal(c).Y;
         return;

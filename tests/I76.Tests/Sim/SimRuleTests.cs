@@ -18,10 +18,12 @@ public class SimRuleTests
         var b = SimFixture.Session();
         for (int i = 0; i < 30; i++)
         {
-            var input = new CarInput { Buttons = CarButtons.Analog | (i % 7 == 0 ? CarButtons.Fire : 0), Throttle = 20000, Steer = (short)(i * 300) };
+            var input = new CarInput { Buttons = CarButtons.Analog | (i % 7 == 0 ? CarButtons.Fire : 0), Throttle = 20000, Steer = 32000 };
             a.Tick([input]);
             b.Tick([input]);
         }
+        // At full lock the car slides, its tyres holding the spin down.
+        Assert.InRange(a.World.Player!.AngVel.Y, -3, 3);
         Assert.Equal(a.StateHash(), b.StateHash());
         Assert.Equal(StateDump.Of(a), StateDump.Of(b));
     }
