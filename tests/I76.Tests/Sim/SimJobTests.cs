@@ -91,6 +91,12 @@ public class SimJobTests
         Assert.True(vm.TickCount > 0);
         Assert.True(s.Script.Host.Now > 0);
         Assert.Null(s.Script.Result);
+        // An attack order given once stands: the enemy closes on the player, who stands 196 m away.
+        var host = s.Script.Host;
+        var enemy = host.Entities.Single(e => e.Vehicle is { } v && v != s.World.Player);
+        host.Order(enemy, host.Player, I76.Sim.Ai.AiOrder.Attack);
+        for (int i = 0; i < 100; i++) s.Tick([default]);
+        Assert.True(System.Numerics.Vector3.Distance(enemy.Position, host.Player!.Position) < 120);
     }
 
     [Fact]
@@ -144,6 +150,9 @@ public class SimJobTests
         hit.Ch[0] = 30;
         setup.Damage.Apply(enemy, hit, new System.Numerics.Vector3(0, 0.5f, 2));
         Assert.True(enemy.Health.HealthPercent() < before);
+        // A worn part is the health, in percent: half an engine is half health.
+        enemy.Health.Engine!.Hp = enemy.Health.Engine.Max / 2;
+        Assert.Equal(0.5f, enemy.Health.GaugeFraction(), 0.02f);
         var killed = new List<Vehicle>();
         setup.Damage.Killed += killed.Add;
         setup.Damage.Destroy(enemy);
