@@ -23,11 +23,28 @@ public partial class NetHudClassic : Control
     private ColorRect _cursor;
 
     public string LeeFont { get; init; }
+    private Font _lee;
+
+    public override void _Ready()
+    {
+        MouseFilter = MouseFilterEnum.Ignore;
+        var ff = new FontFile { Antialiasing = TextServer.FontAntialiasing.None };
+        if (LeeFont != null && ff.LoadDynamicFont(LeeFont) == Error.Ok) _lee = ff;
+        AddChild(_board = new Control { MouseFilter = MouseFilterEnum.Ignore });
+        _board.AddChild(_cursor = new ColorRect { Color = Red, MouseFilter = MouseFilterEnum.Ignore });
+        foreach (float _ in HudLayout.ClassicTabs) { var l = Make(18, HorizontalAlignment.Left); RemoveChild(l); _board.AddChild(l); _cols.Add(l); }
+        (_feed, _entry) = (Make(18, HorizontalAlignment.Left), Make(18, HorizontalAlignment.Left));
+        _info = Make(16, HorizontalAlignment.Right);
+        _info.AnchorLeft = _info.AnchorRight = 1f;
+        (_prompt, _banner) = (Make(20, HorizontalAlignment.Center), Make(34, HorizontalAlignment.Center));
+        _prompt.AnchorRight = _banner.AnchorRight = 1f;
+    }
 
     private Label Make(int size, HorizontalAlignment align)
     {
         var l = new Label { HorizontalAlignment = align, MouseFilter = MouseFilterEnum.Ignore };
         l.AddThemeFontSizeOverride("font_size", size);
+        if (_lee != null) l.AddThemeFontOverride("font", _lee);
         l.AddThemeColorOverride("font_color", new Color(1f, 0.92f, 0.75f, 1f));
         l.AddThemeColorOverride("font_outline_color", Colors.Black);
         l.AddThemeConstantOverride("outline_size", 5);

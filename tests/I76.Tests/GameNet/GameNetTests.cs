@@ -58,6 +58,10 @@ public class GameNetTests
         Assert.Equal(6, players.Count);
         Assert.Equal(players.Select(l => l.Score).OrderByDescending(s => s), players.Select(l => l.Score));
         Assert.Equal(f.Place, players.Single(l => l.Me).Rank);
+        var classic = new NetHudClassic();
+        classic._Ready();
+        classic.Show(f);
+        Assert.Equal(players.Select(l => l.Slot), classic.BoardRows.Select(r => r.Slot));
     }
 
     [Fact]
