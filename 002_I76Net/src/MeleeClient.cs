@@ -291,8 +291,10 @@ public sealed partial class MeleeClient : IDisposable
             if (e is MovieEvent me) SetMovie(me.Name);
             else if (e is MovieEndEvent) MovieName = null;
             else if (e is EndEvent) EndTick ??= batch.Tick;
-            // The host's game is over when no round follows it.
-            else if (e is GameOverEvent { NextRoundSeconds: <= 0 }) State = ClientState.GameOver;
+            // The host's game is over when no round follows it; the reason says how it ended, as the server's console does.
+            else if (e is GameOverEvent { NextRoundSeconds: <= 0 })
+                (State, Reason) = (ClientState.GameOver, batch.Events.OfType<EndEvent>().FirstOrDefault() is { Winner: >= 0 } end
+                    ? $"{Scores?.Players.FirstOrDefault(p => p.Slot == end.Winner)?.Name} won with {end.Count} points" : "nobody won");
         }
     }
 

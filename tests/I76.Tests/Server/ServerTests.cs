@@ -129,6 +129,7 @@ public class ServerTests
         Assert.Contains(new KilledEvent(bot, false), seen);
         Assert.True(Until(() => c.Scores?.Players.FirstOrDefault(x => x.Name == "Eve") is { Kills: 1 }, c));
         Assert.True(Until(() => c.State == ClientState.GameOver, c));
+        Assert.Equal("Eve won with 100 points", c.Reason);
     }
 
     [Fact] // D3
