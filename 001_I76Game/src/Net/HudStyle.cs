@@ -25,13 +25,13 @@ public static class HudStyle
     /// </summary>
     public static readonly Color MeRow = new(1f, 0.71f, 0.18f, 0.16f);           // amber row wash
 
-    /// <summary>Team tints over near-black fills; capture-the-flag melees use the network team colours
+    /// <summary>Team tints over near-black fills; Spanky melees use the network team colours
     /// with a grey team 4.</summary>
     public static Color Team(MeleeKind kind, int team) => team switch
     {
         <= 0 => Parchment,
-        4 when kind == MeleeKind.Capture => new Color(0.62f, 0.62f, 0.66f, 1f),
-        _ when kind == MeleeKind.Capture => NetHud.TeamColour(team),
+        4 when kind == MeleeKind.Spanky => new Color(0.62f, 0.62f, 0.66f, 1f),
+        _ when kind == MeleeKind.Spanky => NetHud.TeamColour(team),
         1 => new Color(0.66f, 0.68f, 0.72f, 1f),   // silver
         2 => new Color(0.86f, 0.52f, 0.62f, 1f),   // Heather
         3 => new Color(0.92f, 0.22f, 0.24f, 1f),   // red

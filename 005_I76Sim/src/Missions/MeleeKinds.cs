@@ -5,7 +5,7 @@ public enum MeleeKind : byte
 {
     DeathMatch = 0, Deathmatch = DeathMatch, Combat = DeathMatch, Classic = DeathMatch, Demolition = DeathMatch, Free = DeathMatch,
     Race = 1,
-    Capture = 2, Ctf = Capture, CTF = Capture, CaptureTheFlag = Capture,
+    Capture = 2, Ctf = Capture, CTF = Capture, CaptureTheFlag = Capture, Spanky = Capture,
     /// <summary>The team variants (a kind played with <see cref="MeleeRules.TeamPlay"/>), for screens only; past 3, the
     /// values the wire carries (3 marks coop): nothing sends or stores them.</summary>
     TeamBG = 4, TeamCapture = 5,
