@@ -221,7 +221,8 @@ public partial class Main : Node3D, IDevHost
         _opt.Arena = launch.Mission;
         _opt.Car = net.StoryCar ? null : launch.Car;
         _opt.PlayerName = launch.Driver;
-        _opt.Port = net.Port;
+        // NetLaunch's port is 7676 unless the menu set another; otherwise the command line's --port stands.
+        if (net.Port != 7676) _opt.Port = net.Port;
         if (net.AnetGame is { } game)
         {
             _opt.AnetGame = game;
