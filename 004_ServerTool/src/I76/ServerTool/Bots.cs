@@ -140,6 +140,8 @@ internal sealed class Bots : IDisposable
 		// finished.
 		_thread.Join(1000);
 		foreach (One one in _bots) one.Client.Dispose();
+		// The goodbyes the proxy still holds are due within its latency: it goes only after them.
+		if (_proxy != null) Thread.Sleep(_proxy.LatencyMs + _proxy.JitterMs + 10);
 		_proxy?.Dispose();
 	}
 }
