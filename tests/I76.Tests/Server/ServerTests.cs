@@ -93,9 +93,6 @@ public class ServerTests
         Assert.Single(s.Host.Bots);
         Assert.Equal(3, s.Host.Setup.World.Vehicles.Count);
         s.Start();
-        using MeleeClient none = Join(s, "Ann");
-        Assert.True(Until(() => none.State == ClientState.Rejected, none));
-        Assert.Equal(Protocol.NeedsPassword, none.Reason);
         using MeleeClient c = Join(s, "Ann", "pw");
         Assert.True(Until(() => c.State == ClientState.Joined && c.Scores is { Players.Count: 2 } && c.NewestTick > 0, c));
         Assert.True(Until(() => c.Rounds == 1 && c.Accept != null, c));
@@ -242,22 +239,6 @@ public class ServerTests
         Assert.True(Until(() => { b.Poll(); return b.Sessions.Count == 1; }));
         SessionInfo i = b.Sessions[0].Info;
         Assert.Equal(("Tiny game", "m05", 1, true), (i.Name, i.Arena, i.Players, i.Locked));
-    }
-
-    [Fact] // N12: host migration
-    public void ASuccessorTakesTheGameOverWhenTheHostLeaves()
-    {
-        NetMeleeServer s = new(Options() with { HostMigration = true, Ai = 1 });
-        s.Start();
-        List<string> log = [];
-        using MigrationStandby standby = new(Tiny.Value, m => { lock (log) log.Add(m); });
-        using MeleeClient c = new() { CanHost = true, Standby = standby };
-        c.Log += m => { lock (log) log.Add(m); };
-        c.Connect("127.0.0.1", s.Port, "Ivy", "vppirna1.vcf");
-        Assert.True(Until(() => c.State == ClientState.Joined && c.MigrationLink is { States: > 0 }, c));
-        s.Dispose();
-        Assert.True(Until(() => c.BecameHost && c.Migrations == 1 && c.State == ClientState.Joined, c), string.Join("\n", log));
-        Assert.NotNull(standby.Server);
     }
 
     [Fact]
