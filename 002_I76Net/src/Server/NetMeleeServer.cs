@@ -1033,10 +1033,11 @@ public sealed class NetMeleeServer : IDisposable
         }
         if (_successor is not { } slot || _clients.Values.FirstOrDefault(c => c.Slot == slot) is not { } heir) return;
         // Every player is told, one who joins after the successor was named too.
-        List<IPEndPoint> eps = [.. heir.Local.Select(a => new IPEndPoint(a, heir.HostPort)), new IPEndPoint(IPAddress.Parse(heir.Address), heir.HostPort)];
+        List<IPEndPoint>? eps = null;
         foreach (Client c in _clients.Values.Where(c => c.Seat != null && !c.Told))
         {
             c.Told = true;
+            eps ??= [.. heir.Local.Select(a => new IPEndPoint(a, heir.HostPort)), new IPEndPoint(IPAddress.Parse(heir.Address), heir.HostPort)];
             _w.Clear();
             new SuccessorInfo(heir.Slot, heir.Name, eps, _gameToken, c.SeatToken, _o.Name).Write(_w);
             c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
