@@ -106,6 +106,11 @@ public static class InstallWriter
         Z("bebridga.sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box bridge"), (44, "xbldx1.xdf"), (57, "vexplode.wav"))),
             Nodes("SGEO", Node(120, "BEA_DECK", "WORLD", [0, 0, 0], type: 2, hp: 2000))));
         Geo("BEA_DECK", new(-5, 0, -10), new(5, 1, 10), (120, 120, 120));
+        // A tunnel piece for the road tool's tunnels: a "be" structure, a 20 m hill with a "_TUN" band the road runs through.
+        Z("betunnl1.sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box tunnel"), (44, "xbldx1.xdf"), (57, "vexplode.wav"))),
+            Nodes("SGEO", Node(120, "BET_HILL", "WORLD", [0, 0, 0], type: 2, hp: 3000), Node(120, "BET_TUN", "BET_HILL", [0, 0, 0], type: 2, hp: 3000))));
+        Geo("BET_HILL", new(-10, 0, -10), new(10, 8, 10), (110, 100, 80));
+        Geo("BET_TUN", new(-4, 0, -10), new(4, 5, 10), (40, 40, 40));
         // The T and X intersection pieces the editor's junctions lay: a flat 10 m square from the piece's corner.
         foreach (string piece in new[] { "ita21_1", "ixa21_1" })
         {

@@ -78,7 +78,7 @@ public class MapEditorTests : IDisposable
         string dir = NewInstall();
         // A style change rebuilds the map and the editor with it, and the script starts again in the new one.
         int objects = 0, hour = -1;
-        Run(dir, "t01", "10:stroke:raise,1280,1280,60,1,0.5;30:spawn:1300,1250;32:put:0,1250,1250,0;34:mapstyle:hour,3;40:saveas:mymap,My Map", 200,
+        Run(dir, "t01", "10:stroke:raise,1280,1280,60,1,0.5;30:spawn:1300,1250;32:put:0,1250,1250,0;33:put:1,1300,1300,0;34:mapstyle:hour,3;40:saveas:mymap,My Map", 200,
             ed => { objects = ed.Objects.Layer.Items.Count; if (hour < 0) hour = ed.Doc.Look.Hour; });
         Assert.True(File.Exists(Path.Combine(dir, "ADDON", "mymap.lvl")));
         Run(dir, "mymap", "", 30);
@@ -87,6 +87,9 @@ public class MapEditorTests : IDisposable
         Assert.NotEqual(3, hour);
         Assert.Equal(3, EditorSession.Doc.Look.Hour);
         Assert.True(At(1280, 1280) > 100);
+        // The tunnel piece levels the ground under it; the bridge does not.
+        Assert.Equal(At(1295, 1295), At(1305, 1305));
+        Assert.NotEqual(At(1245, 1245), At(1255, 1255));
     }
 
     [Fact]

@@ -579,8 +579,8 @@ public partial class ObjectEditor : Node
         // under its footprint, when Flatten is on or the item is a tunnel.
         bool carve = (Flatten || item.IsTunnel) &&
             item.Marker == MarkerKind.BuildingBay && item.Area >= 25 &&
-            item.Category is ObjectCategory.Building or ObjectCategory.Tower
-            or ObjectCategory.Plant or ObjectCategory.Tunnel;
+            (item.Category is ObjectCategory.Building or ObjectCategory.Tower
+            or ObjectCategory.Plant or ObjectCategory.Tunnel || item.IsTunnel);
         if (carve)
         {
             // A null result means there was no levelling to record.
