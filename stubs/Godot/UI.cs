@@ -107,7 +107,8 @@ public partial class Control : CanvasItem
     public enum CursorShape : long { Arrow, Ibeam, PointingHand, Cross, Wait, Busy, Drag, CanDrop, Forbidden, Vsize, Hsize, Bdiagsize, Fdiagsize, Move, Vsplit, Hsplit, Help }
 
     Vector2 _size;
-    // Anchors and offsets place the control once any of them is set; until then Position and Size stand as given.
+    // Anchors and offsets place the control once any of them is set, and again whenever its parent's size changes; until then
+    // Position and Size stand as given.
     float _al, _at, _ar, _ab, _ol, _ot, _or, _ob;
     bool _anchored;
     public float AnchorLeft { get => _al; set { _al = value; Anchored(); } }
@@ -122,7 +123,7 @@ public partial class Control : CanvasItem
     public GrowDirection GrowHorizontal { get; set; } = GrowDirection.End;
     public GrowDirection GrowVertical { get; set; } = GrowDirection.End;
     public Vector2 Position { get; set; }
-    public Vector2 Size { get => _size.Max(GetCombinedMinimumSize()); set { if (_size == value) return; _size = value; QueueRedraw(); EmitSignal(SignalName.Resized); } }
+    public Vector2 Size { get => _size.Max(GetCombinedMinimumSize()); set { if (_size == value) return; _size = value; QueueRedraw(); foreach (var c in GetChildren().OfType<Control>()) c.Layout(); EmitSignal(SignalName.Resized); } }
     public Vector2 CustomMinimumSize { get; set; }
     public Vector2 Scale { get; set; } = Vector2.One;
     public float Rotation { get; set; }
