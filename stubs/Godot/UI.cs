@@ -581,6 +581,14 @@ public partial class LineEdit : Control
     public event Action<string> TextChanged { add => On(SignalName.TextChanged, value); remove => Off(SignalName.TextChanged, value); }
     public event Action<string> TextSubmitted { add => On(SignalName.TextSubmitted, value); remove => Off(SignalName.TextSubmitted, value); }
     public LineEdit() { FocusMode = FocusModeEnum.All; }
+    /// <summary>As the engine has it: room for minimum_character_width (4) W's by the font's height, inside the normal stylebox's
+    /// margins (the default theme's are 4 a side).</summary>
+    internal override Vector2 OwnMinimumSize()
+    {
+        var font = GetThemeFont("font"); int size = GetThemeFontSize("font_size");
+        var text = new Vector2(Themed("constant", "minimum_character_width", 4) * font.GetStringSize("W", HorizontalAlignment.Left, -1, size).X, font.GetHeight(size));
+        return text + (Themed<StyleBox>("stylebox", "normal", null)?.GetMinimumSize() ?? new Vector2(8, 8));
+    }
     public void Clear() { Text = ""; }
     public void Edit() => GrabFocus();
     void Type(string s)
@@ -713,6 +721,10 @@ public partial class StyleBox : Resource
     public float ContentMarginRight { get; set; } = -1;
     public float ContentMarginBottom { get; set; } = -1;
     public void SetContentMarginAll(float offset) => ContentMarginLeft = ContentMarginTop = ContentMarginRight = ContentMarginBottom = offset;
+    /// <summary>The content margins; one left unset (-1) is the style's own margin (a flat box's border).</summary>
+    public Vector2 GetMinimumSize() => new(Margin(ContentMarginLeft, Side.Left) + Margin(ContentMarginRight, Side.Right), Margin(ContentMarginTop, Side.Top) + Margin(ContentMarginBottom, Side.Bottom));
+    float Margin(float content, Side side) => content >= 0 ? content : StyleMargin(side);
+    internal virtual float StyleMargin(Side side) => 0;
 }
 public partial class StyleBoxEmpty : StyleBox { }
 public partial class StyleBoxFlat : StyleBox
@@ -726,4 +738,5 @@ public partial class StyleBoxFlat : StyleBox
     public bool AntiAliasing { get; set; } = true;
     public void SetBorderWidthAll(int width) => BorderWidthLeft = BorderWidthTop = BorderWidthRight = BorderWidthBottom = width;
     public void SetCornerRadiusAll(int radius) { }
+    internal override float StyleMargin(Side side) => side switch { Side.Left => BorderWidthLeft, Side.Top => BorderWidthTop, Side.Right => BorderWidthRight, _ => BorderWidthBottom };
 }

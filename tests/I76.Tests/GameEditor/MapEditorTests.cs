@@ -103,6 +103,18 @@ public class MapEditorTests : IDisposable
     }
 
     [Fact]
+    public void G7_TheRealPlaceDialogGivesItsMapAndSearchFieldTheirRoom()
+    {
+        Vector2 map = default, search = default;
+        Run(NewInstall(), "t01", "5:geoform", 30, ed =>
+        {
+            var all = ed.FindChildren("*", "", true, false);
+            if (all.OfType<GeoMapView>().FirstOrDefault() is { } v) (map, search) = (v.Size, all.OfType<GeoMapDialog>().First().FindChildren("*", "", true, false).OfType<LineEdit>().First().Size);
+        });
+        Assert.True(map.X > 100 && map.Y > 100 && search.Y > 0, $"map {map}, search {search}");
+    }
+
+    [Fact]
     public void Rules_ATerrainToolPutsTheRoadToolAway()
     {
         string dir = NewInstall();
