@@ -5,7 +5,7 @@
 //   godot-host [--path DIR] [--user DIR] [--frames N] [--fps F] [--realtime] [--size WxH] [--input FILE] [--tree] [-- game args...]
 //
 // Frames run as fast as they can unless --realtime paces them to the wall clock; --tree prints the
-// node tree (with visible texts) when the run stops, to see which screen the game is on.
+// node tree (with visible texts and each control's global rect) when the run stops, to see which screen the game is on.
 //
 // Input script: one event a line, "<frame> <what> <args>", '#' starts a comment:
 //   30 tap Enter          press at frame 30, release at 31 (also: press / release; ctrl+Delete holds Ctrl,
@@ -76,7 +76,7 @@ static class Program
     {
         string text = n switch { Label l => l.Text, Button b => b.Text, LineEdit e => e.Text, _ => null };
         bool shown = n switch { CanvasItem c => c.IsVisibleInTree(), Node3D d => d.IsVisibleInTree(), _ => true };
-        Console.WriteLine($"{new string(' ', depth * 2)}{n.Name} ({n.GetType().Name}){(shown ? "" : " hidden")}{(string.IsNullOrEmpty(text) ? "" : $": \"{text}\"")}");
+        Console.WriteLine($"{new string(' ', depth * 2)}{n.Name} ({n.GetType().Name}){(shown ? "" : " hidden")}{(n is Control ctl ? $" {new Rect2(ctl.GlobalPosition, ctl.Size)}" : "")}{(string.IsNullOrEmpty(text) ? "" : $": \"{text}\"")}");
         foreach (var c in n.GetChildren()) Dump(c, depth + 1);
     }
 
