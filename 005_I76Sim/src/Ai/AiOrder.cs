@@ -1,14 +1,17 @@
+using I76.Sim.Missions;
+
 namespace I76.Sim.Ai;
 
-/// <summary>The script's orders to a computer driver, in the order the FSM's calls give them.</summary>
+/// <summary>The script's orders to a computer driver, each numbered as the tactics state it starts in
+/// (Ptable.StateOf), so that Ptable.IsAttack takes only the attack for an attack.</summary>
 public enum AiOrder
 {
-    Attack,
-    Sit,
-    Hide,
-    Guard,
-    Goto,
-    Evade,
-    Race,
-    Follow,
+    Attack = Ptable.TacticsInit,
+    Sit = Ptable.Sit,
+    Hide = Ptable.Hide,
+    Guard = Ptable.Guard,
+    Goto = Ptable.DoSearch,
+    Evade = Ptable.DoEvadeSearch,
+    Race = Ptable.DoRace,
+    Follow = Ptable.FollowLeader,
 }

@@ -97,6 +97,9 @@ public class SimJobTests
         host.Order(enemy, host.Player, I76.Sim.Ai.AiOrder.Attack);
         for (int i = 0; i < 100; i++) s.Tick([default]);
         Assert.True(System.Numerics.Vector3.Distance(enemy.Position, host.Player!.Position) < 120);
+        // A sit order is no attack: the car leaves its tactic for the sit state.
+        host.Order(enemy, null, I76.Sim.Ai.AiOrder.Sit);
+        Assert.Equal([I76.Sim.Missions.Ptable.Sit], enemy.Stack);
     }
 
     [Fact]
