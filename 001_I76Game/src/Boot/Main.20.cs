@@ -51,9 +51,12 @@ public partial class Main : Node3D, IDevHost
             view.Play(e, audio);
     }
 
-    /// <summary>The news the scene itself answers: a car's siren going on or off.</summary>
+    /// <summary>The news the scene itself answers: a car's siren going on or off, and the end of
+    /// a round or of the game, which NetWatch times the standings from.</summary>
     private void ReactToNews(NetEvent e)
     {
+        if (e is GameOverEvent over)
+            (_netOverAt, _netNextRound) = (Time.GetTicksMsec() / 1000.0, (int)over.NextRoundSeconds);
         if (e is SirenEvent siren && _netWorld?.Car(siren.Car) is { } v && _carNodes.GetValueOrDefault(v) is { } node)
         {
             if (siren.On && VehicleFactory.HornSound(_builder.Vfs, v.EngineNumber) is { } horn)

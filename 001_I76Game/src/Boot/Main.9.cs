@@ -376,7 +376,9 @@ public partial class Main : Node3D, IDevHost
         double wait = _netNextRound > 0 ? _netNextRound + 30 : 8;
         if (_netOverAt is { } at && now - at > wait)
             BackFromNetwork(NetRows(), null);
-        else if (client.State is ClientState.Won or ClientState.GameOver)
+        // The client is GameOver as the game over arrives, ahead of its news; with a heads-up
+        // display the standings are shown and timed from that news instead of cut short.
+        else if (client.State is ClientState.Won or ClientState.GameOver && _netHud == null)
             BackFromNetwork(NetRows(), _netOverAt == null || _netNextRound > 0
                 ? "The game ended: " + (client.Reason ?? "the server went away").TrimEnd('.') + "." : null);
     }

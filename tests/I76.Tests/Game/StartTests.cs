@@ -191,6 +191,19 @@ public class StartTests
         tree._Finalize();
     }
 
+    [Fact] // G6
+    public void AJoinedGameWhoseHostIsOverShowsTheStandingsEightSecondsBeforeItEnds()
+    {
+        using var server = new I76.Server.NetMeleeServer(new() { Install = Tiny.Value, Arena = "m05", Port = 0, Rounds = false, TimeLimit = 5 });
+        server.Start();
+        static double Now() => System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency;
+        double start = Now();
+        var (tree, _, _) = Run(NewUser(), ["--install", Tiny.Value, "--connect", "127.0.0.1:" + server.Port], int.MaxValue,
+            _ => { Thread.Sleep(10); return Now() - start > 40; });
+        Assert.InRange(Now() - server.OverAt!.Value, 7.9, 12);
+        tree._Finalize();
+    }
+
     [Fact]
     public void LaunchOptionsReadTheDocumentedSwitches()
     {
