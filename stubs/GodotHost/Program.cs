@@ -12,6 +12,9 @@
 //                         shift+ Shift, ctrl+shift+ both; a digit 0-9 is its key, Key0..Key9)
 //   90 text abc           types characters (key events with Unicode)
 //   120 click 320 240     the mouse moves to a point, then a left press (frame 121) and release (122) there
+//   130 drag 100 100 300 200  the mouse moves to the first point, the left button goes down there (131), the mouse
+//                         moves to the second in four steps (132-135) and the button comes up there (136)
+//   140 wheel 320 240 up  the mouse moves to a point, then the wheel turns up (or down) once there (141, 142)
 //   150 pad 0 A           joypad 0 button tap (the pad is joined first)
 //   600 quit              asks the tree to quit
 using System;
@@ -108,12 +111,17 @@ static class Program
                 case "text":
                     foreach (char c in arg) { Add(f, _ => Input.ParseInputEvent(new InputEventKey { Pressed = true, Unicode = c, Keycode = char.IsLetter(c) ? (Key)char.ToUpperInvariant(c) : (Key)c })); }
                     break;
-                case "click":
-                    var p = arg.Split(' ').Select(float.Parse).ToArray();
-                    var to = new Vector2(p[0], p[1]);
-                    Add(f, t => Input.ParseInputEvent(new InputEventMouseMotion { Position = to, GlobalPosition = to, Relative = to - t.Root.GetMousePosition() }));
-                    Add(f + 1, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = to, GlobalPosition = to }));
-                    Add(f + 2, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = to, GlobalPosition = to }));
+                case "click" or "drag" or "wheel":
+                    var p = arg.Split(' ');
+                    var from = new Vector2(float.Parse(p[0]), float.Parse(p[1]));
+                    var to = w[1] == "drag" ? new Vector2(float.Parse(p[2]), float.Parse(p[3])) : from;
+                    var button = w[1] != "wheel" ? MouseButton.Left : p[2] == "up" ? MouseButton.WheelUp : MouseButton.WheelDown;
+                    int steps = w[1] == "drag" ? 4 : 0;
+                    void Move(int at, Vector2 v, MouseButtonMask mask) => Add(at, t => Input.ParseInputEvent(new InputEventMouseMotion { Position = v, GlobalPosition = v, Relative = v - t.Root.GetMousePosition(), ButtonMask = mask }));
+                    Move(f, from, 0);
+                    Add(f + 1, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = button, Pressed = true, Position = from, GlobalPosition = from }));
+                    for (int i = 1; i <= steps; i++) Move(f + 1 + i, from.Lerp(to, i / (float)steps), MouseButtonMask.Left);
+                    Add(f + 2 + steps, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = button, Pressed = false, Position = to, GlobalPosition = to }));
                     break;
                 case "pad":
                     var q = arg.Split(' ');
