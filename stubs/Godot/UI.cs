@@ -277,8 +277,9 @@ public partial class Control : CanvasItem
         var all = new List<Node>(); vp.Collect(all);
         return all.OfType<Control>().Reverse().FirstOrDefault(c => c.MouseFilter != MouseFilterEnum.Ignore && c.IsVisibleInTree() && c.GetGlobalRect().HasPoint(p));
     }
-    /// <summary>GUI delivery: mouse events to the control under the pointer (then up its parents while they pass), keys to the focused
-    /// control, then Tab and the ui_ arrows move focus if it left them.</summary>
+    /// <summary>GUI delivery: mouse events to the control under the pointer (then up its parents while they pass), each a copy
+    /// whose Position is in that control's own coordinates, as the engine gives them; keys to the focused control, then Tab
+    /// and the ui_ arrows move focus if it left them.</summary>
     internal static void Gui(Viewport vp, InputEvent e)
     {
         if (e is InputEventMouse m)
@@ -286,7 +287,9 @@ public partial class Control : CanvasItem
             for (var c = At(vp, m.Position); c != null; c = c.GetParent() as Control)
             {
                 if (c.MouseFilter == MouseFilterEnum.Ignore) continue;
-                c.GuiEvent(e);
+                var local = (InputEventMouse)m.Duplicate();
+                local.Position -= c.GlobalPosition;
+                c.GuiEvent(local);
                 if (vp._handled || c.MouseFilter == MouseFilterEnum.Stop) { vp._handled = true; return; }
             }
         }
@@ -680,7 +683,61 @@ public partial class ItemList : Control
     public void SetItemTooltip(int idx, string tooltip) => _items[idx].Tooltip = tooltip;
     public void SetItemCustomFgColor(int idx, Color color) => _items[idx].Custom = color;
     public void EnsureCurrentIsVisible() { }
-    public int GetItemAtPosition(Vector2 position, bool exact = false) => -1;
+    /// <summary>The item at a point in the list's own coordinates: the one whose rect holds it (the last of a row reaching the
+    /// list's right edge), else, unless exact, the nearest.</summary>
+    public int GetItemAtPosition(Vector2 position, bool exact = false)
+    {
+        var (rects, cols) = Shape();
+        var p = position - (Themed<StyleBox>("stylebox", "panel", null)?.GetOffset() ?? Vector2.Zero);
+        int closest = -1; float best = float.MaxValue;
+        for (int i = 0; i < rects.Length; i++)
+        {
+            var rc = rects[i];
+            if (i % cols == cols - 1) rc.Size = new(Size.X - rc.Position.X, rc.Size.Y);
+            if (rc.HasPoint(p)) return i;
+            if (exact) continue;
+            float gap = new[] { rc.Position.X - p.X, rc.Position.Y - p.Y, p.X - rc.End.X, p.Y - rc.End.Y }.Where(d => d >= 0).Min();
+            if (gap < best) (closest, best) = (i, gap);
+        }
+        return closest;
+    }
+    /// <summary>The items' rects as the engine lays them out: an item is its icon (FixedIconSize if set), the icon margin and
+    /// its text (up to MaxTextLines lines under the icon in IconMode.Top, one line beside it in Left), FixedColumnWidth wide if
+    /// set, plus the separations; the items fill rows, as many to a row as fit the panel's inside (MaxColumns at most), each row
+    /// as high as its highest item.</summary>
+    (Rect2[] rects, int cols) Shape()
+    {
+        var font = GetThemeFont("font"); int fs = GetThemeFontSize("font_size");
+        var sep = new Vector2(Themed("constant", "h_separation", 4), Themed("constant", "v_separation", 4));
+        int margin = Themed("constant", "icon_margin", 4), lineSep = Themed("constant", "line_separation", 2);
+        bool top = IconMode == IconModeEnum.Top;
+        var sizes = _items.Select(it =>
+        {
+            var icon = it.Icon == null ? Vector2.Zero : FixedIconSize.X > 0 && FixedIconSize.Y > 0 ? new Vector2(FixedIconSize.X, FixedIconSize.Y) : it.Icon.GetSize();
+            if (it.Icon != null && it.Text.Length > 0) icon += top ? new Vector2(0, margin) : new Vector2(margin, 0);
+            var lines = it.Text.Length == 0 ? Array.Empty<string>() : top ? it.Text.Split('\n').Take(MaxTextLines).ToArray() : new[] { it.Text };
+            var text = new Vector2(lines.Select(l => font.GetStringSize(l, HorizontalAlignment.Left, -1, fs).X).DefaultIfEmpty().Max(), lines.Length * font.GetHeight(fs));
+            var size = top ? new Vector2(Math.Max(icon.X, text.X), icon.Y + text.Y + (lines.Length > 0 ? lineSep * MaxTextLines : 0)) : new Vector2(icon.X + text.X, Math.Max(icon.Y, text.Y));
+            return (FixedColumnWidth > 0 ? new Vector2(FixedColumnWidth, size.Y) : size) + sep;
+        }).ToList();
+        if (SameColumnWidth && sizes.Count > 0) { float w = sizes.Max(z => z.X); sizes = sizes.Select(z => new Vector2(w, z.Y)).ToList(); }
+        float fit = Size.X - (Themed<StyleBox>("stylebox", "panel", null)?.GetMinimumSize().X ?? 0);
+        int cols = MaxColumns > 0 ? MaxColumns : int.MaxValue;
+        var rects = new Rect2[sizes.Count];
+        for (bool fits = false; !fits;)
+        {
+            fits = true; float x = 0, y = 0, h = 0; int col = 0;
+            for (int i = 0; i < sizes.Count; i++)
+            {
+                if (cols > 1 && x + sizes[i].X > fit) { cols = Math.Max(col, 1); fits = false; break; }
+                rects[i] = new Rect2(x, y, sizes[i]); x += sizes[i].X; h = Math.Max(h, sizes[i].Y);
+                if (++col < cols && i < sizes.Count - 1) continue;
+                for (int j = i - col + 1; j <= i; j++) rects[j].Size.Y = h;
+                x = 0; y += h; h = 0; col = 0;
+            }
+        }
+        return (rects, cols);
+    }
     public VScrollBar GetVScrollBar() => _v;
     readonly VScrollBar _v = new();
     internal override void BuiltInInput(InputEvent e)
@@ -723,6 +780,8 @@ public partial class StyleBox : Resource
     public void SetContentMarginAll(float offset) => ContentMarginLeft = ContentMarginTop = ContentMarginRight = ContentMarginBottom = offset;
     /// <summary>The content margins; one left unset (-1) is the style's own margin (a flat box's border).</summary>
     public Vector2 GetMinimumSize() => new(Margin(ContentMarginLeft, Side.Left) + Margin(ContentMarginRight, Side.Right), Margin(ContentMarginTop, Side.Top) + Margin(ContentMarginBottom, Side.Bottom));
+    /// <summary>Where the content starts: the left and top margins.</summary>
+    internal Vector2 GetOffset() => new(Margin(ContentMarginLeft, Side.Left), Margin(ContentMarginTop, Side.Top));
     float Margin(float content, Side side) => content >= 0 ? content : StyleMargin(side);
     internal virtual float StyleMargin(Side side) => 0;
 }

@@ -106,15 +106,24 @@ public class MapEditorTests : IDisposable
     }
 
     [Fact]
-    public void G7_TheRealPlaceDialogGivesItsMapAndSearchFieldTheirRoom()
+    public void G7_TheRealPlaceDialogGivesItsMapAndSearchFieldTheirRoomAndDrawsWhereDragged()
     {
         Vector2 map = default, search = default;
+        int shown = 0; (double, double) corner = default, middle = default;
         Run(NewInstall(), "t01", "5:geoform", 30, ed =>
         {
             var all = ed.FindChildren("*", "", true, false);
-            if (all.OfType<GeoMapView>().FirstOrDefault() is { } v) (map, search) = (v.Size, all.OfType<GeoMapDialog>().First().FindChildren("*", "", true, false).OfType<LineEdit>().First().Size);
+            if (all.OfType<GeoMapView>().FirstOrDefault() is not { } v) return;
+            (map, search) = (v.Size, all.OfType<GeoMapDialog>().First().FindChildren("*", "", true, false).OfType<LineEdit>().First().Size);
+            // In DRAW mode a drag from the map's middle draws an area whose south-west corner is the place in the middle.
+            var mid = v.GlobalPosition + v.Size / 2;
+            if (++shown == 5) { v.DrawMode = true; Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = mid }); }
+            if (shown == 6) Input.ParseInputEvent(new InputEventMouseMotion { Position = mid + new Vector2(100, -100) });
+            if (v.Box is { } b) (corner, middle) = ((b.South, b.West), (v.CenterLat, v.CenterLon));
         });
         Assert.True(map.X > 100 && map.Y > 100 && search.Y > 0, $"map {map}, search {search}");
+        Assert.Equal(middle.Item1, corner.Item1, 6);
+        Assert.Equal(middle.Item2, corner.Item2, 6);
     }
 
     [Fact]
