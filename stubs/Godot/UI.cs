@@ -740,8 +740,21 @@ public partial class ItemList : Control
     }
     public VScrollBar GetVScrollBar() => _v;
     readonly VScrollBar _v = new();
+    /// <summary>As the engine: a press on an enabled item selects it with the left button (unless selected already, without
+    /// AllowReselect), then says which was clicked with any button; a left double click activates it. Then the keys.</summary>
     internal override void BuiltInInput(InputEvent e)
     {
+        if (e is InputEventMouseButton { Pressed: true } mb && GetItemAtPosition(mb.Position, true) is var at and >= 0 && !_items[at].Disabled)
+        {
+            bool left = mb.ButtonIndex == MouseButton.Left;
+            if (left && _items[at].Selectable && (!_items[at].Selected || AllowReselect))
+            {
+                Select(at, !mb.CtrlPressed);
+                if (SelectMode == SelectModeEnum.Single) EmitSignal(SignalName.ItemSelected, (long)at);
+            }
+            EmitSignal(SignalName.ItemClicked, (long)at, mb.Position, (long)mb.ButtonIndex);
+            if (left && mb.DoubleClick) EmitSignal(SignalName.ItemActivated, (long)at);
+        }
         if (e is not InputEventKey { Pressed: true } k || _items.Count == 0) return;
         int cur = GetSelectedItems().DefaultIfEmpty(-1).First();
         int next = k.Keycode switch { Key.Down => Math.Min(cur + 1, _items.Count - 1), Key.Up => Math.Max(cur - 1, 0), _ => -2 };
