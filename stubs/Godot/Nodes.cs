@@ -476,7 +476,8 @@ public partial class Viewport : Node
     readonly Rid _rid = Rid.New();
     readonly ViewportTexture _tex = new();
     internal bool _handled;
-    internal Control _focus;
+    internal Control _focus, _mouseFocus;
+    internal long _mouseMask;
     internal Vector2 _mouse;
     public event Action SizeChanged { add => On(SignalName.SizeChanged, value); remove => Off(SignalName.SizeChanged, value); }
     public Msaa Msaa3D { get; set; }

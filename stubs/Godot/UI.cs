@@ -279,12 +279,17 @@ public partial class Control : CanvasItem
     }
     /// <summary>GUI delivery: mouse events to the control under the pointer (then up its parents while they pass), each a copy
     /// whose Position is in that control's own coordinates, as the engine gives them; keys to the focused control, then Tab
-    /// and the ui_ arrows move focus if it left them.</summary>
+    /// and the ui_ arrows move focus if it left them. As the engine's mouse focus, a press gives the control under the pointer
+    /// every mouse event until its buttons are all up (or it hides), wherever the pointer is; a release with none goes to no control.</summary>
     internal static void Gui(Viewport vp, InputEvent e)
     {
         if (e is InputEventMouse m)
         {
-            for (var c = At(vp, m.Position); c != null; c = c.GetParent() as Control)
+            var b = m as InputEventMouseButton;
+            if (vp._mouseFocus?.IsVisibleInTree() != true) vp._mouseMask = 0;
+            if (vp._mouseMask == 0) vp._mouseFocus = b is { Pressed: true } ? At(vp, m.Position) : null;
+            if (b != null) vp._mouseMask = b.Pressed && vp._mouseFocus != null ? vp._mouseMask | 1L << (int)b.ButtonIndex : vp._mouseMask & ~(1L << (int)b.ButtonIndex);
+            for (var c = vp._mouseFocus ?? (b == null ? At(vp, m.Position) : null); c != null; c = c.GetParent() as Control)
             {
                 if (c.MouseFilter == MouseFilterEnum.Ignore) continue;
                 var local = (InputEventMouse)m.Duplicate();
