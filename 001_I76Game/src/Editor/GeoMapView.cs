@@ -226,7 +226,7 @@ public partial class GeoMapView : Control
 		// they look.
 		float g = 12 * _s;
 		float mx = (tl.X + br.X) / 2, my = (tl.Y + br.Y) / 2;
-		(float X, float Y, bool W, bool E, bool N, bool S)[] spots =
+		(float X, float Y, bool W, bool E, bool S, bool N)[] spots =
 		{
 			(tl.X, tl.Y, true, false, false, true), (br.X, tl.Y, false, true, false, true),
 			(tl.X, br.Y, true, false, true, false), (br.X, br.Y, false, true, true, false),

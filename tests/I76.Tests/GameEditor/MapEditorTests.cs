@@ -106,10 +106,10 @@ public class MapEditorTests : IDisposable
     }
 
     [Fact]
-    public void G7_TheRealPlaceDialogGivesItsMapAndSearchFieldTheirRoomAndDrawsWhereDragged()
+    public void G7_TheRealPlaceDialogGivesItsMapAndSearchFieldTheirRoomAndDrawsAndResizesWhereDragged()
     {
         Vector2 map = default, search = default;
-        int shown = 0; (double, double) corner = default, middle = default;
+        int shown = 0; (double, double) corner = default, middle = default; double drawn = 0, north = 0;
         Run(NewInstall(), "t01", "5:geoform", 30, ed =>
         {
             var all = ed.FindChildren("*", "", true, false);
@@ -119,9 +119,16 @@ public class MapEditorTests : IDisposable
             var mid = v.GlobalPosition + v.Size / 2;
             if (++shown == 5) { v.DrawMode = true; Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = mid }); }
             if (shown == 6) Input.ParseInputEvent(new InputEventMouseMotion { Position = mid + new Vector2(100, -100) });
-            if (v.Box is { } b) (corner, middle) = ((b.South, b.West), (v.CenterLat, v.CenterLon));
+            // Its north handle dragged up past the view's top moves the north edge there, and the release up there ends the drag.
+            var top = mid + new Vector2(50, -100);
+            if (shown == 7) { drawn = v.Box!.Value.North; Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = top }); }
+            if (shown == 8) Input.ParseInputEvent(new InputEventMouseMotion { Position = top with { Y = 0 } });
+            if (shown == 9) Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Position = top with { Y = 0 } });
+            if (shown == 10) Input.ParseInputEvent(new InputEventMouseMotion { Position = mid });
+            if (v.Box is { } b) (corner, middle, north) = ((b.South, b.West), (v.CenterLat, v.CenterLon), b.North);
         });
         Assert.True(map.X > 100 && map.Y > 100 && search.Y > 0, $"map {map}, search {search}");
+        Assert.True(north > drawn, $"north {north}, drawn {drawn}");
         Assert.Equal(middle.Item1, corner.Item1, 6);
         Assert.Equal(middle.Item2, corner.Item2, 6);
     }
