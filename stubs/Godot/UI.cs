@@ -279,12 +279,17 @@ public partial class Control : CanvasItem
     }
     /// <summary>GUI delivery: mouse events to the control under the pointer (then up its parents while they pass), each a copy
     /// whose Position is in that control's own coordinates, as the engine gives them; keys to the focused control, then Tab
-    /// and the ui_ arrows move focus if it left them.</summary>
+    /// and the ui_ arrows move focus if it left them. As the engine's mouse focus, a press gives the control under the pointer
+    /// every mouse event until its buttons are all up (or it hides), wherever the pointer is; a release with none goes to no control.</summary>
     internal static void Gui(Viewport vp, InputEvent e)
     {
         if (e is InputEventMouse m)
         {
-            for (var c = At(vp, m.Position); c != null; c = c.GetParent() as Control)
+            var b = m as InputEventMouseButton;
+            if (vp._mouseFocus?.IsVisibleInTree() != true) vp._mouseMask = 0;
+            if (vp._mouseMask == 0) vp._mouseFocus = b is { Pressed: true } ? At(vp, m.Position) : null;
+            if (b != null) vp._mouseMask = b.Pressed && vp._mouseFocus != null ? vp._mouseMask | 1L << (int)b.ButtonIndex : vp._mouseMask & ~(1L << (int)b.ButtonIndex);
+            for (var c = vp._mouseFocus ?? (b == null ? At(vp, m.Position) : null); c != null; c = c.GetParent() as Control)
             {
                 if (c.MouseFilter == MouseFilterEnum.Ignore) continue;
                 var local = (InputEventMouse)m.Duplicate();
@@ -740,8 +745,21 @@ public partial class ItemList : Control
     }
     public VScrollBar GetVScrollBar() => _v;
     readonly VScrollBar _v = new();
+    /// <summary>As the engine: a press on an enabled item selects it with the left button (unless selected already, without
+    /// AllowReselect), then says which was clicked with any button; a left double click activates it. Then the keys.</summary>
     internal override void BuiltInInput(InputEvent e)
     {
+        if (e is InputEventMouseButton { Pressed: true } mb && GetItemAtPosition(mb.Position, true) is var at and >= 0 && !_items[at].Disabled)
+        {
+            bool left = mb.ButtonIndex == MouseButton.Left;
+            if (left && _items[at].Selectable && (!_items[at].Selected || AllowReselect))
+            {
+                Select(at, !mb.CtrlPressed);
+                if (SelectMode == SelectModeEnum.Single) EmitSignal(SignalName.ItemSelected, (long)at);
+            }
+            EmitSignal(SignalName.ItemClicked, (long)at, mb.Position, (long)mb.ButtonIndex);
+            if (left && mb.DoubleClick) EmitSignal(SignalName.ItemActivated, (long)at);
+        }
         if (e is not InputEventKey { Pressed: true } k || _items.Count == 0) return;
         int cur = GetSelectedItems().DefaultIfEmpty(-1).First();
         int next = k.Keycode switch { Key.Down => Math.Min(cur + 1, _items.Count - 1), Key.Up => Math.Max(cur - 1, 0), _ => -2 };
