@@ -77,7 +77,8 @@ public partial class ScenerySpawner : Node3D
             if (!node.IsVisibleInTree()) continue;
             var multi = (node as MultiMeshInstance3D)?.Multimesh;
             var mesh = multi?.Mesh ?? ((MeshInstance3D)node).Mesh;
-            var (lo, hi) = (mesh.GetAabb().Position, mesh.GetAabb().End);
+            var box = mesh.GetAabb();
+            var (lo, hi) = (box.Position, box.End);
             var plan = new Blueprint(item, [lo, new(hi.X, lo.Y, lo.Z), new(hi.X, lo.Y, hi.Z), new(lo.X, lo.Y, hi.Z)]);
             if (multi == null) probe(new Slot(plan, hi.Y, i, mesh, new Pose(node.GlobalTransform)));
             else
