@@ -127,6 +127,8 @@ public partial class ObjectEditor : Node
         Scenery.AddChild(_selNode);
         _hoverNode = new Node3D { Name = "EditorHover" };
         Scenery.AddChild(_hoverNode);
+        _ghostMat = new StandardMaterial3D { Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
+            EmissionEnabled = true, CullMode = BaseMaterial3D.CullModeEnum.Disabled };
 
         Layer.Ground = (x, z) => (float)World.BilinearHeight(x, z);
         RebuildMarkers();
