@@ -31,7 +31,7 @@ public enum PlaceProblem { None, OverlapsObject, TooSteep, OnRoad, OffMap, Overl
 
 public enum Severity { Info, Warning, Error }
 
-public enum SnapMode { Off, Grid, Roads, Railway, None = Off, Road = Roads, RoadsAndGrid = Roads }
+public enum SnapMode { Off, Grid, Roads, None = Off, Road = Roads, RoadsAndGrid = Roads, Railway = RoadsAndGrid }
 
 /// <summary>What the object tool is doing: nothing, picking objects, or placing the armed item.</summary>
 public enum ObjectTool { None, Select, Place }
