@@ -240,7 +240,7 @@ public sealed class LaunchOptions
         }
 
         // Until a game is picked, the chooser opens for --choose, after a game switch, and without
-        // --install when more than one game is found.
+        // --install when more than one game is found, or one that the install search below misses.
         bool pick = Extracted == null && (o.Choose || Switched || string.IsNullOrEmpty(o.Install));
         if (pick)
         {
@@ -257,6 +257,7 @@ public sealed class LaunchOptions
                       OS.GetExecutablePath(), o.Checked)
                   ?? InstallSearch.Find(null, null, null, o.Checked, InstallPlaces);
         }
+        o.Choose |= o.Install == null && o.Games.Count > 0;
         return o;
     }
 

@@ -69,13 +69,21 @@ public class StartTests
     }
 
     [Fact] // G1
-    public void WithNoInstallTheInstallerScreenOpens()
+    public void WithNoInstallTheInstallerScreenOpensAndAGameOnlyTheDiscoveryFindsIsOffered()
     {
         string? given = Environment.GetEnvironmentVariable("I76_INSTALL");
         Environment.SetEnvironmentVariable("I76_INSTALL", null);
         var (tree, main, _) = Run(NewUser(), [], 5);
-        Environment.SetEnvironmentVariable("I76_INSTALL", given);
         Assert.Single(main.GetChildren().OfType<InstallerScreen>());
+        tree._Finalize();
+        // A lone Nitro install, which the install search doesn't look for, opens the chooser with it.
+        string nitro = Path.Combine(NewUser(), "nitro");
+        TinyInstall.InstallWriter.Write(nitro, true);
+        Environment.SetEnvironmentVariable("I76_NITRO_INSTALL", nitro);
+        (tree, main, _) = Run(NewUser(), [], 5);
+        Environment.SetEnvironmentVariable("I76_INSTALL", given);
+        Environment.SetEnvironmentVariable("I76_NITRO_INSTALL", null);
+        Assert.Equal(nitro, Assert.Single(main.GetNodeOrNull<GameChooser>("Chooser")!.Games).InstallDir);
         tree._Finalize();
     }
 
