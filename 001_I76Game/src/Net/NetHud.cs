@@ -105,7 +105,7 @@ public partial class NetHud : CanvasLayer
             // A missing goal value falls back to the maximum score only for deathmatch; other
             // goals get 0, which the goal line reads as "no target".
             f.GoalValue = a.GoalValue > 0 ? a.GoalValue
-                : f.Goal == MeleeGoal.Points ? a.MaxScore : 0;
+                : f.Goal == MeleeGoal.Deathmatch ? a.MaxScore : 0;
         }
 
         if (sc != null && !f.Coop)
@@ -125,7 +125,7 @@ public partial class NetHud : CanvasLayer
             // when the sides are not playing.
             f.Mine = me == null ? 0 : f.TeamPlay
                 ? GoalCount.Leader(f.Goal, true, rows.Where(r => r.Team == me.Team))
-                : f.Goal == MeleeGoal.Points ? me.Score : me.Kills;
+                : f.Goal == MeleeGoal.Deathmatch ? me.Score : me.Kills;
 
             // Places are ranked among teams in team play and among players otherwise, so Field is
             // the number of teams or of players.

@@ -264,7 +264,7 @@ public partial class NetHudClassic : Control
     {
         // Tag and payload modes show kills in the first column and leave the middle one blank,
         // which shifts those columns by one.
-        string[] Cols(int score, int kills, int deaths) => f.Kind is MeleeKind.Race or MeleeKind.Capture
+        string[] Cols(int score, int kills, int deaths) => f.Kind is MeleeKind.TailTag or MeleeKind.Payload
             ? [$"{kills}", "", $"{deaths}"]
             : [$"{score}", $"{kills}", $"{deaths}"];
         var (one, frags, deathsCol) = ScoreTable.Heads(f.Kind);

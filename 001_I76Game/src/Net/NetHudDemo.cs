@@ -70,14 +70,14 @@ public sealed class NetHudDemo
         bool ctf = Has("ctf"), race = Has("race");
         // A CTF match is always a team round.
         bool teams = Has("teamplay") || Has("teams") || ctf;
-        MeleeKind kind = ctf ? MeleeKind.Capture : race ? MeleeKind.Race : MeleeKind.DeathMatch;
+        MeleeKind kind = ctf ? MeleeKind.Dogfight : race ? MeleeKind.Race : MeleeKind.Destruction;
         int teamCount = ctf ? 4 : 4;
         // The demo string can make this frame a host's or a client's.
         host = (host || Has("host")) && !Has("client");
         var f = new NetHudFrame
         {
             T = t, Kind = kind,
-            Goal = ctf ? MeleeGoal.Captures : race ? MeleeGoal.Laps : MeleeGoal.Points,
+            Goal = ctf ? MeleeGoal.CaptureTheFlag : race ? MeleeGoal.LapRace : MeleeGoal.FragLimit,
             TeamPlay = teams, GoalValue = ctf ? 5 : race ? 5 : 2000,
             TimeLimit = Has("timeup") || ctf ? 900 : 0, Clock = Has("timeup") ? 900 : 312.4f,
             HasScores = true, MySlot = 2, Ping = 48, Host = host, Pad = Has("pad"),
@@ -94,10 +94,10 @@ public sealed class NetHudDemo
             int team = teams ? 1 + i % teamCount : 0;
             int kills = race ? rng.Next(0, 5) : ctf ? 0 : rng.Next(0, 16);
             int deaths = rng.Next(0, 12);
-            int score = kind == MeleeKind.DeathMatch ? kills * 100 - deaths * 20 + rng.Next(0, 5) * 10 : 0;
+            int score = kind == MeleeKind.Destruction ? kills * 100 - deaths * 20 + rng.Next(0, 5) * 10 : 0;
             // Fixed rows: slot 0 the top scorer, slot 2 (me) close behind.
-            if (i == 0 && kind == MeleeKind.DeathMatch) { kills = 17; score = 1640; }
-            if (i == 2 && kind == MeleeKind.DeathMatch) { kills = 9; score = 850; deaths = 4; }
+            if (i == 0 && kind == MeleeKind.Destruction) { kills = 17; score = 1640; }
+            if (i == 2 && kind == MeleeKind.Destruction) { kills = 9; score = 850; deaths = 4; }
             // The name swap tests slot 2 before MySlot is clamped, so with one or two players the
             // "me:" name is not applied.
             rows.Add(new PlayerRow((byte)i, i == f.MySlot && _me is not null ? _me : Names[i],
@@ -125,7 +125,7 @@ public sealed class NetHudDemo
         // frag-limit counts score and other goals count kills.
         f.Mine = teams
             ? GoalCount.Leader(f.Goal, true, counts.Where(r => r.Item1 == me.Team))
-            : f.Goal == MeleeGoal.Points ? me.Score : me.Kills;
+            : f.Goal == MeleeGoal.FragLimit ? me.Score : me.Kills;
 
         var teamLines = teams
             ? ScoreTable.Teams(rows, kind, f.TeamName).Select(x => ScoreTable.Metric(kind, x.Score, x.Kills)).ToList()
@@ -158,7 +158,7 @@ public sealed class NetHudDemo
         {
             f.Board = ScoreTable.Players(rows, new ScoreContext(
                 kind, teams, f.MySlot, host, Classic && !teams ? ScoreOrder.Stats : ScoreOrder.Score,
-                PerPage: Classic ? 10 : 32) { HostSlot = host ? f.MySlot : 0 },
+                PageSize: Classic ? 10 : 32) { HostSlot = host ? f.MySlot : 0 },
                 page: Has("page2") ? 1 : 0, teamName: f.TeamName);
         }
         if (Has("locked") && f.Board is { } lb)

@@ -85,18 +85,18 @@ public partial class NetHud
 
         var key = k.Keycode switch
         {
-            Key.Enter or Key.KpEnter => ChatKey.Enter,
-            Key.Escape => ChatKey.Escape,
-            Key.Backspace => ChatKey.Backspace,
+            Key.Enter or Key.KpEnter => ChatKey.Send,
+            Key.Escape => ChatKey.Close,
+            Key.Backspace => ChatKey.Back,
             _ => ChatKey.Other
         };
         // A held Enter or Escape must not send or close again.
-        if (k.Echo && key is ChatKey.Enter or ChatKey.Escape) return;
+        if (k.Echo && key is ChatKey.Send or ChatKey.Close) return;
         char typed = Shell.TextEntry.Typed((int)k.Unicode, (int)k.KeyLabel, k.ShiftPressed,
             k.CtrlPressed || k.AltPressed || k.MetaPressed);
         // A sent line goes first to ban commands, then to the voice commands, and only reaches the
         // server if neither took it.
-        if (_chat.Press(key, typed) == ChatResult.Sent && !BanCommand(_chat.Sent))
+        if (_chat.Press(key, typed) == ChatResult.Write && !BanCommand(_chat.Sent))
             if (_cb?.Command(_chat.Sent) != true) Client.SendChat(_chat.Sent);
         if (!_chat.Active) Controls.Suspended = false;
     }
@@ -238,18 +238,18 @@ public partial class NetHud
         _ => new(0.85f, 0.85f, 0.85f, 1.0f),
     };
 
-    MeleeKind Kind => Client.Accept?.Kind ?? MeleeKind.DeathMatch;
+    MeleeKind Kind => Client.Accept?.Kind ?? MeleeKind.Massacre;
 
     MeleeGoal Goal
     {
         get
         {
             var a = Client.Accept;
-            if (a == null) return MeleeGoal.Points;
-            if (a.Goal != MeleeGoal.Default) return a.Goal;
-            // A goal of Default means "take it from the kind": Race plays for Laps, Ctf for
-            // Captures, the rest for Points.
-            return a.Kind switch { MeleeKind.Race => MeleeGoal.Laps, MeleeKind.Ctf => MeleeGoal.Captures, _ => MeleeGoal.Points };
+            if (a == null) return MeleeGoal.Deathmatch;
+            if (a.Goal != MeleeGoal.Massacre) return a.Goal;
+            // A goal of Massacre means "take it from the kind": Rampage plays for Team, Ctf for
+            // Ctf, the rest for Deathmatch.
+            return a.Kind switch { MeleeKind.Rampage => MeleeGoal.Team, MeleeKind.Ctf => MeleeGoal.Ctf, _ => MeleeGoal.Deathmatch };
         }
     }
 
@@ -264,9 +264,9 @@ public partial class NetHud
         // A timed round shows the time left, clamped at 0; 3725 seconds left reads "01H:02M:05S".
         if (timeLimit > 0 && hasScores) { int left = (int)Math.Max(0, timeLimit - clock); return $"{left / 3600:00}H:{left / 60 % 60:00}M:{left % 60:00}S Minutes Remaining"; }
         if (!hasScores) return "";
-        var unit = goal switch { MeleeGoal.Laps => "Laps Completed", MeleeGoal.Captures => "Flag Captures", MeleeGoal.Kills => "Kills", _ => "Points" };
-        // Without a target only Laps and Captures show a bare count; other goals show nothing.
-        if (value <= 0) return goal is MeleeGoal.Laps or MeleeGoal.Captures ? $"{lead} {unit}" : "";
+        var unit = goal switch { MeleeGoal.Team => "Laps Completed", MeleeGoal.Ctf => "Flag Captures", MeleeGoal.Tag => "Kills", _ => "Points" };
+        // Without a target only Team and Ctf show a bare count; other goals show nothing.
+        if (value <= 0) return goal is MeleeGoal.Team or MeleeGoal.Ctf ? $"{lead} {unit}" : "";
         return $"{lead} of {value} {unit}";
     }
 

@@ -19,4 +19,9 @@ public sealed record ScoreContext(MeleeKind Kind, bool TeamPlay, int MySlot, boo
 {
     /// <summary>The host's slot, or -1.</summary>
     public int HostSlot { get; init; } = -1;
+
+    /// <summary>The same with the page size named PageSize, as the HUD's demo passes it; a long, as a second
+    /// constructor can't differ from the first by a name alone.</summary>
+    public ScoreContext(MeleeKind Kind, bool TeamPlay, int MySlot, bool Host, ScoreOrder Order, long PageSize)
+        : this(Kind, TeamPlay, MySlot, Host, Order, (int)PageSize) { }
 }

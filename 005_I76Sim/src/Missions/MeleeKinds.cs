@@ -4,8 +4,9 @@ namespace I76.Sim.Missions;
 public enum MeleeKind : byte
 {
     DeathMatch = 0, Deathmatch = DeathMatch, Combat = DeathMatch, Classic = DeathMatch, Demolition = DeathMatch, Free = DeathMatch,
-    Race = 1,
-    Capture = 2, Ctf = Capture, CTF = Capture, CaptureTheFlag = Capture, Spanky = Capture,
+    Destruction = DeathMatch, Massacre = DeathMatch,
+    Race = 1, Rampage = Race, TailTag = Race,
+    Capture = 2, Ctf = Capture, CTF = Capture, CaptureTheFlag = Capture, Spanky = Capture, Dogfight = Capture, Payload = Capture,
     /// <summary>The team variants (a kind played with <see cref="MeleeRules.TeamPlay"/>), for screens only; past 3, the
     /// values the wire carries (3 marks coop): nothing sends or stores them.</summary>
     TeamBG = 4, TeamCapture = 5,
@@ -14,11 +15,11 @@ public enum MeleeKind : byte
 /// <summary>What a melee's scores count (<see cref="MeleeRules.Goal"/>); the default resolves from the kind.</summary>
 public enum MeleeGoal : byte
 {
-    Default = 0, None = Default,
-    Kills = 1, KillCount = Kills,
-    Points = 2,
-    Laps = 3,
-    Captures = 4,
+    Default = 0, None = Default, Massacre = Default,
+    Kills = 1, KillCount = Kills, Tag = Kills,
+    Points = 2, Deathmatch = Points, FragLimit = Points,
+    Laps = 3, Team = Laps, LapRace = Laps,
+    Captures = 4, Ctf = Captures, CaptureTheFlag = Captures,
     Timed = 5,
 }
 
