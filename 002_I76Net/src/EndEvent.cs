@@ -31,7 +31,7 @@ namespace I76.Net
         {
             // The marker is written here but never read back by Read, so whoever dispatches on it
             // must consume it before calling Read.
-            w.U8((byte)MsgType.Events);
+            w.U8(4);
             w.U32(Tick);
             w.VarU((uint)Events.Count);
             foreach (var e in Events)

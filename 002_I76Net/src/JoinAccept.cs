@@ -15,7 +15,7 @@ public sealed record JoinAccept(
     {
         // Written before the slot, but Read never consumes it, so the caller must strip this byte
         // before calling Read.
-        w.U8((byte)MsgType.JoinAccept);
+        w.U8(1);
         w.U8(Slot);
         w.VarU((uint)CarSerial);
         w.Str(Arena);

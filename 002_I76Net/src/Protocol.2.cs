@@ -115,7 +115,7 @@ public sealed record Reconfigure(string Car, byte[] Config, byte[]? Paint = null
 {
     public void Write(NetWriter w)
     {
-        w.U8((byte)MsgType.Reconfigure);
+        w.U8(16);
         w.Str(Car);
         w.BlobU16(Config);
         // A null Paint goes out as an empty blob, keeping the field present.
@@ -130,7 +130,7 @@ public sealed record Reconfigure(string Car, byte[] Config, byte[]? Paint = null
 }
 public sealed record ReconfigureAnswer(bool Taken, string Text)
 {
-    public void Write(NetWriter w) { w.U8((byte)MsgType.ReconfigureAnswer); w.Bool(Taken); w.Str(Text); }
+    public void Write(NetWriter w) { w.U8(17); w.Bool(Taken); w.Str(Text); }
     public static ReconfigureAnswer Read(ref NetReader r) => new(r.Bool(), r.Str());
 }
 /// <summary>"Tell me what these serials cost and are worth". Up to 32; the host answers with a
@@ -141,7 +141,7 @@ public sealed record CarQuery(int[] Serials)
 
     public void Write(NetWriter w)
     {
-        w.U8((byte)MsgType.CarQuery);
+        w.U8(14);
         // The count is capped at Max to match the entries written below, so Read's count check on
         // the same Max accepts it.
         w.VarU((uint)System.Math.Min(Serials.Length, Max));
@@ -163,7 +163,7 @@ public sealed record CarList(CarInfo[] Cars)
 {
     public void Write(NetWriter w)
     {
-        w.U8((byte)MsgType.CarList);
+        w.U8(15);
         // The full length is written here, but Read caps the count at CarQuery.Max, so a list
         // longer than 32 would not read back intact.
         w.VarU((uint)Cars.Length);

@@ -31,7 +31,7 @@ public static partial class SnapshotCodec
     {
         // Stamped first so the recorded frame can serve as a later base under this tick.
         into.Tick = tick;
-        w.U8((byte)MsgType.Snapshot);
+        w.U8(3);
         w.U32(tick);
         w.U32(acked);
         w.I8(slack);
