@@ -16,7 +16,7 @@ public interface IEditCommand
 }
 
 /// <summary>What a terrain brush does.</summary>
-public enum BrushKind { Raise, Lower, Smooth, Flatten, Level, Rough, Surface }
+public enum BrushKind { Raise, Lower, Smooth, Flatten, Level, Noise, Surface, Rough = Noise }
 
 /// <summary>Which falloff shape a terrain brush uses.</summary>
 public enum Falloff { Smooth, Linear, Hard, Plateau }
