@@ -207,6 +207,13 @@ public partial class Main : Node3D
             _modern.ScriptDrives = () => ScriptDrivesPlayer;
         }
         if (_modern is not null) _modern.Enabled = on;
+        // While the mode drives (on, no script at the wheel) the sim leaves the player's car to the
+        // modern body: it still takes contacts, and VehicleStep.ExternalFrame runs its damage timers.
+        if (_sim?.World is { } w && _modern is { } m)
+        {
+            w.External = on ? v => ReferenceEquals(v, w.Player) && m.Active : null;
+            w.ExternalFrame = on ? (v, dt) => w.Step.ExternalFrame(v, dt, m.Car.Grounded, m.Car.SignedSpeed) : null;
+        }
     }
 
     void ApplyPlayOptions(Shell.ShellSettings s)

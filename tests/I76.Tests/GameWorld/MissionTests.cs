@@ -38,6 +38,7 @@ public class MissionTests
         Console.SetError(log);
         int stage = 0, frames = 0, shots = 0, hits = 0;
         I76.Sim.Math.Double3 start = default, end = default;
+        double held = 0, back = 0;
         bool world = false, hud = false;
         SimDriver? hooked = null;
         SceneTree tree;
@@ -68,6 +69,11 @@ public class MissionTests
                             };
                         }
                         if (++frames < 480) break;
+                        // Ctrl+F7 at 480 hands the car to the modern body, which the stand-in never moves; again at 540 back to the sim.
+                        if (frames == 500) held = car.Pos.Z;
+                        if (frames == 540) (held, back) = (car.Pos.Z - held, car.Pos.Z);
+                        if (frames is 480 or 540) { Input.ParseInputEvent(new InputEventKey { Keycode = Key.F7, CtrlPressed = true, Pressed = true }); Release(Key.F7); }
+                        if (frames < 600) break;
                         stage = 3; end = car.Pos;
                         world = m.FindChild("Terrain", true, false) is I76.Game.World.TerrainNode
                             && m.FindChild("Roads", true, false) is I76.Game.World.RoadNode
@@ -92,6 +98,7 @@ public class MissionTests
         Assert.Equal(5, stage);
         Assert.True(world && hud);
         Assert.True(end.Z - start.Z > 20, $"the car went from {start} to {end}");
+        Assert.True(held == 0 && end.Z - back > 5, $"modern on, the car moved {held}; back on the sim, {end.Z - back}");
         Assert.True(shots > 0 && hits > 0, $"{shots} shots, {hits} hits");
         Assert.DoesNotContain("ERROR:", log.ToString());
     }
