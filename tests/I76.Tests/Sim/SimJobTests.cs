@@ -100,6 +100,10 @@ public class SimJobTests
         // A sit order is no attack: the car leaves its tactic for the sit state.
         host.Order(enemy, null, I76.Sim.Ai.AiOrder.Sit);
         Assert.Equal([I76.Sim.Missions.Ptable.Sit], enemy.Stack);
+        // A goto drives the path: the search plans each leg, the follower drives it, and the car passes the path's points.
+        host.Order(enemy, null, I76.Sim.Ai.AiOrder.Goto, vm.PathsDebug.First(), 20);
+        for (int i = 0; i < 500 && enemy.NavIndex < 2; i++) s.Tick([default]);
+        Assert.Equal(2, enemy.NavIndex);
     }
 
     [Fact]
