@@ -60,6 +60,12 @@ public static class InstallWriter
         }
         // The cabs' texture (.map: width, height, palette indices): blank grey.
         Z("tcab.map", [.. BitConverter.GetBytes(8), .. BitConverter.GetBytes(8), .. Enumerable.Repeat((byte)240, 64)]);
+        // The cockpit layout every car falls back to (vpit_1.elt, as EltLayout reads it): a dst block for each panel the
+        // instruments draw, and each panel's .map, blank.
+        (string Map, int W, int H)[] panels = [("zsy_", 241, 123), ("zcm_", 64, 64), ("zspeedo6", 80, 80), ("ztach6", 80, 80),
+            ("zgear101", 213, 30), ("zbks_", 183, 79), ("zbk_", 183, 127), ("zradar", 174, 119), ("zreticle", 32, 32)];
+        Z("vpit_1.elt", System.Text.Encoding.ASCII.GetBytes(string.Concat(panels.Select(p => $"dst {p.Map}.map\r\n"))));
+        foreach (var (map, w, h) in panels) Z(map + ".map", [.. BitConverter.GetBytes(w), .. BitConverter.GetBytes(h), .. new byte[w * h]]);
         // Wheels: WDFC (name, hit points +40, grip +44, radius +48, code +52) and a WGEO pair each; salvage takes a
         // tyre by the tier letter at +7 of its name and gives it back as wauto_0 with that letter (SalvagePool).
         foreach (var (file, z) in new[] { ("wauto_0a", 1.45f), ("wboxr_0a", -1.45f) })

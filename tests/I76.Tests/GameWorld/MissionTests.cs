@@ -78,7 +78,7 @@ public class MissionTests
                         world = m.FindChild("Terrain", true, false) is I76.Game.World.TerrainNode
                             && m.FindChild("Roads", true, false) is I76.Game.World.RoadNode
                             && m.FindChild("Vegetation", true, false) is I76.Game.World.VegetationNode;
-                        hud = m.GetNodeOrNull("Hud/Crosshair") != null && m.GetNodeOrNull("Hud/Target") != null;
+                        hud = m.GetNodeOrNull("Hud/Crosshair") != null && m.GetNodeOrNull("Hud/Target") != null && m.GetNodeOrNull("Cockpit/Mirror") != null;
                         Press(Key.Escape);
                         break;
                     case 3 when m.GetNodeOrNull("EscapeMenu") is { } menu:
