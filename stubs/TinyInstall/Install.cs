@@ -144,7 +144,8 @@ public static class InstallWriter
             .. Cars.SelectMany((c, i) => Rec(28, (0, Art[i]), (4, 1), (8, 1), (12, c.Stem)))]);
         string miss = Directory.CreateDirectory(Path.Combine(root, "miss16")).FullName;
         File.WriteAllBytes(Path.Combine(miss, "tiny.ter"), Terrain());
-        File.WriteAllBytes(Path.Combine(miss, "m05.msn"), Mission("Tiny Flats", Arena(), null, ""));
+        // m05, and a copy as m01, the multiplayer menu's first arena.
+        foreach (string arena in new[] { "m05", "m01" }) File.WriteAllBytes(Path.Combine(miss, arena + ".msn"), Mission("Tiny Flats", Arena(), null, ""));
         File.WriteAllBytes(Path.Combine(miss, "c01.cf2"), Mission("Tiny Flags", FlagArena(), null, ""));
         // The trip's missions t01-t17 (the trip router walks them to the choose-vehicle screen at 17): one map.
         byte[] trip = Mission("Tiny Trip", Trip(), Script(), "tbrief.smk");
