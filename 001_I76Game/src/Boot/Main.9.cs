@@ -377,8 +377,10 @@ public partial class Main : Node3D, IDevHost
         if (_netOverAt is { } at && now - at > wait)
             BackFromNetwork(NetRows(), null);
         // The client is GameOver as the game over arrives, ahead of its news; with a heads-up
-        // display the standings are shown and timed from that news instead of cut short.
-        else if (client.State is ClientState.Won or ClientState.GameOver && _netHud == null)
+        // display the standings are shown and timed from that news instead of cut short. A lost
+        // connection (Disconnected; a migration is Migrating) goes back at once, unless the news came.
+        else if (client.State is ClientState.Won or ClientState.GameOver && _netHud == null
+            || client.State is ClientState.Disconnected && _netOverAt == null)
             BackFromNetwork(NetRows(), _netOverAt == null || _netNextRound > 0
                 ? "The game ended: " + (client.Reason ?? "the server went away").TrimEnd('.') + "." : null);
     }

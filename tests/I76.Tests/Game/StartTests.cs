@@ -204,6 +204,20 @@ public class StartTests
         tree._Finalize();
     }
 
+    [Fact] // G6
+    public void AJoinedGameWhoseServerIsGoneEnds()
+    {
+        var server = new I76.Server.NetMeleeServer(new() { Install = Tiny.Value, Arena = "m05", Port = 0, Rounds = false });
+        bool joined = false, gone = false;
+        server.Log += m => joined |= m.Contains("joined");
+        server.Start();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var (tree, _, _) = Run(NewUser(), ["--install", Tiny.Value, "--connect", "127.0.0.1:" + server.Port], int.MaxValue,
+            _ => { Thread.Sleep(10); if (joined && !gone) { gone = true; server.Dispose(); } return clock.Elapsed.TotalSeconds > 40; });
+        Assert.True(gone && clock.Elapsed.TotalSeconds < 40);
+        tree._Finalize();
+    }
+
     [Fact]
     public void LaunchOptionsReadTheDocumentedSwitches()
     {
