@@ -131,7 +131,8 @@ public partial class Main : Node3D, IDevHost
 				+ $"{(_opt.FixedSeed.HasValue ? "" : " (clock)")}"
 				+ $"{(options.Restrictions.IsEmpty ? "" : $", restricted {options.Restrictions}")}"
 				+ $"{(options.AllowHidden ? ", hidden weapons and cars allowed" : "")}"
-				+ $"{(options.AllowTurrets ? ", several turrets allowed" : "")}");
+				+ $"{(options.AllowTurrets ? ", several turrets allowed" : "")}"
+				+ $"{(options.TimeLimit > 0 ? $", time limit {options.TimeLimit} s" : "")}");
 			try
 			{
 				await _net.Host(options);

@@ -249,7 +249,7 @@ public partial class Main : Node3D, IDevHost
         _opt.MeleeGoal = net.Goal;
         _opt.GoalValue = net.GoalValue;
         _opt.CtfTeams = net.CtfTeams;
-        _opt.TimeLimit = net.Minutes;
+        _opt.TimeLimit = net.Minutes * 60; // the menu's minutes; --time-limit is in seconds
         _opt.ShareMaps = net.ShareMaps;
         _opt.CarReset = net.CarReset;
         _opt.IgnitionStaysOn = net.IgnitionStaysOn;

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Godot;
 using I76.Game.Boot;
 using I76.Game.Shell;
@@ -230,5 +231,12 @@ public class StartTests
         Assert.Equal(1u, LaunchOptions.Parse(["--screenshot", "b.png", "--install", Tiny.Value]).FixedSeed);
         Assert.Null(LaunchOptions.Parse(["--seed", "x", "--install", Tiny.Value]).Seed);
         Assert.True(LaunchOptions.Parse(["--host", "--install", Tiny.Value]).Network);
+        // The menu's time limit is in minutes, --time-limit in seconds.
+        Assert.Equal(90, LaunchOptions.Parse(["--time-limit", "90"]).TimeLimit);
+        var main = new Main();
+        typeof(Main).GetField("_opt", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(main, o);
+        typeof(Main).GetMethod("ApplyNetLaunch", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(main, [new ShellLaunch("m05", GameKind.Multiplayer, "x"), new NetLaunch(2) { Minutes = 5 }]);
+        Assert.Equal(300, o.TimeLimit);
     }
 }
