@@ -1069,6 +1069,9 @@ public sealed class NetMeleeServer : IDisposable
             _gameToken = h.GameToken;
             Host.Session.Restore(h.State);
             foreach (Vehicle v in Host.Setup.World.Vehicles) Host.SerialOf(v);
+            // The restore makes the players' cars again, not the world's list of humans that Spawn
+            // put them on: without it every car went the far, cheap step the players don't predict.
+            foreach (MeleePlayer p in Host.Game?.Players ?? []) if (!p.IsBot) Host.Setup.World.Humans.Add(p.Car);
         }
     }
 

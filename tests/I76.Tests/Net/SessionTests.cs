@@ -29,6 +29,8 @@ public class SessionTests
         s.Dispose();
         Assert.True(Loop.Until(() => heir.BecameHost && other.Migrations == 1 && other.State == ClientState.Joined, heir.Poll, other.Poll));
         Assert.Equal(2, standby.Server!.Invoke(h => h.Seats.Count));
+        // The new host steps the players' cars as the players predict them: as humans', in full.
+        Assert.True(standby.Server.Invoke(h => h.Seats.All(s => h.Setup.World.IsHuman(s.Actor.Car) && !h.Setup.World.IsFar(s.Actor.Car))));
     }
 
     [Fact]
