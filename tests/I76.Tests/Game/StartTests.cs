@@ -1,3 +1,4 @@
+using System.Reflection;
 using Godot;
 using I76.Game.Boot;
 using I76.Game.Shell;
@@ -212,6 +213,20 @@ public class StartTests
         tree._Finalize();
     }
 
+    [Fact] // G6
+    public void AJoinedGameWhoseServerIsGoneEnds()
+    {
+        var server = new I76.Server.NetMeleeServer(new() { Install = Tiny.Value, Arena = "m05", Port = 0, Rounds = false });
+        bool joined = false, gone = false;
+        server.Log += m => joined |= m.Contains("joined");
+        server.Start();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var (tree, _, _) = Run(NewUser(), ["--install", Tiny.Value, "--connect", "127.0.0.1:" + server.Port], int.MaxValue,
+            _ => { Thread.Sleep(10); if (joined && !gone) { gone = true; server.Dispose(); } return clock.Elapsed.TotalSeconds > 40; });
+        Assert.True(gone && clock.Elapsed.TotalSeconds < 40);
+        tree._Finalize();
+    }
+
     [Fact]
     public void LaunchOptionsReadTheDocumentedSwitches()
     {
@@ -224,5 +239,12 @@ public class StartTests
         Assert.Equal(1u, LaunchOptions.Parse(["--screenshot", "b.png", "--install", Tiny.Value]).FixedSeed);
         Assert.Null(LaunchOptions.Parse(["--seed", "x", "--install", Tiny.Value]).Seed);
         Assert.True(LaunchOptions.Parse(["--host", "--install", Tiny.Value]).Network);
+        // The menu's time limit is in minutes, --time-limit in seconds.
+        Assert.Equal(90, LaunchOptions.Parse(["--time-limit", "90"]).TimeLimit);
+        var main = new Main();
+        typeof(Main).GetField("_opt", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(main, o);
+        typeof(Main).GetMethod("ApplyNetLaunch", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(main, [new ShellLaunch("m05", GameKind.Multiplayer, "x"), new NetLaunch(2) { Minutes = 5 }]);
+        Assert.Equal(300, o.TimeLimit);
     }
 }
