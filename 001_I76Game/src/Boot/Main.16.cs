@@ -131,8 +131,7 @@ public partial class Main : Node3D, IDevHost
 				+ $"{(_opt.FixedSeed.HasValue ? "" : " (clock)")}"
 				+ $"{(options.Restrictions.IsEmpty ? "" : $", restricted {options.Restrictions}")}"
 				+ $"{(options.AllowHidden ? ", hidden weapons and cars allowed" : "")}"
-				+ $"{(options.AllowTurrets ? ", several turrets allowed" : "")}"
-				+ $"{(options.TimeLimit > 0 ? $", time limit {options.TimeLimit} s" : "")}");
+				+ $"{(options.AllowTurrets ? ", several turrets allowed" : "")}");
 			try
 			{
 				await _net.Host(options);
