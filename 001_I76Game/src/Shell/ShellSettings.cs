@@ -68,7 +68,7 @@ public sealed class ShellSettings
     }
     public bool SoftwareRenderer { get; set; }
     public bool PaletteGrade { get; set; }
-    public int CrashBlur { get; set; }
+    public int CrashBlur { get; set; } = 1;
     public bool HiddenContent { get; set; }
     public bool MouseInvertY { get; set; }
     public bool MouseCockpit { get; set; }

@@ -139,7 +139,7 @@ public class StartTests
         }
         finally { Environment.SetEnvironmentVariable("I76_SHELL_INPUT", null); }
         Assert.True(File.Exists(Path.Combine(user, "shell.cfg")));
-        Assert.Equal(3, ShellSettings.Load().Audio[0]);
+        Assert.Equal((3, 1), (ShellSettings.Load().Audio[0], ShellSettings.Load().CrashBlur));
     }
 
     [Fact] // G2
