@@ -151,7 +151,7 @@ public static class InstallWriter
         byte[] trip = Mission("Tiny Trip", Trip(), Script(), "tbrief.smk");
         for (int m = 1; m <= 17; m++) File.WriteAllBytes(Path.Combine(miss, $"t{m:00}.msn"), trip);
         File.WriteAllBytes(Path.Combine(miss, "a01.msn"), Mission("Tiny Training", Trip(), Script(), "tbrief.smk"));
-        Shell.Write(root);
+        Shell.Write(root, nitro);
     }
 
     /// <summary>The body's wheel mounts (WLOC): six 56-byte slots, a transform at +4 each; slots 0/1 front right/left,

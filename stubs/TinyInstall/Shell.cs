@@ -9,11 +9,13 @@ static class Shell
 {
     /// <summary>Record ids of the menus' database by kind (1-based; the credits are 83).</summary>
     public const int Records = 90, Credits = 83;
-    public static bool IsBank(int id) => id is 29 or 30 or (>= 33 and <= 65);
+    /// <summary>29 and 30 are Nitro's native banks; the base game's 29 and 30 are backgrounds (the trip's No Repair and
+    /// mission 5's salvage).</summary>
+    public static bool IsBank(int id, bool nitro) => id is >= 33 and <= 65 || nitro && id is 29 or 30;
     public static bool IsFont(int id) => id is >= 66 and <= 71;
     public static bool IsWave(int id) => id is >= 72 and not Credits;
 
-    public static void Write(string root)
+    public static void Write(string root, bool nitro)
     {
         void Put(string name, byte[] data)
         {
@@ -23,7 +25,7 @@ static class Shell
         }
         void Text(string name, string text) => Put(name, Encoding.Latin1.GetBytes(text.Replace("\n", "\r\n")));
 
-        Put("DATABASE.MW2", Database());
+        Put("DATABASE.MW2", Database(nitro));
         Put("loadgame.pcx", Pcx(225));
         // Movies sit in smk/: the intro and credits the start plays, and the trip missions' briefing.
         foreach (string m in new[] { "introf01.smk", "credf01.smk", "tbrief.smk" }) Put(Path.Combine("smk", m), Smacker());
@@ -42,12 +44,12 @@ static class Shell
     /// <summary>The menus' database as ShellDatabase reads it: a record count, the records' offsets, the records.
     /// Backgrounds are LZSS-packed 640x480 PCX of one colour; sprite banks hold 8x8 frames; fonts have a
     /// one-pixel ink line per glyph; sounds are silent RIFF waves stored with the tag's R as P; credits are text.</summary>
-    static byte[] Database()
+    static byte[] Database(bool nitro)
     {
         var recs = new List<byte[]>();
         for (int id = 1; id <= Records; id++)
             recs.Add(id == Credits ? Encoding.Latin1.GetBytes("Tiny install\r\n\r\nPlain boxes, flat ground.\r\n")
-                : IsBank(id) ? Bank() : IsFont(id) ? Font() : IsWave(id) ? [(byte)'P', .. Files.Wav()[1..]] : Lzss(Pcx((byte)(216 + id % 30))));
+                : IsBank(id, nitro) ? Bank() : IsFont(id) ? Font() : IsWave(id) ? [(byte)'P', .. Files.Wav()[1..]] : Lzss(Pcx((byte)(216 + id % 30))));
         var b = new Buf().I(Records);
         int at = 4 + 4 * Records;
         foreach (var r in recs) { b.I(at); at += r.Length; }

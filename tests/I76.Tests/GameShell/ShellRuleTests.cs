@@ -46,7 +46,8 @@ public sealed class ShellRuleTests
     [Fact]
     public void Restrictions_DoneBuildsTheBan_CancelPutsTheChecksBack()
     {
-        using var rig = new ShellRig();
+        // The popup's art is Nitro's (its native bank 30; the base game's record 30 is a background).
+        using var rig = new ShellRig(nitro: true);
         rig.Start();
         var list = new RestrictionChecklist(RestrictionChecklist.FromInstall(rig.Shell.Vfs, false));
         WeaponRestrictions? got = WeaponRestrictions.None;
