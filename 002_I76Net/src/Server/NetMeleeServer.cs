@@ -1020,6 +1020,8 @@ public sealed class NetMeleeServer : IDisposable
 
     double _nextState;
     uint _stateId;
+    /// <summary>The session's drivers as the last state sent holds them.</summary>
+    List<Driver> _stateDrivers = [];
 
     /// <summary>Names a successor among the players who offer to host, and keeps it supplied with
     /// the game's state and every tick's inputs after it.</summary>
@@ -1046,6 +1048,7 @@ public sealed class NetMeleeServer : IDisposable
         {
             _nextState = Now + HostMigration.StateSeconds;
             byte[] state = Host.Session.Snapshot();
+            _stateDrivers = [.. Host.Session.Drivers];
             _stateId++;
             for (int at = 0; at < state.Length || at == 0; at += HostMigration.StateChunk)
             {
@@ -1056,12 +1059,14 @@ public sealed class NetMeleeServer : IDisposable
             }
         }
         _w.Clear();
-        MigrationBuffer.WriteLog(_w, tick, false, true, [.. Host.Seats.Select(s => (s.Slot, s.LastInput))]);
+        // Each input goes by its driver's place in the last state, the order the successor restores
+        // them in, so it steps the logged ticks again as they were; a car the state lacks is 255, no driver's.
+        MigrationBuffer.WriteLog(_w, tick, false, true, [.. Host.Seats.Select(s => ((byte)_stateDrivers.IndexOf(s.Driver!), s.LastInput))]);
         heir.Peer.Send(_w.Span, HostMigration.Channel, DeliveryMethod.ReliableOrdered);
     }
 
-    /// <summary>Carries on a game handed over by its old host: its state restored, its players'
-    /// cars kept for them to rejoin.</summary>
+    /// <summary>Carries on a game handed over by its old host: its state restored, the ticks logged
+    /// after it stepped again up to the newest one the successor saw, its players' cars kept for them to rejoin.</summary>
     internal void Resume(MigrationHandoff h)
     {
         lock (_lock)
@@ -1072,6 +1077,8 @@ public sealed class NetMeleeServer : IDisposable
             // The restore makes the players' cars again, not the world's list of humans that Spawn
             // put them on: without it every car went the far, cheap step the players don't predict.
             foreach (MeleePlayer p in Host.Game?.Players ?? []) if (!p.IsBot) Host.Setup.World.Humans.Add(p.Car);
+            // The log holds the state's own tick too (sent after it); the ticks after it go on from there.
+            foreach (LoggedTick t in h.Log) if (t.Tick > Host.Session.Ticks && t.Tick <= h.NewestSeen) Host.Session.Tick(t.Inputs);
         }
     }
 

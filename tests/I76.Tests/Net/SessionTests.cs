@@ -25,9 +25,12 @@ public class SessionTests
         other.Connect("127.0.0.1", s.Port, "Jo", "vppirna1.vcf");
         Assert.True(Loop.Until(() => other.Successor != null, heir.Poll, other.Poll));
         int states = heir.MigrationLink!.States;
-        Assert.True(Loop.Until(() => heir.MigrationLink.States > states, heir.Poll, other.Poll));
+        // Ticks logged after the state: the new host steps them again and goes on from the newest one seen.
+        Assert.True(Loop.Until(() => heir.MigrationLink.States > states && heir.MigrationLink.Log.Count > 10, heir.Poll, other.Poll));
         s.Dispose();
+        uint seen = heir.NewestTick;
         Assert.True(Loop.Until(() => heir.BecameHost && other.Migrations == 1 && other.State == ClientState.Joined, heir.Poll, other.Poll));
+        Assert.True(heir.RejoinAccept!.ServerTick >= seen);
         Assert.Equal(2, standby.Server!.Invoke(h => h.Seats.Count));
         // The new host steps the players' cars as the players predict them: as humans', in full.
         Assert.True(standby.Server.Invoke(h => h.Seats.All(s => h.Setup.World.IsHuman(s.Actor.Car) && !h.Setup.World.IsFar(s.Actor.Car))));
