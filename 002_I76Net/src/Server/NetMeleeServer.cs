@@ -1027,7 +1027,9 @@ public sealed class NetMeleeServer : IDisposable
     /// the game's state and every tick's inputs after it.</summary>
     void Migration(uint tick)
     {
-        if (_successor == null && _clients.Values.FirstOrDefault(c => c.CanHost && c.Seat != null && c.Slot != MigrationOwner) is { } pick)
+        // The listen host's own client may be named before the game sets MigrationOwner (once its
+        // accept arrives): it is named again then.
+        if ((_successor == null || _successor == MigrationOwner) && _clients.Values.FirstOrDefault(c => c.CanHost && c.Seat != null && c.Slot != MigrationOwner) is { } pick)
         {
             _successor = pick.Slot;
             foreach (Client c in _clients.Values) c.Told = false;
