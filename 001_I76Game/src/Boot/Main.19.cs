@@ -557,5 +557,12 @@ public partial class Main
             Keycode = key, PhysicalKeycode = key, Pressed = pressed,
             CtrlPressed = (mods & Ctrl) != 0, ShiftPressed = (mods & Shift) != 0, AltPressed = (mods & Alt) != 0,
         });
+
+        /// <summary>The pause key lifts the game's pause here: Main, paused with the tree, hears no key.</summary>
+        public override void _UnhandledInput(InputEvent e)
+        {
+            if (GetParent() is Main { _gamePaused: true } main && e is InputEventKey k && GameKeys.CommandOf(k) == GameKey.Pause)
+            { main.TogglePause(); GetViewport().SetInputAsHandled(); }
+        }
     }
 }

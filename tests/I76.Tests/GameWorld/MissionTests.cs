@@ -68,7 +68,9 @@ public class MissionTests
                                     else if (events[i] is Impact { Victim: Vehicle v } && v != car) hits++;
                             };
                         }
-                        if (++frames < 480) break;
+                        // Pause at 200 and again at 220 lets the game go on.
+                        if (++frames is 200 or 220) { Press(Key.Pause); Release(Key.Pause); }
+                        if (frames < 480) break;
                         // Ctrl+F7 at 480 hands the car to the modern body, which the stand-in never moves; again at 540 back to the sim.
                         if (frames == 500) held = car.Pos.Z;
                         if (frames == 540) (held, back) = (car.Pos.Z - held, car.Pos.Z);
