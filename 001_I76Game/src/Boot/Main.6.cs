@@ -49,6 +49,8 @@ public partial class Main : Node3D, IDevHost
             // The screenshot frame is two before the quit frame and never below 8. A QuitAfter of
             // 0 shoots at frame 8, and a QuitAfter of 100 shoots at frame 98. The installer-only
             // run writes to a "_installer" name so it does not overwrite the main shot.
+            // Without a screenshot the frames are counted here, for --quit-after.
+            if (_opt.Screenshot == null && _opt.QuitAfter > 0) _frames++;
             if (_opt.Screenshot != null && ++_frames == Math.Max(_opt.QuitAfter, 10) - 2)
                 ((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(_installerOnly && !_chooser ? _opt.Screenshot.Replace(".png", "_installer.png") : _opt.Screenshot);
             // With no chooser, the installer-only run does not quit here. While the installer
@@ -85,6 +87,7 @@ public partial class Main : Node3D, IDevHost
                 // I76_SHOT_SERIES: the last N frames of a menu, for a demo that tours the menu itself.
                 if (Environment.GetEnvironmentVariable("I76_SHOT_SERIES") is { } taken && _frames + 1 > Math.Max(_opt.QuitAfter, 10) - 2 - int.Parse(taken))
                     SaveSeriesFrame(_opt.Screenshot.Replace(".png", $"_{_frames + 1}.png"));
+            if (_opt.Screenshot == null && _opt.QuitAfter > 0) _frames++;
             if (_opt.Screenshot != null && ++_frames == Math.Max(_opt.QuitAfter, 10) - 2)
                 ((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(_opt.Screenshot);
             if (_opt.QuitAfter > 0 && _frames >= _opt.QuitAfter) GetTree().Quit();
