@@ -110,6 +110,13 @@ public partial class EscapeMenu : Control
         AddChild(_options);
     }
 
+    /// <summary>The options' Done and Esc only close the shell's overlay: the bare host page left
+    /// under it hands the menu back.</summary>
+    public override void _Process(double delta)
+    {
+        if (_options is { Current: HostScreen }) _options.HostDone?.Invoke();
+    }
+
     private void Close(MenuOutcome outcome)
     {
         if (_closed) return;

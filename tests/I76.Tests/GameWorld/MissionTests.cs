@@ -27,12 +27,13 @@ public class MissionTests
 
     static void Press(Key k) => Input.ParseInputEvent(new InputEventKey { Keycode = k, Pressed = true });
     static void Release(Key k) => Input.ParseInputEvent(new InputEventKey { Keycode = k, Pressed = false });
+    static Button Button(Node menu, string text) => menu.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text.StartsWith(text));
 
     [Fact] // G5
     public void AMissionFromTheListIsBuiltDrivenFoughtAndLeftForTheMenu()
     {
         // Main menu, F9 for the mission list, T01; the car drives and fires on held keys; after 300
-        // frames Esc opens the menu, whose Abort goes back to the main menu.
+        // frames Esc opens the menu; its Options are left by Esc, and its Abort goes back to the main menu.
         var log = new StringWriter();
         var stderr = Console.Error;
         Console.SetError(log);
@@ -84,20 +85,25 @@ public class MissionTests
                         Press(Key.Escape);
                         break;
                     case 3 when m.GetNodeOrNull("EscapeMenu") is { } menu:
+                        // Options, then Esc out of them, and the menu is back for Abort.
                         stage = 4; Release(Key.Escape);
-                        menu.FindChildren("*", "Button", true, false).OfType<Button>().First(b => b.Text.StartsWith("Abort"))
-                            .EmitSignal(BaseButton.SignalName.Pressed);
+                        Button(menu, "Options").EmitSignal(BaseButton.SignalName.Pressed);
+                        Press(Key.Escape);
                         break;
-                    case 4 when shell is { Current: MainMenuScreen }:
-                        stage = 5;
+                    case 4 when m.GetNodeOrNull("EscapeMenu") is { } menu && menu.FindChild("Options", true, false) is null:
+                        stage = 5; Release(Key.Escape);
+                        Button(menu, "Abort").EmitSignal(BaseButton.SignalName.Pressed);
+                        break;
+                    case 5 when shell is { Current: MainMenuScreen }:
+                        stage = 6;
                         break;
                 }
-                return stage == 5;
+                return stage == 6;
             });
         }
         finally { Console.SetError(stderr); }
         tree._Finalize();
-        Assert.Equal(5, stage);
+        Assert.Equal(6, stage);
         Assert.True(world && hud);
         Assert.True(end.Z - start.Z > 20, $"the car went from {start} to {end}");
         Assert.True(held == 0 && end.Z - back > 5, $"modern on, the car moved {held}; back on the sim, {end.Z - back}");
