@@ -117,11 +117,11 @@ static class Program
                     var to = w[1] == "drag" ? new Vector2(float.Parse(p[2]), float.Parse(p[3])) : from;
                     var button = w[1] != "wheel" ? MouseButton.Left : p[2] == "up" ? MouseButton.WheelUp : MouseButton.WheelDown;
                     int steps = w[1] == "drag" ? 4 : 0;
-                    void Move(int at, Vector2 v, MouseButtonMask mask) => Add(at, t => Input.ParseInputEvent(new InputEventMouseMotion { Position = v, GlobalPosition = v, Relative = v - t.Root.GetMousePosition(), ButtonMask = mask }));
+                    void Move(int at, Vector2 v, MouseButtonMask mask) => Add(at, t => Input.ParseInputEvent(Held(new InputEventMouseMotion { Position = v, GlobalPosition = v, Relative = v - t.Root.GetMousePosition(), ButtonMask = mask })));
                     Move(f, from, 0);
-                    Add(f + 1, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = button, Pressed = true, Position = from, GlobalPosition = from }));
+                    Add(f + 1, _ => Input.ParseInputEvent(Held(new InputEventMouseButton { ButtonIndex = button, Pressed = true, Position = from, GlobalPosition = from })));
                     for (int i = 1; i <= steps; i++) Move(f + 1 + i, from.Lerp(to, i / (float)steps), MouseButtonMask.Left);
-                    Add(f + 2 + steps, _ => Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = button, Pressed = false, Position = to, GlobalPosition = to }));
+                    Add(f + 2 + steps, _ => Input.ParseInputEvent(Held(new InputEventMouseButton { ButtonIndex = button, Pressed = false, Position = to, GlobalPosition = to })));
                     break;
                 case "pad":
                     var q = arg.Split(' ');
@@ -134,6 +134,13 @@ static class Program
             }
         }
         return at;
+    }
+
+    /// <summary>A mouse event carries the modifiers held down (a "press Shift" line before it), as the engine's do.</summary>
+    static T Held<T>(T e) where T : InputEventWithModifiers
+    {
+        (e.ShiftPressed, e.CtrlPressed, e.AltPressed) = (Input.IsKeyPressed(Godot.Key.Shift), Input.IsKeyPressed(Godot.Key.Ctrl), Input.IsKeyPressed(Godot.Key.Alt));
+        return e;
     }
 
     static void Key(string name, bool down)
