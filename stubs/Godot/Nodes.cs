@@ -478,6 +478,7 @@ public partial class Viewport : Node
     internal bool _handled;
     internal Control _focus, _mouseFocus;
     internal long _mouseMask;
+    internal List<Control> _hover = new();
     internal Vector2 _mouse;
     public event Action SizeChanged { add => On(SignalName.SizeChanged, value); remove => Off(SignalName.SizeChanged, value); }
     public Msaa Msaa3D { get; set; }

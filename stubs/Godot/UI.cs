@@ -289,6 +289,7 @@ public partial class Control : CanvasItem
             if (vp._mouseFocus?.IsVisibleInTree() != true) vp._mouseMask = 0;
             if (vp._mouseMask == 0) vp._mouseFocus = b is { Pressed: true } ? At(vp, m.Position) : null;
             if (b != null) vp._mouseMask = b.Pressed && vp._mouseFocus != null ? vp._mouseMask | 1L << (int)b.ButtonIndex : vp._mouseMask & ~(1L << (int)b.ButtonIndex);
+            if (vp._mouseMask == 0) Hover(vp, At(vp, m.Position));
             for (var c = vp._mouseFocus ?? (b == null ? At(vp, m.Position) : null); c != null; c = c.GetParent() as Control)
             {
                 if (c.MouseFilter == MouseFilterEnum.Ignore) continue;
@@ -309,6 +310,22 @@ public partial class Control : CanvasItem
                 if (next != null) { next.GrabFocus(); vp._handled = true; }
             }
         }
+    }
+    /// <summary>As the engine's hover: the controls a mouse event at the pointer reaches (the topmost under it, then up its
+    /// parents while they pass) are hovered; one that leaves them hears mouse_exited, one that joins them mouse_entered.
+    /// It follows the pointer while no button is held.</summary>
+    static void Hover(Viewport vp, Control top)
+    {
+        var now = new List<Control>();
+        for (var c = top; c != null; c = c.GetParent() as Control)
+        {
+            if (c.MouseFilter == MouseFilterEnum.Ignore) continue;
+            now.Add(c);
+            if (c.MouseFilter == MouseFilterEnum.Stop) break;
+        }
+        foreach (var c in vp._hover.Except(now).ToList()) if (IsInstanceValid(c)) c.EmitSignal(SignalName.MouseExited);
+        foreach (var c in Enumerable.Reverse(now).Except(vp._hover).ToList()) c.EmitSignal(SignalName.MouseEntered);
+        vp._hover = now;
     }
     internal void GuiEvent(InputEvent e)
     {
