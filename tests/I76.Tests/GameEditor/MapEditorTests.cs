@@ -60,9 +60,11 @@ public class MapEditorTests : IDisposable
     public void G7_SculptsAndUndoes()
     {
         string dir = NewInstall();
-        int before = -1, top = -1;
-        Run(dir, "t01", "5:tool:raise;10:stroke:raise,1280,1280,60,1,0.5;40:undo", 120, ed =>
+        int before = -1, top = -1, issues = 0;
+        // The object tool, armed first, checks the map as it opens: t01 has no spawn point.
+        Run(dir, "t01", "2:arm:0;5:tool:raise;10:stroke:raise,1280,1280,60,1,0.5;40:undo", 120, ed =>
         {
+            issues = Math.Max(issues, ed.Objects.Issues.Count);
             if (before < 0) before = At(1280, 1280);
             top = Math.Max(top, At(1280, 1280));
         });
@@ -70,6 +72,7 @@ public class MapEditorTests : IDisposable
         Assert.True(top > before);
         Assert.Equal(before, At(1280, 1280));
         Assert.False(EditorSession.Undo.CanUndo);
+        Assert.True(issues > 0);
     }
 
     [Fact]

@@ -38,7 +38,7 @@ public partial class ObjectEditor : Node
     private bool _pasting;
     private bool _markersDirty;
     private bool _selDirty;
-    private bool _checksDirty;
+    private bool _checksDirty = true;
     private int _checkedVersion;
     private EditObject? _hover;
     private PlacementSnap? _pose;
