@@ -275,7 +275,14 @@ public partial class Control : CanvasItem
     internal static Control At(Viewport vp, Vector2 p)
     {
         var all = new List<Node>(); vp.Collect(all);
-        return all.OfType<Control>().Reverse().FirstOrDefault(c => c.MouseFilter != MouseFilterEnum.Ignore && c.IsVisibleInTree() && c.GetGlobalRect().HasPoint(p));
+        return all.OfType<Control>().Reverse().FirstOrDefault(c => c.MouseFilter != MouseFilterEnum.Ignore && c.IsVisibleInTree() && c.GetGlobalRect().HasPoint(p) && !Clipped(c, p));
+    }
+    /// <summary>Whether an ancestor that clips its contents leaves the point outside, where the engine finds no control.</summary>
+    static bool Clipped(Control c, Vector2 p)
+    {
+        for (var a = c.GetParent() as Control; a != null; a = a.GetParent() as Control)
+            if (a.ClipContents && !a.GetGlobalRect().HasPoint(p)) return true;
+        return false;
     }
     /// <summary>GUI delivery: mouse events to the control under the pointer (then up its parents while they pass), each a copy
     /// whose Position is in that control's own coordinates, as the engine gives them; keys to the focused control, then Tab
@@ -286,6 +293,8 @@ public partial class Control : CanvasItem
         if (e is InputEventMouse m)
         {
             var b = m as InputEventMouseButton;
+            // As the engine's mouse_force_pass_scroll_events (on by default): a wheel goes on up past a Stop control that leaves it.
+            bool wheel = b?.ButtonIndex is MouseButton.WheelUp or MouseButton.WheelDown, stopped = false;
             if (vp._mouseFocus?.IsVisibleInTree() != true) vp._mouseMask = 0;
             if (vp._mouseMask == 0) vp._mouseFocus = b is { Pressed: true } ? At(vp, m.Position) : null;
             if (b != null) vp._mouseMask = b.Pressed && vp._mouseFocus != null ? vp._mouseMask | 1L << (int)b.ButtonIndex : vp._mouseMask & ~(1L << (int)b.ButtonIndex);
@@ -296,8 +305,10 @@ public partial class Control : CanvasItem
                 var local = (InputEventMouse)m.Duplicate();
                 local.Position -= c.GlobalPosition;
                 c.GuiEvent(local);
-                if (vp._handled || c.MouseFilter == MouseFilterEnum.Stop) { vp._handled = true; return; }
+                if (vp._handled || c.MouseFilter == MouseFilterEnum.Stop && !wheel) { vp._handled = true; return; }
+                stopped |= c.MouseFilter == MouseFilterEnum.Stop;
             }
+            if (stopped) vp._handled = true;
         }
         else if (vp.GuiGetFocusOwner() is { } f && f.IsVisibleInTree())
         {
@@ -453,14 +464,41 @@ public partial class ScrollContainer : Container
     public ScrollMode VerticalScrollMode { get; set; } = ScrollMode.Auto;
     public bool FollowFocus { get; set; }
     readonly VScrollBar _v = new();
+    int _scroll;
+    public ScrollContainer() { ClipContents = true; }
     public VScrollBar GetVScrollBar() => _v;
-    public void EnsureControlVisible(Control control) { }
+    /// <summary>How far the content is scrolled down; each sort keeps it between 0 and the content's height past the view.</summary>
+    public int ScrollVertical { get => _scroll; set => _scroll = Math.Max(0, value); }
+    /// <summary>As the engine: the least scroll that brings the control's rect inside the view.</summary>
+    public void EnsureControlVisible(Control control)
+    {
+        Rect2 g = GetGlobalRect(), o = control.GetGlobalRect();
+        ScrollVertical += (int)(Math.Max(Math.Min(o.Position.Y, g.Position.Y), o.End.Y - g.Size.Y) - g.Position.Y);
+        Sort();
+    }
+    /// <summary>The wheel scrolls an eighth of the view a notch, as the engine's, and is taken when it scrolled.</summary>
+    internal override void BuiltInInput(InputEvent e)
+    {
+        if (VerticalScrollMode == ScrollMode.Disabled || e is not InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.WheelUp or MouseButton.WheelDown } mb) return;
+        int was = _scroll;
+        ScrollVertical += (int)((mb.ButtonIndex == MouseButton.WheelUp ? -1 : 1) * Size.Y / 8 * mb.Factor);
+        Sort();
+        if (_scroll != was) AcceptEvent();
+    }
     internal override Vector2 OwnMinimumSize()
     {
         var m = base.OwnMinimumSize();
         return new(HorizontalScrollMode == ScrollMode.Disabled ? m.X : 0, VerticalScrollMode == ScrollMode.Disabled ? m.Y : 0);
     }
-    internal override void Sort() { foreach (var c in Kids) Place(c, new Rect2(Vector2.Zero, Size.Max(c.GetCombinedMinimumSize()))); }
+    internal override void Sort()
+    {
+        foreach (var c in Kids)
+        {
+            var size = Size.Max(c.GetCombinedMinimumSize());
+            _scroll = Math.Clamp(_scroll, 0, (int)Math.Max(0, size.Y - Size.Y));
+            Place(c, new Rect2(new Vector2(0, -_scroll), size));
+        }
+    }
 }
 
 public partial class SubViewportContainer : Container
