@@ -530,7 +530,26 @@ public partial class Range : Control
         return v;
     }
 }
-public partial class Slider : Range { public bool Editable { get; set; } = true; }
+public partial class Slider : Range
+{
+    public bool Editable { get; set; } = true;
+    bool _grab; float _from; double _ratio;
+    double Ratio { get => MaxValue > MinValue ? (Value - MinValue) / (MaxValue - MinValue) : 0; set => Value = MinValue + Math.Clamp(value, 0, 1) * (MaxValue - MinValue); }
+    /// <summary>As the engine's: a left press puts the grabber (the default theme's, 16 wide) under the pointer, and a drag
+    /// with the button held moves it on by as much as the pointer moves.</summary>
+    internal override void BuiltInInput(InputEvent e)
+    {
+        const float grabber = 16;
+        if (!Editable || Size.X <= grabber) return;
+        if (e is InputEventMouseButton { ButtonIndex: MouseButton.Left } mb && (_grab = mb.Pressed))
+        {
+            _from = mb.Position.X;
+            Ratio = (_from - grabber / 2) / (Size.X - grabber);
+            _ratio = Ratio;
+        }
+        else if (e is InputEventMouseMotion m && _grab) Ratio = _ratio + (m.Position.X - _from) / (Size.X - grabber);
+    }
+}
 public partial class HSlider : Slider { }
 public partial class ScrollBar : Range { }
 public partial class VScrollBar : ScrollBar { }
