@@ -1,6 +1,7 @@
 using Godot;
 using I76.Editor;
 using I76.Game.Editor;
+using I76.Game.Editor.RoadTools;
 using Xunit;
 
 namespace I76.Tests.GameEditor;
@@ -152,8 +153,15 @@ public class MapEditorTests : IDisposable
         string dir = NewInstall();
         bool roadOn = false, roadAfter = true;
         BrushKind kind = BrushKind.Raise;
+        float grade = 0;
         Run(dir, "t01", "10:road:mode,straight;20:tool:smooth", 40, ed =>
         {
+            // The road panel's first slider is the steepest grade, in percent.
+            if (ed.RoadsTool.Active && grade == 0 && ed.FindChild("RoadPanel", true, false).FindChildren("*", "", true, false).OfType<HSlider>().First() is { } g)
+            {
+                g.Value = 20;
+                (grade, RoadTool.MaxGrade) = (RoadTool.MaxGrade, 0.10f);
+            }
             roadOn |= ed.RoadsTool.Active;
             roadAfter = ed.RoadsTool.Active;
             kind = ed.Brush.Kind;
@@ -161,6 +169,7 @@ public class MapEditorTests : IDisposable
         Assert.True(roadOn);
         Assert.False(roadAfter);
         Assert.Equal(BrushKind.Smooth, kind);
+        Assert.Equal(0.2f, grade, 3);
     }
 
     [Fact]

@@ -387,9 +387,8 @@ public sealed partial class RoadTool : Godot.Node
         bx.AddChild(_gradeL);
         _gradeS = new HSlider { MinValue = 2, MaxValue = 40, Step = 1 };
         EditorStyle.Slider(_gradeS, s);
-        // Dragging the grade slider to its 40 maximum turns cut and fill on; any lower value turns
-        // it off.
-        _gradeS.ValueChanged += v => Conform = v >= 40;
+        // The grade slider sets the steepest grade in percent, as the script's grade does.
+        _gradeS.ValueChanged += v => { MaxGrade = (float)v / 100f; SyncPanel(); };
         bx.AddChild(_gradeS);
 
         _shoulderL = new Label();
@@ -397,8 +396,8 @@ public sealed partial class RoadTool : Godot.Node
         bx.AddChild(_shoulderL);
         _shoulderS = new HSlider { MinValue = 0, MaxValue = 40, Step = 1 };
         EditorStyle.Slider(_shoulderS, s);
-        // Any change to the shoulder slider turns cut and fill off.
-        _shoulderS.ValueChanged += v => Conform = false;
+        // The shoulder slider sets the shoulder's width in metres, as the script's shoulder does.
+        _shoulderS.ValueChanged += v => { Shoulder = (float)v; SyncPanel(); };
         bx.AddChild(_shoulderS);
         bx.AddChild(new HSeparator());
 
