@@ -40,7 +40,7 @@ namespace I76.Game.Editor.RoadTools
                 // A move under half a metre is ignored until the drag has moved once, so a plain
                 // click on a handle does not rebuild the road; once _dragMoved is set, every later
                 // frame follows the cursor, even back to the start.
-                if (System.Numerics.Vector2.Distance(target, road.Points[_dragPt].Centre) > 0.5f || _dragMoved)
+                if (System.Numerics.Vector2.Distance(cur, _pressAt) > 0.5f || _dragMoved)
                 {
                     _dragMoved = true;
                     _dragAfter = RoadOps.MovePoint(road, _dragPt, target,

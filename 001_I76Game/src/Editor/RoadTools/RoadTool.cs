@@ -52,6 +52,8 @@ public sealed partial class RoadTool : Node
     private Vector2? _virtual;
     private Godot.Vector2 _lastClickPos;
     private bool _dragMoved;
+    /// <summary>Where the press that grabbed a point was, so the drag measures the mouse's move from it.</summary>
+    private Vector2 _pressAt;
     private Queue<Placement> _toDo;
     private bool _endsStale;
     private int _structVersion;
@@ -349,7 +351,7 @@ public sealed partial class RoadTool : Node
                 if (_hoverPt >= 0 && _sel >= 0)
                 {
                     _selPt = _hoverPt; _dragPt = _hoverPt; _dragSingle = alt;
-                    _dragAfter = null; _dragMoved = false;
+                    _dragAfter = null; _dragMoved = false; _pressAt = p;
                     break;
                 }
                 // A double click on the road's line adds a point there.
