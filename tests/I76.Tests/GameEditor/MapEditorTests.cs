@@ -1,6 +1,7 @@
 using Godot;
 using I76.Editor;
 using I76.Game.Editor;
+using I76.Game.Editor.RoadTools;
 using Xunit;
 
 namespace I76.Tests.GameEditor;
@@ -60,9 +61,11 @@ public class MapEditorTests : IDisposable
     public void G7_SculptsAndUndoes()
     {
         string dir = NewInstall();
-        int before = -1, top = -1;
-        Run(dir, "t01", "5:tool:raise;10:stroke:raise,1280,1280,60,1,0.5;40:undo", 120, ed =>
+        int before = -1, top = -1, issues = 0;
+        // The object tool, armed first, checks the map as it opens: t01 has no spawn point.
+        Run(dir, "t01", "2:arm:0;5:tool:raise;10:stroke:raise,1280,1280,60,1,0.5;40:undo", 120, ed =>
         {
+            issues = Math.Max(issues, ed.Objects.Issues.Count);
             if (before < 0) before = At(1280, 1280);
             top = Math.Max(top, At(1280, 1280));
         });
@@ -70,6 +73,7 @@ public class MapEditorTests : IDisposable
         Assert.True(top > before);
         Assert.Equal(before, At(1280, 1280));
         Assert.False(EditorSession.Undo.CanUndo);
+        Assert.True(issues > 0);
     }
 
     [Fact]
@@ -149,8 +153,15 @@ public class MapEditorTests : IDisposable
         string dir = NewInstall();
         bool roadOn = false, roadAfter = true;
         BrushKind kind = BrushKind.Raise;
+        float grade = 0;
         Run(dir, "t01", "10:road:mode,straight;20:tool:smooth", 40, ed =>
         {
+            // The road panel's first slider is the steepest grade, in percent.
+            if (ed.RoadsTool.Active && grade == 0 && ed.FindChild("RoadPanel", true, false).FindChildren("*", "", true, false).OfType<HSlider>().First() is { } g)
+            {
+                g.Value = 20;
+                (grade, RoadTool.MaxGrade) = (RoadTool.MaxGrade, 0.10f);
+            }
             roadOn |= ed.RoadsTool.Active;
             roadAfter = ed.RoadsTool.Active;
             kind = ed.Brush.Kind;
@@ -158,6 +169,7 @@ public class MapEditorTests : IDisposable
         Assert.True(roadOn);
         Assert.False(roadAfter);
         Assert.Equal(BrushKind.Smooth, kind);
+        Assert.Equal(0.2f, grade, 3);
     }
 
     [Fact]
