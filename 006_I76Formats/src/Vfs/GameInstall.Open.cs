@@ -15,6 +15,8 @@ public sealed partial class GameInstall
     public GameInstall(string root)
     {
         Root = Path.GetFullPath(root);
+        // The session's map folder (a host's map, downloaded) shadows the install's unless the caller sets MapDir.
+        MapDir = SessionMapDir;
         _top = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var level = new List<string> { Root };
         for (int depth = 0; depth < ListingDepth && level.Count > 0; depth++)

@@ -200,7 +200,10 @@ public class ServerTests
         Assert.True(Until(() => c.State == ClientState.MapOffered, c));
         c.DownloadMap(new MapCache(Path.Combine(Tiny.Value, "cache-" + Guid.NewGuid().ToString("N"))));
         Assert.True(Until(() => c.State == ClientState.Joined, c));
-        Assert.True(File.Exists(Path.Combine(c.MapDir!, "x05.msn")));
+        // The game plays it from there: its session's map folder shadows the install's.
+        I76.Formats.Vfs.GameInstall.SessionMapDir = c.MapDir;
+        try { Assert.StartsWith(c.MapDir!, new I76.Formats.Vfs.GameInstall(Tiny.Value).FindMission("x05")); }
+        finally { I76.Formats.Vfs.GameInstall.SessionMapDir = null; }
     }
 
     [Fact] // G6: CTF flags, announcements
