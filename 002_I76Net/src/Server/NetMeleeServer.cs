@@ -455,12 +455,14 @@ public sealed class NetMeleeServer : IDisposable
         _over = false;
         OverAt = null;
         Log?.Invoke($"round {_round + 1}: {arena}");
-        foreach (Client c in _clients.Values.Where(c => c.Seat != null).OrderBy(c => c.Slot))
+        // Every player let in goes on, one still fetching the last round's map too.
+        foreach (Client c in _clients.Values.Where(c => c.AskedAt == null).OrderBy(c => c.Slot))
         {
             _w.Clear(); _w.U8((byte)MsgType.NewRound); _w.Str(arena); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
             // Another add-on map is offered again; the player comes back in once they have it.
             c.Seat = null;
             c.HasMap = false;
+            c.MapSends.Clear();
             if (_offer != null) Admit(c);
             else Seat(c);
         }

@@ -193,10 +193,10 @@ public class ServerTests
     public void AnAddOnArenaIsSentToAPlayerWhoLacksIt()
     {
         File.Copy(Path.Combine(Tiny.Value, "miss16", "m05.msn"), Path.Combine(Tiny.Value, "ADDON", "x05.msn"), true);
-        using NetMeleeServer s = new(Options("x05") with { MapBytesPerSecond = 16 * 1024 });
+        using NetMeleeServer s = new(Options("x05") with { MapBytesPerSecond = 16 * 1024, Rounds = true, RoundPause = 1, TimeLimit = 6, Rotation = ["x05", "m05"] });
         Assert.Contains("add-on map", s.MapNote);
         s.Start();
-        using MeleeClient c = Join(s, "Lu");
+        using MeleeClient c = Join(s, "Lu"), m = Join(s, "Mi");
         Assert.True(Until(() => c.State == ClientState.MapOffered, c));
         c.DownloadMap(new MapCache(Path.Combine(Tiny.Value, "cache-" + Guid.NewGuid().ToString("N"))));
         Assert.True(Until(() => c.State == ClientState.Joined, c));
@@ -204,6 +204,8 @@ public class ServerTests
         I76.Formats.Vfs.GameInstall.SessionMapDir = c.MapDir;
         try { Assert.StartsWith(c.MapDir!, new I76.Formats.Vfs.GameInstall(Tiny.Value).FindMission("x05")); }
         finally { I76.Formats.Vfs.GameInstall.SessionMapDir = null; }
+        // One who never fetched it goes on to the next round's arena all the same.
+        Assert.True(Until(() => m.State == ClientState.Joined && m.Accept?.Arena == "m05", m, c));
     }
 
     [Fact] // G6: CTF flags, announcements
