@@ -68,6 +68,8 @@ class Program
         IReadOnlyList<string> rotate = coopRotate == null ? Array.Empty<string>() : RoundPlan.ParseRotation(coopRotate);
         // --rotate with no --arena starts on the rotation's first round rather than on the default one.
         if (V("--arena") == null && rotate.Count > 0) arena = rotate[0];
+        // The arena goes by its file name, as the check below and the rotation's entries do.
+        arena = RoundPlan.Normalize(arena);
         GameInstall check = new(install);
         // Every rotation entry and the starting arena are checked against the install before
         // anything is built, so a typo fails early with exit code 2.

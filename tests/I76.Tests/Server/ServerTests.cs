@@ -50,7 +50,7 @@ public class ServerTests
     public async Task TheGameIsListedOnTheAnetServerItIsGiven()
     {
         using AnetStandIn.AnetListingServer anet = new();
-        var run = Task.Run(() => Run("--install", Tiny.Value, "--port", "0", "--name", "Listed", "--time-limit", "1", "--once", "--anet", "127.0.0.1:" + anet.Port));
+        var run = Task.Run(() => Run("--install", Tiny.Value, "--arena", "miss16/m05.msn", "--port", "0", "--name", "Listed", "--time-limit", "1", "--once", "--anet", "127.0.0.1:" + anet.Port));
         using SessionBrowser b = new();
         b.List("127.0.0.1", anet.Port);
         Assert.True(Until(() => { b.Poll(); return b.Sessions.Any(x => x.Info.Name == "Listed"); }));
