@@ -519,7 +519,8 @@ public sealed class NetMeleeServer : IDisposable
             c.AskedAt = Now;
             _w.Clear(); _w.U8((byte)MsgType.Waiting); peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
             Log?.Invoke($"{name} asks to join");
-            InviteAsked?.Invoke(name);
+            // The host is asked about one join at a time: the others as the one before is answered.
+            if (Asked() == c) InviteAsked?.Invoke(name);
             return;
         }
         Admit(c);
@@ -824,9 +825,9 @@ public sealed class NetMeleeServer : IDisposable
                     break;
                 default:
                     c.HeldAt = ++_held;
-                    if (Asked() is { } next && next != c) InviteAsked?.Invoke(next.Name);
                     break;
             }
+            if (Asked() is { } next && next != c) InviteAsked?.Invoke(next.Name);
             return c.Name;
         }
     }
@@ -838,6 +839,7 @@ public sealed class NetMeleeServer : IDisposable
             _clients.Remove(c.Peer);
             Drop(c, Protocol.InviteTimedOut);
             Log?.Invoke($"{c.Name} was not answered in time");
+            if (Asked() is { } next) InviteAsked?.Invoke(next.Name);
         }
     }
 

@@ -150,6 +150,8 @@ public class ServerTests
         using NetMeleeServer s = new(Options() with { Bots = 1, InviteOnly = true });
         s.Start();
         string bot = s.Host.Bots[0].Name;
+        List<string> asked = [];
+        s.InviteAsked += asked.Add;
         using MeleeClient a = Join(s, "Cal"), b = Join(s, "Dee");
         Assert.True(Until(() => s.InvitesWaiting == 2, a, b));
         Assert.Equal("Cal", s.PendingInvite?.Name);
@@ -157,6 +159,7 @@ public class ServerTests
         Assert.Equal("Dee", s.AnswerInvite(InviteAnswer.Refuse));
         Assert.Equal("Cal", s.AnswerInvite(InviteAnswer.Allow));
         Assert.Null(s.AnswerInvite(InviteAnswer.Allow));
+        Assert.Equal(new[] { "Cal", "Dee", "Cal" }, asked);
         Assert.True(Until(() => a.State == ClientState.Joined && b.State == ClientState.Disconnected, a, b));
         Assert.Equal(Protocol.InviteDeclined, b.Reason);
         Assert.Null(s.CbMute("cal", true));
