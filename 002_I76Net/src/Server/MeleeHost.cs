@@ -100,7 +100,8 @@ public sealed class MeleeHost
             Setup = MissionSetup.Build(_vfs, world, asm, null, default, false, rand, roster, rules = new MeleeRules
             {
                 Network = true, TeamPlay = o.TeamPlay, MaxScore = o.MaxScore, TimeLimit = o.TimeLimit,
-                Kind = Equals(o.Kind, default(MeleeKind)) ? fileKind : o.Kind,
+                // The starting arena's own kind (i26-server's default) is no choice: each round's arena plays its own.
+                Kind = Equals(o.Kind, default(MeleeKind)) || Equals(o.Kind, ServerOptions.KindOf(o.Arena).Kind) ? fileKind : o.Kind,
                 Goal = o.Goal, GoalValue = o.GoalValue, CtfTeams = o.CtfTeams, IgnitionStaysOn = o.IgnitionStaysOn,
             }, o.Seed);
         }

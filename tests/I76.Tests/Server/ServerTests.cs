@@ -215,6 +215,8 @@ public class ServerTests
     public void ACtfArenaSeatsPlayersInTheirTeamsAndSendsTheFlags()
     {
         using NetMeleeServer s = new(Options("c01.cf2"));
+        // A combat arena rotated in after it is played as combat.
+        Assert.Equal(I76.Sim.Missions.MeleeKind.DeathMatch, new MeleeHost(Options("c01.cf2") with { Kind = I76.Sim.Missions.MeleeKind.Ctf }, "m05").Game!.Rules.Kind);
         s.Start();
         using MeleeClient a = new(), b = new();
         a.Connect("127.0.0.1", s.Port, "Red", "vppirna1.vcf", 1);
