@@ -455,12 +455,14 @@ public sealed class NetMeleeServer : IDisposable
         _over = false;
         OverAt = null;
         Log?.Invoke($"round {_round + 1}: {arena}");
-        foreach (Client c in _clients.Values.Where(c => c.Seat != null).OrderBy(c => c.Slot))
+        // Every player let in goes on, one still fetching the last round's map too.
+        foreach (Client c in _clients.Values.Where(c => c.AskedAt == null).OrderBy(c => c.Slot))
         {
             _w.Clear(); _w.U8((byte)MsgType.NewRound); _w.Str(arena); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
             // Another add-on map is offered again; the player comes back in once they have it.
             c.Seat = null;
             c.HasMap = false;
+            c.MapSends.Clear();
             if (_offer != null) Admit(c);
             else Seat(c);
         }
@@ -517,7 +519,8 @@ public sealed class NetMeleeServer : IDisposable
             c.AskedAt = Now;
             _w.Clear(); _w.U8((byte)MsgType.Waiting); peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
             Log?.Invoke($"{name} asks to join");
-            InviteAsked?.Invoke(name);
+            // The host is asked about one join at a time: the others as the one before is answered.
+            if (Asked() == c) InviteAsked?.Invoke(name);
             return;
         }
         Admit(c);
@@ -822,9 +825,9 @@ public sealed class NetMeleeServer : IDisposable
                     break;
                 default:
                     c.HeldAt = ++_held;
-                    if (Asked() is { } next && next != c) InviteAsked?.Invoke(next.Name);
                     break;
             }
+            if (Asked() is { } next && next != c) InviteAsked?.Invoke(next.Name);
             return c.Name;
         }
     }
@@ -836,6 +839,7 @@ public sealed class NetMeleeServer : IDisposable
             _clients.Remove(c.Peer);
             Drop(c, Protocol.InviteTimedOut);
             Log?.Invoke($"{c.Name} was not answered in time");
+            if (Asked() is { } next) InviteAsked?.Invoke(next.Name);
         }
     }
 

@@ -50,7 +50,7 @@ public class ServerTests
     public async Task TheGameIsListedOnTheAnetServerItIsGiven()
     {
         using AnetStandIn.AnetListingServer anet = new();
-        var run = Task.Run(() => Run("--install", Tiny.Value, "--port", "0", "--name", "Listed", "--time-limit", "1", "--once", "--anet", "127.0.0.1:" + anet.Port));
+        var run = Task.Run(() => Run("--install", Tiny.Value, "--arena", "miss16/m05.msn", "--port", "0", "--name", "Listed", "--time-limit", "1", "--once", "--anet", "127.0.0.1:" + anet.Port));
         using SessionBrowser b = new();
         b.List("127.0.0.1", anet.Port);
         Assert.True(Until(() => { b.Poll(); return b.Sessions.Any(x => x.Info.Name == "Listed"); }));
@@ -150,6 +150,8 @@ public class ServerTests
         using NetMeleeServer s = new(Options() with { Bots = 1, InviteOnly = true });
         s.Start();
         string bot = s.Host.Bots[0].Name;
+        List<string> asked = [];
+        s.InviteAsked += asked.Add;
         using MeleeClient a = Join(s, "Cal"), b = Join(s, "Dee");
         Assert.True(Until(() => s.InvitesWaiting == 2, a, b));
         Assert.Equal("Cal", s.PendingInvite?.Name);
@@ -157,6 +159,7 @@ public class ServerTests
         Assert.Equal("Dee", s.AnswerInvite(InviteAnswer.Refuse));
         Assert.Equal("Cal", s.AnswerInvite(InviteAnswer.Allow));
         Assert.Null(s.AnswerInvite(InviteAnswer.Allow));
+        Assert.Equal(new[] { "Cal", "Dee", "Cal" }, asked);
         Assert.True(Until(() => a.State == ClientState.Joined && b.State == ClientState.Disconnected, a, b));
         Assert.Equal(Protocol.InviteDeclined, b.Reason);
         Assert.Null(s.CbMute("cal", true));
@@ -193,20 +196,27 @@ public class ServerTests
     public void AnAddOnArenaIsSentToAPlayerWhoLacksIt()
     {
         File.Copy(Path.Combine(Tiny.Value, "miss16", "m05.msn"), Path.Combine(Tiny.Value, "ADDON", "x05.msn"), true);
-        using NetMeleeServer s = new(Options("x05") with { MapBytesPerSecond = 16 * 1024 });
+        using NetMeleeServer s = new(Options("x05") with { MapBytesPerSecond = 16 * 1024, Rounds = true, RoundPause = 1, TimeLimit = 6, Rotation = ["x05", "m05"] });
         Assert.Contains("add-on map", s.MapNote);
         s.Start();
-        using MeleeClient c = Join(s, "Lu");
+        using MeleeClient c = Join(s, "Lu"), m = Join(s, "Mi");
         Assert.True(Until(() => c.State == ClientState.MapOffered, c));
         c.DownloadMap(new MapCache(Path.Combine(Tiny.Value, "cache-" + Guid.NewGuid().ToString("N"))));
         Assert.True(Until(() => c.State == ClientState.Joined, c));
-        Assert.True(File.Exists(Path.Combine(c.MapDir!, "x05.msn")));
+        // The game plays it from there: its session's map folder shadows the install's.
+        I76.Formats.Vfs.GameInstall.SessionMapDir = c.MapDir;
+        try { Assert.StartsWith(c.MapDir!, new I76.Formats.Vfs.GameInstall(Tiny.Value).FindMission("x05")); }
+        finally { I76.Formats.Vfs.GameInstall.SessionMapDir = null; }
+        // One who never fetched it goes on to the next round's arena all the same.
+        Assert.True(Until(() => m.State == ClientState.Joined && m.Accept?.Arena == "m05", m, c));
     }
 
     [Fact] // G6: CTF flags, announcements
     public void ACtfArenaSeatsPlayersInTheirTeamsAndSendsTheFlags()
     {
         using NetMeleeServer s = new(Options("c01.cf2"));
+        // A combat arena rotated in after it is played as combat.
+        Assert.Equal(I76.Sim.Missions.MeleeKind.DeathMatch, new MeleeHost(Options("c01.cf2") with { Kind = I76.Sim.Missions.MeleeKind.Ctf }, "m05").Game!.Rules.Kind);
         s.Start();
         using MeleeClient a = new(), b = new();
         a.Connect("127.0.0.1", s.Port, "Red", "vppirna1.vcf", 1);
