@@ -343,6 +343,7 @@ public partial class Main : Node3D, IDevHost
         }
         _chase.Target = _preset!.Target = _car;
         _chase.MakeCurrent();
+        if (_opt.Cockpit) SelectView(14); // --cockpit: the dashboard camera
         yield break;
     }
 
