@@ -25,7 +25,8 @@ static class Shell
         }
         void Text(string name, string text) => Put(name, Encoding.Latin1.GetBytes(text.Replace("\n", "\r\n")));
 
-        Put("DATABASE.MW2", Database(nitro));
+        // The menus' database is database.tvf in a Nitro install (AvailableGame.ShellDatabaseName, which the chooser reads).
+        Put(nitro ? "database.tvf" : "DATABASE.MW2", Database(nitro));
         Put("loadgame.pcx", Pcx(225));
         // Movies sit in smk/: the intro and credits the start plays, and the trip missions' briefing.
         foreach (string m in new[] { "introf01.smk", "credf01.smk", "tbrief.smk" }) Put(Path.Combine("smk", m), Smacker());

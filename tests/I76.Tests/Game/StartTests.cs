@@ -113,7 +113,8 @@ public class StartTests
         bool chooser = false;
         var (tree, main, _) = Run(NewUser(), ["--skip-movies"], 300, m =>
         {
-            if (m.GetNodeOrNull<GameChooser>("Chooser") is { } c) { chooser = true; c.Pick(I76.Formats.Installers.GogGame.Nitro); }
+            // Each game's tile shows its logo, out of its own menus' database.
+            if (m.GetNodeOrNull<GameChooser>("Chooser") is { } c) { chooser = c.Games.All(g => GameChooser.LoadLogo(g) != null); c.Pick(I76.Formats.Installers.GogGame.Nitro); }
             return ShellOf(m) is { Current: MainMenuScreen };
         });
         Environment.SetEnvironmentVariable("I76_INSTALL", given);
