@@ -241,11 +241,12 @@ public sealed class LaunchOptions
 
         // Until a game is picked, the chooser opens for --choose, after a game switch, and without
         // --install when more than one game is found, or one that the install search below misses.
+        // A given --install is among the games it offers.
         bool pick = Extracted == null && (o.Choose || Switched || string.IsNullOrEmpty(o.Install));
         if (pick)
         {
             string app = ExtractionPlaces.AppFolder(OS.GetExecutablePath());
-            o.Games = GameDiscovery.Discover(OtherGameDirs(),
+            o.Games = GameDiscovery.Discover([o.Install, .. OtherGameDirs()],
                 [app, app == null ? null : Path.GetDirectoryName(app), LocalRoot(), .. ExtractedPlaces]);
         }
         o.Choose = pick && (o.Choose || Switched || o.Games.Count > 1);
