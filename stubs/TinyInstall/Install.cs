@@ -139,13 +139,16 @@ public static class InstallWriter
 
         File.WriteAllBytes(Path.Combine(root, nitro ? "nitro.zfs" : "I76.ZFS"), Files.Zfs(zfs));
         File.WriteAllBytes(Path.Combine(root, nitro ? "nitro.exe" : "i76.exe"), Tactics.Exe());
-        // Nitro's scenario cars (CarTable.Parse): a count, then 28-byte rows of art id, variants, stock variants, stem.
-        if (nitro) File.WriteAllBytes(Path.Combine(root, "nitscar.def"), [.. BitConverter.GetBytes(Cars.Length),
-            .. Cars.SelectMany((c, i) => Rec(28, (0, Art[i]), (4, 1), (8, 1), (12, c.Stem)))]);
+        // Nitro's scenario and melee cars (CarTable.Parse): a count, then 28-byte rows of art id, variants, stock variants,
+        // stem; the same five in both.
+        if (nitro) foreach (string def in new[] { "nitscar.def", "nitcar.def" }) File.WriteAllBytes(Path.Combine(root, def),
+            [.. BitConverter.GetBytes(Cars.Length), .. Cars.SelectMany((c, i) => Rec(28, (0, Art[i]), (4, 1), (8, 1), (12, c.Stem)))]);
         string miss = Directory.CreateDirectory(Path.Combine(root, "miss16")).FullName;
         File.WriteAllBytes(Path.Combine(miss, "tiny.ter"), Terrain());
         // m05, and a copy as m01, the multiplayer menu's first arena.
         foreach (string arena in new[] { "m05", "m01" }) File.WriteAllBytes(Path.Combine(miss, arena + ".msn"), Mission("Tiny Flats", Arena(), null, ""));
+        // Nitro's melee and multiplayer lists take .cbt arenas (and .lvl levels): m05 again as m05.cbt.
+        if (nitro) File.WriteAllBytes(Path.Combine(miss, "m05.cbt"), Mission("Tiny Flats", Arena(), null, ""));
         File.WriteAllBytes(Path.Combine(miss, "c01.cf2"), Mission("Tiny Flags", FlagArena(), null, ""));
         // The trip's missions t01-t17 (the trip router walks them to the choose-vehicle screen at 17): one map.
         byte[] trip = Mission("Tiny Trip", Trip(), Script(), "tbrief.smk");
