@@ -23,7 +23,7 @@ public static class InstallWriter
     public const float Mid = 1280, Ground = 10;
 
     /// <summary>Writes the install into <paramref name="root"/> (created if needed); <paramref name="nitro"/> writes it
-    /// Nitro-flavoured: the archive as nitro.zfs, the exe as nitro.exe, and the scenario cars' table nitscar.def.</summary>
+    /// Nitro-flavoured: the archive as nitro.zfs, the exe as nitro.exe, the cars' tables nitscar.def and nitcar.def, and m05.cbt.</summary>
     public static void Write(string root, bool nitro = false)
     {
         Directory.CreateDirectory(root);

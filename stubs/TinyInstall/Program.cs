@@ -1,7 +1,7 @@
 // Stand-in: the tiny-install writer's command line. It writes a small install in the original
 // game's formats, with its own plain content, into the folder given:
 //   dotnet run --project stubs/TinyInstall -- [--nitro] OUTDIR
-// --nitro writes it Nitro-flavoured (nitro.zfs, nitro.exe, nitscar.def), whose main menu offers the scenarios.
+// --nitro writes it Nitro-flavoured (nitro.zfs, nitro.exe, nitscar.def, nitcar.def, m05.cbt), whose main menu offers the scenarios.
 #if TINY_INSTALL_EXE
 namespace TinyInstall;
 

@@ -124,6 +124,11 @@ public sealed class ShellJobTests
         rig.Step(2);
         // Without the scenario data it reads, the screen goes straight back to the main menu.
         Assert.IsType<ScenarioScreen>(rig.Current);
+        // Melee's Start plays the install's .cbt arena (Nitro's list), in a car of nitcar.def.
+        rig.Start();
+        rig.Click(225, 170);
+        rig.Click(85, 240);
+        Assert.Equal("m05.cbt", rig.Launched?.Mission);
     }
 
     [Fact]
