@@ -581,7 +581,7 @@ public sealed partial class MeleeClient : IDisposable
         // by a new host and still waiting to be let in.
         if ((State != ClientState.Joined || !HandsOver) && !Invited) return false;
         string why = info.AdditionalData.AvailableBytes > 0
-            ? info.AdditionalData.GetString() : null;
+            ? info.AdditionalData.PeekString() : null;
         // A goodbye with any other reason text is an ordinary end of the game; only "the host
         // left" or a bare timeout starts a migration.
         if (why != null && why != "the host left") return false;   // a normal good-bye
