@@ -48,7 +48,7 @@ public sealed partial class ScriptHost
             w.Bytes(e.Id);
             w.U32(e.Type);
             w.U32(e.ObjectFlags);
-            w.Car(e.Vehicle);
+            w.Car(e.Removed ? null : e.Vehicle);
             // 0 means no static; any other value is the static's net id, resolved on load.
             w.Int(e.Static?.NetId ?? 0);
         }

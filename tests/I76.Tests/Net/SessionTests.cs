@@ -21,6 +21,12 @@ public class SessionTests
         using MeleeClient heir = new() { CanHost = true, Standby = standby }, other = new();
         heir.Connect("127.0.0.1", s.Port, "Ivy", "vppirna1.vcf");
         Assert.True(Loop.Until(() => heir.State == ClientState.Joined && heir.MigrationLink is { States: > 0 }, heir.Poll));
+        // One told of the successor and then booted hears why, and the host goes on without the car.
+        using MeleeClient kit = ClientTests.Join(s, "Kit");
+        Assert.True(Loop.Until(() => kit.Successor != null, heir.Poll, kit.Poll));
+        Assert.Null(s.Kick("Kit"));
+        Assert.True(Loop.Until(() => kit.State == ClientState.Disconnected, heir.Poll, kit.Poll));
+        Assert.Equal(Protocol.Booted, kit.Reason);
         // One who joins after the successor was named is told it too.
         other.Connect("127.0.0.1", s.Port, "Jo", "vppirna1.vcf");
         Assert.True(Loop.Until(() => other.Successor != null, heir.Poll, other.Poll));
