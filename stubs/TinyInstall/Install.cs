@@ -117,11 +117,12 @@ public static class InstallWriter
             Nodes("SGEO", Node(120, "BET_HILL", "WORLD", [0, 0, 0], type: 2, hp: 3000), Node(120, "BET_TUN", "BET_HILL", [0, 0, 0], type: 2, hp: 3000))));
         Geo("BET_HILL", new(-10, 0, -10), new(10, 8, 10), (110, 100, 80));
         Geo("BET_TUN", new(-4, 0, -10), new(4, 5, 10), (40, 40, 40));
-        // The T and X intersection pieces the editor's junctions lay: a flat 10 m square from the piece's corner.
-        foreach (string piece in new[] { "ita21_1", "ixa21_1" })
+        // The pieces the editor's junctions and road ends lay on a plain road (T, X, the cap's strip and cap, the
+        // turn-around): a flat slab of the piece's footprint (width, length) from its corner.
+        foreach (var (piece, w, l) in new[] { ("ita21_1", 10, 10), ("ixa21_1", 10, 10), ("ija2171", 10, 20), ("ijd27t1", 10, 10), ("ica21_1", 20, 20) })
         {
             Z(piece + ".sdf", Bwd2(Chunk("SDFC", Rec(70, (0, "Box crossing"))), Nodes("SGEO", Node(120, piece.ToUpperInvariant(), "WORLD", [0, 0, 0], type: 2, hp: 1000))));
-            Geo(piece.ToUpperInvariant(), new(0, 0, 0), new(10, 0.05f, 10), (70, 70, 70));
+            Geo(piece.ToUpperInvariant(), new(0, 0, 0), new(w, 0.05f, l), (70, 70, 70));
         }
 
         // Parts table: tables of 16-byte names, then ENGN/BRAK (hit points, mass +8, code +12) and SUSP (mass +12, code +16);
