@@ -100,10 +100,11 @@ public class MapEditorTests : IDisposable
     public void G7_SavesARoadAndABridgeThatOpenAgain()
     {
         string dir = NewInstall();
-        // A road across the map, then a 45 m bridge: two of the install's 20 m pieces; then the box house, armed with the
-        // default snap over the ground beside the road, whose preview is tinted green, and placed.
+        // A road across the map, capped at its start, then a 45 m bridge: two of the install's 20 m pieces; then the
+        // box house, armed with the default snap over the ground beside the road, whose preview is tinted green, and
+        // placed.
         Color tint = default;
-        Run(dir, "t01", "10:road:click,1000,1000;11:road:click,1500,1000;12:road:finish;16:road:build,bridge;"
+        Run(dir, "t01", "10:road:click,1000,1000;11:road:click,1500,1000;12:road:finish;14:road:end,1000,1000,start,cap;16:road:build,bridge;"
             + "20:road:click,1100,1300;22:road:click,1100,1345;24:arm:2;25:cursor:1223,1020;28:place;30:saveas:bridged,Bridged", 80, ed =>
             {
                 Input.ParseInputEvent(new InputEventMouseMotion { Position = new Vector2(700, 250) });
@@ -114,9 +115,12 @@ public class MapEditorTests : IDisposable
         // Against the road (facing it, its x along the road kept), not on the 10 m grid.
         Assert.Contains(EditorSession.Layer.Items, i => i.Name == "tbox" && i.Position.X is > 1222 and < 1224 && i.Position.Z is > 1000 and < 1040);
         Assert.True(File.Exists(Path.Combine(dir, "ADDON", "bridged.lvl")));
-        Run(dir, "bridged", "", 30);
+        // The road end's cap is drawn in the map opened again.
+        bool cap = false;
+        Run(dir, "bridged", "", 30, ed => cap |= ed.GetTree().Root.FindChildren("ijd27t1*", "", true, false).Count > 0);
         Assert.Equal(1, EditorSession.Roads.Count);
         Assert.Equal(2, EditorSession.Layer.Items.Count(i => i.Name == "bebridga"));
+        Assert.True(cap);
     }
 
     [Fact]
