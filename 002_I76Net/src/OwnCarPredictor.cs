@@ -187,7 +187,9 @@ public sealed class OwnCarPredictor
         if (snaps.Count == 0)
             return;
         var s = snaps.Values[^1];
-        if (s.Tick <= _reconciled || (s.Motion == null && s.MotionEcho == null) || EnsureDriver() == null)
+        // A state that answers none of this car's inputs (a new host's, before its first input
+        // arrives) has nothing to replay onto: a running prediction waits for one that does.
+        if (s.Tick <= _reconciled || (s.Motion == null && s.MotionEcho == null) || Ready && s.AckedInput == 0 || EnsureDriver() == null)
             return;
         var serverCar = s.Own;
         if (serverCar != null && serverCar.Epoch != World.OwnEpoch)

@@ -2,7 +2,9 @@ using Xunit;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using I76.Formats.Assembly;
 using I76.Formats.Mission;
+using I76.Formats.Vfs;
 using I76.Net;
 using I76.Net.Hud;
 using I76.Server;
@@ -31,11 +33,30 @@ public class SessionTests
         other.Connect("127.0.0.1", s.Port, "Jo", "vppirna1.vcf");
         Assert.True(Loop.Until(() => other.Successor != null, heir.Poll, other.Poll));
         int states = heir.MigrationLink!.States;
+        // The other predicts its car throughout; after the rejoin it waits for a state that answers one of its inputs,
+        // since the new host's first ones answer none and have nothing to replay onto.
+        var vfs = new AssetVfs(new GameInstall(ClientTests.Tiny.Value));
+        var asm = new ModelAssembler(vfs);
+        var mirror = new ClientWorld(MissionSetup.Build(vfs, new MissionWorld(vfs, asm, vfs.Install.FindMission("m05")!), asm, null, default, false, null, [], new MeleeRules { Network = true }), other.Accept!);
+        var p = new OwnCarPredictor(mirror, other);
+        bool blind = false;
+        void Drive()
+        {
+            // After the rejoin nothing is sent before the new host's first state, so that one answers no input.
+            other.Poll();
+            if (other.Migrations == 0 || other.NewestTick > 0) { other.SendInput(default); p.Step(other.InputTick, default); }
+            bool ready = p.Ready; int n = p.Reconciles;
+            mirror.Advance(0.005, other); p.Reconcile();
+            blind |= ready && p.Reconciles > n && other.AckedInput == 0;
+        }
         // Ticks logged after the state: the new host steps them again and goes on from the newest one seen.
-        Assert.True(Loop.Until(() => heir.MigrationLink.States > states && heir.MigrationLink.Log.Count > 10, heir.Poll, other.Poll));
+        Assert.True(Loop.Until(() => heir.MigrationLink.States > states && heir.MigrationLink.Log.Count > 10 && p.Ready, heir.Poll, Drive));
         s.Dispose();
         uint seen = heir.NewestTick;
-        Assert.True(Loop.Until(() => heir.BecameHost && other.Migrations == 1 && other.State == ClientState.Joined, heir.Poll, other.Poll));
+        Assert.True(Loop.Until(() => heir.BecameHost && other.Migrations == 1 && other.State == ClientState.Joined, heir.Poll, Drive));
+        int before = p.Reconciles;
+        Assert.True(Loop.Until(() => p.Reconciles > before + 2, heir.Poll, Drive));
+        Assert.False(blind);
         Assert.True(heir.RejoinAccept!.ServerTick >= seen);
         Assert.Equal(2, standby.Server!.Invoke(h => h.Seats.Count));
         // The new host steps the players' cars as the players predict them: as humans', in full.
