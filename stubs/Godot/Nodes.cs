@@ -477,6 +477,7 @@ public partial class Viewport : Node
     readonly ViewportTexture _tex = new();
     internal bool _handled;
     internal Control _focus, _mouseFocus;
+    internal Popup _popup;
     internal long _mouseMask;
     internal List<Control> _hover = new();
     internal Vector2 _mouse;
@@ -511,6 +512,8 @@ public partial class Viewport : Node
     {
         if (@event is InputEventMouse m) _mouse = m.Position;
         _handled = false;
+        // An embedded popup that shows takes the input, before the nodes' _Input and the GUI.
+        if (_popup is PopupMenu { Shown: true } pm) { pm.Input(@event); _handled = true; return; }
         var all = new List<Node>(); Collect(all); all.Reverse();
         foreach (var n in all) { if (_handled) return; if (n._tree != null && n.CanProcess() && n.IsProcessingInput()) SceneTree.Safe(() => n._Input(@event)); }
         if (!_handled && !GuiDisableInput) SceneTree.Safe(() => Control.Gui(this, @event));
@@ -528,8 +531,8 @@ public partial class Viewport : Node
     }
 
     /// <summary>The picture as far as the stand-in draws: visible ColorRects and panels with a flat stylebox (filled) and
-    /// TextureRects holding an image (stretched into their rect), by canvas layer, then tree order, alpha-blended at their global rects.
-    /// Text, _Draw calls, shaders and 3D draw nothing.</summary>
+    /// TextureRects holding an image (stretched into their rect), by canvas layer, then tree order, alpha-blended at their global rects;
+    /// over them a popup that shows, as the default theme's panel (0.25 grey). Text, _Draw calls, shaders and 3D draw nothing.</summary>
     internal Image Compose()
     {
         var img = Image.CreateEmpty(Math.Max(1, _size.X), Math.Max(1, _size.Y), false, Image.Format.Rgba8);
@@ -561,6 +564,12 @@ public partial class Viewport : Node
             }
             else continue;
             img.BlendRect(src, new Rect2I(Vector2I.Zero, src.GetSize()), (Vector2I)r.Position);
+        }
+        if (_popup is { Shown: true } p)
+        {
+            var panel = Image.CreateEmpty(Math.Max(1, p.Size.X), Math.Max(1, p.Size.Y), false, Image.Format.Rgba8);
+            panel.Fill(new Color(0.25f, 0.25f, 0.25f));
+            img.BlendRect(panel, new Rect2I(Vector2I.Zero, panel.GetSize()), p.Position);
         }
         return img;
     }

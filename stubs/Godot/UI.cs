@@ -635,6 +635,17 @@ public partial class OptionButton : Button
     readonly Dictionary<int, Variant> _meta = new();
     public int Selected { get => _selected; set => Select(value); }
     public bool FitToLongestItem { get; set; } = true;
+    readonly PopupMenu _popup = new();
+    public PopupMenu GetPopup() => _popup;
+    /// <summary>As the engine's (its action mode is press): a left press shows the popup under the button; an item picked
+    /// there becomes the current one and is told by item_selected, unless it was the current one already.</summary>
+    public OptionButton() { _popup._owner = this; _popup.IndexPressed += i => { if (i != _selected) { Select((int)i); EmitSignal(SignalName.ItemSelected, i); } }; }
+    internal override void BuiltInInput(InputEvent e)
+    {
+        if (e is not InputEventMouseButton { ButtonIndex: MouseButton.Left } mb) { base.BuiltInInput(e); return; }
+        if (mb.Pressed && !Disabled && GetViewport() is { } vp) _popup.Open(vp);
+        AcceptEvent();
+    }
     public void SetItemMetadata(int idx, Variant metadata) => _meta[idx] = metadata;
     public Variant GetItemMetadata(int idx) => _meta.TryGetValue(idx, out var v) ? v : default;
     public int ItemCount => _items.Count;
@@ -643,6 +654,50 @@ public partial class OptionButton : Button
     public void Clear() { _items.Clear(); _meta.Clear(); _selected = -1; Text = ""; }
     public void Select(int idx) { _selected = idx; Text = idx >= 0 && idx < _items.Count ? _items[idx].text : ""; }
     public string GetItemText(int idx) => _items[idx].text;
+    internal IEnumerable<string> ItemTexts => _items.Select(i => i.text);
+}
+
+/// <summary>A popup: a window embedded in its viewport, as the engine's are by default; while it shows, it takes the viewport's input.</summary>
+public partial class Popup : Window
+{
+    public bool Visible { get; set; }
+    internal Viewport _vp;
+    /// <summary>Shows it where it is; it hides as the engine's does when its parent control leaves the screen.</summary>
+    internal bool Shown => Visible && _owner?.IsVisibleInTree() == true;
+    internal Control _owner;
+    public void Hide() { Visible = false; if (_vp?._popup == this) _vp._popup = null; }
+}
+
+/// <summary>An OptionButton's menu: its owner's items one a row, the default theme's 4 px margins and 4 px between rows.
+/// A left release on an item hides it and says which was pressed; a press outside it, or ui_cancel, hides it.</summary>
+public partial class PopupMenu : Popup
+{
+    public new class SignalName : Viewport.SignalName { public static readonly StringName IndexPressed = "index_pressed"; }
+    public event Action<long> IndexPressed { add => On(SignalName.IndexPressed, value); remove => Off(SignalName.IndexPressed, value); }
+    const int Margin = 4;
+    static float Row => ThemeDB.FallbackFont.GetHeight(ThemeDB.FallbackFontSize) + 4;
+    string[] Items => ((OptionButton)_owner).ItemTexts.ToArray();
+    /// <summary>As the engine's OptionButton.show_popup: below the button, at least as wide, kept inside the viewport.</summary>
+    internal void Open(Viewport vp)
+    {
+        var r = _owner.GetGlobalRect();
+        float w = Items.Select(t => ThemeDB.FallbackFont.GetStringSize(t, HorizontalAlignment.Left, -1, ThemeDB.FallbackFontSize).X + 2 * Margin + 8).Append(r.Size.X).Max();
+        var size = new Vector2(w, Items.Length * Row + 2 * Margin);
+        Position = (Vector2I)new Vector2(r.Position.X, r.End.Y).Clamp(Vector2.Zero, (vp.GetVisibleRect().Size - size).Max(Vector2.Zero));
+        Size = (Vector2I)size;
+        (_vp, vp._popup, vp._mouseFocus, vp._mouseMask, Visible) = (vp, this, null, 0, true);
+    }
+    internal void Input(InputEvent e)
+    {
+        if (e.IsAction("ui_cancel") && e.IsPressed()) Hide();
+        if (e is not InputEventMouseButton mb) return;
+        var local = mb.Position - Position;
+        if (!new Rect2(Vector2.Zero, Size).HasPoint(local)) { if (mb.Pressed) Hide(); return; }
+        if (mb.Pressed || mb.ButtonIndex != MouseButton.Left) return;
+        int at = (int)Math.Floor((local.Y - Margin) / Row);
+        Hide();
+        if (at >= 0 && at < Items.Length) EmitSignal(SignalName.IndexPressed, (long)at);
+    }
 }
 
 public partial class LineEdit : Control
