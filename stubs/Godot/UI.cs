@@ -662,7 +662,7 @@ public partial class Popup : Window
 {
     public bool Visible { get; set; }
     internal Viewport _vp;
-    /// <summary>Shows it where it is; it hides as the engine's does when its parent control leaves the screen.</summary>
+    /// <summary>Whether it shows: it is hidden too, as the engine's is, while its parent control is off the screen.</summary>
     internal bool Shown => Visible && _owner?.IsVisibleInTree() == true;
     internal Control _owner;
     public void Hide() { Visible = false; if (_vp?._popup == this) _vp._popup = null; }
