@@ -146,10 +146,11 @@ public static class InstallWriter
             [.. BitConverter.GetBytes(Cars.Length), .. Cars.SelectMany((c, i) => Rec(28, (0, Art[i]), (4, 1), (8, 1), (12, c.Stem)))]);
         string miss = Directory.CreateDirectory(Path.Combine(root, "miss16")).FullName;
         File.WriteAllBytes(Path.Combine(miss, "tiny.ter"), Terrain());
-        // m05, and a copy as m01, the multiplayer menu's first arena.
-        foreach (string arena in new[] { "m05", "m01" }) File.WriteAllBytes(Path.Combine(miss, arena + ".msn"), Mission("Tiny Flats", Arena(), null, ""));
-        // Nitro's melee and multiplayer lists take .cbt arenas (and .lvl levels): m05 again as m05.cbt.
-        if (nitro) File.WriteAllBytes(Path.Combine(miss, "m05.cbt"), Mission("Tiny Flats", Arena(), null, ""));
+        // m05, and a copy as m01, the multiplayer menu's first arena; Nitro's melee and multiplayer lists take .cbt arenas
+        // (and .lvl levels): m05 again as m05.cbt.
+        byte[] flats = Mission("Tiny Flats", Arena(), null, "");
+        foreach (string arena in nitro ? new[] { "m05.msn", "m01.msn", "m05.cbt" } : ["m05.msn", "m01.msn"])
+            File.WriteAllBytes(Path.Combine(miss, arena), flats);
         File.WriteAllBytes(Path.Combine(miss, "c01.cf2"), Mission("Tiny Flags", FlagArena(), null, ""));
         // The trip's missions t01-t17 (the trip router walks them to the choose-vehicle screen at 17): one map.
         byte[] trip = Mission("Tiny Trip", Trip(), Script(), "tbrief.smk");
