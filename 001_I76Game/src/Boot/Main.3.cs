@@ -340,6 +340,8 @@ public partial class Main : Node3D, IDevHost
                 Palette = _builder?.ActPalette, Objectives = _objectives, Debug = () => DevOn, ReadFile = n => _builder?.Vfs.TryRead(n),
             });
             AddMirrorTarget(combat);
+            // The cars' places for the shaders, the brush and the tumbleweeds, the player's cab for the cockpit clip.
+            AddChild(new CabClip { Name = "CabClip", Player = () => _car, Cars = () => _carNodes.Values });
         }
         _chase.Target = _preset!.Target = _car;
         _chase.MakeCurrent();

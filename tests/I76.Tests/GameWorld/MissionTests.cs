@@ -80,7 +80,8 @@ public class MissionTests
                         stage = 3; end = car.Pos;
                         world = m.FindChild("Terrain", true, false) is I76.Game.World.TerrainNode
                             && m.FindChild("Roads", true, false) is I76.Game.World.RoadNode
-                            && m.FindChild("Vegetation", true, false) is I76.Game.World.VegetationNode;
+                            && m.FindChild("Vegetation", true, false) is I76.Game.World.VegetationNode
+                            && I76.Game.World.CabClip.Count > 0; // the cars handed to the brush and the tumbleweeds
                         hud = m.GetNodeOrNull("Hud/Crosshair") != null && m.GetNodeOrNull("Hud/Target") != null && m.GetNodeOrNull("Cockpit/Mirror") != null;
                         Press(Key.Escape);
                         break;
