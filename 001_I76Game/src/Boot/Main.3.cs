@@ -329,6 +329,9 @@ public partial class Main : Node3D, IDevHost
                 Origin = () => _origin, Alpha = () => _sim?.Alpha ?? 1f, Ground = CameraGround, Expired = PopViewStack,
             };
             AddChild(_chase); AddChild(_preset); AddChild(_tv);
+            // The mission script's own camera (pushCam and the cam* ops), current while its view is.
+            _scriptCam = new Camera3D { Name = "ScriptCamera" };
+            AddChild(_scriptCam);
             // The heads-up display over the views, and the target in the cockpit's mirror.
             AddChild(new Hud
             {

@@ -113,6 +113,34 @@ public class MissionTests
     }
 
     [Fact]
+    public void TheScriptsCameraHoldsTheViewUntilTheScriptPopsIt()
+    {
+        // t01's script, in a copy of the tiny install, looks at the enemy from behind the player for 2 s.
+        string ti = Path.Combine(Directory.CreateTempSubdirectory("i26-cam").FullName, "ti"), msn = Path.Combine(ti, "miss16", "t01.msn");
+        TinyInstall.InstallWriter.Write(ti);
+        File.WriteAllBytes(msn, I76.Formats.Fsm.MissionScriptFile.Compile("""
+            mission: t01
+            actors: {player: {object: vppirna1, id: '76707069726e6131'}, enemy: {object: vcgcour1, id: 766367636f757231}}
+            scripts:
+              main:
+                variables: {t: 0}
+                steps:
+                  - {id: start, do: [startTimer(t), pushCam(), "camObjObj(actor.player, 0, 5, -12, actor.enemy)"]}
+                  - {id: hold, wait_until: "timeGreater(*t, 2)", then: [popCam()], goto: stop}
+            threads: {one: {script: main}}
+            """, File.ReadAllBytes(msn)));
+        var seen = new List<string>();
+        var tree = Run(["--install", ti, "--skip-movies", "--drive", "", "t01"], 600, m =>
+        {
+            if (m.GetNodeOrNull<SimDriver>("Sim") is not null && m.GetViewport().GetCamera3D()?.Name.ToString() is { } cam
+                && (seen.Count == 0 || seen[^1] != cam)) seen.Add(cam);
+            return seen.Count == 2;
+        });
+        tree._Finalize();
+        Assert.Equal(["ScriptCamera", "Chase"], seen);
+    }
+
+    [Fact]
     public void RetryFromTheCheckpointTakesTheMissionBackToIt()
     {
         // Checkpoints on, one taken at tick 30; at frame 300 the menu's retry reloads the mission there.
