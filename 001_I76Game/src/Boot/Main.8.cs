@@ -413,6 +413,8 @@ public partial class Main : Node3D, IDevHost
         _software = new SoftwareLook { Name = "SoftwareLook" };
         AddChild(_software);
         _software.Load(install, vfs, _builder.Resolver, world.Mission.Name, world.PaletteName, _builder.Settings?.Luminance);
+        // The objects' light ramp outside software mode: the mission's luminance table.
+        _cardRamp = LumaRamp();
         ApplySoftware();
     }
 

@@ -113,9 +113,10 @@ public class MissionTests
     }
 
     [Fact]
-    public void TheScriptsCameraHoldsTheViewUntilTheScriptPopsIt()
+    public void InThe1997LookTheScriptsCameraHoldsTheViewUntilTheScriptPopsIt()
     {
-        // t01's script, in a copy of the tiny install, looks at the enemy from behind the player for 2 s.
+        // t01's script, in a copy of the tiny install, looks at the enemy from behind the player for 2 s;
+        // it is played in the 1997 look with the software renderer, which is applied.
         string ti = Path.Combine(Directory.CreateTempSubdirectory("i26-cam").FullName, "ti"), msn = Path.Combine(ti, "miss16", "t01.msn");
         TinyInstall.InstallWriter.Write(ti);
         File.WriteAllBytes(msn, I76.Formats.Fsm.MissionScriptFile.Compile("""
@@ -130,14 +131,23 @@ public class MissionTests
             threads: {one: {script: main}}
             """, File.ReadAllBytes(msn)));
         var seen = new List<string>();
-        var tree = Run(["--install", ti, "--skip-movies", "--drive", "", "t01"], 600, m =>
+        bool software = false;
+        Environment.SetEnvironmentVariable("I76_SOFTWARE", "1");
+        SceneTree tree;
+        try
         {
-            if (m.GetNodeOrNull<SimDriver>("Sim") is not null && m.GetViewport().GetCamera3D()?.Name.ToString() is { } cam
-                && (seen.Count == 0 || seen[^1] != cam)) seen.Add(cam);
-            return seen.Count == 2;
-        });
+            tree = Run(["--install", ti, "--skip-movies", "--drive", "", "t01", "--1997"], 600, m =>
+            {
+                software |= I76.Game.World.SoftwareLook.Active;
+                if (m.GetNodeOrNull<SimDriver>("Sim") is not null && m.GetViewport().GetCamera3D()?.Name.ToString() is { } cam
+                    && (seen.Count == 0 || seen[^1] != cam)) seen.Add(cam);
+                return seen.Count == 2;
+            });
+        }
+        finally { Environment.SetEnvironmentVariable("I76_SOFTWARE", null); }
         tree._Finalize();
         Assert.Equal(["ScriptCamera", "Chase"], seen);
+        Assert.True(software);
     }
 
     [Fact]
