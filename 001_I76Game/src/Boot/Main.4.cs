@@ -383,6 +383,8 @@ public partial class Main : Node3D, IDevHost {
 		bool direct = inMission && (_netHud is not { Pointer: true });
 		CursorMode wanted = CursorPolicy.For(direct, chaseCam, MouseCamera.Level, activated, MouseCamera.Confine, cockpitView, MouseCamera.CockpitLook);
 		MouseCamera.CockpitActive = wanted == CursorMode.Captured && cockpitView && !_gamePaused;
+		// A mission with no drivable car has no chase camera: the mouse orbits and zooms nothing.
+		if (_chase is null) { MouseCamera.Active = false; MouseCamera.WheelView = null; ApplyCursor(wanted); return; }
 		// The mouse drives the camera only while grabbed and unpaused. In the cockpit it always
 		// does; on the chase view it does unless the chase is orbiting on its own.
 		MouseCamera.Active = wanted == CursorMode.Captured && !_gamePaused && (cockpitView || _chase.Orbit?.Invoke() != true);

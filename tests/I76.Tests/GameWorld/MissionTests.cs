@@ -151,6 +151,18 @@ public class MissionTests
     }
 
     [Fact]
+    public void AMissionWithNoDrivableCarRunsOnTheFreeCamera()
+    {
+        // The mission list's tank is not in the tiny install: t01 runs with no car, on the free camera.
+        var log = new StringWriter();
+        var stderr = Console.Error;
+        Console.SetError(log);
+        try { Run(["--install", Tiny.Value, "--skip-movies", "--drive", "vstank1.vcf", "t01"], 120, _ => false)._Finalize(); }
+        finally { Console.SetError(stderr); }
+        Assert.DoesNotContain("ERROR:", log.ToString());
+    }
+
+    [Fact]
     public void RetryFromTheCheckpointTakesTheMissionBackToIt()
     {
         // Checkpoints on, one taken at tick 30; at frame 300 the menu's retry reloads the mission there.
