@@ -329,6 +329,9 @@ public partial class Main : Node3D, IDevHost
                 Origin = () => _origin, Alpha = () => _sim?.Alpha ?? 1f, Ground = CameraGround, Expired = PopViewStack,
             };
             AddChild(_chase); AddChild(_preset); AddChild(_tv);
+            // The mission script's own camera (pushCam and the cam* ops), current while its view is.
+            _scriptCam = new Camera3D { Name = "ScriptCamera" };
+            AddChild(_scriptCam);
             // The heads-up display over the views, and the target in the cockpit's mirror.
             AddChild(new Hud
             {
@@ -340,6 +343,8 @@ public partial class Main : Node3D, IDevHost
                 Palette = _builder?.ActPalette, Objectives = _objectives, Debug = () => DevOn, ReadFile = n => _builder?.Vfs.TryRead(n),
             });
             AddMirrorTarget(combat);
+            // The cars' places for the shaders, the brush and the tumbleweeds, the player's cab for the cockpit clip.
+            AddChild(new CabClip { Name = "CabClip", Player = () => _car, Cars = () => _carNodes.Values });
         }
         _chase.Target = _preset!.Target = _car;
         _chase.MakeCurrent();

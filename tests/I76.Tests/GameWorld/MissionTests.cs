@@ -80,7 +80,8 @@ public class MissionTests
                         stage = 3; end = car.Pos;
                         world = m.FindChild("Terrain", true, false) is I76.Game.World.TerrainNode
                             && m.FindChild("Roads", true, false) is I76.Game.World.RoadNode
-                            && m.FindChild("Vegetation", true, false) is I76.Game.World.VegetationNode;
+                            && m.FindChild("Vegetation", true, false) is I76.Game.World.VegetationNode
+                            && I76.Game.World.CabClip.Count > 0; // the cars handed to the brush and the tumbleweeds
                         hud = m.GetNodeOrNull("Hud/Crosshair") != null && m.GetNodeOrNull("Hud/Target") != null && m.GetNodeOrNull("Cockpit/Mirror") != null;
                         Press(Key.Escape);
                         break;
@@ -108,6 +109,56 @@ public class MissionTests
         Assert.True(end.Z - start.Z > 20, $"the car went from {start} to {end}");
         Assert.True(held == 0 && end.Z - back > 5, $"modern on, the car moved {held}; back on the sim, {end.Z - back}");
         Assert.True(shots > 0 && hits > 0, $"{shots} shots, {hits} hits");
+        Assert.DoesNotContain("ERROR:", log.ToString());
+    }
+
+    [Fact]
+    public void InThe1997LookTheScriptsCameraHoldsTheViewUntilTheScriptPopsIt()
+    {
+        // t01's script, in a copy of the tiny install, looks at the enemy from behind the player for 2 s;
+        // it is played in the 1997 look with the software renderer, which is applied.
+        string ti = Path.Combine(Directory.CreateTempSubdirectory("i26-cam").FullName, "ti"), msn = Path.Combine(ti, "miss16", "t01.msn");
+        TinyInstall.InstallWriter.Write(ti);
+        File.WriteAllBytes(msn, I76.Formats.Fsm.MissionScriptFile.Compile("""
+            mission: t01
+            actors: {player: {object: vppirna1, id: '76707069726e6131'}, enemy: {object: vcgcour1, id: 766367636f757231}}
+            scripts:
+              main:
+                variables: {t: 0}
+                steps:
+                  - {id: start, do: [startTimer(t), pushCam(), "camObjObj(actor.player, 0, 5, -12, actor.enemy)"]}
+                  - {id: hold, wait_until: "timeGreater(*t, 2)", then: [popCam()], goto: stop}
+            threads: {one: {script: main}}
+            """, File.ReadAllBytes(msn)));
+        var seen = new List<string>();
+        bool software = false;
+        Environment.SetEnvironmentVariable("I76_SOFTWARE", "1");
+        SceneTree tree;
+        try
+        {
+            tree = Run(["--install", ti, "--skip-movies", "--drive", "", "t01", "--1997"], 600, m =>
+            {
+                software |= I76.Game.World.SoftwareLook.Active;
+                if (m.GetNodeOrNull<SimDriver>("Sim") is not null && m.GetViewport().GetCamera3D()?.Name.ToString() is { } cam
+                    && (seen.Count == 0 || seen[^1] != cam)) seen.Add(cam);
+                return seen.Count == 2;
+            });
+        }
+        finally { Environment.SetEnvironmentVariable("I76_SOFTWARE", null); }
+        tree._Finalize();
+        Assert.Equal(["ScriptCamera", "Chase"], seen);
+        Assert.True(software);
+    }
+
+    [Fact]
+    public void AMissionWithNoDrivableCarRunsOnTheFreeCamera()
+    {
+        // The mission list's tank is not in the tiny install: t01 runs with no car, on the free camera.
+        var log = new StringWriter();
+        var stderr = Console.Error;
+        Console.SetError(log);
+        try { Run(["--install", Tiny.Value, "--skip-movies", "--drive", "vstank1.vcf", "t01"], 120, _ => false)._Finalize(); }
+        finally { Console.SetError(stderr); }
         Assert.DoesNotContain("ERROR:", log.ToString());
     }
 
