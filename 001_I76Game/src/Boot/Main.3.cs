@@ -339,6 +339,7 @@ public partial class Main : Node3D, IDevHost
                 Origin = () => _origin, CarOf = v => _carNodes.GetValueOrDefault(v),
                 InCockpit = () => _car?.CockpitCamera?.Current == true, ExtInstruments = () => _extInstruments, Pit = () => _pit,
                 Cutscene = () => _sim?.Session.Cutscene == true, Network = () => _net != null, Faithful = () => _mode1997,
+                HostAllowsCrosshair = () => _net?.Client.CrosshairAllowed == true, Transmitting = () => _netHud?.CbTransmitting == true,
                 Texture = n => _builder?.Resolver?.FindByStem(n) is { } f ? _builder.Textures?.Get(f)?.Texture : null,
                 Palette = _builder?.ActPalette, Objectives = _objectives, Debug = () => DevOn, ReadFile = n => _builder?.Vfs.TryRead(n),
             });

@@ -208,13 +208,23 @@ public class StartTests
     [Fact] // G6
     public void AJoinedGameWhoseHostIsOverShowsTheStandingsEightSecondsBeforeItEnds()
     {
-        using var server = new I76.Server.NetMeleeServer(new() { Install = Tiny.Value, Arena = "m05", Port = 0, Rounds = false, TimeLimit = 5 });
+        using var server = new I76.Server.NetMeleeServer(new() { Install = Tiny.Value, Arena = "m05", Port = 0, Rounds = false, TimeLimit = 5, AllowCrosshair = true });
         server.Start();
         static double Now() => System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency;
         double start = Now();
-        var (tree, _, _) = Run(NewUser(), ["--install", Tiny.Value, "--connect", "127.0.0.1:" + server.Port], int.MaxValue,
-            _ => { Thread.Sleep(10); return Now() - start > 40; });
+        // The player's chase crosshair shows, as the host allows it.
+        string user = NewUser();
+        File.WriteAllText(Path.Combine(user, "shell.cfg"), "[port]\nchase_crosshair=true\n");
+        bool? crosshair = null;
+        int hudFrames = 0;
+        var (tree, _, _) = Run(user, ["--install", Tiny.Value, "--connect", "127.0.0.1:" + server.Port], int.MaxValue, m =>
+        {
+            if (m.GetNodeOrNull<CanvasItem>("Hud/Crosshair") is { } c && ++hudFrames == 60) crosshair = c.IsVisibleInTree();
+            Thread.Sleep(10);
+            return Now() - start > 40;
+        });
         Assert.InRange(Now() - server.OverAt!.Value, 7.9, 12);
+        Assert.True(crosshair);
         tree._Finalize();
     }
 
