@@ -69,8 +69,12 @@ public partial class Main : Node3D, IDevHost
     /// <summary>The flags on the cockpit's radar.</summary>
     private IEnumerable<Vector3> CtfBlips() => _netWorld?.Flags.Select(f => f.Pos) ?? [];
 
-    /// <summary>A won round.</summary>
-    private void NetWon() => GD.Print("network: the round is won");
+    /// <summary>A won round: the chase view orbits the winner's car until the next round.</summary>
+    private void NetWon()
+    {
+        GD.Print("network: the round is won");
+        _netWinOrbit = true;
+    }
 
     /// <summary>The hosting server's state for the heads-up display; null on a client.</summary>
     private string? NetHostStatus() => _net?.Server is not { } s ? null

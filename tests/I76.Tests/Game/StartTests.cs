@@ -217,14 +217,18 @@ public class StartTests
         File.WriteAllText(Path.Combine(user, "shell.cfg"), "[port]\nchase_crosshair=true\n");
         bool? crosshair = null;
         int hudFrames = 0;
+        bool orbit = false;
         var (tree, _, _) = Run(user, ["--install", Tiny.Value, "--connect", "127.0.0.1:" + server.Port], int.MaxValue, m =>
         {
             if (m.GetNodeOrNull<CanvasItem>("Hud/Crosshair") is { } c && ++hudFrames == 60) crosshair = c.IsVisibleInTree();
+            // The lone player wins on time; the chase view then orbits the car.
+            orbit |= m.GetNodeOrNull<I76.Game.Camera.ChaseCamera>("Chase")?.Orbit?.Invoke() == true;
             Thread.Sleep(10);
             return Now() - start > 40;
         });
         Assert.InRange(Now() - server.OverAt!.Value, 7.9, 12);
         Assert.True(crosshair);
+        Assert.True(orbit);
         tree._Finalize();
     }
 
