@@ -209,6 +209,8 @@ public sealed class NetMeleeServer : IDisposable
                     StreamMaps(now);
                     if (!_lobby)
                     {
+                        // A co-op mission with no lobby starts with its first player: its clock waits for a seat.
+                        if (_o.Coop != null && Host.Session.Ticks == 0 && Host.Seats.Count == 0) _nextTick = now + _o.Rate.TickSeconds;
                         // A late loop runs the missed ticks back to back, at most a second's worth.
                         int n = 0;
                         while (now >= _nextTick && n++ < _o.Rate.Label)

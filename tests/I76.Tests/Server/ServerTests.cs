@@ -142,6 +142,13 @@ public class ServerTests
         Assert.Null(s.StartLobby(true));
         Assert.True(Until(() => c.State == ClientState.Joined && c.Accept?.Coop != null, c));
         Assert.False(s.InLobby);
+        // With no lobby the mission's clock starts with its first player, not with the server.
+        using NetMeleeServer auto = new(Options("t01") with { Coop = "t01" });
+        auto.Start();
+        Thread.Sleep(300);
+        using MeleeClient e = Join(auto, "Dot");
+        Assert.True(Until(() => e.Accept != null, e));
+        Assert.Equal(0u, e.Accept!.ServerTick);
     }
 
     [Fact] // D4
