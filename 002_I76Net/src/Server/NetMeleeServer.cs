@@ -667,11 +667,11 @@ public sealed class NetMeleeServer : IDisposable
                 c.Ready = set.Ready;
                 if (set.Car.Length > 0) c.LobbyCar = set.Car;
                 Lobby();
-                if (_clients.Values.All(x => x.Ready) && _clients.Count >= _o.LobbyMinPlayers) StartMission();
+                if (_clients.Values.Where(x => x.AskedAt == null).ToList() is var here && here.All(x => x.Ready) && here.Count >= _o.LobbyMinPlayers) StartMission();
                 break;
             case MsgType.LobbyStart when _lobby:
                 LobbyStart st = LobbyStart.Read(ref r);
-                if (st.Force || _clients.Values.All(x => x.Ready)) StartMission();
+                if (st.Force || _clients.Values.Where(x => x.AskedAt == null).All(x => x.Ready)) StartMission();
                 break;
             case MsgType.VoiceAudio when c.Seat != null:
                 VoicePacket v = VoicePacket.ReadUp(ref r, c.Slot);

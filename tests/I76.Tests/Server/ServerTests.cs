@@ -132,15 +132,20 @@ public class ServerTests
     [Fact] // D3
     public void ACoopLobbyWaitsUntilStarted()
     {
-        using NetMeleeServer s = new(Options("t01") with { Coop = "t01", Lobby = true, MaxPlayers = 2 });
+        using NetMeleeServer s = new(Options("t01") with { Coop = "t01", Lobby = true, MaxPlayers = 2, InviteOnly = true });
         s.Start();
         Assert.True(s.InLobby);
         Assert.Equal("nobody is in the lobby", s.StartLobby(false));
         using MeleeClient c = Join(s, "Bea");
+        Assert.True(Until(() => s.InvitesWaiting == 1, c));
+        s.AnswerInvite(InviteAnswer.Allow);
         Assert.True(Until(() => c.State == ClientState.InLobby && s.LobbyPlayers.Count == 1, c));
         Assert.Equal("not everyone is ready", s.StartLobby(false));
-        Assert.Null(s.StartLobby(true));
-        Assert.True(Until(() => c.State == ClientState.Joined && c.Accept?.Coop != null, c));
+        // A join still waiting for its invite's answer is not in the lobby: the ready player starts without it.
+        using MeleeClient d = Join(s, "Cy");
+        Assert.True(Until(() => s.InvitesWaiting == 1, c, d));
+        c.SendLobbySet(true);
+        Assert.True(Until(() => c.State == ClientState.Joined && c.Accept?.Coop != null, c, d));
         Assert.False(s.InLobby);
         // With no lobby the mission's clock starts with its first player, not with the server.
         using NetMeleeServer auto = new(Options("t01") with { Coop = "t01" });
