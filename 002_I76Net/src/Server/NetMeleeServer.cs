@@ -574,7 +574,7 @@ public sealed class NetMeleeServer : IDisposable
         string car = MeleeHost.ParseCarSpec(c.Request.Car) ?? _o.BotCars[0];
         // A player's own car file goes by a name of its own, so it shadows no stock car.
         if (c.Vcf != null) AssetVfs.Addon[car = $"{Stem(car)}_{c.Slot}.vcf"] = c.Vcf;
-        byte team = _o.TeamPlay || Host.Game?.Rules.Kind == MeleeKind.Ctf ? (byte)Math.Clamp((int)c.Request.Team, 1, Math.Max(2, _o.CtfTeams)) : (byte)0;
+        byte team = _o.TeamPlay || Host.Game?.Rules.Kind == MeleeKind.Ctf ? (byte)Math.Clamp((int)c.Request.Team, 1, Math.Max(2, Host.Game?.Rules.CtfTeams ?? _o.CtfTeams)) : (byte)0;
         c.Seat = Host.TakeSeat(c.Slot, c.Name, car, team, c.Request.Paint, c.Rejoined);
         c.Seat.Vcf = c.Vcf;
         c.Rejoined = null;
@@ -586,7 +586,7 @@ public sealed class NetMeleeServer : IDisposable
             : new CoopInfo(Host.CoopCars, 5f, (byte)Host.Setup.Humans.ToList().IndexOf(c.Seat.Car), [], []);
         JoinAccept a = new(c.Slot, Host.SerialOf(c.Seat.Car), Host.Arena, (uint)Host.Session.Ticks, c.Seat.CarFile,
             _o.TeamPlay, _o.MaxScore, _o.TimeLimit, rules?.RespawnDelay ?? 5f, [.. Host.Setup.World.Vehicles.Select(Info)], [],
-            rules?.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)_o.CtfTeams, (byte)_o.Rate.Label,
+            rules?.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)(rules?.CtfTeams ?? _o.CtfTeams), (byte)_o.Rate.Label,
             _print?.MissionSize ?? 0, _print?.MissionCrc ?? 0, _print?.TerrainSize ?? 0, _print?.TerrainCrc ?? 0, _offer?.Hash)
         {
             Cb = _o.AllowCb, Crosshair = _o.AllowCrosshair, IgnitionStaysOn = _o.IgnitionStaysOn, Turrets1997 = _o.Turrets1997, Coop = coop,
@@ -994,7 +994,7 @@ public sealed class NetMeleeServer : IDisposable
         _gameToken, Protocol.Version, _o.Name, Host.Arena, _clients.Count + Host.Bots.Count, _o.MaxPlayers, _o.TeamPlay, _o.InviteOnly,
         _o.MaxScore, _o.TimeLimit, _over && !CarriesOn,
         [.. Host.Seats.Select(s => new SessionDriver(s.Name, s.CarFile, s.Team)).Concat(Host.Bots.Select(b => new SessionDriver(b.Name, b.Player.CarFile, (byte)b.Player.Team)))],
-        Host.Game?.Rules.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)_o.CtfTeams,
+        Host.Game?.Rules.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)(Host.Game?.Rules.CtfTeams ?? _o.CtfTeams),
         Locked: _o.Password.Length > 0, Restrictions: _o.Restrictions, Hidden: _o.AllowHidden, Coop: _o.Coop != null,
         RateHz: (byte)_o.Rate.Label, Lobby: _lobby, Turrets: _o.AllowTurrets, CarReset: _o.AllowCarReset, Cb: _o.AllowCb,
         Crosshair: _o.AllowCrosshair, CoopDamage: _o.CoopDamage, CoopScale: _o.CoopScale, RollingStart: _o.CoopRollingStart,
@@ -1016,7 +1016,7 @@ public sealed class NetMeleeServer : IDisposable
     {
         bool nitro = Host.Vfs.Install.IsNitro;
         I26SessionTag tag = new(Protocol.Version, nitro, _o.TeamPlay, _o.InviteOnly, _over && !CarriesOn,
-            Host.Game?.Rules.Kind ?? _o.Kind, _o.CtfTeams, _o.Goal, Host.Arena,
+            Host.Game?.Rules.Kind ?? _o.Kind, Host.Game?.Rules.CtfTeams ?? _o.CtfTeams, _o.Goal, Host.Arena,
             Locked: _o.Password.Length > 0, Hidden: _o.AllowHidden, Coop: _o.Coop != null, Lobby: _lobby);
         int players = _clients.Count + Host.Bots.Count;
         return new AnetGame(_o.Name, _o.MaxPlayers, players, players < _o.MaxPlayers && !(_o.Coop != null && !_lobby), tag.Write());
