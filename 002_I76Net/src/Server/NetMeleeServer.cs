@@ -563,6 +563,8 @@ public sealed class NetMeleeServer : IDisposable
             return;
         }
         if (_lobby) { Log?.Invoke($"{c.Name} is in the lobby"); Lobby(); return; }
+        // A started co-op mission has no seat for a join asked about before the start and let in after it: as Request, it turns it away.
+        if (_o.Coop != null && Host.Seats.Count >= Host.CoopCars.Count) { _clients.Remove(c.Peer); Drop(c, "The mission has started"); Log?.Invoke($"{c.Name} was turned away: the mission has started"); return; }
         Seat(c);
         Log?.Invoke($"{c.Name} joined in slot {c.Slot} ({c.Seat!.CarFile})");
         _events.Add(new JoinedEvent(c.Slot, c.Name, c.Seat.Team));

@@ -147,6 +147,10 @@ public class ServerTests
         c.SendLobbySet(true);
         Assert.True(Until(() => c.State == ClientState.Joined && c.Accept?.Coop != null, c, d));
         Assert.False(s.InLobby);
+        // Let in after the start, it finds no seat (it was put in Bea's car).
+        Assert.Equal("Cy", s.AnswerInvite(InviteAnswer.Allow));
+        Assert.True(Until(() => d.State == ClientState.Disconnected, c, d));
+        Assert.Equal("The mission has started", d.Reason);
         // With no lobby the mission's clock starts with its first player, not with the server.
         using NetMeleeServer auto = new(Options("t01") with { Coop = "t01" });
         auto.Start();
