@@ -209,6 +209,8 @@ public sealed class NetMeleeServer : IDisposable
                     StreamMaps(now);
                     if (!_lobby)
                     {
+                        // A co-op mission with no lobby starts with its first player: its clock waits for a seat.
+                        if (_o.Coop != null && Host.Session.Ticks == 0 && Host.Seats.Count == 0) _nextTick = now + _o.Rate.TickSeconds;
                         // A late loop runs the missed ticks back to back, at most a second's worth.
                         int n = 0;
                         while (now >= _nextTick && n++ < _o.Rate.Label)
@@ -561,6 +563,8 @@ public sealed class NetMeleeServer : IDisposable
             return;
         }
         if (_lobby) { Log?.Invoke($"{c.Name} is in the lobby"); Lobby(); return; }
+        // A started co-op mission has no seat for a join asked about before the start and let in after it: as Request, it turns it away.
+        if (_o.Coop != null && Host.Seats.Count >= Host.CoopCars.Count) { _clients.Remove(c.Peer); Drop(c, "The mission has started"); Log?.Invoke($"{c.Name} was turned away: the mission has started"); return; }
         Seat(c);
         Log?.Invoke($"{c.Name} joined in slot {c.Slot} ({c.Seat!.CarFile})");
         _events.Add(new JoinedEvent(c.Slot, c.Name, c.Seat.Team));
@@ -572,7 +576,7 @@ public sealed class NetMeleeServer : IDisposable
         string car = MeleeHost.ParseCarSpec(c.Request.Car) ?? _o.BotCars[0];
         // A player's own car file goes by a name of its own, so it shadows no stock car.
         if (c.Vcf != null) AssetVfs.Addon[car = $"{Stem(car)}_{c.Slot}.vcf"] = c.Vcf;
-        byte team = _o.TeamPlay || Host.Game?.Rules.Kind == MeleeKind.Ctf ? (byte)Math.Clamp((int)c.Request.Team, 1, Math.Max(2, _o.CtfTeams)) : (byte)0;
+        byte team = _o.TeamPlay || Host.Game?.Rules.Kind == MeleeKind.Ctf ? (byte)Math.Clamp((int)c.Request.Team, 1, Math.Max(2, Host.Game?.Rules.CtfTeams ?? _o.CtfTeams)) : (byte)0;
         c.Seat = Host.TakeSeat(c.Slot, c.Name, car, team, c.Request.Paint, c.Rejoined);
         c.Seat.Vcf = c.Vcf;
         c.Rejoined = null;
@@ -584,7 +588,7 @@ public sealed class NetMeleeServer : IDisposable
             : new CoopInfo(Host.CoopCars, 5f, (byte)Host.Setup.Humans.ToList().IndexOf(c.Seat.Car), [], []);
         JoinAccept a = new(c.Slot, Host.SerialOf(c.Seat.Car), Host.Arena, (uint)Host.Session.Ticks, c.Seat.CarFile,
             _o.TeamPlay, _o.MaxScore, _o.TimeLimit, rules?.RespawnDelay ?? 5f, [.. Host.Setup.World.Vehicles.Select(Info)], [],
-            rules?.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)_o.CtfTeams, (byte)_o.Rate.Label,
+            rules?.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)(rules?.CtfTeams ?? _o.CtfTeams), (byte)_o.Rate.Label,
             _print?.MissionSize ?? 0, _print?.MissionCrc ?? 0, _print?.TerrainSize ?? 0, _print?.TerrainCrc ?? 0, _offer?.Hash)
         {
             Cb = _o.AllowCb, Crosshair = _o.AllowCrosshair, IgnitionStaysOn = _o.IgnitionStaysOn, Turrets1997 = _o.Turrets1997, Coop = coop,
@@ -665,11 +669,11 @@ public sealed class NetMeleeServer : IDisposable
                 c.Ready = set.Ready;
                 if (set.Car.Length > 0) c.LobbyCar = set.Car;
                 Lobby();
-                if (_clients.Values.All(x => x.Ready) && _clients.Count >= _o.LobbyMinPlayers) StartMission();
+                if (_clients.Values.Where(x => x.AskedAt == null).ToList() is var here && here.All(x => x.Ready) && here.Count >= _o.LobbyMinPlayers) StartMission();
                 break;
             case MsgType.LobbyStart when _lobby:
                 LobbyStart st = LobbyStart.Read(ref r);
-                if (st.Force || _clients.Values.All(x => x.Ready)) StartMission();
+                if (st.Force || _clients.Values.Where(x => x.AskedAt == null).All(x => x.Ready)) StartMission();
                 break;
             case MsgType.VoiceAudio when c.Seat != null:
                 VoicePacket v = VoicePacket.ReadUp(ref r, c.Slot);
@@ -992,7 +996,7 @@ public sealed class NetMeleeServer : IDisposable
         _gameToken, Protocol.Version, _o.Name, Host.Arena, _clients.Count + Host.Bots.Count, _o.MaxPlayers, _o.TeamPlay, _o.InviteOnly,
         _o.MaxScore, _o.TimeLimit, _over && !CarriesOn,
         [.. Host.Seats.Select(s => new SessionDriver(s.Name, s.CarFile, s.Team)).Concat(Host.Bots.Select(b => new SessionDriver(b.Name, b.Player.CarFile, (byte)b.Player.Team)))],
-        Host.Game?.Rules.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)_o.CtfTeams,
+        Host.Game?.Rules.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)(Host.Game?.Rules.CtfTeams ?? _o.CtfTeams),
         Locked: _o.Password.Length > 0, Restrictions: _o.Restrictions, Hidden: _o.AllowHidden, Coop: _o.Coop != null,
         RateHz: (byte)_o.Rate.Label, Lobby: _lobby, Turrets: _o.AllowTurrets, CarReset: _o.AllowCarReset, Cb: _o.AllowCb,
         Crosshair: _o.AllowCrosshair, CoopDamage: _o.CoopDamage, CoopScale: _o.CoopScale, RollingStart: _o.CoopRollingStart,
@@ -1014,7 +1018,7 @@ public sealed class NetMeleeServer : IDisposable
     {
         bool nitro = Host.Vfs.Install.IsNitro;
         I26SessionTag tag = new(Protocol.Version, nitro, _o.TeamPlay, _o.InviteOnly, _over && !CarriesOn,
-            Host.Game?.Rules.Kind ?? _o.Kind, _o.CtfTeams, _o.Goal, Host.Arena,
+            Host.Game?.Rules.Kind ?? _o.Kind, Host.Game?.Rules.CtfTeams ?? _o.CtfTeams, _o.Goal, Host.Arena,
             Locked: _o.Password.Length > 0, Hidden: _o.AllowHidden, Coop: _o.Coop != null, Lobby: _lobby);
         int players = _clients.Count + Host.Bots.Count;
         return new AnetGame(_o.Name, _o.MaxPlayers, players, players < _o.MaxPlayers && !(_o.Coop != null && !_lobby), tag.Write());

@@ -132,16 +132,32 @@ public class ServerTests
     [Fact] // D3
     public void ACoopLobbyWaitsUntilStarted()
     {
-        using NetMeleeServer s = new(Options("t01") with { Coop = "t01", Lobby = true, MaxPlayers = 2 });
+        using NetMeleeServer s = new(Options("t01") with { Coop = "t01", Lobby = true, MaxPlayers = 2, InviteOnly = true });
         s.Start();
         Assert.True(s.InLobby);
         Assert.Equal("nobody is in the lobby", s.StartLobby(false));
         using MeleeClient c = Join(s, "Bea");
+        Assert.True(Until(() => s.InvitesWaiting == 1, c));
+        s.AnswerInvite(InviteAnswer.Allow);
         Assert.True(Until(() => c.State == ClientState.InLobby && s.LobbyPlayers.Count == 1, c));
         Assert.Equal("not everyone is ready", s.StartLobby(false));
-        Assert.Null(s.StartLobby(true));
-        Assert.True(Until(() => c.State == ClientState.Joined && c.Accept?.Coop != null, c));
+        // A join still waiting for its invite's answer is not in the lobby: the ready player starts without it.
+        using MeleeClient d = Join(s, "Cy");
+        Assert.True(Until(() => s.InvitesWaiting == 1, c, d));
+        c.SendLobbySet(true);
+        Assert.True(Until(() => c.State == ClientState.Joined && c.Accept?.Coop != null, c, d));
         Assert.False(s.InLobby);
+        // Let in after the start, it finds no seat (it was put in Bea's car).
+        Assert.Equal("Cy", s.AnswerInvite(InviteAnswer.Allow));
+        Assert.True(Until(() => d.State == ClientState.Disconnected, c, d));
+        Assert.Equal("The mission has started", d.Reason);
+        // With no lobby the mission's clock starts with its first player, not with the server.
+        using NetMeleeServer auto = new(Options("t01") with { Coop = "t01" });
+        auto.Start();
+        Thread.Sleep(300);
+        using MeleeClient e = Join(auto, "Dot");
+        Assert.True(Until(() => e.Accept != null, e));
+        Assert.Equal(0u, e.Accept!.ServerTick);
     }
 
     [Fact] // D4
@@ -217,6 +233,9 @@ public class ServerTests
         using NetMeleeServer s = new(Options("c01.cf2"));
         // A combat arena rotated in after it is played as combat.
         Assert.Equal(I76.Sim.Missions.MeleeKind.DeathMatch, new MeleeHost(Options("c01.cf2") with { Kind = I76.Sim.Missions.MeleeKind.Ctf }, "m05").Game!.Rules.Kind);
+        // A three-team arena rotated in after it has its own three teams.
+        File.Copy(Path.Combine(Tiny.Value, "miss16", "c01.cf2"), Path.Combine(Tiny.Value, "ADDON", "c03.cf3"), true);
+        Assert.Equal(3, new MeleeHost(Options("c01.cf2"), "c03.cf3").Game!.Rules.CtfTeams);
         s.Start();
         using MeleeClient a = new(), b = new();
         a.Connect("127.0.0.1", s.Port, "Red", "vppirna1.vcf", 1);
