@@ -67,8 +67,8 @@ public void Save()
     using var f=FileAccess.Open(InventoryPath,FileAccess.ModeFlags.Write);
     if(f!=null)f.StoreString(_inventory.Save());
 }
-/// <summary>Start Quest from scratch (router.cpp:3000-3001): mission 1, not from a bookmark.</summary>
-public void New(){Mission=1;FromBookmark=false;SalvageVisited=false;GarageVisited=false;Save();}
+/// <summary>Start Quest from scratch (router.cpp:3000-3001): mission 1, not from a bookmark, no kept car.</summary>
+public void New(){Mission=1;FromBookmark=false;SalvageVisited=false;GarageVisited=false;_inventory=null;_inventoryRead=true;Save();}
 /// <summary>The mission just ended on a win: advance, unlock.</summary>
 public void Won(){Mission=Math.Min(17,Mission+1);Highest=Math.Max(Highest,Mission);Save();}
 /// <summary>An open trip stays where quitting left it.</summary>

@@ -102,6 +102,12 @@ public sealed class ShellJobTests
         Assert.Equal(3, rig.Shell.Trip.Mission);
         var gun = Assert.Single(rig.Shell.Trip.Inventory(rig.Shell).Nodes, n => n.Part.Stem == "gmlight.gdf");
         Assert.Equal((30, PartState.Van), (gun.Health, gun.State));
+
+        // New Trip starts from scratch: mission 1 in the stock car, not the car the bookmark left.
+        rig.Start();
+        rig.Click(225, 144);
+        Assert.Equal(1, rig.Launched!.TripStart!.Mission);
+        Assert.DoesNotContain(rig.Shell.Trip.Inventory(rig.Shell).Nodes, n => n.Part.Stem == "gmlight.gdf" && n.Health == 30);
     }
 
     [Fact]
