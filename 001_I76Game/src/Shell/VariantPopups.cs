@@ -43,6 +43,8 @@ public static class VariantPopups
             Up = (18, 36, 12, 25), Down = (18, 36, 204, 217),
             List = (16, 158, 47, 198), Cancel = (89, 158, 209, 225),
             NativeSprite = nitro ? 8 : null,
+            // The nitro window's Done and Delete act on the row a click marks.
+            Select = nitro,
             NativeLayout = nitro ? new PopupLayout(220, 97, 16, 82, 8,
                 (14, 38, 60, 78), (14, 38, 220, 238), (12, 188, 80, 216), (118, 188, 259, 275)) : null,
             Picked = n => { if (n >= 0) picked(n + 1); else repaint(); },

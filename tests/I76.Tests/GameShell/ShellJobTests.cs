@@ -130,6 +130,11 @@ public sealed class ShellJobTests
         rig.Step(2);
         // Without the scenario data it reads, the screen goes straight back to the main menu.
         Assert.IsType<ScenarioScreen>(rig.Current);
+        // The variant list's Done takes the marked row (its Delete acts on that row too).
+        rig.Click(443, 426);
+        Assert.IsType<ListPopup>(rig.Current);
+        rig.Click(320, 343);
+        Assert.IsType<ScenarioScreen>(rig.Current);
         // Melee's Start plays the install's .cbt arena (Nitro's list), in a car of nitcar.def.
         rig.Start();
         rig.Click(225, 170);
