@@ -102,6 +102,12 @@ public sealed class ShellJobTests
         Assert.Equal(3, rig.Shell.Trip.Mission);
         var gun = Assert.Single(rig.Shell.Trip.Inventory(rig.Shell).Nodes, n => n.Part.Stem == "gmlight.gdf");
         Assert.Equal((30, PartState.Van), (gun.Health, gun.State));
+
+        // New Trip starts from scratch: mission 1 in the stock car, not the car the bookmark left.
+        rig.Start();
+        rig.Click(225, 144);
+        Assert.Equal(1, rig.Launched!.TripStart!.Mission);
+        Assert.DoesNotContain(rig.Shell.Trip.Inventory(rig.Shell).Nodes, n => n.Part.Stem == "gmlight.gdf" && n.Health == 30);
     }
 
     [Fact]
@@ -123,6 +129,11 @@ public sealed class ShellJobTests
         rig.Click(225, 144);
         rig.Step(2);
         // Without the scenario data it reads, the screen goes straight back to the main menu.
+        Assert.IsType<ScenarioScreen>(rig.Current);
+        // The variant list's Done takes the marked row (its Delete acts on that row too).
+        rig.Click(443, 426);
+        Assert.IsType<ListPopup>(rig.Current);
+        rig.Click(320, 343);
         Assert.IsType<ScenarioScreen>(rig.Current);
         // Melee's Start plays the install's .cbt arena (Nitro's list), in a car of nitcar.def.
         rig.Start();
