@@ -293,11 +293,13 @@ public sealed class Smacker : IDisposable
     {
         private readonly System.Collections.Generic.List<int> _t = [];
 
-        public static SmallTree? ReadFlagged(BitReader b)
+        /// <param name="absentTrails">Whether the closing bit follows an absent tree too: a sound's trees end on it
+        /// either way, a header tree's byte trees only after a tree that is there.</param>
+        public static SmallTree? ReadFlagged(BitReader b, bool absentTrails = true)
         {
             SmallTree? t = null;
             if (b.Bit() != 0) { t = new SmallTree(); t.Build(b); }
-            b.Bit();
+            if (t != null || absentTrails) b.Bit();
             return t;
         }
 
@@ -329,7 +331,7 @@ public sealed class Smacker : IDisposable
         {
             var t = new BigTree();
             if (b.Bit() == 0) { t._t.Add(0); t._last[0] = t._last[1] = t._last[2] = t.Dummy(); return t; }
-            t._lo = SmallTree.ReadFlagged(b); t._hi = SmallTree.ReadFlagged(b);
+            t._lo = SmallTree.ReadFlagged(b, false); t._hi = SmallTree.ReadFlagged(b, false);
             for (int i = 0; i < 3; i++) t._esc[i] = b.Bits(16);
             t.Build(b);
             b.Bit();

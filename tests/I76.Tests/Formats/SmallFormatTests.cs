@@ -88,6 +88,17 @@ public class SmallFormatTests
         Assert.All(m.Pixels, p => Assert.Equal(0, p));
         Assert.False(m.NextFrame());
         Assert.Throws<InvalidDataException>(() => new Smacker(new MemoryStream(new byte[64])));
+
+        // A header tree may leave out a byte tree, and then its closing bit: MMAP has a low byte (0xFF) and no high one.
+        var bits = new List<int>();
+        void Put(int v, int n) { for (int i = 0; i < n; i++) bits.Add(v >> i & 1); }
+        void Tree(int lo, int hi) { Put(3, 2); Put(lo << 1, 9); Put(0, 1); if (hi < 0) Put(0, 1); else { Put(1, 1); Put(hi << 1, 9); Put(0, 1); } Put(0, 50); }
+        Tree(0xFF, -1); Tree(0x01, 0x05); Put(0, 2);
+        byte[] trees = [.. bits.Chunk(8).Select(c => (byte)c.Select((b, i) => b << i).Sum())];
+        using var mono = new Smacker(new MemoryStream(new Bytes().Raw("SMK2").U32(4).U32(4).U32(1).I32(100).U32(0).Zero(28)
+            .U32((uint)trees.Length).Zero(44).U32(0).U32(0).U8(0).U8(trees).ToArray()));
+        Assert.True(mono.NextFrame());
+        Assert.Equal([5, 5, 5, 5, 5, 5, 5, 5, 1, 1, 1, 1, 1, 1, 1, 1], mono.Pixels);
     }
 
     [Fact]
