@@ -366,6 +366,7 @@ public partial class TumbleweedNode : Node3D
         void DrawOne(in Tumble t)
         {
             if (!t.Active || t.Fade <= 0.001f) return;
+            _nearest = MathF.Min(_nearest, Vec3.Distance(t.Position, eye));
             var v = t.Variant;
             var buf = _buf[v];
             // The per-variant count can reach Capacity only because SetLevel caps the field at 16
