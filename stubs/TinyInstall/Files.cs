@@ -46,11 +46,13 @@ static class Files
     {
         var v = Enumerable.Range(0, 8).Select(i => new Vector3((i & 1) != 0 ? hi.X : lo.X, (i & 2) != 0 ? hi.Y : lo.Y, (i & 4) != 0 ? hi.Z : lo.Z)).ToArray();
         Vector3 mid = (lo + hi) / 2;
-        int[][] quads = [[0, 4, 6, 2], [1, 3, 7, 5], [0, 1, 5, 4], [2, 6, 7, 3], [0, 2, 3, 1], [4, 5, 7, 6]];
-        Vector3[] faceNormal = [-Vector3.UnitX, Vector3.UnitX, -Vector3.UnitY, Vector3.UnitY, -Vector3.UnitZ, Vector3.UnitZ];
+        // As the game's meshes store them: normals and planes point into the solid, and a face's corners turn so that
+        // (c1 - c0) x (c2 - c0) does too (the readers negate both for the outward side).
+        int[][] quads = [[2, 6, 4, 0], [5, 7, 3, 1], [4, 5, 1, 0], [3, 7, 6, 2], [1, 3, 2, 0], [6, 7, 5, 4]];
+        Vector3[] faceNormal = [Vector3.UnitX, -Vector3.UnitX, Vector3.UnitY, -Vector3.UnitY, Vector3.UnitZ, -Vector3.UnitZ];
         var b = new Buf().T("GEO.").I(1).S(name, 16).I(8).I(quads.Length).I(0);
         foreach (var p in v) b.F(p.X, p.Y, p.Z);
-        foreach (var p in v) { var n = Vector3.Normalize(p - mid); b.F(n.X, n.Y, n.Z); }
+        foreach (var p in v) { var n = Vector3.Normalize(mid - p); b.F(n.X, n.Y, n.Z); }
         for (int f = 0; f < quads.Length; f++)
         {
             Vector3 n = faceNormal[f];
