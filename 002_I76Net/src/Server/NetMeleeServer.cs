@@ -657,7 +657,7 @@ public sealed class NetMeleeServer : IDisposable
                 Reconfigure re = Reconfigure.Read(ref r);
                 bool taken = _o.AllowCarReset && MeleeHost.ParseCarSpec(re.Car) != null;
                 if (taken) { seat2.Actor.NextCar = MeleeHost.ParseCarSpec(re.Car); seat2.CarFile = seat2.Actor.NextCar!; seat2.Paint = re.Paint; }
-                _w.Clear(); new ReconfigureAnswer(taken, taken ? "" : "The host does not allow a new car").Write(_w);
+                _w.Clear(); new ReconfigureAnswer(taken, taken ? seat2.CarFile : "The host does not allow a new car").Write(_w);
                 c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
                 break;
             case MsgType.LobbySet when _lobby:

@@ -30,6 +30,10 @@ public class GameNetTests
             Assert.True(Until(() => net.Client.State == ClientState.Joined && net.Client.Scores is { Players.Count: 1 }, net));
             net.Client.SendChat("hello from the game");
             Assert.True(Until(() => { lock (log) return log.Any(l => l.Contains("hello from the game")); }, net));
+            // A taken reconfigure names the car it takes.
+            net.Client.SendReconfigure("vppirna1.vcf", null);
+            Assert.True(Until(() => net.Client.ReconfigureAnswers.Count > 0, net));
+            Assert.Equal(new ReconfigureAnswer(true, "vppirna1.vcf"), net.Client.ReconfigureAnswers.Dequeue());
             Assert.Null(server.Ban("groove"));
             Assert.True(Until(() => net.Client.State == ClientState.Disconnected, net));
             Assert.Equal(Protocol.Banned, net.Client.Reason);
