@@ -84,6 +84,8 @@ public sealed partial class MeleeClient
             return;
         }
         Accept = a;
+        // A rejoin after a host migration is known by the name this host gave ("Ann 2" when "Ann" was taken).
+        if (a.Cars.FirstOrDefault(c => c.Serial == a.CarSerial)?.Name is { Length: > 0 } given) _request = _request with { Name = given };
         State = ClientState.Joined;
         WaitingForHost = false;
         Reason = null;

@@ -29,8 +29,8 @@ public class SessionTests
         Assert.Null(s.Kick("Kit"));
         Assert.True(Loop.Until(() => kit.State == ClientState.Disconnected, heir.Poll, kit.Poll));
         Assert.Equal(Protocol.Booted, kit.Reason);
-        // One who joins after the successor was named is told it too.
-        other.Connect("127.0.0.1", s.Port, "Jo", "vppirna1.vcf");
+        // One who joins after the successor was named is told it too; under a name taken ("Ivy 2"), they rejoin by that one.
+        other.Connect("127.0.0.1", s.Port, "Ivy", "vppirna1.vcf");
         Assert.True(Loop.Until(() => other.Successor != null, heir.Poll, other.Poll));
         int states = heir.MigrationLink!.States;
         // The other predicts its car throughout; after the rejoin it waits for a state that answers one of its inputs,
