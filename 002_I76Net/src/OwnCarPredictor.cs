@@ -133,7 +133,12 @@ public sealed class OwnCarPredictor
         // A null end tick stays null through the cast.
         World.Session.NetEndTick = (int?)_client.EndTick;
         _damage.Fresh = fresh;
+        int before = World.Setup.Damage.Events.Count;
         World.Session.PredictTick(_driver, _inputs[k % Ring], ticks, _order, _damage, fresh);
+        // A command's damage (a self-destruct) goes to the world's model, not to _damage; like the step's, it is the
+        // server's to report, else each replay of the input blew the car up again.
+        for (int i = World.Setup.Damage.Events.Count - 1; i >= before; i--)
+            if (World.Setup.Damage.Events[i] is not (I76.Sim.Damage.IgnitionStarted or I76.Sim.Damage.EngineStarted or I76.Sim.Damage.EngineStopped)) World.Setup.Damage.Events.RemoveAt(i);
         var shots = Shots;
         if (shots != null)
         {
