@@ -104,6 +104,11 @@ public class SimJobTests
         host.Order(enemy, null, I76.Sim.Ai.AiOrder.Goto, vm.PathsDebug.First(), 20);
         for (int i = 0; i < 500 && enemy.NavIndex < 2; i++) s.Tick([default]);
         Assert.Equal(2, enemy.NavIndex);
+        // A race drives the path too: it plans each leg and weaves along it past the next point.
+        host.Order(enemy, host.Player, I76.Sim.Ai.AiOrder.Race, vm.PathsDebug.First(), 20);
+        int from = enemy.NavIndex;
+        for (int i = 0; i < 300 && enemy.NavIndex == from; i++) s.Tick([default]);
+        Assert.NotEqual(from, enemy.NavIndex);
     }
 
     [Fact]
