@@ -122,7 +122,8 @@ public sealed class MeleeGame
         {
             if (p.Destroyed)
             {
-                if (p.RespawnAt is { } at && Clock >= at) Respawn(p);
+                // A human comes back when it asks (a network game's players); bots and a single player's own car by themselves.
+                if (p.RespawnAt is { } at && Clock >= at && (p.IsBot || p.RespawnWanted || !Rules.Network)) Respawn(p);
                 continue;
             }
             if (DamageModel.IsDead(p.Car) && p.Death is null) Credit(p.Car, p.Car);
@@ -164,6 +165,12 @@ public sealed class MeleeGame
         }
     }
 
+    /// <summary>A dead driver's <see cref="Session.CarCommands.RaiseDead"/>: it comes back once its delay has passed.</summary>
+    internal void Raise(Vehicle car)
+    {
+        if (Players.FirstOrDefault(p => p.Car == car) is { Destroyed: true } p) p.RespawnWanted = true;
+    }
+
     private void Respawn(MeleePlayer p)
     {
         var car = p.NextCar ?? p.CarFile;
@@ -174,7 +181,7 @@ public sealed class MeleeGame
         p.Car.Rot = spot.Rot;
         p.Car.Pos = spot.Pos;
         VehicleStep.PrimeWheels(p.Car, World.Ground);
-        p.Destroyed = false; p.RespawnAt = null; p.Death = null;
+        p.Destroyed = false; p.RespawnAt = null; p.Death = null; p.RespawnWanted = false;
         if (!p.IsBot) PlayerRenewed?.Invoke(p.Car);
     }
 

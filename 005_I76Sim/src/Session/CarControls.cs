@@ -49,7 +49,6 @@ public enum CarCommands : uint
     WeaponLinkToggle = 1u << 7,
     // The bits a peer may send are InputQueue.Commands (0x1E0FFCFF); the skip is 0x200. The
     // local-only commands (developer, poem, radar camera, cheats) take the bits outside it.
-    RaiseDead = 1u << 8,
     SkipLatch = 1u << 9,
     Special1 = 1u << 10,
     Special2 = 1u << 11,
@@ -70,6 +69,8 @@ public enum CarCommands : uint
     SelfDestruct = 1u << 26,
     Stamper = 1u << 27,
     ForcedStamp = 1u << 28,
+    /// <summary>A dead driver's ask to come back: the forced command a dead bot driver sends, a peer's like it.</summary>
+    RaiseDead = ForcedStamp,
     CheatFlatRL = 1u << 29,
     CheatFlatRR = 1u << 30,
 }

@@ -256,6 +256,7 @@ public sealed class SimSession
     {
         d.Input = input;
         var v = d.Car;
+        if (input.Has(CarCommands.RaiseDead)) Script?.Melee?.Raise(v);
         if (Combat.IsDead(v) || Cutscene) return;
         float throttle = v.Throttle, steer = v.Steer;
         KeyRamp.Apply(ref d.State, input, dt, null, ref throttle, ref steer);

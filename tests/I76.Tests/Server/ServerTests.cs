@@ -129,6 +129,22 @@ public class ServerTests
         Assert.Equal("Eve won with 100 points", c.Reason);
     }
 
+    [Fact] // D2, G6: a dead player's key ("Space: come back")
+    public void ADeadPlayerComesBackWhenItAsks()
+    {
+        using NetMeleeServer s = new(Options() with { Bots = 1 });
+        s.Start();
+        using MeleeClient c = Join(s, "Eve");
+        Assert.True(Until(() => c.State == ClientState.Joined && c.NewestTick > 0, c));
+        bool Dead() => s.Invoke(h => h.Seats[0].Actor.Destroyed);
+        bool Send(I76.Sim.Session.CarCommands cmd, Func<bool> until) =>
+            Until(() => { c.SendInput(new() { Commands = cmd }); Thread.Sleep(40); return until(); }, c);
+        Assert.True(Send(I76.Sim.Session.CarCommands.SelfDestruct, Dead));
+        // The delay passes and the wreck waits for its driver.
+        Assert.True(Send(0, () => s.Invoke(h => h.Seats[0].Actor.RespawnAt is { } at && h.Game!.Clock > at + 0.5f)));
+        Assert.True(Send(I76.Sim.Session.CarCommands.RaiseDead, () => !Dead()));
+    }
+
     [Fact] // D3
     public void ACoopLobbyWaitsUntilStarted()
     {
