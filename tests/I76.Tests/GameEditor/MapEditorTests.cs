@@ -61,6 +61,16 @@ public class MapEditorTests : IDisposable
     public void G7_SculptsAndUndoes()
     {
         string dir = NewInstall();
+        // A TYPE picked in the inspector (the car, which the catalogue lacks, is offered the default types) is an edit Ctrl+Z takes back.
+        uint picked = 0;
+        static uint Type() => EditorSession.Layer.Items.First(i => i.Name == "vppirna1").Data.ObjectType;
+        Run(dir, "t01", "5:pickobj:1280,1180;15:undo", 45, ed =>
+        {
+            if (picked == 0 && ed.FindChild("ObjectInspector", true, false)?.FindChildren("*", "", true, false).OfType<OptionButton>().FirstOrDefault() is { } type)
+            { type.EmitSignal(OptionButton.SignalName.ItemSelected, 1L); picked = Type(); }
+        });
+        Assert.Equal(2u, picked);
+        Assert.Equal(1u, Type());
         int before = -1, top = -1, issues = 0;
         // The object tool, armed first, checks the map as it opens: t01 has no spawn point.
         Run(dir, "t01", "2:arm:0;5:tool:raise;10:stroke:raise,1280,1280,60,1,0.5;40:undo", 120, ed =>

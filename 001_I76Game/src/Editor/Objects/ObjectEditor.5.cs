@@ -165,7 +165,7 @@ public partial class ObjectEditor : Node
                 foreach (var t in seen) type.AddItem($"{t:x}  {TypeName(t)}");
                 // Because the current type is always in the list, IndexOf never returns -1 here.
                 type.Selected = seen.IndexOf(one.Data.ObjectType);
-                type.ItemSelected += v => { one.Data.ObjectType = seen[(int)v]; UiChecksChanged(); };
+                type.ItemSelected += v => { EditRecord(one, r => r.ObjectType = seen[(int)v], "Retype " + one.Name); UiChecksChanged(); };
                 Field("TYPE", type);
             }
             else if (one.Role == MapRole.Spawn)
