@@ -279,6 +279,8 @@ class Program
     static string? FindGame(GogGame? want)
     {
         string? exeDir = Environment.ProcessPath;
+        // Started through the dotnet host, the process is the host: the program is i26-server in its own folder.
+        exeDir = Path.Combine(AppContext.BaseDirectory, "i26-server");
         // The unpack cache lives under the local application data folder, in I26.
         string cacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "I26");
         (List<string> extracted, List<string> known) = GameDiscovery.Places(exeDir, cacheDir);
