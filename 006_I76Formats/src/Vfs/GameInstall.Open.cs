@@ -30,7 +30,8 @@ public sealed partial class GameInstall
                 }
             level = next;
         }
-        if (ZfsPath is null) throw new FileNotFoundException($"{Root} holds no I76.ZFS or nitro.zfs");
+        // The play archive sits in the install's own folder: a folder holding an install further down is none.
+        if (ZfsPath is null || Path.GetDirectoryName(ZfsPath) != Path.TrimEndingDirectorySeparator(Root)) throw new FileNotFoundException($"{Root} holds no I76.ZFS or nitro.zfs");
         Profile = _top.ContainsKey("nitro.zfs") ? GameProfile.Nitro : GameProfile.BaseGame;
     }
 }

@@ -1,4 +1,5 @@
 using System.Reflection;
+using I76.Formats.Installers;
 using I76.Net;
 using I76.Server;
 using I76.Tests.Net;
@@ -72,6 +73,11 @@ public class ServerTests
         finally { Environment.SetEnvironmentVariable("I76_INSTALL", null); }
         Assert.Equal(2, code);
         Assert.Contains("no arena nosuch in " + Tiny.Value, text);
+        // After the one-time unpacking into the program's folder/i76, the program's folder (searched first) is no install.
+        string app = Directory.CreateTempSubdirectory("srv-app").FullName, i76 = Path.Combine(app, "i76");
+        TinyInstall.InstallWriter.Write(i76);
+        try { Assert.Equal(i76, Assert.Single(GameDiscovery.Discover([app, i76], [])).InstallDir); }
+        finally { Directory.Delete(app, true); }
     }
 
     [Fact]
