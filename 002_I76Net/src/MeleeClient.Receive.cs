@@ -137,7 +137,7 @@ public sealed partial class MeleeClient
         NewestTick = 0; NewestAt = 0; AckedInput = 0;
         _parts.Clear(); _decoder.Clear();
         _slack.Clear(); ClockScale = 1.0;
-        Offer = null;
+        Offer = null; MapDir = null;
         NewRound?.Invoke(arena);
     }
 }

@@ -223,8 +223,10 @@ public class ServerTests
         I76.Formats.Vfs.GameInstall.SessionMapDir = c.MapDir;
         try { Assert.StartsWith(c.MapDir!, new I76.Formats.Vfs.GameInstall(Tiny.Value).FindMission("x05")); }
         finally { I76.Formats.Vfs.GameInstall.SessionMapDir = null; }
-        // One who never fetched it goes on to the next round's arena all the same.
-        Assert.True(Until(() => m.State == ClientState.Joined && m.Accept?.Arena == "m05", m, c));
+        // One who never fetched it goes on to the next round's arena all the same; the one who did plays that
+        // stock arena from the install, not from the last round's map folder.
+        Assert.True(Until(() => m.State == ClientState.Joined && m.Accept?.Arena == "m05" && c.Accept?.Arena == "m05", m, c));
+        Assert.Null(c.MapDir);
     }
 
     [Fact] // G6: CTF flags, announcements
