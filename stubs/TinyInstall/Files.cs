@@ -1,6 +1,6 @@
 // Stand-in: part of the tiny-install writer, which writes a small install in the original game's
 // formats (worked out from the project's readers) with its own plain content. Containers and
-// simple media: the ZFS archive, .geo meshes, .act palettes, RIFF sounds.
+// simple media: the ZFS archive, .geo meshes, .act palettes, RIFF sounds, silent MP3 music.
 using System.Numerics;
 
 namespace TinyInstall;
@@ -80,4 +80,8 @@ static class Files
         var b = new Buf().T("RIFF").I(36 + samples).T("WAVE").T("fmt ").I(16).H(1).H(1).I(11025).I(11025).H(1).H(8).T("data").I(samples);
         return b.Raw(Enumerable.Repeat((byte)0x80, samples).ToArray()).Bytes;
     }
+
+    /// <summary>About a second of silent MP3 (CdMusic's music/N.mp3): 28 MPEG-1 Layer III frames, mono, 32 kHz, 32 kbit/s
+    /// (144 bytes each: the 4-byte header, then zero side information and no audio data, which decodes as silence).</summary>
+    public static byte[] Mp3() => Enumerable.Range(0, 28).SelectMany(_ => new byte[] { 0xFF, 0xFB, 0x18, 0xC0 }.Concat(new byte[140])).ToArray();
 }

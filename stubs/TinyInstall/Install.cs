@@ -139,6 +139,8 @@ public static class InstallWriter
             "fdmg1", "cnote", "cmike", "clockon", "cammo" }) Z(w + ".wav", Files.Wav());
 
         File.WriteAllBytes(Path.Combine(root, nitro ? "nitro.zfs" : "I76.ZFS"), Files.Zfs(zfs));
+        // The mission music (CdMusic): track 2, which a mission naming no track this install has plays.
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "music")).FullName, "2.mp3"), Files.Mp3());
         File.WriteAllBytes(Path.Combine(root, nitro ? "nitro.exe" : "i76.exe"), Tactics.Exe());
         // Nitro's scenario and melee cars (CarTable.Parse): a count, then 28-byte rows of art id, variants, stock variants,
         // stem; the same five in both.
