@@ -95,14 +95,15 @@ public sealed class MeleeHost
         else
         {
             (MeleeKind fileKind, int fileTeams) = ServerOptions.KindOf(path);
+            (MeleeKind startKind, int startTeams) = ServerOptions.KindOf(o.Arena);
             // The AI cars are the arena's roster, taken in turn from the AI car list.
             roster = [.. Enumerable.Range(0, o.Ai).Select(i => o.AiCars[i % o.AiCars.Count])];
             Setup = MissionSetup.Build(_vfs, world, asm, null, default, false, rand, roster, rules = new MeleeRules
             {
                 Network = true, TeamPlay = o.TeamPlay, MaxScore = o.MaxScore, TimeLimit = o.TimeLimit,
                 // The starting arena's own kind and team count (i26-server's defaults) are no choice: each round's arena plays its own.
-                Kind = Equals(o.Kind, default(MeleeKind)) || Equals(o.Kind, ServerOptions.KindOf(o.Arena).Kind) ? fileKind : o.Kind,
-                Goal = o.Goal, GoalValue = o.GoalValue, CtfTeams = o.CtfTeams == ServerOptions.KindOf(o.Arena).Teams ? fileTeams : o.CtfTeams, IgnitionStaysOn = o.IgnitionStaysOn,
+                Kind = Equals(o.Kind, default(MeleeKind)) || Equals(o.Kind, startKind) ? fileKind : o.Kind,
+                Goal = o.Goal, GoalValue = o.GoalValue, CtfTeams = o.CtfTeams == startTeams ? fileTeams : o.CtfTeams, IgnitionStaysOn = o.IgnitionStaysOn,
             }, o.Seed);
         }
         Setup.Combat.TurretSlew1997 = o.Turrets1997;

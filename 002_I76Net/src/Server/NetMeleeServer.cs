@@ -458,7 +458,7 @@ public sealed class NetMeleeServer : IDisposable
         OverAt = null;
         Log?.Invoke($"round {_round + 1}: {arena}");
         // Every player let in goes on, one still fetching the last round's map too.
-        foreach (Client c in _clients.Values.Where(c => c.AskedAt == null).OrderBy(c => c.Slot))
+        foreach (Client c in Members)
         {
             _w.Clear(); _w.U8((byte)MsgType.NewRound); _w.Str(arena); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
             // Another add-on map is offered again; the player comes back in once they have it.
@@ -669,11 +669,11 @@ public sealed class NetMeleeServer : IDisposable
                 c.Ready = set.Ready;
                 if (set.Car.Length > 0) c.LobbyCar = set.Car;
                 Lobby();
-                if (_clients.Values.Where(x => x.AskedAt == null).ToList() is var here && here.All(x => x.Ready) && here.Count >= _o.LobbyMinPlayers) StartMission();
+                if (Members.ToList() is var here && here.All(x => x.Ready) && here.Count >= _o.LobbyMinPlayers) StartMission();
                 break;
             case MsgType.LobbyStart when _lobby:
                 LobbyStart st = LobbyStart.Read(ref r);
-                if (st.Force || _clients.Values.Where(x => x.AskedAt == null).All(x => x.Ready)) StartMission();
+                if (st.Force || Members.All(x => x.Ready)) StartMission();
                 break;
             case MsgType.VoiceAudio when c.Seat != null:
                 VoicePacket v = VoicePacket.ReadUp(ref r, c.Slot);
@@ -744,9 +744,12 @@ public sealed class NetMeleeServer : IDisposable
 
     // ---- the co-op lobby ----
 
+    /// <summary>The players let in, in slot order: none whose join still waits for the host's answer.</summary>
+    IEnumerable<Client> Members => _clients.Values.Where(c => c.AskedAt == null).OrderBy(c => c.Slot);
+
     void Lobby()
     {
-        List<Client> members = [.. _clients.Values.Where(c => c.AskedAt == null).OrderBy(c => c.Slot)];
+        List<Client> members = [.. Members];
         List<LobbyMember> list = [.. members.Select(c => new LobbyMember(c.Slot, c.Name, c.LobbyCar, c.Ready))];
         foreach (Client c in members)
         {
@@ -766,7 +769,7 @@ public sealed class NetMeleeServer : IDisposable
     /// <summary>Who waits in the co-op lobby: their slot, name and whether they are ready.</summary>
     public IReadOnlyList<(string Slot, string Name, bool Ready)> LobbyPlayers
     {
-        get { lock (_lock) return _lobby ? [.. _clients.Values.Where(c => c.AskedAt == null).OrderBy(c => c.Slot).Select(c => (c.Slot.ToString(), c.Name, c.Ready))] : []; }
+        get { lock (_lock) return _lobby ? [.. Members.Select(c => (c.Slot.ToString(), c.Name, c.Ready))] : []; }
     }
 
     /// <summary>Starts the co-op mission from the lobby: null when it starts, else why not.
@@ -776,7 +779,7 @@ public sealed class NetMeleeServer : IDisposable
         lock (_lock)
         {
             if (!_lobby) return "the mission has already started";
-            List<Client> members = [.. _clients.Values.Where(c => c.AskedAt == null)];
+            List<Client> members = [.. Members];
             if (members.Count == 0) return "nobody is in the lobby";
             if (!force && !members.All(c => c.Ready)) return "not everyone is ready";
             StartMission();
@@ -786,7 +789,7 @@ public sealed class NetMeleeServer : IDisposable
 
     void StartMission()
     {
-        List<Client> members = [.. _clients.Values.Where(c => c.AskedAt == null).OrderBy(c => c.Slot)];
+        List<Client> members = [.. Members];
         Host = Build(_o.Coop!, [.. members.Select(c => MeleeHost.ParseCarSpec(c.LobbyCar) ?? "")]);
         _lobby = false;
         _nextTick = Now;
