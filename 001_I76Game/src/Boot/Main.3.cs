@@ -252,7 +252,7 @@ public partial class Main : Node3D, IDevHost
         // MakeTheCar. SetupPlayerCar forces the steps with Count().
         foreach (var step in MakeTheCar(vehicle, node, carDef, made, combat, staged, handguns))
             yield return step;
-#if PLAYER_CAR_OLD // the first commit's second form of MakeTheCar, against members that exist nowhere (see README)
+#if PLAYER_CAR_OLD // a second form of MakeTheCar, not built, which calls members that exist nowhere (see README)
         var builder = _builder!;
         var cockpitEye = made?.CockpitEye ?? new Vector3(-0.4f, 1.25f, 0f);
         node.Init(vehicle, made?.Body);

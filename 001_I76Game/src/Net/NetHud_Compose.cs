@@ -8,6 +8,7 @@ using I76.Net;
 using I76.Net.Hud;
 using I76.Server;
 using I76.Sim.Missions;
+using TextEntry = I76.Game.Shell.TextEntry;
 
 namespace I76.Game.Net;
 
@@ -92,7 +93,7 @@ public partial class NetHud
         };
         // A held Enter or Escape must not send or close again.
         if (k.Echo && key is ChatKey.Send or ChatKey.Close) return;
-        char typed = Shell.TextEntry.Typed((int)k.Unicode, (int)k.KeyLabel, k.ShiftPressed,
+        char typed = TextEntry.Typed((int)k.Unicode, (int)k.KeyLabel, k.ShiftPressed,
             k.CtrlPressed || k.AltPressed || k.MetaPressed);
         // A sent line goes first to ban commands, then to the voice commands, and only reaches the
         // server if neither took it.
