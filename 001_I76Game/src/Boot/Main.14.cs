@@ -43,7 +43,7 @@ public partial class Main : Node3D, IDevHost
             node.AddRotors(parts.CabRotors, parts.CabRotorSpecs,
                 Mathf.Clamp(br.Light.Intensity * 1.5f, 0.25f, 1f), inCar: true);
         if (interior is not null && parts.Needle is { } needle)
-            foreach (var gauge in model.Locations.Where(l => l.Index is >= 21 and <= 27))
+            foreach (var gauge in model.Locations.Where(l => l.Index is 35 or 36))
                 node.AddNeedle(gauge.Index - 35, needle, Coords.ToGodot(Affine.From(gauge.Transform)));
         MissionBuilder.Trace("player's car: the in-car view");
         yield return null;

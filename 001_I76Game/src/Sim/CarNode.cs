@@ -254,6 +254,14 @@ public partial class CarNode : Node3D
         AddChild(CockpitCamera);
     }
 
+    // A new first-person camera at the eye, once the one AddCockpit made is freed.
+    public Camera3D AddCockpitCamera()
+    {
+        CockpitCamera = new Camera3D { Name = "Eye", Position = Eye, Fov = 70, Near = 0.05f, Far = 20000f };
+        AddChild(CockpitCamera);
+        return CockpitCamera;
+    }
+
     // The hood mesh in the cockpit, rebuilt when the hood zone's texture
     // frame changes.
     private Func<Func<string, int>, Mesh?>? _buildHood;

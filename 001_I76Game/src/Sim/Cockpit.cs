@@ -75,14 +75,18 @@ public partial class Cockpit : Node
         AddChild(_mirror);
         ShowMirror();
         yield return null!;
+        // The layout's panels, each showing its face until something is drawn on it.
+        foreach (var b in Panels?.Layout.Blocks ?? [])
+            if (!b.IsSource) Panels!.Clear(b.Texture);
         Panels?.Commit();
         yield return null!;
     }
 
-    /// <summary>Makes the car's cockpit camera the one the binoculars and mirror follow.</summary>
+    /// <summary>Makes the car's cockpit camera again, the old one being freed, as the one the binoculars and
+    /// mirror follow.</summary>
     public void AddCockpitView()
     {
-        if (Node3D?.CockpitCamera is { } eye) _eyeFov = eye.Fov;
+        _eyeFov = Node3D.AddCockpitCamera().Fov;
         Binoculars = false;
     }
 

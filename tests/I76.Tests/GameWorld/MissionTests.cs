@@ -82,7 +82,8 @@ public class MissionTests
                             && m.FindChild("Roads", true, false) is I76.Game.World.RoadNode
                             && m.FindChild("Vegetation", true, false) is I76.Game.World.VegetationNode
                             && I76.Game.World.CabClip.Count > 0; // the cars handed to the brush and the tumbleweeds
-                        hud = m.GetNodeOrNull("Hud/Crosshair") != null && m.GetNodeOrNull("Hud/Target") != null && m.GetNodeOrNull("Cockpit/Mirror") != null;
+                        hud = m.GetNodeOrNull("Hud/Crosshair") != null && m.GetNodeOrNull("Hud/Target") != null && m.GetNodeOrNull("Cockpit/Mirror") != null
+                            && m.GetNodeOrNull<Cockpit>("Cockpit") is { RadarTexture: not null } pit && GodotObject.IsInstanceValid(pit.Node3D.CockpitCamera);
                         Press(Key.Escape);
                         break;
                     case 3 when m.GetNodeOrNull("EscapeMenu") is { } menu:
