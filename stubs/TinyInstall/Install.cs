@@ -32,10 +32,12 @@ public static class InstallWriter
         void Geo(string node, Vector3 lo, Vector3 hi, (byte, byte, byte) c, string texture = "") => Z(node + ".geo", Files.Box(node, lo, hi, c, texture));
 
         // Cars: .vcf (VCFC, SPEC, WEPN), .vdf (VDFC: name, class +20, mass +48; WLOC wheels, VGEO tree, HLOC
-        // hardpoints), .vtf (VTFC).
+        // hardpoints, VLOC places), .vtf (VTFC). The VGEO tree's detail-5 node (digit 2 '5') is the interior, which only
+        // the cockpit assembles; the VLOCs (index, then a transform at +4) are the gauge needles' pivots, 35 the
+        // speedometer and 36 the tachometer, and 40 the driver's eye.
         foreach (var (stem, code, name, colour) in Cars)
         {
-            string body = code + "11BODY", cab = code + "11CABN";
+            string body = code + "11BODY", cab = code + "11CABN", dash = code + "51DASH";
             byte[] vcf = Bwd2(
                 Chunk("VCFC", Rec(129, (0, "Stock"), (16, stem + ".vdf"), (29, stem + "1.vtf"),
                     (54, "wauto_0a.wdf"), (67, "null"), (80, "wboxr_0a.wdf"),
@@ -51,13 +53,19 @@ public static class InstallWriter
             Z(stem + ".vdf", Bwd2(
                 Chunk("VDFC", Rec(77, (0, name), (20, 1u), (48, 1500f))),
                 Chunk("WLOC", Wloc()),
-                Nodes("VGEO", Node(100, body, "WORLD", [0, 0, 0]), Node(100, cab, body, [0, 0, -0.4f])),
+                Nodes("VGEO", Node(100, body, "WORLD", [0, 0, 0]), Node(100, cab, body, [0, 0, -0.4f]), Node(100, dash, "WORLD", [0, 0, 0])),
+                Chunk("VLOC", Rec(52, (0, 35), (4, Identity), (40, new[] { -0.6f, 1.0f, 0.24f }))),
+                Chunk("VLOC", Rec(52, (0, 36), (4, Identity), (40, new[] { -0.2f, 1.0f, 0.24f }))),
+                Chunk("VLOC", Rec(52, (0, 40), (4, Identity), (40, new[] { -0.4f, 1.25f, 0f }))),
                 Chunk("HLOC", Rec(76, (0, "HPGUNR"), (16, 0u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { 0.45f, 1.3f, 1.6f }))),
                 Chunk("HLOC", Rec(76, (0, "HPGUNL"), (16, 1u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { -0.45f, 1.3f, 1.6f })))));
             Z(stem + "1.vtf", Bwd2(Chunk("VTFC", Rec(1212, (0, stem + "1"), (13, "Plain")))));
             Geo(body, new(-0.95f, 0.3f, -2.3f), new(0.95f, 1.0f, 2.3f), colour);
             Geo(cab, new(-0.8f, 1.0f, -1.0f), new(0.8f, 1.5f, 0.6f), colour, "tcab");
+            Geo(dash, new(-0.8f, 0.9f, 0.25f), new(0.8f, 1.12f, 0.45f), (60, 60, 60));
         }
+        // The gauge needle every cockpit draws at its pivots: a thin white stick pointing up.
+        Geo("needle", new(-0.005f, 0, -0.01f), new(0.005f, 0.08f, 0), (250, 250, 250));
         // The cabs' texture (.map: width, height, palette indices): blank grey.
         Z("tcab.map", [.. BitConverter.GetBytes(8), .. BitConverter.GetBytes(8), .. Enumerable.Repeat((byte)240, 64)]);
         // The cockpit layout every car falls back to (vpit_1.elt, as EltLayout reads it): a dst block for each panel the
