@@ -76,6 +76,7 @@ public class MissionTests
                         if (frames == 500) held = car.Pos.Z;
                         if (frames == 540) (held, back) = (car.Pos.Z - held, car.Pos.Z);
                         if (frames is 480 or 540) { Input.ParseInputEvent(new InputEventKey { Keycode = Key.F7, CtrlPressed = true, Pressed = true }); Release(Key.F7); }
+                        if (frames == 560) { Press(Key.F1); Release(Key.F1); } // in the car
                         if (frames < 600) break;
                         stage = 3; end = car.Pos;
                         world = m.FindChild("Terrain", true, false) is I76.Game.World.TerrainNode
@@ -83,7 +84,8 @@ public class MissionTests
                             && m.FindChild("Vegetation", true, false) is I76.Game.World.VegetationNode
                             && I76.Game.World.CabClip.Count > 0; // the cars handed to the brush and the tumbleweeds
                         hud = m.GetNodeOrNull("Hud/Crosshair") != null && m.GetNodeOrNull("Hud/Target") != null && m.GetNodeOrNull("Cockpit/Mirror") != null
-                            && m.GetNodeOrNull<Cockpit>("Cockpit") is { RadarTexture: not null } pit && GodotObject.IsInstanceValid(pit.Node3D.CockpitCamera);
+                            && m.GetNodeOrNull<Cockpit>("Cockpit") is { RadarTexture: not null } pit
+                            && pit.Node3D is { CockpitCamera.Current: true, CockpitMesh.Visible: true, Needles: [not null, not null] } node && GodotObject.IsInstanceValid(node.CockpitCamera);
                         Press(Key.Escape);
                         break;
                     case 3 when m.GetNodeOrNull("EscapeMenu") is { } menu:
