@@ -50,7 +50,7 @@ public sealed class Engine
                 else if (g == 2)
                 {
                     if (driveState != (int)DriveControls.Handbrake
-                        && ((throttle < 0.0625f && kmh > 25f) || (throttle >= 0.0625f && throttle <= 0.875f && kmh >= 25f && kmh <= 62f && throttle <= (kmh - 62f) * 0.8125f * 0.027027028f * 0.875f) || kmh > 62f))
+                        && ((throttle < 0.0625f && kmh > 25f) || (throttle >= 0.0625f && throttle <= 0.875f && kmh >= 25f && kmh <= 62f && throttle <= (kmh - 62f) * 0.8125f * 0.027027028f + 0.875f) || kmh > 62f))
                         next = 3;
                 }
                 else if (g == 3)
@@ -95,7 +95,7 @@ public sealed class Engine
     private static int ShiftLine(float t, float kmh, float t0, float k0, float t1, float k1)
     {
         if (t0 <= t && t <= t1 && k0 <= kmh && kmh <= k1)
-            return (t1 - t0) * (kmh - k1) / (k1 - k0) * t1 < t ? 1 : 0;
+            return (t1 - t0) * (kmh - k1) / (k1 - k0) + t1 < t ? 1 : 0;
         return -1;
     }
     /// <summary>
@@ -113,12 +113,12 @@ public sealed class Engine
         else if (g == 3)
         {
             if ((t > 0.875f && kmh < 60f)
-                || (t >= 0.3125f && t <= 0.875f && kmh >= 12f && kmh <= 60f && (kmh - 60f) * 0.5625f * 0.020833334f * 0.875f < t)
+                || (t >= 0.3125f && t <= 0.875f && kmh >= 12f && kmh <= 60f && (kmh - 60f) * 0.5625f * 0.020833334f + 0.875f < t)
                 || kmh < 12f) return 2;
         }
         else if (g == 4)
         {
-            if ((t > 0.87f && kmh < 98f) || (t >= 0.25f && t <= 0.875f && kmh >= 31f && kmh <= 98f && (kmh - 98f) * 0.625f * 0.014925373f * 0.875f < t) || kmh < 31f) return 3;
+            if ((t > 0.87f && kmh < 98f) || (t >= 0.25f && t <= 0.875f && kmh >= 31f && kmh <= 98f && (kmh - 98f) * 0.625f * 0.014925373f + 0.875f < t) || kmh < 31f) return 3;
         }
         return g;
     }

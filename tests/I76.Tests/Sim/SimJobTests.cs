@@ -56,6 +56,11 @@ public class SimJobTests
             Assert.True(car.Pos.Z < enemy.Pos.Z);
         }
         Assert.True(enemy.Pos.Z > enemyZ + 10);
+        // At half throttle the gearbox takes top gear on its shift line, well before full throttle's 106 km/h.
+        var half = SimFixture.Session();
+        var box = half.World.Player!;
+        for (int i = 0; i < 200 && box.Engine.Gear < 4; i++) half.Tick([SimFixture.Throttle(16000)]);
+        Assert.True(box.Engine.Gear == 4 && box.Speed * 3.6f < 90, $"gear {box.Engine.Gear} at {box.Speed * 3.6f} km/h");
     }
 
     [Fact]
