@@ -80,7 +80,7 @@ public sealed class VehicleStep
         if (Vector3.Dot(v.Vel, f) < 0f) speed = -speed;
 
         bool slide = false;
-        float drive = DriveForce(v, v.Throttle, false, (uint)flags, ref slide);
+        float drive = DriveForce(v, throttle, false, (uint)flags, ref slide);
         float blend = 1f;
         yaw = YawRate(v, speed, isPlayer, ref blend, out _);
 

@@ -61,6 +61,11 @@ public class SimJobTests
         var box = half.World.Player!;
         for (int i = 0; i < 200 && box.Engine.Gear < 4; i++) half.Tick([SimFixture.Throttle(16000)]);
         Assert.True(box.Engine.Gear == 4 && box.Speed * 3.6f < 90, $"gear {box.Engine.Gear} at {box.Speed * 3.6f} km/h");
+        // A far car's cheap step brakes on its handbrake as the full step does.
+        var far = half.World.Vehicles.Single(v => v != box);
+        far.Vel = far.Rot.Forward * 10f; far.Speed = 10f; far.Throttle = 0.5f; far.Handbrake = 1;
+        for (int i = 0; i < 20; i++) half.World.Step.CheapFrame(far, 0.05f, false);
+        Assert.True(far.Speed < 10f, $"speed {far.Speed}");
     }
 
     [Fact]
