@@ -234,6 +234,7 @@ public sealed class Combat
         float best = 1f;
         object? victim = null;
         Vector3 n = Vector3.UnitY;
+        int node = -1;
         foreach (var v in World.Vehicles)
         {
             if (ReferenceEquals(v, r.Shooter) || v.Wreck) continue;
@@ -246,17 +247,17 @@ public sealed class Combat
             {
                 if (!o.Solid || Vector3.DistanceSquared(o.Centre, r.Pos) > (o.Radius + step.Length()) * (o.Radius + step.Length())) continue;
                 var (t, poly) = StaticWorld.RayMesh(o.Polys, r.Pos, step, 1f);
-                if (poly is not null && t < best) { best = t; victim = o; n = poly.N; }
+                if (poly is not null && t < best) { best = t; victim = o; n = poly.N; node = poly.Node; }
             }
         var end = r.Pos + step * best;
         float ground = World.Ground.Query(end.X, end.Y + 1, end.Z).Height;
         if (victim is null && end.Y > ground - GroundSlack) return false;
         if (victim is null) { victim = World.Ground; end.Y = ground; }
-        Score(r, victim, end, n);
+        Score(r, victim, end, n, victim is StaticObject ? node : -1);
         return true;
     }
 
-    private void Score(Round r, object victim, Vector3 at, Vector3 n)
+    private void Score(Round r, object victim, Vector3 at, Vector3 n, int node = -1)
     {
         int k = victim is Vehicle ? 0 : victim is StaticObject ? 1 : 2;
         string effect = r.Ord.ImpactXdf.ElementAtOrDefault(k) ?? "";
@@ -266,7 +267,7 @@ public sealed class Combat
         var p = new DamagePacket { Mask = 1, Kind = DamageKind.Shot, Attacker = r.Shooter };
         p.Ch[0] = r.Damage;
         var local = victim is Vehicle hv ? hv.Rot.ToLocal(at - hv.Pos.ToVector3()) : at;
-        Damage.Apply(victim, p, local);
+        Damage.Apply(victim, p, local, node);
     }
 
     /// <summary>Where a weapon's line of fire first strikes within its range, or null when it strikes nothing.</summary>

@@ -182,6 +182,14 @@ public class SimJobTests
         Assert.Equal([enemy], killed);
         Assert.Contains(setup.Combat.Events, e => e is Explosion);
         Assert.Contains(setup.Damage.Events, e => e is I76.Sim.Damage.VehicleKilled k && k.Vehicle == enemy);
+        // Shots wear the house part they strike, which its health reads.
+        var s = SimFixture.Session();
+        var car = s.World.Player!;
+        var house = s.Setup.Statics.Objects.First(o => o.Centre.X > 1300);
+        car.Pos = new(1300, 10, 1280);
+        car.Rot = new(new(0, 0, -1), System.Numerics.Vector3.UnitY, new(1, 0, 0));
+        for (int i = 0; i < 100; i++) s.Tick([new CarInput { Buttons = CarButtons.Fire }]);
+        Assert.InRange(house.HealthPercent(), 1f, 99f);
     }
 
     [Fact]
