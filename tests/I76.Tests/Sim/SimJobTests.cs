@@ -56,6 +56,16 @@ public class SimJobTests
             Assert.True(car.Pos.Z < enemy.Pos.Z);
         }
         Assert.True(enemy.Pos.Z > enemyZ + 10);
+        // At half throttle the gearbox takes top gear on its shift line, well before full throttle's 106 km/h.
+        var half = SimFixture.Session();
+        var box = half.World.Player!;
+        for (int i = 0; i < 200 && box.Engine.Gear < 4; i++) half.Tick([SimFixture.Throttle(16000)]);
+        Assert.True(box.Engine.Gear == 4 && box.Speed * 3.6f < 90, $"gear {box.Engine.Gear} at {box.Speed * 3.6f} km/h");
+        // A far car's cheap step brakes on its handbrake as the full step does.
+        var far = half.World.Vehicles.Single(v => v != box);
+        far.Vel = far.Rot.Forward * 10f; far.Speed = 10f; far.Throttle = 0.5f; far.Handbrake = 1;
+        for (int i = 0; i < 20; i++) half.World.Step.CheapFrame(far, 0.05f, false);
+        Assert.True(far.Speed < 10f, $"speed {far.Speed}");
     }
 
     [Fact]
@@ -172,6 +182,14 @@ public class SimJobTests
         Assert.Equal([enemy], killed);
         Assert.Contains(setup.Combat.Events, e => e is Explosion);
         Assert.Contains(setup.Damage.Events, e => e is I76.Sim.Damage.VehicleKilled k && k.Vehicle == enemy);
+        // Shots wear the house part they strike, which its health reads.
+        var s = SimFixture.Session();
+        var car = s.World.Player!;
+        var house = s.Setup.Statics.Objects.First(o => o.Centre.X > 1300);
+        car.Pos = new(1300, 10, 1280);
+        car.Rot = new(new(0, 0, -1), System.Numerics.Vector3.UnitY, new(1, 0, 0));
+        for (int i = 0; i < 100; i++) s.Tick([new CarInput { Buttons = CarButtons.Fire }]);
+        Assert.InRange(house.HealthPercent(), 1f, 99f);
     }
 
     [Fact]
