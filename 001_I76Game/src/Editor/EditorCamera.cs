@@ -108,8 +108,9 @@ public partial class EditorCamera : FlyCamera
         if (!Current) return;
         // Capped so a long frame doesn't move the view in one big step.
         float dt = (float)Math.Min(delta, 0.1);
-        // Keys are ignored while a text field has focus, so typing a name doesn't move the camera.
-        if (Enabled() && !(GetViewport().GuiGetFocusOwner() is LineEdit))
+        // Keys are ignored while a text field has focus or Ctrl is held, so typing a name or a
+        // shortcut (Ctrl+S, Ctrl+A) doesn't move the camera.
+        if (Enabled() && !(GetViewport().GuiGetFocusOwner() is LineEdit) && !Input.IsKeyPressed(Key.Ctrl))
         {
             var move = Godot.Vector2.Zero;
             if (Input.IsKeyPressed(Key.W) || Input.IsKeyPressed(Key.Up)) move.Y += 1;

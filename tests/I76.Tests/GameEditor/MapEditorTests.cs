@@ -84,6 +84,15 @@ public class MapEditorTests : IDisposable
         Assert.Equal(before, At(1280, 1280));
         Assert.False(EditorSession.Undo.CanUndo);
         Assert.True(issues > 0);
+        // Ctrl+A (select all) held a few frames leaves the view where it was (A alone slides it).
+        int n = 0; (float, float) at = default, now = default;
+        Run(dir, "t01", "", 40, ed =>
+        {
+            if (++n == 3) { at = (ed.Cam.Pivot.X, ed.Cam.Pivot.Z); foreach (var k in new[] { Key.Ctrl, Key.A }) Input.ParseInputEvent(new InputEventKey { Keycode = k, Pressed = true, CtrlPressed = true }); }
+            if (n == 12) foreach (var k in new[] { Key.A, Key.Ctrl }) Input.ParseInputEvent(new InputEventKey { Keycode = k });
+            now = (ed.Cam.Pivot.X, ed.Cam.Pivot.Z);
+        });
+        Assert.Equal(at, now);
     }
 
     [Fact]
