@@ -92,6 +92,7 @@ public class MapEditorTests : IDisposable
             if (n == 12) foreach (var k in new[] { Key.A, Key.Ctrl }) Input.ParseInputEvent(new InputEventKey { Keycode = k });
             now = (ed.Cam.Pivot.X, ed.Cam.Pivot.Z);
         });
+        Assert.True(n > 12, "the editor never opened");
         Assert.Equal(at, now);
     }
 
