@@ -109,7 +109,10 @@ static class Program
                 case "release": Add(f, _ => Key(arg, false)); break;
                 case "tap": Add(f, _ => Key(arg, true)); Add(f + 1, _ => Key(arg, false)); break;
                 case "text":
-                    foreach (char c in arg) { Add(f, _ => Input.ParseInputEvent(new InputEventKey { Pressed = true, Unicode = c, Keycode = char.IsLetter(c) ? (Key)char.ToUpperInvariant(c) : (Key)c })); }
+                    // Each character is pressed and released in the frame, so no key stays held.
+                    foreach (char c in arg)
+                        foreach (bool down in new[] { true, false })
+                            Add(f, _ => Input.ParseInputEvent(new InputEventKey { Pressed = down, Unicode = down ? c : 0, Keycode = char.IsLetter(c) ? (Key)char.ToUpperInvariant(c) : (Key)c }));
                     break;
                 case "click" or "drag" or "wheel":
                     var p = arg.Split(' ');
