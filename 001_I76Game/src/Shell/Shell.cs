@@ -517,6 +517,8 @@ public partial class Shell : CanvasLayer
 
 	public override void _Input(InputEvent e)
 	{
+		// The mission list and the editor's picker (F9, F8) lie over the menus and take the input.
+		if (GetParent()?.GetNodeOrNull("MissionList") is not null || GetParent()?.GetNodeOrNull("EditorPicker") is not null) return;
 		// Zero-distance mouse motion and stick wobble at or under half deflection don't count as
 		// activity for SinceInput.
 		if (e is InputEventMouseButton or InputEventKey or InputEventJoypadButton

@@ -122,6 +122,17 @@ public sealed class ShellJobTests
     }
 
     [Fact]
+    public void G2_TheMissionListOverTheMainMenuTakesItsInput()
+    {
+        using var rig = new ShellRig();
+        rig.Start();
+        // F9's mission list, as the game lays it over the menu: a click on it is no click on the Melee row under it.
+        rig.Shell.GetParent().AddChild(new Node { Name = "MissionList" });
+        rig.Click(225, 170);
+        Assert.IsType<MainMenuScreen>(rig.Current);
+    }
+
+    [Fact]
     public void G4_TheScenarioListOpensFromTheMainMenuOfANitroInstall()
     {
         using var rig = new ShellRig(nitro: true);
