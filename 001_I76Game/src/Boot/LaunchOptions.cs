@@ -238,6 +238,9 @@ public sealed class LaunchOptions
                     break;
             }
         }
+        // The shot is taken two frames before the quit and never before frame 8, so a run that
+        // takes one lasts at least 10 frames.
+        if (o.Screenshot != null && o.QuitAfter is > 0 and < 10) o.QuitAfter = 10;
 
         // Until a game is picked, the chooser opens for --choose, after a game switch, and without
         // --install when more than one game is found, or one that the install search below misses.

@@ -186,6 +186,11 @@ public class StartTests
         var png = Image.LoadFromFile(shot); png.Convert(Image.Format.Rgba8);
         Assert.True(png.GetData().Chunk(4).Select(p => BitConverter.ToInt32(p)).Distinct().Skip(1).Any());
         tree._Finalize();
+        // A quit asked for before the shot's frame still leaves the shot.
+        string early = Path.Combine(user, "early.png");
+        (tree, _, _) = Run(NewUser(), ["--install", Tiny.Value, "--skip-movies", "--screenshot", early, "--quit-after", "5"], 400);
+        Assert.True(File.Exists(early));
+        tree._Finalize();
         // --quit-after alone ends a run on the menu too.
         (tree, _, frames) = Run(NewUser(), ["--install", Tiny.Value, "--skip-movies", "--quit-after", "40"], 400);
         Assert.InRange(frames, 38, 42);
