@@ -253,7 +253,9 @@ public sealed class MeleeScreen : OverlayScreen
                 net = net with { Connect = address };
             else
                 net = net with { Coop = _setup.CoopHost, CoopDamage = Shell.Settings.CoopDamage, CoopScale = Shell.Settings.CoopScale,
-                    CoopRollingStart = Shell.Settings.CoopRollingStart };
+                    CoopRollingStart = Shell.Settings.CoopRollingStart, ShareMaps = Shell.Settings.ShareMaps, CarReset = Shell.Settings.CarReset,
+                    IgnitionStaysOn = Shell.Settings.IgnitionStaysOn, Cb = Shell.Settings.CbRadio, Crosshair = Shell.Settings.HostCrosshair,
+                    Turrets1997 = Shell.Settings.HostTurrets1997 };
             launch = launch with { Net = net };
         }
         Shell.Launch(launch);

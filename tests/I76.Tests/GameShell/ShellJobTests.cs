@@ -207,7 +207,7 @@ public sealed class ShellJobTests
         using var lister = new I76.Net.Anet.AnetClient(new I76.Net.Anet.LiteNetAnetTransport(sock, layer), "127.0.0.1", server.Port, 18726);
         lister.Publish(I76.Tests.Net.FindingTests.Game("Listed"));
         using var rig = new ShellRig();
-        rig.Start(settings: "hidden_content=true\n", anet: $"127.0.0.1:{server.Port}");
+        rig.Start(settings: "hidden_content=true\nshare_maps=false\nhost_crosshair=true\n", anet: $"127.0.0.1:{server.Port}");
         rig.Click(225, 196);
         var melee = Assert.IsType<MeleeScreen>(rig.Current);
         Assert.True(I76.Tests.Net.Loop.Until(() => melee.GamesFound == 1, () => { sock.PollEvents(); lister.Update(); }, () => rig.Step()));
@@ -237,6 +237,8 @@ public sealed class ShellJobTests
         Assert.Equal(GameKind.Multiplayer, rig.Launched.Kind);
         Assert.Equal((true, 2, "pw", true), (net.TeamPlay, net.Team, net.Password, net.Restrictions.All));
         Assert.Equal((true, true, $"127.0.0.1:{server.Port}"), (net.InviteOnly, net.Hidden, net.ListOn));
+        // The host's own saved choices go with it.
+        Assert.Equal((false, true), (net.ShareMaps, net.Crosshair));
         sock.Stop();
     }
 }
