@@ -120,8 +120,8 @@ public sealed class LaunchOptions
 
     /// <summary>
     /// Reads the command line (the user arguments after <c>--</c>): the switches named beside each
-    /// property, and a bare word as the mission. Then finds the install: <c>--install</c> as given,
-    /// else the folder an installer or the chooser just gave (<see cref="Extracted"/>), else the
+    /// property, and a bare word as the mission. Then finds the install: the folder an installer or
+    /// the chooser just gave (<see cref="Extracted"/>), else <c>--install</c> as given, else the
     /// search; every folder looked in lands in <see cref="Checked"/>.
     /// </summary>
     public static LaunchOptions Parse(string[] args)
@@ -253,8 +253,9 @@ public sealed class LaunchOptions
                 [app, app == null ? null : Path.GetDirectoryName(app), LocalRoot(), .. ExtractedPlaces]);
         }
         o.Choose = pick && (o.Choose || Switched || o.Games.Count > 1);
-        // A given --install is kept as it is: Main ends the run when it is no install.
-        if (string.IsNullOrEmpty(o.Install))
+        // The game just picked or unpacked starts; else a given --install is kept as it is: Main
+        // ends the run when it is no install.
+        if (string.IsNullOrEmpty(o.Install) || Extracted != null && InstallSearch.IsInstall(Extracted))
         {
             o.Install = Extracted != null && InstallSearch.IsInstall(Extracted) ? Extracted
                 : InstallSearch.Find(null, System.Environment.GetEnvironmentVariable("I76_INSTALL"),

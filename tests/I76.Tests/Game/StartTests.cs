@@ -259,8 +259,11 @@ public class StartTests
             "--movie", "introf01.smk", "--seed", "7", "--ai", "none", "t01"]);
         Assert.Equal((Tiny.Value, "a.png", 12, true, "introf01.smk", 7u, "none"), (o.Install, o.Screenshot, o.QuitAfter, o.Choose, o.Movie, o.Seed, o.Ai));
         Assert.Equal(("t01", true), (o.Mission, o.MissionGiven));
-        // --choose offers the game --install names.
+        // --choose offers the game --install names; the one picked there is the one that starts.
         Assert.Contains(o.Games, g => g.InstallDir == Tiny.Value);
+        LaunchOptions.Extracted = I76.Tests.Net.ClientTests.Tiny.Value;
+        Assert.Equal(LaunchOptions.Extracted, LaunchOptions.Parse(["--install", Tiny.Value, "--choose"]).Install);
+        LaunchOptions.Extracted = null;
         // A screenshot run without a seed pins seed 1; a bad number is no seed.
         Assert.Equal(1u, LaunchOptions.Parse(["--screenshot", "b.png", "--install", Tiny.Value]).FixedSeed);
         Assert.Null(LaunchOptions.Parse(["--seed", "x", "--install", Tiny.Value]).Seed);
