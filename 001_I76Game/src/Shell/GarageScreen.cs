@@ -152,7 +152,8 @@ public sealed class GarageScreen : GarageBase, IChassisForm
         if (_chassis is null) Inv.Install(slot, n);
         // A melee wheel goes on both corners of its axle.
         else if (AxleOf(_chassis, slot) is { } axle) _chassis.FitAxle(axle, n.Part);
-        else _chassis.Fit(slot, n.Part);
+        // A special goes on once: picked again, it leaves the special slot it was in.
+        else _chassis.Fit(slot, n.Part, _chassis.SpecialSlots().Select(m => m.Slot));
         Repaint();
     }
 

@@ -83,8 +83,12 @@ public sealed class ShellRuleTests
         int model = MeleeSetup.Load().Model, stock = data.Models[model].Variants.Count;
 
         rig.Click(465, 114);
-        Assert.IsType<GarageScreen>(rig.Current);
-        // Unchanged and under a stock name, Done asks for a name of its own first.
+        var garage = Assert.IsType<GarageScreen>(rig.Current);
+        // A special picked for a second slot leaves the first: the car carries it once.
+        int first = garage.Inventory.Slots.FindIndex(s => s.Type == 12);
+        foreach (int slot in new[] { first, first + 1 }) { rig.Click(30, 57 + 17 * slot + 8); rig.Click(376, 40 + 47 + 17 + 8); }
+        Assert.Single(garage.Inventory.Nodes, n => n.Part.Type == 13);
+        // Under a stock name, Done asks for a name of its own first.
         rig.Click(30, 44);
         Type(rig, "Mine");
         rig.Click(400, 459);

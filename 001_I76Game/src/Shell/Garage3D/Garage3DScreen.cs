@@ -175,7 +175,8 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
     {
         Shell.Sound(Sfx.Select);
         if (GarageScreen.AxleOf(_chassis, slot) is { } a) _chassis.FitAxle(a, n.Part);
-        else _chassis.Fit(slot, n.Part);
+        // A special goes on once: picked again, it leaves the special slot it was in.
+        else _chassis.Fit(slot, n.Part, _chassis.SpecialSlots().Select(m => m.Slot));
         _slot = -1;
         Rebuild();
     }
