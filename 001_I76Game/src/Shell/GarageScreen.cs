@@ -149,11 +149,12 @@ public sealed class GarageScreen : GarageBase, IChassisForm
 
     private void Fit(int slot, PartNode n)
     {
-        if (_chassis is null) Inv.Install(slot, n);
+        // A special goes on once: picked again, it leaves the special slot it was in.
+        var specials = Enumerable.Range(0, Inv.Slots.Count).Where(i => Inv.Slots[i].Type == 12);
+        if (_chassis is null) Inv.Install(slot, n, sameName: specials);
         // A melee wheel goes on both corners of its axle.
         else if (AxleOf(_chassis, slot) is { } axle) _chassis.FitAxle(axle, n.Part);
-        // A special goes on once: picked again, it leaves the special slot it was in.
-        else _chassis.Fit(slot, n.Part, _chassis.SpecialSlots().Select(m => m.Slot));
+        else _chassis.Fit(slot, n.Part, specials);
         Repaint();
     }
 

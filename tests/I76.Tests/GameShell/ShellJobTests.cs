@@ -28,8 +28,13 @@ public sealed class ShellJobTests
         using var rig = new ShellRig();
         var vfs = rig.Vfs();
         string salvage = PartsDatabase.Build(vfs).Parts.First(p => p.Type == 7 && !p.IsEmpty).Stem;
-        // The first mission was won with a worn gun and another gun left on the field.
-        rig.TripCar(1, inv => inv.Nodes.First(n => n.Part.Stem == salvage).Health /= 2);
+        // The first mission was won with a worn gun and another gun left on the field; the van holds two of one special.
+        var special = PartsDatabase.Build(vfs).ByStem("spc02")!;
+        rig.TripCar(1, inv =>
+        {
+            inv.Nodes.First(n => n.Part.Stem == salvage).Health /= 2;
+            inv.Nodes.AddRange([new PartNode(special, 0, PartState.Van), new PartNode(special, 0, PartState.Van)]);
+        });
         rig.Start(new ShellLaunch("t01", GameKind.Trip, "vehscn.vcf"), MissionResult.Won, new TripResult(null!, [new SalvageItem(salvage)]));
         rig.Step(2);
         Assert.IsType<FieldSalvageScreen>(rig.Current);
@@ -41,6 +46,14 @@ public sealed class ShellJobTests
         rig.Click(393, 258);
         var garage = Assert.IsType<GarageScreen>(rig.Current);
         var inv = garage.Inventory;
+
+        // Both into the special slots: the second leaves the first slot, so the car carries the special once.
+        int sp = inv.Slots.FindIndex(s => s.Type == 12);
+        rig.Click(Slot(sp).X, Slot(sp).Y);
+        rig.Click(376, 40 + 47 + 8);
+        rig.Click(Slot(sp + 1).X, Slot(sp + 1).Y);
+        rig.Click(376, 40 + 47 + 17 + 8);
+        Assert.Single(inv.Nodes, n => n.Part == special && n.State == PartState.Car);
 
         // Fit the other gun into the first weapon slot through the picker.
         int slot = inv.Slots.FindIndex(s => s.Type == PartsDatabase.TypeFront);
