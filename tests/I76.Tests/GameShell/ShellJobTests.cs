@@ -132,13 +132,6 @@ public sealed class ShellJobTests
         rig.Click(318, 263);
         // The last of the six rows (y 275), which the notice covered, is there again.
         Assert.True(rig.Shell.Frame.Pixels.Slice(270 * ShellFrame.W, 16 * ShellFrame.W).ToArray().Distinct().Count() > 1);
-    }
-
-    [Fact]
-    public void G2_TheMissionListOverTheMainMenuTakesItsInput()
-    {
-        using var rig = new ShellRig();
-        rig.Start();
         // F9's mission list, as the game lays it over the menu: a click on it is no click on the Melee row under it.
         rig.Shell.GetParent().AddChild(new Node { Name = "MissionList" });
         rig.Click(225, 170);
