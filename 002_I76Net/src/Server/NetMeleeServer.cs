@@ -529,7 +529,7 @@ public sealed class NetMeleeServer : IDisposable
     }
 
     /// <summary>Why a player's car is not let in: their own car file fails the install's checks,
-    /// or it carries weapons the host restricts; null when it is let in.</summary>
+    /// or it carries weapons or specials the host restricts; null when it is let in.</summary>
     string? CarRefused(string car, byte[] config, out byte[]? own)
     {
         string error = "";
@@ -538,7 +538,9 @@ public sealed class NetMeleeServer : IDisposable
             : null;
         byte[]? vcf = config.Length > 0 ? own : Host.Vfs.TryRead(car);
         if (vcf == null) return config.Length > 0 ? "The host refused your car: " + error : "The host has no car " + car;
-        List<string> banned = _o.Restrictions.Violations(Host.Vfs, TripCar.FromVcf(vcf).Weapons.Select(w => w.Gizmo));
+        TripCar trip = TripCar.FromVcf(vcf);
+        List<string> banned = [.. _o.Restrictions.Violations(Host.Vfs, trip.Weapons.Select(w => w.Gizmo)),
+            .. _o.Restrictions.SpecialViolations(trip.Specials).Select(WeaponRestrictions.SpecialName)];
         return banned.Count > 0 ? "Your car carries weapons the host restricts: " + string.Join(", ", banned) : null;
     }
 
