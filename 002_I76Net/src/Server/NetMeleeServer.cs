@@ -661,9 +661,13 @@ public sealed class NetMeleeServer : IDisposable
                 break;
             case MsgType.Reconfigure when c.Seat is { } seat2:
                 Reconfigure re = Reconfigure.Read(ref r);
-                bool taken = _o.AllowCarReset && MeleeHost.ParseCarSpec(re.Car) != null;
-                if (taken) { seat2.Actor.NextCar = MeleeHost.ParseCarSpec(re.Car); seat2.CarFile = seat2.Actor.NextCar!; seat2.Paint = re.Paint; }
-                _w.Clear(); new ReconfigureAnswer(taken, taken ? seat2.CarFile : "The host does not allow a new car").Write(_w);
+                // The new car passes the join's checks (one the install has, a sound own file, nothing restricted), and an own file goes by its own name.
+                string? next = MeleeHost.ParseCarSpec(re.Car), why = !_o.AllowCarReset ? "The host does not allow a new car" : next == null ? "The host has no car " + re.Car : null;
+                byte[]? ownNext = null;
+                bool taken = (why ??= CarRefused(next!, re.Config, out ownNext)) == null;
+                if (taken && ownNext != null) AssetVfs.Addon[next = $"{Stem(next!)}_{c.Slot}.vcf"] = ownNext;
+                if (taken) { seat2.Actor.NextCar = next; seat2.CarFile = next!; seat2.Paint = re.Paint; seat2.Vcf = ownNext; }
+                _w.Clear(); new ReconfigureAnswer(taken, taken ? seat2.CarFile : why!).Write(_w);
                 c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
                 break;
             case MsgType.LobbySet when _lobby:

@@ -95,12 +95,23 @@ public class ServerTests
     [Fact] // D2
     public void AnArenaWithAiAndBotsLetsAPlayerInPlaysARoundAndStartsTheNext()
     {
-        using NetMeleeServer s = new(Options() with { Ai = 2, Bots = 1, Password = "pw", TimeLimit = 2, Rounds = true, RoundPause = 1, Rotation = ["m05"] });
+        using NetMeleeServer s = new(Options() with { Ai = 2, Bots = 1, Password = "pw", TimeLimit = 2, Rounds = true, RoundPause = 1, Rotation = ["m05"],
+            Restrictions = I76.Sim.Trip.WeaponRestrictions.Parse("nitro", null, out _) });
         Assert.Single(s.Host.Bots);
         Assert.Equal(3, s.Host.Setup.World.Vehicles.Count);
         s.Start();
+        // A restricted special keeps a car out, as a restricted weapon does.
+        byte[] nitro = new I76.Formats.Vfs.AssetVfs(new I76.Formats.Vfs.GameInstall(Tiny.Value)).TryRead("vppirna1.vcf")!;
+        nitro[System.Text.Encoding.ASCII.GetString(nitro).IndexOf("SPEC") + 8] = 2;
+        using MeleeClient n = new();
+        n.Connect("127.0.0.1", s.Port, "Nix", "vppirna1.vcf", 0, nitro, "pw");
+        Assert.True(Until(() => n.State == ClientState.Rejected, n));
+        Assert.EndsWith("NitrousOxide", n.Reason);
         using MeleeClient c = Join(s, "Ann", "pw");
         Assert.True(Until(() => c.State == ClientState.Joined && c.Scores is { Players.Count: 2 } && c.NewestTick > 0, c));
+        // A new car the install lacks is refused (its respawn stopped the server).
+        c.SendReconfigure("zzz", []);
+        Assert.True(Until(() => c.ReconfigureAnswers.TryDequeue(out ReconfigureAnswer? a) && a is { Taken: false, Text: "The host has no car zzz1.vcf" }, c));
         Assert.True(Until(() => c.Rounds == 1 && c.Accept != null, c));
     }
 
