@@ -128,7 +128,8 @@ public sealed class MeleeHost
             string choice = i < o.BotChoices.Count ? o.BotChoices[i] : "";
             // "", "-" and "random" leave the car to the bot car list.
             string car = choice.ToLowerInvariant() is "" or "-" or "random" ? o.BotCars[i % o.BotCars.Count] : ParseCarSpec(choice) ?? o.BotCars[i % o.BotCars.Count];
-            string name = MeleeDrivers.Bot(i);
+            // Past the name pool a bot's name gets a number, as a player's name already playing does, so each can be named.
+            string name = MeleeDrivers.Bot(i) + (i >= MeleeDrivers.Names.Length ? " " + (i / MeleeDrivers.Names.Length + 1) : "");
             byte slot = (byte)(Protocol.MaxSeats - 1 - i);
             Bots.Add(new Bot { Slot = slot, Name = name, Player = Spawn(name, car, (byte)(i % 2 + 1), null, (int)o.BotSkill, slot) });
         }

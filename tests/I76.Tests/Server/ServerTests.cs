@@ -222,6 +222,10 @@ public class ServerTests
         Assert.Equal(new[] { "Cal" }, s.Banned);
         Assert.Null(s.Unban("cal"));
         Assert.Equal("cal is not banned", s.Unban("cal"));
+        // Past the name pool a bot's name gets a number, so a ban by name reaches one bot (it reached none).
+        using NetMeleeServer many = new(Options() with { Bots = 8, MaxPlayers = 9 });
+        Assert.Null(many.Ban("Dusty (bot)"));
+        Assert.Equal(7, many.Invoke(h => h.Bots.Count));
     }
 
     [Fact] // D5, on a locked add-on arena
