@@ -120,8 +120,10 @@ public sealed class MeleeHost
         foreach (Vehicle v in Setup.World.Vehicles) SerialOf(v);
         // The game's own Start would seat a local player; here the seats come as players join, and
         // the roster's AI cars take the field now, with no slot of their own.
+        // Computer cars take the teams in turn, every one of a capture the flag game's.
+        int teams = Math.Max(2, Game?.Rules.CtfTeams ?? 2);
         for (int i = 0; i < (Game?.Roster.Count ?? 0); i++)
-            Spawn("", Game!.Roster[i], (byte)(i % 2 + 1), null, 1);
+            Spawn("", Game!.Roster[i], (byte)(i % teams + 1), null, 1);
         // Bots take the slots after the players' seats, from the top down.
         for (int i = 0; i < o.Bots && Game != null; i++)
         {
@@ -131,7 +133,7 @@ public sealed class MeleeHost
             // Past the name pool a bot's name gets a number, as a player's name already playing does, so each can be named.
             string name = MeleeDrivers.Bot(i) + (i >= MeleeDrivers.Names.Length ? " " + (i / MeleeDrivers.Names.Length + 1) : "");
             byte slot = (byte)(Protocol.MaxSeats - 1 - i);
-            Bots.Add(new Bot { Slot = slot, Name = name, Player = Spawn(name, car, (byte)(i % 2 + 1), null, (int)o.BotSkill, slot) });
+            Bots.Add(new Bot { Slot = slot, Name = name, Player = Spawn(name, car, (byte)(i % teams + 1), null, (int)o.BotSkill, slot) });
         }
     }
 

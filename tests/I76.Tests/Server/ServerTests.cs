@@ -274,7 +274,10 @@ public class ServerTests
         Assert.Equal(I76.Sim.Missions.MeleeKind.DeathMatch, new MeleeHost(Options("c01.cf2") with { Kind = I76.Sim.Missions.MeleeKind.Ctf }, "m05").Game!.Rules.Kind);
         // A three-team arena rotated in after it has its own three teams.
         File.Copy(Path.Combine(Tiny.Value, "miss16", "c01.cf2"), Path.Combine(Tiny.Value, "ADDON", "c03.cf3"), true);
-        Assert.Equal(3, new MeleeHost(Options("c01.cf2"), "c03.cf3").Game!.Rules.CtfTeams);
+        MeleeHost three = new(Options("c01.cf2") with { Bots = 3 }, "c03.cf3");
+        Assert.Equal(3, three.Game!.Rules.CtfTeams);
+        // Its bots play for every team (they took teams 1 and 2 only).
+        Assert.Equal([1, 2, 3], three.Bots.Select(b => b.Player.Team));
         s.Start();
         using MeleeClient a = new(), b = new();
         a.Connect("127.0.0.1", s.Port, "Red", "vppirna1.vcf", 1);
