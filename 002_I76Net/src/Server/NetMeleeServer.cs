@@ -616,6 +616,8 @@ public sealed class NetMeleeServer : IDisposable
     {
         lock (_lock)
         {
+            // A join asked about that goes away hands the question to the next.
+            bool asked = _clients.TryGetValue(p, out Client? was) && Asked() == was;
             if (!_clients.Remove(p, out Client? c)) return;
             if (c.Seat is { } s)
             {
@@ -625,6 +627,7 @@ public sealed class NetMeleeServer : IDisposable
             }
             Log?.Invoke($"{c.Name} {why}");
             if (_successor == c.Slot) _successor = null;
+            if (asked && Asked() is { } next) InviteAsked?.Invoke(next.Name);
             if (_lobby) Lobby();
         }
     }

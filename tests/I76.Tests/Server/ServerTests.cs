@@ -222,6 +222,13 @@ public class ServerTests
         Assert.Equal(new[] { "Cal" }, s.Banned);
         Assert.Null(s.Unban("cal"));
         Assert.Equal("cal is not banned", s.Unban("cal"));
+        // A join asked about that leaves hands the question to the next (nobody was asked).
+        using MeleeClient e = Join(s, "Eli");
+        Assert.True(Until(() => s.InvitesWaiting == 1, e));
+        using MeleeClient f = Join(s, "Fay");
+        Assert.True(Until(() => s.InvitesWaiting == 2, e, f));
+        e.Dispose();
+        Assert.True(Until(() => asked[^1] == "Fay", f));
         // Past the name pool a bot's name gets a number, so a ban by name reaches one bot (it reached none).
         using NetMeleeServer many = new(Options() with { Bots = 8, MaxPlayers = 9 });
         Assert.Null(many.Ban("Dusty (bot)"));
