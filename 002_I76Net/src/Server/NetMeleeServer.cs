@@ -175,6 +175,8 @@ public sealed class NetMeleeServer : IDisposable
     MeleeHost Build(string arena, IReadOnlyList<string>? coopCars)
     {
         MeleeHost h = new(_o with { Seed = _o.Seed + _round }, arena, coopCars);
+        // A bot the host banned stays out of the rounds after.
+        foreach (MeleeHost.Bot b in h.Bots.Where(b => _banned.Contains(b.Name)).ToList()) { h.Bots.Remove(b); h.Remove(b.Player); }
         _scores.Clear();
         _dead.Clear();
         _lastHit.Clear();

@@ -230,9 +230,13 @@ public class ServerTests
         e.Dispose();
         Assert.True(Until(() => asked[^1] == "Fay", f));
         // Past the name pool a bot's name gets a number, so a ban by name reaches one bot (it reached none).
-        using NetMeleeServer many = new(Options() with { Bots = 8, MaxPlayers = 9 });
+        using NetMeleeServer many = new(Options() with { Bots = 8, MaxPlayers = 9, Rounds = true, TimeLimit = 1, RoundPause = 1 });
         Assert.Null(many.Ban("Dusty (bot)"));
         Assert.Equal(7, many.Invoke(h => h.Bots.Count));
+        // A banned bot stays out of the next round (it came back).
+        MeleeHost first = many.Host;
+        many.Start();
+        Assert.True(Until(() => many.Host != first && many.Invoke(h => h.Bots.Count) == 7));
     }
 
     [Fact] // D5, on a locked add-on arena
