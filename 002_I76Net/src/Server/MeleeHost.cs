@@ -166,6 +166,8 @@ public sealed class MeleeHost
     internal void Remove(MeleePlayer p)
     {
         if (Session.Drivers.FirstOrDefault(d => d.Car == p.Car) is { } d) Session.RemoveDriver(d);
+        // A flag it carried goes back to its base.
+        Game?.Ctf?.CarrierGone(p);
         Game?.Players.Remove(p);
         Setup.World.Vehicles.Remove(p.Car);
         Setup.World.Humans.Remove(p.Car);

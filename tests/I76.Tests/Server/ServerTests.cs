@@ -298,6 +298,19 @@ public class ServerTests
             && f.All(x => x.State == 1) && f[0].Team == 1 && f[1].Team == 2, a, b));
         b.Dispose();
         Assert.True(Until(() => a.Events.Any(x => x.Events.Any(e => e is ChatEvent { From: -1, Text: "*** The Gang Green team has left the game!" })), a));
+        // A carrier who goes (a bot booted, a player leaving) gives the flag back to its base; it stayed carried by nobody there.
+        using NetMeleeServer t = new(Options("c01.cf2") with { Bots = 2 });
+        var flag = t.Invoke(h => h.Game!.Ctf!.Flags.First(f => f.Team != h.Bots[0].Player.Team));
+        for (int k = 0; k < 200 && flag.State != I76.Sim.Missions.CtfFlag.Carried; k++)
+            t.Invoke(h =>
+            {
+                h.Bots[0].Player.Car.Pos = new(flag.HomePos.X - 6 + k * 0.05, flag.HomePos.Y + 0.5, flag.HomePos.Z);
+                h.Bots[0].Player.Car.Vel = new(10, 0, 0);
+                h.Game!.Ctf!.Update(h.Game.Players, p => !p.Destroyed, 0.05f);
+            });
+        Assert.Equal(I76.Sim.Missions.CtfFlag.Carried, flag.State);
+        Assert.Null(t.Kick(t.Host.Bots[0].Slot));
+        Assert.Equal(I76.Sim.Missions.CtfFlag.Home, flag.State);
     }
 
     [Fact] // D2: --upload
