@@ -678,7 +678,8 @@ public sealed class NetMeleeServer : IDisposable
             case MsgType.LobbySet when _lobby:
                 LobbySet set = LobbySet.Read(ref r);
                 c.Ready = set.Ready;
-                if (set.Car.Length > 0) c.LobbyCar = set.Car;
+                // A car the mission is to be built with passes the join's checks (the stock file it builds); another is not taken.
+                if (set.Car.Length > 0 && MeleeHost.ParseCarSpec(set.Car) is { } lobbyCar && CarRefused(lobbyCar, [], out _) == null) c.LobbyCar = set.Car;
                 Lobby();
                 if (Members.ToList() is var here && here.All(x => x.Ready) && here.Count >= _o.LobbyMinPlayers) StartMission();
                 break;

@@ -177,6 +177,8 @@ public class ServerTests
         // A join still waiting for its invite's answer is not in the lobby: the ready player starts without it.
         using MeleeClient d = Join(s, "Cy");
         Assert.True(Until(() => s.InvitesWaiting == 1, c, d));
+        // A car the install lacks is not taken: the mission was built without a seat for Bea, who waited for good.
+        c.SendLobbySet(false, "zzz");
         c.SendLobbySet(true);
         Assert.True(Until(() => c.State == ClientState.Joined && c.Accept?.Coop != null, c, d));
         Assert.False(s.InLobby);
