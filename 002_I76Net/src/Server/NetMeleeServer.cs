@@ -630,7 +630,10 @@ public sealed class NetMeleeServer : IDisposable
             Log?.Invoke($"{c.Name} {why}");
             if (_successor == c.Slot) _successor = null;
             if (asked && Asked() is { } next) InviteAsked?.Invoke(next.Name);
-            if (_lobby) Lobby();
+            if (!_lobby) return;
+            Lobby();
+            // The players left may now be all ready, as a ready box starts the mission then.
+            if (Members.ToList() is var here && here.All(x => x.Ready) && here.Count >= _o.LobbyMinPlayers) StartMission();
         }
     }
 

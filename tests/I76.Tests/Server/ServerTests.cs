@@ -193,6 +193,15 @@ public class ServerTests
         using MeleeClient e = Join(auto, "Dot");
         Assert.True(Until(() => e.Accept != null, e));
         Assert.Equal(0u, e.Accept!.ServerTick);
+        // A ready player left alone when the other goes starts the mission, as a ready box does (it waited for good).
+        using NetMeleeServer two = new(Options("t01") with { Coop = "t01", Lobby = true });
+        two.Start();
+        using MeleeClient g = Join(two, "Gus"), h = Join(two, "Hal");
+        Assert.True(Until(() => g.State == ClientState.InLobby && two.LobbyPlayers.Count == 2, g, h));
+        g.SendLobbySet(true);
+        Assert.True(Until(() => two.LobbyPlayers.Any(x => x.Ready), g, h));
+        h.Dispose();
+        Assert.True(Until(() => g.State == ClientState.Joined, g));
     }
 
     [Fact] // D4
