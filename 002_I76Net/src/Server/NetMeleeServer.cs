@@ -675,6 +675,8 @@ public sealed class NetMeleeServer : IDisposable
                 bool taken = (why ??= CarRefused(next!, re.Config, out ownNext)) == null;
                 if (taken && ownNext != null) AssetVfs.Addon[next = $"{Stem(next!)}_{c.Slot}.vcf"] = ownNext;
                 if (taken) { seat2.Actor.NextCar = next; seat2.CarFile = next!; seat2.Paint = re.Paint; seat2.Vcf = ownNext; }
+                // The next round seats the player in it too.
+                if (taken) { c.Request = c.Request with { Car = re.Car, Paint = re.Paint }; c.Vcf = ownNext; }
                 _w.Clear(); new ReconfigureAnswer(taken, taken ? seat2.CarFile : why!).Write(_w);
                 c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
                 break;

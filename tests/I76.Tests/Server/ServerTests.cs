@@ -112,7 +112,11 @@ public class ServerTests
         // A new car the install lacks is refused (its respawn stopped the server).
         c.SendReconfigure("zzz", []);
         Assert.True(Until(() => c.ReconfigureAnswers.TryDequeue(out ReconfigureAnswer? a) && a is { Taken: false, Text: "The host has no car zzz1.vcf" }, c));
+        // One taken is the car of the next round too (it went back to the join's).
+        c.SendReconfigure("vdstag", []);
+        Assert.True(Until(() => c.ReconfigureAnswers.TryDequeue(out ReconfigureAnswer? a) && a.Taken, c));
         Assert.True(Until(() => c.Rounds == 1 && c.Accept != null, c));
+        Assert.Equal("vdstag1.vcf", c.Accept!.Car);
     }
 
     [Fact] // D2, G6: the kill feed, the game's end
