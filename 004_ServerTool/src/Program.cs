@@ -66,8 +66,8 @@ class Program
         string arena = coop ?? V("--arena") ?? FirstArena(install);
         string? coopRotate = V("--rotate");
         IReadOnlyList<string> rotate = coopRotate == null ? Array.Empty<string>() : RoundPlan.ParseRotation(coopRotate);
-        // --rotate with no --arena starts on the rotation's first round rather than on the default one.
-        if (V("--arena") == null && rotate.Count > 0) arena = rotate[0];
+        // --rotate with no --arena starts on the rotation's first round rather than on the default one; a co-op game has no rounds.
+        if (V("--arena") == null && coop == null && rotate.Count > 0) arena = rotate[0];
         // The arena goes by its file name, as the check below and the rotation's entries do.
         arena = RoundPlan.Normalize(arena);
         GameInstall check = new(install);
@@ -159,7 +159,7 @@ class Program
         try
         {
             server.Log += Say;
-            if (rotate.Count > 0) Say("rounds rotate through " + string.Join(", ", rotate));
+            if (o.Rotation.Count > 0) Say("rounds rotate through " + string.Join(", ", rotate));
             // The AI car count is the vehicles less the bots, since bots also hold vehicles in the
             // world.
             Say(o.Coop != null

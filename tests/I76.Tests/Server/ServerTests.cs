@@ -68,6 +68,10 @@ public class ServerTests
         (code, text) = Run("--install", Tiny.Value, "--rotate", "nosuch");
         Assert.Equal(2, code);
         Assert.Contains("no arena nosuch in " + Tiny.Value, text);
+        // A co-op mission is checked and played as given, --rotate or not (the rotation's first arena was built in its place).
+        var coop = Task.Run(() => Run("--install", Tiny.Value, "--port", "0", "--coop", "nosuch", "--rotate", "m05"));
+        Assert.True(coop.Wait(15000));
+        Assert.Equal(2, coop.Result.Code);
         Environment.SetEnvironmentVariable("I76_INSTALL", Tiny.Value);
         try { (code, text) = Run("--rotate", "nosuch"); }
         finally { Environment.SetEnvironmentVariable("I76_INSTALL", null); }
