@@ -128,13 +128,13 @@ public static class CoopCameras
             switch (o)
             {
                 case FsmOp.Return: continue;
-                case FsmOp.Jump: case FsmOp.Call: st.Push((int)a); continue;
+                case FsmOp.Jump: case FsmOp.Yield: st.Push((int)a); continue;
                 // A conditional jump may go either way, so both the fall-through and the target
                 // are walked.
                 case FsmOp.BranchIfFalse: st.Push(n + 1); st.Push((int)a); continue;
-                // A goto is noted but still falls through, so the rest of the thread is checked
+                // A call is noted but still falls through, so the rest of the thread is checked
                 // too.
-                case FsmOp.Yield: call = true; break;
+                case FsmOp.Call: call = true; break;
                 case FsmOp.Exec:
                     string f = Name(p, n);
                     // The walk ends at popcam, so ops after the pop never affect the verdict.
@@ -207,9 +207,9 @@ public static class CoopCameras
             switch (o)
             {
                 case FsmOp.Return: continue;
-                case FsmOp.Jump: case FsmOp.Call: st.Push((int)a); continue;
+                case FsmOp.Jump: case FsmOp.Yield: st.Push((int)a); continue;
                 case FsmOp.BranchIfFalse: st.Push(n + 1); st.Push((int)a); continue;
-                case FsmOp.Yield: return false;
+                case FsmOp.Call: return false;
                 case FsmOp.Exec:
                 {
                     string f = Name(p, n);
