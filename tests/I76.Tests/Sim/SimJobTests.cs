@@ -119,6 +119,22 @@ public class SimJobTests
         int from = enemy.NavIndex;
         for (int i = 0; i < 300 && enemy.NavIndex == from; i++) s.Tick([default]);
         Assert.NotEqual(from, enemy.NavIndex);
+        // In co-op, a camera the player's zone starts, framing only the player until its timer pops it, is the player's own.
+        string msn = SimFixture.Vfs().Install.FindMission("t01")!;
+        byte[] cam = I76.Formats.Fsm.MissionScriptFile.Compile("""
+            actors: {player: {id: '76707069726e6131'}, enemy: {id: 766367636f757231}}
+            globals: {me: actor.player}
+            scripts:
+              cam:
+                fields: [who]
+                variables: {t: 0}
+                steps:
+                  - {wait_until: "isWithinNav(path.loop, who, 300)", then: [pushCam(), "camObjDir(who, 0, 300, -800, 0, 0, 0)", startTimer(t)]}
+                  - {wait_until: "timeGreater(*t, 2)", then: [popCam()], goto: stop}
+            threads: {one: {script: cam, args: [me]}}
+            """, File.ReadAllBytes(msn));
+        var program = new I76.Formats.Mission.MissionFile(msn, cam).ReadFsmProgram()!;
+        Assert.Equal(I76.Sim.Fsm.CoopCameras.Kind.Personal, I76.Sim.Fsm.CoopCameras.Analyze(program, a => a == 0).Single().Kind);
     }
 
     [Fact]
