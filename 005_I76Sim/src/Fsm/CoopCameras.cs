@@ -132,7 +132,7 @@ public static class CoopCameras
                 // A conditional jump may go either way, so both the fall-through and the target
                 // are walked.
                 case FsmOp.BranchIfFalse: st.Push(n + 1); st.Push((int)a); continue;
-                // A call is noted but still falls through, so the rest of the thread is checked
+                // A goto is noted but still falls through, so the rest of the thread is checked
                 // too.
                 case FsmOp.Call: call = true; break;
                 case FsmOp.Exec:
