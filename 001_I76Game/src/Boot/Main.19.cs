@@ -376,6 +376,7 @@ public partial class Main : Node3D, IDevHost
         var toLight = -I76.Game.Sim.Coords.ToGodot(_lightDir).Normalized(); // the preset's direction is the light's way down
         _sun.LookAt(_sun.GlobalPosition - toLight, MathF.Abs(toLight.Dot(Vector3.Up)) > 0.999f ? Vector3.Forward : Vector3.Up);
         _sun.LightEnergy = 1.2f * light.Intensity * (light.IsDay ? 1f : NightSkyGain);
+        I76.Game.Sim.Daylight.Current = I76.Game.Sim.Daylight.Of(light.IsDay, light.Intensity);
         if (_env1997 != null) _env1997.AmbientLightEnergy = light.Ambient;
         yield return null;
         if (Horizon3D) StartRingBuild();
