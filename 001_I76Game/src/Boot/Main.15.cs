@@ -251,7 +251,8 @@ public partial class Main
         }
         if (setup.Melee is { } melee)
         {
-            melee.Spawned += (v, name) => SpawnNode(v, name);
+            // The player's own car, seated by the melee, has its node already.
+            melee.Spawned += (v, name) => { if (!carNodes.ContainsKey(v)) SpawnNode(v, name); };
             melee.Removed += v =>
             {
                 // A removed car's node leaves the map before it is freed, so nothing still looks
@@ -262,9 +263,12 @@ public partial class Main
             melee.PlayerRenewed += v =>
             {
                 // When the melee renews the player, _car moves to the new car's node, provided
-                // that node was already made.
+                // that node was already made; the node shows the car as it was assembled again.
                 if (carNodes.TryGetValue(v, out var renewed))
+                {
                     _car = renewed;
+                    damageView.Restore(renewed);
+                }
             };
             melee.Start();
             MissionBuilder.Trace("spawn: melee started");

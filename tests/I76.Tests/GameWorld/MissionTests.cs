@@ -167,6 +167,26 @@ public class MissionTests
     }
 
     [Fact]
+    public void AMeleeCarBlownUpComesBackWholeOnItsOneNode()
+    {
+        // m05 as a melee: the player's car self-destructs at frame 60 and comes back after the respawn delay.
+        int frame = 0;
+        bool died = false, whole = false;
+        int nodes = 0;
+        Run(["--install", Tiny.Value, "--skip-movies", "--seed", "1", "--melee", "--drive", "", "m05"], 900, m =>
+        {
+            if (m.GetNodeOrNull<SimDriver>("Sim") is not { Player: { } car } sim) return false;
+            if (++frame == 60) sim.SelfDestruct();
+            died |= car.Wrecked;
+            whole = died && sim.Script?.Melee is { PlayerDestroyed: false } && !car.Wrecked;
+            nodes = m.GetChildren().OfType<CarNode>().Count();
+            return whole;
+        })._Finalize();
+        Assert.True(died && whole, $"died {died}, whole again {whole}");
+        Assert.Equal(1, nodes);
+    }
+
+    [Fact]
     public void RetryFromTheCheckpointTakesTheMissionBackToIt()
     {
         // Checkpoints on, one taken at tick 30; at frame 300 the menu's retry reloads the mission there.
