@@ -348,6 +348,9 @@ public partial class Main : Node3D, IDevHost
             AddChild(new CabClip { Name = "CabClip", Player = () => _car, Cars = () => _carNodes.Values });
         }
         _chase.Target = _preset!.Target = _car;
+        // The outside views orbit the car's collision sphere: its centre and radius.
+        _chase.LocalCentre = _preset.LocalCentre = Coords.ToGodot(_playerCollider.Centre);
+        _chase.Radius = _preset.Radius = _playerCollider.Radius;
         _chase.MakeCurrent();
         if (_opt.Cockpit) SelectView(14); // --cockpit: the dashboard camera
         yield break;

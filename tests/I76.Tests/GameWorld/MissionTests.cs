@@ -83,7 +83,8 @@ public class MissionTests
                             && m.FindChild("Roads", true, false) is I76.Game.World.RoadNode
                             && m.FindChild("Vegetation", true, false) is I76.Game.World.VegetationNode
                             && I76.Game.World.CabClip.Count > 0 // the cars handed to the brush and the tumbleweeds
-                            && I76.Game.Sim.Daylight.Current > 0; // t01 is played by day
+                            && I76.Game.Sim.Daylight.Current > 0 // t01 is played by day
+                            && m.GetNodeOrNull<I76.Game.Camera.ChaseCamera>("Chase") is { LocalCentre.Y: 0.9f }; // the tiny car's sphere, 0.9 up
                         hud = m.GetNodeOrNull("Hud/Crosshair") != null && m.GetNodeOrNull("Hud/Target") != null && m.GetNodeOrNull("Cockpit/Mirror") != null
                             && m.GetNodeOrNull<Cockpit>("Cockpit") is { RadarTexture: not null } pit
                             && pit.Node3D is { CockpitCamera.Current: true, CockpitMesh.Visible: true, Needles: [not null, not null] } node && GodotObject.IsInstanceValid(node.CockpitCamera);
