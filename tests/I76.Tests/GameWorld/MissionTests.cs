@@ -82,7 +82,9 @@ public class MissionTests
                         world = m.FindChild("Terrain", true, false) is I76.Game.World.TerrainNode
                             && m.FindChild("Roads", true, false) is I76.Game.World.RoadNode
                             && m.FindChild("Vegetation", true, false) is I76.Game.World.VegetationNode
-                            && I76.Game.World.CabClip.Count > 0; // the cars handed to the brush and the tumbleweeds
+                            && I76.Game.World.CabClip.Count > 0 // the cars handed to the brush and the tumbleweeds
+                            && I76.Game.Sim.Daylight.Current > 0 // t01 is played by day
+                            && m.GetNodeOrNull<I76.Game.Camera.ChaseCamera>("Chase") is { LocalCentre.Y: 0.9f }; // the tiny car's sphere, 0.9 up
                         hud = m.GetNodeOrNull("Hud/Crosshair") != null && m.GetNodeOrNull("Hud/Target") != null && m.GetNodeOrNull("Cockpit/Mirror") != null
                             && m.GetNodeOrNull<Cockpit>("Cockpit") is { RadarTexture: not null } pit
                             && pit.Node3D is { CockpitCamera.Current: true, CockpitMesh.Visible: true, Needles: [not null, not null] } node && GodotObject.IsInstanceValid(node.CockpitCamera);
@@ -163,6 +165,26 @@ public class MissionTests
         try { Run(["--install", Tiny.Value, "--skip-movies", "--drive", "vstank1.vcf", "t01"], 120, _ => false)._Finalize(); }
         finally { Console.SetError(stderr); }
         Assert.DoesNotContain("ERROR:", log.ToString());
+    }
+
+    [Fact]
+    public void AMeleeCarBlownUpComesBackWholeOnItsOneNode()
+    {
+        // m05 as a melee: the player's car self-destructs at frame 60 and comes back after the respawn delay.
+        int frame = 0;
+        bool died = false, whole = false;
+        int nodes = 0;
+        Run(["--install", Tiny.Value, "--skip-movies", "--seed", "1", "--melee", "--drive", "", "m05"], 900, m =>
+        {
+            if (m.GetNodeOrNull<SimDriver>("Sim") is not { Player: { } car } sim) return false;
+            if (++frame == 60) sim.SelfDestruct();
+            died |= car.Wrecked;
+            whole = died && sim.Script?.Melee is { PlayerDestroyed: false } && !car.Wrecked;
+            nodes = m.GetChildren().OfType<CarNode>().Count();
+            return whole;
+        })._Finalize();
+        Assert.True(died && whole, $"died {died}, whole again {whole}");
+        Assert.Equal(1, nodes);
     }
 
     [Fact]
