@@ -440,8 +440,11 @@ public sealed class NetMeleeServer : IDisposable
         OverAt = Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
         MeleePlayer? winner = Host.Game?.Winner;
         var best = Players().FirstOrDefault(p => p.Player == winner);
-        _events.Add(new EndEvent(timeUp, best.Name == null ? (sbyte)-1 : (sbyte)best.Slot, best.Team, best.Player?.Score ?? 0));
-        _events.Add(new GameOverEvent([.. Players().OrderByDescending(p => p.Player.Score).Select(p => (p.Slot, p.Player.Score))],
+        // The winner's count in the goal (an AI car wins with no slot), and the standings by what the kind's board ranks.
+        MeleeKind kind = Host.Game?.Rules.Kind ?? _o.Kind;
+        int count = winner == null ? 0 : Host.Game!.Rules.ResolvedGoal == MeleeGoal.Points ? winner.Score : winner.Kills;
+        _events.Add(new EndEvent(timeUp, best.Name == null ? (sbyte)-1 : (sbyte)best.Slot, (byte)(winner?.Team ?? 0), count));
+        _events.Add(new GameOverEvent([.. Players().Select(p => (p.Slot, Score: Net.Hud.ScoreTable.Metric(kind, p.Player.Score, p.Player.Kills))).OrderByDescending(p => p.Score)],
             CarriesOn ? _o.RoundPause : 0));
         _roundAt = Now + _o.RoundPause;
         Log?.Invoke(best.Name == null ? "the round is over" : $"the round is over: {best.Name} won with {best.Player!.Score} points"

@@ -330,6 +330,17 @@ public class ServerTests
         Assert.Equal(I76.Sim.Missions.CtfFlag.Carried, flag.State);
         Assert.Null(t.Kick(t.Host.Bots[0].Slot));
         Assert.Equal(I76.Sim.Missions.CtfFlag.Home, flag.State);
+        // The end tells the winner's captures, and the standings rank by them (every score is 0).
+        using NetMeleeServer u = new(Options("c01.cf2") with { Bots = 2, GoalValue = 1 });
+        u.Start();
+        using MeleeClient d = Join(u, "Dan");
+        Assert.True(Until(() => d.State == ClientState.Joined && d.NewestTick > 0, d));
+        // A capture for the second bot's team.
+        byte won = u.Invoke(h => { typeof(I76.Sim.Missions.MeleePlayer).GetProperty("Kills")!.SetValue(h.Bots[1].Player, 1); return h.Bots[1].Slot; });
+        List<NetEvent> end = [];
+        Assert.True(Until(() => { while (d.Events.TryDequeue(out EventBatch? e)) end.AddRange(e.Events); return end.OfType<GameOverEvent>().Any(); }, d));
+        Assert.Equal(new EndEvent(false, (sbyte)won, 2, 1), end.OfType<EndEvent>().Single());
+        Assert.Equal((won, 1), end.OfType<GameOverEvent>().Single().Standings[0]);
     }
 
     [Fact] // D2: --upload
