@@ -594,7 +594,7 @@ public sealed class NetMeleeServer : IDisposable
         CoopInfo? coop = _o.Coop == null ? null
             : new CoopInfo(Host.CoopCars, 5f, (byte)Host.Setup.Humans.ToList().IndexOf(c.Seat.Car), [], []);
         JoinAccept a = new(c.Slot, Host.SerialOf(c.Seat.Car), Host.Arena, (uint)Host.Session.Ticks, c.Seat.CarFile,
-            _o.TeamPlay, _o.MaxScore, _o.TimeLimit, rules?.RespawnDelay ?? 5f, [.. Host.Setup.World.Vehicles.Select(Info)], [],
+            _o.TeamPlay || rules?.Kind == MeleeKind.Ctf, _o.MaxScore, _o.TimeLimit, rules?.RespawnDelay ?? 5f, [.. Host.Setup.World.Vehicles.Select(Info)], [],
             rules?.Kind ?? _o.Kind, _o.Goal, _o.GoalValue, (byte)(rules?.CtfTeams ?? _o.CtfTeams), (byte)_o.Rate.Label,
             _print?.MissionSize ?? 0, _print?.MissionCrc ?? 0, _print?.TerrainSize ?? 0, _print?.TerrainCrc ?? 0, _offer?.Hash)
         {

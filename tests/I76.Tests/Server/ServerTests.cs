@@ -315,6 +315,8 @@ public class ServerTests
         // With a player in each team both flags stand at home (state 1), not inactive.
         Assert.True(Until(() => b.Snapshots.Count > 0 && b.Snapshots.Values[^1].Flags is { Count: 2 } f
             && f.All(x => x.State == 1) && f[0].Team == 1 && f[1].Team == 2, a, b));
+        // The players are told they play by teams.
+        Assert.True(a.Accept!.TeamPlay);
         b.Dispose();
         Assert.True(Until(() => a.Events.Any(x => x.Events.Any(e => e is ChatEvent { From: -1, Text: "*** The Gang Green team has left the game!" })), a));
         // A carrier who goes (a bot booted, a player leaving) gives the flag back to its base; it stayed carried by nobody there.
