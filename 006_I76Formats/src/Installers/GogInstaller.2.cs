@@ -319,14 +319,14 @@ public sealed class GogInstaller
                     // already been renamed into place.
                     string tmp = current!;
                     current = null;
-                    for (int i = 0; i < outs.Count; i++)
+                    for (int i = outs.Count - 1; i >= 0; i--)
                     {
                         string dest = DestinationOf(outs[i].RelativePath);
-                        // The last entry takes the decompressed part file itself, so the earlier
-                        // ones must copy from it before it is moved away; with one entry, nothing
-                        // is copied.
-                        string part = i == outs.Count - 1 ? tmp : dest + ".i26part";
-                        if (i < outs.Count - 1)
+                        // The first entry takes the decompressed part file itself (it was written
+                        // beside that entry's destination), so the later ones copy from it first,
+                        // before it is moved away; with one entry, nothing is copied.
+                        string part = i == 0 ? tmp : dest + ".i26part";
+                        if (i > 0)
                         {
                             File.Copy(tmp, part, true);
                         }

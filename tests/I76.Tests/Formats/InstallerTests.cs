@@ -33,21 +33,24 @@ public class InstallerTests
     static Bytes Strs(Bytes b, params string[] s) { foreach (var x in s) b.I32(x.Length).Raw(x); return b; }
 
     /// <summary>A single-file Inno Setup 5.5.0 installer (ANSI) holding one file, {app}\I76.ZFS,
-    /// in one LZMA-compressed chunk.</summary>
-    static byte[] Setup(bool corruptPiece = false, bool badSum = false)
+    /// in one LZMA-compressed chunk; with <paramref name="copy"/>, a second path installed from the same data.</summary>
+    static byte[] Setup(bool corruptPiece = false, bool badSum = false, string? copy = null)
     {
         var h = new Bytes();
         Strs(h, "Interstate '76", "Interstate '76 1.0", "{pf}\\I76", "", "", "", "", "", "", "", "", "", "");
         for (int i = 0; i < 11 + 3; i++) Strs(h, "");                  // 7 + 4 strings, and the three of 5.3.8+
         h.I32(0).I32(0).I32(0).I32(0);                                   // four binary strings
         h.Zero(32);                                                     // the ANSI lead-byte set
-        foreach (int n in new[] { 0, 0, 0, 0, 0, 0, 0, 1, 1, 0, 0, 0, 0, 0, 0, 0 }) h.I32(n);   // one file, one data entry
+        foreach (int n in new[] { 0, 0, 0, 0, 0, 0, 0, copy == null ? 1 : 2, 1, 0, 0, 0, 0, 0, 0, 0 }) h.I32(n);   // one or two files, one data entry
         h.Zero(20).Zero(8).Zero(4).Zero(20).Zero(8);                     // versions, colours, skipped regions
         h.Zero(8).U32(1).U8(0, 0, 0).U8(0, 0).U8(3);                     // ..., slices per disk, compression: LZMA1
         h.U8(0).U8(0).U8(0, 0).Zero(8).Zero(6);                          // two flag sets, two bytes, u64, 47 option flags
-        Strs(h, "", "{app}\\I76.ZFS", "", "");                           // the file: source, destination, two strings
-        Strs(h, "", "", "", "", "", "");                                 // its condition
-        h.Zero(20).U32(0).U32(0x20).Zero(8).I16(0).Zero(4).U8(0);        // location 0, attributes, 32 flags
+        foreach (string to in copy == null ? ["I76.ZFS"] : new[] { "I76.ZFS", copy })
+        {
+            Strs(h, "", "{app}\\" + to, "", "");                       // the file: source, destination, two strings
+            Strs(h, "", "", "", "", "", "");                             // its condition
+            h.Zero(20).U32(0).U32(0x20).Zero(8).I16(0).Zero(4).U8(0);    // location 0, attributes, 32 flags
+        }
         h.I32(0).I32(0);                                                  // the two trailing tables
 
         var data = new Bytes().U32(0).U32(0).U32(0).Zero(8).Zero(0).U32((uint)Payload.Length).U32(0)
@@ -85,6 +88,11 @@ public class InstallerTests
             Assert.Equal((1, (long)Payload.Length), (done.Files, done.Bytes));
             Assert.Equal(Payload, File.ReadAllBytes(Path.Combine(dir, "i76", "I76.ZFS")));
             Assert.True(File.Exists(Path.Combine(dir, "i76", GogInstaller.MarkerName)));
+            // Two paths installed from one stored file are both written (the copy onto its own part file threw).
+            File.WriteAllBytes(path, Setup(copy: "backup\\I76.ZFS"));
+            Assert.Equal(2, GogInstaller.Open(path).ExtractTo(Path.Combine(dir, "two")).Files);
+            Assert.Equal(Payload, File.ReadAllBytes(Path.Combine(dir, "two", "backup", "I76.ZFS")));
+            Assert.Equal(Payload, File.ReadAllBytes(Path.Combine(dir, "two", "I76.ZFS")));
 
             File.WriteAllBytes(path, Setup(badSum: true));
             Assert.Equal(InstallerError.ChecksumMismatch, Assert.Throws<InstallerException>(() => GogInstaller.Open(path).ReadFile("I76.ZFS")).Kind);
