@@ -9,7 +9,7 @@ public sealed partial class GameInstall
     /// An install at <paramref name="root"/>. Every file and folder under it, down to
     /// <see cref="ListingDepth"/> levels, is listed once, level by level, so a name found nearer the
     /// root wins over a deeper one of the same name. An install
-    /// holding nitro.zfs is Nitro's. A folder with no play archive (I76.ZFS or nitro.zfs) is no install:
+    /// holding nitro.zfs in its own folder is Nitro's. A folder with no play archive (I76.ZFS or nitro.zfs) is no install:
     /// that throws <see cref="FileNotFoundException"/>.
     /// </summary>
     public GameInstall(string root)
@@ -32,6 +32,6 @@ public sealed partial class GameInstall
         }
         // The play archive sits in the install's own folder: a folder holding an install further down is none.
         if (ZfsPath is null || Path.GetDirectoryName(ZfsPath) != Path.TrimEndingDirectorySeparator(Root)) throw new FileNotFoundException($"{Root} holds no I76.ZFS or nitro.zfs");
-        Profile = _top.ContainsKey("nitro.zfs") ? GameProfile.Nitro : GameProfile.BaseGame;
+        Profile = InRoot("nitro.zfs") != null ? GameProfile.Nitro : GameProfile.BaseGame;
     }
 }

@@ -293,8 +293,12 @@ public sealed partial class GameInstall
     /// </summary>
     public string? MissionDir => FindDir("miss16");
 
-    /// <summary>The install's main ZFS (<c>I76.ZFS</c> or <c>nitro.zfs</c>), wherever it is.</summary>
-    public string? ZfsPath => FindFile("I76.ZFS") ?? FindFile("nitro.zfs");
+    /// <summary>The install's main ZFS (<c>I76.ZFS</c> or <c>nitro.zfs</c>) in its own folder; a game further
+    /// down (the other game unpacked beside I26 inside this one) has its own.</summary>
+    public string? ZfsPath => InRoot("I76.ZFS") ?? InRoot("nitro.zfs");
+
+    /// <summary>A file by name in the install's own folder, not further down; null when it is not there.</summary>
+    string? InRoot(string name) => FindFile(name) is { } p && Path.GetDirectoryName(p) == Path.TrimEndingDirectorySeparator(Root) ? p : null;
 
     /// <summary>
     /// An install given with no path at all, from <c>I76_INSTALL</c> - `dotnet src/i76/X.cs` with the

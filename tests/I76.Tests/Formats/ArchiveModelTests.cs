@@ -31,6 +31,13 @@ public class ArchiveModelTests
             Assert.Equal("addon", Encoding.ASCII.GetString(vfs.Read("a.txt")));
             Assert.True(vfs.InArchive("a.txt"));
             Assert.Null(vfs.TryRead("none.txt"));
+            // The other game unpacked beside I26 inside this one leaves each its own game (it was Nitro; the other no install).
+            string nitro = Path.Combine(dir, "I26", "nitro"), i76 = Path.Combine(nitro, "I26", "i76");
+            Directory.CreateDirectory(i76);
+            File.Copy(Path.Combine(dir, "I76.ZFS"), Path.Combine(nitro, "nitro.zfs"));
+            File.Copy(Path.Combine(dir, "I76.ZFS"), Path.Combine(i76, "I76.ZFS"));
+            Assert.False(new GameInstall(dir).IsNitro);
+            Assert.True(new GameInstall(nitro).IsNitro);
         }
         finally { Directory.Delete(dir, true); }
     }
