@@ -188,6 +188,18 @@ public class SimJobTests
         hit.Ch[0] = 30;
         setup.Damage.Apply(enemy, hit, new System.Numerics.Vector3(0, 0.5f, 2));
         Assert.True(enemy.Health.HealthPercent() < before);
+        // A tyre, brake or suspension nicked for 3 hit points keeps nearly all its grip or strength.
+        var (tyre, brake, susp) = (enemy.Health.Wheels.First(), enemy.Health.Brake!, enemy.Health.Suspension!);
+        float grip = tyre.Wheel.Grip;
+        foreach (var part in new I76.Sim.Damage.Part[] { tyre, brake, susp })
+        {
+            var nick = new DamagePacket { Mask = 1 };
+            nick.Ch[0] = 3;
+            part.Apply(nick);
+        }
+        Assert.Equal(grip * tyre.Hp / tyre.Max, tyre.Wheel.Grip, 0.001f);
+        Assert.InRange(enemy.P.BrakeStrength, 0.9f, 1f);
+        Assert.InRange(enemy.P.ChassisGrip, 0.9f, 1f);
         // A worn part is the health, in percent: half an engine is half health.
         enemy.Health.Engine!.Hp = enemy.Health.Engine.Max / 2;
         Assert.Equal(0.5f, enemy.Health.GaugeFraction(), 0.02f);
