@@ -263,6 +263,8 @@ public sealed class Combat
         string effect = r.Ord.ImpactXdf.ElementAtOrDefault(k) ?? "";
         string sound = r.Ord.ImpactWav.ElementAtOrDefault(k) ?? "";
         Events.Add(new Impact(effect, sound, at, victim, r.Kind, at, n, Vector3.Normalize(r.Vel)));
+        // The impact's own effect goes off where it struck, right after the impact.
+        if (Effects(effect) is { } fx) Events.Add(new Explosion(fx, at));
         if (Damage is null || victim is not (Vehicle or StaticObject)) return;
         var p = new DamagePacket { Mask = 1, Kind = DamageKind.Shot, Attacker = r.Shooter };
         p.Ch[0] = r.Damage;

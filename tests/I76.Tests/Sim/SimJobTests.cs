@@ -43,6 +43,9 @@ public class SimJobTests
             s.Tick([new CarInput { Buttons = i < 20 ? CarButtons.Fire : 0 }]);
             shots += s.Combat.Events.OfType<ShotFired>().Count(e => e.Shooter == car);
             hits += s.Combat.Events.OfType<Impact>().Count(e => e.Victim == enemy);
+            // Each hit sets off its own effect, the explosion right after it.
+            var ev = s.Combat.Events;
+            Assert.All(ev.OfType<Impact>(), i => Assert.IsType<Explosion>(ev.ElementAtOrDefault(ev.IndexOf(i) + 1)));
             s.Combat.Events.Clear();
         }
         Assert.True(shots > 0);
