@@ -340,8 +340,8 @@ public sealed class VehicleDamage
         d.Slots[8] = new SuspensionPart(v.P, b.SuspensionHp, b.SuspensionImpactScale);
         d.Slots[9] = new BrakePart(v.P, b.BrakeHp);
         // Wear scales a tyre's grip and rolling, the brake's strength and the chassis grip from the car's own.
-foreach (var w in d.Wheels) { w.GripNominal = w.Wheel.Grip; w.RollingNominal = w.Wheel.Rolling; }
-d.Brake!.Nominal = v.P.BrakeStrength; d.Suspension!.Nominal = v.P.ChassisGrip;
+        foreach (var w in d.Wheels) { w.GripNominal = w.Wheel.Grip; w.RollingNominal = w.Wheel.Rolling; }
+        d.Brake!.Nominal = v.P.BrakeStrength; d.Suspension!.Nominal = v.P.ChassisGrip;
 
         var weapons = v.Armory?.LoadOrder ?? new List<Weapon>();
         for (int i = 0; i < weapons.Count && i < 7; i++)
