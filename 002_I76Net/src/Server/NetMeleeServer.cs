@@ -518,7 +518,8 @@ public sealed class NetMeleeServer : IDisposable
             && !Host.Seats.Any(s => s.Actor == p)) is { } back && !_clients.Values.Any(c => c.Slot == again))
         { was = back; slot = again; name = back.Name; }
         NetPeer peer = r.Accept();
-        Client c = new() { Peer = peer, Request = j, Slot = slot, Name = name, Address = address, LobbyCar = j.Car, Rejoined = was, Vcf = own };
+        // A player taking back their car played this map, so an add-on arena is not offered to them again.
+        Client c = new() { Peer = peer, Request = j, Slot = slot, Name = name, Address = address, LobbyCar = j.Car, Rejoined = was, Vcf = own, HasMap = was != null };
         _clients[peer] = c;
         // A listen host's own game joins first, and is let in without asking.
         if (_o.InviteOnly && was == null && !(_o.ListenHost && _clients.Count == 1))

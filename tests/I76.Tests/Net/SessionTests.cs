@@ -18,19 +18,27 @@ public class SessionTests
     [Fact] // N5
     public void When_the_host_leaves_the_successor_takes_over_and_the_others_rejoin_it()
     {
-        var s = ClientTests.Serve(o => o with { HostMigration = true });
+        // On an add-on arena: each player readies the map offered on joining, and is not offered it again on rejoining.
+        File.Copy(Path.Combine(ClientTests.Tiny.Value, "miss16", "m05.msn"), Path.Combine(ClientTests.Tiny.Value, "ADDON", "x05.msn"), true);
+        var s = ClientTests.Serve(o => o with { HostMigration = true, Arena = "x05" });
         using var standby = new MigrationStandby(ClientTests.Tiny.Value, _ => { });
         using MeleeClient heir = new() { CanHost = true, Standby = standby }, other = new();
         heir.Connect("127.0.0.1", s.Port, "Ivy", "vppirna1.vcf");
+        Assert.True(Loop.Until(() => heir.State == ClientState.MapOffered, heir.Poll));
+        heir.ReadyMap();
         Assert.True(Loop.Until(() => heir.State == ClientState.Joined && heir.MigrationLink is { States: > 0 }, heir.Poll));
         // One told of the successor and then booted hears why, and the host goes on without the car.
         using MeleeClient kit = ClientTests.Join(s, "Kit");
+        Assert.True(Loop.Until(() => kit.State == ClientState.MapOffered, heir.Poll, kit.Poll));
+        kit.ReadyMap();
         Assert.True(Loop.Until(() => kit.Successor != null, heir.Poll, kit.Poll));
         Assert.Null(s.Kick("Kit"));
         Assert.True(Loop.Until(() => kit.State == ClientState.Disconnected, heir.Poll, kit.Poll));
         Assert.Equal(Protocol.Booted, kit.Reason);
         // One who joins after the successor was named is told it too; under a name taken ("Ivy 2"), they rejoin by that one.
         other.Connect("127.0.0.1", s.Port, "Ivy", "vppirna1.vcf");
+        Assert.True(Loop.Until(() => other.State == ClientState.MapOffered, heir.Poll, other.Poll));
+        other.ReadyMap();
         Assert.True(Loop.Until(() => other.Successor != null, heir.Poll, other.Poll));
         int states = heir.MigrationLink!.States;
         // The other predicts its car throughout; after the rejoin it waits for a state that answers one of its inputs,
