@@ -469,6 +469,8 @@ public sealed class NetMeleeServer : IDisposable
             // Another add-on map is offered again; the player comes back in once they have it.
             c.Seat = null;
             c.HasMap = false;
+            // Their new accept clears the successor they knew: they are told it again once seated.
+            c.Told = false;
             c.MapSends.Clear();
             if (_offer != null) Admit(c);
             else Seat(c);

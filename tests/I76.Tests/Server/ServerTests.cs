@@ -279,10 +279,12 @@ public class ServerTests
     public void AnAddOnArenaIsSentToAPlayerWhoLacksIt()
     {
         File.Copy(Path.Combine(Tiny.Value, "miss16", "m05.msn"), Path.Combine(Tiny.Value, "ADDON", "x05.msn"), true);
-        using NetMeleeServer s = new(Options("x05") with { MapBytesPerSecond = 16 * 1024, Rounds = true, RoundPause = 1, TimeLimit = 6, Rotation = ["x05", "m05"] });
+        using NetMeleeServer s = new(Options("x05") with { MapBytesPerSecond = 16 * 1024, Rounds = true, RoundPause = 1, TimeLimit = 6, Rotation = ["x05", "m05"], HostMigration = true });
         Assert.Contains("add-on map", s.MapNote);
         s.Start();
         using MeleeClient c = Join(s, "Lu"), m = Join(s, "Mi");
+        using MigrationStandby standby = new(Tiny.Value, _ => { });
+        (c.CanHost, c.Standby) = (true, standby);
         Assert.True(Until(() => c.State == ClientState.MapOffered, c));
         c.DownloadMap(new MapCache(Path.Combine(Tiny.Value, "cache-" + Guid.NewGuid().ToString("N"))));
         Assert.True(Until(() => c.State == ClientState.Joined, c));
@@ -294,6 +296,8 @@ public class ServerTests
         // stock arena from the install, not from the last round's map folder.
         Assert.True(Until(() => m.State == ClientState.Joined && m.Accept?.Arena == "m05" && c.Accept?.Arena == "m05", m, c));
         Assert.Null(c.MapDir);
+        // The next round's accept clears the successor the player knew: they are told it again.
+        Assert.True(Until(() => c.Successor != null, m, c));
     }
 
     [Fact] // G6: CTF flags, announcements
