@@ -130,7 +130,8 @@ public sealed partial class MeleeClient
     {
         Rounds++;
         NextArena = arena;
-        Accept = null;
+        // The last rejoin's answer is the old round's table, not one for the next round's world to take.
+        Accept = null; RejoinAccept = null;
         State = ClientState.Connecting;
         EndTick = null;
         Snapshots.Clear(); Events.Clear(); CarAnswers.Clear();
