@@ -110,11 +110,12 @@ namespace I76.Net {
             }
             string dir = Cache.Dir(Offer.Hash);
             // When the cache already holds this map, the new copies are dropped rather than moved
-            // over it.
-            if (Directory.Exists(dir)) {
+            // over it; a cached copy that no longer checks out (a file changed) is replaced.
+            if (Directory.Exists(dir) && Cache.Find(Offer) != null) {
                 foreach (MapOfferFile f in Offer.Files) File.Delete(PathOf(f.Name));
                 try { Directory.Delete(_part); } catch (IOException) { }
             } else {
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.Move(_part, dir);
             }
             // Done is set only after the cache finds the map, so Complete stays false if this

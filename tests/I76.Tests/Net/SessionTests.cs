@@ -87,6 +87,12 @@ public class SessionTests
             wrong[0] = 1;
             Assert.Throws<InvalidDataException>(() => d.Add(new MapChunk(0, 60, wrong)));
             Assert.False(d.Complete);
+            // A cached copy whose file changed is fetched again and replaced.
+            Directory.CreateDirectory(d.Cache.Dir(offer.Hash));
+            File.WriteAllBytes(Path.Combine(d.Cache.Dir(offer.Hash), "a.msn"), wrong);
+            using var again = new MapDownload(d.Cache, offer);
+            again.Add(new MapChunk(0, 0, bytes));
+            Assert.Equal(d.Cache.Dir(offer.Hash), again.Done);
         }
         finally { Directory.Delete(dir, true); }
     }
