@@ -1113,6 +1113,8 @@ public sealed class NetMeleeServer : IDisposable
             // The restore makes the players' cars again, not the world's list of humans that Spawn
             // put them on: without it every car went the far, cheap step the players don't predict.
             foreach (MeleePlayer p in Host.Game?.Players ?? []) if (!p.IsBot) Host.Setup.World.Humans.Add(p.Car);
+            // Nor the host's bots (a bot slot marks them, not the arena's AI cars): without them the bots left the board and the console.
+            foreach (MeleePlayer p in Host.Game?.Players ?? []) if (p.BotSlot >= 0) Host.Bots.Add(new MeleeHost.Bot { Slot = (byte)p.BotSlot, Name = p.Name, Player = p });
             // The log holds the state's own tick too (sent after it); the ticks after it go on from there.
             foreach (LoggedTick t in h.Log) if (t.Tick > Host.Session.Ticks && t.Tick <= h.NewestSeen) Host.Session.Tick(t.Inputs);
         }

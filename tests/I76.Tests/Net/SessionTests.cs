@@ -20,7 +20,7 @@ public class SessionTests
     {
         // On an add-on arena: each player readies the map offered on joining, and is not offered it again on rejoining.
         File.Copy(Path.Combine(ClientTests.Tiny.Value, "miss16", "m05.msn"), Path.Combine(ClientTests.Tiny.Value, "ADDON", "x05.msn"), true);
-        var s = ClientTests.Serve(o => o with { HostMigration = true, Arena = "x05" });
+        var s = ClientTests.Serve(o => o with { HostMigration = true, Arena = "x05", Bots = 1 });
         using var standby = new MigrationStandby(ClientTests.Tiny.Value, _ => { });
         using MeleeClient heir = new() { CanHost = true, Standby = standby }, other = new();
         heir.Connect("127.0.0.1", s.Port, "Ivy", "vppirna1.vcf");
@@ -67,6 +67,7 @@ public class SessionTests
         Assert.False(blind);
         Assert.True(heir.RejoinAccept!.ServerTick >= seen);
         Assert.Equal(2, standby.Server!.Invoke(h => h.Seats.Count));
+        Assert.Equal("Dusty (bot)", standby.Server.Invoke(h => h.Bots.Single().Name));
         // The new host steps the players' cars as the players predict them: as humans', in full.
         Assert.True(standby.Server.Invoke(h => h.Seats.All(s => h.Setup.World.IsHuman(s.Actor.Car) && !h.Setup.World.IsFar(s.Actor.Car))));
     }
