@@ -89,6 +89,7 @@ public sealed class NetMeleeServer : IDisposable
     volatile bool _stop;
     AnetHost? _anet;
     double _nextTick, _nextBoard, _roundAt, _mapAt, _mapCredit;
+    double? _rejoinBy;
     /// <summary>The arena's files when it is an add-on map, offered to each joining player; null for a map the game shipped.</summary>
     MapFileSet? _map;
     MapOffer? _offer;
@@ -275,6 +276,13 @@ public sealed class NetMeleeServer : IDisposable
             if (board != null) { _w.Clear(); board.Write(_w, c.Board); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered); }
         }
         if (_o.HostMigration) Migration(tick);
+        // A game taken over gives up the cars of players not back in time (the old host's own among them).
+        if (_rejoinBy is { } by && Now >= by)
+        {
+            _rejoinBy = null;
+            foreach (MeleePlayer p in Host.Game?.Players.Where(p => !p.IsBot && !Host.Seats.Any(s => s.Actor == p)).ToList() ?? [])
+            { _events.Add(new RemoveEvent(Host.SerialOf(p.Car))); Host.Remove(p); }
+        }
     }
 
     void Snapshot(Client c, MeleeHost.Seat seat, uint tick, List<(int Serial, EntityRec Rec)> cars, List<(int Serial, EntityRec Rec)> rounds,
@@ -1108,6 +1116,7 @@ public sealed class NetMeleeServer : IDisposable
         lock (_lock)
         {
             _gameToken = h.GameToken;
+            _rejoinBy = Now + HostMigration.RejoinSeconds;
             Host.Session.Restore(h.State);
             foreach (Vehicle v in Host.Setup.World.Vehicles) Host.SerialOf(v);
             // The restore makes the players' cars again, not the world's list of humans that Spawn

@@ -40,6 +40,11 @@ public class SessionTests
         Assert.True(Loop.Until(() => other.State == ClientState.MapOffered, heir.Poll, other.Poll));
         other.ReadyMap();
         Assert.True(Loop.Until(() => other.Successor != null, heir.Poll, other.Poll));
+        // One who never comes back to the new host: their car is given up.
+        using MeleeClient lee = ClientTests.Join(s, "Lee");
+        Assert.True(Loop.Until(() => lee.State == ClientState.MapOffered, heir.Poll, lee.Poll));
+        lee.ReadyMap();
+        Assert.True(Loop.Until(() => lee.Successor != null, heir.Poll, other.Poll, lee.Poll));
         int states = heir.MigrationLink!.States;
         // The other predicts its car throughout; after the rejoin it waits for a state that answers one of its inputs,
         // since the new host's first ones answer none and have nothing to replay onto.
@@ -68,6 +73,7 @@ public class SessionTests
         Assert.True(heir.RejoinAccept!.ServerTick >= seen);
         Assert.Equal(2, standby.Server!.Invoke(h => h.Seats.Count));
         Assert.Equal("Dusty (bot)", standby.Server.Invoke(h => h.Bots.Single().Name));
+        Assert.True(Loop.Until(() => standby.Server.Invoke(h => h.Game!.Players.Count) == 3, heir.Poll, Drive));
         // The new host steps the players' cars as the players predict them: as humans', in full.
         Assert.True(standby.Server.Invoke(h => h.Seats.All(s => h.Setup.World.IsHuman(s.Actor.Car) && !h.Setup.World.IsFar(s.Actor.Car))));
     }
