@@ -89,6 +89,7 @@ public sealed class NetMeleeServer : IDisposable
     volatile bool _stop;
     AnetHost? _anet;
     double _nextTick, _nextBoard, _roundAt, _mapAt, _mapCredit;
+    double? _rejoinBy;
     /// <summary>The arena's files when it is an add-on map, offered to each joining player; null for a map the game shipped.</summary>
     MapFileSet? _map;
     MapOffer? _offer;
@@ -275,6 +276,13 @@ public sealed class NetMeleeServer : IDisposable
             if (board != null) { _w.Clear(); board.Write(_w, c.Board); c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered); }
         }
         if (_o.HostMigration) Migration(tick);
+        // A game taken over gives up the cars of players not back in time (the old host's own among them).
+        if (_rejoinBy is { } by && Now >= by)
+        {
+            _rejoinBy = null;
+            foreach (MeleePlayer p in Host.Game?.Players.Where(p => !p.IsBot && !Host.Seats.Any(s => s.Actor == p)).ToList() ?? [])
+            { _events.Add(new RemoveEvent(Host.SerialOf(p.Car))); Host.Remove(p); }
+        }
     }
 
     void Snapshot(Client c, MeleeHost.Seat seat, uint tick, List<(int Serial, EntityRec Rec)> cars, List<(int Serial, EntityRec Rec)> rounds,
@@ -469,6 +477,8 @@ public sealed class NetMeleeServer : IDisposable
             // Another add-on map is offered again; the player comes back in once they have it.
             c.Seat = null;
             c.HasMap = false;
+            // Their new accept clears the successor they knew: they are told it again once seated.
+            c.Told = false;
             c.MapSends.Clear();
             if (_offer != null) Admit(c);
             else Seat(c);
@@ -518,7 +528,8 @@ public sealed class NetMeleeServer : IDisposable
             && !Host.Seats.Any(s => s.Actor == p)) is { } back && !_clients.Values.Any(c => c.Slot == again))
         { was = back; slot = again; name = back.Name; }
         NetPeer peer = r.Accept();
-        Client c = new() { Peer = peer, Request = j, Slot = slot, Name = name, Address = address, LobbyCar = j.Car, Rejoined = was, Vcf = own };
+        // A player taking back their car played this map, so an add-on arena is not offered to them again.
+        Client c = new() { Peer = peer, Request = j, Slot = slot, Name = name, Address = address, LobbyCar = j.Car, Rejoined = was, Vcf = own, HasMap = was != null };
         _clients[peer] = c;
         // A listen host's own game joins first, and is let in without asking.
         if (_o.InviteOnly && was == null && !(_o.ListenHost && _clients.Count == 1))
@@ -1105,11 +1116,14 @@ public sealed class NetMeleeServer : IDisposable
         lock (_lock)
         {
             _gameToken = h.GameToken;
+            _rejoinBy = Now + HostMigration.RejoinSeconds;
             Host.Session.Restore(h.State);
             foreach (Vehicle v in Host.Setup.World.Vehicles) Host.SerialOf(v);
             // The restore makes the players' cars again, not the world's list of humans that Spawn
             // put them on: without it every car went the far, cheap step the players don't predict.
             foreach (MeleePlayer p in Host.Game?.Players ?? []) if (!p.IsBot) Host.Setup.World.Humans.Add(p.Car);
+            // Nor the host's bots (a bot slot marks them, not the arena's AI cars): without them the bots left the board and the console.
+            foreach (MeleePlayer p in Host.Game?.Players ?? []) if (p.BotSlot >= 0) Host.Bots.Add(new MeleeHost.Bot { Slot = (byte)p.BotSlot, Name = p.Name, Player = p });
             // The log holds the state's own tick too (sent after it); the ticks after it go on from there.
             foreach (LoggedTick t in h.Log) if (t.Tick > Host.Session.Ticks && t.Tick <= h.NewestSeen) Host.Session.Tick(t.Inputs);
         }
