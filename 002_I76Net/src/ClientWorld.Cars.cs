@@ -19,8 +19,12 @@ public sealed partial class ClientWorld
             m.Drawn = m.Track.Step(RenderTick, dt / ts, ts, own ? null : present);
             m.Present = m.Drawn is not null;
             if (m.Drawn is not { } d || (m.Track.B ?? m.Track.A) is not { } now) continue;
+            bool first = m.PoseFrom is null;
             Pose(m, now);
             if (!ReferenceEquals(m.Applied, now)) { now.ApplyTo(m.Vehicle); m.Applied = now; }
+            // A car first seen already a wreck (one a joiner finds) is wrecked here as its killing wrecked it for the others.
+            if (first && (m.Vehicle.Flags & I76.Sim.Vehicles.VehicleFlags.Destroyed) != 0)
+                Setup.Damage.Events.Add(new I76.Sim.Damage.VehicleKilled(m.Vehicle, (m.Vehicle.Flags & I76.Sim.Vehicles.VehicleFlags.IgnitionStarted) != 0));
             (m.Vehicle.Rot, m.Vehicle.Pos) = d;
             SurfaceUnder(m.Vehicle);
         }
