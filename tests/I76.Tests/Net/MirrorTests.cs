@@ -21,7 +21,11 @@ public class MirrorTests
         var asm = new ModelAssembler(vfs);
         var world = new MissionWorld(vfs, asm, vfs.Install.FindMission("m05")!);
         var setup = MissionSetup.Build(vfs, world, asm, null, default, false, null, [], new MeleeRules { Network = true });
+        // The bot is a wreck before the mirror first sees it: the mirror wrecks it too.
+        s.Invoke(h => h.Bots[0].Player.Car.Flags |= I76.Sim.Vehicles.VehicleFlags.Destroyed);
+        Assert.True(Loop.Until(() => client.Snapshots.Count > 0 && client.Snapshots.Values[0].Cars.Any(c => c.Serial != client.Accept!.CarSerial && (c.Flags & I76.Sim.Vehicles.VehicleFlags.Destroyed) != 0), client.Poll));
         var mirror = new ClientWorld(setup, client.Accept!);
+        bool wrecked = false;
         Assert.Equal(2, mirror.Cars.Count);
         Assert.Same(setup.World.Player, mirror.Own!.Vehicle);
 
@@ -34,11 +38,13 @@ public class MirrorTests
             client.SendInput(fire);
             predictor.Step(client.InputTick, fire);
             mirror.Advance(0.05, client);
+            wrecked |= setup.Damage.Events.Any(e => e is I76.Sim.Damage.VehicleKilled k && k.Vehicle != mirror.Own!.Vehicle);
             predictor.Reconcile();
             Thread.Sleep(45);
             return predictor.Confirmed > 0 && predictor.Shots!.Predicted > 0;
         }, client.Poll), $"{predictor.Reconciles} reconciles, {predictor.Confirmed} confirmed, {predictor.Shots!.Predicted} shots");
         Assert.True(predictor.Ready);
+        Assert.True(wrecked);
         var bot = mirror.Cars.Values.Single(m => m != mirror.Own);
         Assert.True(bot.Present);
         var at = s.Invoke(h => h.Bots[0].Player.Car.Pos);
