@@ -255,9 +255,10 @@ public sealed class LaunchOptions
         o.Choose = pick && (o.Choose || Switched || o.Games.Count > 1);
         // The game just picked or unpacked starts; else a given --install is kept as it is: Main
         // ends the run when it is no install.
-        if (string.IsNullOrEmpty(o.Install) || Extracted != null && InstallSearch.IsInstall(Extracted))
+        bool unpacked = Extracted != null && InstallSearch.IsInstall(Extracted);
+        if (string.IsNullOrEmpty(o.Install) || unpacked)
         {
-            o.Install = Extracted != null && InstallSearch.IsInstall(Extracted) ? Extracted
+            o.Install = unpacked ? Extracted
                 : InstallSearch.Find(null, System.Environment.GetEnvironmentVariable("I76_INSTALL"),
                       OS.GetExecutablePath(), o.Checked)
                   ?? InstallSearch.Find(null, null, null, o.Checked, InstallPlaces);

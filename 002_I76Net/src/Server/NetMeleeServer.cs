@@ -450,7 +450,7 @@ public sealed class NetMeleeServer : IDisposable
         var best = Players().FirstOrDefault(p => p.Player == winner);
         // The winner's count in the goal (an AI car wins with no slot), and the standings by what the kind's board ranks.
         MeleeKind kind = Host.Game?.Rules.Kind ?? _o.Kind;
-        int count = winner == null ? 0 : Host.Game!.Rules.ResolvedGoal == MeleeGoal.Points ? winner.Score : winner.Kills;
+        int count = winner == null ? 0 : Host.Game!.Counted(winner);
         _events.Add(new EndEvent(timeUp, best.Name == null ? (sbyte)-1 : (sbyte)best.Slot, (byte)(winner?.Team ?? 0), count));
         _events.Add(new GameOverEvent([.. Players().Select(p => (p.Slot, Score: Net.Hud.ScoreTable.Metric(kind, p.Player.Score, p.Player.Kills))).OrderByDescending(p => p.Score)],
             CarriesOn ? _o.RoundPause : 0));
@@ -647,7 +647,7 @@ public sealed class NetMeleeServer : IDisposable
             if (!_lobby) return;
             Lobby();
             // The players left may now be all ready, as a ready box starts the mission then.
-            if (Members.ToList() is var here && here.All(x => x.Ready) && here.Count >= _o.LobbyMinPlayers) StartMission();
+            StartWhenReady();
         }
     }
 
@@ -688,9 +688,12 @@ public sealed class NetMeleeServer : IDisposable
                 byte[]? ownNext = null;
                 bool taken = (why ??= CarRefused(next!, re.Config, out ownNext)) == null;
                 if (taken && ownNext != null) AssetVfs.Addon[next = $"{Stem(next!)}_{c.Slot}.vcf"] = ownNext;
-                if (taken) { seat2.Actor.NextCar = next; seat2.CarFile = next!; seat2.Paint = re.Paint; seat2.Vcf = ownNext; }
-                // The next round seats the player in it too.
-                if (taken) { c.Request = c.Request with { Car = re.Car, Paint = re.Paint }; c.Vcf = ownNext; }
+                if (taken)
+                {
+                    seat2.Actor.NextCar = next; seat2.CarFile = next!; seat2.Paint = re.Paint; seat2.Vcf = ownNext;
+                    // The next round seats the player in it too.
+                    c.Request = c.Request with { Car = re.Car, Paint = re.Paint }; c.Vcf = ownNext;
+                }
                 _w.Clear(); new ReconfigureAnswer(taken, taken ? seat2.CarFile : why!).Write(_w);
                 c.Peer.Send(_w.Span, DeliveryMethod.ReliableOrdered);
                 break;
@@ -700,7 +703,7 @@ public sealed class NetMeleeServer : IDisposable
                 // A car the mission is to be built with passes the join's checks (the stock file it builds); another is not taken.
                 if (set.Car.Length > 0 && MeleeHost.ParseCarSpec(set.Car) is { } lobbyCar && CarRefused(lobbyCar, [], out _) == null) c.LobbyCar = set.Car;
                 Lobby();
-                if (Members.ToList() is var here && here.All(x => x.Ready) && here.Count >= _o.LobbyMinPlayers) StartMission();
+                StartWhenReady();
                 break;
             case MsgType.LobbyStart when _lobby:
                 LobbyStart st = LobbyStart.Read(ref r);
@@ -816,6 +819,12 @@ public sealed class NetMeleeServer : IDisposable
             StartMission();
             return null;
         }
+    }
+
+    /// <summary>Starts the co-op mission once the players let in are all ready and enough.</summary>
+    void StartWhenReady()
+    {
+        if (Members.ToList() is var here && here.All(x => x.Ready) && here.Count >= _o.LobbyMinPlayers) StartMission();
     }
 
     void StartMission()

@@ -137,7 +137,8 @@ public sealed class MeleeGame
         else if (Rules.TimeLimit > 0 && Clock >= Rules.TimeLimit) End(Players.OrderByDescending(Counted).FirstOrDefault());
     }
 
-    private int Counted(MeleePlayer p) => Rules.ResolvedGoal == MeleeGoal.Points ? p.Score : p.Kills;
+    /// <summary>A player's count in the goal: points for a points goal, else kills (which hold laps or captures).</summary>
+    public int Counted(MeleePlayer p) => Rules.ResolvedGoal == MeleeGoal.Points ? p.Score : p.Kills;
 
     private void End(MeleePlayer? winner) { Over = true; Winner = winner; }
 
