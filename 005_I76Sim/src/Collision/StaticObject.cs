@@ -368,6 +368,8 @@ public sealed class StaticObject
 
     internal void Load(I76.Sim.Save.SaveReader r)
     {
+        // Back to the intact shape first: below, only an object saved refreshed or collapsed rebuilds its geometry.
+        if (!Pristine) ResetToPristine();
         Hp = r.Int(); MaxHp = r.Int();
         Destroyed = r.Bool(); Thrown = r.Bool();
         bool collapsed = r.Bool();

@@ -80,7 +80,11 @@ public class SimJobTests
         ulong hash = s.StateHash();
         for (int i = 0; i < 15; i++) s.Tick([SimFixture.Throttle()]);
         Assert.NotEqual(hash, s.StateHash());
+        // A structure shot down after the snapshot stands solid again.
+        var house = s.Setup.Statics.Objects.First(o => o.Nodes.Count > 0);
+        s.Setup.Damage.DestroyStructure(house);
         var r = s.Restore(snap);
+        Assert.True(house.Solid);
         Assert.Empty(r.Created);
         Assert.Empty(r.Dropped);
         Assert.Equal(10, s.Ticks);
