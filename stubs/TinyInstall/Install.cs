@@ -44,7 +44,9 @@ public static class InstallWriter
                     (93, Enumerable.Repeat(40, 4).SelectMany(BitConverter.GetBytes).ToArray()),
                     (109, Enumerable.Repeat(60, 4).SelectMany(BitConverter.GetBytes).ToArray()))),
                 Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)), Chunk("SPEC", BitConverter.GetBytes(0)),
-                Chunk("WEPN", Rec(17, (0, 0u), (4, "gmlight.gdf"))), Chunk("WEPN", Rec(17, (0, 1u), (4, "grkt.gdf"))));
+                Chunk("WEPN", Rec(17, (0, 0u), (4, "gmlight.gdf"))), Chunk("WEPN", Rec(17, (0, 1u), (4, "grkt.gdf"))),
+                // The grey box also carries the oil dropper on its rear mount.
+                stem == "vdstag" ? Chunk("WEPN", Rec(17, (0, 2u), (4, "goil.gdf"))) : []);
             Z(stem + "1.vcf", vcf);
             // A trip's stock car for mission NN (01-17) is vpptNN.vcf: here the red box for every mission.
             if (stem == "vppirna") for (int m = 1; m <= 17; m++) Z($"vppt{m:00}.vcf", vcf);
@@ -58,7 +60,8 @@ public static class InstallWriter
                 Chunk("VLOC", Rec(52, (0, 36), (4, Identity), (40, new[] { -0.2f, 1.0f, 0.24f }))),
                 Chunk("VLOC", Rec(52, (0, 40), (4, Identity), (40, new[] { -0.4f, 1.25f, 0f }))),
                 Chunk("HLOC", Rec(76, (0, "HPGUNR"), (16, 0u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { 0.45f, 1.3f, 1.6f }))),
-                Chunk("HLOC", Rec(76, (0, "HPGUNL"), (16, 1u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { -0.45f, 1.3f, 1.6f })))));
+                Chunk("HLOC", Rec(76, (0, "HPGUNL"), (16, 1u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { -0.45f, 1.3f, 1.6f }))),
+                Chunk("HLOC", Rec(76, (0, "HPDROP"), (16, 2u), (20, 2u), (24, 4u), (28, Yaw(180)), (64, new[] { 0f, 0.5f, -2.4f })))));
             Z(stem + "1.vtf", Bwd2(Chunk("VTFC", Rec(1212, (0, stem + "1"), (13, "Plain")))));
             Geo(body, new(-0.95f, 0.3f, -2.3f), new(0.95f, 1.0f, 2.3f), colour);
             Geo(cab, new(-0.8f, 1.0f, -1.0f), new(0.8f, 1.5f, 0.6f), colour, "tcab");
@@ -88,15 +91,22 @@ public static class InstallWriter
             => Rec(164, (0, name), (16, 2u), (20, tier), (44, damage), (48, 100u), (52, mass), (56, code), (70, life), (74, 0f), (78, rate),
                 (82, 1u), (86, speed), (90, kind), (94, ammo), (98, spread), (115, sound));
         byte[] Gpof = Chunk("GPOF", Enumerable.Range(0, 4).Select(_ => Rec(48, (0, Identity), (36, new[] { 0f, 0.1f, 0.6f }))).ToArray());
-        byte[] Ordf(uint kind, float speed, uint tracer, string[] xdf, string[] wav)
-            => Chunk("ORDF", Rec(137, (0, kind), (4, speed), (8, 0f), (12, 4u), (16, tracer), (33, xdf[0]), (59, xdf[1]), (85, xdf[2]), (46, wav[0]), (72, wav[1]), (98, wav[2])));
+        byte[] Ordf(uint kind, float speed, uint tracer, string[] xdf, string[] wav, float gravity = 0)
+            => Chunk("ORDF", Rec(137, (0, kind), (4, speed), (8, gravity), (12, 4u), (16, tracer), (33, xdf[0]), (59, xdf[1]), (85, xdf[2]), (46, wav[0]), (72, wav[1]), (98, wav[2])));
         Z("gmlight.gdf", Bwd2(Chunk("GDFC", Gdf("Box gun", 1, 3, 50, "gmg", 2, 10, 300, 18, 1000, 0.05f, "wmgr1.wav")), Gpof,
             Nodes("GGEO", Node(100, "GMGP11BX", "WORLD", [0, 0, 0])),
             Ordf(18, 300, 240, ["xbulg1.xdf", "xbulc1.xdf", "xbulb1.xdf"], ["wmgr2.wav", "wmgr1.wav", "wmgr2.wav"])));
-        Z("grkt.gdf", Bwd2(Chunk("GDFC", Gdf("Box rockets", 2, 60, 80, "grkt", 4, 1, 150, 12, 20, 0, "wmgr2.wav")), Gpof,
+        Z("grkt.gdf", Bwd2(Chunk("GDFC", Gdf("Box rockets", 2, 60, 80, "grkt", 4, 1, 150, 2, 20, 0, "wmgr2.wav")), Gpof,
             Nodes("GGEO", Node(100, "GRKP11BX", "WORLD", [0, 0, 0])),
-            Ordf(12, 150, 0, ["xcarx1.xdf", "xbldx1.xdf", "xbldx1.xdf"], ["vexplode.wav", "vexplode.wav", "vexplode.wav"]),
+            Ordf(2, 150, 0, ["xcarx1.xdf", "xbldx1.xdf", "xbldx1.xdf"], ["vexplode.wav", "vexplode.wav", "vexplode.wav"]),
             Nodes("OGEO", Node(100, "GRKO11RK", "WORLD", [0, 0, 0]))));
+        // The oil dropper: its rounds fall behind the car and lie on the ground as slicks (kind 12) for 15 s.
+        Z("goil.gdf", Bwd2(Chunk("GDFC", Gdf("Box oil", 1, 0, 40, "goil", 15, 2, 4, 12, 20, 0, "wmgr1.wav")), Gpof,
+            Nodes("GGEO", Node(100, "GOLP11BX", "WORLD", [0, 0, 0])),
+            Ordf(12, 4, 0, ["", "", ""], ["tskid1.wav", "tskid1.wav", "tskid1.wav"], 9.8f),
+            Nodes("OGEO", Node(100, "GOLO11SL", "WORLD", [0, 0, 0]))));
+        Geo("GOLP11BX", new(-0.2f, -0.1f, -0.2f), new(0.2f, 0.1f, 0.2f), (40, 40, 40));
+        Geo("GOLO11SL", new(-1, 0, -1), new(1, 0.02f, 1), (20, 20, 20));
         Geo("GMGP11BX", new(-0.1f, -0.1f, -0.3f), new(0.1f, 0.1f, 0.5f), (60, 60, 60));
         Geo("GRKP11BX", new(-0.2f, -0.2f, -0.4f), new(0.2f, 0.2f, 0.5f), (90, 90, 60));
         Geo("GRKO11RK", new(-0.08f, -0.08f, -0.4f), new(0.08f, 0.08f, 0.4f), (230, 230, 230));
