@@ -213,16 +213,17 @@ public sealed class Combat
 
     private void FlyRounds(float dt)
     {
+        foreach (var v in World.Vehicles) v.Flags &= ~VehicleFlags.Oiled;
         for (int i = Rounds.Count - 1; i >= 0; i--)
         {
             var r = Rounds[i];
             r.Age += dt;
             if (r.Age > r.Life) { Rounds.RemoveAt(i); continue; }
-            if (r.Settled) continue;
             r.PrevPos = r.Pos;
+            if (r.Settled) { if (r.Kind is 12 or 14 or 17) Slick(r); continue; }
             r.Vel.Y -= r.Ord.Gravity * dt;
             var step = r.Vel * dt;
-            if (HitAlong(r, step)) { Rounds.RemoveAt(i); continue; }
+            if (HitAlong(r, step)) { if (!r.Settled) Rounds.RemoveAt(i); continue; }
             r.Pos += step;
             r.Travelled += step.Length();
         }
@@ -253,8 +254,22 @@ public sealed class Combat
         float ground = World.Ground.Query(end.X, end.Y + 1, end.Z).Height;
         if (victim is null && end.Y > ground - GroundSlack) return false;
         if (victim is null) { victim = World.Ground; end.Y = ground; }
+        // A lasting round lies where it reaches the ground, unscored.
+        if (victim == World.Ground && Lasting(r.Kind)) { r.Pos = end; return r.Settled = true; }
         Score(r, victim, end, n, victim is StaticObject ? node : -1);
         return true;
+    }
+
+    /// <summary>A settled slick strikes every car on it (sound only, no damage), and oils it.</summary>
+    private void Slick(Round r)
+    {
+        foreach (var v in World.Vehicles)
+        {
+            var (c, rad) = Collider(v);
+            if (v.Wreck || Vector3.DistanceSquared(c, r.Pos) > rad * rad) continue;
+            v.Flags |= VehicleFlags.Oiled;
+            Events.Add(new Impact(r.Ord.ImpactXdf[0], r.Ord.ImpactWav[0], r.Pos, v, r.Kind));
+        }
     }
 
     private void Score(Round r, object victim, Vector3 at, Vector3 n, int node = -1)

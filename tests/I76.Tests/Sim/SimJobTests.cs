@@ -59,9 +59,22 @@ public class SimJobTests
             Assert.True(car.Pos.Z < enemy.Pos.Z);
         }
         Assert.True(enemy.Pos.Z > enemyZ + 10);
-        // At half throttle the gearbox takes top gear on its shift line, well before full throttle's 106 km/h.
         var half = SimFixture.Session();
         var box = half.World.Player!;
+        // A dropped slick lies where it falls; a car on it is struck by it and oiled, and not once off it.
+        var gun = box.Armory!.Weapons[0].Def;
+        var slick = new Round { Kind = 12, Shooter = box, Def = gun, Ord = gun.Ordnance!, Pos = box.Pos.ToVector3() + new System.Numerics.Vector3(8, 1, 0), Vel = new(0, -5, 0), Life = 30 };
+        half.Combat.Rounds.Add(slick);
+        for (int i = 0; i < 5; i++) half.Tick([default]);
+        var lies = slick.Pos;
+        box.Pos = box.Pos with { X = lies.X, Z = lies.Z };
+        half.Tick([default]);
+        Assert.True(slick.Settled && half.Combat.Rounds.Contains(slick) && slick.Pos == lies && (box.Flags & VehicleFlags.Oiled) != 0);
+        Assert.Contains(half.Combat.Events.OfType<Impact>(), e => e.Kind == 12 && e.Victim == box);
+        box.Pos.X -= 30;
+        half.Tick([default]);
+        Assert.Equal(0u, (uint)(box.Flags & VehicleFlags.Oiled));
+        // At half throttle the gearbox takes top gear on its shift line, well before full throttle's 106 km/h.
         for (int i = 0; i < 200 && box.Engine.Gear < 4; i++) half.Tick([SimFixture.Throttle(16000)]);
         Assert.True(box.Engine.Gear == 4 && box.Speed * 3.6f < 90, $"gear {box.Engine.Gear} at {box.Speed * 3.6f} km/h");
         // A far car's cheap step brakes on its handbrake as the full step does.
