@@ -127,6 +127,7 @@ public partial class Main : Node3D, IDevHost
 			ExeRepair.Repair(root, [app, app == null ? null : Path.GetDirectoryName(app), LaunchOptions.LocalRoot()], s => GD.Print(s));
 		}
 		CompanionSounds.Locator = LaunchOptions.FindI76Install;
+		PaintOfCar = CarPaints.Of;
 		_lookSaved = ShellSettings.Load().Look1997;
 		// The saved 1997 look can switch the mode on but never off, even when the command line
 		// leaves it unset.

@@ -244,10 +244,18 @@ public class StartTests
         bool joined = false, gone = false;
         server.Log += m => joined |= m.Contains("joined");
         server.Start();
+        // The car's own colours (its sidecar, as the melee menu serves it) go with the join.
+        var paint = new I76.Formats.Imaging.CarPaint(new(200, 30, 30));
+        I76.Formats.Imaging.CarPaint? seen = null;
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        var (tree, _, _) = Run(NewUser(), ["--install", Tiny.Value, "--connect", "127.0.0.1:" + server.Port], int.MaxValue,
-            _ => { Thread.Sleep(10); if (joined && !gone) { gone = true; server.Dispose(); } return clock.Elapsed.TotalSeconds > 40; });
+        var (tree, _, _) = Run(NewUser(), ["--install", Tiny.Value, "--connect", "127.0.0.1:" + server.Port, "--car", "vppirna1.vcf"], int.MaxValue,
+            _ =>
+            {
+                I76.Formats.Vfs.AssetVfs.Addon.TryAdd("vppirna1.i26", I76.Formats.Imaging.CarSidecar.Write(paint));
+                Thread.Sleep(10); if (joined && !gone) { gone = true; seen = server.Host.Seats[0].Actor.Paint; server.Dispose(); } return clock.Elapsed.TotalSeconds > 40;
+            });
         Assert.True(gone && clock.Elapsed.TotalSeconds < 40);
+        Assert.Equal(paint, seen);
         tree._Finalize();
     }
 
