@@ -218,7 +218,7 @@ public sealed class Combat
         {
             var r = Rounds[i];
             r.Age += dt;
-            if (r.Age > r.Life) { Rounds.RemoveAt(i); continue; }
+            if ((r.Life -= dt) < 0) { Rounds.RemoveAt(i); continue; }
             r.PrevPos = r.Pos;
             if (r.Settled) { if (r.Kind is 12 or 14 or 17) Slick(r); continue; }
             r.Vel.Y -= r.Ord.Gravity * dt;

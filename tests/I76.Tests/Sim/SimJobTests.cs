@@ -61,7 +61,7 @@ public class SimJobTests
         Assert.True(enemy.Pos.Z > enemyZ + 10);
         var half = SimFixture.Session();
         var box = half.World.Player!;
-        // A dropped slick lies where it falls; a car on it is struck by it and oiled, and not once off it.
+        // A dropped slick lies where it falls, its life running down; a car on it is struck by it and oiled, and not once off it.
         var gun = box.Armory!.Weapons[0].Def;
         var slick = new Round { Kind = 12, Shooter = box, Def = gun, Ord = gun.Ordnance!, Pos = box.Pos.ToVector3() + new System.Numerics.Vector3(8, 1, 0), Vel = new(0, -5, 0), Life = 30 };
         half.Combat.Rounds.Add(slick);
@@ -69,7 +69,7 @@ public class SimJobTests
         var lies = slick.Pos;
         box.Pos = box.Pos with { X = lies.X, Z = lies.Z };
         half.Tick([default]);
-        Assert.True(slick.Settled && half.Combat.Rounds.Contains(slick) && slick.Pos == lies && (box.Flags & VehicleFlags.Oiled) != 0);
+        Assert.True(slick.Settled && half.Combat.Rounds.Contains(slick) && slick.Pos == lies && slick.Life < 30 && (box.Flags & VehicleFlags.Oiled) != 0);
         Assert.Contains(half.Combat.Events.OfType<Impact>(), e => e.Kind == 12 && e.Victim == box);
         box.Pos.X -= 30;
         half.Tick([default]);
