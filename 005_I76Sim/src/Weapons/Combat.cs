@@ -265,8 +265,9 @@ public sealed class Combat
     {
         foreach (var v in World.Vehicles)
         {
+            if (v.Wreck) continue;
             var (c, rad) = Collider(v);
-            if (v.Wreck || Vector3.DistanceSquared(c, r.Pos) > rad * rad) continue;
+            if (Vector3.DistanceSquared(c, r.Pos) > rad * rad) continue;
             v.Flags |= VehicleFlags.Oiled;
             Events.Add(new Impact(r.Ord.ImpactXdf[0], r.Ord.ImpactWav[0], r.Pos, v, r.Kind));
         }
