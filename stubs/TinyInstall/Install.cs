@@ -63,14 +63,19 @@ public static class InstallWriter
                 Chunk("HLOC", Rec(76, (0, "HPGUNL"), (16, 1u), (20, 1u), (24, 1u), (28, Identity), (64, new[] { -0.45f, 1.3f, 1.6f }))),
                 Chunk("HLOC", Rec(76, (0, "HPDROP"), (16, 2u), (20, 2u), (24, 4u), (28, Yaw(180)), (64, new[] { 0f, 0.5f, -2.4f })))));
             Z(stem + "1.vtf", Bwd2(Chunk("VTFC", Rec(1212, (0, stem + "1"), (13, "Plain")))));
+            // The green box's second paint scheme: the cab's faces name tcab.tmt, the VTFC's first .tmt name (+29), which takes
+            // the .vtf's first .map, tdark. The first .vtf names none, so there tcab.tmt stands for tcab.map and the cab looks as ever.
+            if (stem == "valepre") Z(stem + "2.vtf", Bwd2(Chunk("VTFC", Rec(1212, (0, stem + "2"), (13, "Dark cab"), (29, "tcab.tmt"), (42, "tdark.map")))));
             Geo(body, new(-0.95f, 0.3f, -2.3f), new(0.95f, 1.0f, 2.3f), colour);
-            Geo(cab, new(-0.8f, 1.0f, -1.0f), new(0.8f, 1.5f, 0.6f), colour, "tcab");
+            Geo(cab, new(-0.8f, 1.0f, -1.0f), new(0.8f, 1.5f, 0.6f), colour, stem == "valepre" ? "tcab.tmt" : "tcab");
             Geo(dash, new(-0.8f, 0.9f, 0.25f), new(0.8f, 1.12f, 0.45f), (60, 60, 60));
         }
         // The gauge needle every cockpit draws at its pivots: a thin white stick pointing up.
         Geo("needle", new(-0.005f, 0, -0.01f), new(0.005f, 0.08f, 0), (250, 250, 250));
         // The cabs' texture (.map: width, height, palette indices): blank grey.
         Z("tcab.map", [.. BitConverter.GetBytes(8), .. BitConverter.GetBytes(8), .. Enumerable.Repeat((byte)240, 64)]);
+        // The green box's second scheme's cab: dark grey (index 43).
+        Z("tdark.map", [.. BitConverter.GetBytes(8), .. BitConverter.GetBytes(8), .. Enumerable.Repeat((byte)43, 64)]);
         // The cockpit layout every car falls back to (vpit_1.elt, as EltLayout reads it): a dst block for each panel the
         // instruments draw, and each panel's .map, blank.
         (string Map, int W, int H)[] panels = [("zsy_", 241, 123), ("zcm_", 64, 64), ("zspeedo6", 80, 80), ("ztach6", 80, 80),
