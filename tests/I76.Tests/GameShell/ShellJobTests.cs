@@ -173,6 +173,10 @@ public sealed class ShellJobTests
         // car's own in the title bar, Done and yes: a new variant, driven from here on.
         rig.Click(465, 114);
         Assert.IsType<I76.Game.Shell.Garage3D.Garage3DScreen>(rig.Current);
+        // The armour form (at 8,352): FRONT armour's minus, REAR armour's plus, ten moved front to rear.
+        var car = TripCar.FromVcf(rig.Shell.Vfs.Read(data.Vcf(model, MeleeSetup.Load().Variant)), null);
+        rig.Click(8 + 105, 352 + 9);
+        rig.Click(8 + 150, 352 + 3 * 17 + 9);
         rig.Click(30, 40 + 17 * 3 + 8);
         rig.Click(250, 48 + 5 + 8);
         rig.Click(30, 18);
@@ -183,6 +187,8 @@ public sealed class ShellJobTests
         Assert.Same(melee, rig.Current);
         Assert.Equal(stock + 1, MeleeSetup.Load().Variant);
         Assert.Equal("StockMine", data.Models[model].Variants[stock]);
+        var saved = TripCar.FromVcf(rig.Shell.Vfs.Read(data.Vcf(model, stock + 1)), null);
+        Assert.Equal((car.Armour[0] - 10, car.Armour[3] + 10), (saved.Armour[0], saved.Armour[3]));
 
         // A.I. CARS: step the first seat from random to the first model, then Done.
         rig.Click(465, 138);
