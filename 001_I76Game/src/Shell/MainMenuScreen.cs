@@ -1,3 +1,5 @@
+using I76.Game.Shell.Garage3D;
+
 namespace I76.Game.Shell;
 
 /// <summary>The main menu over its background record: the ways into play, the bookmarks, the
@@ -23,6 +25,14 @@ public sealed class MainMenuScreen : OverlayScreen
         if (!Shell.Install.IsNitro) Row("Load Bookmark", () => Shell.Overlay(new LoadBookmarkScreen()));
         Row("Options", () => Shell.Overlay(new OptionsScreen()));
         Row("Exit", () => Shell.Overlay(new ExitScreen()));
+    }
+
+    /// <summary>Each time the menu is drawn anew (entered, or shown again from under an overlay or a
+    /// pop-up) it starts the garage's warm-up, which runs while the menu stays on screen.</summary>
+    protected override void Redraw()
+    {
+        base.Redraw();
+        if (GarageWarmup.Wanted(Shell)) GarageWarmup.Start(Shell, this);
     }
 
     /// <summary>The trip's current mission, in the kept car or else the mission's stock car.</summary>
