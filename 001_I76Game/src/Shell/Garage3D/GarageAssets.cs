@@ -30,6 +30,7 @@ public sealed class GarageAssets
     {
         // The stack is not guarded for two threads, so the warm-up must hand it back before the
         // shell may use it.
+        GarageWarmup.Finish();
         if (GarageWarmup.Busy)
             throw new InvalidOperationException(
                 "the garage's assets are the warm-up thread's until it is done");

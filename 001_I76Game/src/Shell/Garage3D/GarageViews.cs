@@ -124,6 +124,9 @@ public static class GarageWarmup
 	/// <summary>True while the last warm-up job has not finished.</summary>
 	public static bool Busy => _thread is { IsCompleted: false };
 
+	/// <summary>Waits for the last warm-up job, which a left menu lets run on, to end.</summary>
+	public static void Finish() => _thread?.Wait();
+
 	// ---- scheduling ----
 
 	/// <summary>Whether a warm-up is wanted: not hosted, the 3D garage on, and neither
