@@ -30,8 +30,8 @@ public sealed partial class GameInstall
                 }
             level = next;
         }
-        // The play archive sits in the install's own folder: a folder holding an install further down is none.
-        if (ZfsPath is null || Path.GetDirectoryName(ZfsPath) != Path.TrimEndingDirectorySeparator(Root)) throw new FileNotFoundException($"{Root} holds no I76.ZFS or nitro.zfs");
+        // ZfsPath looks in the install's own folder only: a folder holding an install further down is none.
+        if (ZfsPath is null) throw new FileNotFoundException($"{Root} holds no I76.ZFS or nitro.zfs");
         Profile = InRoot("nitro.zfs") != null ? GameProfile.Nitro : GameProfile.BaseGame;
     }
 }
