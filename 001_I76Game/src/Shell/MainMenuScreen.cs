@@ -32,7 +32,8 @@ public sealed class MainMenuScreen : OverlayScreen
     protected override void Redraw()
     {
         base.Redraw();
-        if (GarageWarmup.Wanted(Shell)) GarageWarmup.Start(Shell, this);
+        // Start asks Wanted first.
+        GarageWarmup.Start(Shell, this);
     }
 
     /// <summary>The trip's current mission, in the kept car or else the mission's stock car.</summary>

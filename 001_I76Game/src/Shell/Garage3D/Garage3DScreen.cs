@@ -67,7 +67,7 @@ public sealed class Garage3DScreen : ShellScreen, IChassisForm
         _swatches = new SwatchLayer { Name = "Swatches" };
         Shell.AddLayerOverFrame(_swatches);
         _swatches.Set([.. Enumerable.Range(0, 16).Select(i => (Swatch(i / 8, i % 8),
-            new Color(Palette[i % 8].R / 255f, Palette[i % 8].G / 255f, Palette[i % 8].B / 255f)))], true);
+            Color.Color8(Palette[i % 8].R, Palette[i % 8].G, Palette[i % 8].B)))], true);
         _ui = new GarageUiLayer { Painter = Paint, Name = "GarageForm" };
         Shell.AddLayerOverFrame(_ui);
         Frame.LoadBackground(Shell.Db, Record, false);
