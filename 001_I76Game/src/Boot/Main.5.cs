@@ -219,9 +219,9 @@ public partial class Main : Node3D, IDevHost
         if (cmd is 18 or 24 or 25) { EnterFollowView(cmd); return; }
         // a car without an interior falls back to the chase camera
         if (cmd is 13 or 14 && !_car.HasInterior) cmd = 15;
-        // A radar-target view (mode 4) pushed an entry when it opened; leaving it for a new view
-        // drops that entry so the list does not grow.
-        if (_tvMode == 4 && _viewStack.Count > 0) _viewStack.RemoveAt(_viewStack.Count - 1);
+        // A radar-target view (mode 4) or a round-following view (mode 8) pushed an entry when it
+        // opened; leaving it for a new view drops that entry so the list does not grow.
+        if (_tvMode is 4 or 8 && _viewStack.Count > 0) _viewStack.RemoveAt(_viewStack.Count - 1);
         _tvMode = 0;
         if (cmd == 13)  // binoculars
         {
