@@ -417,20 +417,24 @@ namespace I76.Game.Editor.RoadTools
         private List<CatalogueItem> Catalogue
             => Ed.Install != null ? Ed.Objects.Catalogue : new();
 
+        /// <summary>The pieces whose ends have already been made ready.</summary>
+        private readonly HashSet<CatalogueItem> _endsReady = new();
+
         /// <summary>
-        /// The pieces that fit the current build mode. The first time any are found, their
+        /// The pieces that fit the current build mode. The first time each is found, its
         /// ends are made ready.
         /// </summary>
         public List<CatalogueItem> StretchPiecesNow()
         {
             var mine = StretchPieces.For(Catalogue, Build);
-            // The ends are prepared once only, the first time any fitting piece is found; after
-            // that the flag stays set whatever the build mode.
-            if (!_catalogueReady && mine.Count > 0)
+            // The ends of each piece are prepared once only, the first time that piece is found
+            // for any build mode; the flag stays set once any fitting piece is found.
+            if (mine.Count > 0)
             {
                 _catalogueReady = true;
                 foreach (var item in mine)
-                    Ed.Objects.EnsureEnds(item);
+                    if (_endsReady.Add(item))
+                        Ed.Objects.EnsureEnds(item);
             }
             return mine;
         }
