@@ -52,7 +52,7 @@ public sealed class ConfirmPopup : ShellScreen
         else if (Shell.Clicked && No.HasPoint(Shell.Mouse)) answer = false;
         else return;
         // restore the covered panel, close, hand the answer back
-        Frame.Restore(115, 130, 410, 240);
+        Frame.Restore(115, 130, 416, 240);
         Shell.Modal(null);
         Answer(answer);
     }
