@@ -122,7 +122,7 @@ public sealed class ControllerScreen : OverlayScreen
                 // The cut steps back to earlier spaces until the head fits. If no space leaves a
                 // fitting head, the line is kept whole and allowed to overflow.
                 do cut = w.LastIndexOf(' ', cut - 1); while (cut > 0 && _f.Measure(w[..cut]) > room);
-                if (cut <= 0) break;
+                if (cut <= 0 || string.IsNullOrWhiteSpace(w[..cut])) break;
                 list.Add(w[..cut]);
                 // Continuation lines are indented by two spaces, and the indent counts toward the
                 // next width check.
