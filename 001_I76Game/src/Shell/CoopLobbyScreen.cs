@@ -306,6 +306,7 @@ public sealed class CoopLobbyScreen : ShellScreen
 
 	private void Select(LobbyState s, int by)
 	{
+		if (s.Members.Count == 0) return;
 		// When no member matches, k defaults to 0, so the first press lands near the top.
 		int k = s.Members.Select((m, k) => (m, k))
 			.FirstOrDefault(x => x.m.Id == Shown?.Id).k;
