@@ -228,7 +228,7 @@ public sealed class ListPopup : ShellScreen
                 return;
             }
         }
-        if ((step.Buttons & PadBits.Select) != 0 && CursorShown)
+        if ((step.Buttons & PadBits.Select) != 0 && CursorShown && _cursor < Items.Count)
             Close(_cursor);
         else if ((step.Buttons & (PadBits.CloseRight | PadBits.CloseLeft)) != 0)
             Close(-1);
@@ -319,8 +319,7 @@ public sealed class ListPopup : ShellScreen
         }
         else if (Select && In(DeleteBtn!.Value, m))
         {
-            Shell.Sound(82);
-            DeleteRequested!(_cursor);
+            AskDelete();
         }
         else if (In(Cancel, m))
             Close(-1);
