@@ -978,7 +978,8 @@ public partial class Shell : CanvasLayer
 				if (index >= 0 && (regions[index].Edge?.Invoke(step.Dir) ?? false))
 				{
 					_padFocusOn = true;
-					index = IndexOf(screen.PadRegions, _focus);
+					regions = screen.PadRegions;
+					index = IndexOf(regions, _focus);
 				}
 				else
 				{
