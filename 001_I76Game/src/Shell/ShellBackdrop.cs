@@ -185,7 +185,7 @@ public partial class ShellBackdrop : Control
         {
             // The snapshot is taken before edit o runs, so an edit reading From = o sees every
             // earlier edit but not o itself.
-            if (froms.Contains(o) && !per.ContainsKey(o))
+            if ((froms.Contains(o) || edits[o].From > o) && !per.ContainsKey(o))
                 per[o] = (byte[])px.Clone();
             var d = edits[o];
             // A From later than this edit reads the snapshot taken just before this edit, which is
