@@ -863,6 +863,7 @@ public partial class CombatView : Node3D
         for (var i = _anims.Count - 1; i >= 0; i--)
         {
             var (sprite, frames, born) = _anims[i];
+            if (!GodotObject.IsInstanceValid(sprite)) { _anims.RemoveAt(i); continue; }
             // Sprite animations run at ten frames a second and are freed after their last frame.
             var frame = (int)((_t - born) * 10);
             if (frame >= frames.Length) { sprite.QueueFree(); _anims.RemoveAt(i); }
