@@ -651,7 +651,7 @@ public partial class DamageSmoke : Node3D
             {
                 // Scenery smoke starts at 0.8 of the flame height with no velocity and lift 2. Its
                 // rate is 70 × RateMul × 2.5 per second, the same as Burn at amount 1.
-                SpawnModern(src + new System.Numerics.Vector3(0f, scenery.FlameExtent.Item1 * 0.8f, 0f), System.Numerics.Vector3.Zero, 2f, 0f, span);
+                SpawnModern(src + new System.Numerics.Vector3((float)(_rng.NextDouble() - 0.5) * span, scenery.FlameExtent.Item1 * 0.8f, (float)(_rng.NextDouble() - 0.5) * span), System.Numerics.Vector3.Zero, 2f, 0f, 2f);
             }
         }
     }
