@@ -53,7 +53,7 @@ public partial class SkidMarks : Node3D
     /// Grip 0.9 or less gives dirt and 3.7 or more gives asphalt; between them the colour blends
     /// linearly, so grip 2.3 lands halfway.
     /// </summary>
-    private static Color SurfaceColour(float grip) => grip <= 0.9f ? Dirt : grip >= 3.7f ? Asphalt : Asphalt.Lerp(Dirt, (grip - 0.9f) / 2.8f);
+    private static Color SurfaceColour(float grip) => grip <= 0.9f ? Dirt : grip >= 3.7f ? Asphalt : Dirt.Lerp(Asphalt, (grip - 0.9f) / 2.8f);
     public override void _Ready()
     {
         _mat = new() { Shader = GD.Load<Shader>("res://Shaders/skid_mark.gdshader") };
