@@ -58,6 +58,7 @@ public partial class RoadNode : Node3D {
         foreach (var piece in pieces) {
             // Vertices are stored relative to the piece's first left point, and the mesh instance
             // is placed there. This keeps vertex coordinates small.
+            if (piece.Points.Length < 2) continue;
             var origin = Coords.ToGodot(piece.Points[0].Left);
             // Per-material geometry: each surface is its own texture's quads.
             var byMat = new Dictionary<ShaderMaterial, (List<Vector3> V, List<Vector2> U, List<Vector3> N)>();
