@@ -39,6 +39,7 @@ public partial class ScenerySpawner : Node3D
     readonly Dictionary<Placement, List<(Node3D node, int index)>> _twin = new(); // the look meshes instance too
     readonly HashSet<Node3D> _classic = new(), _modernNodes = new();
     readonly HashSet<Node3D> _keyed = new(), _unkeyed = new();
+    readonly HashSet<Node3D> _off = new(); // plain nodes Put has turned off
     bool _unkeyedShown;
     bool _modern = true;
     /// <summary>Where each static smoker sits, in game coordinates.</summary>
@@ -102,8 +103,8 @@ public partial class ScenerySpawner : Node3D
         set
         {
             _modern = value;
-            foreach (var n in _classic) n.Visible = !value;
-            foreach (var n in _modernNodes) n.Visible = value;
+            foreach (var n in _classic) n.Visible = !value && !_off.Contains(n);
+            foreach (var n in _modernNodes) n.Visible = value && !_off.Contains(n);
             foreach (var c in _cards)
                 c.Node.Visible = (c.Looks & (value ? ModernLook : ClassicLook)) != 0;
             Clutter.Visible = !value;
@@ -141,9 +142,13 @@ public partial class ScenerySpawner : Node3D
         {
             node.Transform = xf;
             // A modern-look node shows only in the modern look, a classic one only in the classic
-            // look, and any other node whenever it is on.
+            // look, and any other node whenever it is on; a keyed or unkeyed body also follows
+            // the software look.
+            if (on) _off.Remove(node); else _off.Add(node);
             node.Visible = on && (_modernNodes.Contains(node) ? _modern
-                                 : !_classic.Contains(node) || !_modern);
+                                 : !_classic.Contains(node) || !_modern)
+                              && (_keyed.Contains(node) ? !_unkeyedShown
+                                 : !_unkeyed.Contains(node) || _unkeyedShown);
         }
     }
 
@@ -222,6 +227,23 @@ public partial class ScenerySpawner : Node3D
             // the new ground.
             if (_editHidden.Contains(p)) continue;      // the Editor owns a hidden one's spot and frame
             Move(node, index, full);
+            var was = new Transform3D(xf.Basis, xf.Origin + offset);
+            if (_spinOf.TryGetValue(p, out var sp))
+                for (int i = sp.Start; i < sp.Start + sp.Count; i++)
+                {
+                    var s = _spins[i];
+                    var r2 = new Transform3D(full.Basis, full * (was.AffineInverse() * s.Rest.Origin));
+                    _spins[i] = s with { Rest = r2 };
+                    s.Node.Transform = r2;
+                }
+            for (int i = 0; i < _gates.Count; i++)
+            {
+                var g = _gates[i];
+                if (g.Placement != p) continue;
+                var r2 = new Transform3D(full.Basis, full * (was.AffineInverse() * g.Rest.Origin));
+                _gates[i] = g with { Rest = r2 };
+                g.Node.Transform = r2;
+            }
             if (_twin.TryGetValue(p, out var twins))
                 foreach (var (twinNode, twinIndex) in twins) Move(twinNode, twinIndex, full);
             if (_destroyedLook.TryGetValue(p, out var wreck)) wreck.Transform = full;
@@ -288,6 +310,7 @@ public partial class ScenerySpawner : Node3D
         if (names == null)
         {
             var mi = new MeshInstance3D { Mesh = mesh, Transform = xf, Name = def };
+            if (RoadPieces.GetParent() == null && RoadPieceObjects.Painted(p.Object.ObjectType, model)) AddChild(RoadPieces);
             (RoadPieceObjects.Painted(p.Object.ObjectType, model) ? RoadPieces : (Node)this).AddChild(mi);
             _where[p] = (mi, 0, xf);
             return true;
@@ -748,8 +771,8 @@ public partial class ScenerySpawner : Node3D
         if (unkeyedOn != _unkeyedShown && _keyed.Count > 0)
         {
             _unkeyedShown = unkeyedOn;
-            foreach (var n in _keyed) n.Visible = !unkeyedOn;
-            foreach (var n in _unkeyed) n.Visible = unkeyedOn;
+            foreach (var n in _keyed) n.Visible = !unkeyedOn && !_off.Contains(n);
+            foreach (var n in _unkeyed) n.Visible = unkeyedOn && !_off.Contains(n);
         }
         if (GateShift is { } shift)
             foreach (var g in _gates)
