@@ -191,9 +191,10 @@ public partial class TerrainNode : Node3D
         // the shared material.
         if (_pendingRoad.Remove((c.X0, c.Z0), out var pending))
         {
-            // _ownRoad.Add is true only the first time, so a chunk's material is never copied
-            // twice.
-            if (_ownRoad.Add(c) && c.Modern is ShaderMaterial own)
+            // The modern material did not exist when SetRoadLayer made the chunk's own copies, so
+            // it is copied here, once, as the pending layer is taken.
+            _ownRoad.Add(c);
+            if (c.Modern is ShaderMaterial own)
                 c.Modern = (Material)own.Duplicate();
             ApplyRoadLayer(c.Modern as ShaderMaterial, pending.Modern, null);
         }
@@ -1029,7 +1030,8 @@ public partial class TerrainNode : Node3D
                 .Where(j => BoxDistance(at.X, at.Y, j.Key.Item1, j.Key.Item2) < Math.Min(FirstLookRadius, _radius))];
             // This blocks the main thread on purpose, so there is ground under the camera before
             // the first frame after a jump.
-            Task.WaitAll([.. window.Select(j => j.Value)]);
+            try { Task.WaitAll([.. window.Select(j => j.Value)]); }
+            catch (AggregateException) { }  // each job's error is reported below
             foreach (var j in window)
             {
                 _jobs.Remove(j.Key);
@@ -1041,7 +1043,8 @@ public partial class TerrainNode : Node3D
                 n.Dist < Math.Min(FirstLookRadius, _radius) && !_byOrigin.ContainsKey((n.X0, n.Z0)))
                 .ToList();
             var jobs = nowtodo.Select(n => StartJob(n.X0, n.Z0)).ToArray();
-            Task.WaitAll(jobs);
+            try { Task.WaitAll(jobs); }
+            catch (AggregateException) { }  // each job's error is reported below
             for (int i = 0; i < nowtodo.Count; i++)
                 if (jobs[i].IsCompletedSuccessfully)
                     AddStreamed(nowtodo[i].X0, nowtodo[i].Z0, jobs[i].Result);
