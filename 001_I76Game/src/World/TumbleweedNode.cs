@@ -344,7 +344,6 @@ public partial class TumbleweedNode : Node3D
 
     private void Draw(Vec3 eye)
     {
-        var anchor = new Vector3(GlobalPosition.X, GlobalPosition.Y, GlobalPosition.Z);
         var counts = new int[Variants];
         _nearest = float.MaxValue;
         int shades = 0;
@@ -393,10 +392,10 @@ public partial class TumbleweedNode : Node3D
             }
 
             var c = _centre[v];
-            // Relative to this node's anchor, with the simulation's z turned back into Godot's.
-            float ex = t.Position.X - anchor.X;
+            // In this node's frame, the vegetation's, with the simulation's z turned back into Godot's.
+            float ex = t.Position.X;
             float ey = t.Position.Y;
-            float ez = -(t.Position.Z - anchor.Z);
+            float ez = -t.Position.Z;
             float r00 = m00 * s, r01 = m01 * hy, r02 = m02 * hz;
             float r10 = m10 * s, r11 = m11 * hy, r12 = m12 * hz;
             float r20 = m20 * s, r21 = m21 * hy, r22 = m22 * hz;
