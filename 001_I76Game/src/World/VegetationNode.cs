@@ -840,7 +840,10 @@ public partial class VegetationNode : Node3D
         var attach = System.Diagnostics.Stopwatch.StartNew();
         foreach (var c in made)
         {
-            _chunks[(c.Cx, c.Cz, c.Layer)] = c;
+            if (!_chunks.TryAdd((c.Cx, c.Cz, c.Layer), c))
+            {
+                continue;
+            }
             Attach(c, eye);
             // When sliced, attaching yields after each 15 ms of work to keep frames short.
             if (sliced && attach.Elapsed.TotalMilliseconds > 15)
