@@ -99,7 +99,7 @@ public sealed class AnetClient : IDisposable
         State = AnetState.Resolving;
         if (IPAddress.TryParse(Host, out var literal))
         {
-            _lookup = Task.FromResult<IPAddress?>(literal);
+            _lookup = Task.FromResult<IPAddress?>(literal.AddressFamily == AddressFamily.InterNetwork ? literal : null);
             return;
         }
 
