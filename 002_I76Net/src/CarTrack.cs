@@ -83,9 +83,9 @@ public sealed class CarTrack
         float tickSeconds, Present? present = null)
     {
         if (Samples.Count == 0) return null;
-        // The lag moves by at most SmoothSeconds of a tick per second of frame time: with dt equal
+        // The lag moves by at most SmoothSeconds of a tick per tick of frame time: with dt equal
         // to one tick, 0.1 tick per frame.
-        double settle = dt / tickSeconds * SmoothSeconds;
+        double settle = dt * SmoothSeconds;
         // Interval 1 means no lag; a 4-tick gap demand settles Extra at 3.
         Extra += Math.Clamp(Interval - 1 - Extra, -settle, settle);
         double t = renderTick - Extra;
@@ -138,7 +138,7 @@ public sealed class CarTrack
         _lastGen = gen;
         // Decay uses dt in the same units as SmoothSeconds, so frame rate does not change the fade
         // per unit of dt.
-        Offset *= (float)Math.Exp(-dt / SmoothSeconds);
+        Offset *= (float)Math.Exp(-dt * tickSeconds / SmoothSeconds);
         // Very small offsets are zeroed so they stop decaying forever.
         if (Offset.LengthSquared() < 1e-8f) Offset = Vector3.Zero;
         _lastT = t;
