@@ -138,14 +138,17 @@ public sealed class ServerBrowser : IDisposable
         {
             // anet's verdict is safer to believe than silence: the directory certainly heard
             // the place, so no amount of waiting makes "not found" a mistake.
-            return anet switch
+            ServerState? verdict = anet switch
             {
                 { State: AnetState.Online } => ServerState.Online,
                 // "was not found" is the directory's own verdict on the name.
                 { State: AnetState.Offline, Problem: "was not found" } => ServerState.NotFound,
+                // A directory still connecting or unreachable leaves the verdict to the direct ping.
+                _ when s.Source.Direct is not null => null,
                 { State: AnetState.Offline } => ServerState.NotAnswering,
                 _ => waited ? ServerState.NotAnswering : ServerState.Connecting,
             };
+            if (verdict is { } v) return v;
         }
         // Reached when there is no directory entry or the directory has not answered yet; the
         // direct ping then decides.
