@@ -277,9 +277,9 @@ public static class GeoMapBuilder
                 // centre, so the point nearest the middle wins. After that, each pick is the
                 // candidate farthest from all points already chosen.
                 var d = chosen.Count == 0 ? -Vector2.DistanceSquared(cand[i].P, centre) : chosen.Min(c => Vector2.DistanceSquared(c.P, cand[i].P));
-                // The first pass accepts the first candidate while bestD is still −1, because
-                // every score in that pass is negative.
-                if ((chosen.Count == 0 ? bestD < 0 || d > bestD : d > bestD)) { best = i; bestD = d; }
+                // The first pass accepts the first candidate outright, because every score in
+                // that pass is negative.
+                if ((chosen.Count == 0 ? i == 0 || d > bestD : d > bestD)) { best = i; bestD = d; }
             }
             chosen.Add(cand[best]);
             cand.RemoveAt(best);
