@@ -932,5 +932,5 @@ public sealed class Junctions {
 
     /// <summary>Chains two edits into one command.</summary>
     public static IEditCommand? Join(string name, IEditCommand? main, IEditCommand? follow)
-        => follow is null ? main : new StepCommand(name, new[] { main!, follow });
+        => follow is null ? main : main is null ? follow : new StepCommand(name, new[] { main, follow });
 }
