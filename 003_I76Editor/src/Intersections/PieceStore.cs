@@ -148,6 +148,7 @@ public sealed class PieceStore
         var stored = _items.Where(p => p.FromFile).ToDictionary(p => p.Id);
         int next = 0;
         var output = new List<MapObject>();
+        var written = new List<int>();
         foreach (MapObject o in doc.Objects)
         {
             // Non-piece objects pass through unchanged and in order.
@@ -165,6 +166,7 @@ public sealed class PieceStore
             if (stored.TryGetValue(id, out PlacedPiece? p))
             {
                 output.Add(p.Data.Clone());
+                written.Add(id);
             }
         }
         // New pieces follow every file object, in store order.
@@ -176,5 +178,8 @@ public sealed class PieceStore
         // Objects untouched.
         doc.Objects.Clear();
         doc.Objects.AddRange(output);
+        // The document now holds only the file pieces just written, so the pairing follows it.
+        _fileOrder.Clear();
+        _fileOrder.AddRange(written);
     }
 }
