@@ -513,11 +513,11 @@ namespace I76.Editor.Objects
                 zfs = fi.Length ^ fi.LastWriteTimeUtc.Ticks;
             }
             catch (IOException) { }
-            // Only the mission directory feeds the count and the newest time; the add-on directory
-            // isn't part of the key.
-            if (install.MissionDir != null)
+            // The mission and add-on directories, the same ones the scan reads, feed the count and
+            // the newest time.
+            foreach (string dir in new[] { install.MissionDir, install.AddonDir }.Where(d => d != null).Distinct())
             {
-                foreach (string f in Directory.EnumerateFiles(install.MissionDir).Where(GameInstall.IsMissionFile))
+                foreach (string f in Directory.EnumerateFiles(dir).Where(GameInstall.IsMissionFile))
                 {
                     count++;
                     newest = Math.Max(newest, File.GetLastWriteTimeUtc(f).Ticks);
