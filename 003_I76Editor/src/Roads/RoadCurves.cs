@@ -120,7 +120,7 @@ public static class RoadCurves
             if (angle < 0.02f || angle * 180 / MathF.PI < minTurnDegrees) { r.Add(poly[i]); continue; }
             // The tangent cut is capped at half a segment so two neighbouring fillets cannot
             // overlap; the end segments have no neighbour sharing them, so they may use 95%.
-            var cut = MathF.Min(radius * MathF.Tan(angle / 2), MathF.Min(inLength, outLength) * (i == 1 || i == n - 2 ? 0.95f : 0.5f));
+            var cut = MathF.Min(radius * MathF.Tan(angle / 2), MathF.Min(inLength * (i == 1 ? 0.95f : 0.5f), outLength * (i == n - 2 ? 0.95f : 0.5f)));
             var a = poly[i] - inDir * cut;
             var bb = poly[i] + outDir * cut;
             foreach (var q in Quadratic(a, poly[i], bb, 24)) r.Add(q);
