@@ -65,7 +65,11 @@ public static class RoadOps
         }
 
         if (closed)
+        {
             curve[n - 1] = curve[0];  // the seam moves with its other copy
+            if (touched.Contains(0))
+                touched.Add(n - 1);
+        }
 
         // Refit also widens the touched set by one on each side, so tangents beyond the reach can
         // change.
