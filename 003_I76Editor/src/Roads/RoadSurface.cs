@@ -131,7 +131,7 @@ public static class RoadSurface
 		foreach (var (x, z) in after_cells) { stamping[(x, z)] = Nibble(after!.Kind); }
 		foreach (var other in others)
 		{
-			// Roads with no point near the vacated cells are skipped, so their cell sets are never
+			// Roads with no segment near the vacated cells are skipped, so their cell sets are never
 			// computed.
 			if (other.Points.Count == 0 || !Near(other, restore)) { continue; }
 			foreach (var (x, z) in Cells(other)) { stamping[(x, z)] = Nibble(other.Kind); }
@@ -195,6 +195,8 @@ public static class RoadSurface
 		float m = BandFor(RoadBuilder.WidthOf(r)) + EndMargin + 2 * period;
 		float x0 = cells.Min(c => c.Item1) * period - m, x1 = cells.Max(c => c.Item1) * period + m;
 		float z0 = cells.Min(c => c.Item2) * period - m, z1 = cells.Max(c => c.Item2) * period + m;
-		return r.Points.Any(p => p.Centre.X >= x0 && p.Centre.X <= x1 && p.Centre.Y >= z0 && p.Centre.Y <= z1);
+		return r.Points.Select((p, i) => (a: p.Centre, b: r.Points[Math.Min(i + 1, r.Points.Count - 1)].Centre))
+			.Any(s => Math.Max(s.a.X, s.b.X) >= x0 && Math.Min(s.a.X, s.b.X) <= x1
+				&& Math.Max(s.a.Y, s.b.Y) >= z0 && Math.Min(s.a.Y, s.b.Y) <= z1);
 	}
 }
