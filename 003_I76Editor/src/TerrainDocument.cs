@@ -304,10 +304,10 @@ public sealed class TerrainDocument : IMapDocument
     public void Flatten(int raw)
     {
         raw = Math.Clamp(raw, 0, MaxHeight);
-        // Writes the whole raw value, so the game's upper four bits become zero on every sample.
+        // Writes the height bits only, so the game's upper four bits stay on every sample.
         for (int t = 0; t < Tiles.TileCount; t++)
             if (_cells[t].Count > 0)
-                for (int i = 0; i < 128 * 128; i++) PutSample(t, i, (ushort)raw);
+                for (int i = 0; i < 128 * 128; i++) PutSample(t, i, (ushort)((GetSample(t, i) & 0xF000) | raw));
         _dirty++;
         _revision++;
         Changed?.Invoke(Bounds());
