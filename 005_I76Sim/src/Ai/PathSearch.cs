@@ -205,6 +205,7 @@ public sealed class PathSearch
                         // recomputes G and F from the new parent down the subtree.
                         old.Parent = cur;
                         Relax(old, cur, 0);
+                        Reorder();
                     }
                     ch[j] = old;
                     // The freed node need not be last in the pool, since later siblings were
@@ -283,6 +284,16 @@ public sealed class PathSearch
     /// F cost first, then the key, gives distinct nodes a strict order even at equal F.
     /// </summary>
     private static bool Less(Node a, Node b) => a.F < b.F || a.F == b.F && a.Key < b.Key;
+
+    /// <summary>Rebuilds the open tree from the open nodes after their F costs changed.</summary>
+    private void Reorder()
+    {
+        _root = null;
+        foreach (Node o in _all)
+        {
+            if (o.Open) { Insert(o); }
+        }
+    }
 
     private void Insert(Node n)
     {
