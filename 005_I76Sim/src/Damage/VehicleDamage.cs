@@ -623,7 +623,7 @@ public sealed class VehicleDamage
         for (int i = 0; i < 4; i++)
             if ((p.Mask & (1 << i)) != 0)
             {
-                if ((uint)spill < (uint)p.Ch[i]) { p.Ch[i] -= spill; return 0; }
+                if ((uint)spill < (uint)p.Ch[i]) { p.Ch[i] -= spill; return Remaining(p); }
                 spill -= p.Ch[i];
                 p.Ch[i] = 0;
             }
