@@ -1346,7 +1346,7 @@ public sealed class Ptable
                 break;
             rem -= l;
         }
-        h = MathF.Atan2(pos.X, pos.Z);
+        h = MathF.Atan2(p4.X - pos.X, p4.Z - pos.Z);
         return false;
     }
 
