@@ -153,7 +153,7 @@ public sealed class TripInventory
                 case PartsDatabase.TypeWheel:  n.Health = s.Wheels[Array.IndexOf(WheelLabels, slot.Label) is var i and >= 0 ? i : 0]; break;
                 case PartsDatabase.TypeFront or PartsDatabase.TypeRear:
                     var w = s.Weapons.FirstOrDefault(x => x.Hardpoint == slot.Hardpoint);
-                    if (w.Hardpoint >= 0) n.Health = w.Health;
+                    if (s.Weapons.Any(x => x.Hardpoint == slot.Hardpoint)) n.Health = w.Health;
                     break;
             }
             // Math.Clamp throws when min exceeds max, so a negative maximum is raised to 0 first.
