@@ -93,7 +93,7 @@ public static class MountSeating
             if (!mounted(model.Parts[i]) || world[i].Length == 0) continue;
 
             float low = world[i].Min(v => v.Y);
-            float drop = 0f;
+            float drop = float.MaxValue;
             // The wheel's footprint — every vertex of its floor, not merely a sample
             // that might miss where the ground actually is.
             foreach (var v in world[i].Where(v => v.Y <= low + Underside))
@@ -120,11 +120,11 @@ public static class MountSeating
                 // floor vertex falls outside the range is not moved.
                 if (d < MinGap || d > MaxGap) continue;
 
-                // The largest credible gap over the floor wins, so the vertex that is furthest
-                // above its ground touches down; with a 0.02 gap and a 0.05 gap the drop is 0.05.
-                drop = System.Math.Max(drop, d);
+                // The smallest credible gap over the floor wins, so the vertex that is nearest
+                // its ground touches down first; with a 0.02 gap and a 0.05 gap the drop is 0.02.
+                drop = System.Math.Min(drop, d);
             }
-            if (drop > 0f) drops[i] = drop;
+            if (drop < float.MaxValue) drops[i] = drop;
         }
         return drops;
     }
