@@ -117,7 +117,7 @@ public sealed class PaintMasks
     /// <summary>Luminance mask for one member at its source resolution: R = Primary, G = Secondary.</summary>
     public Mask? MaskOf(string member)
     {
-        if (!Members.Contains(member)) return null; // not a body member
+        lock (_masks) { if (!_members.Contains(member)) return null; } // not a body member
         // A null result is cached too, so a missing texture is not looked up again.
         lock (_masks) return _masks.TryGetValue(member, out var m) ? m : _masks[member] = Make(member);
     }
