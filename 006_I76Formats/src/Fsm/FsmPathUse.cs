@@ -94,9 +94,9 @@ public sealed class FsmPathUse
 
         // Only the statements execution can reach.
         var hull = Reachable(p, from);
-        // Decode scans every instruction up to the highest reachable address, including
+        // Decode scans every instruction from the lowest to the highest reachable address, including
         // unreachable gaps between them. The next check skips anything outside the reachable set.
-        foreach (var (at, name, vals) in Decode(p, from, hull.Max + 1))   // Reachable is a set; Decode, whatever it scans, keeps this to execution's
+        foreach (var (at, name, vals) in Decode(p, hull.Min, hull.Max + 1))   // Reachable is a set; Decode, whatever it scans, keeps this to execution's
         {
             if (!hull.Contains(at)) continue;
             if (name.Length == 0)
