@@ -234,7 +234,7 @@ public static class CarMaskCleaner
 
     static double Sq(double v) => v * v;
 
-    /// <summary>Fills paint (or unclassified) texels that touch at least
+    /// <summary>Fills paint (or unclassified) texels that touch more than
     /// three glass texels among their eight neighbours, in two passes, so
     /// one-texel holes printed into a glass panel close.</summary>
     static void CloseGlass(byte[] o, int w, int h)
@@ -253,7 +253,7 @@ public static class CarMaskCleaner
                             for (int i = -1; i <= 1; i++)
                                 if ((i != 0 || j != 0) && x + i >= 0 && y + j >= 0 && x + i < w && y + j < h && o[(y + j) * w + x + i] == Glass)
                                     g++;
-                        if (g >= 3)
+                        if (g > 3)
                             next[y * w + x] = Glass;
                     }
             // Copying back into o is what makes the change visible to Clean, since o is the array
