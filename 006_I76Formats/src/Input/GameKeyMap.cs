@@ -47,7 +47,7 @@ public sealed class GameKeyMap
         var k = name.ToLowerInvariant();
         // Only F1..F15 become function keys; "F16" or "Fx" fall through to the named keys and end
         // as -1.
-        if (k[0] == 'f' && int.TryParse(k.AsSpan(1), out int f) && f is >= 1 and <= 15)
+        if (k.Length > 0 && k[0] == 'f' && int.TryParse(k.AsSpan(1), out int f) && f is >= 1 and <= 15)
             return 176 + f;                                   // F1..F15
         return k switch
         {
