@@ -90,7 +90,7 @@ public sealed class GogInstaller
         // A destination with no name, or with a component that could leave {app} or isn't a valid
         // file name, is not installed
         return parts.Length == 0
-               || parts.Any(p => p is "." or ".." || p.Any(c => c < ' ' || "\"*:<>?|".Contains(c)))
+               || parts.Any(p => p is "." or ".." || p.Any(c => c < ' ' || "\"*:<>?|\\/".Contains(c)))
             ? null
             : string.Join('/', parts);
     }
