@@ -288,19 +288,19 @@ namespace I76.Formats.Installers
                                                                    System.Text.Json.JsonValueKind.Array
                                  ? arr.EnumerateArray().ToList()
                                  : []) {
-                        // GetString throws InvalidOperationException on a non-string appName or
-                        // install_path, and the catch below does not cover it.
+                        // A non-string appName, gameId or install_path is treated as missing, since
+                        // GetString would throw InvalidOperationException on it.
                         string? game = entry.TryGetProperty("appName", out System.Text.Json.JsonElement a)
-                            ? a.GetString()
+                            ? (a.ValueKind == System.Text.Json.JsonValueKind.String ? a.GetString() : null)
                             : entry.TryGetProperty("gameId", out System.Text.Json.JsonElement g)
-                                ? g.GetString()
+                                ? (g.ValueKind == System.Text.Json.JsonValueKind.String ? g.GetString() : null)
                                 : null;
                         if (game is null || !Ids.Contains(game) ||
                             !entry.TryGetProperty("install_path", out System.Text.Json.JsonElement p)) {
                             continue;
                         }
 
-                        string? path = p.GetString();
+                        string? path = p.ValueKind == System.Text.Json.JsonValueKind.String ? p.GetString() : null;
                         if (path is null) {
                             continue;
                         }
