@@ -181,8 +181,8 @@ public sealed class MapDocument
             if (z == null || z.Payload.Length < 1 + ZoneNameSize) throw new InvalidOperationException("no TDEF/ZONE chunk");
             // The name must be shorter than the 13-byte field so the NUL fits.
             if (value is not { Length: > 0 } || value.Length >= ZoneNameSize || value.Any(c => c is <= (char)32 or >= (char)127 or '/' or '\\')) throw new ArgumentException($"terrain name: 1-{ZoneNameSize - 1} printable ASCII characters, no folder");
-            // Everything after byte 0 is cleared, not just the name field.
-            Array.Clear(z.Payload, 1, z.Payload.Length - 1);
+            // Only the 13-byte name field after byte 0 is cleared.
+            Array.Clear(z.Payload, 1, ZoneNameSize);
             _ = Encoding.Latin1.GetBytes(value, 0, value.Length, z.Payload, 1);
         }
     }
