@@ -345,6 +345,7 @@ public sealed class MapProject
     {
         // Checked before any folder or file is made, so a bad name writes nothing.
         if (!IsValidStem(Name)) throw new InvalidOperationException($"map name '{Name}': 1-{MaxStem} letters, digits and underscores");
+        if (Path.GetFileName(TerrainFileName) != TerrainFileName) throw new InvalidOperationException($"file name '{TerrainFileName}' is not a plain name");
         Directory.CreateDirectory(dir);
         var written = new List<string>();
         foreach (var (fileName, data) in ToFiles())
