@@ -307,7 +307,7 @@ public sealed class MissionFile
                 nm[k] = (byte)(p[o + FsmActorObject + k] & NameMask);
             }
 
-            outp.Add((Bin.CStr(p, o, 8), Bin.CStr(nm)));
+            outp.Add((Bin.CStr(p, o + FsmActorLabel, FsmNameSlot), Bin.CStr(nm)));
         }
 
         return outp;
