@@ -82,11 +82,14 @@ public static class Shapes
 			float sway = swayA + (swayB - swayA) * along;
 			// Runs to sides inclusive, so the seam has a duplicate vertex with u = 1 and the
 			// texture does not wrap back to 0 across the last face.
+			float seamWander = 0f;
 			for (int s = 0; s <= sides; s++)
 			{
 				float theta = s * (MathF.PI * 2f) / sides;
 				Vector3 outward = round * MathF.Cos(theta) + binormal * MathF.Sin(theta);
-				float wander = wobble > 0 && s < sides ? wobble * rng.Bell() : 0f;
+				float wander = s == sides ? seamWander : wobble > 0 ? wobble * rng.Bell() : 0f;
+				if (s == 0)
+					seamWander = wander;
 				float radius = r * (1 + wander);
 				// The normal leans along the axis by the taper slope. With ra = 0.2, rb = 0.1 and
 				// len = 1, it tilts 0.1 toward the tip, so a narrowing tube shades as a cone.
