@@ -281,7 +281,8 @@ public sealed class VegetationPlacer
         bool open = Terrain.Open(x, z);
         // Cover and nearness are zero and tufting neutral, leaving tufts to SwardFine; rockiness
         // follows the same rule as in Site.
-        var site = new SiteInfo(0f, rip, open, float.Max(SmoothStep(0.12f, 0.5f, slope), open ? 0f : 0.5f), 0f, 0.5f);
+        var site = new SiteInfo(0f, rip, open, float.Max(SmoothStep(0.12f, 0.5f, slope), open ? 0f : 0.5f), 0f, 0.5f,
+            Terrain.Rough(x, z));
         Span<float> w = stackalloc float[Biome.Ground.Length];
         float sum = Weights(VegLayer.Ground, x, z, slope, site, w).Sum;
         if (sum <= 1e-6f) return (broad, 0f);
