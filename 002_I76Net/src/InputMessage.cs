@@ -14,7 +14,7 @@ public sealed record InputMessage(
     /// <summary>The most motion hashes one packet carries.</summary>
     public const int MaxHashes = 8;
 
-    /// <summary>Motion hashes riding along, oldest first.</summary>
+    /// <summary>Motion hashes riding along, newest first: the first is <see cref="HashTick" />'s.</summary>
     public IReadOnlyList<uint> Hashes { get; init; } = Array.Empty<uint>();
 
     /// <summary>
@@ -56,7 +56,7 @@ public sealed record InputMessage(
 
         // The anchor tick, as a gap back from the packet's tick.
         w.VarU(Tick - Math.Min(HashTick, Tick));
-        // Only the first nHashes entries go out, so when the list exceeds MaxHashes, the newest
+        // Only the first nHashes entries go out, so when the list exceeds MaxHashes, the oldest
         // hashes are dropped.
         for (var i = 0; i < nHashes; i++)
             w.U32(Hashes[i]);
