@@ -2,6 +2,7 @@ using System.Numerics;
 using I76.Editor;
 using I76.Editor.Intersections;
 using I76.Editor.Roads;
+using I76.Formats.Mission.Edit;
 using Xunit;
 
 namespace I76.Tests.Editor;
@@ -44,6 +45,21 @@ public class JunctionTests
         undo.Undo();
         Assert.Equal(0, pieces.Count);
         Assert.Equal(1, doc.Roads.Count);
+    }
+
+    // A file piece removed, then two saves: the second keeps the other pieces, each with its own data.
+    [Fact]
+    public void SavingTwiceAfterRemovingAFilePieceKeepsTheRest()
+    {
+        var mission = TestMaps.Blank().Mission;
+        var def = PieceCatalogue.Pick(PieceShape.T, 0);
+        foreach (var x in new[] { 6400f, 6500f, 6600f })
+            mission.Objects.Add(MapObject.Create(def.Name, def.ObjectType, new Vector3(x, 0, 6500)));
+        var pieces = new PieceStore(mission.Objects);
+        pieces.RemoveAt(0);
+        pieces.WriteTo(mission);
+        pieces.WriteTo(mission);
+        Assert.Equal([6500f, 6600f], mission.Objects.Where(o => PieceStore.Recognise(o) != null).Select(o => o.Position.X));
     }
 
     [Fact]

@@ -91,6 +91,16 @@ public class RoadTests
         Assert.Empty(layer.Items);
     }
 
+    // Moving the seam of a closed road moves both its copies, so the loop still meets.
+    [Fact]
+    public void MovingAClosedRoadsSeamKeepsItClosed()
+    {
+        var ring = RoadBuilder.Build([new(0, 0), new(100, 0), new(100, 100), new(0, 100), new(0, 0)], 0, closed: true);
+        var moved = RoadOps.MovePoint(ring, 0, new(-20, -20), 0);
+        Assert.Equal(new Vector2(-20, -20), moved.Points[^1].Centre);
+        Assert.True(RoadBuilder.IsClosed(moved));
+    }
+
     [Fact]
     public void StretchTilingPrefersFewerJoints()
     {

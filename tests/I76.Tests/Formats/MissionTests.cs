@@ -77,6 +77,16 @@ public class MissionTests
     }
 
     [Fact]
+    public void ANewTerrainNameKeepsTheZoneBytesPastItsField()
+    {
+        var doc = MapDocument.Parse(TinyFiles.Mission("t01.ter" + new string('\0', 6) + "zone2.ter"));
+        doc.TerrainName = "t02.ter";
+        var back = MapDocument.Parse(doc.ToBytes());
+        Assert.Equal("t02.ter", back.TerrainName);
+        Assert.Contains("zone2.ter", System.Text.Encoding.Latin1.GetString(doc.ToBytes()));
+    }
+
+    [Fact]
     public void RevisionEightWorldHasNoHorizonAndAnEarlierHour()
     {
         var wrld = new byte[331];

@@ -111,6 +111,14 @@ public class SmallFormatTests
         Assert.Equal(MovieStep.Stalled, new MovieWatch().Step(6, -1, false, false, true, 3, 10));
     }
 
+    [Fact]
+    public void AKeySpecWithNoKeyMakesNoKey()
+    {
+        Assert.Equal(-1, GameKeyMap.ParseKey("Ctrl+"));
+        Assert.Equal(-1, GameKeyMap.ParseKey(""));
+        Assert.Null(GameKeyMap.Load("SAVE_SCREEN Control+").KeyOf(10));
+    }
+
     sealed class OnePad(PadRaw p) : IPadSource { public IReadOnlyList<PadRaw> Read() => [p]; }
 
     [Fact] // F12

@@ -33,4 +33,14 @@ public class VegetationTests
         var def = placer.Species[shrubs[0].Species];
         Assert.True(def.Build(1, 0).TriangleCount > 0);
     }
+
+    [Fact]
+    public void AWobblyTubeClosesAtItsSeam()
+    {
+        var m = new PlantMesh();
+        Shapes.Tube(m, Vector3.Zero, Vector3.UnitY, 0.2f, 0.1f, 6, Vector3.UnitX, Vector4.One, Vector4.One, 0f, 0f,
+            AtlasCell.Bark, rings: 2, wobble: 0.3f, seed: 5);
+        for (int k = 0; k <= 2; k++)
+            Assert.True(Vector3.Distance(m.Positions[k * 7], m.Positions[k * 7 + 6]) < 1e-5f);
+    }
 }

@@ -73,6 +73,20 @@ public sealed class ShellRuleTests
     }
 
     [Fact]
+    public void ConfirmPopup_AnsweredLeavesNoShadowBehind()
+    {
+        using var rig = new ShellRig();
+        rig.Start();
+        var before = rig.Shell.Frame.Pixels.ToArray();
+        rig.Shell.Modal(new ConfirmPopup { Lines = ["Sure?"], Answer = _ => { } });
+        rig.Step();
+        rig.Click(440, 258);
+        // Its right shadow strip (x 525-530, y 136-355) is gone.
+        for (int y = 136; y < 356; y++)
+            Assert.Equal(before[(y * ShellFrame.W + 525)..(y * ShellFrame.W + 531)], rig.Shell.Frame.Pixels.Slice(y * ShellFrame.W + 525, 6).ToArray());
+    }
+
+    [Fact]
     public void MeleeCar_RenamedAndDone_IsSavedAsANewVariant()
     {
         using var rig = new ShellRig();

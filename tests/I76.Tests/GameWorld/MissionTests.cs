@@ -156,6 +156,23 @@ public class MissionTests
     }
 
     [Fact]
+    public void TheRoundViewLeftForTheChaseViewTenTimesStillOpens()
+    {
+        // View 18 follows a round in flight; left for the chase view (15) each time, it opens again the tenth time.
+        const System.Reflection.BindingFlags Own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        var select = typeof(Main).GetMethod("SelectView", Own)!;
+        string? cam = null;
+        Run(["--install", Tiny.Value, "--skip-movies", "--seed", "1", "--drive", "", "t01", "--hold-fire"], 600, m =>
+        {
+            if (m is not Main main || main.GetNodeOrNull<SimDriver>("Sim")?.Combat?.Rounds is not [{ } round, ..]) return false;
+            typeof(Main).GetField("_latestRound", Own)!.SetValue(main, round);
+            for (int i = 0; i < 10; i++) { select.Invoke(main, [18]); cam = main.GetViewport().GetCamera3D()?.Name; select.Invoke(main, [15]); }
+            return true;
+        })._Finalize();
+        Assert.Equal("TargetView", cam);
+    }
+
+    [Fact]
     public void AMissionWithNoDrivableCarRunsOnTheFreeCamera()
     {
         // The mission list's tank is not in the tiny install: t01 runs with no car, on the free camera.
@@ -165,6 +182,27 @@ public class MissionTests
         try { Run(["--install", Tiny.Value, "--skip-movies", "--drive", "vstank1.vcf", "t01"], 120, _ => false)._Finalize(); }
         finally { Console.SetError(stderr); }
         Assert.DoesNotContain("ERROR:", log.ToString());
+    }
+
+    [Fact]
+    public void TheTumbleweedsAreDrawnWhereTheyRoll()
+    {
+        // t01, the camera still: the nearest weed drawn is as far from the camera as the field's nearest.
+        float drawn = float.MaxValue, nearest = -1;
+        Run(["--install", Tiny.Value, "--skip-movies", "--seed", "1", "--drive", "", "t01"], 300, m =>
+        {
+            if (m.FindChild("Tumbleweeds", true, false) is not I76.Game.World.TumbleweedNode weeds || m.GetViewport().GetCamera3D() is not { } cam
+                || System.Text.RegularExpressions.Regex.Match(weeds.Stats, @"nearest (\d+) m$") is not { Success: true } at) return false;
+            nearest = float.Parse(at.Groups[1].Value);
+            foreach (var node in weeds.GetChildren().OfType<MultiMeshInstance3D>().Where(n => n.Name.ToString().StartsWith("Tumbleweed")))
+                for (int i = 0; i < node.Multimesh.VisibleInstanceCount; i++)
+                {
+                    var b = node.Multimesh.Buffer;
+                    drawn = Math.Min(drawn, (node.GlobalTransform * new Vector3(b[i * 16 + 3], b[i * 16 + 7], b[i * 16 + 11])).DistanceTo(cam.GlobalPosition));
+                }
+            return drawn < float.MaxValue;
+        })._Finalize();
+        Assert.True(Math.Abs(drawn - nearest) < 5, $"nearest weed drawn {drawn} m from the camera, in the field {nearest} m");
     }
 
     [Fact]

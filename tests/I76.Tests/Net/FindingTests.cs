@@ -42,6 +42,16 @@ public class FindingTests
         net.Stop();
     }
 
+    [Fact] // N3
+    public void An_anet_server_given_as_an_IPv6_address_is_not_found()
+    {
+        var net = Socket(out var layer);
+        using var anet = new AnetClient(new LiteNetAnetTransport(net, layer), "::1", 21157, 18726);
+        anet.Update();   // anet addresses are IPv4: the client goes offline rather than throwing
+        Assert.Equal((AnetState.Offline, "was not found"), (anet.State, anet.Problem));
+        net.Stop();
+    }
+
     [Fact] // N4
     public void A_game_listed_on_anet_is_joined_through_it()
     {

@@ -50,4 +50,17 @@ public class MirrorTests
         var at = s.Invoke(h => h.Bots[0].Player.Car.Pos);
         Assert.InRange(Math.Abs(bot.Vehicle.Pos.X - at.X) + Math.Abs(bot.Vehicle.Pos.Z - at.Z), 0, 10);
     }
+
+    [Fact] // N1
+    public void A_tracks_lag_settles_a_tenth_of_a_tick_a_tick_and_its_jump_fades()
+    {
+        var track = new CarTrack();
+        track.Add(new CarState { SampleTick = 0 });
+        track.Add(new CarState { SampleTick = 4 });   // a 4-tick gap asks for a lag of 3
+        track.Step(6, 1, 0.05f);
+        Assert.Equal(0.1, track.Extra, 6);
+        track.Add(new CarState { SampleTick = 6, Pos = new(1, 0, 0) });   // moves what the last frame drew by 0.95 m
+        track.Step(7, 1, 0.05f);
+        Assert.InRange(track.Offset.Length(), 0.5, 0.7);   // e^-0.5 of it is left after a 0.05 s tick
+    }
 }

@@ -179,6 +179,9 @@ public class SimJobTests
         inv.MissionWon(null, [new("gmlight.gdf", 40)], db, () => 0);
         Assert.Equal(engine.Part.MaxHp, engine.Health);
         Assert.Contains(inv.Nodes, n => n.State == I76.Sim.Trip.PartState.Field && n.Part.Stem == "gmlight.gdf" && n.Health == 40);
+        // A mission state with no entry for a fitted gun's hardpoint leaves that gun's health as it was.
+        inv.ApplyState(inv.State() with { Weapons = [] });
+        Assert.Equal(rockets.MaxHp, inv.InSlot(gun)!.Health);
         var back = I76.Sim.Trip.TripInventory.Load(inv.Save(), db, vfs)!;
         Assert.Equal(inv.Nodes.Count, back.Nodes.Count);
     }
@@ -238,6 +241,15 @@ public class SimJobTests
         car.Rot = new(new(0, 0, -1), System.Numerics.Vector3.UnitY, new(1, 0, 0));
         for (int i = 0; i < 100; i++) s.Tick([new CarInput { Buttons = CarButtons.Fire }]);
         Assert.InRange(house.HealthPercent(), 1f, 99f);
+        // A destroyed part soaks a quarter of its maximum and hands the rest back to spill on.
+        var d = SimFixture.Build().Item2.World.Player!.Health!;
+        int slot = d.Rows[0].First(i => i >= 0 && i != 6 && d.Slots[i] is not null);
+        var wreck = d.Slots[slot]!;
+        wreck.Hp = 0;
+        var rest = new DamagePacket { Mask = 1 };
+        rest.Ch[0] = wreck.Max;
+        int left = d.ComponentLoop(0, rest, false, 100, I76.Sim.Rng.CrtRand.Oracle([d.Rows[0].IndexOf(slot)]), out _, out _, out _);
+        Assert.Equal(wreck.Max - wreck.Max / 4, left);
     }
 
     [Fact]

@@ -108,6 +108,19 @@ public class SimRuleTests
         // Backwards too, and nothing for a goal far off the road.
         Assert.Equal(new PathNode(100, 0, 1), RoadRoute.TryRoute(road, 100, 0, 0, 0, 0)![0]);
         Assert.Null(RoadRoute.TryRoute(road, 0, 0, 100, 300, 0));
+        // The grid search, whose open set stays ordered as cheaper routes are found, takes the road
+        // beside it rather than three dear diagonals across the open ground.
+        var search = PathSearch.Begin(new Vector2(1010, 1000), new Vector2(1040, 1030));
+        while (!search.Step(new RoadAt(1000), false)) { }
+        Assert.Contains(search.Chain(), n => n.Item3);
+    }
+
+    /// <summary>Open ground with one road along x = <paramref name="x"/>.</summary>
+    private sealed class RoadAt(int x) : I76.Sim.Terrain.IGround
+    {
+        public (float Height, Vector3 Normal) Query(double px, double y, double z) => (0, Vector3.UnitY);
+        public int SurfaceId(double px, double z) => (int)px == x ? 2 : 0;
+        public I76.Sim.Terrain.Surface Surface(int id) => default;
     }
 
     [Fact]
