@@ -31,7 +31,7 @@ namespace I76.Game.Boot;
 public partial class Main : Node3D, IDevHost
 {
     private LaunchOptions? _opt;
-#if MAIN_CS_DUPLICATES // declared in Main.10.cs
+#if MAIN_CS_DUPLICATES // declared in Main.CarLabel.cs
     private MissionBuilder? _builder;
 #endif
     private Node3D? _worldRoot;
@@ -61,7 +61,7 @@ public partial class Main : Node3D, IDevHost
     private bool _lightOnly;
     private int _frames, _ptFrames;
 
-#if MAIN_CS_DUPLICATES // declared in Main.6.cs
+#if MAIN_CS_DUPLICATES // declared in Main.ProcessAndBriefing.cs
     private Vector3 _origin;
 #endif
     private const float RebaseDistance = 2000f;
@@ -419,7 +419,7 @@ public partial class Main : Node3D, IDevHost
     }
     // ===================================================================
 
-#if MAIN_CS_DUPLICATES // the live _Ready is Main.18.cs's
+#if MAIN_CS_DUPLICATES // the live _Ready is Main.Ready.cs's
     public override async void _Ready()
     {
         var win = GetTree().Root;

@@ -66,7 +66,7 @@ public partial class Main : Node3D, IDevHost
         _net!.Join(host, port, name, pick, _opt.Team, vcf, _opt.Password ?? "", PaintBytes(pick));
     }
 
-#if MAP_OFFER_OLD // an older form of Main.13's DownloadHostMap, written against a map API that exists nowhere
+#if MAP_OFFER_OLD // an older form of Main.HostMap.cs's DownloadHostMap, written against a map API that exists nowhere
     /// <summary>Answers an incoming map offer, if there is one: the map is fetched and
     /// installed for the session's key, and the server is told it is ready.</summary>
     async Task AnswerMapOffer(LoadingScreen loading)
