@@ -95,7 +95,7 @@ public sealed class StaticWorld
         // space before placing.
         nodeBase(idx, place.Apply(p.ToModel.Apply(new Vector3((mn.X + mx.X) / 2, mn.Y, (mn.Z + mx.Z) / 2))));
       }
-      uint cls = (uint)(nodeClass?.Invoke(p.NodeName) ?? 0);
+      uint cls = nodeClass?.Invoke(p.NodeName) ?? 0;
       // With no signPart callback, every part of a type-4 object counts as a sign piece.
       bool signPiece = type == 4 && (signPart?.Invoke(p.NodeName) ?? true);
       // A class of zero means the file gave none.

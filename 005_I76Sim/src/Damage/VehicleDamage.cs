@@ -358,7 +358,7 @@ public sealed class VehicleDamage
             if (d.Slots[i] is WeaponPart wp) d.Add(i, WeaponMask(wp.Weapon));
         // Each of slots 17 and 18 lands in exactly one random row, so specials differ per car with
         // the same build; slot 19 never joins a row.
-        for (int i = 17; i <= 18; i++) if (d.Slots[i] != null) d.Add(i, 1 << ((int)(rand.Next() % 7)));
+        for (int i = 17; i <= 18; i++) if (d.Slots[i] != null) d.Add(i, 1 << (rand.Next() % 7));
         // The -1 entries are the no-hit outcome: rows 0 to 5 get one and row 6 gets three, making
         // a miss likelier on the top row.
         d.Add(-1, 0x7F);
@@ -584,7 +584,7 @@ public sealed class VehicleDamage
         if ((p.Flags & 1) != 0 && health < 33f)
         {
             body = 6;
-            p.Ch[2] = (int)((rand.Next() & 50) + 75);
+            p.Ch[2] = (rand.Next() & 50) + 75;
         }
         else
         {
@@ -612,10 +612,10 @@ public sealed class VehicleDamage
             float scale = IsPlayer && !Network ? 0.1f : 2.5f;
             long sumHp = 0; long sumMax = 0;
             foreach (var s in Slots) if (s != null) { sumHp += (uint)s.Hp; sumMax += (uint)s.Max; }
-            int roll = (int)(rand.Next() % 100);
+            int roll = rand.Next() % 100;
             // The kill threshold is the vehicle's overall health fraction times a 0..99 roll; a
             // fully healthy car with roll 50 needs scaled damage above 50.
-            float tap = (float)((double)sumHp / (double)sumMax * roll);
+            float tap = (float)((double)sumHp / sumMax * roll);
             if ((double)Remaining(p) * scale > tap) { killed = true; driverKilled = body == 6; return 0; }
         }
         // A destroyed part still soaks up a quarter of its maximum before damage spills on.

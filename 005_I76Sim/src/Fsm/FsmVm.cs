@@ -299,7 +299,7 @@ public sealed partial class FsmVm
         // Nobody has got through yet, so there is no one to bring the others to.
         if (ahead < 0) { t.GatePc = -1; return false; }
         // The hold clock starts the first time this gate is held, not on every tick.
-        if (t.GatePc != t.Pc) { t.GatePc = t.Pc; t.GateSince = (float)_host.Now; _host.Log($"co-op: gate held open for seat{(blockers.Count > 1 ? "s" : "")} {string.Join(", ", blockers)} behind it"); }
+        if (t.GatePc != t.Pc) { t.GatePc = t.Pc; t.GateSince = _host.Now; _host.Log($"co-op: gate held open for seat{(blockers.Count > 1 ? "s" : "")} {string.Join(", ", blockers)} behind it"); }
         if (_host.Now - t.GateSince < GateHoldSeconds) return false;
         foreach (int b in blockers) _host.BringThrough(b, ahead);
         t.GatePc = -1;

@@ -101,7 +101,7 @@ public sealed class CoopGroup
         // Matches either the seat's entity itself or, for a vehicle, the vehicle that entity
         // holds, by reference. The first matching seat wins, and null is returned when none
         // matches.
-        foreach (var s in Seats) if ((object)s.Entity == o || (o is Vehicle v && ReferenceEquals(s.Entity.Vehicle, v))) return s;
+        foreach (var s in Seats) if (s.Entity == o || (o is Vehicle v && ReferenceEquals(s.Entity.Vehicle, v))) return s;
         return null;
     }
 }

@@ -36,12 +36,12 @@ public struct CarInput : IEquatable<CarInput>
 
 	public readonly bool Has(CarButtons b)
 	{
-		return (uint)(Buttons & b) != (ushort)0;
+		return (Buttons & b) != 0;
 	}
 
 	public readonly bool Has(CarCommands c)
 	{
-		return (uint)(Commands & c) != 0;
+		return (Commands & c) != 0;
 	}
 
 	/// <summary>Current hardpoint hold, from button bit 6+i.</summary>

@@ -13,7 +13,7 @@ public sealed class CommandQueue
 	{
 		// Flags may be OR'd; enqueue in ascending flag order so the drain begins with the
 		// lowest set flag.
-		for (CarCommands bit = CarCommands.Reverse; (uint)bit != 0 && (uint)bit <= (uint)c; bit = (CarCommands)((uint)bit << 1))
+		for (CarCommands bit = CarCommands.Reverse; bit != 0 && (uint)bit <= (uint)c; bit = (CarCommands)((uint)bit << 1))
 		{
 			if ((c & bit) != 0)
 			{

@@ -264,8 +264,8 @@ public static class DevLandmarks
         for (int i = 0; i < n; i++)
         {
             if (!dipped[i]) continue;
-            if (Rim(i)) top = Math.Max(top, (int)h[i]);
-            else bottom = Math.Max(bottom, (int)h[i]);
+            if (Rim(i)) top = Math.Max(top, h[i]);
+            else bottom = Math.Max(bottom, h[i]);
         }
 
         // Rim cells are dropped only when some inner level cell exists and the rim has higher

@@ -66,7 +66,7 @@ public sealed class TripInventory
         }
         foreach (var (hp, gdf) in car.Mounts(hardpoints))
         {
-            var mount = hardpoints.FirstOrDefault(x => (long)x.Id == hp);
+            var mount = hardpoints.FirstOrDefault(x => x.Id == hp);
             var weapon = ChassisRules.WeaponSlot(hp, mount);
             inv.Fit(weapon, db.ByStem(gdf) ?? db.Empty(weapon.Type));
         }
