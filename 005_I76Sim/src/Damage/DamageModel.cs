@@ -123,7 +123,7 @@ namespace I76.Sim.Damage
                     VehicleSlot(v, p, hitLocal);
                     if (p.Attacker is Vehicle atk && atk != v) Record(v, atk, p.Kind, p.Mask);
                     break;
-                case StaticObject { Vehicle: { } em } o:
+                case StaticObject { Vehicle: { } em }:
                     EmplacementSlot(em, p);
                     if (p.Attacker is Vehicle emk && emk != em) Record(em, emk, p.Kind, p.Mask);
                     break;

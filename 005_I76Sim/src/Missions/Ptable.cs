@@ -667,12 +667,12 @@ public sealed class Ptable
     private void BeginRace(Entity e, Entity? e1)
     {
         // sim-lock: Ptable.BeginRace
-        bool wasDione = e.Arrived;
+        bool alreadyArrived = e.Arrived;
         BeginPathFollow(e, e1);
         // A race that has already arrived keeps the nav index that follow init set. Otherwise it
         // starts from the nearest point and moves on while the car is already past that point
         // along its segment.
-        if (wasDione || e.NavPath is not { Count: > 0 } path) return;
+        if (alreadyArrived || e.NavPath is not { Count: > 0 } path) return;
 
         var pos = Pos(e);
         int best = 0;

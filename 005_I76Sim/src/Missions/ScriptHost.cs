@@ -123,7 +123,7 @@ public sealed partial class ScriptHost : IFsmHost
         var held = me.CoopAim;
         // The held target must still be a living seated player; a dead or vacated one is dropped
         // in favour of the nearest.
-        if (held is not null && !ReferenceEquals(held, best) && c.SeatOf(held) is { Alive: true } h
+        if (held is not null && !ReferenceEquals(held, best) && c.SeatOf(held) is { Alive: true }
             && D2(held, at) <= bestD * AimHysteresis * AimHysteresis)
             best = held;                                 // not so much closer as to switch
         me.CoopAim = best;
@@ -555,7 +555,7 @@ public sealed partial class ScriptHost : IFsmHost
 
     /// <summary>May this enemy be scaled up with the team? Only a road car on a team other than the lead's.</summary>
     private bool Scalable(Entity e)
-        => e.Vehicle is { IsHeli: false, IsEmplacement: false } v && e.ExtraOf is null
+        => e.Vehicle is { IsHeli: false, IsEmplacement: false } && e.ExtraOf is null
            && !IsHumanEntity(e)
            && e.Team != 0
            && Lead is { } lead && e.Team != lead.Team;   // allies are not scaled

@@ -274,7 +274,7 @@ public sealed class StateDump
                 int n = items.Count;
                 // Trimming applies only to value-element arrays longer than 64; shorter arrays and
                 // reference arrays always print every slot, nulls included.
-                if (v is System.Array arrForTrim && t.GetElementType()!.IsValueType && n > 64)
+                if (v is System.Array && t.GetElementType()!.IsValueType && n > 64)
                 {
                     // Preallocated value arrays: a trailing default entry is unused capacity.
                     var zero = Activator.CreateInstance(t.GetElementType()!);

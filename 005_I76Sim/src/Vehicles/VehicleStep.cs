@@ -135,7 +135,7 @@ public sealed class VehicleStep
             // Forces writes position, velocity, rotation and spin, so they are saved and put back.
             // Flags and Engine are not touched, since the returned flags are discarded.
             var (pos0, vel0, rot0, spin0) = (v.Pos, v.Vel, v.Rot, v.AngVel);
-            Forces(v, frameDelta, isPlayer, out _, out var accel);
+            Forces(v, frameDelta, isPlayer, out _, out _);
             var result = (v.Pos.ToVector3(), v.Vel, v.Rot);
             (v.Pos, v.Vel, v.Rot, v.AngVel) = (pos0, vel0, rot0, spin0);
             return result;
