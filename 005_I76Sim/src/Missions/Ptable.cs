@@ -664,11 +664,11 @@ public sealed class Ptable
 
     /// <summary>sim-twin: do_race_init -- pick the nav point nearest the car then advance while it points
     /// at the travel direction</summary>
-    private void BeginRace(Entity e, Entity? e1)
+    private void BeginRace(Entity e, Entity? a)
     {
         // sim-lock: Ptable.BeginRace
         bool alreadyArrived = e.Arrived;
-        BeginPathFollow(e, e1);
+        BeginPathFollow(e, a);
         // A race that has already arrived keeps the nav index that follow init set. Otherwise it
         // starts from the nearest point and moves on while the car is already past that point
         // along its segment.
@@ -1805,10 +1805,10 @@ public sealed class Ptable
     private bool TermRoadWar(Entity e, Entity? t)
     {
         // sim-lock: Ptable.TermRoadWar
-        if (e.Road.Seg is not { } p7 || t is null || t.Road.Seg is not { } p6 || p7.Road != p6.Road)
+        if (e.Road.Seg is not { } ownSeg || t is null || t.Road.Seg is not { } targetSeg || ownSeg.Road != targetSeg.Road)
             return false;   // either side unresolved, or they left one road
         if (OutsideRoadClass(t)) return true;
-        var p = p7;
+        var p = ownSeg;
         int i = e.Road.Idx;
         // The road war ends while road still lies ahead in the car's direction. With the cars on
         // different roads, or either one unresolved, it never ends here.
@@ -2186,8 +2186,7 @@ public sealed class Ptable
         var pos = Pos(e);
         var heading = e.Rot.Forward;
         var ig = World.Ground.BareHeight(pos.X, pos.Z);
-        bool temp = World.Ground.BareHeight(pos.X + 5 * heading.X, pos.Z + 5 * heading.Z) - ig < 0.1f;
-        return temp;
+        return World.Ground.BareHeight(pos.X + 5 * heading.X, pos.Z + 5 * heading.Z) - ig < 0.1f;
     }
 
     private static Vector3 Travel(Vector3 forward, float gear)
