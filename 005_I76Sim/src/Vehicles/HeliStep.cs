@@ -234,7 +234,7 @@ public static class HeliStep
         // The level closes 15% of the speed gap per frame plus the drag at this speed, divided by
         // the thrust 20.2 to give a fraction of full thrust.
         var level = ((targetSpeed - speed) * (1f / frameDelta) * 0.15f
-                     + speed * speed * HeliStep.Drag) * (1f / 20.2f);
+                     + speed * speed * HeliStep.Drag) * (1f / Thrust);
         // Out-of-range levels are held at ±0.999, just inside ±1.
         if (level < -1f) level = -0.999f;
         else if (level > 1f) level = 0.999f;
@@ -257,8 +257,8 @@ public static class HeliStep
         // 0.28, so 0.28 is used.
         var diff = MathF.Abs(diffUp) <= MathF.Abs(diffDown) ? diffUp : diffDown;
         var dt = MathF.Max(frameDelta, HeliStep.ControlFrame);
-        var level = (v.Speed + v.Throttle * dt * 20.2f) * dt * MathF.Sin(-diff * 0.15f)
-                    / (dt * dt * 20.2f);
+        var level = (v.Speed + v.Throttle * dt * Thrust) * dt * MathF.Sin(-diff * 0.15f)
+                    / (dt * dt * Thrust);
         if (level < -1f) level = -0.999f;
         else if (level > 1f) level = 0.999f;
         v.Steer = level;

@@ -119,7 +119,7 @@ public static class Specials
         {
             // Live only within 8 s of OnSince; past that, or on death or a broken part, the jammer
             // is switched off here.
-            if (!Combat.IsDead(v) && sp.Hp > 0 && now <= sp.OnSince + 8f) return true;
+            if (!Combat.IsDead(v) && sp.Hp > 0 && now <= sp.OnSince + JamSeconds) return true;
             v.Flags &= ~VehicleFlags.Jamming;
             // The switch is on here, so Toggle always turns it off.
             Toggle(sp, now);
