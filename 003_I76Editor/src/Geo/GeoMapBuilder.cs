@@ -193,7 +193,7 @@ public static class GeoMapBuilder
             // With a pin on only one side, t is 0 and the point takes that pin's height. With pins
             // 10 and 20 at 0 m and 100 m, a point at 25 m gets 10 + 10 × 0.25 = 12.5.
             var t = lo < 0 || hi < 0 || lo == hi ? 0 : (dist[i] - dist[lo]) / (dist[hi] - dist[lo]);
-            init[i] = pins.TryGetValue(i, out var soi) ? soi : a + (b - a) * t;
+            init[i] = pins.TryGetValue(i, out var pinned) ? pinned : a + (b - a) * t;
         }
         var steps = new float[n - 1];
         for (var i = 0; i < n - 1; i++) steps[i] = dist[i + 1] - dist[i];
