@@ -15,12 +15,12 @@ public sealed class HeightRecorder
 	/// All reads and writes go through this document; the recorder's diff is only valid when
 	/// nothing else writes these samples.
 	/// </summary>
-	private IMapDocument im;
+	private IMapDocument _doc;
 	// tile → flat cell index → (before raw, after raw).
 	private readonly Dictionary<int, SortedDictionary<int, (ushort Before, ushort After)>> _tiles;
 	private SampleRect? _rect;
 
-	public HeightRecorder(IMapDocument doc) { im = doc; _tiles = new(); }
+	public HeightRecorder(IMapDocument doc) { _doc = doc; _tiles = new(); }
 
 	public SampleRect? Rect => _rect;
 	public int Count => _tiles.Values.Sum(t => t.Count);
@@ -31,12 +31,12 @@ public sealed class HeightRecorder
 	public void Set(int sx, int sz, int raw)
 	{
 		// Samples outside every tile are ignored and leave no record.
-		if (!im.Locate(sx, sz, out int t, out int o)) { return; }
-		ushort before = im.GetSample(t, o);
-		im.SetHeight(sx, sz, raw);
+		if (!_doc.Locate(sx, sz, out int t, out int o)) { return; }
+		ushort before = _doc.GetSample(t, o);
+		_doc.SetHeight(sx, sz, raw);
 		// The stored value is read back after the write instead of computed, so the record holds
 		// what the document actually keeps.
-		ushort after = im.GetSample(t, o);
+		ushort after = _doc.GetSample(t, o);
 		if (!_tiles.TryGetValue(t, out var cells)) { _tiles[t] = cells = new(); }
 		// A repeat write keeps the first before-value, so a whole stroke reverts to the sample as
 		// it was before the stroke began.
@@ -52,14 +52,14 @@ public sealed class HeightRecorder
 	/// sample's high nibble in place of its height (M10 note 20).</summary>
 	public void SetNibble(int sx, int sz, int nibble)
 	{
-		if (!im.Locate(sx, sz, out int t, out int o)) { return; }
-		ushort before = im.GetSample(t, o);
+		if (!_doc.Locate(sx, sz, out int t, out int o)) { return; }
+		ushort before = _doc.GetSample(t, o);
 		// Only bits 12-15 change; nibble 6 on 0x3ABC gives 0x6ABC, and nibble values above 15 are
 		// masked to their low four bits.
 		ushort after = (ushort)((before & 0x0FFF) | ((nibble & 0xF) << 12));
 		// An unchanged sample is not recorded and does not grow the rect.
 		if (after == before) { return; }
-		im.SetSample(t, o, after);
+		_doc.SetSample(t, o, after);
 		if (!_tiles.TryGetValue(t, out var cells)) { _tiles[t] = cells = new(); }
 		cells[o] = cells.TryGetValue(o, out var p) ? (p.Before, after) : (before, after);
 		var r = new SampleRect(sx, sz, sx, sz);
