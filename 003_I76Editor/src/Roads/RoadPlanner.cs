@@ -62,11 +62,11 @@ public static class RoadPlanner
         // Each piece is filleted on its own until now, so only this joined road can
         // show a corner no fillet rounded. One rule for a road: continuing at an
         // end bridges every corner, this piece onto its predecessor included.
-        return d.Done.Count > 0 ? RoadCurves.Fillet(Resample5(all), minTurnDegrees: 10) : all;
+        return d.Done.Count > 0 ? RoadCurves.Fillet(ResampleFine(all), minTurnDegrees: 10) : all;
     }
 
     /// <summary>The 2.5-metre stations the joined road is filleted at.</summary>
-    private static List<Vector2> Resample5(List<Vector2> p) => RoadCurves.Resample(p, 2.5f);
+    private static List<Vector2> ResampleFine(List<Vector2> p) => RoadCurves.Resample(p, 2.5f);
 
     private static void AppendJoined(List<Vector2> into, List<Vector2> piece)
     {
