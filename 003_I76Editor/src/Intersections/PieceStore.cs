@@ -8,7 +8,7 @@ public readonly record struct PieceChange(PlacedPiece Piece, Vector4 Bounds);
 
 /// <summary>
 /// Reversibility for piece edits. Snap writes yaw+position into another piece, so a <c>List</c> insert
-/// is not enough — the editor wraps ops in its <c>CommandStack</c> (see RESEARCH Q4).
+/// is not enough — the editor wraps ops in its <c>CommandStack</c>.
 /// </summary>
 public abstract record PieceOp
 {

@@ -5,7 +5,7 @@ namespace I76.Editor.Intersections;
 
 /// <summary>
 /// One placement on the editor canvas. Wraps an <see cref="I76.Formats.Mission.Edit.MapObject"/>
-/// by reference rather than copying (see RESEARCH Q2 — must not drift from the Objects tab).
+/// by reference rather than copying (must not drift from the Objects tab).
 /// </summary>
 public sealed class PlacedPiece
 {
@@ -34,7 +34,7 @@ public sealed class PlacedPiece
         FromFile = fromFile;
     }
 
-    /// <summary>Pose of this placement — read-through to the .map MapObject, never stored (RESEARCH Q2).</summary>
+    /// <summary>Pose of this placement — read-through to the .map MapObject, never stored.</summary>
     public PiecePose Pose => new(new Vector2(Data.Position.X, Data.Position.Z), Data.Yaw);
 
     /// <summary>World (X, Z) of this piece's placement origin.</summary>

@@ -3,10 +3,10 @@ namespace I76.Editor.Roads;
 using I76.Formats.Mission.Edit;
 
 /// <summary>
-/// The one place a terrain WRITE becomes reconstructible (M11 note 3): it
+/// The one place a terrain WRITE becomes reconstructible: it
 /// applies each change to the document and records the per-sample diff —
 /// old raw beside new — lazily, so samples a stroke only passes over cost
-/// nothing.  BRUSH.md rule 6's commit model, shared so the sculpt brushes
+/// nothing.  One commit model, shared so the sculpt brushes
 /// and the road conform leave one and the same kind of evidence behind.
 /// </summary>
 public sealed class HeightRecorder
@@ -46,10 +46,10 @@ public sealed class HeightRecorder
 	}
 
 	/// <summary>Overwrite sample (sx,sz)'s ROAD NIBBLE only — the surface a road
-	/// tool stamps — leaving the height bits and the sample's stratum byte (the
-	/// M10 note 13 channel, cast through) exactly as they are.  The same
-	/// reconstructibility Set's height write has (M11 note 3), through the
-	/// sample's high nibble in place of its height (M10 note 20).</summary>
+	/// tool stamps — leaving the height bits and the sample's stratum byte (cast
+	/// through) exactly as they are.  The same
+	/// reconstructibility Set's height write has, through the
+	/// sample's high nibble in place of its height.</summary>
 	public void SetNibble(int sx, int sz, int nibble)
 	{
 		if (!_doc.Locate(sx, sz, out int t, out int o)) { return; }

@@ -3,24 +3,24 @@ using System.Numerics;
 
 namespace I76.Editor.Roads;
 
-/// <summary>The road's SURFACE — the per-sample nibble a sample reads as (M11
-/// note 6) — and the cells that surface cells.  Shared so the M10 road tool
-/// and the M11 sculpt stamp roads by the same rule, and so a road edit can fix
-/// the band its old and new way of being drawn leave stale (note 8).</summary>
+/// <summary>The road's SURFACE — the per-sample nibble a sample reads as —
+/// and the cells that surface cells.  Shared so the road tool
+/// and the sculpt stamp roads by the same rule, and so a road edit can fix
+/// the band its old and new way of being drawn leave stale.</summary>
 public static class RoadSurface
 {
 	/// <summary>The road's half-width: the terrain's 20 m before the road
-	/// chose one — the M10 rule, shared so its band and the draw agree.</summary>
+	/// chose one — the road tool's rule, shared so its band and the draw agree.</summary>
 	public const float Band = 10f;
 
 	/// <summary>How far a road's surface reaches past its last point.</summary>
 	public const float EndMargin = 2.5f;
 
-	/// <summary>Half-width for a road that names none.  The M11 file's road
-	/// lines carry a count and 24 bytes we do not yet know (M11 note 5), so
-	/// their width is absent and a derived row stamps them as M10 roads do;
+	/// <summary>Half-width for a road that names none.  The file's road
+	/// lines carry a count and 24 bytes we do not yet know, so
+	/// their width is absent and a derived row stamps them as the road tool's roads do;
 	/// but a drawn road is round (<see cref="Distance"/>), and its reach is
-	/// its own width plus this half-metre (M11 note 9), so the band covers it.</summary>
+	/// its own width plus this half-metre, so the band covers it.</summary>
 	public static float BandFor(float width) => Band + (width - Band) / 2;
 
 	/// <summary>The surface nibble a road kind`s anchor sample carries.</summary>
@@ -34,21 +34,21 @@ public static class RoadSurface
 		return doc.Locate(sx, sz, out int t, out int o) ? doc.GetSample(t, o) >> 12 : 0;
 	}
 
-	/// <summary>True for a piece`s own nibble (M11 note 6 — never stamped over).</summary>
+	/// <summary>True for a piece`s own nibble (never stamped over).</summary>
 	private static bool IsPiece(int nib) => nib is 12 or 14;
 
 	/// <summary>The samples a road covers — every sample a point stamps
-	/// (M10 spec: within Band, with the published width picking it up), a
+	/// (within Band, with the published width picking it up), a
 	/// point stamping its whole 5 m cell so a road's surface is one it can
 	/// walk over.  The SEGMENT's samples too: the walked road is one
 	/// continuous centreline, a stamped road a chain of points, and
 	/// RoadFlatten repaired what walking read at a point — so the same had to
 	/// be made true of a stamped road, or a centre line crossing a sample
 	/// beside a point put that sample's height on the surface only, a cliff
-	/// between walking and driving it (M10 note 26).  RoadBuilder's corner
-	/// check is this same exact measure (note 19): a 5 m cell walked each way
+	/// between walking and driving it.  RoadBuilder's corner
+	/// check is this same exact measure: a 5 m cell walked each way
 	/// fans with the guard in the scanline.  A closed loop joins its last
-	/// point back to its first (M10 note 42).</summary>
+	/// point back to its first.</summary>
 	public static HashSet<(int X, int Z)> Cells(RoadEdit road)
 	{
 		var cells = new HashSet<(int X, int Z)>();
@@ -95,13 +95,13 @@ public static class RoadSurface
 	}
 
 	/// <summary>Restoring a road returns its samples to what the document
-	/// reads them as NOW (M11 note 8): every cell its `before` stamped is
+	/// reads them as NOW: every cell its `before` stamped is
 	/// written with the surface its `after` on top — or, for a remove, the
 	/// nibble the samples around it mostly read, else none —
 	/// unless this same edit covers the cell (then the loop rewrites it
 	/// anyway) or something else stamps it.  Under that priority too: where
-	/// another kept road already owns a cell its surface (the future bridge,
-	/// M11 note 7), this road — added now or restored later — leaves it to
+	/// another kept road already owns a cell its surface (the future bridge),
+	/// this road — added now or restored later — leaves it to
 	/// it rather than over it.</summary>
 	public static void Update(IMapDocument doc, HeightRecorder rec,
 		RoadEdit? before, RoadEdit? after, IEnumerable<RoadEdit> others)
@@ -153,13 +153,13 @@ public static class RoadSurface
 			// recomputed; every other nibble is left as it is.
 			if (IsPiece(c) || (c & 14) is not (4 or 6 or 8)) { continue; }
 			// A cell the road only grazed keeps what its samples read as
-			// (note 8) — but only where that read IS a drivable surface
-			// (M11 note 9): the old payload fell back to a road freely,
+			// — but only where that read IS a drivable surface:
+			// the old payload fell back to a road freely,
 			// which writes a road nibble into the 80-distinct-byte field
 			// GROUNDED itself from — background sea, a depressed-daylight
 			// floor (4094 of them, `*100 < 50`, read as road, so the DRAW
 			// smoothed them up to road while the fix left them be, the
-			// disagreement note 8 priced) or the chosen land stock's mid
+			// disagreement) or the chosen land stock's mid
 			// band, and every touch spread amber over 39-100 m.  A cell
 			// with no road-ish neighbour — or one reading empty or a
 			// third-surface lip — gets none: the room a remove clears is

@@ -3,7 +3,7 @@ using System.Numerics;
 
 namespace I76.Editor.Roads;
 
-/// <summary>The terrain a drawn road is driven over (M11 item 4, note 3):
+/// <summary>The terrain a drawn road is driven over:
 /// make the ground CROSSABLE there, which the builder's new sample answer
 /// (generation 4) then renders, walks and erases together.</summary>
 public static class RoadTerrain
@@ -24,16 +24,16 @@ public static class RoadTerrain
 
 	/// <summary>Conform the drawn samples to a chosen vertical profile.
 	/// <paramref name="heights"/>[i] is the ground y requested at
-	/// <paramref name="centres"/>[i] — the StartZ/EndZ lerp (NOTES item 4),
+	/// <paramref name="centres"/>[i] — the StartZ/EndZ lerp,
 	/// sampled from a smooth P(d) per pair.  Every in-band sample is pulled to
 	/// the line with a smooth, zero-at-edge weight and the fill/cut RATIO
-	/// preserved (M11 note 13): the p=20 background and the p=-95 floor are
+	/// preserved: the p=20 background and the p=-95 floor are
 	/// separate terrains (66 zone: 84.96% at p=20 but 50.47% at p=-95), so the
-	/// road must sit on each.  WHOLE samples only: AND&0xFFF (M10 note 20) and
+	/// road must sit on each.  WHOLE samples only: AND&0xFFF and
 	/// ConformTerrain's membership thresholds both confirm every consumer
 	/// shifts D and the 11 stratum bits by >>2 together, so installing D<<2
 	/// moves the line by exactly r*0.1 at every reader — .mi, F1 and 3D alike.
-	/// Record-then-apply: a throw dirties nothing (M11 note 3).</summary>
+	/// Record-then-apply: a throw dirties nothing.</summary>
 	public static Result Conform(IMapDocument doc, HeightRecorder rec,
 		IReadOnlyList<Vector2> centres, IReadOnlyList<float> heights,
 		Settings? settings = null)
@@ -90,7 +90,7 @@ public static class RoadTerrain
 			// A sample whose rounded raw is unchanged is not written and not counted.
 			if (rn == (int)r0) { continue; }
 			float dz = (float)((rn - r0) * 0.1);
-			// Fill counts the CURVATURE budget (M11 note 15), deliberately:
+			// Fill counts the CURVATURE budget, deliberately:
 			// the declared sag cap is "a fill crest of radius V" over half of
 			// EVERY forward step, and the replayed profile is 20% above the
 			// line at p=95 — so fill the crest's dips never see is still
@@ -115,7 +115,7 @@ public static class RoadTerrain
 		return t * t * (3 - 2 * t);
 	}
 
-	/// <summary>The conform bound (M11 note 11): X/Z inside `Flat` (an 8 m
+	/// <summary>The conform bound: X/Z inside `Flat` (an 8 m
 	/// clear span shared by every road width — the 2x2 span actually holds 2
 	/// metres wider across, walked on the influence=0 command by RoadTerrainTest),
 	/// easing to 0 over `Shoulder` past the centreline; Y is the lerped height
@@ -124,8 +124,8 @@ public static class RoadTerrain
 	public sealed record Settings(float Flat = 8, float Shoulder = 14);
 
 	/// <summary>MaxCut: the deepest a drawn sample was lowered — the ground dt
-	/// EVERY forward path measures (M11 note 11); MaxFill is REPORTED only
-	/// (note 15), NOT a cap — the curvature condition handles fill.
+	/// EVERY forward path measures; MaxFill is REPORTED only,
+	/// NOT a cap — the curvature condition handles fill.
 	/// Rect: the touched samples, matching TerrainSculptTool's print.</summary>
 	public sealed record Result(float MaxCut, float MaxFill, int Samples, SampleRect? Rect);
 }
