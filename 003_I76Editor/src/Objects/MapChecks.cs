@@ -27,54 +27,54 @@ public static class MapChecks {
 
     /// <summary>Every problem found with these objects for a map saved under this extension.</summary>
     public static List<Issue> Validate(IEnumerable<MapObject> objects, string extension) {
-        List<MapObject> by = objects.ToList();
-        var (b, teams) = ModeOf(extension);
-        var a = new List<Issue>();
+        List<MapObject> all = objects.ToList();
+        var (mode, teams) = ModeOf(extension);
+        var issues = new List<Issue>();
         // Each role list is filled once here, so every check below reads the same snapshot even if
         // the source sequence is lazy.
-        var spawns = by.Where(o => o.Role == MapRole.Spawn).ToList();
-        var regens = by.Where(o => o.Role == MapRole.Regen).ToList();
-        var gates  = by.Where(o => o.Role == MapRole.Checkpoint).ToList();
-        var flags  = by.Where(o => o.Role == MapRole.Flag).ToList();
+        var spawns = all.Where(o => o.Role == MapRole.Spawn).ToList();
+        var regens = all.Where(o => o.Role == MapRole.Regen).ToList();
+        var gates  = all.Where(o => o.Role == MapRole.Checkpoint).ToList();
+        var flags  = all.Where(o => o.Role == MapRole.Flag).ToList();
 
         if (spawns.Count == 0) {
-            a.Add(new Issue(Severity.Error, "No spawn point: nobody would have a place to start.", 0));
-        } else if (b == MapMode.Melee && spawns.Count < 2) {
-            a.Add(new Issue(Severity.Warning, "One spawn point: a melee with more than one player needs a place for each.", 0));
+            issues.Add(new Issue(Severity.Error, "No spawn point: nobody would have a place to start.", 0));
+        } else if (mode == MapMode.Melee && spawns.Count < 2) {
+            issues.Add(new Issue(Severity.Warning, "One spawn point: a melee with more than one player needs a place for each.", 0));
         }
         if (spawns.Count > MaxSpawns) {
-            a.Add(new Issue(Severity.Error, $"{spawns.Count} spawn points: the game keeps {MaxSpawns}.", 0));
+            issues.Add(new Issue(Severity.Error, $"{spawns.Count} spawn points: the game keeps {MaxSpawns}.", 0));
         }
         if (regens.Count > MaxRegens) {
-            a.Add(new Issue(Severity.Error, $"{regens.Count} regen pads: the game keeps {MaxRegens}.", 0));
+            issues.Add(new Issue(Severity.Error, $"{regens.Count} regen pads: the game keeps {MaxRegens}.", 0));
         }
 
-        if (b == MapMode.Race) {
+        if (mode == MapMode.Race) {
             if (gates.Count == 0) {
-                a.Add(new Issue(Severity.Error, "A race needs checkpoints (check 1, 2, 3...).", 0));
+                issues.Add(new Issue(Severity.Error, "A race needs checkpoints (check 1, 2, 3...).", 0));
             } else {
                 // Number 99 is the finish line and is left out of the numbering rules: gates 1, 2,
                 // 4 and 99 give max 4 and report 3 missing.
                 var numbers = gates.Select(c => c.Number).Where(n => n < 99).ToList();
                 if (numbers.Count < 2) {
-                    a.Add(new Issue(Severity.Warning, "A race with fewer than two checkpoints is a short lap.", 0));
+                    issues.Add(new Issue(Severity.Warning, "A race with fewer than two checkpoints is a short lap.", 0));
                 }
                 // With only finish lines there are no numbers, max stays 0 and the gap loop does
                 // not run.
                 int max = numbers.Count == 0 ? 0 : numbers.Max();
                 for (int n = 1; n <= max; n++) {
                     if (!numbers.Contains(n)) {
-                        a.Add(new Issue(Severity.Error, $"Checkpoint {n} is missing: the numbers must run 1 to {max} with no gap.", n));
+                        issues.Add(new Issue(Severity.Error, $"Checkpoint {n} is missing: the numbers must run 1 to {max} with no gap.", n));
                     }
                 }
                 foreach (var dup in numbers.GroupBy(n => n).Where(g => g.Count() > 1)) {
-                    a.Add(new Issue(Severity.Warning, $"Checkpoint {dup.Key} is placed {dup.Count()} times: only one counts.", dup.Key));
+                    issues.Add(new Issue(Severity.Warning, $"Checkpoint {dup.Key} is placed {dup.Count()} times: only one counts.", dup.Key));
                 }
                 if (gates.Count(c => c.Number == 99) > 1) {
-                    a.Add(new Issue(Severity.Warning, "More than one finish line (check 99).", 0));
+                    issues.Add(new Issue(Severity.Warning, "More than one finish line (check 99).", 0));
                 }
                 if (!gates.Any(c => c.Number == 99)) {
-                    a.Add(new Issue(Severity.Info, "No finish line (check 99): a lap counts at checkpoint 1.", 0));
+                    issues.Add(new Issue(Severity.Info, "No finish line (check 99): a lap counts at checkpoint 1.", 0));
                 }
                 // Neighbouring checkpoints, in number order, that stand closer than a sphere's radius.
                 var route = gates.OrderBy(c => c.Number).ToList();
@@ -83,7 +83,7 @@ public static class MapChecks {
                     // gates stacked vertically count as overlapping.
                     float d = Vector2.Distance(new Vector2(route[i - 1].Position.X, route[i - 1].Position.Z), new Vector2(route[i].Position.X, route[i].Position.Z));
                     if (d < MapChecks.CheckpointRadius) {
-                        a.Add(new Issue(Severity.Warning, $"Checkpoints {route[i-1].Number} and {route[i].Number} are {d:0} m apart: their {MapChecks.CheckpointRadius:0} m spheres overlap.", route[i].Number));
+                        issues.Add(new Issue(Severity.Warning, $"Checkpoints {route[i-1].Number} and {route[i].Number} are {d:0} m apart: their {MapChecks.CheckpointRadius:0} m spheres overlap.", route[i].Number));
                     }
                 }
                 // One position per checkpoint number (the finish line stands in for checkpoint 1 when present):
@@ -98,37 +98,37 @@ public static class MapChecks {
                 // One point alone always fits in a sphere, so the check needs at least two
                 // positions.
                 if (pts.Count >= 2 && EnclosingRadius(pts) < CheckpointRadius) {
-                    a.Add(new Issue(Severity.Warning, $"A car can stand inside every checkpoint's {CheckpointRadius:0} m sphere at once and count a lap every other frame: set them further apart.", 0));
+                    issues.Add(new Issue(Severity.Warning, $"A car can stand inside every checkpoint's {CheckpointRadius:0} m sphere at once and count a lap every other frame: set them further apart.", 0));
                 }
             }
         } else if (gates.Count > 0) {
-            a.Add(new Issue(Severity.Info, "Checkpoints only count in a race map (.rac).", 0));
+            issues.Add(new Issue(Severity.Info, "Checkpoints only count in a race map (.rac).", 0));
         }
 
-        if (b == MapMode.Ctf) {
+        if (mode == MapMode.Ctf) {
             // Teams run 1 to the count from the extension, for example 1 to 3 for .cf3.
             for (int t = 1; t <= teams; t++) {
                 int nflags = flags.Count(f => f.Number == t);
                 if (nflags == 0) {
-                    a.Add(new Issue(Severity.Error, $"Team {t} has no flag: a {teams}-team CTF map needs a1flag{t}.", t));
+                    issues.Add(new Issue(Severity.Error, $"Team {t} has no flag: a {teams}-team CTF map needs a1flag{t}.", t));
                 } else if (nflags > 1) {
-                    a.Add(new Issue(Severity.Warning, $"Team {t} has {nflags} flags: one is used.", t));
+                    issues.Add(new Issue(Severity.Warning, $"Team {t} has {nflags} flags: one is used.", t));
                 }
                 if (!spawns.Any(s => SpawnTeam(s) == t)) {
-                    a.Add(new Issue(Severity.Error, $"Team {t} has no spawn point (#spawn{t}).", t));
+                    issues.Add(new Issue(Severity.Error, $"Team {t} has no spawn point (#spawn{t}).", t));
                 }
             }
             foreach (var f in flags.Where(f => f.Number < 1 || f.Number > teams)) {
-                a.Add(new Issue(Severity.Warning, $"Flag {f.Number} is not used in a {teams}-team map.", f.Number));
+                issues.Add(new Issue(Severity.Warning, $"Flag {f.Number} is not used in a {teams}-team map.", f.Number));
             }
             // Spawns numbered zero or below are not reported here because they belong to team 1.
             foreach (var s in spawns.Where(s => s.Number > teams)) {
-                a.Add(new Issue(Severity.Warning, $"Spawn for team {s.Number} is not used in a {teams}-team map.", s.Number));
+                issues.Add(new Issue(Severity.Warning, $"Spawn for team {s.Number} is not used in a {teams}-team map.", s.Number));
             }
         } else if (flags.Count > 0) {
-            a.Add(new Issue(Severity.Info, "Flags only count in a CTF map (.cf2, .cf3, .cf4).", 0));
+            issues.Add(new Issue(Severity.Info, "Flags only count in a CTF map (.cf2, .cf3, .cf4).", 0));
         }
-        return a;
+        return issues;
     }
 
     /// <summary>The radius of an approximate smallest sphere around these points, found by stepping its centre towards the farthest point.</summary>
