@@ -115,8 +115,8 @@ public static class Snapping
             if (RoadGeometry.Nearest(roads, cursor, 9f) is { } hit)
             {
                 // A piece near a road lands on it when it lies along or across it, within 12°.
-                var cn = hit.Tangent;
-                var align = MathF.Abs(Vector2.Dot(cn, new Vector2(MathF.Sin(yaw), MathF.Cos(yaw))));
+                var tangent = hit.Tangent;
+                var align = MathF.Abs(Vector2.Dot(tangent, new Vector2(MathF.Sin(yaw), MathF.Cos(yaw))));
                 // A cosine of at least cos 12° means the piece lies along the road, and a value of
                 // at most sin 12° means it lies across it.
                 if (align >= MathF.Cos(MathF.PI * 12f / 180f) || align <= MathF.Sin(MathF.PI * 12f / 180f))
