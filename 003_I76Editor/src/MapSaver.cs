@@ -50,7 +50,7 @@ public static class MapSaver
     if (newName is not null)
     {
       if (!ValidName(newName)) throw new ArgumentException(
-        $"map name '{newName}': 1-{8} letters, digits and underscores");
+        $"map name '{newName}': 1-{MapProject.MaxStem} letters, digits and underscores");
       if (displayName is not null && !ValidDisplayName(displayName)) throw new ArgumentException(
         $"listed name '{displayName}': 1-{MaxDisplayName} characters");
       // A .msn map saved under a new name becomes .cbt for Nitro installs and .lvl otherwise.
@@ -115,20 +115,20 @@ public static class NewMap
     string saveDir, string name, string displayName, int tiles, double metres, bool nitro)
   {
     if (!MapSaver.ValidName(name)) throw new ArgumentException(
-      $"map name '{name}': 1-{8} letters, digits and underscores");
+      $"map name '{name}': 1-{MapProject.MaxStem} letters, digits and underscores");
     if (!MapSaver.ValidDisplayName(displayName)) throw new ArgumentException(
       $"listed name '{displayName}': 1-{MapSaver.MaxDisplayName} characters");
     // The tile count is forced into 1..MaxTiles whatever the caller passes.
     tiles = Math.Clamp(tiles, 1, MaxTiles);
     // Heights are stored in tenths of a metre. 10 m gives 100, and anything above 409.5 m is
     // capped at 4095.
-    var height = (int)Math.Round(Math.Clamp(metres, 0d, 409.5) / 0.1);
+    var height = (int)Math.Round(Math.Clamp(metres, 0d, Units.MaxMetres) / Units.HeightScale);
     var project = MapProject.CreateBlank(name, displayName, nitro ? ".cbt" : ".lvl", tiles, tiles, height);
 
     var bounds = project.WorldBounds();
     // The spawn goes at the middle of the world bounds, level with the flat ground.
     var eye = new System.Numerics.Vector3((bounds.X + bounds.Z) / 2,
-      (float)(height * 0.1), (bounds.Y + bounds.W) / 2);
+      (float)(height * Units.HeightScale), (bounds.Y + bounds.W) / 2);
     project.Mission.Objects.Add(MapObject.Spawn(eye, 0f, 0));
     return (project, project.SaveTo(saveDir));
   }
