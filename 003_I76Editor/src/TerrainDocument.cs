@@ -49,7 +49,7 @@ public sealed class TerrainDocument : IMapDocument
     private readonly List<(int Z, int X)>[] _cells;
     /// <summary>Source edits since the last save. Counted, not latched, so Undo can
     /// tell when the last one was walked back and the file read as saved again.
-    /// Only real edits count; re-based base edits do not, so they cannot arm a D-43
+    /// Only real edits count; re-based base edits do not, so they cannot arm a
     /// rewrite.</summary>
     private int _dirty;
     /// <summary>Bumped on every change that draws. Object edits count too, so a
@@ -66,7 +66,7 @@ public sealed class TerrainDocument : IMapDocument
     /// </summary>
     public long Revision => _revision + Roads.Version + (Layer?.Version ?? 0) + (Paths?.Version ?? 0);
 
-    /// <summary>The embedded horizon, shown as the editable sixth layer (D-36).
+    /// <summary>The embedded horizon, shown as the editable sixth layer.
     /// Off for <c>-noedit</c> missions: a console can display a terrain but not
     /// rewrite it, and the resident tracker runs on it.</summary>
     public bool HorizonEditable { get; set; } = true;
@@ -114,7 +114,7 @@ public sealed class TerrainDocument : IMapDocument
     /// <summary>Fired with the sample rect an edit touched.</summary>
     public event Action<SampleRect>? Changed;
 
-    /// <summary>The road source the document works over (TRACKS/ROADS, D-18). Owned by
+    /// <summary>The road source the document works over (TRACKS/ROADS). Owned by
     /// the document, like the height grid: undo and save reach the roads through it.</summary>
     public RoadStore Roads { get; }
 
@@ -323,13 +323,13 @@ public sealed class TerrainDocument : IMapDocument
 
     /// <summary>Whether this document's file is outside the save folder. Anything there is
     /// save-as: a copy of JungleBase, Crashed01 or the OIGAS preview must never land on
-    /// the game maps themselves (D-38).</summary>
+    /// the game maps themselves.</summary>
     public bool NeedsSaveAs => SourcePath == null || SaveDir == null
         || !MapSaver.SameFolder(System.IO.Path.GetDirectoryName(
                 System.IO.Path.GetFullPath(SourcePath)), SaveDir);
 
     /// <summary>Saves over the mission's own .ide/.map/.oig⇄OIGAS.ite, rebuilding the
-    /// lot from that base (D-38 in MapSaver). A document not under the save folder is
+    /// lot from that base (in MapSaver). A document not under the save folder is
     /// save-as only: pass the new name, or this throws.</summary>
     public IReadOnlyList<string> Save(string? newName = null, string? displayName = null)
     {

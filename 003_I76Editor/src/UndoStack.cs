@@ -37,8 +37,8 @@ public sealed class StrokeCommand : IEditCommand
     }
 }
 
-/// <summary>One whole map mood (the viewer's Ext block, fog and sky colours) as an undoable step
-/// (D-50): the change steps back like any other. A mood is sixteen bytes, so a command per
+/// <summary>One whole map mood (the viewer's Ext block, fog and sky colours) as an undoable step:
+/// the change steps back like any other. A mood is sixteen bytes, so a command per
 /// change is free.</summary>
 public sealed class LookCommand : IEditCommand
 {
@@ -84,7 +84,7 @@ public sealed class UndoStack
     public int Count => _done.Count;
 
     /// <summary>The record Ctrl+Z would take back, named for the Edit menu ("Undo Raise"). Null
-    /// when there is nothing to undo — the menu says so instead of guessing (D-50).</summary>
+    /// when there is nothing to undo — the menu says so instead of guessing.</summary>
     public string? NextUndo => _done.Count > 0 ? _done[^1].Name : null;
 
     /// <summary>The record Ctrl+Y would replay, for the same menu.</summary>

@@ -1,6 +1,6 @@
 namespace I76.Editor;
 
-/// <summary>A parked 3D view and the moment it was parked at (D-50). The view stops drawing
+/// <summary>A parked 3D view and the moment it was parked at. The view stops drawing
 /// and sits waiting for the 2D — or another tab — to come back to it; the revision is what
 /// it is then redrawn at, so what parking cost is not thrown away.</summary>
 public sealed class ViewStash<T> where T : class
