@@ -200,7 +200,7 @@ public sealed class GameKeyMap
         {
             var line = raw.Trim();
             if (line.Length == 0 || line[0] == '#') continue;
-            var parts = line.Split((char[])[' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
+            var parts = line.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 2) continue;
             // Unknown command names give 0 and the line is dropped.
             int id = IdOfName(parts[0]); if (id == 0) continue;

@@ -425,7 +425,7 @@ public sealed class MissionFile
             uint len = BinaryPrimitives.ReadUInt32LittleEndian(payload[(pos + 4)..]);
             // A length under 8 could not cover its own header and would loop forever, and one past
             // the end would overrun, so parsing stops at the first bad header.
-            if (len < 8 || pos + (long)len > payload.Length)
+            if (len < 8 || pos + len > payload.Length)
             {
                 break;
             }

@@ -45,7 +45,7 @@ public sealed class SwardMap
         // A tile is 640 m, so 160 texels at 4 m or 50 at 12.8 m.
         int per = (int)(640f / texel);                                    // texels per tile side
         int width = (c1 - c0 + 1) * per, height = (r1 - r0 + 1) * per;
-        float x0 = (float)(c0 * 640), z0 = (float)(r0 * 640);
+        float x0 = c0 * 640, z0 = r0 * 640;
         var data = new byte[width * height];
         // Each row writes only its own slot, so the parallel rows never share a sum and the final
         // total does not depend on thread order.

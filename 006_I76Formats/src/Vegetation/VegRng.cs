@@ -21,7 +21,7 @@ public struct VegRng
     }
 
     /// <summary>[0,1) on 24 bits — float's mantissa, so nothing is rounded.</summary>
-    public float Float() => (float)(Next() >> 40) * (1f / (1 << 24));
+    public float Float() => (Next() >> 40) * (1f / (1 << 24));
 
     /// <summary>
     /// Passing b below a is allowed and yields values in (b, a].
@@ -73,5 +73,5 @@ public static class VegHash
     /// <summary>[0,1) at one cell — the density sample. <see cref="Mix"/>, not a sequence, so
     /// a query does not depend on which cells were tested before it.</summary>
     public static float Unit(int x, int z, ulong key)
-        => (float)(Mix(key, ((ulong)(uint)x << 32) | (uint)z) >> 40) * (1f / (1 << 24));
+        => (Mix(key, ((ulong)(uint)x << 32) | (uint)z) >> 40) * (1f / (1 << 24));
 }

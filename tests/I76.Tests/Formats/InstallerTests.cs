@@ -85,7 +85,7 @@ public class InstallerTests
             Assert.Equal(Payload, gog.ReadFile("I76.ZFS"));
             Assert.Equal(GogGame.I76, GameDiscovery.InstallerKindByName(path));
             var done = gog.ExtractTo(Path.Combine(dir, "i76"));
-            Assert.Equal((1, (long)Payload.Length), (done.Files, done.Bytes));
+            Assert.Equal((1, Payload.Length), (done.Files, done.Bytes));
             Assert.Equal(Payload, File.ReadAllBytes(Path.Combine(dir, "i76", "I76.ZFS")));
             Assert.True(File.Exists(Path.Combine(dir, "i76", GogInstaller.MarkerName)));
             // Two paths installed from one stored file are both written (the copy onto its own part file threw).

@@ -54,7 +54,7 @@ public sealed class BwdNode
         {
             uint len = BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(p + 4));
             // A LEN under 8 would not advance p and would spin.
-            if (len < 8 || p + (long)len > end) break;
+            if (len < 8 || p + len > end) break;
             string tag = Encoding.Latin1.GetString(d, p, 4);
             if (nest && Array.IndexOf(Containers, tag) >= 0)
             {

@@ -65,7 +65,7 @@ public static class FsmPaths
             if (pos + 4 > payload.Length) return null;
             // The multiply is done in long so that a large count cannot wrap; the bounds check on
             // the next pass or after the loop catches an overrun.
-            pos += 4 + BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan((int)pos)) * (long)stride;
+            pos += 4 + BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan((int)pos)) * stride;
         }
         if (pos + 4 > payload.Length) return null;
         var at = (int)pos;
