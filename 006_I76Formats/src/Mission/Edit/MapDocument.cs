@@ -285,8 +285,7 @@ public sealed class MapObject
     /// </summary>
     public static MapObject Create(string name, uint objectType, Vector3 position, float yaw = 0f, uint objectFlags = 0)
     {
-        var o = new MapObject(new byte[PayloadSize]) { Name = name, ObjectType = objectType, ObjectFlags = objectFlags, Position = position, Yaw = yaw };
-        return o;
+        return new MapObject(new byte[PayloadSize]) { Name = name, ObjectType = objectType, ObjectFlags = objectFlags, Position = position, Yaw = yaw };
     }
 
     /// <summary>A spawn entry (type 1; <paramref name="team"/> &gt; 0 names it <c>#spawnN</c>).</summary>
