@@ -161,7 +161,7 @@ public sealed class MissionWorld
     {
         // World units map to samples at 0.2 per unit, so x = 12.5 falls between samples 2 and 3 at
         // fx = 0.5.
-        double sx = x * 0.2, sz = z * 0.2;
+        double sx = x * SampleScale, sz = z * SampleScale;
         int x0 = (int)Math.Floor(sx), z0 = (int)Math.Floor(sz);
         double S(int a, int k)
             => Terrain.Sample(a, k) is { } m ? m & 0xFFF : Outside!.Raw(a, k);
@@ -245,7 +245,7 @@ public sealed class MissionWorld
     {
         double S(int i, int j) => (Terrain.Sample(i, j) ?? 0) & 0xFFF;
         // A sample outside the stored grid reads as height 0.
-        double sx = x * 0.2, sz = z * 0.2;
+        double sx = x * SampleScale, sz = z * SampleScale;
         // Positions more than half a sample off either end of the 10240-sample range return 0
         // without sampling.
         if (sx + 0.5 < 0 || sz + 0.5 < 0 ||

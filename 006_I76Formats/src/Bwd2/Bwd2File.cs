@@ -155,7 +155,7 @@ public sealed class Bwd2File(byte[] data)
             int at = c.PayloadOffset + 4 + i * stride;
             // Slots whose name is empty, NULL or unprintable stay null, so indexes still match
             // record positions.
-            if (NodeAt(at) is { } node) nodes[i] = (node, (int)Bin.U32(Data, at + 92));
+            if (NodeAt(at) is { } node) nodes[i] = (node, (int)Bin.U32(Data, at + VgeoTypeAt));
         }
         return new(n, nodes);
     }

@@ -381,7 +381,7 @@ public sealed class MissionFile
             byte flags = 0;
             for (int k = 0; k < 8; k++)
             {
-                nm[k] = (byte)(raw8[k] & 0x7F);
+                nm[k] = (byte)(raw8[k] & NameMask);
                 // Bit k of the flags comes from the high bit of name byte k; a byte of 0xC1 gives
                 // the name character 'A' and sets that bit.
                 flags |= (byte)(((raw8[k] >> 7) & 1) << k);
