@@ -7,7 +7,7 @@ namespace I76.Formats.Vegetation;
 public sealed class TilesTerrain : IVegTerrain
 {
     private readonly TerrainTiles tiles;
-    private const double K = 0.2;
+    private const double SampleScale = 0.2;
     public TilesTerrain(TerrainTiles tiles) => this.tiles = tiles;
 
     /// <summary>One sample may be a hole: fall back to the neighbour before it, then the one above.</summary>
@@ -23,32 +23,32 @@ public sealed class TilesTerrain : IVegTerrain
     }
 
     /// <summary>The nearest sample has a height, so there is ground under the point.</summary>
-    public bool Has(double x, double z) => tiles.Height((int)Math.Floor(x * 0.2 + 0.5), (int)Math.Floor(z * 0.2 + 0.5)) != null;
+    public bool Has(double x, double z) => tiles.Height((int)Math.Floor(x * SampleScale + 0.5), (int)Math.Floor(z * SampleScale + 0.5)) != null;
 
-    public float Height(double x, double z) => (float)Bilinear(x * 0.2, z * 0.2);
+    public float Height(double x, double z) => (float)Bilinear(x * SampleScale, z * SampleScale);
 
     public float Ground(double x, double z) => Height(x, z);
 
     /// <summary>The bilinear surface's gradient magnitude, by central differences.</summary>
     public float Slope(double x, double z)
     {
-        double fx = x * 0.2, fz = z * 0.2, h = 0.3;
+        double fx = x * SampleScale, fz = z * SampleScale, h = 0.3;
         // The difference spans 0.6 grid units, which is 3 m, so the result is rise per metre.
-        double dzdx = (Bilinear(fx + h, fz) - Bilinear(fx - h, fz)) / (2 * h / 0.2);
-        double dzdz = (Bilinear(fx, fz + h) - Bilinear(fx, fz - h)) / (2 * h / 0.2);
+        double dzdx = (Bilinear(fx + h, fz) - Bilinear(fx - h, fz)) / (2 * h / SampleScale);
+        double dzdz = (Bilinear(fx, fz + h) - Bilinear(fx, fz - h)) / (2 * h / SampleScale);
         return (float)Math.Sqrt(dzdx * dzdx + dzdz * dzdz);
     }
 
     /// <summary>The Rough art: surface bits 13-15 of the nearest sample equal 5.</summary>
     public bool Rough(double x, double z)
     {
-        int sx = (int)Math.Floor(x * 0.2 + 0.5), sz = (int)Math.Floor(z * 0.2 + 0.5);
+        int sx = (int)Math.Floor(x * SampleScale + 0.5), sz = (int)Math.Floor(z * SampleScale + 0.5);
         return ((tiles.Sample(sx, sz) ?? 0) >> 13 & 0x7) == 5;
     }
 
     public bool RoadSurface(double x, double z)
     {
-        int sx = (int)Math.Floor(x * 0.2 + 0.5), sz = (int)Math.Floor(z * 0.2 + 0.5);
+        int sx = (int)Math.Floor(x * SampleScale + 0.5), sz = (int)Math.Floor(z * SampleScale + 0.5);
         return VegSurface.IsRoad(tiles.Sample(sx, sz) ?? 0);
     }
 
