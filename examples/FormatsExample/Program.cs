@@ -1,5 +1,5 @@
 // Two jobs of I76.Formats that no program reaches: a mission's script decompiled to YAML and
-// compiled back (F6), and an assembled model exported to OBJ, MTL and PNG (F17).
+// compiled back, and an assembled model exported to OBJ, MTL and PNG.
 //   dotnet run --project examples/FormatsExample -- INSTALL MISSION MODEL OUTDIR
 using I76.Formats.Assembly;
 using I76.Formats.Export;

@@ -4,7 +4,7 @@ using System.IO;
 
 namespace I76.Formats.Vegetation;
 
-/// <summary>The curated region list: <b>the one place to tune</b> (§5.6). TRN
+/// <summary>The curated region list: <b>the one place to tune</b>. TRN
 /// prose is written for humans, not for a sampler, so this is where a region's
 /// vegetation is decided. Every number here is a first guess at species
 /// proportions, band widths and covers; they exist "to be re-cut", and the
@@ -327,8 +327,8 @@ public static class Biomes
         DavisMountains, Dream, Weeds, Suburb, SaltFlat, DesertMix, Prairie,
     };
 
-    /// <summary>Mission code (case-insensitive) → region. The list in §5.2.2,
-    /// kept here rather than scattered (decision D3).</summary>
+    /// <summary>Mission code (case-insensitive) → region. The list is
+    /// kept here rather than scattered.</summary>
     private static readonly Dictionary<string, VegRegion> ByMission =
         new(StringComparer.OrdinalIgnoreCase)
         {
@@ -358,7 +358,7 @@ public static class Biomes
             ["m13"] = new(DavisMountains),
         };
 
-    /// <summary>Missions whose region follows their Ground file (§5.2.2).</summary>
+    /// <summary>Missions whose region follows their Ground file.</summary>
     private static readonly HashSet<string> ByFamily = new(StringComparer.OrdinalIgnoreCase)
     { "m01", "m05", "m11", "m12" };
 
@@ -390,7 +390,7 @@ public static class Biomes
 
     /// <summary>The region for a mission and Ground (null = a mission this
     /// series has not covered; the preview says so). The Ground is optional
-    /// detail used when the mission alone does not decide the region (§5.6).</summary>
+    /// detail used when the mission alone does not decide the region.</summary>
     public static VegRegion? For(string mission, string? ground = null)
     {
         // An entry in the mission table wins outright, so a mission listed there never reaches the

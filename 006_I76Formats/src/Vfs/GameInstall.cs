@@ -89,7 +89,7 @@ public sealed partial class GameInstall
     /// i76/Nitro default), then the original game's cockpit and world types
     /// (_fileExtensions[w_sys_switch] in LVL.C:92). Callers used to hard-code ".msn" as the only spelling,
     /// which turned a readable installed .cbt mission into a file that did not exist - the root of the
-    /// cockpit track being split into two "terrains" in the old Nitro export (#161). Order matters where
+    /// cockpit track being split into two "terrains" in the old Nitro export. Order matters where
     /// two extensions name the same base file.
     /// </summary>
     public static readonly string[] MissionExtensions = [".msn", ".cbt", ".cf2", ".cf3", ".cf4", ".rac", ".lvl"];
@@ -303,7 +303,7 @@ public sealed partial class GameInstall
     /// <summary>
     /// An install given with no path at all, from <c>I76_INSTALL</c> - `dotnet src/i76/X.cs` with the
     /// variable set works from anywhere, the documented way to run the repo's tools. Null when unset or
-    /// unusable; the caller decides whether that is an error. (21.4 Layer 3; was each tool's own copy.)
+    /// unusable; the caller decides whether that is an error. (was each tool's own copy.)
     /// </summary>
     public static GameInstall? FromEnvironment()
     {

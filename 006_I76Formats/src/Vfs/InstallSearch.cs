@@ -7,10 +7,10 @@ namespace I76.Formats.Vfs;
 /// One definition for every caller: GUI, CLI and MCP once each carried their own copy with a "zfsrips" guess
 /// that only ever named the launcher's output folder, not any real install (they all asked for what they had
 /// just looked in). The check is the archive itself (<see cref="GameInstall.ZfsPath"/>), never a fixed
-/// candidate list, so every install in existence qualifies (21.4 Layer 3 Lane D).
+/// candidate list, so every install in existence qualifies.
 ///
 /// Order is the caller's responsibility - an explicit option, then the environment, then auto-discovery that
-/// goes UP-TREE rather than by a made-up name (invariant 4.8) and never down-tree to a sibling (#27).
+/// goes UP-TREE rather than by a made-up name and never down-tree to a sibling.
 /// </summary>
 public static class InstallSearch
 {
@@ -18,7 +18,7 @@ public static class InstallSearch
     /// True when <paramref name="dir"/> holds a play archive (<c>I76.ZFS</c>, or Nitro's split
     /// <c>nitro.zfs</c>/<c>zip0..5.zip</c> that <see cref="GameInstall"/> reassembles whole). The ZFS's own
     /// detection, not a made-up list of install folder names - which is exactly what the candidate checks
-    /// that preceded it got wrong (#72: they asked for "zfsrips", the launcher's output folder, so a folder
+    /// that preceded it got wrong (they asked for "zfsrips", the launcher's output folder, so a folder
     /// holding the unpacked files still failed the search for all of those older ZFSes). Storage errors
     /// (a mapped network path offline) are just "not found".
     /// </summary>

@@ -11,7 +11,7 @@ namespace I76.Formats.Vfs;
 /// the original. The bounds checks below recover from a LYING FLAG BYTE (flags 8252 after a RET-truncated
 /// build: 44 stored articles' lengths overran the sector table by 2-4 MB and the old unguarded decoder
 /// ran off the end of the buffer), never from real corruption - an 8-line .lvl came out as half a
-/// megabyte of garbage instead of refusing (credo-191, #216).
+/// megabyte of garbage instead of refusing.
 /// </summary>
 public static class Lzo
 {
@@ -50,7 +50,7 @@ public static class Lzo
     {
         // The output grows geometrically, which is what the implode consumer always did: LZO's M3 path can
         // emit up to 257 bytes from a 2-byte copy command, so the classic 3x worst-case guess is WRONG
-        // (credo-191 #216 - the RET-truncated build's 44 overrunning articles all came from here).
+        // (the RET-truncated build's 44 overrunning articles all came from here).
         var dst = new Output(sizeHint > 0 ? sizeHint : src.Length * 4);
 
         // Every src read is an unchecked span index, so a truncated body throws
@@ -201,7 +201,7 @@ public static class Lzo
     /// Decompressed bytes, with BOUNDS CHECKING. Every source read was already bounded - a crafted body
     /// can only produce garbage, as with the original decoders - but the output WRITES were not: LZO's
     /// M3 path writes up to 257 bytes per command, so a corrupt body overran the 3x buffer and crashed
-    /// native (credo-191 #216: the first live run over the real archive did exactly that - ONE overrunning
+    /// native (the first live run over the real archive did exactly that - ONE overrunning
     /// article killed the whole process, terminally). The check is reached only past the capacity guess,
     /// so well-formed input pays nothing but the compare.
     /// </summary>

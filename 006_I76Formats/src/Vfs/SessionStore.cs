@@ -4,9 +4,9 @@ namespace I76.Formats.Vfs;
 
 /// <summary>
 /// Structured-value cache for the duration of ONE server session - the addon ZIP and its shared
-/// maps/models tree (credo-172): every NEW request otherwise re-walks and re-decodes all 3.4K maps and
+/// maps/models tree: every NEW request otherwise re-walks and re-decodes all 3.4K maps and
 /// 2.7K models from scratch, for an answer provably identical to the previous minute's. This is NOT
-/// byte-level ZFS article caching (invariant 20.10 - never cache a ZFS instance's bytes); it caches
+/// byte-level ZFS article caching (never cache a ZFS instance's bytes); it caches
 /// PARSED, game-shaped structures (MAP1999, OverlayMap, *_3DTG) keyed by the same file path one tool
 /// invocation would use. Per-request changeables (per-addon files, viewer args, fresh timestamps) are
 /// never offered to this store - its key space is exactly the shared tree's stems plus the fixed core.
