@@ -84,14 +84,14 @@ public sealed class BindingTable
         };
         if (stick != null && AxisOf(stick) is { } axis)
         {
-            var half2 = axis.Channel.ToLowerInvariant() switch
+            var halfName = axis.Channel.ToLowerInvariant() switch
             {
                 "down/up" when !half => "Up",
                 "left/right" when !half => "Left",
                 "down/up" => "Down", "left/right" => "Right",
                 _ => axis.Channel
             };
-            return $"{axis.Device} {half2}";
+            return $"{axis.Device} {halfName}";
         }
         return Shown(command)?.Channel ?? None;
     }

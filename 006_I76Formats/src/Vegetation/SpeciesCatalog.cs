@@ -1043,19 +1043,19 @@ public static class SpeciesCatalog
         // Ocotillo leafs out only after rain: many plants stand bare, and only
         // some carry blooms.
         var hasApical = rng.Float() < 0.6f;        // 60% of plants show any green
-        var laterals = rng.Float() < 0.5f;          // 50% of plants bloom
+        var blooms = rng.Float() < 0.5f;            // 50% of plants bloom
         if (!hasApical) sk.Leaves.Clear();
 
         // Blooms sit on stem tips that nothing grows on from.
-        var laterals2 = new List<(Vector3 near, Vector3 dir)>();
-        if (laterals)
+        var bloomTips = new List<(Vector3 near, Vector3 dir)>();
+        if (blooms)
         {
             // A segment end counts as free when no segment starts there. The match is exact on
             // Vector3, so it depends on the turtle writing identical floats for a child's start
             // and its parent's end.
             var parentEnds = new HashSet<Vector3>(sk.Segments.Select(x => x.A));
             foreach (var seg in sk.Segments) if (!parentEnds.Contains(seg.B) && rng.Float() < 0.7f)
-                    laterals2.Add((seg.B, Vector3.Normalize(seg.B - seg.A)));
+                    bloomTips.Add((seg.B, Vector3.Normalize(seg.B - seg.A)));
         }
 
         // Merging happens after the bloom tips are collected, so blooms still sit on the true stem
@@ -1074,7 +1074,7 @@ public static class SpeciesCatalog
         var mesh = FromSkeleton(sk, st, detail, ref rng);
 
         // Red blooms at the free stem tips.
-        foreach (var (near, dir) in laterals2)
+        foreach (var (near, dir) in bloomTips)
         {
             Shapes.Cards(mesh, near - dir * 0.05f, dir, Shapes.AnyPerpendicular(dir), 0.24f,
                 AtlasCell.RedFlowers, Srgb(250, 244, 240), 1.1f, near - dir * 0.6f,
@@ -1087,7 +1087,7 @@ public static class SpeciesCatalog
     {
         // Joins runs of up to n connected branch segments into one segment,
         // keeping the first start and the last end.
-        var out2 = new List<Segment>();
+        var merged = new List<Segment>();
         // Runs are built greedily from the current segment: a segment is absorbed only while the
         // run stays under n segments, both it and the run head are branches, and it starts exactly
         // where the previous one ended. A joint, or any break in position, always starts a new
@@ -1105,11 +1105,11 @@ public static class SpeciesCatalog
             // The merged segment keeps the head's start point, start radius, kind and side, and
             // takes the end point and end radius of the last absorbed segment. With n = 3 and four
             // chained branches A→B→C→D→E, the output is A→D followed by D→E.
-            out2.Add(seg with { B = sk.Segments[j - 1].B, Rb = sk.Segments[j - 1].Rb });
+            merged.Add(seg with { B = sk.Segments[j - 1].B, Rb = sk.Segments[j - 1].Rb });
             i = j;
         }
         sk.Segments.Clear();
-        sk.Segments.AddRange(out2);
+        sk.Segments.AddRange(merged);
     }
 
     /// <summary>Sotol: clump of long ribbon-like leaves fanning outward.</summary>
