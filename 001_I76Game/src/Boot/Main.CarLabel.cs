@@ -10,7 +10,7 @@ using Sim = I76.Sim;
 
 namespace I76.Game.Boot;
 
-/// <summary>Step-3 dev entry point (plugins/SPEC.md "Implementation sequence"): boots Vfs-only,
+/// <summary>Dev entry point: boots Vfs-only,
 /// loads a demo mission, drops into free-fly. Hosts the cheat console, the editor overlay, and
 /// the <see cref="IDevHost"/> that panels reach the world through.</summary>
 public partial class Main : Node3D, IDevHost

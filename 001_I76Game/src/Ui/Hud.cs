@@ -13,9 +13,9 @@ using Godot;
 
 namespace I76.Game.Ui;
 
-/// <summary>HUD (Phase 16 §2 4.1): the 2-D overlay above the 3-D world — crosshairs,
+/// <summary>HUD: the 2-D overlay above the 3-D world — crosshairs,
 /// target indicator, external instruments, the CB handset and the binocular mask.
-/// World anchors arrive as delegates, not vehicle/sim references (§8), so the 2-D layer
+/// World anchors arrive as delegates, not vehicle/sim references, so the 2-D layer
 /// renders synthetic worlds unchanged.</summary>
 public partial class Hud : CanvasLayer
 {
@@ -32,12 +32,12 @@ public partial class Hud : CanvasLayer
     public Func<bool> Transmitting { get; set; }
     public Func<bool> Network { get; set; }
     public Func<bool> HostAllowsCrosshair { get; set; }
-    public Func<string, Texture2D> Texture { get; set; }     // 2-D decode (§11.1 R6)
+    public Func<string, Texture2D> Texture { get; set; }     // 2-D decode
     public Func<bool> Faithful { get; set; }
-    public Palette Palette { get; set; }                      // PIC word colors (R11)
-    public ObjectiveText Objectives { get; set; }             // the 1997 objective page (R11)
+    public Palette Palette { get; set; }                      // PIC word colors
+    public ObjectiveText Objectives { get; set; }             // the 1997 objective page
     public Func<bool> Debug { get; set; }
-    public Func<string, byte[]> ReadFile { get; set; }       // resource bytes (§11.1)
+    public Func<string, byte[]> ReadFile { get; set; }       // resource bytes
     public bool Staged { get; init; }                         // tests: steps run manually
 
     private ExtInstruments _instruments;
@@ -45,7 +45,7 @@ public partial class Hud : CanvasLayer
     private Texture2D _handsetHalf, _handsetUp;
     private double _handsetT = -1;   // CB placement anim
     private Label _banner, _cb;
-    private ColorRect _binoMask;   // the binocular viewport overlay (§4.3 R19)
+    private ColorRect _binoMask;   // the binocular viewport overlay
 
     public override void _Ready()
     {
@@ -89,7 +89,7 @@ public partial class Hud : CanvasLayer
             });
         }
         yield return null;
-        // The binoculars' circular viewport (§4.3 R19)
+        // The binoculars' circular viewport
         var mask = BinocularMaskMaterial();
         if (mask != null)
         {
@@ -114,7 +114,7 @@ public partial class Hud : CanvasLayer
     {
         if (Script == null) { _banner.Visible = _cb.Visible = false; return; }
         var host = Script.Host;
-        // The throughput instrument (§14.5): current CB line, debug-only
+        // The throughput instrument: current CB line, debug-only
         _cb.Visible = host.Cb.Current != null && (Debug?.Invoke() ?? true);
         if (host.Cb.Current is {} line)
             _cb.Text = $"CB: {(line.Speaker as Entity)?.Name ?? "radio"} ({line.Name})";
@@ -191,7 +191,7 @@ public partial class Hud : CanvasLayer
     public override void _Process(double delta)
     {
         var car = Car?.Invoke();
-        // ejection: cockpit gone before Sim's despawn (§8.8 derives the desired
+        // ejection: cockpit gone before Sim's despawn (the spec derives the desired
         // view in Sim; these layer fades mirror it on the game side until then)
         bool ejecting = car != null && ((int)car.Flags & 0x20) != 0;
         // Forcing -1 skips the downward half frame, so the handset vanishes at once.
@@ -212,7 +212,7 @@ public partial class Hud : CanvasLayer
             _instruments.Visible = Car?.Invoke() != null && !cutscene
                 && (inCockpit
                     ? pit != null                    // the 3-D dash replaces
-                        && !pit.Dash3D && !pit.Binoculars   // it (Phase 32; bino too)
+                        && !pit.Dash3D && !pit.Binoculars   // it (bino too)
                     : ExtInstruments?.Invoke() ?? false);
         }
         var target = GetNodeOrNull<CanvasItem>("Target");
@@ -220,7 +220,7 @@ public partial class Hud : CanvasLayer
         var ch = GetNodeOrNull<CanvasItem>("Crosshair");
         if (ch != null) ch.Visible = !cutscene &&                // dumb-FPS crosshair
             CrosshairPolicy.Shown(ChaseCrosshair.Enabled, Network?.Invoke() ?? false,
-                HostAllowsCrosshair?.Invoke() ?? false);          // (§12.2 (15).3)
+                HostAllowsCrosshair?.Invoke() ?? false);
         if (_binoMask != null)
         {
             _binoMask.Visible = !cutscene && (InCockpit?.Invoke() ?? false)
@@ -234,7 +234,7 @@ public partial class Hud : CanvasLayer
         }
     }
 
-    // The binocular viewport geometry (§4.3 R19): a hard 640×480 mask sampled
+    // The binocular viewport geometry: a hard 640×480 mask sampled
     // nearest, and a blurred 800×600 mask for the soft pass.
     private ShaderMaterial BinocularMaskMaterial()
     {
