@@ -287,9 +287,8 @@ public partial class NetHud
         // A negative owner marks a computer-driven car.
         if (info.Owner < 0)
         {
-            var team = MeleeDrivers.ForFillEntity(info.Name)
+            return MeleeDrivers.ForFillEntity(info.Name)
                 ?? "AI " + System.IO.Path.GetFileNameWithoutExtension(info.Def);
-            return team;
         }
         return info.Name.Length > 0 ? info.Name : SlotName(info.Owner);
     }

@@ -116,8 +116,7 @@ public static class HdAssets
         if (NoSystemFonts) return null;
         // Unlike Impact, the resolved name is not checked: any face from the look-alike list, or
         // the generic sans-serif, is accepted.
-        var fn = new SystemFont { FontNames = new[] { "Arial", "Liberation Sans", "Arimo", "Helvetica", "sans-serif" }, FontWeight = bold ? 700 : 400, Antialiasing = aa, Hinting = hinting };
-        return fn;
+        return new SystemFont { FontNames = new[] { "Arial", "Liberation Sans", "Arimo", "Helvetica", "sans-serif" }, FontWeight = bold ? 700 : 400, Antialiasing = aa, Hinting = hinting };
     }
 
     /// <summary>The menu fonts found neither in the pack nor on the system.</summary>
