@@ -109,14 +109,14 @@ public class ControlsScreen : OverlayScreen
         // Each spawned screen stashes the unsaved game keys, because it returns with only the
         // binding table.
         Add(35, y, () => "", () => { _carried = _keys; Shell!.Overlay(new MouseOptionsScreen(_map) { ReturnToControls = true }); }, null, 277, 16);
-        Add(9, 450, () => "", () => { _carried = _keys; Shell!.Overlay(Controls.PrimaryIsGeneric ? new JoystickScreen(_map) : new ControllerScreen(_map)); }, null, 138, 19);
+        Add(9, ControlsLayout.ButtonsY, () => "", () => { _carried = _keys; Shell!.Overlay(Controls.PrimaryIsGeneric ? new JoystickScreen(_map) : new ControllerScreen(_map)); }, null, 138, 19);
         // Only the keyboard side is reset; game keys go back to stock. Nothing is stored until
         // Save.
-        Add(168, 450, () => "", () => { _map.ResetSide(Controls.KeyboardDefaults(), false); _keys = GameKeys.Stock(); Redraw(); }, null, 140, 19);
+        Add(168, ControlsLayout.ButtonsY, () => "", () => { _map.ResetSide(Controls.KeyboardDefaults(), false); _keys = GameKeys.Stock(); Redraw(); }, null, 140, 19);
         // Bindings and game keys are stored only here. Cancel and Escape just leave, so edits are
         // not saved.
-        Add(330, 450, () => "", () => { Controls.Save(_map); GameKeys.SaveMine(_keys); Back(); }, null, 140, 19);
-        Add(490, 450, () => "", Back, null, 140, 19);
+        Add(330, ControlsLayout.ButtonsY, () => "", () => { Controls.Save(_map); GameKeys.SaveMine(_keys); Back(); }, null, 140, 19);
+        Add(490, ControlsLayout.ButtonsY, () => "", Back, null, 140, 19);
     }
 
     void Back() => Shell!.Options();

@@ -78,7 +78,7 @@ public sealed class ListPopup : ShellScreen
         bevel.Box(X + 17, Y + 36, X + 182, Y + 56, 1);
         bevel.Triangle(X + 22, Y + 63, true);
         for (int i = 0; i < 8; i++)
-            bevel.Rect(X + 12, Y + 81 + 17 * i, 176, 1, Paint.Ink);
+            bevel.Rect(X + 12, Y + 81 + Row * i, 176, 1, Paint.Ink);
         bevel.Triangle(X + 22, Y + 224, false);
         bevel.Button(X + 117, Y + 226, X + 187, Y + 241, 1);
         var big = Shell.Db.Font(71);

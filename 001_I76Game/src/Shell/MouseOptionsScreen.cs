@@ -168,13 +168,13 @@ public sealed class MouseOptionsScreen : OverlayScreen
             int b = i;
             Add(330, ControllerScreen.RowY(b) + 1, () => "",
                 () => { _sel = LeftCount + b; OpenButton(b, byPad: false); },
-                _f, 282, 16);
+                _f, Wd, 16);
         }
 
         // Row 12: the wheel cycler.
         Add(330, ControllerScreen.RowY(5) + 1,
             () => "", () => { _sel = WheelRow; ToggleWheel(); },
-            _f, 282, 16);
+            _f, Wd, 16);
 
         // The back row: Restore Defaults, Done, Cancel over the back row's own slot rects.
         var slots = ControllerScreen.Slots;

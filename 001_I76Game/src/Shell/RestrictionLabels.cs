@@ -248,12 +248,12 @@ public static class RestrictionLabels
         // searches per call to Draw.
         int q = (int)MathF.Round(a * 16);
         // Coverage that rounds to full is the ink colour itself, with no search.
-        if (q >= 16) return 225;
+        if (q >= 16) return InkIndex;
         if (cache.TryGetValue((under, q), out var hit)) return hit;
         float f = q / 16f;
-        float tr = pal[under * 3] * (1 - f) + pal[225 * 3] * f;
-        float tg = pal[under * 3 + 1] * (1 - f) + pal[225 * 3 + 1] * f;
-        float tb = pal[under * 3 + 2] * (1 - f) + pal[225 * 3 + 2] * f;
+        float tr = pal[under * 3] * (1 - f) + pal[InkIndex * 3] * f;
+        float tg = pal[under * 3 + 1] * (1 - f) + pal[InkIndex * 3 + 1] * f;
+        float tb = pal[under * 3 + 2] * (1 - f) + pal[InkIndex * 3 + 2] * f;
         int best = 0;
         float bd = float.MaxValue;
         // This is a linear search over all 256 entries by squared RGB distance, and on ties the

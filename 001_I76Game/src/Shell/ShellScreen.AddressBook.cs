@@ -247,7 +247,7 @@ public sealed class AddressBookPopup : ShellScreen
                     art.Pixels[Math.Clamp(yy, 0, art.Height - 1) * art.Width + 82 + ((xx - 4) % 16)]);
         foreach (var (word, slot) in BaseButtons)
         {
-            var target = new Godot.Rect2I(X + slot, done.Hole.Position.Y, 57, done.Hole.Size.Y);
+            var target = new Godot.Rect2I(X + slot, done.Hole.Position.Y, ButtonW, done.Hole.Size.Y);
             ArtButtons.Face(Frame, (x, y) => art.Pixels[
                     Math.Clamp(y - Y, 0, art.Height - 1) * art.Width + Math.Clamp(x - X, 0, art.Width - 1)],
                 done.Hole, done.Label.Box.Position.X, target, 3);
@@ -283,7 +283,7 @@ public sealed class AddressBookPopup : ShellScreen
         for (int i = 0; i < Visible && _scroll + i < _book.Entries.Count; i++)
         {
             var e = _book.Entries[_scroll + i];
-            int ry = Y + ListY + 57 * i;
+            int ry = Y + ListY + Pitch * i;
             Frame.Text(Font, X + 50, ry, Fit(Font, e.Name, 165));
             Frame.Text(Font, X + 50, ry + 21, Fit(Font, e.Address, 160));
         }
@@ -341,7 +341,7 @@ public sealed class AddressBookPopup : ShellScreen
                     for (int row = 0; row < visible; row++)
                     {
                         int kk = row;
-                        regions.Add(PadRegion.Of(X + l + 1, Y + ListY - 5 + 57 * row, r - l - 2, Y, d => d switch
+                        regions.Add(PadRegion.Of(X + l + 1, Y + ListY - 5 + Pitch * row, r - l - 2, Y, d => d switch
                         {
                             NavDir.Up when kk == 0 => ScrollBy(-1),
                             NavDir.Down when kk == visible - 1 => ScrollBy(1),
@@ -383,8 +383,8 @@ public sealed class AddressBookPopup : ShellScreen
             case 0 or 1: Scroll(id == 0 ? -1 : 1); _hold.Begin(id); break;
             case 2: // PtrInGlobalButtonArea selects by ((mouseX - 9) / 228) * (17*14 + 5) + mouseY,
                     // accepted only from the MSN y=37 directory origin. AC's start remains field y=38.
-                int rel = Shell.Mouse.Y - Y - (ListY - 5), row = _scroll + rel / 57;
-                if (rel >= 0 && rel % 57 < 38 && row < _book.Entries.Count) _sel = row;
+                int rel = Shell.Mouse.Y - Y - (ListY - 5), row = _scroll + rel / Pitch;
+                if (rel >= 0 && rel % Pitch < 38 && row < _book.Entries.Count) _sel = row;
                 break;
             case 3: Close(null); return;                                 // CANCEL
             case 4: if (_sel >= 0) _edit = Field.Name; break;            // NAME CURSORED box
