@@ -154,7 +154,7 @@ public partial class Main : Node3D, IDevHost
     private const double CardHold = 0.7;
     private BuildJob? _buildJob;
 
-    private readonly static bool AuditOn = Auditnesses.ForProcess();
+    private readonly static bool AuditOn = BriefingAudit.ForProcess();
     private double _auditAt;
     private const double SliceBudgetMs = 12;
     private readonly static object NextFrame = new();
