@@ -368,13 +368,13 @@ public partial class Main : Node3D, IDevHost
     // ---- the map editor, run in-engine ----
     private void StartEditor()
     {
-        var eam = (EditorCamera)_cam!;
-        eam.Origin = () => _origin;
-        eam.Rebase = Rebase;
-        eam.MakeCurrent();
+        var editorCam = (EditorCamera)_cam!;
+        editorCam.Origin = () => _origin;
+        editorCam.Rebase = Rebase;
+        editorCam.MakeCurrent();
         _editor = new MapEditor
         {
-            Name = "MapEditor", Builder = _builder, Doc = EditorSession.Doc, Cam = eam, Undo = EditorSession.Undo,
+            Name = "MapEditor", Builder = _builder, Doc = EditorSession.Doc, Cam = editorCam, Undo = EditorSession.Undo,
             Origin = () => _origin, ToggleLook = ToggleLook, Is1997 = () => _mode1997,
             VegetationOf = () => _veg, Reload = () => { ReleaseCursor(); GetTree().ReloadCurrentScene(); },
             EnterPlaytest = EnterPlaytest, Leave = LeaveEditor,

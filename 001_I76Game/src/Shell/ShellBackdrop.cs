@@ -241,10 +241,10 @@ public partial class ShellBackdrop : Control
         float u = lo.Y > 0 && lo.Y < ty ? 0 : lo.Y;
         float r = hi.X < vp.Size.X && vp.Size.X - hi.X < tx ? vp.Size.X : hi.X;
         float b = hi.Y < vp.Size.Y && vp.Size.Y - hi.Y < ty ? vp.Size.Y : hi.Y;
-        var doa = new Rect2(l, u, r - l, b - u);
+        var dst = new Rect2(l, u, r - l, b - u);
         // The texture region is taken from the stretched rectangle's corners, so the stretch pulls
         // in no pixels from past the image.
-        var (os, oe) = (Tex(doa.Position), Tex(doa.End));
-        DrawTextureRectRegion(_texture, doa, new Rect2(os, oe - os));
+        var (os, oe) = (Tex(dst.Position), Tex(dst.End));
+        DrawTextureRectRegion(_texture, dst, new Rect2(os, oe - os));
     }
 }

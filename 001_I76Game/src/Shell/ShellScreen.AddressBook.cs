@@ -358,7 +358,7 @@ public sealed class AddressBookPopup : ShellScreen
 
     public override void Tick()
     {
-        if (_edit != Field.None) { Typing_(); return; }
+        if (_edit != Field.None) { EditField(); return; }
         // The shell's own help popup dismisses on Escape; these stacked modal dialogs each also ARM
         // a help key on the Options menu (measured in shell videos), and the Escape click that closed
         // the popup fell through to the still open Options window right behind it.
@@ -408,7 +408,7 @@ public sealed class AddressBookPopup : ShellScreen
         Draw();
     }
 
-    private void Typing_()
+    private void EditField()
     {
         var e = _book.Entries[_sel];
         // Names are edited up to 24 characters and addresses up to 60, inside the 31 and 63 bytes

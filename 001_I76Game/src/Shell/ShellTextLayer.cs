@@ -53,12 +53,12 @@ public sealed partial class ShellTextLayer : Control
 			var color = Color.Color8(pal[g.Ink * 3], pal[g.Ink * 3 + 1], pal[g.Ink * 3 + 2]);
 			if (g.Caption != null)
 			{
-				var atlas_ = g.Label
+				var captionAtlas = g.Label
 					? ShellGlyphs.Label(g.Caption, g.Box.Size.X, g.Box.Size.Y)
 					: ShellGlyphs.Caption(g.Caption, g.Box.Size.X, g.Box.Size.Y);
-				if (atlas_ != null)
-					DrawTextureRectRegion(atlas_, dst, Sub(
-						new Rect2(Vector2.Zero, atlas_.GetSize())), color);
+				if (captionAtlas != null)
+					DrawTextureRectRegion(captionAtlas, dst, Sub(
+						new Rect2(Vector2.Zero, captionAtlas.GetSize())), color);
 				continue;
 			}
 			if (g.Font == null)

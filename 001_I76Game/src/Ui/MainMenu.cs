@@ -137,10 +137,10 @@ public partial class MainMenu : CanvasLayer
         _list.ItemActivated += i => Play((int)i);
 
         // The first selectable row, skipping the header; -1 when the disc has no missions.
-        int first_ = _ids.FindIndex(x => x.Length > 0);
-        if (first_ >= 0)
+        int firstRow = _ids.FindIndex(x => x.Length > 0);
+        if (firstRow >= 0)
         {
-            _list.Select(first_);
+            _list.Select(firstRow);
             _list.GrabFocus();
         }
     }

@@ -353,11 +353,11 @@ public partial class MoviePlayer : CanvasLayer
     {
         if(_hifi==null||_hifiTold)return;
         _hifiTold=true;
-        var durated=(_movie.FrameCount-1)*_movie.FrameDuration;
+        var due=(_movie.FrameCount-1)*_movie.FrameDuration;
         var last=_movie.FrameCount*_movie.FrameDuration;
         var wall=Stopwatch.GetElapsedTime(_hifiStart).TotalSeconds;
-        var at=Heard() is double h?$"{h:0.000} s ({Signed((h-durated)*1000.0,"0.0")} ms)":"over";
-        GD.Print($"movie {System.IO.Path.GetFileName(Path)}: HiFi Audio sync: last frame {_movie.FrameCount-1} (due {durated:0.000} s) up at clock {_clock.Seconds:0.000} s, "+
+        var at=Heard() is double h?$"{h:0.000} s ({Signed((h-due)*1000.0,"0.0")} ms)":"over";
+        GD.Print($"movie {System.IO.Path.GetFileName(Path)}: HiFi Audio sync: last frame {_movie.FrameCount-1} (due {due:0.000} s) up at clock {_clock.Seconds:0.000} s, "+
             $"the track heard at {at}, wall {wall:0.000} s; the track ends at {_hifiInfo.Seconds:0.000} s, the picture at {last:0.000} s "+
             $"({Signed((_hifiInfo.Seconds-last)*1000.0,"0.0")} ms, {Signed((_hifiInfo.Seconds-last)/_movie.FrameDuration,"0.00")} frames), its own track at {_hifiInfo.Own:0.000} s");
     }
