@@ -97,7 +97,7 @@ public sealed partial class GodotPads : IPadSource
                 // Keys are only read when the file loaded and holds them; otherwise
                 // PadDeadZones.Load gets null for that key.
                 _zones = PadDeadZones.Load(k => ok && f.HasSectionKey("pad", k)
-                    ? (double?)f.GetValue("pad", k).AsDouble()
+                    ? f.GetValue("pad", k).AsDouble()
                     : null);
             }
             return _zones.Value;
@@ -120,7 +120,7 @@ public sealed partial class GodotPads : IPadSource
 
     /// <summary>The first controller's reading without dead zones — the fake controller when
     /// one is set — or null with no controller at all.</summary>
-    public static PadRaw? FirstUnfiltered() => Fake ?? (Devices().Count > 0 ? Raw(Devices()[0], filtered: false) : (PadRaw?)null);
+    public static PadRaw? FirstUnfiltered() => Fake ?? (Devices().Count > 0 ? Raw(Devices()[0], filtered: false) : null);
 
     /// <summary>Whether a generic stick's hat is taken from its buttons rather than its axes.
     /// Loaded once from the joystick settings and saved back when set.</summary>

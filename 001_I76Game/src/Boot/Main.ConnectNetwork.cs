@@ -70,7 +70,7 @@ public partial class Main : Node3D, IDevHost
 				BotChoices = _opt.BotCars,
 				PaintOfCar = CarPaints.Of,
 				MaxScore = _opt.MaxScore,
-				TimeLimit = (float)_opt.TimeLimit,
+				TimeLimit = _opt.TimeLimit,
 				Kind = _opt.MeleeKindGiven ? _opt.MeleeKind : kind,
 				Goal = _opt.MeleeGoal,
 				GoalValue = _opt.GoalValue,
@@ -297,7 +297,7 @@ public partial class Main : Node3D, IDevHost
 			string reason = (_net.Client.Reason ?? "no answer").TrimEnd('.');
 			// Games that ask for a password are noted as locked by address and listing id.
 			if (_net.Client.Reason is "This game needs a password" or "Wrong password")
-				MeleeScreen.NoteLocked($"{host}:{port}", (ulong)(_opt.AnetGame?.Id ?? 0));
+				MeleeScreen.NoteLocked($"{host}:{port}", _opt.AnetGame?.Id ?? 0);
 			NetFailed($"could not join {host}:{port}: {reason}", $"Could not join: {reason}.");
 			return false;
 		}

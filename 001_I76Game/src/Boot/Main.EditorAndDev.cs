@@ -155,7 +155,7 @@ public partial class Main : Node3D, IDevHost
         // saved and the application quits. The prefix increment means the counter only moves while
         // the member count holds.
         if (LobbyShot is { } ls && _opt!.Screenshot is not null && (c.Lobby?.Members.Count ?? 0) >= ls.Item1 && ++_lobbyFrames == ls.Item2)
-        { ((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(_opt.Screenshot); GD.Print("screenshot: " + _opt.Screenshot); GetTree().Quit(); }
+        { GetViewport().GetTexture().GetImage().SavePng(_opt.Screenshot); GD.Print("screenshot: " + _opt.Screenshot); GetTree().Quit(); }
         // One answer per request, shown on the lobby screen.
         while (c.ReconfigureAnswers.TryDequeue(out var ra))
         { GD.Print("network: lobby: the car was " + (ra.Taken ? "taken" : "refused: " + ra.Text)); _lobbyScreen?.Answer(ra); }
@@ -476,7 +476,7 @@ public partial class Main : Node3D, IDevHost
         // A fresh copy of this scene becomes the current one.
         var scene = ResourceLoader.Load<PackedScene>(SceneFilePath, null, ResourceLoader.CacheMode.Reuse)
                         .Instantiate(PackedScene.GenEditState.Disabled);
-        ((Node)GetTree().Root).AddChild(scene);
+        GetTree().Root.AddChild(scene);
         GetTree().CurrentScene = scene;
         I76.Game.Editor.SwitchTimer.Mark("playtest scene added");
     }

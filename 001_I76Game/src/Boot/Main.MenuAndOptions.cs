@@ -118,7 +118,7 @@ public partial class Main : Node3D
                 {
                     if (kind != I76.Game.Ui.MissionPicture.Kind.Notepad) OpenPicture(I76.Game.Ui.MissionPicture.Kind.Notepad);
                 }
-                else if ((Key)k.Keycode == Key.Escape)
+                else if (k.Keycode == Key.Escape)
                     OpenMenu();
                 else
                     // Everything else resumes gameplay and goes back through the dispatcher, so it also fires its action.

@@ -171,7 +171,7 @@ public partial class Main : Node3D, IDevHost
                 var own = World.Own;
                 if (own == null)
                     return null;
-                return ((IReadOnlyDictionary<Vehicle, CarNode>)Nodes).GetValueOrDefault(own.Vehicle);
+                return Nodes.GetValueOrDefault(own.Vehicle);
             }
         }
 

@@ -52,7 +52,7 @@ public partial class Main : Node3D, IDevHost
         var conEnv = System.Environment.GetEnvironmentVariable("I76_CAR_CONDITION");
         // Only a single-character value sets the condition; any other length, or an unset
         // variable, uses the cached parts.
-        char? condition = conEnv is { Length: 1 } ? conEnv[0] : (char?)null;
+        char? condition = conEnv is { Length: 1 } ? conEnv[0] : null;
         CarPartsCache.Parts parts;
         if (condition is not null)
         {

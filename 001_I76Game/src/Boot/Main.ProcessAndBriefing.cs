@@ -52,7 +52,7 @@ public partial class Main : Node3D, IDevHost
             // Without a screenshot the frames are counted here, for --quit-after.
             if (_opt.Screenshot == null && _opt.QuitAfter > 0) _frames++;
             if (_opt.Screenshot != null && ++_frames == Math.Max(_opt.QuitAfter, 10) - 2)
-                ((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(_installerOnly && !_chooser ? _opt.Screenshot.Replace(".png", "_installer.png") : _opt.Screenshot);
+                GetViewport().GetTexture().GetImage().SavePng(_installerOnly && !_chooser ? _opt.Screenshot.Replace(".png", "_installer.png") : _opt.Screenshot);
             // With no chooser, the installer-only run does not quit here. While the installer
             // screen is busy, quitting waits even when the frame count has passed.
             if (!_installerOnly || _chooser) if (!InstallerScreen.Busy && _opt.QuitAfter > 0 && _frames >= _opt.QuitAfter) GetTree().Quit();
@@ -89,7 +89,7 @@ public partial class Main : Node3D, IDevHost
                     SaveSeriesFrame(_opt.Screenshot.Replace(".png", $"_{_frames + 1}.png"));
             if (_opt.Screenshot == null && _opt.QuitAfter > 0) _frames++;
             if (_opt.Screenshot != null && ++_frames == Math.Max(_opt.QuitAfter, 10) - 2)
-                ((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(_opt.Screenshot);
+                GetViewport().GetTexture().GetImage().SavePng(_opt.Screenshot);
             if (_opt.QuitAfter > 0 && _frames >= _opt.QuitAfter) GetTree().Quit();
             return;
         }
@@ -99,7 +99,7 @@ public partial class Main : Node3D, IDevHost
         // Binoculars from the cockpit: eight times the sight, capped.
         if (_pit?.Binoculars == true && ActiveCamera == _car?.CockpitCamera)
             ActiveCamera.Far = Math.Min(ActiveCamera.Far * 8f, 100000f);
-        bool flying = ActiveCamera == (Camera3D)_cam;
+        bool flying = ActiveCamera == _cam;
         if (_car != null && !flying && _car.Position.Length() > RebaseDistance)
         {
             // The offset must be taken before Rebase, because Rebase moves _origin and the
@@ -237,7 +237,7 @@ public partial class Main : Node3D, IDevHost
             // Remembering the tick stops the same step from being shot again on frames where the
             // simulation does not advance.
             _lastShotTick = seen.Ticks;
-            ((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(
+            GetViewport().GetTexture().GetImage().SavePng(
                 _opt.Screenshot.Replace(".png", $"_t{seen.Ticks:00000}.png"));
         }
         // I76_SHOT_SERIES: the last N screenshots instead of one, each named by its frame.
@@ -246,7 +246,7 @@ public partial class Main : Node3D, IDevHost
             SaveSeriesFrame(_opt.Screenshot.Replace(".png", $"_{_frames}.png"));
         if (_opt.Screenshot != null && _frames == Math.Max(_opt.QuitAfter, 10) - 2)
         {
-            ((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(_opt.Screenshot);
+            GetViewport().GetTexture().GetImage().SavePng(_opt.Screenshot);
             GD.Print($"screenshot: {_opt.Screenshot}");
         }
         if (_opt.QuitAfter > 0 && _frames >= _opt.QuitAfter)

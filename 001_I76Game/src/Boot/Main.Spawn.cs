@@ -146,7 +146,7 @@ public partial class Main
         // A priority of -1 processes the sim before nodes left at the default of 0, so views in
         // the same frame see the current tick.
         _sim.ProcessPriority = -1;
-        _sim.FlyCameraActive = () => ActiveCamera == (Camera3D)_cam;
+        _sim.FlyCameraActive = () => ActiveCamera == _cam;
         DevSignals.Reset();
         DevSignals.Watching = DevOn;
         ShowSignals();

@@ -33,7 +33,7 @@ namespace I76.Game.Camera
         public Vector3? Subject =>
             Current && Mode == View.Projectile && _round != null
                 ? Coords.ToGodot(_roundPos - (Origin?.Invoke() ?? default))
-                : (Vector3?)null;
+                : null;
         public View Mode { get; private set; } = View.Target;
         /// The player's car; null while there is none.
         public Node3D Player => PlayerNode?.Invoke();

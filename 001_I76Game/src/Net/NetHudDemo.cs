@@ -148,10 +148,10 @@ public sealed class NetHudDemo
         if (ctf)
         {
             // One flag per team for the score box.
-            f.Flags.Add((1, (byte)1, null, 3));
-            f.Flags.Add((2, (byte)4, Nm(0), 1));
-            f.Flags.Add((3, (byte)2, null, 2));
-            f.Flags.Add((4, (byte)1, null, 0));
+            f.Flags.Add((1, 1, null, 3));
+            f.Flags.Add((2, 4, Nm(0), 1));
+            f.Flags.Add((3, 2, null, 2));
+            f.Flags.Add((4, 1, null, 0));
         }
         f.ScoresHint = Has("hint");
         if (Has("board") || Has("teams"))

@@ -406,7 +406,7 @@ public partial class NetHud
                 GD.Print($"[co-op] radio: {rd.Sound}");
                 break;
             case ObjectiveEvent o:
-                GD.Print($"[co-op] objective {o.Number}: {Objectives.Describe((int)o.Flags)}");
+                GD.Print($"[co-op] objective {o.Number}: {Objectives.Describe(o.Flags)}");
                 break;
             case MovieEvent mv:
                 GD.Print($"[co-op] movie: {mv.Name}");

@@ -203,7 +203,7 @@ public sealed class CoopLobbyScreen : ShellScreen
 				int? drawn = Shown?.Id;
 				// The car controls 3 to 5 are only added while the panel shows you, matching the
 				// check in Act.
-				if (drawn == (int)st.You)
+				if (drawn == st.You)
 					foreach (int k in new[] { 3, 4, 5 })
 						regions.Add(PadRegion.Of(Hot[k].Left, Hot[k].Top, Hot[k].Right - Hot[k].Left, Hot[k].Bottom - Hot[k].Top));
 			}

@@ -289,7 +289,7 @@ public sealed class GarageUi
         int v = seed * 73856093 ^ k * 19349663;
         v = (v ^ v >>> 13) * 1540483477;
         v = (v ^ v >>> 15) & 0xFFFF;
-        return (float)v / 65535f * 2 - 1;
+        return v / 65535f * 2 - 1;
     }
     /// <summary>The red pencil that lights an item: two ragged passes and, when <paramref name="mark"/>
     /// is set, a small triangle before the line's left end.</summary>

@@ -422,7 +422,7 @@ public sealed class MouseOptionsScreen : OverlayScreen
             // The +1 per measure leaves room for the doubled stroke when fitting, and the 8 pixels
             // are slot padding.
             string t = ControllerScreen.Fit(SlotText[i], s => small.Measure(s) + 1, slot.Size.X - 8);
-            int tx2 = slot.Position.X + (slot.Size.X - (int)small.Measure(t)) / 2;
+            int tx2 = slot.Position.X + (slot.Size.X - small.Measure(t)) / 2;
             // Labels are centred vertically in the slot, then nudged one pixel down.
             int y = slot.Position.Y + (slot.Size.Y - small.Height) / 2 + 1;
             Frame.Text(small, tx2, y, t, labInk);

@@ -231,7 +231,7 @@ namespace I76.Game.Shell
             {
                 // Half-width of the row dy away from the centre, so each scanline fills a chord of
                 // the circle.
-                int dx = (int)MathF.Round(MathF.Sqrt((float)(r * r - dy * dy)));
+                int dx = (int)MathF.Round(MathF.Sqrt(r * r - dy * dy));
                 Frame.Fill(cx - dx, cy + dy, dx * 2 + 1, 1, c);
             }
         }

@@ -198,7 +198,7 @@ public sealed class ShellSettings
         // missing key also reads as on.
         s.HdMenuArt = version < 4 || (bool)c.GetValue("port", "hd_menu_art", true);
         s.AutoReverse = AutoReverseFrom(c.HasSectionKey("port", "auto_reverse")
-            ? (bool)c.GetValue("port", "auto_reverse") : (bool?)null);
+            ? (bool)c.GetValue("port", "auto_reverse") : null);
         // Look 1997 and checkpoints are honoured only from versions 6 and 9 on, so older files
         // read them as off.
         s.Look1997 = version >= 6 && (bool)c.GetValue("port", "look_1997", false);
@@ -217,7 +217,7 @@ public sealed class ShellSettings
         s.Vegetation = version < 10 ? 1 : Math.Clamp((int)c.GetValue("port", "vegetation", 1), 0, 2);
         s.Dash3D = (bool)c.GetValue("port", "dash_3d", true);
         s.DrawDistance = I76.Formats.Imaging.DrawDistance.Parse(c.HasSectionKey("port", "draw_distance")
-            ? (int)c.GetValue("port", "draw_distance") : (int?)null);
+            ? (int)c.GetValue("port", "draw_distance") : null);
         s.SoftwareRenderer = (bool)c.GetValue("port", "software_renderer", false);
         s.PaletteGrade = (bool)c.GetValue("port", "palette_grade", false);
         s.CrashBlur = CrashBlurMode.Parse((string)c.GetValue("port", "crash_blur", "on"));
@@ -233,7 +233,7 @@ public sealed class ShellSettings
         s.BriefingWhileLoading = (bool)c.GetValue("port", "briefing_while_loading", true);
         s.WheelCycleWeapon = (bool)c.GetValue("port", "wheel_cycle_weapon", false);
         s.SkipIntro = SkipIntroFrom(version, c.HasSectionKey("port", "skip_intro")
-            ? (bool)c.GetValue("port", "skip_intro") : (bool?)null);
+            ? (bool)c.GetValue("port", "skip_intro") : null);
         // An older keyboard_steering value chooses assisted steering only when assisted_steering
         // itself is absent.
         s.AssistedSteering = c.HasSectionKey("port", "assisted_steering")
@@ -246,7 +246,7 @@ public sealed class ShellSettings
         s.RenderScale = I76.Game.Boot.RenderScale.Parse((int)c.GetValue("port", "render_scale", 100));
         s.FieldOfView = ViewFov.Parse((int)c.GetValue("port", "fov", 90));
         s.MaxFps = FrameLimit.Parse(c.HasSectionKey("port", "max_fps")
-            ? (int)c.GetValue("port", "max_fps") : (int?)null);
+            ? (int)c.GetValue("port", "max_fps") : null);
         s.VSync = (bool)c.GetValue("port", "vsync", true);
         s.KeepMouseInWindow = (bool)c.GetValue("port", "keep_mouse_in_window", false);
         // The seed goes through long because ConfigFile keeps integers as 64-bit; Save writes it

@@ -437,7 +437,7 @@ public partial class MoviePlayer : CanvasLayer
                 //the wheel is sent on the press frame only
                 "wheel"=>frame==at?(InputEvent)new InputEventMouseButton
                     {ButtonIndex=MouseButton.WheelDown,Pressed=true,Factor=1}:null,
-                "click"=>(InputEvent)new InputEventMouseButton
+                "click"=>new InputEventMouseButton
                     {ButtonIndex=MouseButton.Left,Pressed=frame==at,ButtonMask=frame==at?MouseButtonMask.Left:0},
                 "key"=>new InputEventKey
                     {Keycode=Key.Enter,PhysicalKeycode=Key.Enter,Pressed=frame==at},

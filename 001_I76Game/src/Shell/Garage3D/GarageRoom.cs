@@ -62,7 +62,7 @@ namespace I76.Game.Shell.Garage3D
 			h = (h ^ (h >> 13)) * 1274126177u;
 			// Keeps 16 bits and divides by 65535, so the result lies in [0, 1] inclusive; a mask
 			// of 0xFFFF gives exactly 1.
-			return (float)((h ^ (h >> 16)) & 0xFFFF) / 65535f;
+			return ((h ^ (h >> 16)) & 0xFFFF) / 65535f;
 		}
 
 		/// <summary>Smooth, periodic value noise (so the textures tile).</summary>

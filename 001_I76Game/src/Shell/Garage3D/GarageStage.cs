@@ -68,7 +68,7 @@ public sealed partial class GarageStage : SubViewportContainer
     /// any unparsable value, leaves this null and the orbit camera in charge. It is read once, when
     /// the type is first used.
     /// </summary>
-    static readonly (Vector3 From, Vector3 At)? DebugCam = System.Environment.GetEnvironmentVariable("I76_GARAGE_CAM")?.Split(',') is [_, _, _, _, _, _] c && c.Select(v => float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var p) ? p : float.NaN).ToArray() is [var a, var b, var d, var e, var f, var g] && !float.IsNaN(a) && !float.IsNaN(b) && !float.IsNaN(d) && !float.IsNaN(e) && !float.IsNaN(f) && !float.IsNaN(g) ? (new Vector3(a, b, d), new Vector3(e, f, g)) : (((Vector3 From, Vector3 At)?)null);
+    static readonly (Vector3 From, Vector3 At)? DebugCam = System.Environment.GetEnvironmentVariable("I76_GARAGE_CAM")?.Split(',') is [_, _, _, _, _, _] c && c.Select(v => float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var p) ? p : float.NaN).ToArray() is [var a, var b, var d, var e, var f, var g] && !float.IsNaN(a) && !float.IsNaN(b) && !float.IsNaN(d) && !float.IsNaN(e) && !float.IsNaN(f) && !float.IsNaN(g) ? (new Vector3(a, b, d), new Vector3(e, f, g)) : null;
     bool _frozen;
     int _dbg;
 
