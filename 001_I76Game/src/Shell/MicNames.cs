@@ -47,41 +47,40 @@ public static class MicNames
     /// </summary>
     public static string Tidy(string name)
     {
-        string name2 = name;
         foreach (var p in new[] { "alsa_input.", "alsa_output.", "bluez_input.", "bluez_source.", "bluez_output." })
         {
-            if (name2.StartsWith(p, System.StringComparison.Ordinal)) { name2 = name2[p.Length..]; break; }
+            if (name.StartsWith(p, System.StringComparison.Ordinal)) { name = name[p.Length..]; break; }
         }
 
         string tag = "";
-        int dot = name2.LastIndexOf('.');
+        int dot = name.LastIndexOf('.');
         // Only an all-lowercase suffix with at least one letter counts as a tag, so "card.1" keeps
         // its digits and "x.analog-stereo" gives tag "analog stereo". A leading dot (dot 0) is
         // never split.
-        if (dot > 0 && name2[(dot + 1)..] is { Length: > 0 } suffix &&
+        if (dot > 0 && name[(dot + 1)..] is { Length: > 0 } suffix &&
             suffix.All(ch => char.IsAsciiLetterLower(ch) || char.IsAsciiDigit(ch) || ch == '-') &&
             suffix.Any(char.IsAsciiLetterLower))
         {
             tag = suffix.Replace('-', ' ');
-            name2 = name2[..dot];
+            name = name[..dot];
         }
 
-        if (name2.StartsWith("pci-", System.StringComparison.Ordinal) || name2.StartsWith("platform-", System.StringComparison.Ordinal))
-            name2 = "Built-in audio";
+        if (name.StartsWith("pci-", System.StringComparison.Ordinal) || name.StartsWith("platform-", System.StringComparison.Ordinal))
+            name = "Built-in audio";
         else
         {
             foreach (var p in new[] { "usb-", "bluetooth-" })
-                if (name2.StartsWith(p, System.StringComparison.Ordinal)) { name2 = name2[p.Length..]; break; }
+                if (name.StartsWith(p, System.StringComparison.Ordinal)) { name = name[p.Length..]; break; }
             // Drops a trailing "-N" instance number: "Mic_Pro-00" becomes "Mic Pro"; a name ending
             // in "-" also loses the dash, since an empty tail counts as all digits.
-            if (name2.LastIndexOf('-') is > 0 and int d && name2[(d + 1)..].All(char.IsAsciiDigit))
-                name2 = name2[..d];
-            name2 = name2.Replace('_', ' ').Trim();
+            if (name.LastIndexOf('-') is > 0 and int d && name[(d + 1)..].All(char.IsAsciiDigit))
+                name = name[..d];
+            name = name.Replace('_', ' ').Trim();
         }
 
         // Example: "alsa_input.usb-Mic_Pro-00.mono-fallback" ends as "Mic Pro", and
         // "…pci-0000.analog-surround" as "Built-in audio (analog surround)".
-        return tag.Length == 0 || tag is "analog stereo" or "mono fallback" ? name2 : $"{name2} ({tag})";
+        return tag.Length == 0 || tag is "analog stereo" or "mono fallback" ? name : $"{name} ({tag})";
     }
 
     /// <summary>Godot's device name → the desktop's own description of the same PulseAudio source,
