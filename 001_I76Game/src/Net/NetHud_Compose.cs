@@ -287,9 +287,8 @@ public partial class NetHud
         // A negative owner marks a computer-driven car.
         if (info.Owner < 0)
         {
-            var team = MeleeDrivers.ForFillEntity(info.Name)
+            return MeleeDrivers.ForFillEntity(info.Name)
                 ?? "AI " + System.IO.Path.GetFileNameWithoutExtension(info.Def);
-            return team;
         }
         return info.Name.Length > 0 ? info.Name : SlotName(info.Owner);
     }
@@ -407,7 +406,7 @@ public partial class NetHud
                 GD.Print($"[co-op] radio: {rd.Sound}");
                 break;
             case ObjectiveEvent o:
-                GD.Print($"[co-op] objective {o.Number}: {Objectives.Describe((int)o.Flags)}");
+                GD.Print($"[co-op] objective {o.Number}: {Objectives.Describe(o.Flags)}");
                 break;
             case MovieEvent mv:
                 GD.Print($"[co-op] movie: {mv.Name}");
