@@ -46,12 +46,12 @@ public sealed record I26SessionTag(
         t[12] = (byte)((low < 0 ? 127 : low) | (CustomMap ? 128 : 0));
         // Bit 3 of the goal byte only means lobby for coop, so a coop goal must be below 8; bit 7
         // says whether the hidden flag in bit 6 is sent at all.
-        int v4 = (int)Goal & 15
+        int goalByte = (int)Goal & 15
             | (Coop && Lobby ? 8 : 0)
             | (CustomMap && MapShared ? 16 : 0)
             | (Locked ? 32 : 0)
             | (Hidden is null ? 0 : 128 | (Hidden == true ? 64 : 0));
-        t[13] = (byte)v4;
+        t[13] = (byte)goalByte;
         return t;
     }
 
@@ -75,9 +75,9 @@ public sealed record I26SessionTag(
         if (coop)
             kind = 0;
         // For coop, bit 3 is the lobby flag and is masked out of the goal.
-        int v5 = u[13] & (coop ? 7 : 15);
+        int goalBits = u[13] & (coop ? 7 : 15);
         // Goal values above 4 fall back to the default goal.
-        var goal = v5 > 4 ? default(MeleeGoal) : (MeleeGoal)v5;
+        var goal = goalBits > 4 ? default(MeleeGoal) : (MeleeGoal)goalBits;
         return new I26SessionTag(
             BinaryPrimitives.ReadUInt16LittleEndian(u[1..]),
             (flags & 1) != 0, (flags & 2) != 0, (flags & 4) != 0, (flags & 8) != 0,
