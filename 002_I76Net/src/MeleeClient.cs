@@ -219,7 +219,7 @@ public sealed partial class MeleeClient : IDisposable
         _request = new JoinRequest(26, name, car, team, config ?? [], password, paint);
         // Filed first: a stale packet bearing this address's identifier
         // must not mistake the new connection for the old one.
-        _layer.ConnectFiled(() => _net.Connect(host, port, JoinData(name, car, team, config, password, paint)));
+        _layer.ConnectHeld(() => _net.Connect(host, port, JoinData(name, car, team, config, password, paint)));
     }
 
     static NetDataWriter JoinData(string name, string car, byte team, byte[]? config, string password = "", byte[] paint = null)
@@ -269,7 +269,7 @@ public sealed partial class MeleeClient : IDisposable
             Log?.Invoke($"connecting to the host at {host}");
             // Filed, like the address flow: a stale packet bearing this
             // address's identifier must not be taken for this connection.
-            _layer.ConnectFiled(() => _net.Connect(host, _joinData));
+            _layer.ConnectHeld(() => _net.Connect(host, _joinData));
             joiner.Dispose();
             _joiner = null;
         }
@@ -727,7 +727,7 @@ public sealed partial class MeleeClient : IDisposable
         again.Write(w);
         var data = new LiteNetLib.Utils.NetDataWriter();
         data.Put(w.ToArray());
-        _layer.ConnectFiled(() => _net.Connect(at, data));
+        _layer.ConnectHeld(() => _net.Connect(at, data));
     }
 
     void Rejoined(JoinAccept a)

@@ -43,7 +43,7 @@ public sealed class AnetLayer : PacketLayerBase
     /// first to start begins holding and the last to finish stops. Each hold is bounded by a one second
     /// wait per packet.
     /// </summary>
-    public T ConnectFiled<T>(Func<T> connect)
+    public T ConnectHeld<T>(Func<T> connect)
     {
         // Only the first of nested callers starts the hold and only the last releases it, under
         // one lock so count and event stay in step.
