@@ -17,9 +17,9 @@ public sealed partial record ServerSource(string Name, string Address, (string H
             name, address,
             // The directory is reached at the well-known port; a name with its own port is
             // not believed to be registered over there.
-            AnetClient.HasPort(address) && port != 21157 ? null : (host, 21157),
+            AnetClient.HasPort(address) && port != AnetWire.ServerPort ? null : (host, AnetWire.ServerPort),
             // The ping goes to the same place the player types into Join.
-            AnetClient.HasPort(address) && port == 21157 ? null : (host, port));
+            AnetClient.HasPort(address) && port == AnetWire.ServerPort ? null : (host, port));
 }
 
 /// <summary>

@@ -157,7 +157,7 @@ public sealed partial class SessionBrowser : IDisposable
 
     /// <summary>List sessions from an ANET server, and keep the list current. Every
     /// listed game is also asked directly.</summary>
-    public void List(string host, int port = 21157)
+    public void List(string host, int port = AnetWire.ServerPort)
     {
         // Switching to a different server disposes the old client before a new one is made.
         if (_anet is { } c && (c.Host != host || c.Port != port))

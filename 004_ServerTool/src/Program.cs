@@ -180,7 +180,7 @@ class Program
                     where.Add((ax, ay));
                 }
             // Port 21157 is left out of the message, and other ports are shown as host:port.
-            if (where.Count > 0) { server.ListOn(where); Say("listing the game on " + string.Join(", ", where.Select(x => x.Item2 == 21157 ? x.Item1 : $"{x.Item1}:{x.Item2}"))); }
+            if (where.Count > 0) { server.ListOn(where); Say("listing the game on " + string.Join(", ", where.Select(x => x.Item2 == AnetWire.ServerPort ? x.Item1 : $"{x.Item1}:{x.Item2}"))); }
 
             using ManualResetEventSlim done = new();
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.Set(); };

@@ -35,7 +35,7 @@ public sealed class AnetClient : IDisposable
     /// <summary>
     /// 21157 is the default port, so it is left out of the display name.
     /// </summary>
-    public string Name => Port == 21157 ? Host : $"{Host}:{Port}";
+    public string Name => Port == AnetWire.ServerPort ? Host : $"{Host}:{Port}";
     public AnetState State { get; private set; }
     public string? Problem { get; private set; }
     public AnetAddress? PublicAddress { get; private set; }
@@ -70,7 +70,7 @@ public sealed class AnetClient : IDisposable
         _t = transport;
         Host = host;
         // Zero or negative ports fall back to the default 21157.
-        Port = port <= 0 ? 21157 : port;
+        Port = port <= 0 ? AnetWire.ServerPort : port;
         Species = species;
         _sessionsKey = AnetWire.SessionsKey(species);
         var sw = Stopwatch.StartNew();
@@ -82,7 +82,7 @@ public sealed class AnetClient : IDisposable
     {
         var ok = Discovery.TryParseAddress(text, out host, out port);
         // A parsed text without an explicit port gets the default 21157.
-        if (ok && !HasPort(text)) port = 21157;
+        if (ok && !HasPort(text)) port = AnetWire.ServerPort;
         return ok;
     }
 
@@ -240,7 +240,7 @@ public sealed class AnetClient : IDisposable
     private void Handle(byte[] p)
     {
         // A 'd' 'X' packet is an introduction request, not a table update.
-        if (p.Length >= 2 && p[0] == 100 && p[1] == 'X')
+        if (p.Length >= 2 && p[0] == AnetWire.Initial && p[1] == AnetWire.RequestOpen)
         {
             var r = AnetWire.ReadRequestOpen(p);
             if (r != null)
@@ -281,12 +281,12 @@ public sealed class AnetClient : IDisposable
         if (_game == null)
         {
             // Withdrawing the game deletes our entry with a null value.
-            if (_publishedSubkey is { } sk) _link.Send(AnetWire.Small(4, [2], [(sk, null)]), now);
+            if (_publishedSubkey is { } sk) _link.Send(AnetWire.Small(4, [AnetWire.KeyMySessions], [(sk, null)]), now);
             _publishedSubkey = _publishedRaw = null;
             return;
         }
 
-        var s = new AnetSession(PrivateAddress, _karma, pub, _game.MaxPlayers, _game.Players, _game.Open ? 0x24 : 0x20,
+        var s = new AnetSession(PrivateAddress, _karma, pub, _game.MaxPlayers, _game.Players, _game.Open ? AnetSession.FlagsOpen : 0x20,
                                 _game.Name, "", _game.User);
         var raw = s.PackRaw(Species, _server == null ? null : AnetAddress.From(_server));
         var sub = s.Subkey();
@@ -296,8 +296,8 @@ public sealed class AnetClient : IDisposable
             sub.AsSpan().SequenceEqual(_publishedSubkey)) return;
         // A changed subkey would otherwise leave the old entry listed beside the new one.
         if (_publishedSubkey is { } old && !old.AsSpan().SequenceEqual(sub))
-            _link.Send(AnetWire.Small(4, [2], [(old, null)]), now);
-        _link.Send(AnetWire.Small(4, [2], [(sub, raw)]), now);
+            _link.Send(AnetWire.Small(4, [AnetWire.KeyMySessions], [(old, null)]), now);
+        _link.Send(AnetWire.Small(4, [AnetWire.KeyMySessions], [(sub, raw)]), now);
         _publishedRaw = raw;
         _publishedSubkey = sub;
         Log?.Invoke($"{Name}: published \"{_game.Name}\" {_game.Players}/{_game.MaxPlayers} at {pub} (here {PrivateAddress})");

@@ -36,7 +36,7 @@ public sealed class DptabReader
         var o = new List<TableChange>();
         // Anything shorter than three bytes, or not starting with 100, carries no table message
         // and yields an empty list without counting as bad.
-        if (p.Length < 3 || p[0] != 100) return o;
+        if (p.Length < 3 || p[0] != AnetWire.Initial) return o;
 
         // Reading past the end of a short packet throws. The handlers below lean on that for
         // lengths they do not check, and it is counted once as bad.
@@ -45,7 +45,7 @@ public sealed class DptabReader
             switch (p[1])
             {
                 // One key, then subkeys each with its value.
-                case 37:
+                case AnetWire.TabSmall:
                 {
                     // Bytes 3 and 4 are the subkey width m and the key length q. A packet only
                     // three bytes long throws here.
@@ -57,7 +57,7 @@ public sealed class DptabReader
                     while (p.Length - at > m)
                     {
                         int len = p[at++];
-                        bool delete = len == 255; // 255 marks a deletion
+                        bool delete = len == AnetWire.SmallDelete; // 255 marks a deletion
                         if (delete) len = 0;
                         // A truncated final record stops the loop but keeps the records already
                         // read.
@@ -70,7 +70,7 @@ public sealed class DptabReader
                 }
 
                 // A transfer: opened by id, filled with chunks, applied when complete and checksummed.
-                case 33:
+                case AnetWire.TabInitial:
                 {
                     int total = BinaryPrimitives.ReadInt32LittleEndian(p[2..]);
                     uint crc = BinaryPrimitives.ReadUInt32LittleEndian(p[6..]);
@@ -100,7 +100,7 @@ public sealed class DptabReader
                     break;
                 }
 
-                case 64:
+                case AnetWire.TabBody:
                     // A chunk for an unknown or already finished id is dropped silently. That is
                     // how a late duplicate can never apply a transfer twice.
                     if (_xfers.TryGetValue(p[2], out var xc))
@@ -115,7 +115,7 @@ public sealed class DptabReader
                     break;
 
                 // A single deletion: key and subkey, no value.
-                case 42:
+                case AnetWire.TabDelete:
                 {
                     int klen = p[2], slen = p[3];
                     if (4 + klen + slen > p.Length) { Bad++; break; }

@@ -101,7 +101,7 @@ public static class AnetWire
         // address takes six bytes.
         var b = new byte[peer is null ? 8 : self2 is null ? 15 : 21];
         b[0] = SynVersion;
-        b[1] = 6;
+        b[1] = AnetAddress.Size;
         self.Write(b.AsSpan(2));
         if (peer is { } other)
         {
@@ -115,7 +115,7 @@ public static class AnetWire
     public static SynInfo? ReadSyn(ReadOnlySpan<byte> data)
     {
         // Anything other than version 5 with six-byte addresses is not read.
-        if (data.Length < 8 || data[0] != SynVersion || data[1] != 6)
+        if (data.Length < 8 || data[0] != SynVersion || data[1] != AnetAddress.Size)
             return null;
         // The destination needs bytes 8..13 and caps byte 14 is read separately, so a 14-byte body
         // has a destination but caps 0.

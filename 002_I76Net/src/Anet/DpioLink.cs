@@ -67,7 +67,7 @@ public sealed class DpioLink
         // The first packet's number is random unless given.
         _synNum = first ?? (ushort)Random.Shared.Next(65536);
         _txBase = _txNext = _synNum;
-        Queue(AnetWire.Windowed(0x59, _txNext, synBody), now);
+        Queue(AnetWire.Windowed(AnetWire.Syn, _txNext, synBody), now);
     }
 
     public void Send(byte[] payload, double now)
@@ -85,7 +85,7 @@ public sealed class DpioLink
         // sent once, never queued or resent.
         if (_synAcked && Free > 0)
         {
-            var packet = AnetWire.Windowed(0x46, _txNext++, "FIN"u8);
+            var packet = AnetWire.Windowed(AnetWire.Fin, _txNext++, "FIN"u8);
             _send(packet);
         }
         Closed = true;
@@ -102,7 +102,7 @@ public sealed class DpioLink
         // Payloads stay in _waiting until the handshake is acknowledged, then go out in order as
         // the window opens.
         while (_synAcked && _waiting.Count > 0 && Free > 0)
-            Queue(AnetWire.Windowed(0x54, _txNext, _waiting.Dequeue()), now);
+            Queue(AnetWire.Windowed(AnetWire.Data, _txNext, _waiting.Dequeue()), now);
     }
 
     private void Queue(byte[] packet, double now)
@@ -122,7 +122,7 @@ public sealed class DpioLink
 
         switch (d[1])
         {
-            case 0x47:
+            case AnetWire.Gather:
                 // A bundle holds length-prefixed inner packets that are each handled on their own.
                 // A length running past the end stops the rest.
                 for (int p = 2; p < d.Length;)
@@ -136,20 +136,20 @@ public sealed class DpioLink
 
             // An ack without its offset byte is treated as 0x80, which implies nothing about
             // earlier packets.
-            case 0x55: if (d.Length >= 4) GotAck(BinaryPrimitives.ReadUInt16LittleEndian(d[2..]), d.Length >= 5 ? d[4] : (byte)0x80, now); break;
-            case 0x59: if (d.Length >= 5) GotSyn(d, now); break;
-            case 0x54: if (d.Length >= 5) GotData(d, now); break;
+            case AnetWire.Ack: if (d.Length >= 4) GotAck(BinaryPrimitives.ReadUInt16LittleEndian(d[2..]), d.Length >= 5 ? d[4] : AnetWire.NoOffset, now); break;
+            case AnetWire.Syn: if (d.Length >= 5) GotSyn(d, now); break;
+            case AnetWire.Data: if (d.Length >= 5) GotData(d, now); break;
 
-            case 0x46:
+            case AnetWire.Fin:
                 if (d.Length < 5) break;
-                _send(AnetWire.AckPacket(BinaryPrimitives.ReadUInt16LittleEndian(d[2..]), 0x80));
+                _send(AnetWire.AckPacket(BinaryPrimitives.ReadUInt16LittleEndian(d[2..]), AnetWire.NoOffset));
                 // A FIN is acknowledged even before the handshake, but it closes the link only
                 // once the peer's handshake has been seen.
                 if (_synReceived) { Closed = true; CloseReason = "closed the connection"; }
                 break;
 
-            case 0x42: if (d.Length == 3) _send([100, 0x43, d[2]]); break;
-            case 0x43:
+            case AnetWire.Ping: if (d.Length == 3) _send([AnetWire.Initial, AnetWire.Pong, d[2]]); break;
+            case AnetWire.Pong:
                 if (d.Length == 3 && _pingSent.Remove(d[2], out double t)) Sample(now - t);
                 break;
 
@@ -180,7 +180,7 @@ public sealed class DpioLink
             SeenAs = si.Dest;
             PeerCaps = si.Caps;
         }
-        _send(AnetWire.AckPacket(num, 0x80));
+        _send(AnetWire.AckPacket(num, AnetWire.NoOffset));
         Pump(now);   // the reply may be what was holding things up
     }
 
@@ -201,13 +201,13 @@ public sealed class DpioLink
             _rx[_rxBase % 32] = null;
             _rxBase++;
             // This marker is consumed here and never delivered.
-            if (m.Length >= 2 && m[0] == 100 && m[1] == 0x4B) continue;
+            if (m.Length >= 2 && m[0] == AnetWire.Initial && m[1] == AnetWire.Keepalive) continue;
             Delivered.Enqueue(m);
         }
         // Ahead tells the peer how far past num everything is confirmed. For example, _rxBase 12
         // after num 10 gives 2. Distances beyond ±126 fall back to 0x80.
         short ahead = (short)(_rxBase - num);
-        _send(AnetWire.AckPacket(num, ahead < -126 || ahead > 126 ? (byte)0x80 : unchecked((byte)(sbyte)ahead)));
+        _send(AnetWire.AckPacket(num, ahead < -126 || ahead > 126 ? AnetWire.NoOffset : unchecked((byte)(sbyte)ahead)));
     }
 
     private void GotAck(ushort num, byte offset, double now)
@@ -229,7 +229,7 @@ public sealed class DpioLink
             }
         }
         // 128 means nothing is implied; otherwise everything before the offset is confirmed too.
-        if (offset != 0x80)
+        if (offset != AnetWire.NoOffset)
         {
             // The sbyte offset is relative to num, so num 10 with offset 2 confirms everything
             // from _txBase up to 11.
@@ -298,7 +298,7 @@ public sealed class DpioLink
             // At most 16 pings are tracked. The oldest is dropped, so a very late reply to it
             // gives no RTT sample.
             if (_pingSent.Count > 16) _pingSent.Remove(_pingSent.MinBy(kv => kv.Value).Key);
-            _send([100, 0x42, seq]);
+            _send([AnetWire.Initial, AnetWire.Ping, seq]);
         }
     }
 
