@@ -18,7 +18,7 @@ public static class Discovery
         w.Str(QueryMagic);
         // The version number written here is the same 26 that SessionBrowser requires in every
         // answer, so both sides have to change together.
-        w.U16(26);
+        w.U16(Protocol.Version);
         return w.ToArray();
     }
 
@@ -42,7 +42,7 @@ public static class Discovery
     {
         text = text.Trim();
         host = text;
-        port = 7676;
+        port = Protocol.DefaultPort;
         if (text.Length == 0) return false;
 
         if (text.StartsWith('['))

@@ -216,7 +216,7 @@ public sealed partial class MeleeClient : IDisposable
         _net.Start();
         State = ClientState.Connecting;
         // Kept for a rejoin after a host migration, which re-sends the request with its one-use token.
-        _request = new JoinRequest(26, name, car, team, config ?? [], password, paint);
+        _request = new JoinRequest(Protocol.Version, name, car, team, config ?? [], password, paint);
         // Filed first: a stale packet bearing this address's identifier
         // must not mistake the new connection for the old one.
         _layer.ConnectHeld(() => _net.Connect(host, port, JoinData(name, car, team, config, password, paint)));
@@ -226,7 +226,7 @@ public sealed partial class MeleeClient : IDisposable
     {
         var data = new NetDataWriter();
         var w = new NetWriter(256);
-        new JoinRequest(26, name, car, team, config ?? [], password, paint).Write(w);
+        new JoinRequest(Protocol.Version, name, car, team, config ?? [], password, paint).Write(w);
         data.Put(w.ToArray());
         return data;
     }
@@ -245,7 +245,7 @@ public sealed partial class MeleeClient : IDisposable
         _net.Start();
         State = ClientState.Connecting;
         _joinData = JoinData(name, car, team, config, password, paint);
-        _request = new JoinRequest(26, name, car, team, config ?? [], password, paint);
+        _request = new JoinRequest(Protocol.Version, name, car, team, config ?? [], password, paint);
         // The probe rides the joining socket, so its source address is the
         // one the host will see: 18726 is ANet's own traffic, at this layer
         // letting the frame pass unchanged.
@@ -505,8 +505,8 @@ public sealed partial class MeleeClient : IDisposable
     public event Action? HostTakenOver;
     /// <summary>This client's own addresses, for probing; null finds them itself.</summary>
     public IReadOnlyList<IPAddress>? HomeAddresses { get; set; }
-    bool HandsOver => Successor is { Slot: not 255 } && Accept != null;
-    bool Invited => Successor is { Slot: not 255 } && Accept == null
+    bool HandsOver => Successor is { Slot: not SuccessorInfo.Nobody } && Accept != null;
+    bool Invited => Successor is { Slot: not SuccessorInfo.Nobody } && Accept == null
         && State == ClientState.Connecting && WaitingForHost;
     MigrationBuffer? _link;
     double _lastHeard;
@@ -723,7 +723,7 @@ public sealed partial class MeleeClient : IDisposable
         var w = new NetWriter(256);
         // The rejoin carries this client's slot, or 255 when it has none, together with the
         // successor's seat token.
-        var again = _request with { Version = 26, Rejoin = (Accept?.Slot ?? (byte)255, s.SeatToken) };
+        var again = _request with { Version = Protocol.Version, Rejoin = (Accept?.Slot ?? (byte)255, s.SeatToken) };
         again.Write(w);
         var data = new LiteNetLib.Utils.NetDataWriter();
         data.Put(w.ToArray());

@@ -100,7 +100,7 @@ public sealed partial class SessionBrowser : IDisposable
     /// <summary>Ask every local server for its game. The loopback probes straight at its
     /// ports because broadcast doesn't reach them on some machines. I76_LAN_BROADCAST, where
     /// set, is the address the broadcast goes to instead.</summary>
-    public void SearchLan(int basePort = 7676)
+    public void SearchLan(int basePort = Protocol.DefaultPort)
     {
         var lan = IPAddress.TryParse(Environment.GetEnvironmentVariable("I76_LAN_BROADCAST"), out var a) ? a : null;
         for (int p = basePort; p < basePort + Discovery.PortsSearched; p++)
