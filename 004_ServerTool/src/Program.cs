@@ -117,8 +117,8 @@ class Program
             Rotation = coop != null ? Array.Empty<string>() : rotate,
             Rounds = coop == null && !rv.Contains("--once"),
             RoundPause = int.Clamp(Num("--round-pause", 15), 1, 255),
-            Port = Num("--port", 7676),
-            MaxPlayers = coop != null ? int.Clamp(Num("--max", 4), 1, 8) : int.Clamp(Num("--max", 32), 1, 64),
+            Port = Num("--port", I76.Net.Protocol.DefaultPort),
+            MaxPlayers = coop != null ? int.Clamp(Num("--max", 4), 1, I76.Net.Protocol.MaxCoopSeats) : int.Clamp(Num("--max", 32), 1, I76.Net.Protocol.MaxSeats),
             UploadBytesPerSecond = (long)(Math.Max(0d, double.Parse(V("--upload") ?? "0", CultureInfo.InvariantCulture)) * 1_000_000 / 8),
             Ai = int.Max(0, Num("--ai", 0)),
             Bots = int.Clamp(Num("--bots-ai", 0), 0, 64),
@@ -176,8 +176,8 @@ class Program
             for (int k = 0; k < rv.Count - 1; k++)
                 if (rv[k] == "--anet")
                 {
-                    if (!AnetClient.TryParse(rv[k + 1], out string ax, out int ay)) { Console.Error.WriteLine("--anet: no address: " + rv[k + 1]); return 2; }
-                    where.Add((ax, ay));
+                    if (!AnetClient.TryParse(rv[k + 1], out string anetHost, out int anetPort)) { Console.Error.WriteLine("--anet: no address: " + rv[k + 1]); return 2; }
+                    where.Add((anetHost, anetPort));
                 }
             // Port 21157 is left out of the message, and other ports are shown as host:port.
             if (where.Count > 0) { server.ListOn(where); Say("listing the game on " + string.Join(", ", where.Select(x => x.Item2 == AnetWire.ServerPort ? x.Item1 : $"{x.Item1}:{x.Item2}"))); }
@@ -197,8 +197,8 @@ class Program
             if (o.InviteOnly) Say("invite only: each join is asked about here; answer y (let in), n (turn away) or s (ask about the next first)");
             server.InviteAsked += name => Say($"*** Let {name} join the game? (y / n / s; turned away in 30 s)");
             // Lines read from the console are commands, or else chat.
-            Task.Run(() => { while (!done.IsSet && Console.ReadLine() is { } line) if (line.Trim() is { Length: > 0 } t && !C(t)) server.Chat(t); });
-            bool C(string t)
+            Task.Run(() => { while (!done.IsSet && Console.ReadLine() is { } line) if (line.Trim() is { Length: > 0 } t && !RunCommand(t)) server.Chat(t); });
+            bool RunCommand(string t)
             {
                 string[] words = t.TrimStart('/').Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                 string verb = words.Length > 0 ? words[0].ToLowerInvariant() : "", rest = words.Length > 1 ? words[1].Trim() : "";
