@@ -155,7 +155,7 @@ public static partial class SnapshotCodec
             // ascending so serial gaps stay non-negative.
             for (; gone is not null && gi < gone.Count && gone[gi] < serial; gi++) Gone(gone[gi], bm![gone[gi]]);
             var prev = bm?.GetValueOrDefault(serial);
-            var (send, priv, ess) = how is null ? (CarSend.Full, 0f, false) : how(serial);
+            var (send, priority, essential) = how is null ? (CarSend.Full, 0f, false) : how(serial);
 
             // A culled entity the client knows gets a removal marker; an unknown one is simply
             // left out.
@@ -173,7 +173,7 @@ public static partial class SnapshotCodec
             plan.Entries.Add(new Entry
             {
                 Serial = serial, Start = start, Length = plan.Bytes.Length - start,
-                Rec = new EntityRec(body, rec.Cold, tick), Base = prev, Priority = priv, Essential = ess,
+                Rec = new EntityRec(body, rec.Cold, tick), Base = prev, Priority = priority, Essential = essential,
             });
         }
         // Ascending with the rest: the ones missing beyond the highest serial sort last of all.
