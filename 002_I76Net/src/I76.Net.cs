@@ -366,12 +366,12 @@ public sealed class RoundState
         // Non-finite distance becomes 0 and is clamped to 0..1e6 before scaling, so the int can't
         // overflow. 1e6 m at 4 steps per metre is 4,000,000. A travel of 12.3 m becomes
         // round(49.2) = 49, which reads back as 12.25 m.
-        q[0] = (int)Math.Round(Math.Clamp((double)(float.IsFinite(Travelled) ? Travelled : 0f), 0d, 1e6) * TravelScale);
+        q[0] = (int)Math.Round(Math.Clamp(float.IsFinite(Travelled) ? Travelled : 0f, 0d, 1e6) * TravelScale);
         for (var i = 0; i < 3; i++)
         {
             // Each axis is clamped to ±2e6 m, so 2e6 * 128 = 256,000,000 still fits an int. A
             // coordinate of 1.5 m is sent as 192.
-            q[1 + i] = (int)Math.Round(Math.Clamp((double)(float.IsFinite(Pos[i]) ? Pos[i] : 0f), -2e6, 2e6) * PosScale);
+            q[1 + i] = (int)Math.Round(Math.Clamp(float.IsFinite(Pos[i]) ? Pos[i] : 0f, -2e6, 2e6) * PosScale);
         }
 
         var w = Wire.PackQuat(Wire.ToQuat(Rot));
