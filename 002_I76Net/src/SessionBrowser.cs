@@ -52,7 +52,7 @@ public sealed partial class SessionBrowser : IDisposable
         {
             var info = SessionInfo.TryRead(reader.GetRemainingBytesSpan());
             // Answers from any other protocol version are dropped before they can touch the list.
-            if (info is null || info.Version != 26) return;
+            if (info is null || info.Version != Protocol.Version) return;
 
             double now = _clock.Elapsed.TotalSeconds;
             ep = AnetLayer.Normal(ep); // a dialled hostname probes the address it resolved to
