@@ -165,7 +165,7 @@ public sealed partial class ClientWorld
         // serial sits in the low 24 bits.
         vehicle.NetId = 0x1000000 | info.Serial;
         vehicle.Paint = CarPaint.FromBytes(info.Paint ?? Array.Empty<byte>());
-        vehicle.Flags &= ~(VehicleFlags)64;
+        vehicle.Flags &= ~VehicleFlags.Lights;
         Setup.World.Vehicles.Add(vehicle);
         if (info.Owner >= 0 && !Setup.World.Humans.Contains(vehicle)) Setup.World.Humans.Add(vehicle);
         if (Setup.Script?.Host.Of(vehicle) is { } entity) entity.Removed = false;
@@ -219,7 +219,7 @@ public sealed partial class ClientWorld
         var (rot, pos, vel, angVel, flags, wreck) = (v.Rot, v.Pos, v.Vel, v.AngVel, v.Flags, v.Wreck);
         _cars.Rebuild(v, fresh, info.Owner >= 0);
         (v.Rot, v.Pos, v.Vel, v.AngVel, v.Flags, v.Wreck) = (rot, pos, vel, angVel, flags, wreck);
-        v.Flags &= ~(VehicleFlags)64;
+        v.Flags &= ~VehicleFlags.Lights;
         v.Paint = CarPaint.FromBytes(info.Paint ?? Array.Empty<byte>());
         mirror.Info = info with { Def = def };
         mirror.Applied = null;

@@ -125,14 +125,14 @@ public sealed class InputQueue
 	{
 		var result = i;
 		result.Buttons &= Buttons;
-		result.Commands &= Commands | (AllowSkip ? (CarCommands)0x200 : 0);
+		result.Commands &= Commands | (AllowSkip ? CarCommands.SkipLatch : 0);
 		// Clamping the bottom value makes the range symmetric, so negating a steer or throttle
 		// cannot overflow.
 		if (result.Steer == short.MinValue) result.Steer = -short.MaxValue;
 		if (result.Throttle == short.MinValue) result.Throttle = -short.MaxValue;
 		// Steer and throttle are zeroed after the clamp, so an input without this button always
 		// arrives as zero on both.
-		if (!result.Has((CarButtons)0x8000))
+		if (!result.Has(CarButtons.Analog))
 		{
 			result.Steer = 0;
 			result.Throttle = 0;
