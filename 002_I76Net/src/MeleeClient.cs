@@ -216,17 +216,17 @@ public sealed partial class MeleeClient : IDisposable
         _net.Start();
         State = ClientState.Connecting;
         // Kept for a rejoin after a host migration, which re-sends the request with its one-use token.
-        _request = new JoinRequest(26, name, car, team, config ?? [], password, paint);
+        _request = new JoinRequest(Protocol.Version, name, car, team, config ?? [], password, paint);
         // Filed first: a stale packet bearing this address's identifier
         // must not mistake the new connection for the old one.
-        _layer.ConnectFiled(() => _net.Connect(host, port, JoinData(name, car, team, config, password, paint)));
+        _layer.ConnectHeld(() => _net.Connect(host, port, JoinData(name, car, team, config, password, paint)));
     }
 
     static NetDataWriter JoinData(string name, string car, byte team, byte[]? config, string password = "", byte[] paint = null)
     {
         var data = new NetDataWriter();
         var w = new NetWriter(256);
-        new JoinRequest(26, name, car, team, config ?? [], password, paint).Write(w);
+        new JoinRequest(Protocol.Version, name, car, team, config ?? [], password, paint).Write(w);
         data.Put(w.ToArray());
         return data;
     }
@@ -245,7 +245,7 @@ public sealed partial class MeleeClient : IDisposable
         _net.Start();
         State = ClientState.Connecting;
         _joinData = JoinData(name, car, team, config, password, paint);
-        _request = new JoinRequest(26, name, car, team, config ?? [], password, paint);
+        _request = new JoinRequest(Protocol.Version, name, car, team, config ?? [], password, paint);
         // The probe rides the joining socket, so its source address is the
         // one the host will see: 18726 is ANet's own traffic, at this layer
         // letting the frame pass unchanged.
@@ -269,7 +269,7 @@ public sealed partial class MeleeClient : IDisposable
             Log?.Invoke($"connecting to the host at {host}");
             // Filed, like the address flow: a stale packet bearing this
             // address's identifier must not be taken for this connection.
-            _layer.ConnectFiled(() => _net.Connect(host, _joinData));
+            _layer.ConnectHeld(() => _net.Connect(host, _joinData));
             joiner.Dispose();
             _joiner = null;
         }
@@ -505,8 +505,8 @@ public sealed partial class MeleeClient : IDisposable
     public event Action? HostTakenOver;
     /// <summary>This client's own addresses, for probing; null finds them itself.</summary>
     public IReadOnlyList<IPAddress>? HomeAddresses { get; set; }
-    bool HandsOver => Successor is { Slot: not 255 } && Accept != null;
-    bool Invited => Successor is { Slot: not 255 } && Accept == null
+    bool HandsOver => Successor is { Slot: not SuccessorInfo.Nobody } && Accept != null;
+    bool Invited => Successor is { Slot: not SuccessorInfo.Nobody } && Accept == null
         && State == ClientState.Connecting && WaitingForHost;
     MigrationBuffer? _link;
     double _lastHeard;
@@ -723,11 +723,11 @@ public sealed partial class MeleeClient : IDisposable
         var w = new NetWriter(256);
         // The rejoin carries this client's slot, or 255 when it has none, together with the
         // successor's seat token.
-        var again = _request with { Version = 26, Rejoin = (Accept?.Slot ?? (byte)255, s.SeatToken) };
+        var again = _request with { Version = Protocol.Version, Rejoin = (Accept?.Slot ?? (byte)255, s.SeatToken) };
         again.Write(w);
         var data = new LiteNetLib.Utils.NetDataWriter();
         data.Put(w.ToArray());
-        _layer.ConnectFiled(() => _net.Connect(at, data));
+        _layer.ConnectHeld(() => _net.Connect(at, data));
     }
 
     void Rejoined(JoinAccept a)

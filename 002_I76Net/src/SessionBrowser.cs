@@ -52,7 +52,7 @@ public sealed partial class SessionBrowser : IDisposable
         {
             var info = SessionInfo.TryRead(reader.GetRemainingBytesSpan());
             // Answers from any other protocol version are dropped before they can touch the list.
-            if (info is null || info.Version != 26) return;
+            if (info is null || info.Version != Protocol.Version) return;
 
             double now = _clock.Elapsed.TotalSeconds;
             ep = AnetLayer.Normal(ep); // a dialled hostname probes the address it resolved to
@@ -100,7 +100,7 @@ public sealed partial class SessionBrowser : IDisposable
     /// <summary>Ask every local server for its game. The loopback probes straight at its
     /// ports because broadcast doesn't reach them on some machines. I76_LAN_BROADCAST, where
     /// set, is the address the broadcast goes to instead.</summary>
-    public void SearchLan(int basePort = 7676)
+    public void SearchLan(int basePort = Protocol.DefaultPort)
     {
         var lan = IPAddress.TryParse(Environment.GetEnvironmentVariable("I76_LAN_BROADCAST"), out var a) ? a : null;
         for (int p = basePort; p < basePort + Discovery.PortsSearched; p++)
@@ -157,7 +157,7 @@ public sealed partial class SessionBrowser : IDisposable
 
     /// <summary>List sessions from an ANET server, and keep the list current. Every
     /// listed game is also asked directly.</summary>
-    public void List(string host, int port = 21157)
+    public void List(string host, int port = AnetWire.ServerPort)
     {
         // Switching to a different server disposes the old client before a new one is made.
         if (_anet is { } c && (c.Host != host || c.Port != port))
