@@ -137,7 +137,7 @@ public static class EditorSession
         // Only read from the mission when nothing is held, so a session's edited roads survive a
         // switch to playtest and back.
         if (Roads == null) Roads = I76.Editor.Roads.RoadStore.FromMission(world.Mission.Data);
-        // The intersections at this place (ROADS.md step 6): each at the place's clean level and seeding
+        // The intersections at this place: each at the place's clean level and seeding
         // the fourth-segment offer, the playtest world reading what the session holds rather than the
         // install.
         I76.Game.Editor.Intersections.IntersectionSession.Prepare(world, Roads);
@@ -189,8 +189,8 @@ public static class EditorSession
         // own twice.
         world.Placements.Clear();
         world.Placements.AddRange(Layer.Items.Select(i => i.Placement));
-        // The roads' fourth segments as markers, and their crossings as the core's reef tiles (ROADS.md
-        // step 6): after the placements, over the grids the world just read, so the reef and the marker
+        // The roads' fourth segments as markers, and their crossings as the core's reef tiles:
+        // after the placements, over the grids the world just read, so the reef and the marker
         // agree with what the mission carries. The offer is peeled when the session ends.
         I76.Game.Editor.Intersections.IntersectionSession.Sync(world);
         // The playtest game owns its own navigator: don't seed one bound to the throwaway document.
