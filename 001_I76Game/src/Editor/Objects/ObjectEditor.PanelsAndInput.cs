@@ -196,7 +196,7 @@ public partial class ObjectEditor : Node
                 order.AddChild(EditorStyle.Button("LATER", () => MoveCheckpoint(one, 1), s, 17));
                 _inspectBox.AddChild(order);
                 _inspectBox.AddChild(EditorStyle.Button(one.Data.Number >= 99 ? "MAKE AN ORDINARY CHECKPOINT" : "MAKE THE FINISH LINE (99)",
-                    () => { SetNumber(f => f.Number = one.Data.Number >= 99 ? (int)Layer.Checkpoints.Count(c => c.Data.Number < 99) : 99); UiChecksChanged(); }, s, 17));
+                    () => { SetNumber(f => f.Number = one.Data.Number >= 99 ? Layer.Checkpoints.Count(c => c.Data.Number < 99) : 99); UiChecksChanged(); }, s, 17));
             }
 
             // Fields use the invariant culture so a decimal comma locale cannot misread typed or
