@@ -1365,7 +1365,7 @@ public partial class CarNode : Node3D
                 _phaseSet = true;
                 // A per-instance idle phase (instance id modulo 997, times 0.37) keeps idle body
                 // motion out of step between cars.
-                _body.SetInstanceShaderParameter("idle_phase", (float)(GetInstanceId() % 997) * 0.37f);
+                _body.SetInstanceShaderParameter("idle_phase", (GetInstanceId() % 997) * 0.37f);
             }
         }
 

@@ -328,7 +328,7 @@ public partial class Contrails : Node3D
     private void DrawFire()
     {
         _im.ClearSurfaces();
-        _t = (float)Time.GetTicksMsec() / 1000f;
+        _t = Time.GetTicksMsec() / 1000f;
         // The shader is loaded once, on the first fire frame, and reused after that.
         _fire ??= new ShaderMaterial { Shader = GD.Load<Shader>("res://Shaders/cluster_fire.gdshader") };
         _fire.SetShaderParameter("daylight", SceneLight);

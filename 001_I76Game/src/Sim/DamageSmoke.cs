@@ -503,7 +503,7 @@ public partial class DamageSmoke : Node3D
                     GD.Print($"damage smoke: {car.Name} at {car.GamePosition} health {h:0.00}, kind {stage} ({Kinds[stage]})");
                 }
 
-                (float L, double C) q = _lvl.TryGetValue(car, out var p) ? p : ((float)stage, 0.0);
+                (float L, double C) q = _lvl.TryGetValue(car, out var p) ? p : (stage, 0.0);
                 // The displayed level moves toward the damage stage by at most 1 per second, so
                 // the smoke ramps in rather than jumping.
                 q.L = Mathf.MoveToward(q.L, stage, (float)dt);

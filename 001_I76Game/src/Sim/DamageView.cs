@@ -218,7 +218,7 @@ public partial class DamageView : Node3D
         foreach (var name in new[] { "SmokeLayer", "DamageSmoke" }) if (GetNodeOrNull(name) is { } n) n.ProcessMode = ProcessModeEnum.Always;
         _warmChunk = new()
         {
-            Mesh = (Mesh)_chunk, MaterialOverride = _chunkMat,
+            Mesh = _chunk, MaterialOverride = _chunkMat,
             Position = car.GlobalPosition,
         };
         AddChild(_warmChunk);
@@ -301,7 +301,7 @@ public partial class DamageView : Node3D
         // Raised 0.8 so the chunk starts above the ground it's thrown from; the fixed spin tumbles
         // every chunk alike.
         var body = new RigidBody3D { Position = G(at) + new Vector3(0, 0.8f, 0), LinearVelocity = Coords.ToGodot(vel), AngularVelocity = new(3, 5, 2) };
-        body.AddChild(new MeshInstance3D { Mesh = mesh ?? (Mesh)_chunk, MaterialOverride = mesh != null ? null : _chunkMat });
+        body.AddChild(new MeshInstance3D { Mesh = mesh ?? _chunk, MaterialOverride = mesh != null ? null : _chunkMat });
         body.AddChild(new CollisionShape3D { Shape = new BoxShape3D { Size = new(0.4f, 0.4f, 0.4f) } });
         AddChild(body);
         // Chunks last 6 seconds of view time, then the expiry pass frees them.
@@ -320,7 +320,7 @@ public partial class DamageView : Node3D
         // The piece itself may be hidden once flung, so the copy is made visible.
         shell.Visible = true;
         // A piece carries the wreck look the car had reached, its second value scaled down.
-        var source = piece as MeshInstance3D ?? ((Node)piece).FindChildren("*", nameof(MeshInstance3D), true, false).OfType<MeshInstance3D>().FirstOrDefault();
+        var source = piece as MeshInstance3D ?? piece.FindChildren("*", nameof(MeshInstance3D), true, false).OfType<MeshInstance3D>().FirstOrDefault();
         if (source?.GetInstanceShaderParameter("wreck") is { VariantType: Variant.Type.Vector2 } wreck)
             foreach (var mi in (shell is MeshInstance3D one ? new[] { one } : shell.FindChildren("*", nameof(MeshInstance3D), true, false).OfType<MeshInstance3D>()))
                 mi.SetInstanceShaderParameter("wreck", new Vector2(wreck.AsVector2().X, wreck.AsVector2().Y * 0.6f));
@@ -507,7 +507,7 @@ public partial class DamageView : Node3D
                 // and card parts are kept out of the main wreck.
                 foreach (var n in o.Nodes)
                     if (n.Destroyed && n.Type == 7) Builder.Scenery.GateDied(p, n.Name, Builder.Meshes.Build(intact, true, part => PartOf(part, n.Name), default, GroundFaces(p, intact), undersides: false));
-                wreck = Builder.Meshes.Build(intact, true, ((System.Func<ModelPart, bool>)(part => !Builder.Scenery.IsGatePart(p, part.NodeName) && !Builder.Scenery.IsCardPart(p, part.NodeName))), default, GroundFaces(p, intact), undersides: false); model = intact;
+                wreck = Builder.Meshes.Build(intact, true, part => !Builder.Scenery.IsGatePart(p, part.NodeName) && !Builder.Scenery.IsCardPart(p, part.NodeName), default, GroundFaces(p, intact), undersides: false); model = intact;
             }
             else foreach (var n in o.Nodes) if (n.Destroyed && n.Type == 7) Builder.Scenery.GateDied(p, n.Name);
         }

@@ -168,10 +168,10 @@ public partial class RocketSmoke : Node3D
             Live = true,
             X = g.X + (r0 - 0.5f) * 0.12f, Y = g.Y + (r1 - 0.5f) * 0.12f, Z = g.Z + (g0 - 0.5f) * 0.12f,
             Vx = vel.X * 0.02f + (g1 - 0.5f) * 0.5f + Wind.X * 0.6f,
-            Vy = 0.35f + (float)r1 * 0.5f,
-            Vz = vel.Z * 0.02f + ((float)r0 - 0.5f) * 0.5f + Wind.Z * 0.6f,
-            Age = age, Life = Life * (0.85f + (float)g0 * 0.3f),
-            End = End * scale * (0.8f + Spacing * (float)g1), Dens = dens, Seed = (float)r0
+            Vy = 0.35f + r1 * 0.5f,
+            Vz = vel.Z * 0.02f + (r0 - 0.5f) * 0.5f + Wind.Z * 0.6f,
+            Age = age, Life = Life * (0.85f + g0 * 0.3f),
+            End = End * scale * (0.8f + Spacing * g1), Dens = dens, Seed = r0
         };
     }
 
@@ -218,7 +218,7 @@ public partial class RocketSmoke : Node3D
         {
             // Searched once and cached; if no sun exists the search repeats every frame and the
             // fixed fallback direction is used.
-            var suns = ((Node)GetTree().Root).FindChildren("*", "DirectionalLight3D", true, false).OfType<DirectionalLight3D>().ToArray();
+            var suns = GetTree().Root.FindChildren("*", "DirectionalLight3D", true, false).OfType<DirectionalLight3D>().ToArray();
             _sun = suns.FirstOrDefault();
         }
         var sunDir = _sun != null ? _sun.GlobalTransform.Basis.Z : new Godot.Vector3(0.3f, 0.8f, 0.5f);

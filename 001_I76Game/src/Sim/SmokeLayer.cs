@@ -530,10 +530,10 @@ public partial class SmokeLayer : Node3D
             RepeatU = RenderingDevice.SamplerRepeatMode.Repeat,
             RepeatV = RenderingDevice.SamplerRepeatMode.Repeat,
         });
-        _ubo = rd.UniformBufferCreate((uint)(UboFloats * 4));
+        _ubo = rd.UniformBufferCreate(UboFloats * 4);
         // The storage buffer is sized for Capacity puffs of 12 floats, which is three vec4 per
         // puff as the vertex shader indexes them.
-        _ssbo = rd.StorageBufferCreate((uint)(Capacity * Floats * 4));
+        _ssbo = rd.StorageBufferCreate(Capacity * Floats * 4);
         return true;
     }
 

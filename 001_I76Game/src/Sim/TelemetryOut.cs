@@ -237,7 +237,7 @@ public partial class TelemetryOut : Node {
         var stepLength = (float)_driver.Tick;
         // Tick is the step just finished, so the pose shown lies Alpha of the way from tick-1 to
         // tick: at Tick 10, Alpha 0.5 and a 1/60 s step, Time is 9.5/60 ≈ 0.158 s.
-        frame.Time = System.Math.Max(0f, ((float)frame.Tick - 1f + frame.Alpha) * stepLength);
+        frame.Time = System.Math.Max(0f, (frame.Tick - 1f + frame.Alpha) * stepLength);
 
         if (GetTree().Paused)              frame.Status |= TelemetryStatus.Paused;
         if (_driver.Remote != null)        frame.Status |= TelemetryStatus.Network;

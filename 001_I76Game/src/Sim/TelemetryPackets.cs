@@ -72,7 +72,7 @@ namespace I76.Game.Sim
             b[..FrameSize].Clear();
             "I26T"u8.CopyTo(b);
             BinaryPrimitives.WriteUInt16LittleEndian(b[4..], Version);
-            BinaryPrimitives.WriteUInt16LittleEndian(b[6..], (ushort)FrameSize);
+            BinaryPrimitives.WriteUInt16LittleEndian(b[6..], FrameSize);
             BinaryPrimitives.WriteUInt32LittleEndian(b[8..], f.Seq);
             BinaryPrimitives.WriteUInt32LittleEndian(b[12..], f.Tick);
             F(b, 16, f.Alpha);
@@ -152,7 +152,7 @@ namespace I76.Game.Sim
             F(b, 20, 0f);
             F(b, 24, 90f); F(b, 28, 1f); F(b, 32, 0f);
             F(b, 36, 90f);
-            uint dash = (uint)(((f.Status & TelemetryStatus.Lights) != 0 ? DlFullBeam : 0)
+            uint dash = (((f.Status & TelemetryStatus.Lights) != 0 ? DlFullBeam : 0)
                              | ((f.Status & TelemetryStatus.Handbrake) != 0 ? DlHandbrake : 0)
                              | (f.Health < 0.25f && (f.Status & TelemetryStatus.Present) != 0 ? DlOilWarn : 0));
             // This word lists which dash lights are available; the next one holds which are lit.
