@@ -207,7 +207,7 @@ public partial class DropShadows : Node3D
                     _pool[i].Visible = _slots[i].Visible = false;
             return;
         }
-        Vector3 eye = (Vector3)cam.GlobalPosition;
+        Vector3 eye = cam.GlobalPosition;
         Vector3 fwd = -cam.GlobalBasis.Z;
         var sun = Light().Normalized();
         float reach = _soft ? Mathf.Min(SoftReach, cam.Far) : Reach;
@@ -253,7 +253,7 @@ public partial class DropShadows : Node3D
             var lightHere = _soft ? null : LightAt?.Invoke(center);
             // When LightAt is absent or returns null, the caster uses the global sun. In soft
             // mode, lightHere is always null.
-            var casterLight = (Vector3)(lightHere is { } hp ? hp : sun);
+            var casterLight = lightHere is { } hp ? hp : sun;
             var plane = Plane(center, casterLight, !onGround);
             if (plane is not { } pl)
                 continue; // sun parallel to the ground in it: nothing to project on

@@ -512,7 +512,7 @@ public sealed class MissionBuilder(AssetVfs vfs)
         {
             // FNV-1a 64-bit prime; chaining in origin order makes the hash depend on chunk order
             // too.
-            hash = hash * 1099511628211UL ^ (ulong)(raw is null ? 0 : raw.GetValueOrDefault(o));
+            hash = hash * 1099511628211UL ^ (raw is null ? 0 : raw.GetValueOrDefault(o));
             render = render * 1099511628211UL ^ (layers.TryGetValue(o, out var i) ? H64(i.GetData()) : 0UL);
         }
         GD.Print($"road layers ({how}): {layers.Count}, raster hash {(raw is null ? "-" : hash.ToString("x16"))}, texture data hash {render:x16}");

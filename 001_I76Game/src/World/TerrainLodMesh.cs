@@ -77,7 +77,7 @@ public sealed class TerrainLodMesh
             // returned point.
             var p = surf.Point(x, z, out winter);
             samples[k * mlin + l] = p;
-            raw[k * mlin + l] = new NVector3((float)p.X, (float)winter, (float)p.Z); // pristine, for the stitch
+            raw[k * mlin + l] = new NVector3(p.X, (float)winter, p.Z); // pristine, for the stitch
         }
 
         var m = new TerrainLodMesh

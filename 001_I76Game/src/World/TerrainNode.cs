@@ -717,7 +717,7 @@ public partial class TerrainNode : Node3D
     /// <summary>Builds every chunk's wanted level in steps, for MissionBuilder's prewarm.</summary>
     public IEnumerable<object> PrewarmSteps()
     {
-        if (Surface == null || ((Node)this).GetViewport()?.GetCamera3D() is not { } cam) yield break;
+        if (Surface == null || GetViewport()?.GetCamera3D() is not { } cam) yield break;
         ComputeWants(cam);
         var todo = _chunks.Where(c => c.Lod[c.Want] == null).Select(c => (c, c.Want)).ToArray();
         var built = new TerrainLodMesh[todo.Length];
