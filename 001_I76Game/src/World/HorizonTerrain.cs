@@ -91,7 +91,6 @@ public partial class HorizonTerrain : Node3D
         for (int r = 0; r < rings; r++)
             for (int c = 0; c < n; c++)
             {
-                var p = v[r * n + c];
                 var across = v[r * n + (c + 1) % n] - v[r * n + (c + n - 1) % n];
                 var outward = v[Math.Min(r + 1, Rings) * n + c] - v[Math.Max(r - 1, 0) * n + c];
                 var nm = outward.Cross(across).Normalized();

@@ -365,7 +365,7 @@ public partial class ScenerySpawner : Node3D
         var b = EditTransform(now);
         // For a MultiMesh the stored transform stays relative to the group's anchor, just like the
         // transforms Spawn stores.
-        var offset = e.node is MultiMeshInstance3D mmi ? e.node.Position : Vector3.Zero;
+        var offset = e.node is MultiMeshInstance3D ? e.node.Position : Vector3.Zero;
         var nxf = new Transform3D(b.Basis, b.Origin - offset);
         _where[now] = (e.node, e.index, nxf);
         if (_editHidden.Remove(old)) _editHidden.Add(now);
