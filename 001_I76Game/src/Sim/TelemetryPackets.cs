@@ -131,7 +131,7 @@ namespace I76.Game.Sim
             // An id of zero means no id field, so the packet stays 64 bytes.
             if (id == 0) return OutSimSize;
             BinaryPrimitives.WriteInt32LittleEndian(b[OutSimSize..], id);
-            return 64 + 4;
+            return OutSimSize + 4;
         }
 
         /// OutGauge, 92 bytes, optional 4-byte id. display1/2 cut to 15 chars, NUL-kept.
