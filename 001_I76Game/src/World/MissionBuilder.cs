@@ -832,8 +832,8 @@ public sealed class MissionBuilder(AssetVfs vfs)
         var layers97 = huge || origins97.Count == 0 ? new Dictionary<(int X, int Z), Image>() : BakeRoadLayers(flat, pieceTris, roadTex, origins97);
         // huge levels bake their layers lazily per chunk
         List<RoadRaster.FlatQuad> flatFilled = huge ? [.. flat, .. fills] : new List<RoadRaster.FlatQuad>();
-        var indexFilled = huge ? new RoadRaster.Index(flatFilled, pieceTris, 160f) : null;
-        var indexPlain = huge && fills.Count > 0 ? new RoadRaster.Index(flat, pieceTris, 160f) : null;
+        var indexFilled = huge ? new RoadRaster.Index(flatFilled, pieceTris, chunkSize) : null;
+        var indexPlain = huge && fills.Count > 0 ? new RoadRaster.Index(flat, pieceTris, chunkSize) : null;
         // Filled by PrepareChunk on huge levels and used up by the layer lookups.
         var lazyRoad = new ConcurrentDictionary<(int X, int Z), (Image? Baked, Image? Half, bool HadHalf)>();
         Stage("road bake done");
