@@ -132,10 +132,10 @@ public static class GroundNoise
         if (tex != null) return tex;
         // A fixed seed makes the lattice, and so the baked texture, identical on every run.
         var rng = new Random(76);
-        var lat = new float[64 * 64];
+        var lat = new float[NoiseCells * NoiseCells];
         for (int i = 0; i < lat.Length; i++) lat[i] = (float)(rng.NextDouble() * 2 - 1);
         // Masking with 63 wraps the 64-cell lattice, which is what makes the bake tile seamlessly.
-        float L(int xx, int yy) => lat[(yy & 63) * 64 + (xx & 63)];
+        float L(int xx, int yy) => lat[(yy & 63) * NoiseCells + (xx & 63)];
         const int S = 512;
         var g = new float[S * S * 4];
         for (int y = 0; y < S; y++)
