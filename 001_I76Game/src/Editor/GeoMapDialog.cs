@@ -12,7 +12,7 @@ using I76.Editor;
 using I76.Editor.Geo;
 using I76.Formats.Vfs;
 using I76.Game.Boot;
-using NitroColor = I76.Game.Net.HudStyle;
+using HudStyle = I76.Game.Net.HudStyle;
 
 namespace I76.Game.Editor;
 
@@ -146,16 +146,16 @@ public partial class GeoMapDialog : Control
 
         _results = new ItemList { CustomMinimumSize = new Vector2(0, 100 * s), Visible = false,
                                   FocusMode = FocusModeEnum.None };
-        _results.AddThemeFontOverride("font", NitroColor.Bold);
+        _results.AddThemeFontOverride("font", HudStyle.Bold);
         _results.AddThemeFontSizeOverride("font_size", (int)(14 * s));
-        _results.AddThemeColorOverride("font_color", NitroColor.Parchment);
-        _results.AddThemeColorOverride("font_selected_color", NitroColor.Ink);
+        _results.AddThemeColorOverride("font_color", HudStyle.Parchment);
+        _results.AddThemeColorOverride("font_selected_color", HudStyle.Ink);
         _results.AddThemeStyleboxOverride("panel",
             EditorStyle.Flat(new Color(0.06f, 0.04f, 0.025f, 0.9f), 6, s));
         _results.AddThemeStyleboxOverride("selected",
-            EditorStyle.Flat(NitroColor.Amber, 4, s));
+            EditorStyle.Flat(HudStyle.Amber, 4, s));
         _results.AddThemeStyleboxOverride("selected_focus",
-            EditorStyle.Flat(NitroColor.Amber, 4, s));
+            EditorStyle.Flat(HudStyle.Amber, 4, s));
         _results.ItemSelected += i => Pick((int)i);
         _results.ItemActivated += i => Pick((int)i);
         side.AddChild(_results);
@@ -214,11 +214,11 @@ public partial class GeoMapDialog : Control
                                  CustomMinimumSize = new Vector2(0, 12 * s) };
         _bar.AddThemeStyleboxOverride("background",
             EditorStyle.Flat(new Color(0.30f, 0.18f, 0.10f, 0.9f), 3, s));
-        _bar.AddThemeStyleboxOverride("fill", EditorStyle.Flat(NitroColor.Amber, 3, s));
+        _bar.AddThemeStyleboxOverride("fill", EditorStyle.Flat(HudStyle.Amber, 3, s));
         side.AddChild(_bar);
 
         _error = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart, Text = "" };
-        EditorStyle.Body(_error, 15 * s, false, NitroColor.Danger);
+        EditorStyle.Body(_error, 15 * s, false, HudStyle.Danger);
         side.AddChild(_error);
 
         var controls = new Label { Text = "Drag: pan.  Wheel, + / -, bumpers: zoom.  Arrows or left stick: pan.",
@@ -250,15 +250,15 @@ public partial class GeoMapDialog : Control
         float s = _s;
         var e = new LineEdit { Text = text, MaxLength = max, PlaceholderText = placeholder,
                                SizeFlagsHorizontal = SizeFlags.ExpandFill, SelectAllOnFocus = true };
-        e.AddThemeFontOverride("font", NitroColor.Bold);
+        e.AddThemeFontOverride("font", HudStyle.Bold);
         e.AddThemeFontSizeOverride("font_size", (int)(17 * s));
-        e.AddThemeColorOverride("font_color", NitroColor.Parchment);
+        e.AddThemeColorOverride("font_color", HudStyle.Parchment);
         e.AddThemeStyleboxOverride("normal",
             EditorStyle.Flat(new Color(0.06f, 0.04f, 0.025f, 0.95f), 5, s,
-                             new Color(NitroColor.Edge, 0.3f), 6));
+                             new Color(HudStyle.Edge, 0.3f), 6));
         e.AddThemeStyleboxOverride("focus",
             EditorStyle.Flat(new Color(0.06f, 0.04f, 0.025f, 0.95f), 5, s,
-                             NitroColor.Amber, 6));
+                             HudStyle.Amber, 6));
         _form.Add(e);
         return e;
     }
@@ -317,7 +317,7 @@ public partial class GeoMapDialog : Control
             return;
         }
         _area.Text = c.Message;
-        EditorStyle.Body(_area, 15 * _s, false, c.Fits ? NitroColor.Parchment : NitroColor.Danger);
+        EditorStyle.Body(_area, 15 * _s, false, c.Fits ? HudStyle.Parchment : HudStyle.Danger);
     }
 
     // ======================================================================
