@@ -512,7 +512,7 @@ public sealed class MissionBuilder(AssetVfs vfs)
         {
             // FNV-1a 64-bit prime; chaining in origin order makes the hash depend on chunk order
             // too.
-            hash = hash * 1099511628211UL ^ (ulong)(raw is null ? 0 : raw.GetValueOrDefault(o));
+            hash = hash * 1099511628211UL ^ (raw is null ? 0 : raw.GetValueOrDefault(o));
             render = render * 1099511628211UL ^ (layers.TryGetValue(o, out var i) ? H64(i.GetData()) : 0UL);
         }
         GD.Print($"road layers ({how}): {layers.Count}, raster hash {(raw is null ? "-" : hash.ToString("x16"))}, texture data hash {render:x16}");
@@ -832,8 +832,8 @@ public sealed class MissionBuilder(AssetVfs vfs)
         var layers97 = huge || origins97.Count == 0 ? new Dictionary<(int X, int Z), Image>() : BakeRoadLayers(flat, pieceTris, roadTex, origins97);
         // huge levels bake their layers lazily per chunk
         List<RoadRaster.FlatQuad> flatFilled = huge ? [.. flat, .. fills] : new List<RoadRaster.FlatQuad>();
-        var indexFilled = huge ? new RoadRaster.Index(flatFilled, pieceTris, 160f) : null;
-        var indexPlain = huge && fills.Count > 0 ? new RoadRaster.Index(flat, pieceTris, 160f) : null;
+        var indexFilled = huge ? new RoadRaster.Index(flatFilled, pieceTris, chunkSize) : null;
+        var indexPlain = huge && fills.Count > 0 ? new RoadRaster.Index(flat, pieceTris, chunkSize) : null;
         // Filled by PrepareChunk on huge levels and used up by the layer lookups.
         var lazyRoad = new ConcurrentDictionary<(int X, int Z), (Image? Baked, Image? Half, bool HadHalf)>();
         Stage("road bake done");
