@@ -428,14 +428,10 @@ namespace I76.Game.Editor.RoadTools
         {
             var mine = StretchPieces.For(Catalogue, Build);
             // The ends of each piece are prepared once only, the first time that piece is found
-            // for any build mode; the flag stays set once any fitting piece is found.
-            if (mine.Count > 0)
-            {
-                _catalogueReady = true;
-                foreach (var item in mine)
-                    if (_endsReady.Add(item))
-                        Ed.Objects.EnsureEnds(item);
-            }
+            // for any build mode.
+            foreach (var item in mine)
+                if (_endsReady.Add(item))
+                    Ed.Objects.EnsureEnds(item);
             return mine;
         }
 

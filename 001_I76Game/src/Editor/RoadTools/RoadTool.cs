@@ -60,7 +60,6 @@ public sealed partial class RoadTool : Node
     private bool _structuresLogged;
     private VBoxContainer _endBox;
     private StretchPlan _stretch;
-    private bool _catalogueReady;
     private Button _angleB;
     private Button _gridB;
     private Button _roadsB;
