@@ -1,5 +1,6 @@
 using Godot;
 using I76.Editor;
+using I76.Editor.Roads;
 using I76.Game.Editor;
 using I76.Game.Editor.RoadTools;
 using Xunit;
@@ -141,6 +142,16 @@ public class MapEditorTests : IDisposable
         Assert.Equal(1, EditorSession.Roads.Count);
         Assert.Equal(2, EditorSession.Layer.Items.Count(i => i.Name == "bebridga"));
         Assert.True(cap);
+        // Ground raised ahead of flat ground, the road tool's grade set to 4%, and a bridge drawn from the flat towards
+        // the rise: its plan climbs at the tool's 4%, not the 7% a bridge may take at most.
+        string readout = "";
+        try
+        {
+            Run(dir, "t01", "5:stroke:raise,1100,1370,40,1,1;40:road:grade,4;42:road:build,bridge;44:road:click,1100,1300;45:road:cursor,1100,1345", 80,
+                ed => { if (ed.RoadsTool.Readout() is { } r && r.Contains("grade")) readout = r; });
+        }
+        finally { RoadTool.MaxGrade = RoadGrade.DefaultMaxGrade; }
+        Assert.Contains("grade +4.0%", readout);
     }
 
     [Fact]

@@ -152,7 +152,7 @@ public sealed partial class RoadTool : Godot.Node
             Only = ChosenPiece,
             Heading = heading,
             StartHeight = startHeight,
-            MaxGrade = 0.07f,
+            MaxGrade = MaxGrade,
             OnMap = p => p.X > 5f && p.Y > 5f && world.BilinearHeight(p.X, p.Y) > -1d && Ed.Doc.Has((int)(p.X / 5f), (int)(p.Y / 5f)),
         });
         _stretch = plan;
