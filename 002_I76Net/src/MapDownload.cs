@@ -96,15 +96,17 @@ namespace I76.Net {
             _open?.Dispose();
             _open = null;
             // A file that never got a piece is created empty before it is checked.
-            foreach (MapOfferFile f in Offer.Files) {
+            for (int i = 0; i < Offer.Files.Count; i++) {
+                MapOfferFile f = Offer.Files[i];
                 string path = PathOf(f.Name);
                 if (!File.Exists(path)) File.WriteAllBytes(path, Array.Empty<byte>());
                 using FileStream check = File.OpenRead(path);
-                // A file that fails is deleted before throwing, so the next round asks for it
-                // again from offset zero.
+                // A file that fails is deleted and its count cleared before throwing, so the next
+                // round asks for it again from offset zero.
                 if (!SHA256.HashData(check).AsSpan().SequenceEqual(f.Sha256)) {
                     check.Dispose();
                     File.Delete(path);
+                    _have[i] = 0;
                     throw new InvalidDataException($"the host's {f.Name} failed its check");
                 }
             }

@@ -94,6 +94,8 @@ public class SessionTests
             wrong[0] = 1;
             Assert.Throws<InvalidDataException>(() => d.Add(new MapChunk(0, 60, wrong)));
             Assert.False(d.Complete);
+            // The file that failed its check is asked for again from its start.
+            Assert.Equal((0, 0u), Assert.Single(d.Request().From));
             // A cached copy whose file changed is fetched again and replaced.
             Directory.CreateDirectory(d.Cache.Dir(offer.Hash));
             File.WriteAllBytes(Path.Combine(d.Cache.Dir(offer.Hash), "a.msn"), wrong);
