@@ -71,9 +71,12 @@ public sealed class CarPartsCache
     /// </summary>
     public Parts Get(string carDef, bool heli = false)
     {
-        if (!heli && _parts.TryGetValue(carDef, out var value))
+        lock (_parts)
         {
-            return value;
+            if (!heli && _parts.TryGetValue(carDef, out var value))
+            {
+                return value;
+            }
         }
         lock (_ahead)
         {
@@ -96,7 +99,10 @@ public sealed class CarPartsCache
         Fill(parts, meshes, model, heli, CarNode.BuildLamps(meshes, model));
         if (!heli)
         {
-            _parts[carDef] = parts;
+            lock (_parts)
+            {
+                _parts[carDef] = parts;
+            }
         }
         return parts;
     }
