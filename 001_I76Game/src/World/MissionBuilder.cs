@@ -723,6 +723,7 @@ public sealed class MissionBuilder(AssetVfs vfs)
             var skyImg = skyEntry.Texture.GetImage();
             Palette = MeasureSky(skyImg);
             // Lanczos reduction to one pixel gives an average colour.
+            if (skyImg.IsCompressed()) skyImg.Decompress();
             skyImg.Resize(1, 1, Image.Interpolation.Lanczos);
             SkyAverage = skyImg.GetPixel(0, 0);
         }
