@@ -270,14 +270,14 @@ public partial class Main : Node3D, IDevHost
                 node.AddWheel(locIndex, wm, anchor);
         else
         {
-            // The null-forgiving on made is only sound when made is present: with made null and no
-            // wheels this line throws, so the staged path must pass a built PlayerCarParts.
-            foreach (var wheelLoc in made!.Model.Locations.Where(l => l.Tag == "WHEL"))
+            // With no parts made ahead (SetupPlayerCar passes none) the car's model is assembled here.
+            var model = made?.Model ?? new ModelAssembler(builder.Vfs) { SkipParts = new HashSet<string>() }.Assemble(carDef);
+            foreach (var wheelLoc in model.Locations.Where(l => l.Tag == "WHEL"))
             {
                 var t = wheelLoc.Transform.Translation;
                 if (MathF.Abs(t[0]) + MathF.Abs(t[1]) + MathF.Abs(t[2]) < 0.000001f)
                     continue;
-                var wm = builder.Meshes.BuildWheel(made.Model, wheelLoc.Index, vehicle.IsFlying);
+                var wm = builder.Meshes.BuildWheel(model, wheelLoc.Index, vehicle.IsFlying);
                 if (wm is not null)
                     node.AddWheel(wheelLoc.Index, wm, new Vector3(t[0], t[1], t[2]));
             }
